@@ -3,15 +3,15 @@ using System.Collections.Generic;
 using System.Data;
 using System.Text;
 using System.Windows.Forms;
-using GARRETRA.FM.Common;
-using Com.Garretra.Ses.OfficeIntegration.View;
-using Com.Garretra.Ses.OfficeIntegration.Model;
-using Com.Garretra.Ses.OfficeIntegration.Dialogs;
+using SAS.FM.Common;
+using Com.Sas.Ses.OfficeIntegration.View;
+using Com.Sas.Ses.OfficeIntegration.Model;
+using Com.Sas.Ses.OfficeIntegration.Dialogs;
 using Excel = Microsoft.Office.Interop.Excel;
 
 namespace PririTor
 {
-    public partial class ApplicationController : IApplicationController, QueryEventInterface, GARRETRA.FM.Common.SOAPServiceInterface, WritebackTimerInterface
+    public partial class ApplicationController : IApplicationController, QueryEventInterface, SAS.FM.Common.SOAPServiceInterface, WritebackTimerInterface
     {
         /// <summary>
         /// Returns true when the formula text contains, in any case, the name of one of the CDA
@@ -22,35 +22,35 @@ namespace PririTor
         {
             string testAgainst;
 
-            testAgainst = Com.Garretra.Ses.OfficeIntegration.View.Constants.FMSConstantCDAGetMethodName;
+            testAgainst = Com.Sas.Ses.OfficeIntegration.View.Constants.FMSConstantCDAGetMethodName;
             if (formulaString.ToUpper().IndexOf(testAgainst.ToUpper()) != -1)
                 return true;
 
-            testAgainst = Com.Garretra.Ses.OfficeIntegration.View.Constants.FMSConstantCDANameMethodName;
+            testAgainst = Com.Sas.Ses.OfficeIntegration.View.Constants.FMSConstantCDANameMethodName;
             if (formulaString.ToUpper().IndexOf(testAgainst.ToUpper()) != -1)
                 return true;
 
-            testAgainst = Com.Garretra.Ses.OfficeIntegration.View.Constants.FMSConstantCDADescMethodName;
+            testAgainst = Com.Sas.Ses.OfficeIntegration.View.Constants.FMSConstantCDADescMethodName;
             if (formulaString.ToUpper().IndexOf(testAgainst.ToUpper()) != -1)
                 return true;
 
-            testAgainst = Com.Garretra.Ses.OfficeIntegration.View.Constants.FMSConstantCDAPropertyMethodName;
+            testAgainst = Com.Sas.Ses.OfficeIntegration.View.Constants.FMSConstantCDAPropertyMethodName;
             if (formulaString.ToUpper().IndexOf(testAgainst.ToUpper()) != -1)
                 return true;
 
-            testAgainst = Com.Garretra.Ses.OfficeIntegration.View.Constants.FMSConstantCDARateMethodName;
+            testAgainst = Com.Sas.Ses.OfficeIntegration.View.Constants.FMSConstantCDARateMethodName;
             if (formulaString.ToUpper().IndexOf(testAgainst.ToUpper()) != -1)
                 return true;
 
-            testAgainst = Com.Garretra.Ses.OfficeIntegration.View.Constants.FMSConstantCDAXRateMethodName;
+            testAgainst = Com.Sas.Ses.OfficeIntegration.View.Constants.FMSConstantCDAXRateMethodName;
             if (formulaString.ToUpper().IndexOf(testAgainst.ToUpper()) != -1)
                 return true;
 
-            testAgainst = Com.Garretra.Ses.OfficeIntegration.View.Constants.FMSConstantCDACXRateMethodName;
+            testAgainst = Com.Sas.Ses.OfficeIntegration.View.Constants.FMSConstantCDACXRateMethodName;
             if (formulaString.ToUpper().IndexOf(testAgainst.ToUpper()) != -1)
                 return true;
 
-            testAgainst = Com.Garretra.Ses.OfficeIntegration.View.Constants.FMSConstantCDACommentMethodName;
+            testAgainst = Com.Sas.Ses.OfficeIntegration.View.Constants.FMSConstantCDACommentMethodName;
             if (formulaString.ToUpper().IndexOf(testAgainst.ToUpper()) != -1)
                 return true;
 
@@ -297,7 +297,7 @@ namespace PririTor
                                     TargetProviderInterface ownerTargetProviderInterface = ownerTPI.getTPI();
                                     if (ownerTargetProviderInterface != null)
                                         ownerServerProviderInterface.setTPOverrideInfo(
-                                            Com.Garretra.Ses.OfficeIntegration.Model.TargetProviderOverrideInfo.getTargetProviderOverrideInfo(
+                                            Com.Sas.Ses.OfficeIntegration.Model.TargetProviderOverrideInfo.getTargetProviderOverrideInfo(
                                                 ownerTargetProviderInterface));
                                 }
                             }
@@ -313,7 +313,7 @@ namespace PririTor
                     // perform this initial calculation pass to allow us to see which cells end up with an error condition from excel's perspective
                     // at least our own CDA functions will be calculated.
 
-                    Com.Garretra.Ses.OfficeIntegration.Model.PerfTimer timer = new Com.Garretra.Ses.OfficeIntegration.Model.PerfTimer("{0} seconds was spent om recalculation to remove #num from excel 64 bit.");
+                    Com.Sas.Ses.OfficeIntegration.Model.PerfTimer timer = new Com.Sas.Ses.OfficeIntegration.Model.PerfTimer("{0} seconds was spent om recalculation to remove #num from excel 64 bit.");
                     timer.start();
 
                     string excelVersion = string.Empty;
@@ -622,19 +622,19 @@ namespace PririTor
         /// </summary>
         private int tryFMExcelService(string uploadName, string uploadPath, ServerProviderInterface sp, string promptText, string promptCaption, string xmlDocName)
         {
-            Com.Garretra.Ses.OfficeIntegration.Model.FMExcelService.FMExcelServiceInterface fss = sp.getFMExcelService();
+            Com.Sas.Ses.OfficeIntegration.Model.FMExcelService.FMExcelServiceInterface fss = sp.getFMExcelService();
             if (fss != null)
             {
                 try
                 {
-                    Com.Garretra.Ses.OfficeIntegration.Model.FMExcelService.contentExistsRequest cer = new Com.Garretra.Ses.OfficeIntegration.Model.FMExcelService.contentExistsRequest();
+                    Com.Sas.Ses.OfficeIntegration.Model.FMExcelService.contentExistsRequest cer = new Com.Sas.Ses.OfficeIntegration.Model.FMExcelService.contentExistsRequest();
                     cer.contentPath = uploadPath;
                     cer.fileName = uploadName;
                     cer.documentType = PririTor.Constants.DAV_Type;
 
                     if (fss.contentExists(cer).contentExists)
                     {
-                        if (Com.Garretra.Ses.OfficeIntegration.Model.AppMessageBox.Show(
+                        if (Com.Sas.Ses.OfficeIntegration.Model.AppMessageBox.Show(
                             promptText,
                             promptCaption,
                             MessageBoxButtons.YesNo,
@@ -643,7 +643,7 @@ namespace PririTor
                         {
                             return -1;
                         }
-                        Com.Garretra.Ses.OfficeIntegration.Model.FMExcelService.deleteContentRequest dcr = new Com.Garretra.Ses.OfficeIntegration.Model.FMExcelService.deleteContentRequest();
+                        Com.Sas.Ses.OfficeIntegration.Model.FMExcelService.deleteContentRequest dcr = new Com.Sas.Ses.OfficeIntegration.Model.FMExcelService.deleteContentRequest();
                         dcr.contentPath = uploadPath;
                         dcr.fileName = uploadName;
                         dcr.documentType = PririTor.Constants.DAV_Type;
@@ -657,13 +657,13 @@ namespace PririTor
                                 string webTemplateName = uploadName + PririTor.Constants.DAV_WebTemplate_Extension;
                                 //If the web template document exists, then delete it
                                 {
-                                    Com.Garretra.Ses.OfficeIntegration.Model.FMExcelService.contentExistsRequest ctr = new Com.Garretra.Ses.OfficeIntegration.Model.FMExcelService.contentExistsRequest();
+                                    Com.Sas.Ses.OfficeIntegration.Model.FMExcelService.contentExistsRequest ctr = new Com.Sas.Ses.OfficeIntegration.Model.FMExcelService.contentExistsRequest();
                                     ctr.contentPath = uploadPath;
                                     ctr.fileName = webTemplateName;
                                     ctr.documentType = PririTor.Constants.DAV_Type_Xml;
                                     if (fss.contentExists(ctr).contentExists)
                                     {
-                                        Com.Garretra.Ses.OfficeIntegration.Model.FMExcelService.deleteContentRequest dcrt = new Com.Garretra.Ses.OfficeIntegration.Model.FMExcelService.deleteContentRequest();
+                                        Com.Sas.Ses.OfficeIntegration.Model.FMExcelService.deleteContentRequest dcrt = new Com.Sas.Ses.OfficeIntegration.Model.FMExcelService.deleteContentRequest();
                                         dcrt.contentPath = uploadPath;
                                         dcrt.fileName = webTemplateName;
                                         dcrt.documentType = PririTor.Constants.DAV_Type_Xml;
@@ -705,7 +705,7 @@ namespace PririTor
                 {
                     // The upload goes through the active server connection and not through the sp
                     // argument, so both have to point at the same server.
-                    GARRETRA.FM.Common.DavRequest r = new GARRETRA.FM.Common.DavRequest(Addin.Server().ServerInformation);
+                    SAS.FM.Common.DavRequest r = new SAS.FM.Common.DavRequest(Addin.Server().ServerInformation);
                     if (!r.uploadToDav(backupName, uploadName, uploadPath, davType))
                         return 2;
                     else
@@ -748,8 +748,8 @@ namespace PririTor
             if (bc == null) { return; }
             if (bc.book == null) { return; }
             if (bc.book.serverProvider == null) { return; }
-            GARRETRA.FM.Common.CommonServerProvider c = (GARRETRA.FM.Common.CommonServerProvider)bc.book.serverProvider.getServerInfo();
-            Com.Garretra.Ses.OfficeIntegration.Model.AppMessageBox.Show(
+            SAS.FM.Common.CommonServerProvider c = (SAS.FM.Common.CommonServerProvider)bc.book.serverProvider.getServerInfo();
+            Com.Sas.Ses.OfficeIntegration.Model.AppMessageBox.Show(
                 String.Format(_rmT.GetString("FMSDisplayServerInfo"), c.getHostName(), c.getPort()),
                 _rmT.GetString("FMSDisplayServerInfoTitle")
                 );
@@ -777,12 +777,12 @@ namespace PririTor
 
         public void aboutCommon(int row_Excel, int column_Excel, object userInfo)
         {
-            GARRETRA.FM.Common.Addin.Menu.HelpAbout();
+            SAS.FM.Common.Addin.Menu.HelpAbout();
         }
 
         public void aboutFM(int row_Excel, int column_Excel, object userInfo)
         {
-            GARRETRA.FM.Common.HelpAboutDlg hAboutDlg = new GARRETRA.FM.Common.HelpAboutDlg();
+            SAS.FM.Common.HelpAboutDlg hAboutDlg = new SAS.FM.Common.HelpAboutDlg();
             string version = getSatelliteAssemblyVersion();
             hAboutDlg.Text = _rmT.GetString("FMSHelpAboutDialogCaption");
             hAboutDlg.label1.Text = _rmT.GetString("FMSHelpAboutDialogLegend");
@@ -846,7 +846,7 @@ namespace PririTor
 
         public void refreshTB(int row_Excel, int column_Excel, object userInfo)
         {
-            GARRETRA.FM.Common.Addin.Menu.Refresh();
+            SAS.FM.Common.Addin.Menu.Refresh();
         }
 
 

@@ -9,15 +9,15 @@ using System.Windows.Forms;
 using Microsoft.Office.Interop.Excel;
 
 // Project references
-using GARRETRA.Shared.MSOffice;
-using GARRETRA.FM.ExcelAddin;
-using Com.Garretra.Ses.OfficeIntegration.Model;
-using Com.Garretra.Ses.OfficeIntegration.View;
+using SAS.Shared.MSOffice;
+using SAS.FM.ExcelAddin;
+using Com.Sas.Ses.OfficeIntegration.Model;
+using Com.Sas.Ses.OfficeIntegration.View;
 
 
-using Global = Com.Garretra.Ses.OfficeIntegration.Model.Global;
-using DataTable = Com.Garretra.Ses.OfficeIntegration.View.DataTable;
-using View = Com.Garretra.Ses.OfficeIntegration.View.View;
+using Global = Com.Sas.Ses.OfficeIntegration.Model.Global;
+using DataTable = Com.Sas.Ses.OfficeIntegration.View.DataTable;
+using View = Com.Sas.Ses.OfficeIntegration.View.View;
 
 
 namespace PririTor
@@ -118,7 +118,7 @@ namespace PririTor
             }
         }
 
-        public DataTableController(Com.Garretra.Ses.OfficeIntegration.View.View view, Controller parent) : base(view, parent)
+        public DataTableController(Com.Sas.Ses.OfficeIntegration.View.View view, Controller parent) : base(view, parent)
         {
         }
 
@@ -126,7 +126,7 @@ namespace PririTor
         /// Override to detect creation event.
         /// </summary>
         /// <param name="v"></param>
-        public override void onCreate(Com.Garretra.Ses.OfficeIntegration.View.View v)
+        public override void onCreate(Com.Sas.Ses.OfficeIntegration.View.View v)
         {
             base.onCreate(v);
             Global.DebugMessage("DataTableController::onCreate", Global.DebugMessageLevel.LESS_DEBUG_MESSAGES);
@@ -164,7 +164,7 @@ namespace PririTor
         /// </summary>
         private void initializePreviousContents()
         {
-            int nonAnalysisCt = ((Com.Garretra.Ses.OfficeIntegration.View.DataTable)view).nonAnalysisDimensionCt;
+            int nonAnalysisCt = ((Com.Sas.Ses.OfficeIntegration.View.DataTable)view).nonAnalysisDimensionCt;
             // -1 is the stored value before any refresh has set the dimension count, so there is
             // no worksheet content to capture yet.
             if (nonAnalysisCt == -1)
@@ -389,7 +389,7 @@ namespace PririTor
                 return null;
             }
 
-            Com.Garretra.Ses.OfficeIntegration.Model.Constants.CrossingQueryMode crossingType = Com.Garretra.Ses.OfficeIntegration.Model.Constants.CrossingQueryMode.MD_CROSSING;
+            Com.Sas.Ses.OfficeIntegration.Model.Constants.CrossingQueryMode crossingType = Com.Sas.Ses.OfficeIntegration.Model.Constants.CrossingQueryMode.MD_CROSSING;
             bool excludeNoDataCrossing = false;
 
             DataChunkCoordinate dataChunkCoordinate = new DataChunkCoordinate(0, 0);
@@ -410,7 +410,7 @@ namespace PririTor
                 }
             }
 
-            ((Com.Garretra.Ses.OfficeIntegration.View.DataTable)view).nonAnalysisDimensionCt = nonAnalysisDimensionCt;
+            ((Com.Sas.Ses.OfficeIntegration.View.DataTable)view).nonAnalysisDimensionCt = nonAnalysisDimensionCt;
 
             Member[] sortedMembers = null;
             Hierarchy selectedAnalysisHierarchy = cube.getAnalysisHierarchy();
@@ -485,16 +485,16 @@ namespace PririTor
                 }
             }
 
-            Dictionary<int, Com.Garretra.Ses.OfficeIntegration.View.Chunk.ChunkType> dictChunkTypeByDimensionTypeId = new Dictionary<int, Com.Garretra.Ses.OfficeIntegration.View.Chunk.ChunkType>();
+            Dictionary<int, Com.Sas.Ses.OfficeIntegration.View.Chunk.ChunkType> dictChunkTypeByDimensionTypeId = new Dictionary<int, Com.Sas.Ses.OfficeIntegration.View.Chunk.ChunkType>();
             int[] dimTypes = dimTypeIds.ToArray();
             // This is assumed to return one chunk type per id, in the same order as dimTypes.
-            Com.Garretra.Ses.OfficeIntegration.View.Chunk.ChunkType[] chunkTypes = sourceTable.getChunkTypes(dimTypes);
+            Com.Sas.Ses.OfficeIntegration.View.Chunk.ChunkType[] chunkTypes = sourceTable.getChunkTypes(dimTypes);
             for (int d = 0; d < dimTypes.Length; d++)
             {
                 dictChunkTypeByDimensionTypeId.Add(dimTypes[d], chunkTypes[d]);
             }
 
-            Dictionary<int, Com.Garretra.Ses.OfficeIntegration.Model.MetaDataEntity.DisplayMode> dictDisplayModeByDimensionTypeId = new Dictionary<int, Com.Garretra.Ses.OfficeIntegration.Model.MetaDataEntity.DisplayMode>();
+            Dictionary<int, Com.Sas.Ses.OfficeIntegration.Model.MetaDataEntity.DisplayMode> dictDisplayModeByDimensionTypeId = new Dictionary<int, Com.Sas.Ses.OfficeIntegration.Model.MetaDataEntity.DisplayMode>();
             for (int d = 0; d < dimTypes.Length; d++)
             {
                 QueryHierarchy qh = sourceTable.getQueryHierarchy(dimTypes[d], false);
@@ -520,22 +520,22 @@ namespace PririTor
                 string caption = getNonCollidingCaption(hier.getDimensionDisplayString(sourceTable.dimDisplayModeEnum), hier.dimensionTypeCode);
 
                 // Layout in the PivotTable
-                Com.Garretra.Ses.OfficeIntegration.View.Chunk.ChunkType ct;
+                Com.Sas.Ses.OfficeIntegration.View.Chunk.ChunkType ct;
                 if (!dictChunkTypeByDimensionTypeId.TryGetValue(dimTypeId, out ct))
                 {
-                    ct = Com.Garretra.Ses.OfficeIntegration.View.Chunk.ChunkType.UNKNOWN;
+                    ct = Com.Sas.Ses.OfficeIntegration.View.Chunk.ChunkType.UNKNOWN;
                 }
 
                 Microsoft.Office.Interop.Excel.XlPivotFieldOrientation orientation = Microsoft.Office.Interop.Excel.XlPivotFieldOrientation.xlHidden;
                 int position = -1;
 
-                if (ct == Com.Garretra.Ses.OfficeIntegration.View.Chunk.ChunkType.ROW || ct == Com.Garretra.Ses.OfficeIntegration.View.Chunk.ChunkType.COLUMN)
+                if (ct == Com.Sas.Ses.OfficeIntegration.View.Chunk.ChunkType.ROW || ct == Com.Sas.Ses.OfficeIntegration.View.Chunk.ChunkType.COLUMN)
                 {
                     orientation = Microsoft.Office.Interop.Excel.XlPivotFieldOrientation.xlRowField;
                     position = leftDimCt;
                     leftDimCt++;
                 }
-                else if (ct == Com.Garretra.Ses.OfficeIntegration.View.Chunk.ChunkType.FILTER)
+                else if (ct == Com.Sas.Ses.OfficeIntegration.View.Chunk.ChunkType.FILTER)
                 {
                     orientation = Microsoft.Office.Interop.Excel.XlPivotFieldOrientation.xlPageField;
                     position = rightDimCt;
@@ -594,7 +594,7 @@ namespace PririTor
             }
 
             // Expected DisplayMode (LABELS default)
-            Com.Garretra.Ses.OfficeIntegration.Model.MetaDataEntity.DisplayMode memberDisplayMode = Com.Garretra.Ses.OfficeIntegration.Model.MetaDataEntity.DisplayMode.LABELS;
+            Com.Sas.Ses.OfficeIntegration.Model.MetaDataEntity.DisplayMode memberDisplayMode = Com.Sas.Ses.OfficeIntegration.Model.MetaDataEntity.DisplayMode.LABELS;
             QueryHierarchy queryAnalysisDimension = sourceTable.getQueryHierarchy(selectedAnalysisHierarchy.dimensionTypeId, false);
             if (queryAnalysisDimension != null)
             {
@@ -640,7 +640,7 @@ namespace PririTor
             }
 
             // Read data and obtain distinct dimension member tuple count.
-            Com.Garretra.Ses.OfficeIntegration.View.DataChunk dc = sourceTable.getDataChunk();
+            Com.Sas.Ses.OfficeIntegration.View.DataChunk dc = sourceTable.getDataChunk();
             // The key is the ids of the non-analysis members joined with "_". For example, ids 12
             // and 7 give "12_7_". Cells that differ only by analysis member share a key and
             // therefore share an output row.
@@ -740,11 +740,11 @@ namespace PririTor
                     {
                         if (tuples[t].hierarchy.dimensionTypeRole != 3)
                         {
-                            Com.Garretra.Ses.OfficeIntegration.Model.MetaDataEntity.DisplayMode dmode;
+                            Com.Sas.Ses.OfficeIntegration.Model.MetaDataEntity.DisplayMode dmode;
                             // Dimensions without a query hierarchy fall back to labels.
                             if (!dictDisplayModeByDimensionTypeId.TryGetValue(tuples[t].hierarchy.dimensionTypeId, out dmode))
                             {
-                                dmode = Com.Garretra.Ses.OfficeIntegration.Model.MetaDataEntity.DisplayMode.LABELS;
+                                dmode = Com.Sas.Ses.OfficeIntegration.Model.MetaDataEntity.DisplayMode.LABELS;
                             }
                             string dimString = Constants.Character_Apostrophe + tuples[t].member.getDisplayString(dmode, false);
                             if (!refreshObservations)
@@ -1179,7 +1179,7 @@ namespace PririTor
             }
             try
             {
-                Global.DebugMessageLevel localDebugLevel = Com.Garretra.Ses.OfficeIntegration.Model.Global.DebugMessageLevel.LESS_DEBUG_MESSAGES;
+                Global.DebugMessageLevel localDebugLevel = Com.Sas.Ses.OfficeIntegration.Model.Global.DebugMessageLevel.LESS_DEBUG_MESSAGES;
                 // One pass for Pivot Fields
                 Microsoft.Office.Interop.Excel.PivotFields pivotFields = (Microsoft.Office.Interop.Excel.PivotFields)pt.PivotFields(System.Reflection.Missing.Value);
                 Global.DebugMessage("PivotFields " + location + ":", localDebugLevel);

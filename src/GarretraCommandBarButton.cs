@@ -2,14 +2,14 @@ using System;
 using System.Runtime.InteropServices;
 using Office= Microsoft.Office.Core;
 using System.Drawing;
-using Com.Garretra.Ses.OfficeIntegration.Model;
+using Com.Sas.Ses.OfficeIntegration.Model;
 
 namespace PririTor
 {
     /// <summary>
     /// Class to handle GARRETRA Office Integration Command Bar Button
     /// </summary>
-    public class GarretraCommandBarButton: IGarretraCommandBarControl
+    public class SasCommandBarButton: ISasCommandBarControl
     {
         private Office.CommandBarButton m_OfficeButton;
         private string m_Caption;
@@ -26,7 +26,7 @@ namespace PririTor
         /// the setters and the Enable, visibility and state methods only store values or do
         /// nothing.
         /// </summary>
-        public GarretraCommandBarButton( string caption, string id, string tag, bool temp )
+        public SasCommandBarButton( string caption, string id, string tag, bool temp )
         {
             m_Caption = caption;
             m_ID = id;
@@ -38,7 +38,7 @@ namespace PririTor
         /// The icon id, icon and temporary flag are not read from the existing control. They remain
         /// zero, null and false until they are set.
         /// </summary>
-        public GarretraCommandBarButton(Office.CommandBarButton button)
+        public SasCommandBarButton(Office.CommandBarButton button)
         {
             // A null button throws here before any field is set.
             m_OfficeButton = button;

@@ -898,6 +898,11 @@ namespace PririTor
         /// <remarks>Each object represents a row in the hidden worksheet.</remarks>
         private partial class HiddenCalculatedValue
         {
+            public string crossing = null;
+            public string tableName = null;
+
+            public int formulaCellRow = -1;
+
             public HiddenCalculatedValue()
             {
                 // -1 marks an entry whose formula has not been placed in the scratch area.
@@ -907,7 +912,17 @@ namespace PririTor
 
         private class CrossingInfo
         {
-            public CrossingInfo() { }
+            public Model.AccountMember accountMember = null;
+            public string tuplesStr = null;
+            public string transformStr = null;
         }
+
+        public enum ConvertType
+        {
+            Frequency,
+            IdToCode
+        }
+
+        private System.Collections.Hashtable _htCrossingInfo;
     }
 }

@@ -4,9 +4,9 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Text;
 using System.Windows.Forms;
-using Com.Garretra.Ses.OfficeIntegration.Dialogs;
-using Com.Garretra.Ses.OfficeIntegration.Model;
-using Com.Garretra.Ses.OfficeIntegration.View;
+using Com.Sas.Ses.OfficeIntegration.Dialogs;
+using Com.Sas.Ses.OfficeIntegration.Model;
+using Com.Sas.Ses.OfficeIntegration.View;
 
 namespace PririTor
 {
@@ -834,7 +834,7 @@ namespace PririTor
             String ret = initString;
             // Turns trailing spaces into one separator: "10 " with ";" becomes "10;". A string of
             // one character is returned unchanged.
-            if ((initString != null) && initString.Length > 1 && (initString.EndsWith(Com.Garretra.Ses.OfficeIntegration.Model.Constants.Character_Space)))
+            if ((initString != null) && initString.Length > 1 && (initString.EndsWith(Com.Sas.Ses.OfficeIntegration.Model.Constants.Character_Space)))
             {
                 char[] ToReplace = { ' ' };
                 ret = initString.TrimEnd(ToReplace);
@@ -923,7 +923,7 @@ namespace PririTor
             
             // A space typed after a value, and not after a separator, is turned into a separator,
             // so a space can be used to move on to the next weight.
-            if (text.EndsWith(Com.Garretra.Ses.OfficeIntegration.Model.Constants.Character_Space) && !(text.TrimEnd(charToReplaceStr).EndsWith(_argumentSeparator)))
+            if (text.EndsWith(Com.Sas.Ses.OfficeIntegration.Model.Constants.Character_Space) && !(text.TrimEnd(charToReplaceStr).EndsWith(_argumentSeparator)))
             {
                 String newVal = addArgumentSeparatorIfNecessary(text, _argumentSeparator);
                 this.tbWeights.TextChanged -= new System.EventHandler(this.tbWeights_TextChanged);

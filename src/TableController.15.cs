@@ -1,10 +1,10 @@
-using Com.Garretra.Ses.OfficeIntegration.Dialogs;
-using Com.Garretra.Ses.OfficeIntegration.Model;
-using Com.Garretra.Ses.OfficeIntegration.Model.OAuth;
-using Com.Garretra.Ses.OfficeIntegration.Server.ODCS;
-using Com.Garretra.Ses.OfficeIntegration.View;
+using Com.Sas.Ses.OfficeIntegration.Dialogs;
+using Com.Sas.Ses.OfficeIntegration.Model;
+using Com.Sas.Ses.OfficeIntegration.Model.OAuth;
+using Com.Sas.Ses.OfficeIntegration.Server.ODCS;
+using Com.Sas.Ses.OfficeIntegration.View;
 using Microsoft.Office.Interop.Excel;
-using GARRETRA.FM.Common;
+using SAS.FM.Common;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,9 +13,9 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Range = Microsoft.Office.Interop.Excel.Range;
 using Workbook = Microsoft.Office.Interop.Excel.Workbook;
-using Global = Com.Garretra.Ses.OfficeIntegration.Model.Global;
-using ModelConstants = Com.Garretra.Ses.OfficeIntegration.Model.Constants;
-using CommonConstants = GARRETRA.FM.Common.Constants;
+using Global = Com.Sas.Ses.OfficeIntegration.Model.Global;
+using ModelConstants = Com.Sas.Ses.OfficeIntegration.Model.Constants;
+using CommonConstants = SAS.FM.Common.Constants;
 
 namespace PririTor
 {
@@ -121,8 +121,8 @@ namespace PririTor
                 }
             }
 
-            Com.Garretra.Ses.OfficeIntegration.Dialogs.TableProperties formTableProperties =
-                new Com.Garretra.Ses.OfficeIntegration.Dialogs.TableProperties(
+            Com.Sas.Ses.OfficeIntegration.Dialogs.TableProperties formTableProperties =
+                new Com.Sas.Ses.OfficeIntegration.Dialogs.TableProperties(
                 (Table)this.view,
                 unitTest,
                 tableProperties,

@@ -17,15 +17,9 @@ using Global = Com.Sas.Ses.OfficeIntegration.Model.Global;
 
 namespace PririTor
 {
-	public class TableController : ViewController, ITableController, CalculatedValueInterface, CalculatedMemberHelperInterface, CalculatedMemberRenderInterface, CalculatedMemberEvaluatorInterface, SpreadingHelperInterface, SpreadSelectorHelperInterface, ChunkValueFormatInterface, SupplementalSaverInterface, TableEventInterface, FilterSelectorHelperInterface
+	public partial class TableController : ViewController, ITableController, CalculatedValueInterface, CalculatedMemberHelperInterface, CalculatedMemberRenderInterface, CalculatedMemberEvaluatorInterface, SpreadingHelperInterface, SpreadSelectorHelperInterface, ChunkValueFormatInterface, SupplementalSaverInterface, TableEventInterface, FilterSelectorHelperInterface
 	{
 		#region Member Variables
-		public SlicerCombo[] slicerCombos;
-		public TableButton[] tableButtons { get; set; }
-		private Range _filterValidationRange;
-		private Range _rankValidationRange;
-		private List<Range> _slicerValidationRanges;
-		private List<Range> _calculatedMemberValidationRanges;
 		
 		#endregion
 

@@ -1,4 +1,4 @@
-using FMAddIn;
+using static PririTor.FMAddIn;
 using System;
 using System.Collections;
 using System.Diagnostics.CodeAnalysis;

@@ -1,4 +1,4 @@
-using FMAddIn;
+using static PririTor.FMAddIn;
 using System.Runtime.InteropServices.CustomMarshalers;
 
 namespace PririTor
