@@ -260,7 +260,7 @@ namespace PririTor
             verbFunction act,
             string tag,
             int id,
-            bool enabled,
+            bool enabled = true,
             bool toolbarSeparatorBefore = false,
             bool exposeOnMenu = true,
             bool requiresWorkBook = true):
