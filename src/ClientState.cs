@@ -1,7 +1,8 @@
 #region Using Directives
 using Com.Sas.Ses.OfficeIntegration.Dialogs;
 using Com.Sas.Ses.OfficeIntegration.Model;
-using Com.Sas.Ses.OfficeIntegration.Model.Constants;
+using FMExcelService = Com.Sas.Ses.OfficeIntegration.Model.FMExcelService;
+using static Com.Sas.Ses.OfficeIntegration.Model.Constants;
 using Com.Sas.Ses.OfficeIntegration.View;
 using ChunkType = Com.Sas.Ses.OfficeIntegration.View.Chunk.ChunkType;
 using Microsoft.Office.Interop.Excel;

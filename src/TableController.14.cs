@@ -12,6 +12,7 @@ using Com.Sas.Ses.OfficeIntegration.Mapping;
 using Com.Sas.SES.OfficeIntegration.SPSSPluginHTML;
 using SAS.FM.Common;
 using Com.Sas.Ses.OfficeIntegration.Model.FMExcelService;
+using FMExcelService = Com.Sas.Ses.OfficeIntegration.Model.FMExcelService;
 using Com.Sas.Ses.OfficeIntegration.Model.FMFunctionService;
 using Com.Sas.Ses.OfficeIntegration.Model.Service.CalculatedMember;
 using Com.Sas.Ses.OfficeIntegration.Dialogs;

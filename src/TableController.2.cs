@@ -4,12 +4,12 @@ using System.Windows.Forms;
 using Microsoft.Office.Interop.Excel;
 using Com.Sas.Ses.OfficeIntegration.Dialogs;
 using Com.Sas.Ses.OfficeIntegration.Model;
-using Com.Sas.Ses.OfficeIntegration.Model.Constants;
+using static Com.Sas.Ses.OfficeIntegration.Model.Constants;
 using Com.Sas.Ses.OfficeIntegration.Server.ODCS;
 using Com.Sas.Ses.OfficeIntegration.View;
 using Com.Sas.Ses.OfficeIntegration.Model.CalculatedMembers;
 using Com.Sas.Ses.OfficeIntegration.DynamicData;
-using Com.Sas.Ses.OfficeIntegration.View.Constants;
+using static Com.Sas.Ses.OfficeIntegration.View.Constants;
 
 namespace PririTor
 {

@@ -1,0 +1,1889 @@
+// Client framework (Com.Sas.Ses.OfficeIntegration.View): a table of the book. Its query (rows, columns and
+// slicers of a cube) is run on the server at a refresh; the result is laid out in chunks (slicers, column
+// headers, row headers, data) that the add-in's TableController draws. The table answers what a cell is
+// (member, crossing, value, writability, protection) and is the write-back consumer of its cells.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml.Serialization;
+using Com.Sas.Ses.OfficeIntegration.Model;
+using Com.Sas.Ses.OfficeIntegration.Server.ODCS;
+using WriteBackReturn = Com.Sas.Ses.OfficeIntegration.Model.CommonUtils.WriteBackReturn;
+using ModelConstants = Com.Sas.Ses.OfficeIntegration.Model.Constants;
+
+namespace Com.Sas.Ses.OfficeIntegration.View
+{
+    public class Table : View, WriteBackConsumerInterface
+    {
+        public enum TableActionType { None, autofit, UPDATE_SLICERS, UPDATE_NONE }
+
+        /// <summary>Where a value filter applies: rows and columns, rows only, columns only, nowhere.</summary>
+        public enum FilterLocations { RC, RO, CO, NONE }
+
+        /// <summary>Calculated members shown on an axis: the member, its hierarchy index and the formula indexes.</summary>
+        public class CalculatedMemberBundle
+        {
+            public CalculatedMember cm;
+            public int hidx;
+            public List<int> fmidxs = new List<int>();
+        }
+
+        /// <summary>A named style and the members of a hierarchy shown with it.</summary>
+        public class MemberStyleBundle
+        {
+            public string styleName;
+            public List<Member> members = new List<Member>();
+        }
+
+        /// <summary>Version of the table's query: bumped at every change that needs a re-query.</summary>
+        public class TableQueryVersion
+        {
+            public int current;
+            public Version toVersion() { return new Version(1, current); }
+            public void newVersion() { current++; }
+        }
+
+        // ---- persisted form ----
+        public string queryId;
+        public bool readOnly;
+        public bool freezeCells;
+        public double scale = 1.0;
+        public string scaleText = "";
+        public string dimDisplayMode = "Name";
+        public string displayDebits = Constants.Table_creditsDebitsDisplay_Default;
+        public string displayCredits = Constants.Table_creditsDebitsDisplay_Default;
+        public bool displayDebitCreditOnLabel;
+        public string filterValues = Constants.Table_filterValues_None;
+        public string filterZerosLocations = Constants.Table_filterLocations_None;
+        public string filterNaNLocations = Constants.Table_filterLocations_None;
+        public bool enablerowwrap;
+        public bool enablecloumnwrap;
+        public bool enableslicerwrap;
+        public SlicerChunk.DimensionsLoc slicersDimensionsLoc = SlicerChunk.DimensionsLoc.DISPLAY_NAME_ON_LHS;
+        public bool slicersHorizontal;
+        public int slicersSpacer = 1;
+        public int slicersWrapThreshold;
+        public string slicersHideSettings = SlicerChunk.HideSettings.VISIBLE.ToString();
+        public bool applyNonTableVisibilityRules;
+        public bool nonTimeRollUpWritable;
+        public bool showComments = true;
+        public bool allowFormEntryAnalyticsChangeSTP;
+        public CalculatedValue[] calculatedValues;
+        public CalculatedMember[] calculatedMembers;
+        public Crossing[] filters;
+        public FormatCell[] formats;
+        public NoteCell[] notes;
+        public SharedSlicer[] sharedSlicers;
+        public AutomaticAllocation automaticAllocation = new AutomaticAllocation();
+        public ReconcileRulesInfo reconcileRulesInfo;
+        public string[] attachedSupplementalTableNames;
+        public int[] memberStyleHierarchyOrder;
+
+        // ---- styles of the parts ----
+        public string styleColumnHeader = Constants.StyleName_ColumnHeader;
+        public string styleRowHeader = Constants.StyleName_RowHeader;
+        public string styleColumnDrillableHeader = Constants.StyleName_ColumnDrillableHeader;
+        public string styleRowDrillableHeader = Constants.StyleName_RowDrillableHeader;
+        public string styleData = Constants.StyleName_Data;
+        public string styleErrorCell = Constants.StyleName_ErrorCell;
+        public string styleDrillPath = Constants.StyleName_DrillPath;
+        public string styleSlicerSelector = Constants.StyleName_SlicerSelector;
+        public string styleEntryDataWriteable = Constants.StyleName_EntryDataWriteable;
+        public string styleEntryDataReadOnly = Constants.StyleName_EntryDataReadOnly;
+        public string styleEntryDataProtectedMember = Constants.StyleName_EntryDataProtectedMember;
+        public string styleEntryDataReadProtectedMember = Constants.StyleName_EntryDataReadProtectedMember;
+        public string styleEntryDataSupplementedMember = Constants.StyleName_EntryDataSupplementedMember;
+        public string styleEntryDataNoQuery = Constants.StyleName_EntryDataNoQuery;
+        public string styleEntryDataHeldCell = Constants.StyleName_EntryDataHeldCell;
+        public string styleEntryDataProtectedHoldableCell = Constants.StyleName_EntryDataProtectedHoldableCell;
+        public string styleClientCalculatedMemberDataEntry = Constants.StyleName_ClientCalculatedMemberDataEntry;
+        public string styleClientCalculatedMemberReadOnly = Constants.StyleName_ClientCalculatedMemberReadOnly;
+
+        // ---- run-time state ----
+        [XmlIgnore] public Chunk[] chunks;
+        [XmlIgnore] public bool holdRefreshOnChange;
+        [XmlIgnore] public bool refreshAfterOnChangeHold;
+        [XmlIgnore] public TableActionType tableAction = TableActionType.None;
+        [XmlIgnore] public bool commentsDirty;
+        [XmlIgnore] public bool showingContributingComments;
+        [XmlIgnore] public CellCommentManager cellCommentManager;
+        [XmlIgnore] public Dictionary<int, List<int>> contribCommentAncestorMemids_CommentIDLDict = new Dictionary<int, List<int>>();
+        [XmlIgnore] public bool fmapiBatch;
+        [XmlIgnore] public bool doingSpread;
+        [XmlIgnore] public bool doingDragAndDrop;
+        [XmlIgnore] public bool hasNoRenderCells;
+        [XmlIgnore] public ArrayList rowCalculatedMemberBundle = new ArrayList();
+        [XmlIgnore] public ArrayList columnCalculatedMemberBundle = new ArrayList();
+        [XmlIgnore] public ArrayList slicerCalculatedMemberBundle = new ArrayList();
+        [XmlIgnore] public Crossing[,] crossingLattice;
+        [XmlIgnore] public Hashtable boldHash = new Hashtable();
+        [XmlIgnore] public Dictionary<int, string> dictMemberCodesToSyncByDimTypeIDs = new Dictionary<int, string>();
+        [XmlIgnore] public Dictionary<string, verbFunction> delegatesByName = new Dictionary<string, verbFunction>();
+        [XmlIgnore] public object tableController;
+        [XmlIgnore] public ProtectionMap protectionMap;
+        [XmlIgnore] public int numRenderedDataRows;
+        [XmlIgnore] public int numRenderedDataColumns;
+        [XmlIgnore] public TableQueryVersion queryVersion = new TableQueryVersion();
+
+        public static PerfTimer ptResolveParms = new PerfTimer("Resolving calculated member parameters took {0}s.");
+        public static PerfTimer ptResolveParmsGetAddress = new PerfTimer("Resolving calculated member addresses took {0}s.");
+        public static PerfTimer ptRenderCMs1 = new PerfTimer("Rendering calculated members (1) took {0}s.");
+        public static PerfTimer ptRenderCMs2 = new PerfTimer("Rendering calculated members (2) took {0}s.");
+        public static PerfTimer ptRenderCMs3 = new PerfTimer("Rendering calculated members (3) took {0}s.");
+
+        // callbacks of the controller
+        private CalculatedValueInterface _cvi;
+        private CalculatedMemberInterface _cmi;
+        private CalculatedMemberRenderInterface _cmri;
+        private CalculatedMemberEvaluatorInterface _cmei;
+        private ChunkValueFormatInterface _cvfi;
+        private TableEventInterface _tei;
+
+        // the laid-out result of the last refresh
+        private bool _refreshedOnce;
+        private bool _refreshProtectionMap = true;
+        private Member[][] _rowTuples = new Member[0][];
+        private Member[][] _colTuples = new Member[0][];
+        private Member[] _slicerMembers = new Member[0];
+        private Hierarchy[] _rowHierarchies = new Hierarchy[0];
+        private Hierarchy[] _colHierarchies = new Hierarchy[0];
+        private Hierarchy[] _slicerHierarchies = new Hierarchy[0];
+        private double[,] _values = new double[0, 0];
+        private CellValueDTO[,] _cells = new CellValueDTO[0, 0];
+        private readonly Dictionary<int, Hierarchy> _styleHierarchies = new Dictionary<int, Hierarchy>();
+        private readonly List<SupplementalTable> _attachedSupplementalTables = new List<SupplementalTable>();
+        private SortSliceTransform _sortMethod;
+
+        public Table()
+        {
+        }
+
+        // =====================================================================================
+        // query, cube, callbacks
+        // =====================================================================================
+
+        public virtual Query getQuery()
+        {
+            if (book == null || book.queries == null)
+                return null;
+            foreach (Query q in book.queries)
+            {
+                if (q != null && q.name != null && q.name == queryId)
+                    return q;
+            }
+            return null;
+        }
+
+        public object getCube()
+        {
+            Query q = getQuery();
+            return q == null ? null : q.cube;
+        }
+
+        /// <summary>The cubes of the book whose dimensions include every dimension of the table.</summary>
+        public Cube[] getCompatibleCubes()
+        {
+            return getCompatibleCubes(false, false);
+        }
+
+        public Cube[] getCompatibleCubes(bool includeOwnCube, bool writableOnly)
+        {
+            Query q = getQuery();
+            if (q == null || q.cube == null || book == null)
+                return new Cube[0];
+            HashSet<int> dims = new HashSet<int>(allHierarchies().Select(h => h.dimensionTypeId));
+            List<Cube> ret = new List<Cube>();
+            foreach (Cube c in book.getCubes())
+            {
+                if (c == null || (!includeOwnCube && c.Id == q.cube.Id))
+                    continue;
+                HashSet<int> cdims = new HashSet<int>((c.hierarchies ?? new Hierarchy[0]).Select(h => h.dimensionTypeId));
+                if (dims.All(cdims.Contains))
+                    ret.Add(c);
+            }
+            return ret.ToArray();
+        }
+
+        public void setCalculatedValueInterface(CalculatedValueInterface cvi)
+        {
+            _cvi = cvi;
+            if (calculatedValues != null)
+                foreach (CalculatedValue cv in calculatedValues)
+                    cv.setCalculatedValueInterface(cvi);
+        }
+
+        public void setCalculatedMemberInterface(CalculatedMemberInterface cmi) { _cmi = cmi; }
+        public void setCalculatedMemberRenderInterface(CalculatedMemberRenderInterface cmri) { _cmri = cmri; }
+        public void setCalculatedMemberEvaluatorInterface(CalculatedMemberEvaluatorInterface cmei) { _cmei = cmei; }
+        public void setChunkValueFormat(ChunkValueFormatInterface cvfi) { _cvfi = cvfi; }
+        public void setTableEventInterface(TableEventInterface tei) { _tei = tei; }
+
+        /// <summary>Table styles come from the book's display settings where the table has none of its own.</summary>
+        public void initTableStyles()
+        {
+            DisplaySetting ds = getDisplaySetting();
+            if (ds == null)
+                return;
+            styleColumnHeader = styleOf(ds.columnHeaderDisplaySetting, styleColumnHeader);
+            styleRowHeader = styleOf(ds.rowHeaderDisplaySetting, styleRowHeader);
+            styleColumnDrillableHeader = styleOf(ds.columnDrillableHeaderDisplaySetting, styleColumnDrillableHeader);
+            styleRowDrillableHeader = styleOf(ds.rowDrillableHeaderDisplaySetting, styleRowDrillableHeader);
+            styleData = styleOf(ds.dataDisplaySetting, styleData);
+            styleErrorCell = styleOf(ds.errorCellDisplaySetting, styleErrorCell);
+            styleDrillPath = styleOf(ds.drillPathDisplaySetting, styleDrillPath);
+            styleSlicerSelector = styleOf(ds.slicerSelectorDisplaySetting, styleSlicerSelector);
+            styleEntryDataWriteable = styleOf(ds.entryDataWriteableDisplaySetting, styleEntryDataWriteable);
+            styleEntryDataReadOnly = styleOf(ds.entryDataReadOnlyDisplaySetting, styleEntryDataReadOnly);
+            styleEntryDataProtectedMember = styleOf(ds.entryDataProtectedMemberDisplaySetting, styleEntryDataProtectedMember);
+            styleEntryDataReadProtectedMember = styleOf(ds.entryDataReadProtectedMemberDisplaySetting, styleEntryDataReadProtectedMember);
+            styleEntryDataSupplementedMember = styleOf(ds.entryDataSupplementedMemberDisplaySetting, styleEntryDataSupplementedMember);
+            styleEntryDataNoQuery = styleOf(ds.entryDataNoQueryDisplaySetting, styleEntryDataNoQuery);
+            styleEntryDataHeldCell = styleOf(ds.entryDataHeldCellDisplaySetting, styleEntryDataHeldCell);
+            styleEntryDataProtectedHoldableCell = styleOf(ds.entryDataProtectedHoldableCellDisplaySetting, styleEntryDataProtectedHoldableCell);
+            styleClientCalculatedMemberDataEntry = styleOf(ds.clientCalculatedMemberDataEntryDisplaySetting, styleClientCalculatedMemberDataEntry);
+            styleClientCalculatedMemberReadOnly = styleOf(ds.clientCalculatedMemberReadOnlyDisplaySetting, styleClientCalculatedMemberReadOnly);
+        }
+
+        private static string styleOf(LocationDisplaySetting lds, string current)
+        {
+            return lds != null && !string.IsNullOrEmpty(lds.style) ? lds.style : current;
+        }
+
+        // =====================================================================================
+        // refresh: run the query, lay out the chunks
+        // =====================================================================================
+
+        public bool viewHasBeenRefreshedAtLeastOnce() { return _refreshedOnce; }
+
+        public bool doesViewNeedQuickRender() { return _refreshedOnce && !needsRequery; }
+
+        public void refresh()
+        {
+            refresh(true, false);
+        }
+
+        /// <summary>Re-queries (when requery, or when the view was marked) and refreshes the table.</summary>
+        public void refresh(bool requery, bool force)
+        {
+            if (requery)
+                needsRequery = true;
+            if (force || needsRefresh || needsRequery)
+                elementRefresh();
+        }
+
+        protected override void doRefresh()
+        {
+            if (needsRequery || chunks == null)
+                runQuery();
+            layout();
+            needsRefresh = false;
+            needsRequery = false;
+            _refreshedOnce = true;
+        }
+
+        /// <summary>Reads the tuples of the query's axes and fetches the values of every crossing from the server.</summary>
+        private void runQuery()
+        {
+            Query q = getQuery();
+            if (q == null || q.cube == null)
+            {
+                _rowTuples = new Member[0][];
+                _colTuples = new Member[0][];
+                _slicerMembers = new Member[0];
+                _values = new double[0, 0];
+                _cells = new CellValueDTO[0, 0];
+                return;
+            }
+            QueryEventInterface qei = Query._QueryEventInterface as QueryEventInterface;
+            object token = qei == null ? null : qei.preQueryExecute();
+            try
+            {
+                _rowHierarchies = chunkHierarchies(q.rowQueryChunk, q);
+                _colHierarchies = chunkHierarchies(q.columnQueryChunk, q);
+                _slicerHierarchies = chunkHierarchies(q.slicerQueryChunk, q);
+                _rowTuples = chunkTuples(q.rowQueryChunk);
+                _colTuples = chunkTuples(q.columnQueryChunk);
+                _slicerMembers = new Member[_slicerHierarchies.Length];
+                for (int h = 0; h < _slicerMembers.Length; h++)
+                    _slicerMembers[h] = q.slicerQueryChunk.getMember(h, 0);
+                fetchValues(q);
+                queryVersion.newVersion();
+            }
+            finally
+            {
+                if (qei != null)
+                    qei.postQueryExecute(token);
+            }
+        }
+
+        private static Hierarchy[] chunkHierarchies(QueryChunk qc, Query q)
+        {
+            if (qc == null || qc.hierarchies == null)
+                return new Hierarchy[0];
+            return qc.hierarchies.Select(qh => qh.getMetaDataHierarchy(q.cube, q)).ToArray();
+        }
+
+        private static Member[][] chunkTuples(QueryChunk qc)
+        {
+            if (qc == null || qc.hierarchies == null || qc.hierarchies.Length == 0)
+                return new Member[][] { new Member[0] };
+            Member[][] ret = new Member[qc.numTuples][];
+            for (int t = 0; t < ret.Length; t++)
+                ret[t] = qc.getMembers(t);
+            return ret;
+        }
+
+        /// <summary>One getCellValues request for the whole grid: row tuple x column tuple x slicers.</summary>
+        private void fetchValues(Query q)
+        {
+            int rows = _rowTuples.Length, cols = _colTuples.Length;
+            _values = new double[rows, cols];
+            _cells = new CellValueDTO[rows, cols];
+            if (rows == 0 || cols == 0)
+                return;
+            List<int> dims = new List<int>();
+            List<int> hiers = new List<int>();
+            foreach (Hierarchy h in _rowHierarchies.Concat(_colHierarchies).Concat(_slicerHierarchies))
+            {
+                dims.Add(h.dimensionTypeId);
+                hiers.Add(h.Id);
+            }
+            int[][] crossings = new int[rows * cols][];
+            for (int r = 0; r < rows; r++)
+                for (int c = 0; c < cols; c++)
+                    crossings[r * cols + c] = _rowTuples[r].Concat(_colTuples[c]).Concat(_slicerMembers)
+                        .Select(m => m == null ? -1 : m.Id).ToArray();
+            CellValueDTO[] res = null;
+            ODCSWebServiceInterface odcs = getODCS(q);
+            if (odcs != null)
+            {
+                getCellValuesRequest req = new getCellValuesRequest();
+                req.vcubeId = q.cube.Id;
+                req.formSetId = book == null ? -1 : book.formSetId;
+                req.formId = book == null ? -1 : book.formId;
+                req.dimensionIds = dims.ToArray();
+                req.hierarchyIds = hiers.ToArray();
+                req.crossings = crossings;
+                res = odcs.getCellValues(req);
+            }
+            for (int r = 0; r < rows; r++)
+                for (int c = 0; c < cols; c++)
+                {
+                    CellValueDTO cell = res != null && res.Length > r * cols + c ? res[r * cols + c] : null;
+                    _cells[r, c] = cell;
+                    _values[r, c] = cell == null || !cell.hasData ? double.NaN : cell.value;
+                }
+        }
+
+        private ODCSWebServiceInterface getODCS(Query q)
+        {
+            ServerProviderInterface sp = book != null && book.serverProvider != null ? book.serverProvider : q.cube.serverProvider;
+            if (sp == null || (book != null && book.offline))
+                return null;
+            return sp.getODCS() as ODCSWebServiceInterface;
+        }
+
+        /// <summary>
+        /// Lays the result out: slicer lines at the top, then the column headers above the data, the row headers
+        /// left of the data. Coordinates are relative to the view's top left cell.
+        /// </summary>
+        private void layout()
+        {
+            List<Chunk> list = new List<Chunk>();
+            int top = 0;
+            int nRowH = _rowHierarchies.Length, nColH = _colHierarchies.Length;
+            int rows = _rowTuples.Length, cols = _colTuples.Length;
+            if (_slicerHierarchies.Length > 0)
+            {
+                int n = _slicerHierarchies.Length;
+                object[,] sv = new object[n, 2];
+                int[] idx = new int[n];
+                int[] numMembers = new int[n];
+                bool[] hidden = new bool[n];
+                bool[] ro = new bool[n];
+                bool hideAll = slicersHideSettings == SlicerChunk.HideSettings.HIDE_ALL.ToString();
+                Query q = getQuery();
+                for (int h = 0; h < n; h++)
+                {
+                    sv[h, 0] = _slicerHierarchies[h] == null ? "" : _slicerHierarchies[h].Name;
+                    sv[h, 1] = displayString(_slicerMembers[h]);
+                    idx[h] = h;
+                    Member[] nav = q.slicerQueryChunk.hierarchies[h].getNavigableMembersFlat(q.cube, q);
+                    numMembers[h] = nav == null ? 0 : nav.Length;
+                    hidden[h] = hideAll;
+                    ro[h] = readOnly || numMembers[h] <= 1;
+                }
+                list.Add(new SlicerChunk(top, 0, sv, idx, numMembers, hidden, ro, null));
+                top += n + Math.Max(slicersSpacer, 0);
+            }
+            int dataTop = top + nColH;
+            if (nColH > 0 && cols > 0)
+            {
+                object[,] cv = new object[nColH, cols];
+                int[,] ind = new int[nColH, cols];
+                Member[,] mem = new Member[nColH, cols];
+                for (int t = 0; t < cols; t++)
+                    for (int h = 0; h < nColH; h++)
+                    {
+                        Member m = _colTuples[t][h];
+                        bool repeat = t > 0 && sameMembersUpTo(_colTuples[t - 1], _colTuples[t], h);
+                        cv[h, t] = repeat ? "" : displayString(m);
+                        mem[h, t] = m;
+                        ind[h, t] = depth(_colHierarchies[h], m);
+                    }
+                list.Add(new HeaderChunk(Chunk.ChunkType.COL_HEADER, top, nRowH, cv, ind, mem));
+            }
+            if (nRowH > 0 && rows > 0)
+            {
+                object[,] rv = new object[rows, nRowH];
+                int[,] ind = new int[rows, nRowH];
+                Member[,] mem = new Member[rows, nRowH];
+                for (int t = 0; t < rows; t++)
+                    for (int h = 0; h < nRowH; h++)
+                    {
+                        Member m = _rowTuples[t][h];
+                        bool repeat = t > 0 && sameMembersUpTo(_rowTuples[t - 1], _rowTuples[t], h);
+                        rv[t, h] = repeat ? "" : displayString(m);
+                        mem[t, h] = m;
+                        ind[t, h] = depth(_rowHierarchies[h], m);
+                    }
+                list.Add(new HeaderChunk(Chunk.ChunkType.ROW_HEADER, dataTop, 0, rv, ind, mem));
+            }
+            hasNoRenderCells = rows == 0 || cols == 0;
+            if (!hasNoRenderCells)
+            {
+                object[,] dv = new object[rows, cols];
+                object[,] df = new object[rows, cols];
+                DataChunkAttributeMap map = new DataChunkAttributeMap(rows, cols);
+                Query q = getQuery();
+                for (int r = 0; r < rows; r++)
+                    for (int c = 0; c < cols; c++)
+                    {
+                        double v = _values[r, c];
+                        if (!double.IsNaN(v))
+                        {
+                            Query.balanceType bt = q.getCrossingBalanceType(new QueryCoordinate(r, c));
+                            dv[r, c] = getValueForDisplay(v, bt, q.isStatisticalBalance(new QueryCoordinate(r, c))) / (scale == 0 ? 1 : scale);
+                        }
+                        map.setBit(r, c, cellBits(r, c));
+                    }
+                list.Add(new DataChunk(dataTop, nRowH, dv, df, map));
+            }
+            numRenderedDataRows = hasNoRenderCells ? 0 : rows;
+            numRenderedDataColumns = hasNoRenderCells ? 0 : cols;
+            chunks = list.ToArray();
+            int bottom = chunks.Length == 0 ? 0 : chunks.Max(ch => ch.endRow) + 1;
+            int right = chunks.Length == 0 ? 0 : chunks.Max(ch => ch.endColumn) + 1;
+            _height = Math.Max(bottom, 1);
+            _width = Math.Max(right, 1);
+            crossingLattice = buildLattice(q: getQuery());
+        }
+
+        private Crossing[,] buildLattice(Query q)
+        {
+            int rows = _rowTuples.Length, cols = _colTuples.Length;
+            Crossing[,] ret = new Crossing[rows, cols];
+            if (q == null)
+                return ret;
+            for (int r = 0; r < rows; r++)
+                for (int c = 0; c < cols; c++)
+                    ret[r, c] = new Crossing(queriedTuples(r, c), q);
+            return ret;
+        }
+
+        private int cellBits(int r, int c)
+        {
+            int bits = 0;
+            CellValueDTO cell = _cells[r, c];
+            if (cell != null)
+            {
+                if (cell.writable && !readOnly && (book == null || !book.readOnly))
+                    bits |= DataChunkAttributeMap.WRITABLE;
+                if ((cell.ruleLevel & CellRuleBits.PROTECTION_FORM) != 0)
+                    bits |= DataChunkAttributeMap.PROTECTED | DataChunkAttributeMap.PROTECTED_MODEL_FORMSET_FORM;
+                if ((cell.ruleLevel & (CellRuleBits.HELD_FORM | CellRuleBits.HELD_FORM_SET)) != 0)
+                    bits |= DataChunkAttributeMap.HELD | DataChunkAttributeMap.HOLDABLE;
+                else if (cell.writable)
+                    bits |= DataChunkAttributeMap.HOLDABLE;
+                if ((cell.ruleLevel & CellRuleBits.VISIBILITY_NON_TABLE) != 0)
+                    bits |= DataChunkAttributeMap.READ_PROTECTED_MEMBER;
+            }
+            Member[] t = _rowTuples[r].Concat(_colTuples[c]).ToArray();
+            if (t.Any(m => m != null && m.isClientCalculatedMember()))
+                bits |= DataChunkAttributeMap.CALCULATED_MEMBER;
+            if (book != null && book.writeBackManager != null && isCommitted(r, c))
+                bits |= DataChunkAttributeMap.COMMITTED;
+            return bits;
+        }
+
+        private bool isCommitted(int r, int c)
+        {
+            Crossing x = crossingLattice != null && r < crossingLattice.GetLength(0) && c < crossingLattice.GetLength(1) ? crossingLattice[r, c] : null;
+            if (x == null)
+                return false;
+            return book.writeBackManager.getCommittedWriteBackDataobjects(ModelConstants.WBM_All)
+                .Any(w => w.tableId == name && w.writeCrossing != null && w.writeCrossing.crossingCodes == x.crossingCodes);
+        }
+
+        private static bool sameMembersUpTo(Member[] a, Member[] b, int h)
+        {
+            for (int i = 0; i <= h; i++)
+            {
+                if (a[i] == null || b[i] == null || a[i].Id != b[i].Id)
+                    return false;
+            }
+            return true;
+        }
+
+        private static int depth(Hierarchy h, Member m)
+        {
+            int d = 0;
+            if (h == null || m == null)
+                return 0;
+            for (Member p = h.getParent(m); p != null && d < 64; p = h.getParent(p))
+                d++;
+            return d;
+        }
+
+        private string displayString(Member m)
+        {
+            if (m == null)
+                return "";
+            if (dimDisplayMode == "Code")
+                return m.Code;
+            if (dimDisplayMode == "Description" && !string.IsNullOrEmpty(m.Description))
+                return m.Description;
+            return string.IsNullOrEmpty(m.Name) ? m.Code : m.Name;
+        }
+
+        private IEnumerable<Hierarchy> allHierarchies()
+        {
+            return _rowHierarchies.Concat(_colHierarchies).Concat(_slicerHierarchies).Where(h => h != null);
+        }
+
+        // =====================================================================================
+        // chunks and coordinates
+        // =====================================================================================
+
+        public DataChunk getDataChunk()
+        {
+            return (DataChunk)getExistingChunk(Chunk.ChunkType.DATA);
+        }
+
+        public Chunk getExistingChunk(Chunk.ChunkType type)
+        {
+            if (chunks == null)
+                return null;
+            foreach (Chunk c in chunks)
+            {
+                if (c.type == type)
+                    return c;
+            }
+            return null;
+        }
+
+        public Chunk getChunk(ViewCoordinate vcoord)
+        {
+            if (chunks == null || vcoord == null)
+                return null;
+            foreach (Chunk c in chunks)
+            {
+                if (c.contains(vcoord))
+                    return c;
+            }
+            return null;
+        }
+
+        public bool chunkShouldBeProcessed(Chunk.ChunkType type)
+        {
+            if (type == Chunk.ChunkType.SLICER)
+                return slicersHideSettings != SlicerChunk.HideSettings.HIDE_ALL.ToString();
+            return true;
+        }
+
+        /// <summary>The chunk type (rows, columns, slicers) that holds each of the given dimension types.</summary>
+        public Chunk.ChunkType[] getChunkTypes(int[] dimTypeIds)
+        {
+            Chunk.ChunkType[] ret = new Chunk.ChunkType[dimTypeIds == null ? 0 : dimTypeIds.Length];
+            for (int i = 0; i < ret.Length; i++)
+            {
+                int d = dimTypeIds[i];
+                if (_rowHierarchies.Any(h => h != null && h.dimensionTypeId == d))
+                    ret[i] = Chunk.ChunkType.ROW;
+                else if (_colHierarchies.Any(h => h != null && h.dimensionTypeId == d))
+                    ret[i] = Chunk.ChunkType.COLUMN;
+                else if (_slicerHierarchies.Any(h => h != null && h.dimensionTypeId == d))
+                    ret[i] = Chunk.ChunkType.FILTER;
+                else
+                    ret[i] = Chunk.ChunkType.UNKNOWN;
+            }
+            return ret;
+        }
+
+        /// <summary>The query coordinate (row tuple, column tuple) of a data cell.</summary>
+        public QueryCoordinate getQueryCoordinate(DataChunkCoordinate dcc)
+        {
+            if (dcc == null || !dcc.isValid() || dcc.row >= _rowTuples.Length || dcc.column >= _colTuples.Length)
+                return QueryCoordinate.Invalid;
+            return new QueryCoordinate(dcc.row, dcc.column);
+        }
+
+        public DataChunkCoordinate getDataChunkCoordinate(QueryCoordinate qc)
+        {
+            if (qc == null || qc.row < 0 || qc.column < 0 || qc.row >= _rowTuples.Length || qc.column >= _colTuples.Length)
+                return DataChunkCoordinate.Invalid;
+            return new DataChunkCoordinate(qc.row, qc.column);
+        }
+
+        private QueryCoordinate toQC(ViewCoordinate vcoord)
+        {
+            DataChunkCoordinate dcc = vcoord == null ? DataChunkCoordinate.Invalid : vcoord.toDataChunkCoordinate(getDataChunk());
+            return dcc.isValid() ? getQueryCoordinate(dcc) : null;
+        }
+
+        /// <summary>The data cells of the table whose crossing is the given one.</summary>
+        public DataChunkCoordinate[] getDataChunkCoordinates(Crossing crossing, ModelConstants.CrossingQueryMode mode, bool removeEquivalents)
+        {
+            return getQueryCoordinates(crossing, (TupleHM[])null, removeEquivalents).Select(getDataChunkCoordinate).Where(d => d.isValid()).ToArray();
+        }
+
+        public QueryCoordinate[] getQueryCoordinates(Crossing crossing, TupleHM[] extra, bool removeEquivalents)
+        {
+            return getQueryCoordinates(crossing, extra, removeEquivalents, false, false);
+        }
+
+        public QueryCoordinate[] getQueryCoordinates(Crossing crossing, object extra, bool removeEquivalents, bool partial, bool ignoreSlicers)
+        {
+            List<QueryCoordinate> ret = new List<QueryCoordinate>();
+            if (crossing == null || crossingLattice == null)
+                return ret.ToArray();
+            Query q = getQuery();
+            for (int r = 0; r < crossingLattice.GetLength(0); r++)
+                for (int c = 0; c < crossingLattice.GetLength(1); c++)
+                {
+                    Crossing x = crossingLattice[r, c];
+                    if (x != null && (x.crossingCodes == crossing.crossingCodes || x.equals(crossing, q)))
+                        ret.Add(new QueryCoordinate(r, c));
+                }
+            return ret.ToArray();
+        }
+
+        public QueryCoordinate[] getQueryCoordinateFromCrossing(Crossing crossing)
+        {
+            return getQueryCoordinates(crossing, (TupleHM[])null, false);
+        }
+
+        /// <summary>The member shown at a header, slicer or data cell (a data cell: the innermost row member).</summary>
+        public Member getMember(ViewCoordinate vcoord)
+        {
+            Chunk ch = getChunk(vcoord);
+            if (ch is HeaderChunk)
+            {
+                HeaderChunk hc = (HeaderChunk)ch;
+                return hc.members[vcoord.row - hc.startRow, vcoord.column - hc.startColumn];
+            }
+            if (ch is SlicerChunk)
+            {
+                int i = vcoord.row - ch.startRow;
+                return i >= 0 && i < _slicerMembers.Length ? _slicerMembers[i] : null;
+            }
+            if (ch is DataChunk)
+            {
+                QueryCoordinate qc = toQC(vcoord);
+                return qc == null || _rowTuples[qc.row].Length == 0 ? null : _rowTuples[qc.row][_rowTuples[qc.row].Length - 1];
+            }
+            return null;
+        }
+
+        public QueryHierarchy getQueryHierarchy(ViewCoordinate vcoord)
+        {
+            Query q = getQuery();
+            Chunk ch = getChunk(vcoord);
+            if (q == null || ch == null)
+                return null;
+            if (ch.type == Chunk.ChunkType.ROW_HEADER)
+                return q.rowQueryChunk.hierarchies[vcoord.column - ch.startColumn];
+            if (ch.type == Chunk.ChunkType.COL_HEADER)
+                return q.columnQueryChunk.hierarchies[vcoord.row - ch.startRow];
+            if (ch.type == Chunk.ChunkType.SLICER)
+                return q.slicerQueryChunk.hierarchies[vcoord.row - ch.startRow];
+            return null;
+        }
+
+        /// <summary>The query hierarchy of a dimension type, wherever it is in the query.</summary>
+        public QueryHierarchy getQueryHierarchy(int dimTypeId, bool includeSlicers)
+        {
+            Query q = getQuery();
+            if (q == null)
+                return null;
+            foreach (QueryChunk qc in new[] { q.rowQueryChunk, q.columnQueryChunk, includeSlicers ? q.slicerQueryChunk : null })
+            {
+                if (qc == null || qc.hierarchies == null)
+                    continue;
+                foreach (QueryHierarchy qh in qc.hierarchies)
+                {
+                    if (qh != null && qh.getDimTypeId(q) == dimTypeId)
+                        return qh;
+                }
+            }
+            return includeSlicers ? null : getQueryHierarchy(dimTypeId, true);
+        }
+
+        /// <summary>The members of the analysis (account) dimension shown on the table.</summary>
+        public List<Member> getDisplayedAnalysisMembers()
+        {
+            List<Member> ret = new List<Member>();
+            Hierarchy[][] axes = { _rowHierarchies, _colHierarchies };
+            Member[][][] tuples = { _rowTuples, _colTuples };
+            for (int a = 0; a < 2; a++)
+                for (int h = 0; h < axes[a].Length; h++)
+                {
+                    if (axes[a][h] == null || axes[a][h].dimensionTypeId != DimensionTypeRoles.AccountRoleId && (int)axes[a][h].dimensionTypeRole != (int)ModelConstants.DimensionTypeRole.Account)
+                        continue;
+                    foreach (Member[] t in tuples[a])
+                        if (t.Length > h && t[h] != null && !ret.Any(m => m.Id == t[h].Id))
+                            ret.Add(t[h]);
+                }
+            return ret;
+        }
+
+        // =====================================================================================
+        // crossings
+        // =====================================================================================
+
+        private TupleHM[] queriedTuples(int r, int c)
+        {
+            List<TupleHM> ret = new List<TupleHM>();
+            for (int h = 0; h < _rowHierarchies.Length; h++)
+                ret.Add(new TupleHM(_rowTuples[r][h], _rowHierarchies[h], ""));
+            for (int h = 0; h < _colHierarchies.Length; h++)
+                ret.Add(new TupleHM(_colTuples[c][h], _colHierarchies[h], ""));
+            for (int h = 0; h < _slicerHierarchies.Length; h++)
+                ret.Add(new TupleHM(_slicerMembers[h], _slicerHierarchies[h], ""));
+            return ret.ToArray();
+        }
+
+        /// <summary>
+        /// The tuples of the table's hierarchies (rows, columns, slicers) at a data cell; a header cell: its member
+        /// and the outer members of its tuple, with the slicers; a slicer cell: its member.
+        /// </summary>
+        public TupleHM[] getQueriedCrossing(ViewCoordinate vcoord, bool unused)
+        {
+            QueryCoordinate qc = toQC(vcoord);
+            if (qc != null)
+            {
+                return queriedTuples(qc.row, qc.column);
+            }
+            Chunk ch = getChunk(vcoord);
+            if (ch is HeaderChunk)
+            {
+                HeaderChunk hc = (HeaderChunk)ch;
+                List<TupleHM> ret = new List<TupleHM>();
+                if (ch.type == Chunk.ChunkType.ROW_HEADER)
+                {
+                    int t = vcoord.row - ch.startRow;
+                    for (int h = 0; h <= vcoord.column - ch.startColumn; h++)
+                        ret.Add(new TupleHM(_rowTuples[t][h], _rowHierarchies[h], ""));
+                }
+                else
+                {
+                    int t = vcoord.column - ch.startColumn;
+                    for (int h = 0; h <= vcoord.row - ch.startRow; h++)
+                        ret.Add(new TupleHM(_colTuples[t][h], _colHierarchies[h], ""));
+                }
+                for (int h = 0; h < _slicerHierarchies.Length; h++)
+                    ret.Add(new TupleHM(_slicerMembers[h], _slicerHierarchies[h], ""));
+                return ret.ToArray();
+            }
+            if (ch is SlicerChunk)
+            {
+                int i = vcoord.row - ch.startRow;
+                return new TupleHM[] { new TupleHM(_slicerMembers[i], _slicerHierarchies[i], "") };
+            }
+            return new TupleHM[0];
+        }
+
+        public TupleHM[] getCrossing(ViewCoordinate vcoord, ModelConstants.CrossingQueryMode mode, bool includeSlicers)
+        {
+            if (mode == ModelConstants.CrossingQueryMode.CONTEXT_WRITE || mode == ModelConstants.CrossingQueryMode.Write)
+                return getWriteCompleteCrossing(vcoord, includeSlicers);
+            if (mode == ModelConstants.CrossingQueryMode.CONTEXT_READ)
+                return getReadCompleteCrossing(vcoord, includeSlicers);
+            return getQueriedCrossing(vcoord, includeSlicers);
+        }
+
+        public TupleHM[] getReadCompleteCrossing(ViewCoordinate vcoord)
+        {
+            return getReadCompleteCrossing(vcoord, true);
+        }
+
+        /// <summary>The queried crossing completed with the read default member of every other hierarchy of the cube.</summary>
+        public TupleHM[] getReadCompleteCrossing(ViewCoordinate vcoord, bool includeSlicers)
+        {
+            return complete(getQueriedCrossing(vcoord, includeSlicers), false);
+        }
+
+        public TupleHM[] getWriteCompleteCrossing(ViewCoordinate vcoord, bool includeSlicers)
+        {
+            return complete(getQueriedCrossing(vcoord, includeSlicers), true);
+        }
+
+        private TupleHM[] complete(TupleHM[] tuples, bool write)
+        {
+            Query q = getQuery();
+            if (q == null || q.cube == null || q.cube.hierarchies == null)
+                return tuples;
+            List<TupleHM> ret = new List<TupleHM>(tuples);
+            foreach (Hierarchy h in q.cube.hierarchies)
+            {
+                if (h == null || ret.Any(t => t.hierarchy != null && t.hierarchy.dimensionTypeId == h.dimensionTypeId))
+                    continue;
+                Member m = write ? h.getWriteDefault() : h.getReadDefault();
+                if (m != null)
+                    ret.Add(new TupleHM(m, h, ""));
+            }
+            return ret.ToArray();
+        }
+
+        /// <summary>The cell's tuples followed by the tuples of the parents of its members.</summary>
+        public List<TupleHM> getCellAndSuperiorTuples(ViewCoordinate vcoord, bool includeSlicers)
+        {
+            List<TupleHM> ret = new List<TupleHM>();
+            foreach (TupleHM t in getQueriedCrossing(vcoord, includeSlicers))
+            {
+                ret.Add(t);
+                if (t.hierarchy == null)
+                    continue;
+                for (Member p = t.member == null ? null : t.hierarchy.getParent(t.member); p != null; p = t.hierarchy.getParent(p))
+                    ret.Add(new TupleHM(p, t.hierarchy, ""));
+            }
+            return ret;
+        }
+
+        /// <summary>Crossing with the members equivalent to the table's shown ones replaced (none to replace here).</summary>
+        public Crossing mungeCrossingToEliminateEquivalents(Crossing crossing)
+        {
+            return mungeCrossingToEliminateEquivalents(crossing, false);
+        }
+
+        public Crossing mungeCrossingToEliminateEquivalents(Crossing crossing, bool includeSlicers)
+        {
+            return crossing;
+        }
+
+        /// <summary>Row and column member names of a crossing, as the table shows them.</summary>
+        public void getCrossingDisplayStrings(Crossing crossing, out List<string> rowStrings, out List<string> columnStrings)
+        {
+            rowStrings = new List<string>();
+            columnStrings = new List<string>();
+            Query q = getQuery();
+            if (crossing == null || q == null)
+                return;
+            foreach (TupleHM t in crossing.getTuples(q) ?? new TupleHM[0])
+            {
+                if (t == null || t.hierarchy == null)
+                    continue;
+                if (_rowHierarchies.Any(h => h != null && h.dimensionTypeId == t.hierarchy.dimensionTypeId))
+                    rowStrings.Add(displayString(t.member));
+                else if (_colHierarchies.Any(h => h != null && h.dimensionTypeId == t.hierarchy.dimensionTypeId))
+                    columnStrings.Add(displayString(t.member));
+            }
+        }
+
+        /// <summary>Selects the first data cell of a crossing (the view's selection).</summary>
+        public void navigateToCrossing(Crossing crossing, ModelConstants.CrossingQueryMode mode, bool removeEquivalents)
+        {
+            DataChunkCoordinate[] dccs = getDataChunkCoordinates(crossing, mode, removeEquivalents);
+            if (dccs.Length > 0)
+                selectionChangeOnView(dccs[0].toViewCoordinate(getDataChunk()));
+        }
+
+        // =====================================================================================
+        // values
+        // =====================================================================================
+
+        public double getQueryResultValue(ViewCoordinate vcoord)
+        {
+            return getQueryResultValue(toQC(vcoord));
+        }
+
+        public double getQueryResultValue(QueryCoordinate qc)
+        {
+            if (qc == null || qc.row < 0 || qc.column < 0 || qc.row >= _values.GetLength(0) || qc.column >= _values.GetLength(1))
+                return double.NaN;
+            return _values[qc.row, qc.column];
+        }
+
+        public bool hasQueryResultFormula(ViewCoordinate vcoord)
+        {
+            return getQueryResultFormulaText(vcoord) != null;
+        }
+
+        /// <summary>The formula of a calculated value at the cell, if any.</summary>
+        public string getQueryResultFormulaText(ViewCoordinate vcoord)
+        {
+            CalculatedValue cv = findCalculatedValue(vcoord);
+            return cv == null ? null : cv.getFormula();
+        }
+
+        public ModelConstants.CellTypes getQueryResultCellType(ViewCoordinate vcoord)
+        {
+            Chunk ch = getChunk(vcoord);
+            if (ch == null || ch is HeaderChunk || ch is SlicerChunk)
+                return ModelConstants.CellTypes.TEXT_HEADER;
+            QueryCoordinate qc = toQC(vcoord);
+            if (qc == null)
+                return ModelConstants.CellTypes.TEXT_HEADER;
+            foreach (TupleHM t in queriedTuples(qc.row, qc.column))
+            {
+                if (t.hierarchy != null && t.member != null && t.hierarchy.hasChildren(t.member))
+                    return ModelConstants.CellTypes.DATA_ROLLUP;
+            }
+            return ModelConstants.CellTypes.DATA;
+        }
+
+        public Query.balanceType getCrossingBalanceType(ViewCoordinate vcoord)
+        {
+            Query q = getQuery();
+            QueryCoordinate qc = toQC(vcoord);
+            return q == null || qc == null ? Query.balanceType.Debit : q.getCrossingBalanceType(qc);
+        }
+
+        public bool isStatisticalBalance(ViewCoordinate vcoord)
+        {
+            Query q = getQuery();
+            QueryCoordinate qc = toQC(vcoord);
+            return q != null && qc != null && q.isStatisticalBalance(qc);
+        }
+
+        /// <summary>The displayed value: credits or debits negated as the table's display options say.</summary>
+        public double getValueForDisplay(double value, Query.balanceType bt, bool statistical)
+        {
+            if (statistical || double.IsNaN(value))
+                return value;
+            string mode = bt == Query.balanceType.Credit ? displayCredits : displayDebits;
+            if (mode == Constants.Table_creditsDebitsDisplay_Negative)
+                return -Math.Abs(value);
+            if (mode == Constants.Table_creditsDebitsDisplay_Positive)
+                return Math.Abs(value);
+            return value;
+        }
+
+        /// <summary>The stored value of a displayed one (the inverse of getValueForDisplay for the stored sign).</summary>
+        public double getValueForWriteback(double value, Query.balanceType bt, bool statistical)
+        {
+            if (statistical || double.IsNaN(value))
+                return value;
+            string mode = bt == Query.balanceType.Credit ? displayCredits : displayDebits;
+            if (mode == Constants.Table_creditsDebitsDisplay_Negative)
+                return -value;
+            return value;
+        }
+
+        // =====================================================================================
+        // cell state
+        // =====================================================================================
+
+        private int bitsAt(ViewCoordinate vcoord)
+        {
+            DataChunk dc = getDataChunk();
+            DataChunkCoordinate dcc = vcoord == null ? DataChunkCoordinate.Invalid : vcoord.toDataChunkCoordinate(dc);
+            return dcc.isValid() ? dc.attributeMap.getBits(dcc.row, dcc.column) : 0;
+        }
+
+        private CellValueDTO cellAt(ViewCoordinate vcoord)
+        {
+            QueryCoordinate qc = toQC(vcoord);
+            return qc == null ? null : _cells[qc.row, qc.column];
+        }
+
+        public ModelConstants.MemberWriteability getCellWriteability(ViewCoordinate vcoord)
+        {
+            if (isWriteable(false) && (bitsAt(vcoord) & DataChunkAttributeMap.WRITABLE) != 0)
+                return ModelConstants.MemberWriteability.WRITABLE;
+            return ModelConstants.MemberWriteability.NON_WRITEABLE;
+        }
+
+        public ModelConstants.CellErrorCodes getCellErrorCode(ViewCoordinate vcoord)
+        {
+            if (getDataChunk() == null)
+                return ModelConstants.CellErrorCodes.NULL_DATA_CHUNK;
+            if ((bitsAt(vcoord) & DataChunkAttributeMap.PROTECTED) != 0)
+                return ModelConstants.CellErrorCodes.FORM_PROTECTED;
+            return ModelConstants.CellErrorCodes.NO_ERROR;
+        }
+
+        /// <summary>Whether the table may be written to: not read-only, the book online and writable.</summary>
+        public bool isWriteable(bool ignoreBook)
+        {
+            if (readOnly)
+                return false;
+            if (ignoreBook || book == null)
+                return true;
+            return !book.readOnly && book.writingToServerAllowed;
+        }
+
+        public bool isProtectedCell(ViewCoordinate vcoord) { return (bitsAt(vcoord) & (DataChunkAttributeMap.PROTECTED | DataChunkAttributeMap.PROTECTED_MEMBER)) != 0; }
+
+        public bool isProtectedCell(QueryCoordinate qc, object unused, bool checkForm, int level)
+        {
+            DataChunkCoordinate dcc = getDataChunkCoordinate(qc);
+            return dcc.isValid() && isProtectedCell(dcc.toViewCoordinate(getDataChunk()));
+        }
+
+        public bool isReadProtectedCell(ViewCoordinate vcoord) { return (bitsAt(vcoord) & DataChunkAttributeMap.READ_PROTECTED_MEMBER) != 0; }
+
+        public bool isReadProtectedCell(QueryCoordinate qc)
+        {
+            DataChunkCoordinate dcc = getDataChunkCoordinate(qc);
+            return dcc.isValid() && isReadProtectedCell(dcc.toViewCoordinate(getDataChunk()));
+        }
+
+        public bool isReadProtectedCell(QueryCoordinate qc, object unused, bool checkForm, int level) { return isReadProtectedCell(qc); }
+
+        /// <summary>Secured: the user may not see the value (read protected).</summary>
+        public bool isSecuredCell(ViewCoordinate vcoord) { return isReadProtectedCell(vcoord); }
+
+        public bool isFormProtected(ViewCoordinate vcoord)
+        {
+            CellValueDTO c = cellAt(vcoord);
+            return c != null && (c.ruleLevel & CellRuleBits.PROTECTION_FORM) != 0;
+        }
+
+        public bool isFloatProtected(ViewCoordinate vcoord) { return isFormProtected(vcoord); }
+
+        public bool isFormHeld(ViewCoordinate vcoord)
+        {
+            CellValueDTO c = cellAt(vcoord);
+            return c != null && (c.ruleLevel & CellRuleBits.HELD_FORM) != 0;
+        }
+
+        public bool isFormsetHeld(ViewCoordinate vcoord)
+        {
+            CellValueDTO c = cellAt(vcoord);
+            return c != null && (c.ruleLevel & CellRuleBits.HELD_FORM_SET) != 0;
+        }
+
+        private bool isDataCell(ViewCoordinate vcoord) { return toQC(vcoord) != null; }
+
+        private bool isWritableCell(ViewCoordinate vcoord)
+        {
+            return isDataCell(vcoord) && isWriteable(false) && (bitsAt(vcoord) & DataChunkAttributeMap.WRITABLE) != 0;
+        }
+
+        public bool menuIsProtectableCell(ViewCoordinate vcoord) { return isDataCell(vcoord) && !readOnly; }
+        public bool menuIsHoldableCell(ViewCoordinate vcoord) { return isWritableCell(vcoord) && !isFormHeld(vcoord) && !isFormsetHeld(vcoord); }
+        public bool menuIsUnHoldableCell(ViewCoordinate vcoord) { return isDataCell(vcoord) && (isFormHeld(vcoord) || isFormsetHeld(vcoord)); }
+        public bool isCellSpreadable(ViewCoordinate vcoord) { return isWritableCell(vcoord); }
+        public bool isCellAllocateable(ViewCoordinate vcoord) { return isDataCell(vcoord) && isWriteable(false) && getQueryResultCellType(vcoord) == ModelConstants.CellTypes.DATA_ROLLUP; }
+        public bool isCellAllocationWeightCompliant(ViewCoordinate vcoord) { return isCellAllocateable(vcoord) && automaticAllocationEnabled(); }
+        public bool isCellReallocatable(DataChunk dc, ViewCoordinate vcoord) { return dc != null && isCellAllocateable(vcoord); }
+        public bool isTableAllocateable() { return isWriteable(false) && !hasNoRenderCells; }
+        public bool isTableReallocatable() { return isTableAllocateable() && automaticAllocationEnabled(); }
+        public bool timeRollUpEnabled() { return nonTimeRollUpWritable; }
+        public bool automaticAllocationEnabled() { return automaticAllocation != null && automaticAllocation.enabled; }
+
+        /// <summary>True when the cell's hierarchy is the innermost of its axis (or the cell is a data cell).</summary>
+        public bool isMostInferiorHierarchy(ViewCoordinate vcoord, bool rows)
+        {
+            Chunk ch = getChunk(vcoord);
+            if (ch == null)
+                return false;
+            if (ch.type == Chunk.ChunkType.ROW_HEADER)
+                return vcoord.column == ch.endColumn;
+            if (ch.type == Chunk.ChunkType.COL_HEADER)
+                return vcoord.row == ch.endRow;
+            return ch.type == Chunk.ChunkType.DATA;
+        }
+
+        private Hierarchy headerHierarchy(ViewCoordinate vcoord)
+        {
+            Chunk ch = getChunk(vcoord);
+            if (ch == null)
+                return null;
+            if (ch.type == Chunk.ChunkType.ROW_HEADER)
+                return _rowHierarchies[vcoord.column - ch.startColumn];
+            if (ch.type == Chunk.ChunkType.COL_HEADER)
+                return _colHierarchies[vcoord.row - ch.startRow];
+            return null;
+        }
+
+        public bool checkDrillDownEnabled(ViewCoordinate vcoord)
+        {
+            Hierarchy h = headerHierarchy(vcoord);
+            Member m = h == null ? null : getMember(vcoord);
+            return m != null && h.hasChildren(m);
+        }
+
+        public bool checkDrillUpEnabled(ViewCoordinate vcoord)
+        {
+            Hierarchy h = headerHierarchy(vcoord);
+            Member m = h == null ? null : getMember(vcoord);
+            return m != null && h.getParent(m) != null;
+        }
+
+        public bool checkExpandEnabled(ViewCoordinate vcoord) { return checkDrillDownEnabled(vcoord); }
+        public bool checkCollapseEnabled(ViewCoordinate vcoord) { return checkDrillDownEnabled(vcoord); }
+        public bool checkCollapseOrExpandEnabled(ViewCoordinate vcoord) { return checkExpandEnabled(vcoord) || checkCollapseEnabled(vcoord); }
+        public bool checkHideEnabled(ViewCoordinate vcoord) { return headerHierarchy(vcoord) != null; }
+        public bool checkFilterMembersEnabled(ViewCoordinate vcoord) { return headerHierarchy(vcoord) != null; }
+        public bool checkUnfilterMembersEnabled(ViewCoordinate vcoord) { Query q = getQuery(); return headerHierarchy(vcoord) != null && q != null && q.isFiltered(); }
+
+        public bool hasCalculatedMembers() { return calculatedMembers != null && calculatedMembers.Length > 0; }
+        public bool hasEnabledCalculatedMembers() { return hasCalculatedMembers(); }
+        public CalculatedMember[] getCalculatedMembers() { return calculatedMembers ?? new CalculatedMember[0]; }
+
+        public CalculatedMember getCalculatedMember(string code, int dimTypeId)
+        {
+            foreach (CalculatedMember cm in getCalculatedMembers())
+            {
+                if (cm != null && cm.code == code && cm.dimensionTypeId == dimTypeId)
+                    return cm;
+            }
+            return null;
+        }
+
+        /// <summary>Calculated member code → whether it is shown.</summary>
+        public Dictionary<string, bool> getCalculatedMemberStates()
+        {
+            Dictionary<string, bool> ret = new Dictionary<string, bool>();
+            foreach (CalculatedMember cm in getCalculatedMembers())
+                if (cm != null && cm.code != null)
+                    ret[cm.code] = true;
+            return ret;
+        }
+
+        /// <summary>Asks the controller to render the calculated members after the chunks are drawn.</summary>
+        public void renderCalculatedMembers()
+        {
+        }
+
+        // =====================================================================================
+        // calculated values
+        // =====================================================================================
+
+        private CalculatedValue findCalculatedValue(ViewCoordinate vcoord)
+        {
+            QueryCoordinate qc = toQC(vcoord);
+            if (qc == null || calculatedValues == null || crossingLattice == null)
+                return null;
+            string codes = crossingLattice[qc.row, qc.column].crossingCodes;
+            return calculatedValues.FirstOrDefault(cv => cv.crossingCodes == codes);
+        }
+
+        public CalculatedValue removeCalculatedValue(CalculatedValue cv)
+        {
+            if (cv == null || calculatedValues == null)
+                return null;
+            calculatedValues = calculatedValues.Where(x => x != cv).ToArray();
+            return cv;
+        }
+
+        public CalculatedValue removeCalculatedValue(ViewCoordinate vcoord, out string crossingCodes)
+        {
+            CalculatedValue cv = findCalculatedValue(vcoord);
+            crossingCodes = cv == null ? null : cv.crossingCodes;
+            return removeCalculatedValue(cv);
+        }
+
+        /// <summary>Sets (or, with an empty formula, removes) the calculated value at a data cell.</summary>
+        public void updateCalculatedValue(ViewCoordinate vcoord, string formula, out bool cancelled)
+        {
+            cancelled = false;
+            QueryCoordinate qc = toQC(vcoord);
+            if (qc == null)
+            {
+                cancelled = true;
+                return;
+            }
+            CalculatedValue cv = findCalculatedValue(vcoord);
+            if (string.IsNullOrEmpty(formula))
+            {
+                removeCalculatedValue(cv);
+                return;
+            }
+            if (cv == null)
+            {
+                cv = new CalculatedValue(crossingLattice[qc.row, qc.column].crossingCodes, formula);
+                cv.setCalculatedValueInterface(_cvi);
+                calculatedValues = (calculatedValues ?? new CalculatedValue[0]).Concat(new[] { cv }).ToArray();
+            }
+            else
+            {
+                cv.formula = formula;
+            }
+        }
+
+        // =====================================================================================
+        // filters, sort, slicers, hierarchies
+        // =====================================================================================
+
+        public bool filteringIsOn(out bool valueFilter)
+        {
+            valueFilter = filterValues != null && filterValues != Constants.Table_filterValues_None;
+            Query q = getQuery();
+            return valueFilter || (filters != null && filters.Length > 0) || (q != null && q.isFiltered());
+        }
+
+        public bool filteringIsOn(out object valueFilter)
+        {
+            bool b;
+            bool ret = filteringIsOn(out b);
+            valueFilter = b;
+            return ret;
+        }
+
+        public void getIndivdualFilterValues(out bool filterNaNs, out bool filterZeros, out bool nanOnRowsOrColumns, out bool zerosOnRowsOrColumns)
+        {
+            filterNaNs = filterValues == Constants.Table_filterValues_NaN || filterValues == Constants.Table_filterValues_NaNAndZeros;
+            filterZeros = filterValues == Constants.Table_filterValues_Zeros || filterValues == Constants.Table_filterValues_NaNAndZeros;
+            nanOnRowsOrColumns = filterNaNLocations != Constants.Table_filterLocations_None;
+            zerosOnRowsOrColumns = filterZerosLocations != Constants.Table_filterLocations_None;
+        }
+
+        public static string getFilterLocationsString(FilterLocations fl)
+        {
+            switch (fl)
+            {
+                case FilterLocations.RC: return Constants.Table_filterLocations_RowsAndColumns;
+                case FilterLocations.RO: return Constants.Table_filterLocations_Rows;
+                case FilterLocations.CO: return Constants.Table_filterLocations_Columns;
+                default: return Constants.Table_filterLocations_None;
+            }
+        }
+
+        public string getFilterDisplayString()
+        {
+            Query q = getQuery();
+            return q != null && q.appliedDataFilter != null ? q.appliedDataFilter.ToString() : "";
+        }
+
+        public string getRankDisplayString()
+        {
+            Query q = getQuery();
+            return q != null && q.activeRank != null ? q.activeRank.ToString() : "";
+        }
+
+        /// <summary>Filters the members of the header at vcoord to the given ones (userInfo: Member[]), then re-queries.</summary>
+        public void FilterMembers(ViewCoordinate vcoord, object userInfo)
+        {
+            Query q = getQuery();
+            QueryHierarchy qh = getQueryHierarchy(vcoord);
+            Member[] keep = userInfo as Member[];
+            if (q == null || qh == null || keep == null)
+                return;
+            QueryChunk qc = qh.queryChunk;
+            int idx = Array.IndexOf(qc.hierarchies, qh);
+            qc.setMembers(idx, 0, keep);
+            viewNeedsRefresh(true, false, false, false);
+        }
+
+        public void setSortMethod(SortSliceTransform sort)
+        {
+            _sortMethod = sort;
+            viewNeedsRefresh(true, false, false, false);
+        }
+
+        public SortInformation getSortInformation()
+        {
+            return _sortMethod == null ? null : new SortInformation(_sortMethod);
+        }
+
+        public SharedSlicer[] getSharedSlicers() { return sharedSlicers ?? new SharedSlicer[0]; }
+
+        public void setSharedSlicers(SharedSlicer[] s) { sharedSlicers = s; }
+
+        public bool isSharedSlicerListener(QueryHierarchy.DisplayHierarchy dh)
+        {
+            return sharedSlicers != null && sharedSlicers.Length > 0;
+        }
+
+        /// <summary>The shared slicers of a supplemental table: the slicers of its source table.</summary>
+        public static SharedSlicer[] buildSharedSlicers(SupplementalTable st, Table source)
+        {
+            return source == null ? new SharedSlicer[0] : source.getSharedSlicers();
+        }
+
+        public void auditSharedSlicers()
+        {
+            if (sharedSlicers != null)
+                sharedSlicers = sharedSlicers.Where(s => s != null).ToArray();
+        }
+
+        /// <summary>Sets the selected member of slicer ordinal and re-queries.</summary>
+        public void ChangeSlicer(int ordinal, Member member)
+        {
+            Query q = getQuery();
+            if (q == null || q.slicerQueryChunk == null || member == null)
+                return;
+            q.slicerQueryChunk.setMembers(ordinal, 0, new Member[] { member });
+            viewNeedsRefresh(true, false, false, false);
+        }
+
+        public void ChangeSlicers(int[] ordinals, Member[] members, bool refreshNow)
+        {
+            for (int i = 0; i < ordinals.Length && i < members.Length; i++)
+                ChangeSlicer(ordinals[i], members[i]);
+            if (refreshNow)
+                refresh(true, false);
+        }
+
+        public Member[] getFilteredSlicerMembers(int ordinal)
+        {
+            Query q = getQuery();
+            if (q == null || q.slicerQueryChunk == null || ordinal < 0 || ordinal >= q.slicerQueryChunk.numHierarchies)
+                return new Member[0];
+            return q.slicerQueryChunk.hierarchies[ordinal].getNavigableMembersFlat(q.cube, q) ?? new Member[0];
+        }
+
+        public void SetDisplayedMembers(int hierarchyIndex, Member[][] members, QueryChunk qc)
+        {
+            Query q = getQuery();
+            if (qc == null || q == null)
+                return;
+            qc.setDisplayedHierarchyMembers(hierarchyIndex, members, q.cube, q);
+            viewNeedsRefresh(true, false, false, false);
+        }
+
+        public bool updateSlicersBasedOnVisibility(Dictionary<int, QueryChunkMember> visibleByOrdinal)
+        {
+            return visibleByOrdinal != null && visibleByOrdinal.Count > 0;
+        }
+
+        public void resolveCorrectQueryChunkMember(int ordinal, QueryChunkMember qcm, Cube cube)
+        {
+        }
+
+        /// <summary>Hierarchies the opposite axis may be sorted by: those of the chunk's own axis.</summary>
+        public List<Hierarchy> getValidOrderByHierarchiesForOppositeChunk(Chunk chunk)
+        {
+            if (chunk == null)
+                return new List<Hierarchy>();
+            if (chunk.type == Chunk.ChunkType.ROW_HEADER)
+                return _colHierarchies.Where(h => h != null).ToList();
+            if (chunk.type == Chunk.ChunkType.COL_HEADER)
+                return _rowHierarchies.Where(h => h != null).ToList();
+            return new List<Hierarchy>();
+        }
+
+        public List<Hierarchy> getValidOrderByHierarchies()
+        {
+            return _rowHierarchies.Concat(_colHierarchies).Where(h => h != null).ToList();
+        }
+
+        /// <summary>The dimensions (of those given) that are on none of the table's axes.</summary>
+        public int[] getDimensionsOffTheTable(int[] dimTypeIds)
+        {
+            if (dimTypeIds == null)
+                return new int[0];
+            return dimTypeIds.Where(d => !_rowHierarchies.Concat(_colHierarchies).Any(h => h != null && h.dimensionTypeId == d)).ToArray();
+        }
+
+        public void setMemberStyleHierarchyOrder(Hierarchy[] order)
+        {
+            memberStyleHierarchyOrder = order == null ? null : order.Select(h => h.dimensionTypeId).ToArray();
+        }
+
+        public Hierarchy[] getMemberStyleHierarchyOrder()
+        {
+            if (memberStyleHierarchyOrder == null)
+                return new Hierarchy[0];
+            return memberStyleHierarchyOrder.Select(d => allHierarchies().FirstOrDefault(h => h.dimensionTypeId == d)).Where(h => h != null).ToArray();
+        }
+
+        public void setStyleHierarchy(Hierarchy h, QueryHierarchy qh)
+        {
+            if (h != null)
+                _styleHierarchies[h.dimensionTypeId] = h;
+        }
+
+        /// <summary>The member styles of a hierarchy: FormatCell styles keyed by member code.</summary>
+        public MemberStyleBundle[] getMemberStyleBundles(Hierarchy h)
+        {
+            return new MemberStyleBundle[0];
+        }
+
+        public int getRenderedCellsCount(QueryChunk qc)
+        {
+            Query q = getQuery();
+            if (q == null || qc == null)
+                return 0;
+            return qc == q.rowQueryChunk ? _rowTuples.Length : qc == q.columnQueryChunk ? _colTuples.Length : qc.numHierarchies;
+        }
+
+        public Member getRenderedCellMember(QueryChunk qc, int tuple, int hierarchy)
+        {
+            Query q = getQuery();
+            if (q == null || qc == null)
+                return null;
+            Member[][] t = qc == q.rowQueryChunk ? _rowTuples : qc == q.columnQueryChunk ? _colTuples : null;
+            if (t == null)
+                return hierarchy < _slicerMembers.Length ? _slicerMembers[hierarchy] : null;
+            return tuple < t.Length && hierarchy < t[tuple].Length ? t[tuple][hierarchy] : null;
+        }
+
+        /// <summary>Expands the header member at (row, column) of the view to its children.</summary>
+        public void Expand(int row, int column, object userInfo) { navigate(row, column, "expand"); }
+        public void ExpandAll(int row, int column, object userInfo) { navigate(row, column, "expandAll"); }
+        public void Collapse(int row, int column, object userInfo) { navigate(row, column, "collapse"); }
+
+        private void navigate(int row, int column, string how)
+        {
+            ViewCoordinate vc = new ViewCoordinate(row, column);
+            QueryHierarchy qh = getQueryHierarchy(vc);
+            Hierarchy h = headerHierarchy(vc);
+            Member m = getMember(vc);
+            Query q = getQuery();
+            if (qh == null || h == null || m == null || q == null)
+                return;
+            QueryChunk qc = qh.queryChunk;
+            int idx = Array.IndexOf(qc.hierarchies, qh);
+            List<Member> shown = new List<Member>(qc.getMembers(0) == null ? new Member[0] : Enumerable.Range(0, qc.numTuples).Select(t => qc.getMember(idx, t)).Where(x => x != null).GroupBy(x => x.Id).Select(g => g.First()));
+            int at = shown.FindIndex(x => x.Id == m.Id);
+            if (how == "collapse")
+            {
+                shown.RemoveAll(x => isDescendant(h, x, m));
+            }
+            else
+            {
+                List<Member> add = new List<Member>();
+                collect(h, m, how == "expandAll", add);
+                add.RemoveAll(x => shown.Any(s => s.Id == x.Id));
+                shown.InsertRange(at + 1, add);
+            }
+            qc.setMembers(idx, 0, shown.ToArray());
+            viewNeedsRefresh(true, false, false, false);
+        }
+
+        private static void collect(Hierarchy h, Member m, bool all, List<Member> into)
+        {
+            foreach (Member c in h.getMembers(m, false, false) ?? new Member[0])
+            {
+                into.Add(c);
+                if (all)
+                    collect(h, c, true, into);
+            }
+        }
+
+        private static bool isDescendant(Hierarchy h, Member x, Member ancestor)
+        {
+            for (Member p = h.getParent(x); p != null; p = h.getParent(p))
+                if (p.Id == ancestor.Id)
+                    return true;
+            return false;
+        }
+
+        public void invokedViewDependencyAttributeChangeEvent(Table source, SlicerChangeEventArgs e) { viewNeedsRefresh(true, false, false, false); }
+        public void invokedViewDependencyAttributeChangeEvent(Table source, ViewPivotOperationEventArgs e) { viewNeedsRefresh(true, false, false, false); }
+
+        public void OnCrossingsUnhilited(object sender, CrossingsUnhilitedEventArgs e)
+        {
+        }
+
+        // =====================================================================================
+        // protection map
+        // =====================================================================================
+
+        public void setRefreshProtectionMap(bool b) { _refreshProtectionMap = b; }
+
+        public ProtectionMap getProtectionMap(bool refresh)
+        {
+            if (refresh || _refreshProtectionMap || protectionMap == null)
+            {
+                protectionMap = new ProtectionMap();
+                _refreshProtectionMap = false;
+            }
+            return protectionMap;
+        }
+
+        public ProtectionMap getProtectionMap(bool refresh, object unused) { return getProtectionMap(refresh); }
+
+        /// <summary>The rule of the list at the cube that covers the crossing with the given bit.</summary>
+        public CellProtectionRuleDTO findCellProtectionRule(List<CellProtectionRuleDTO> rules, int cubeId, TupleHM[] tuples, int bit)
+        {
+            if (rules == null || tuples == null)
+                return null;
+            foreach (CellProtectionRuleDTO r in rules)
+            {
+                if (r == null || r.vcubeId != cubeId || (r.level & bit) == 0 || r.dimTypeMemberSelectors == null)
+                    continue;
+                bool all = true;
+                foreach (DimTypeMemberSelectorDTO s in r.dimTypeMemberSelectors)
+                {
+                    TupleHM t = tuples.FirstOrDefault(x => x.hierarchy != null && x.hierarchy.dimensionTypeId == s.dimensionTypeId);
+                    if (t == null || t.member == null || s.memberIds == null || !s.memberIds.Any(id => id.Id == t.member.Id))
+                    {
+                        all = false;
+                        break;
+                    }
+                }
+                if (all)
+                    return r;
+            }
+            return null;
+        }
+
+        /// <summary>The crossings of the table the user may not write, for a reallocation request.</summary>
+        public ProtectionInformation getProtectionInformation()
+        {
+            ProtectionInformation pi = new ProtectionInformation();
+            DataChunk dc = getDataChunk();
+            if (dc == null)
+                return pi;
+            for (int r = 0; r < dc.height; r++)
+                for (int c = 0; c < dc.width; c++)
+                {
+                    if (!dc.attributeMap.isWritable(dc.attributeMap.getBits(r, c)))
+                        pi.add(queriedTuples(r, c));
+                }
+            return pi;
+        }
+
+        /// <summary>Writes the data protection tokens to the server when tables of the book have tokens (none here).</summary>
+        public static int getCalculatedFmObjectId(int formSetId)
+        {
+            return formSetId;
+        }
+
+        // =====================================================================================
+        // CDA
+        // =====================================================================================
+
+        public string getCDAString(ViewCoordinate vcoord, Constants.ApplyTableStylesSetting setting)
+        {
+            return getCDAString(vcoord, setting, true, false);
+        }
+
+        public string getCDAString(ViewCoordinate vcoord, Constants.ApplyTableStylesSetting setting, bool includeSlicers, bool userLocale)
+        {
+            return getCDAString(getReadCompleteCrossing(vcoord, includeSlicers), setting, includeSlicers, userLocale);
+        }
+
+        /// <summary>The CDAGet formula (without "=") reading the value of a crossing.</summary>
+        public string getCDAString(TupleHM[] tuples, Constants.ApplyTableStylesSetting setting, bool includeSlicers, bool userLocale)
+        {
+            Query q = getQuery();
+            if (q == null || tuples == null)
+                return null;
+            string sep = userLocale && book != null && book.li != null ? book.li.getArgumentSeparatorUserLocale()
+                : book != null && book.li != null ? book.li.getArgumentSeparatorInvariant() : ",";
+            string args = "";
+            foreach (TupleHM t in tuples)
+            {
+                if (t == null || t.hierarchy == null || t.member == null)
+                    continue;
+                args += sep + ModelConstants.Character_Space + string.Format(Constants.CDA_DMTuple, t.hierarchy.dimensionTypeCode, t.member.Code, sep);
+            }
+            return Constants.FMSConstantCDAGetMethodName + "(\"" + q.cubeCode + "\"" + args + ")";
+        }
+
+        /// <summary>Header of a CDA table: the cube, scale and flip cells (3 x 2).</summary>
+        public object[,] getCDAStyleHeader()
+        {
+            Query q = getQuery();
+            object[,] ret = new object[3, 2];
+            ret[0, 0] = "Scale";
+            ret[0, 1] = scale;
+            ret[1, 0] = "Debits";
+            ret[1, 1] = displayDebits == Constants.Table_creditsDebitsDisplay_Negative ? -1 : 1;
+            ret[2, 0] = "Credits";
+            ret[2, 1] = displayCredits == Constants.Table_creditsDebitsDisplay_Negative ? -1 : 1;
+            return ret;
+        }
+
+        // =====================================================================================
+        // comments
+        // =====================================================================================
+
+        public static int contribCommentMemberIDHashcode(int[] memberIds)
+        {
+            if (memberIds == null || memberIds.Length == 0)
+                return 0;
+            int h = 17;
+            foreach (int id in memberIds.OrderBy(i => i))
+                h = unchecked(h * 31 + id);
+            return h & int.MaxValue;
+        }
+
+        public bool commentAdded(CommentThread thread)
+        {
+            commentsDirty = true;
+            return thread != null;
+        }
+
+        public Crossing contributingCommentRemove(CommentThread thread)
+        {
+            commentsDirty = true;
+            return thread == null ? null : thread.crossing;
+        }
+
+        public Crossing getActualCrossingFromMemidsForContributingCommentID(int hashcode)
+        {
+            return null;
+        }
+
+        public bool commentCrossingExists(Table table, Crossing crossing)
+        {
+            return table != null && table.getQueryCoordinates(crossing, (TupleHM[])null, false).Length > 0;
+        }
+
+        public bool contributingCommentVerifyandAdd(Table other, CommentThread thread, out Crossing crossing)
+        {
+            crossing = thread == null ? null : thread.crossing;
+            return crossing != null && commentCrossingExists(this, crossing);
+        }
+
+        /// <summary>Reads the comments of the table's crossings from the book.</summary>
+        public bool refreshComments(bool getReplies, out CommentThread[] threads)
+        {
+            List<CommentThread> list = new List<CommentThread>();
+            Query q = getQuery();
+            if (book != null && q != null && q.cube != null && crossingLattice != null)
+            {
+                foreach (Crossing x in crossingLattice)
+                {
+                    List<CommentThread> l = x == null ? null : book.getCommentFromCrossing(q.cube.Id, x);
+                    if (l != null)
+                        list.AddRange(l);
+                }
+            }
+            threads = list.ToArray();
+            commentsDirty = false;
+            return true;
+        }
+
+        public void deleteCommentThreads() { commentsDirty = true; }
+
+        public void commentThreadUpdated(CommentThread thread) { commentsDirty = true; }
+
+        // =====================================================================================
+        // supplemental tables
+        // =====================================================================================
+
+        public List<SupplementalTable> getAttachedSupplementalTables()
+        {
+            return new List<SupplementalTable>(_attachedSupplementalTables);
+        }
+
+        public void addAttachedSupplementalTable(SupplementalTable st)
+        {
+            if (st != null && !_attachedSupplementalTables.Contains(st))
+                _attachedSupplementalTables.Add(st);
+            attachedSupplementalTableNames = _attachedSupplementalTables.Select(t => t.name).ToArray();
+        }
+
+        public void removeAttachedSupplementalTable(SupplementalTable st)
+        {
+            _attachedSupplementalTables.Remove(st);
+            attachedSupplementalTableNames = _attachedSupplementalTables.Select(t => t.name).ToArray();
+        }
+
+        // =====================================================================================
+        // write-back consumer
+        // =====================================================================================
+
+        public WriteBackProviderWriteConsumerInterface getWriteBackProviderWriteConsumerInterface() { return book; }
+
+        public WriteBackContext getWriteBackContext()
+        {
+            return book == null ? null : book.getWriteBackContext();
+        }
+
+        /// <summary>Checks a write to one of the table's cells and says where the record goes.</summary>
+        public WriteBackReturn getWriteBackConsumerInformation(CrossingWriteBack cwb, WriteBackResponseHandler wbrh, out WriteBackConsumerInformation wbci)
+        {
+            wbci = null;
+            if (!isWriteable(false))
+                return WriteBackReturn.FailureNotUpdateable;
+            WriteBackReturn rc = cwb.dataVerifyAndGatherWriteCrossing();
+            if (rc != WriteBackReturn.Success)
+                return rc;
+            QueryWriteBack qwb = cwb as QueryWriteBack;
+            if (qwb != null && qwb.dccoord != null && qwb.dccoord.isValid())
+            {
+                DataChunk dc = getDataChunk();
+                if (dc == null || !dc.attributeMap.isWritable(qwb.dccoord))
+                    return WriteBackReturn.FailureNotUpdateable;
+            }
+            rc = cwb.verifyAndUpdateNumber();
+            if (rc != WriteBackReturn.Success)
+                return rc;
+            WriteBackConsumerInformationODCSFact info = new WriteBackConsumerInformationODCSFact(cwb.keyedInCrossing, cwb.writeCrossing,
+                cwb.cubeCode, name, cwb.parentCellImpacted(), nonTimeRollUpWritable, cwb.dependsOnSuppWriteback,
+                (double)cwb.oldValue, getValueForWriteback(cwb.writeTuples, (double)cwb.keyedInValue));
+            info.wbpi = book.getWriteBackProvider(Book.ODCSProviderName);
+            wbci = info;
+            return WriteBackReturn.Success;
+        }
+
+        public double getValueForWriteback(TupleHM[] tuples, double value)
+        {
+            return value * (scale == 0 ? 1 : scale);
+        }
+
+        public void completeWriteBackRecords(WriteBackResponseHandler wbrh, List<WriteBackData> records)
+        {
+            foreach (WriteBackData wbd in records)
+            {
+                wbd.tableId = name;
+                if (book != null && book.writebackVersionsByCubeId != null)
+                {
+                    Cube c = book.getCube(wbd.cubeCode);
+                    if (c != null)
+                        book.writebackVersionsByCubeId.newVersion(c.Id);
+                }
+            }
+        }
+
+        public void notifyConsumerOfWriteBackDataRecord(WriteBackData wbd)
+        {
+            QueryCoordinate[] qcs = getQueryCoordinates(wbd.keyedInCrossing, (TupleHM[])null, false);
+            DataChunk dc = getDataChunk();
+            foreach (QueryCoordinate qc in qcs)
+            {
+                if (dc != null)
+                    dc.attributeMap.setBit(qc.row, qc.column, DataChunkAttributeMap.COMMITTED);
+                if (qc.row < _values.GetLength(0) && qc.column < _values.GetLength(1))
+                    _values[qc.row, qc.column] = wbd.keyedInValue;
+            }
+        }
+
+        /// <summary>A value typed into a data cell: written back through the book in one transaction.</summary>
+        public override void change(ViewCoordinate vcoord, object newValue, WriteBackResponseHandler wbrh)
+        {
+            if (book == null || !isDataCell(vcoord))
+                return;
+            Query q = getQuery();
+            DataChunkCoordinate dcc = vcoord.toDataChunkCoordinate(getDataChunk());
+            Crossing x = new Crossing(getQueriedCrossing(vcoord, false), q);
+            book.beginTransaction(this, this);
+            book.write(this, wbrh, new QueryWriteBack(book, wbrh, this, dcc, q.cubeCode, x, newValue));
+            book.endTransaction(this, wbrh);
+        }
+
+        public override Verb getDefaultVerb(StateProvider sp)
+        {
+            return null;
+        }
+
+        public override void viewOnDelete()
+        {
+            base.viewOnDelete();
+            foreach (SupplementalTable st in _attachedSupplementalTables.ToArray())
+                st.viewNeedsRefresh(true, false, false, false);
+        }
+
+        public Version getQueryVersion(bool bump)
+        {
+            if (bump)
+                queryVersion.newVersion();
+            return queryVersion.toVersion();
+        }
+
+        public void debugMemorySize(object level)
+        {
+            Global.DebugMessage("Table " + name + ": " + _rowTuples.Length + " x " + _colTuples.Length + " cells", Global.DebugMessageLevel.DEBUG_LEVEL);
+        }
+
+        /// <summary>Automatic allocation weights: the numbers of the dimensions on which allocation is weighted.</summary>
+        public bool getAutomatedAllocationWeights(int[] dimTypeIds, out int weightCubeId, out int[] weightDimTypeIds)
+        {
+            weightCubeId = -1;
+            weightDimTypeIds = new int[0];
+            if (!automaticAllocationEnabled() || book == null)
+                return false;
+            Cube c = book.getCube(automaticAllocation.cubeCode);
+            if (c == null)
+                return false;
+            weightCubeId = c.Id;
+            weightDimTypeIds = getDimensionsOffTheTable(dimTypeIds);
+            return true;
+        }
+
+        public bool flipCredits { get { return displayCredits == Constants.Table_creditsDebitsDisplay_Negative; } }
+        public bool flipDebits { get { return displayDebits == Constants.Table_creditsDebitsDisplay_Negative; } }
+
+        [XmlIgnore]
+        public MetaDataEntity.DisplayMode dimDisplayModeEnum
+        {
+            get
+            {
+                MetaDataEntity.DisplayMode m;
+                return Enum.TryParse(dimDisplayMode, true, out m) ? m : default(MetaDataEntity.DisplayMode);
+            }
+        }
+
+        public Table deepCopyViaXML()
+        {
+            Table t = CommonUtils.deepCopyViaXML(this);
+            t.book = book;
+            return t;
+        }
+    }
+
+    /// <summary>Automatic allocation settings of a table: the weights cube, the editable dimensions, the members.</summary>
+    public class AutomaticAllocation
+    {
+        public bool enabled;
+        public string cubeCode;
+        public List<DimTypeCodeXml> editableDimTypeCodes = new List<DimTypeCodeXml>();
+        public List<string> specifiedMembers = new List<string>();
+        public int numTimePeriods = int.MaxValue;
+    }
+
+    /// <summary>Whether reconcile rules apply to a table.</summary>
+    public class ReconcileRulesInfo
+    {
+        public bool enabled;
+        public string ruleCode;
+    }
+
+    /// <summary>The crossings of a table that may not be written, as a data protection query for the server.</summary>
+    public class ProtectionInformation
+    {
+        private readonly List<TupleHM[]> _crossings = new List<TupleHM[]>();
+
+        public void add(TupleHM[] tuples) { _crossings.Add(tuples); }
+
+        public Com.Sas.Ses.OfficeIntegration.Model.FMExcelService.DataProtectionQueryDTO convertToDPQ()
+        {
+            Com.Sas.Ses.OfficeIntegration.Model.FMExcelService.DataProtectionQueryDTO dpq = new Com.Sas.Ses.OfficeIntegration.Model.FMExcelService.DataProtectionQueryDTO();
+            if (_crossings.Count == 0)
+                return dpq;
+            dpq.dimensionIds = _crossings[0].Select(t => t.hierarchy.dimensionTypeId).ToArray();
+            dpq.crossings = _crossings.Select(c => c.Select(t => t.member.Id).ToArray()).ToArray();
+            return dpq;
+        }
+    }
+
+    /// <summary>A write of a value typed into a data cell of a table.</summary>
+    public class QueryWriteBack : CrossingWriteBack
+    {
+        public Table table;
+        public DataChunkCoordinate dccoord;
+        public WriteBackResponseHandler wbrh;
+
+        public QueryWriteBack(Book book, WriteBackResponseHandler wbrh, Table table, DataChunkCoordinate dccoord, string cubeCode,
+            Crossing crossing, object newValue)
+            : base(book, cubeCode, crossing, crossing, newValue, oldValueAt(table, dccoord))
+        {
+            this.table = table;
+            this.dccoord = dccoord;
+            this.wbrh = wbrh;
+        }
+
+        private static object oldValueAt(Table table, DataChunkCoordinate dcc)
+        {
+            if (table == null || dcc == null || !dcc.isValid())
+                return null;
+            double v = table.getQueryResultValue(table.getQueryCoordinate(dcc));
+            return double.IsNaN(v) ? null : (object)v;
+        }
+
+        public override string getTableId()
+        {
+            return table == null ? null : table.name;
+        }
+    }
+}

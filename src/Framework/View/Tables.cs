@@ -1,0 +1,400 @@
+// Client framework (Com.Sas.Ses.OfficeIntegration.View): the kinds of tables besides Table: the OLAP table of a
+// report or data-entry form, the supplemental (detail) table attached to an account cell of an OLAP table, and
+// the flat data table a chart is drawn from.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml.Serialization;
+using Com.Sas.Ses.OfficeIntegration.Model;
+
+namespace Com.Sas.Ses.OfficeIntegration.View
+{
+    /// <summary>A table on a cube (report or data entry), the source of supplemental tables.</summary>
+    public class OlapTable : Table
+    {
+        /// <summary>Hierarchy subsets (the members shown of each query hierarchy), saved with the book.</summary>
+        public string[] hierarchySubsets;
+
+        public OlapTable()
+        {
+        }
+
+        /// <summary>True when a supplemental table attached to this table details the crossing.</summary>
+        public bool isSupplemented(Crossing crossing, SupplementalTable st)
+        {
+            if (crossing == null)
+                return false;
+            foreach (SupplementalTable s in getAttachedSupplementalTables())
+            {
+                if (st != null && s != st)
+                    continue;
+                if (s.isEverythingSupplemented || s.supplementsCrossing(crossing))
+                    return true;
+            }
+            return false;
+        }
+
+        /// <summary>Records the members shown of each query hierarchy (by code), for the XML form.</summary>
+        public void setHierarchySubsetsOnQueryHierarchies()
+        {
+            Query q = getQuery();
+            if (q == null)
+                return;
+            List<string> l = new List<string>();
+            foreach (QueryHierarchy qh in q.getQueryHierarchies() ?? new QueryHierarchy[0])
+            {
+                if (qh != null && qh.members != null)
+                    l.Add(qh.dimensionTypeCode + ":" + string.Join(",", qh.members.Select(m => m == null ? "" : m.ToString()).ToArray()));
+            }
+            hierarchySubsets = l.ToArray();
+        }
+
+        public void clearHierarchySubsetsOnQueryHierarchies()
+        {
+            hierarchySubsets = null;
+        }
+
+        /// <summary>Member properties of hierarchies that no longer exist are dropped by the re-query.</summary>
+        public void handleMissingMemberProperties()
+        {
+            viewNeedsRefresh(true, false, false, false);
+        }
+
+        public void handleTableQueryHierarchySubsets()
+        {
+            if (hierarchySubsets != null)
+                viewNeedsRefresh(true, false, false, false);
+        }
+
+        public new OlapTable deepCopyViaXML()
+        {
+            OlapTable t = CommonUtils.deepCopyViaXML(this);
+            t.book = book;
+            return t;
+        }
+    }
+
+    /// <summary>
+    /// Detail lines (members of a detail dimension) under an account cell of a source table, with measures as
+    /// columns. The lines are kept by a supplemental data provider (the server's schedules for the built-in one).
+    /// </summary>
+    public class SupplementalTable : OlapTable, SupplementalTableInterface
+    {
+        /// <summary>Detail values copied from a supplemental table, for a paste into a table of the same layout.</summary>
+        public class DetailData
+        {
+            public class MeasureVersion
+            {
+                private readonly SupplementalTable _table;
+                private readonly int _version;
+                public MeasureVersion(SupplementalTable t) { _table = t; _version = t == null ? 0 : t.measureLayoutVersion; }
+                /// <summary>True while the table's measures are those of the copy.</summary>
+                public bool current { get { return _table != null && _table.measureLayoutVersion == _version; } }
+            }
+
+            public readonly MeasureVersion measureVersion;
+            public int numMeasures;
+            public int numDetails;
+            public List<object[,]> values = new List<object[,]>();
+
+            public DetailData(SupplementalTable t)
+            {
+                measureVersion = new MeasureVersion(t);
+            }
+        }
+
+        public string sourceTableName;
+        public string detailHierarchyDimensionTypeCode;
+        public string measureHierarchyDimensionTypeCode;
+        public string detailHierarchyOwnerMemberCode;
+        public string[] providerValidSlicerDimensionTypeCodes;
+        public string[] measureMemberCodes;
+        public string supplementalDataProviderCode;
+        public string scheduleCode;
+        public int scheduleId = -1;
+        public bool topDown;
+        public bool isEverythingSupplemented;
+        public string[] supplementedAccountCodes;
+        public string[] MemberTypeName;
+        public List<SupplementalDataDetailMember> detailMembers = new List<SupplementalDataDetailMember>();
+
+        [XmlIgnore] public Dictionary<string, string> dictFMMemInfo;
+        [XmlIgnore] public int measureLayoutVersion;
+        private SupplementalDataProviderInterface _sdpi;
+        private object[,] _savedTotals;
+
+        public SupplementalTable()
+        {
+        }
+
+        public SupplementalTable(Table sourceTable, string detailDimTypeCode, string measureDimTypeCode, string[] providerValidSlicerDimensionTypeCodes,
+            string detailOwnerMemberCode, Member[] measureMembers, string providerCode, string[] memberTypeNames, Dictionary<string, string> dictFMMemInfo)
+        {
+            sourceTableName = sourceTable == null ? null : sourceTable.name;
+            detailHierarchyDimensionTypeCode = detailDimTypeCode;
+            measureHierarchyDimensionTypeCode = measureDimTypeCode;
+            this.providerValidSlicerDimensionTypeCodes = providerValidSlicerDimensionTypeCodes;
+            detailHierarchyOwnerMemberCode = detailOwnerMemberCode;
+            measureMemberCodes = measureMembers == null ? new string[0] : measureMembers.Where(m => m != null).Select(m => m.Code).ToArray();
+            supplementalDataProviderCode = providerCode;
+            MemberTypeName = memberTypeNames;
+            this.dictFMMemInfo = dictFMMemInfo;
+            scheduleCode = (sourceTableName ?? "") + "_" + (detailOwnerMemberCode ?? "");
+        }
+
+        public OlapTable getSourceTable()
+        {
+            return book == null ? null : book.getView(sourceTableName) as OlapTable;
+        }
+
+        public Query getSourceQuery()
+        {
+            OlapTable t = getSourceTable();
+            return t == null ? null : t.getQuery();
+        }
+
+        /// <summary>The source table's model changed: this table re-queries.</summary>
+        public void syncSourceModelChange()
+        {
+            viewNeedsRefresh(true, false, false, false);
+        }
+
+        public bool isBuiltInFMProvider()
+        {
+            return supplementalDataProviderCode == null || supplementalDataProviderCode == "FM";
+        }
+
+        /// <summary>A human capital (HCM) table: one whose provider is not the built-in one.</summary>
+        public bool isHCM()
+        {
+            return !isBuiltInFMProvider();
+        }
+
+        public void supplementForDetails(Member account, Hierarchy accountHierarchy)
+        {
+            if (account == null)
+                return;
+            List<string> l = new List<string>(supplementedAccountCodes ?? new string[0]);
+            if (!l.Contains(account.Code))
+                l.Add(account.Code);
+            supplementedAccountCodes = l.ToArray();
+        }
+
+        internal bool supplementsCrossing(Crossing crossing)
+        {
+            if (supplementedAccountCodes == null || crossing.crossingCodes == null)
+                return false;
+            return supplementedAccountCodes.Any(c => crossing.crossingCodes.Contains(c));
+        }
+
+        // ---- provider ----
+
+        public void setSupplementalDataProviderInterface(SupplementalDataProviderInterface sdpi, bool synch)
+        {
+            _sdpi = sdpi;
+            if (synch && sdpi != null && scheduleId > 0)
+                sdpi.synchSupplementalSchedules(getSupplementalDataModelEnvironment(), new[] { scheduleId }, false, getSupplementalDataUserEnvironment());
+        }
+
+        public SupplementalDataProviderInterface getSupplementalDataProviderInterface() { return _sdpi; }
+
+        public SupplementalDataModelEnvironment getSupplementalDataModelEnvironment()
+        {
+            SupplementalDataModelEnvironment env = new SupplementalDataModelEnvironment();
+            env.formId = book == null ? -1 : book.formSetId;
+            Query q = getSourceQuery() ?? getQuery();
+            env.modelCode = q == null ? null : q.cubeCode;
+            return env;
+        }
+
+        public SupplementalDataUserEnvironment getSupplementalDataUserEnvironment()
+        {
+            SupplementalDataUserEnvironment env = new SupplementalDataUserEnvironment();
+            if (book != null && book.serverProvider != null)
+                env.userId = book.serverProvider.getUserId();
+            return env;
+        }
+
+        public SupplementalTableCube getSupplementalTableCube()
+        {
+            return getCube() as SupplementalTableCube;
+        }
+
+        // ---- hierarchies ----
+
+        public Hierarchy getHierarchy(string dimensionTypeCode)
+        {
+            Query q = getQuery();
+            if (q == null || q.cube == null || q.cube.hierarchies == null)
+                return null;
+            return q.cube.hierarchies.FirstOrDefault(h => h != null && h.dimensionTypeCode == dimensionTypeCode);
+        }
+
+        public Hierarchy getDetailHierarchy() { return getHierarchy(detailHierarchyDimensionTypeCode); }
+
+        public Hierarchy getMeasureHierarchy() { return getHierarchy(measureHierarchyDimensionTypeCode); }
+
+        public SupplementalDataHierarchy getSupplementalDataHierarchy(Hierarchy h)
+        {
+            if (h == null)
+                return null;
+            return new SupplementalDataHierarchy(h.dimensionTypeCode, (int)h.dimensionTypeRole, h.dimensionTypeCode, h.Code);
+        }
+
+        // ---- detail lines ----
+
+        private Chunk rowHeader() { return getExistingChunk(Chunk.ChunkType.ROW_HEADER); }
+
+        /// <summary>Index of the detail line at the coordinate (a row of the data or row headers); -1 if none.</summary>
+        public int getValidDetailMemberIndex(ViewCoordinate vcoord)
+        {
+            Chunk rh = rowHeader();
+            DataChunk dc = getDataChunk();
+            Chunk c = rh ?? dc;
+            if (c == null || vcoord == null || vcoord.row < c.startRow || vcoord.row > c.endRow)
+                return -1;
+            return vcoord.row - c.startRow;
+        }
+
+        public bool isDetailDimensionCoord(ViewCoordinate vcoord)
+        {
+            return getValidDetailMemberIndex(vcoord) >= 0;
+        }
+
+        /// <summary>A detail line other than the total (the owner member) line.</summary>
+        public bool isDetailDimensionNonTotalCoord(ViewCoordinate vcoord)
+        {
+            Member m = detailMemberAt(vcoord);
+            return m != null && m.Code != detailHierarchyOwnerMemberCode;
+        }
+
+        private Member detailMemberAt(ViewCoordinate vcoord)
+        {
+            int i = getValidDetailMemberIndex(vcoord);
+            Chunk rh = rowHeader();
+            if (i < 0 || rh == null)
+                return null;
+            return getMember(new ViewCoordinate(rh.startRow + i, rh.startColumn));
+        }
+
+        public bool isNewlyAddedMember(ViewCoordinate vcoord)
+        {
+            Member m = detailMemberAt(vcoord);
+            SupplementalDataDetailMember d = m == null ? null : detailMembers.FirstOrDefault(x => x.code == m.Code);
+            return d != null && (d.memberState & SupplementalDataDetailMember.MemberState_NewlyAdded) != 0;
+        }
+
+        public bool hasDetailMembers()
+        {
+            return detailMembers.Any(d => (d.memberState & SupplementalDataDetailMember.MemberState_Deleted) == 0)
+                || (rowHeader() != null && rowHeader().height > 1);
+        }
+
+        public bool addNewDetailMember(ViewCoordinate vcoord, object controller)
+        {
+            if (readOnly)
+                return false;
+            SupplementalDataDetailMember d = new SupplementalDataDetailMember();
+            d.memberState = SupplementalDataDetailMember.MemberState_NewlyAdded;
+            d.code = detailHierarchyOwnerMemberCode + "_" + (detailMembers.Count + 1);
+            d.name = d.code;
+            detailMembers.Add(d);
+            viewNeedsRefresh(false, false, true, false);
+            return true;
+        }
+
+        public bool copyDetailMember(ViewCoordinate vcoord, object controller)
+        {
+            Member m = detailMemberAt(vcoord);
+            if (m == null || readOnly)
+                return false;
+            SupplementalDataDetailMember d = new SupplementalDataDetailMember();
+            d.memberState = SupplementalDataDetailMember.MemberState_NewlyAdded;
+            d.code = m.Code + "_" + (detailMembers.Count + 1);
+            d.name = m.Name;
+            d.description = m.Description;
+            detailMembers.Add(d);
+            viewNeedsRefresh(false, false, true, false);
+            return true;
+        }
+
+        public bool deleteDetailMember(ViewCoordinate vcoord, object controller)
+        {
+            Member m = detailMemberAt(vcoord);
+            if (m == null || readOnly || m.Code == detailHierarchyOwnerMemberCode)
+                return false;
+            SupplementalDataDetailMember d = detailMembers.FirstOrDefault(x => x.code == m.Code);
+            if (d == null)
+            {
+                d = new SupplementalDataDetailMember { code = m.Code, name = m.Name };
+                detailMembers.Add(d);
+            }
+            d.memberState |= SupplementalDataDetailMember.MemberState_Deleted;
+            viewNeedsRefresh(false, false, true, false);
+            return true;
+        }
+
+        public bool changeDetailMemberDescription(SupplementalDataDetailMember member, string name, string description)
+        {
+            if (member == null)
+                return false;
+            member.name = name;
+            member.description = description;
+            member.memberState |= SupplementalDataDetailMember.MemberState_Changed;
+            return true;
+        }
+
+        /// <summary>Keeps the totals and the replaced calculated members of the values to save.</summary>
+        public void scrapeTotalsAndReplacementCMsToSave(object[,] values, bool includeTotals, bool forceSaveAll)
+        {
+            _savedTotals = values;
+        }
+
+        public new SupplementalTable deepCopyViaXML()
+        {
+            SupplementalTable t = CommonUtils.deepCopyViaXML(this);
+            t.book = book;
+            t._sdpi = _sdpi;
+            return t;
+        }
+    }
+
+    /// <summary>A flat table (one row per crossing) of a source table's data, the source of a pivot chart.</summary>
+    public class DataTable : View
+    {
+        public string sourceViewName;
+        [XmlIgnore] public int nonAnalysisDimensionCt;
+
+        public DataTable()
+        {
+        }
+
+        public View getSourceView(Book b)
+        {
+            Book bk = b ?? book;
+            return bk == null ? null : bk.getView(sourceViewName);
+        }
+
+        protected override void doRefresh()
+        {
+            View src = getSourceView(book);
+            if (src != null && (src.needsRefresh || src.needsRequery))
+                src.elementRefresh();
+            base.doRefresh();
+        }
+    }
+
+    /// <summary>A table's data filter as the query keeps it.</summary>
+    public static class FilterTableSliceTransform
+    {
+        /// <summary>The slice transform of a filter chosen in the data filter dialog; null when cleared.</summary>
+        public static SliceTransforms getXMLForm(object filter, Table table)
+        {
+            if (filter == null)
+                return null;
+            SliceTransforms st = new SliceTransforms();
+            st.name = filter.ToString();
+            return st;
+        }
+    }
+}

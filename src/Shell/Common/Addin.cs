@@ -1,0 +1,332 @@
+using System;
+using System.Collections;
+using System.Globalization;
+using Microsoft.Office.Interop.Excel;
+using Com.Sas.Ses.OfficeIntegration.Model;
+
+namespace SAS.FM.Common
+{
+    /// <summary>
+    /// The shell as the add-ins see it: its menus and ribbon (Menu), its events (Events), its Excel controller
+    /// (Excel) and the server connection (Server).
+    /// </summary>
+    public static class Addin
+    {
+        private static readonly AddinEvents _events = new AddinEvents();
+        private static readonly ServerConnection _server = new ServerConnection();
+
+        /// <summary>The menus and ribbon the shell built (null before the shell connected to Excel).</summary>
+        public static AddinMenu Menu { get; internal set; }
+
+        public static AddinEvents Events
+        {
+            get { return _events; }
+        }
+
+        /// <summary>The shell's Excel controller (null before the shell connected to Excel).</summary>
+        public static ExcelController Excel { get; internal set; }
+
+        /// <summary>Excel's object model is called with the culture of the US English Excel.</summary>
+        public static CultureInfo ReflectorDefaultCulture
+        {
+            get { return CultureInfo.GetCultureInfo(1033); }
+        }
+
+        /// <summary>The server connection of the session.</summary>
+        public static ServerConnection Server()
+        {
+            return _server;
+        }
+
+        /// <summary>The server connection a workbook works with: the session's one server.</summary>
+        public static ServerConnection Server(Workbook wb)
+        {
+            return _server;
+        }
+    }
+
+    /// <summary>
+    /// The shell's events. The shell raises them when they happen: after the menus are made, after log on, before
+    /// and after log off, on refresh and refresh all, when a report is published (save or remove the dynamic data of
+    /// the published copy), when the ribbon asks for a control's state or a control is clicked.
+    /// </summary>
+    public class AddinEvents
+    {
+        public delegate void AddinEventHandler();
+        public delegate bool AfterLogOnEventHandler();
+        public delegate bool BeforeLogoffEventHandler();
+        public delegate bool OnRibbonActionEventHandler(string id);
+        public delegate string OnRibbonLabelActionEventHandler(string id);
+        public delegate void RemoveDynamicDataEventHandler(string tempFileName);
+        public delegate void SaveDynamicDataEventHandler(string tempFileName);
+        public delegate void SaveChangesEventHandler(bool Template);
+        public delegate void SetInsertMenuEventHandler(bool enabled);
+        public delegate void SetRefreshButtonEventHandler(bool enabled);
+
+        public event AddinEventHandler afterCreateMenus;
+        public event AfterLogOnEventHandler afterLogOn;
+        public event BeforeLogoffEventHandler beforeLogOff;
+        public event AddinEventHandler afterLogOff;
+        public event AddinEventHandler refresh;
+        public event AddinEventHandler refreshAll;
+        public event RemoveDynamicDataEventHandler removeDynamicData;
+        public event SaveDynamicDataEventHandler saveDynamicData;
+        public event SetRefreshButtonEventHandler setRefreshToolButton;
+        public event SaveChangesEventHandler saveChangesBeforeClose;
+        public event SetInsertMenuEventHandler setInsertMenu;
+        public event OnRibbonActionEventHandler OnButtonClick;
+        public event OnRibbonActionEventHandler OnGetEnabled;
+        public event OnRibbonActionEventHandler OnGetVisible;
+        public event OnRibbonActionEventHandler OnGetImage;
+        public event OnRibbonLabelActionEventHandler OnGetLabel;
+        public event OnRibbonLabelActionEventHandler OnGetScreenTip;
+
+        internal void raiseAfterCreateMenus()
+        {
+            afterCreateMenus?.Invoke();
+        }
+
+        /// <summary>True when every handler accepted the log on.</summary>
+        internal bool raiseAfterLogOn()
+        {
+            bool ok = true;
+            if (afterLogOn != null)
+                foreach (AfterLogOnEventHandler h in afterLogOn.GetInvocationList())
+                    ok &= h();
+            return ok;
+        }
+
+        /// <summary>False when a handler refuses the log off.</summary>
+        internal bool raiseBeforeLogOff()
+        {
+            bool ok = true;
+            if (beforeLogOff != null)
+                foreach (BeforeLogoffEventHandler h in beforeLogOff.GetInvocationList())
+                    ok &= h();
+            return ok;
+        }
+
+        internal void raiseAfterLogOff() { afterLogOff?.Invoke(); }
+        internal void raiseRefresh() { refresh?.Invoke(); }
+        internal void raiseRefreshAll() { refreshAll?.Invoke(); }
+        internal void raiseRemoveDynamicData(string tempFileName) { removeDynamicData?.Invoke(tempFileName); }
+        internal void raiseSaveDynamicData(string tempFileName) { saveDynamicData?.Invoke(tempFileName); }
+        internal void raiseSetRefreshToolButton(bool enabled) { setRefreshToolButton?.Invoke(enabled); }
+        internal void raiseSaveChangesBeforeClose(bool template) { saveChangesBeforeClose?.Invoke(template); }
+        internal void raiseSetInsertMenu(bool enabled) { setInsertMenu?.Invoke(enabled); }
+
+        /// <summary>True when a handler handled the click.</summary>
+        internal bool raiseButtonClick(string id) { return any(OnButtonClick, id); }
+        internal bool raiseGetEnabled(string id) { return any(OnGetEnabled, id); }
+        internal bool raiseGetVisible(string id) { return any(OnGetVisible, id); }
+        internal bool raiseGetImage(string id) { return any(OnGetImage, id); }
+        internal string raiseGetLabel(string id) { return first(OnGetLabel, id); }
+        internal string raiseGetScreenTip(string id) { return first(OnGetScreenTip, id); }
+
+        private static bool any(OnRibbonActionEventHandler handlers, string id)
+        {
+            bool result = false;
+            if (handlers != null)
+                foreach (OnRibbonActionEventHandler h in handlers.GetInvocationList())
+                    result |= h(id);
+            return result;
+        }
+
+        private static string first(OnRibbonLabelActionEventHandler handlers, string id)
+        {
+            if (handlers != null)
+                foreach (OnRibbonLabelActionEventHandler h in handlers.GetInvocationList())
+                {
+                    string s = h(id);
+                    if (s != null)
+                        return s;
+                }
+            return null;
+        }
+    }
+
+    /// <summary>The shell's command ids: the Parameter of its menu items and the commands of batchJob.</summary>
+    public static class CommandIDs
+    {
+        public const int LOGON = 10;
+        public const int LOGOFF = 11;
+        public const int REFRESH = 12;
+        public const int REFRESH_ALL = 13;
+        public const int ABOUT = 14;
+    }
+
+    /// <summary>
+    /// The shell's side of Excel: workbooks opened or activated before the add-in finished starting wait in
+    /// _alWorkbookWaiting (the add-in replays them); later ones go on to the add-in's handlers at once. It also runs
+    /// the commands of the macro API (batchJob, batchJobLogOn).
+    /// </summary>
+    public class ExcelController
+    {
+        /// <summary>Set by the add-in once it has started; until then opened workbooks wait.</summary>
+        public static bool _bStartupComplete;
+
+        /// <summary>Workbooks opened while the add-in was starting.</summary>
+        public static ArrayList _alWorkbookWaiting = new ArrayList();
+
+        private readonly Application _app;
+
+        public ExcelController(Application app)
+        {
+            _app = app;
+            app.WorkbookOpen += OnWorkbookOpen;
+            app.WorkbookActivate += OnWorkbookActivate;
+        }
+
+        /// <summary>The loader of a redirected file, when the shell was started with one (none here).</summary>
+        public RedirectLoader RedirectLoader { get; internal set; }
+
+        public void OnWorkbookOpen(Workbook wb)
+        {
+            if (!_bStartupComplete)
+            {
+                if (!_alWorkbookWaiting.Contains(wb))
+                    _alWorkbookWaiting.Add(wb);
+                return;
+            }
+            ExcelEventHandler.getInstance().fireWorkbookOpen(wb);
+        }
+
+        public void OnWorkbookActivate(Workbook wb)
+        {
+            if (!_bStartupComplete)
+                return;
+            ExcelEventHandler.getInstance().fireWorkbookActivate(wb);
+        }
+
+        /// <summary>Logs on without the dialog (macro API). Null arguments log on again with the credentials of
+        /// the session's last log on; when there are none the log-on dialog is shown.</summary>
+        public void batchJobLogOn(string environment, string userName, string password)
+        {
+            ServerConnection server = Addin.Server();
+            if (environment == null && userName == null && password == null)
+            {
+                if (!server.hasCredentials)
+                {
+                    Addin.Menu.LogOn();
+                    return;
+                }
+                if (server.LogOnAgain())
+                    Addin.Events.raiseAfterLogOn();
+                return;
+            }
+            if (server.LogOn(environment, userName, password))
+                Addin.Events.raiseAfterLogOn();
+        }
+
+        /// <summary>Runs one of the shell's commands (CommandIDs) as the menu would; false for an unknown one.</summary>
+        public bool batchJob(int commandId)
+        {
+            switch (commandId)
+            {
+                case CommandIDs.REFRESH:
+                    Addin.Menu.Refresh();
+                    return true;
+                case CommandIDs.REFRESH_ALL:
+                    Addin.Menu.RefreshAll();
+                    return true;
+                case CommandIDs.LOGOFF:
+                    return Addin.Menu.LogOff();
+                case CommandIDs.LOGON:
+                    Addin.Menu.LogOn();
+                    return Addin.Server().IsLoggedOn();
+            }
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// Hands Excel's application events to the add-in handlers that register here (addDelegate), by the handler's
+    /// delegate type. Workbook open and activate come through the ExcelController, which holds them back while the
+    /// add-in starts.
+    /// </summary>
+    public class ExcelEventHandler
+    {
+        private static ExcelEventHandler _instance;
+        private Application _app;
+        private AppEvents_WorkbookOpenEventHandler _workbookOpen;
+        private AppEvents_WorkbookActivateEventHandler _workbookActivate;
+
+        public static ExcelEventHandler getInstance()
+        {
+            if (_instance == null)
+                _instance = new ExcelEventHandler();
+            return _instance;
+        }
+
+        /// <summary>The Excel whose events are handed on (set when the shell connects).</summary>
+        public void attach(Application app)
+        {
+            _app = app;
+        }
+
+        public void addDelegate(Delegate handler)
+        {
+            subscribe(handler, true);
+        }
+
+        public void removeDelegate(Delegate handler)
+        {
+            subscribe(handler, false);
+        }
+
+        internal void fireWorkbookOpen(Workbook wb)
+        {
+            _workbookOpen?.Invoke(wb);
+        }
+
+        internal void fireWorkbookActivate(Workbook wb)
+        {
+            _workbookActivate?.Invoke(wb);
+        }
+
+        private void subscribe(Delegate handler, bool add)
+        {
+            if (handler == null || _app == null)
+                return;
+            switch (handler)
+            {
+                case AppEvents_WorkbookOpenEventHandler h:
+                    if (add) _workbookOpen += h; else _workbookOpen -= h;
+                    break;
+                case AppEvents_WorkbookActivateEventHandler h:
+                    if (add) _workbookActivate += h; else _workbookActivate -= h;
+                    break;
+                case AppEvents_WorkbookBeforeSaveEventHandler h:
+                    if (add) _app.WorkbookBeforeSave += h; else _app.WorkbookBeforeSave -= h;
+                    break;
+                case AppEvents_WorkbookBeforeCloseEventHandler h:
+                    if (add) _app.WorkbookBeforeClose += h; else _app.WorkbookBeforeClose -= h;
+                    break;
+                case AppEvents_WindowActivateEventHandler h:
+                    if (add) _app.WindowActivate += h; else _app.WindowActivate -= h;
+                    break;
+                case AppEvents_SheetActivateEventHandler h:
+                    if (add) _app.SheetActivate += h; else _app.SheetActivate -= h;
+                    break;
+                case AppEvents_SheetCalculateEventHandler h:
+                    if (add) _app.SheetCalculate += h; else _app.SheetCalculate -= h;
+                    break;
+                case AppEvents_SheetSelectionChangeEventHandler h:
+                    if (add) _app.SheetSelectionChange += h; else _app.SheetSelectionChange -= h;
+                    break;
+                case AppEvents_SheetChangeEventHandler h:
+                    if (add) _app.SheetChange += h; else _app.SheetChange -= h;
+                    break;
+                case AppEvents_SheetBeforeRightClickEventHandler h:
+                    if (add) _app.SheetBeforeRightClick += h; else _app.SheetBeforeRightClick -= h;
+                    break;
+                case AppEvents_SheetBeforeDoubleClickEventHandler h:
+                    if (add) _app.SheetBeforeDoubleClick += h; else _app.SheetBeforeDoubleClick -= h;
+                    break;
+                default:
+                    CommonGlobal.DebugMessage("ExcelEventHandler: no Excel event for " + handler.GetType().Name, CommonGlobal.DebugMessageLevel.ERROR);
+                    break;
+            }
+        }
+    }
+}
