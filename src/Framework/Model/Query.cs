@@ -418,7 +418,8 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
             return _tuples = result.ToArray();
         }
 
-        public Member getMember(int tupleIndex, int hierarchyIndex)
+        /// <summary>The member of a hierarchy (by index) in a tuple (by index).</summary>
+        public Member getMember(int hierarchyIndex, int tupleIndex)
         {
             TupleHM[][] t = getTuples();
             if (tupleIndex < 0 || tupleIndex >= t.Length || hierarchyIndex < 0 || hierarchyIndex >= t[tupleIndex].Length) return null;
@@ -426,9 +427,9 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
         }
 
         /// <summary>The member and its index among the hierarchy's displayed members.</summary>
-        public Member getMember(int tupleIndex, int hierarchyIndex, out int memberIndex)
+        public Member getMember(int hierarchyIndex, int tupleIndex, out int memberIndex)
         {
-            Member m = getMember(tupleIndex, hierarchyIndex);
+            Member m = getMember(hierarchyIndex, tupleIndex);
             memberIndex = -1;
             if (m != null)
             {

@@ -8,6 +8,7 @@ using System.Globalization;
 using System.Linq;
 using Com.Sas.Ses.OfficeIntegration.Model.FMExcelService;
 using Com.Sas.Ses.OfficeIntegration.Server.ODCS;
+using Excel = Microsoft.Office.Interop.Excel;
 
 namespace Com.Sas.Ses.OfficeIntegration.Model
 {
@@ -769,6 +770,67 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
                 default:
                     return c2.text ?? "";
             }
+        }
+    }
+
+    /// <summary>
+    /// A CDA table found on a sheet (made by "create CDA table"): its header block (scale, debit and credit
+    /// signs, then the model) and the sheets its formulas are on.
+    /// </summary>
+    public class CDATableController
+    {
+        public readonly object bookController;
+        public CommonUtils.RenderChunk boundsHeader;
+        public string headerWorksheetName;
+        public readonly List<string> bodyWorksheetNames = new List<string>();
+        public double scale = 1;
+        public double debitSign = 1;
+        public double creditSign = 1;
+        public string cubeCode;
+
+        public CDATableController(object bookController)
+        {
+            this.bookController = bookController;
+        }
+
+        public void addBodyWorksheetName(string wsName)
+        {
+            if (!string.IsNullOrEmpty(wsName) && !bodyWorksheetNames.Contains(wsName))
+                bodyWorksheetNames.Add(wsName);
+        }
+
+        /// <summary>
+        /// Takes the range as the table's header when it is one: at least three rows of a label and a number
+        /// (scale, debits, credits), the model's code below them when the range reaches it.
+        /// </summary>
+        public bool create(Excel.Range headerRange)
+        {
+            if (headerRange == null)
+                return false;
+            object v = headerRange.Value2;
+            object[,] cells = v as object[,];
+            if (cells == null)
+                return false;
+            int r0 = cells.GetLowerBound(0), c0 = cells.GetLowerBound(1);
+            int rows = cells.GetLength(0), cols = cells.GetLength(1);
+            if (rows < 3 || cols < 2)
+                return false;
+            double[] numbers = new double[3];
+            for (int i = 0; i < 3; i++)
+            {
+                string label = cells[r0 + i, c0] as string;
+                if (string.IsNullOrEmpty(label) || !CrossingWriteBack.toDouble(cells[r0 + i, c0 + 1], out numbers[i]))
+                    return false;
+            }
+            scale = numbers[0];
+            debitSign = numbers[1];
+            creditSign = numbers[2];
+            if (rows > 3)
+                cubeCode = cells[r0 + 3, c0 + 1] as string;
+            int row = headerRange.Row, column = headerRange.Column;
+            boundsHeader = new CommonUtils.RenderChunk(row, column, row + rows - 1, column + cols - 1);
+            headerWorksheetName = headerRange.Worksheet.Name;
+            return true;
         }
     }
 }
