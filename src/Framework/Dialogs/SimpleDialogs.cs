@@ -336,9 +336,10 @@ namespace SAS.FM.Common
             return folder.Length == 0 ? getFileName() : folder + "/" + getFileName();
         }
 
+        /// <summary>The folder reports are published to unless the user names another (setting PublishFolder).</summary>
         public string defaultFolder()
         {
-            return "My Folder";
+            return CommonGlobal.ConfigSettings["PublishFolder"] ?? "";
         }
 
         public string description()

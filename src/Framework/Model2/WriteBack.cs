@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using Com.Sas.Ses.OfficeIntegration.View;
-using Com.Sas.Ses.OfficeIntegration.Server.ODCS;
 using Com.Sas.Ses.OfficeIntegration.Model.FMExcelService;
 using WriteBackReturn = Com.Sas.Ses.OfficeIntegration.Model.CommonUtils.WriteBackReturn;
 
@@ -365,9 +364,6 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
         public bool dependsOnSuppWriteback;
         /// <summary>True for the records of a supplemental table.</summary>
         public bool supplemental;
-        /// <summary>The entity token of the form's lock, from the consumer's write-back context (-1: none).</summary>
-        public int token = -1;
-
         public WriteBackData(WriteBackConsumerInformation wbci)
         {
             if (wbci == null)
@@ -488,9 +484,6 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
             }
             WriteBackData wbd = wbci.wbpi.createWriteBackData(wbci);
             wbd.dependsOnSuppWriteback = cwb.dependsOnSuppWriteback;
-            WriteBackContext ctx = consumer.getWriteBackContext();
-            if (ctx != null && ctx.getEntityTokenId() > 0)
-                wbd.token = ctx.getEntityTokenId();
             consumer.notifyConsumerOfWriteBackDataRecord(wbd);
             bool open = _depth > 0;
             if (!open)
@@ -587,71 +580,9 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
         }
     }
 
-    /// <summary>
-    /// The write-back provider of the ODCS data service: its records are WriteBackDataODCSFact, and synchronising
-    /// writes them to the server in one request per cube, fact set and form set.
-    /// </summary>
-    public class ODCSDataProvider : WriteBackProviderInterface
+    /// <summary>The ODCS data service's side of write-back: its result codes as write-back returns.</summary>
+    public static class ODCSDataProvider
     {
-        public const string PROVIDER_NAME = "ODCS_Fact";
-        private readonly ServerProviderInterface _serverProvider;
-
-        public ODCSDataProvider(ServerProviderInterface serverProvider)
-        {
-            _serverProvider = serverProvider;
-        }
-
-        public WriteBackData createWriteBackData(WriteBackConsumerInformation wbci)
-        {
-            return new WriteBackDataODCSFact(wbci);
-        }
-
-        public void synchronize(List<WriteBackData> records, WriteBackResponseHandler wbrh)
-        {
-            List<WriteBackDataODCS> odcs = records.OfType<WriteBackDataODCS>().Where(r => r.writeHMs != null && r.writeHMs.Length > 0).ToList();
-            foreach (WriteBackData other in records.Where(r => !odcs.Contains(r)))
-                wbrh.processPostprocessingResult(WriteBackReturn.FailureNotUpdateable, other);
-            if (odcs.Count == 0)
-                return;
-
-            ODCSWebServiceInterface service = _serverProvider.getODCS();
-            TargetProviderInterface tpi = _serverProvider.getTPI();
-            int formId = tpi != null ? tpi.getFormId() : -1;
-            foreach (var g in odcs.GroupBy(r => new { r.vCube, r.factSetId, r.formSetId, r.token }))
-            {
-                // one request per group of records over the same dimensions
-                foreach (var byDims in g.GroupBy(r => string.Join(",", r.writeHMs.Select(t => t.hierarchy.dimensionTypeId.ToString()).ToArray())))
-                {
-                    List<WriteBackDataODCS> batch = byDims.ToList();
-                    writeCellsRequest req = new writeCellsRequest();
-                    req.vcubeId = g.Key.vCube;
-                    req.factSetId = g.Key.factSetId;
-                    req.formSetId = g.Key.formSetId;
-                    req.formId = formId;
-                    req.token = g.Key.token;
-                    req.dimensionIds = batch[0].writeHMs.Select(t => t.hierarchy.dimensionTypeId).ToArray();
-                    req.crossings = batch.Select(r => r.writeHMs.Select(t => t.member.Id).ToArray()).ToArray();
-                    req.values = batch.Select(r => r.keyedInValue).ToArray();
-                    WritebackResult result = null;
-                    try
-                    {
-                        result = service.writeCells(req);
-                    }
-                    catch (Exception e)
-                    {
-                        Global.TraceException(e, "Write-back to the server failed.");
-                    }
-                    for (int i = 0; i < batch.Count; i++)
-                    {
-                        WriteBackReturn rc = WriteBackReturn.FailureOther;
-                        if (result != null && result.results != null && i < result.results.Length)
-                            rc = getErrorCode(result.results[i], false);
-                        wbrh.processPostprocessingResult(rc, batch[i]);
-                    }
-                }
-            }
-        }
-
         /// <summary>The write-back return for a server result code (WriteResultCodes).</summary>
         public static WriteBackReturn getErrorCode(int resultCode, bool fireFormulaEvents)
         {

@@ -51,7 +51,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         public DisplaySetting displaySetting;
 
         // ---- run-time state ----
-        [XmlIgnore] public ServerProviderInterface serverProvider;
+        private ServerProviderInterface _serverProvider;
         [XmlIgnore] public bool readOnly;
         [XmlIgnore] public bool offline;
         [XmlIgnore] public bool wborOverride;
@@ -121,14 +121,41 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                     source.addAttachedSupplementalTable(st);
             }
             _cubes = null;
+            linkQueries();
             htCDA.Clear();
+        }
+
+        /// <summary>The session with the server; the book's queries and cubes use it.</summary>
+        [XmlIgnore]
+        public ServerProviderInterface serverProvider
+        {
+            get { return _serverProvider; }
+            set
+            {
+                _serverProvider = value;
+                _cubes = null;
+                linkQueries();
+            }
+        }
+
+        /// <summary>The queries get their cubes from the book, and the book's session.</summary>
+        internal void linkQueries()
+        {
+            foreach (Query q in queries ?? new Query[0])
+            {
+                if (q == null)
+                    continue;
+                q.cubeProvider = this;
+                if (_serverProvider != null)
+                    q.serverProvider = _serverProvider;
+            }
         }
 
         // =====================================================================================
         // cubes
         // =====================================================================================
 
-        /// <summary>The cubes of the book's queries (and cubeCodes), read from the server once.</summary>
+        /// <summary>The cubes of the book's queries (and of cubeCodes), read from the server once.</summary>
         public Cube[] getCubes()
         {
             return getCubes(false);
@@ -136,21 +163,11 @@ namespace Com.Sas.Ses.OfficeIntegration.View
 
         public Cube[] getCubes(bool refetch)
         {
-            if (_cubes == null || refetch)
-            {
-                Dictionary<string, Cube> d = new Dictionary<string, Cube>();
-                foreach (Query q in queries ?? new Query[0])
-                {
-                    if (q != null && q.cube != null && q.cube.Code != null && !d.ContainsKey(q.cube.Code))
-                        d[q.cube.Code] = q.cube;
-                }
-                if (_cubes != null)
-                    foreach (KeyValuePair<string, Cube> kv in _cubes)
-                        if (!d.ContainsKey(kv.Key))
-                            d[kv.Key] = kv.Value;
-                _cubes = d;
-            }
-            return _cubes.Values.ToArray();
+            if (refetch)
+                _cubes = null;
+            IEnumerable<string> codes = (queries ?? new Query[0]).Where(q => q != null).Select(q => q.cubeCode)
+                .Concat(cubeCodes ?? new string[0]).Where(c => !string.IsNullOrEmpty(c)).Distinct();
+            return codes.Select(getCube).Where(c => c != null).ToArray();
         }
 
         /// <summary>The book's first cube (the cube of its first query).</summary>
@@ -159,21 +176,38 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             return getCubes().FirstOrDefault();
         }
 
+        /// <summary>A cube by code, read from the server at its first use.</summary>
         public Cube getCube(string code)
         {
-            if (code == null)
+            if (string.IsNullOrEmpty(code))
                 return null;
+            if (_cubes == null)
+                _cubes = new Dictionary<string, Cube>();
             Cube c;
-            getCubes();
-            return _cubes.TryGetValue(code, out c) ? c : null;
+            if (!_cubes.TryGetValue(code, out c) && _serverProvider != null && !offline)
+            {
+                try
+                {
+                    c = new Cube(code, _serverProvider);
+                    _cubes[code] = c;
+                }
+                catch (Exception e)
+                {
+                    Global.TraceException(e, "Reading the cube " + code + " failed.");
+                    c = null;
+                }
+            }
+            return c;
         }
 
         /// <summary>Makes a cube known to the book (a query of a new table uses it).</summary>
         public void addCube(Cube c)
         {
-            getCubes();
-            if (c != null && c.Code != null)
-                _cubes[c.Code] = c;
+            if (c == null || c.Code == null)
+                return;
+            if (_cubes == null)
+                _cubes = new Dictionary<string, Cube>();
+            _cubes[c.Code] = c;
         }
 
         // =====================================================================================

@@ -6,25 +6,38 @@ using Com.Sas.Ses.OfficeIntegration.Model;
 
 namespace Com.Sas.Ses.OfficeIntegration.View
 {
-    /// <summary>A rectangle of a view (rows and columns relative to the view's top left, bounds inclusive) and its values.</summary>
+    /// <summary>
+    /// A rectangle of a view and its values: view coordinates (1-based: the view's top left cell is (1,1)), bounds
+    /// inclusive; value[r, c] is the cell (startRow + r, startColumn + c).
+    /// </summary>
     public class Chunk
     {
         /// <summary>Kinds of chunk. Several names are synonyms of the same kind, as the callers use both.</summary>
         public enum ChunkType
         {
-            NONE = 0, ROW_HEADER, COL_HEADER, SLICER, DATA, ACTIVE_PATH, FILTER, RANK, EXPAND, DMA, PROMPT, HIDDEN,
-            MATRIX, COLUMN_AXIS, ROW_AXIS, CONSTANT_AXIS, COLUMNAXIS, ROWAXIS, SLICERAXIS, RANKandFILTER, SELECTOR,
-            DATASUPP, DATASLICE, CLEARMARKER, MISC, HEADER_DATA, DATA_ONLY, DATA_HEAD, HEADER, HEADER_ORDINAL,
+            NONE = 0,
+            /// <summary>The member labels of the row axis (HeaderChunk).</summary>
+            ROWAXIS,
+            /// <summary>The member labels of the column axis (HeaderChunk).</summary>
+            COLUMNAXIS,
+            /// <summary>The slicer lines (SlicerChunk).</summary>
+            SLICERAXIS,
+            /// <summary>The data cells (DataChunk).</summary>
+            DATA,
+            /// <summary>The drill path line.</summary>
+            ACTIVE_PATH,
+            ROW_HEADER, COLUMN_HEADER, FILTER, RANK, EXPAND, DMA, PROMPT, HIDDEN, MATRIX, CONSTANT_AXIS, RANKandFILTER,
+            SELECTOR, DATASUPP, DATASLICE, CLEARMARKER, MISC, HEADER_DATA, DATA_ONLY, DATA_HEAD, HEADER, HEADER_ORDINAL,
             HEADER_MEMBER, SLICER_ORDINAL, FOOTER, OTHER, TABLE_COLUMNS, TABLE_LABELS, TABLE_GRID, TABLE_DATA,
             TABLE_DRILL_PATH, TABLE_FILTERS, TABLE_RANK, SUPPLEMENTAL_COLUMNS, SUPPLEMENTAL_GRID, SUPPLEMENTAL_LABELS,
             SUPPLEMENTAL_DRILL_PATH, NonAllocatedChunkResult, TotalChunkResult, GridHeaderTopChunk, GridHeaderLeftChunk,
             TitleChunk, SingleCalculatedValueChunk, MultiCalculatedValueChunk, RowAttributeChunk, ColumnAttributeChunk,
             MeasureChunk,
-            // synonyms
+            // synonyms of the kinds above, as the callers name them
             UNKNOWN = NONE, Unknown = NONE, Empty = NONE,
-            Row = ROW_HEADER, ROW = ROW_HEADER, ROW_HEAD = ROW_HEADER, ROW_LABELS = ROW_HEADER,
-            Column = COL_HEADER, COLUMN = COL_HEADER, COLUMN_HEADER = COL_HEADER, COLUMN_LABELS = COL_HEADER,
-            Slicer = SLICER, SlicerChunk = SLICER, SLICERS = SLICER,
+            Row = ROWAXIS, ROW = ROWAXIS, ROW_AXIS = ROWAXIS, ROW_HEAD = ROWAXIS, ROW_LABELS = ROWAXIS,
+            Column = COLUMNAXIS, COLUMN = COLUMNAXIS, COLUMN_AXIS = COLUMNAXIS, COL_HEADER = COLUMNAXIS, COLUMN_LABELS = COLUMNAXIS,
+            Slicer = SLICERAXIS, SLICER = SLICERAXIS, SlicerChunk = SLICERAXIS, SLICERS = SLICERAXIS,
             Data = DATA, DataChunk = DATA, DATA_CHUNK = DATA,
             Drillpath = ACTIVE_PATH, DRILLPATH = ACTIVE_PATH,
             FILTERS = FILTER, RANKS = RANK
@@ -114,7 +127,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         /// <param name="value">one row per slicer: label in column 0, member in column 1</param>
         public SlicerChunk(int startRow, int startColumn, object[,] value, int[] hierarchyIndexes, int[] numMembers,
             bool[] hidden, bool[] readOnly, int[][] ordinals)
-            : base(ChunkType.SLICER, startRow, startColumn, value)
+            : base(ChunkType.SLICERAXIS, startRow, startColumn, value)
         {
             _hierarchyIndexes = hierarchyIndexes;
             _numMembers = numMembers;
@@ -227,7 +240,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         public bool isWritableRollUpNotWritable(DataChunkCoordinate dc) { return (getBits(dc) & WRITABLE_ROLLUP_NOT_WRITABLE) != 0; }
     }
 
-    /// <summary>A cell of a view, relative to the view's top left cell (0-based).</summary>
+    /// <summary>A cell of a view, relative to the view's top left cell, which is (1,1).</summary>
     public class ViewCoordinate
     {
         public static readonly ViewCoordinate Invalid = new ViewCoordinate(-1, -1);
@@ -241,7 +254,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             this.column = column;
         }
 
-        public bool isValid() { return row >= 0 && column >= 0; }
+        public bool isValid() { return row >= 1 && column >= 1; }
 
         public DataChunkCoordinate toDataChunkCoordinate(DataChunk dataChunk)
         {

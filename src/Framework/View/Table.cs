@@ -150,7 +150,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         private Hierarchy[] _colHierarchies = new Hierarchy[0];
         private Hierarchy[] _slicerHierarchies = new Hierarchy[0];
         private double[,] _values = new double[0, 0];
-        private CellValueDTO[,] _cells = new CellValueDTO[0, 0];
+        private QueryResult _result = new QueryResult();
         private readonly Dictionary<int, Hierarchy> _styleHierarchies = new Dictionary<int, Hierarchy>();
         private readonly List<SupplementalTable> _attachedSupplementalTables = new List<SupplementalTable>();
         private SortSliceTransform _sortMethod;
@@ -170,7 +170,11 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             foreach (Query q in book.queries)
             {
                 if (q != null && q.name != null && q.name == queryId)
+                {
+                    if (q.cubeProvider == null)
+                        book.linkQueries();
                     return q;
+                }
             }
             return null;
         }
@@ -282,116 +286,47 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             _refreshedOnce = true;
         }
 
-        /// <summary>Reads the tuples of the query's axes and fetches the values of every crossing from the server.</summary>
+        /// <summary>Runs the query (Query.execute: tuples of the axes and values of every cell from the server).</summary>
         private void runQuery()
         {
             Query q = getQuery();
-            if (q == null || q.cube == null)
-            {
-                _rowTuples = new Member[0][];
-                _colTuples = new Member[0][];
-                _slicerMembers = new Member[0];
-                _values = new double[0, 0];
-                _cells = new CellValueDTO[0, 0];
-                return;
-            }
-            QueryEventInterface qei = Query._QueryEventInterface as QueryEventInterface;
-            object token = qei == null ? null : qei.preQueryExecute();
-            try
-            {
-                _rowHierarchies = chunkHierarchies(q.rowQueryChunk, q);
-                _colHierarchies = chunkHierarchies(q.columnQueryChunk, q);
-                _slicerHierarchies = chunkHierarchies(q.slicerQueryChunk, q);
-                _rowTuples = chunkTuples(q.rowQueryChunk);
-                _colTuples = chunkTuples(q.columnQueryChunk);
-                _slicerMembers = new Member[_slicerHierarchies.Length];
-                for (int h = 0; h < _slicerMembers.Length; h++)
-                    _slicerMembers[h] = q.slicerQueryChunk.getMember(h, 0);
-                fetchValues(q);
-                queryVersion.newVersion();
-            }
-            finally
-            {
-                if (qei != null)
-                    qei.postQueryExecute(token);
-            }
-        }
-
-        private static Hierarchy[] chunkHierarchies(QueryChunk qc, Query q)
-        {
-            if (qc == null || qc.hierarchies == null)
-                return new Hierarchy[0];
-            return qc.hierarchies.Select(qh => qh.getMetaDataHierarchy(q.cube, q)).ToArray();
-        }
-
-        private static Member[][] chunkTuples(QueryChunk qc)
-        {
-            if (qc == null || qc.hierarchies == null || qc.hierarchies.Length == 0)
-                return new Member[][] { new Member[0] };
-            Member[][] ret = new Member[qc.numTuples][];
-            for (int t = 0; t < ret.Length; t++)
-                ret[t] = qc.getMembers(t);
-            return ret;
-        }
-
-        /// <summary>One getCellValues request for the whole grid: row tuple x column tuple x slicers.</summary>
-        private void fetchValues(Query q)
-        {
+            QueryResult r = q == null || q.cube == null ? new QueryResult() : q.execute();
+            _result = r ?? new QueryResult();
+            _rowTuples = _result.rowTuples.Select(t => t.Select(x => x.member).ToArray()).ToArray();
+            _colTuples = _result.columnTuples.Select(t => t.Select(x => x.member).ToArray()).ToArray();
+            _slicerMembers = _result.slicerTuples.Select(x => x.member).ToArray();
+            _rowHierarchies = _result.rowTuples.Length > 0 ? _result.rowTuples[0].Select(x => x.hierarchy).ToArray() : new Hierarchy[0];
+            _colHierarchies = _result.columnTuples.Length > 0 ? _result.columnTuples[0].Select(x => x.hierarchy).ToArray() : new Hierarchy[0];
+            _slicerHierarchies = _result.slicerTuples.Select(x => x.hierarchy).ToArray();
             int rows = _rowTuples.Length, cols = _colTuples.Length;
             _values = new double[rows, cols];
-            _cells = new CellValueDTO[rows, cols];
-            if (rows == 0 || cols == 0)
-                return;
-            List<int> dims = new List<int>();
-            List<int> hiers = new List<int>();
-            foreach (Hierarchy h in _rowHierarchies.Concat(_colHierarchies).Concat(_slicerHierarchies))
-            {
-                dims.Add(h.dimensionTypeId);
-                hiers.Add(h.Id);
-            }
-            int[][] crossings = new int[rows * cols][];
-            for (int r = 0; r < rows; r++)
-                for (int c = 0; c < cols; c++)
-                    crossings[r * cols + c] = _rowTuples[r].Concat(_colTuples[c]).Concat(_slicerMembers)
-                        .Select(m => m == null ? -1 : m.Id).ToArray();
-            CellValueDTO[] res = null;
-            ODCSWebServiceInterface odcs = getODCS(q);
-            if (odcs != null)
-            {
-                getCellValuesRequest req = new getCellValuesRequest();
-                req.vcubeId = q.cube.Id;
-                req.formSetId = book == null ? -1 : book.formSetId;
-                req.formId = book == null ? -1 : book.formId;
-                req.dimensionIds = dims.ToArray();
-                req.hierarchyIds = hiers.ToArray();
-                req.crossings = crossings;
-                res = odcs.getCellValues(req);
-            }
-            for (int r = 0; r < rows; r++)
-                for (int c = 0; c < cols; c++)
+            for (int i = 0; i < rows; i++)
+                for (int j = 0; j < cols; j++)
                 {
-                    CellValueDTO cell = res != null && res.Length > r * cols + c ? res[r * cols + c] : null;
-                    _cells[r, c] = cell;
-                    _values[r, c] = cell == null || !cell.hasData ? double.NaN : cell.value;
+                    object v = i < _result.values.GetLength(0) && j < _result.values.GetLength(1) ? _result.values[i, j] : null;
+                    _values[i, j] = v == null ? double.NaN : Convert.ToDouble(v);
                 }
+            queryVersion.newVersion();
         }
 
-        private ODCSWebServiceInterface getODCS(Query q)
+        private int ruleLevelAt(int r, int c)
         {
-            ServerProviderInterface sp = book != null && book.serverProvider != null ? book.serverProvider : q.cube.serverProvider;
-            if (sp == null || (book != null && book.offline))
-                return null;
-            return sp.getODCS() as ODCSWebServiceInterface;
+            return r < _result.ruleLevels.GetLength(0) && c < _result.ruleLevels.GetLength(1) ? _result.ruleLevels[r, c] : 0;
+        }
+
+        private bool writableAt(int r, int c)
+        {
+            return r < _result.writable.GetLength(0) && c < _result.writable.GetLength(1) && _result.writable[r, c];
         }
 
         /// <summary>
         /// Lays the result out: slicer lines at the top, then the column headers above the data, the row headers
-        /// left of the data. Coordinates are relative to the view's top left cell.
+        /// left of the data. Chunk bounds are view coordinates: 1-based from the view's top left cell.
         /// </summary>
         private void layout()
         {
             List<Chunk> list = new List<Chunk>();
-            int top = 0;
+            int top = 1;
             int nRowH = _rowHierarchies.Length, nColH = _colHierarchies.Length;
             int rows = _rowTuples.Length, cols = _colTuples.Length;
             if (_slicerHierarchies.Length > 0)
@@ -414,7 +349,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                     hidden[h] = hideAll;
                     ro[h] = readOnly || numMembers[h] <= 1;
                 }
-                list.Add(new SlicerChunk(top, 0, sv, idx, numMembers, hidden, ro, null));
+                list.Add(new SlicerChunk(top, 1, sv, idx, numMembers, hidden, ro, null));
                 top += n + Math.Max(slicersSpacer, 0);
             }
             int dataTop = top + nColH;
@@ -432,7 +367,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                         mem[h, t] = m;
                         ind[h, t] = depth(_colHierarchies[h], m);
                     }
-                list.Add(new HeaderChunk(Chunk.ChunkType.COL_HEADER, top, nRowH, cv, ind, mem));
+                list.Add(new HeaderChunk(Chunk.ChunkType.COLUMNAXIS, top, 1 + nRowH, cv, ind, mem));
             }
             if (nRowH > 0 && rows > 0)
             {
@@ -448,7 +383,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                         mem[t, h] = m;
                         ind[t, h] = depth(_rowHierarchies[h], m);
                     }
-                list.Add(new HeaderChunk(Chunk.ChunkType.ROW_HEADER, dataTop, 0, rv, ind, mem));
+                list.Add(new HeaderChunk(Chunk.ChunkType.ROWAXIS, dataTop, 1, rv, ind, mem));
             }
             hasNoRenderCells = rows == 0 || cols == 0;
             if (!hasNoRenderCells)
@@ -468,13 +403,13 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                         }
                         map.setBit(r, c, cellBits(r, c));
                     }
-                list.Add(new DataChunk(dataTop, nRowH, dv, df, map));
+                list.Add(new DataChunk(dataTop, 1 + nRowH, dv, df, map));
             }
             numRenderedDataRows = hasNoRenderCells ? 0 : rows;
             numRenderedDataColumns = hasNoRenderCells ? 0 : cols;
             chunks = list.ToArray();
-            int bottom = chunks.Length == 0 ? 0 : chunks.Max(ch => ch.endRow) + 1;
-            int right = chunks.Length == 0 ? 0 : chunks.Max(ch => ch.endColumn) + 1;
+            int bottom = chunks.Length == 0 ? 1 : chunks.Max(ch => ch.endRow);
+            int right = chunks.Length == 0 ? 1 : chunks.Max(ch => ch.endColumn);
             _height = Math.Max(bottom, 1);
             _width = Math.Max(right, 1);
             crossingLattice = buildLattice(q: getQuery());
@@ -495,20 +430,18 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         private int cellBits(int r, int c)
         {
             int bits = 0;
-            CellValueDTO cell = _cells[r, c];
-            if (cell != null)
-            {
-                if (cell.writable && !readOnly && (book == null || !book.readOnly))
-                    bits |= DataChunkAttributeMap.WRITABLE;
-                if ((cell.ruleLevel & CellRuleBits.PROTECTION_FORM) != 0)
-                    bits |= DataChunkAttributeMap.PROTECTED | DataChunkAttributeMap.PROTECTED_MODEL_FORMSET_FORM;
-                if ((cell.ruleLevel & (CellRuleBits.HELD_FORM | CellRuleBits.HELD_FORM_SET)) != 0)
-                    bits |= DataChunkAttributeMap.HELD | DataChunkAttributeMap.HOLDABLE;
-                else if (cell.writable)
-                    bits |= DataChunkAttributeMap.HOLDABLE;
-                if ((cell.ruleLevel & CellRuleBits.VISIBILITY_NON_TABLE) != 0)
-                    bits |= DataChunkAttributeMap.READ_PROTECTED_MEMBER;
-            }
+            int rule = ruleLevelAt(r, c);
+            bool writable = writableAt(r, c);
+            if (writable && !readOnly && (book == null || !book.readOnly))
+                bits |= DataChunkAttributeMap.WRITABLE;
+            if ((rule & CellRuleBits.PROTECTION_FORM) != 0)
+                bits |= DataChunkAttributeMap.PROTECTED | DataChunkAttributeMap.PROTECTED_MODEL_FORMSET_FORM;
+            if ((rule & (CellRuleBits.HELD_FORM | CellRuleBits.HELD_FORM_SET)) != 0)
+                bits |= DataChunkAttributeMap.HELD | DataChunkAttributeMap.HOLDABLE;
+            else if (writable)
+                bits |= DataChunkAttributeMap.HOLDABLE;
+            if ((rule & CellRuleBits.VISIBILITY_NON_TABLE) != 0)
+                bits |= DataChunkAttributeMap.READ_PROTECTED_MEMBER;
             Member[] t = _rowTuples[r].Concat(_colTuples[c]).ToArray();
             if (t.Any(m => m != null && m.isClientCalculatedMember()))
                 bits |= DataChunkAttributeMap.CALCULATED_MEMBER;
@@ -597,7 +530,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
 
         public bool chunkShouldBeProcessed(Chunk.ChunkType type)
         {
-            if (type == Chunk.ChunkType.SLICER)
+            if (type == Chunk.ChunkType.SLICERAXIS)
                 return slicersHideSettings != SlicerChunk.HideSettings.HIDE_ALL.ToString();
             return true;
         }
@@ -702,11 +635,11 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             Chunk ch = getChunk(vcoord);
             if (q == null || ch == null)
                 return null;
-            if (ch.type == Chunk.ChunkType.ROW_HEADER)
+            if (ch.type == Chunk.ChunkType.ROWAXIS)
                 return q.rowQueryChunk.hierarchies[vcoord.column - ch.startColumn];
-            if (ch.type == Chunk.ChunkType.COL_HEADER)
+            if (ch.type == Chunk.ChunkType.COLUMNAXIS)
                 return q.columnQueryChunk.hierarchies[vcoord.row - ch.startRow];
-            if (ch.type == Chunk.ChunkType.SLICER)
+            if (ch.type == Chunk.ChunkType.SLICERAXIS)
                 return q.slicerQueryChunk.hierarchies[vcoord.row - ch.startRow];
             return null;
         }
@@ -780,7 +713,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             {
                 HeaderChunk hc = (HeaderChunk)ch;
                 List<TupleHM> ret = new List<TupleHM>();
-                if (ch.type == Chunk.ChunkType.ROW_HEADER)
+                if (ch.type == Chunk.ChunkType.ROWAXIS)
                 {
                     int t = vcoord.row - ch.startRow;
                     for (int h = 0; h <= vcoord.column - ch.startColumn; h++)
@@ -992,10 +925,10 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             return dcc.isValid() ? dc.attributeMap.getBits(dcc.row, dcc.column) : 0;
         }
 
-        private CellValueDTO cellAt(ViewCoordinate vcoord)
+        private int ruleLevelAt(ViewCoordinate vcoord)
         {
             QueryCoordinate qc = toQC(vcoord);
-            return qc == null ? null : _cells[qc.row, qc.column];
+            return qc == null ? 0 : ruleLevelAt(qc.row, qc.column);
         }
 
         public ModelConstants.MemberWriteability getCellWriteability(ViewCoordinate vcoord)
@@ -1047,22 +980,19 @@ namespace Com.Sas.Ses.OfficeIntegration.View
 
         public bool isFormProtected(ViewCoordinate vcoord)
         {
-            CellValueDTO c = cellAt(vcoord);
-            return c != null && (c.ruleLevel & CellRuleBits.PROTECTION_FORM) != 0;
+            return (ruleLevelAt(vcoord) & CellRuleBits.PROTECTION_FORM) != 0;
         }
 
         public bool isFloatProtected(ViewCoordinate vcoord) { return isFormProtected(vcoord); }
 
         public bool isFormHeld(ViewCoordinate vcoord)
         {
-            CellValueDTO c = cellAt(vcoord);
-            return c != null && (c.ruleLevel & CellRuleBits.HELD_FORM) != 0;
+            return (ruleLevelAt(vcoord) & CellRuleBits.HELD_FORM) != 0;
         }
 
         public bool isFormsetHeld(ViewCoordinate vcoord)
         {
-            CellValueDTO c = cellAt(vcoord);
-            return c != null && (c.ruleLevel & CellRuleBits.HELD_FORM_SET) != 0;
+            return (ruleLevelAt(vcoord) & CellRuleBits.HELD_FORM_SET) != 0;
         }
 
         private bool isDataCell(ViewCoordinate vcoord) { return toQC(vcoord) != null; }
@@ -1090,9 +1020,9 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             Chunk ch = getChunk(vcoord);
             if (ch == null)
                 return false;
-            if (ch.type == Chunk.ChunkType.ROW_HEADER)
+            if (ch.type == Chunk.ChunkType.ROWAXIS)
                 return vcoord.column == ch.endColumn;
-            if (ch.type == Chunk.ChunkType.COL_HEADER)
+            if (ch.type == Chunk.ChunkType.COLUMNAXIS)
                 return vcoord.row == ch.endRow;
             return ch.type == Chunk.ChunkType.DATA;
         }
@@ -1102,9 +1032,9 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             Chunk ch = getChunk(vcoord);
             if (ch == null)
                 return null;
-            if (ch.type == Chunk.ChunkType.ROW_HEADER)
+            if (ch.type == Chunk.ChunkType.ROWAXIS)
                 return _rowHierarchies[vcoord.column - ch.startColumn];
-            if (ch.type == Chunk.ChunkType.COL_HEADER)
+            if (ch.type == Chunk.ChunkType.COLUMNAXIS)
                 return _colHierarchies[vcoord.row - ch.startRow];
             return null;
         }
@@ -1360,9 +1290,9 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         {
             if (chunk == null)
                 return new List<Hierarchy>();
-            if (chunk.type == Chunk.ChunkType.ROW_HEADER)
+            if (chunk.type == Chunk.ChunkType.ROWAXIS)
                 return _colHierarchies.Where(h => h != null).ToList();
-            if (chunk.type == Chunk.ChunkType.COL_HEADER)
+            if (chunk.type == Chunk.ChunkType.COLUMNAXIS)
                 return _rowHierarchies.Where(h => h != null).ToList();
             return new List<Hierarchy>();
         }

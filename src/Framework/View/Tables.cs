@@ -243,7 +243,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
 
         // ---- detail lines ----
 
-        private Chunk rowHeader() { return getExistingChunk(Chunk.ChunkType.ROW_HEADER); }
+        private Chunk rowHeader() { return getExistingChunk(Chunk.ChunkType.ROWAXIS); }
 
         /// <summary>Index of the detail line at the coordinate (a row of the data or row headers); -1 if none.</summary>
         public int getValidDetailMemberIndex(ViewCoordinate vcoord)

@@ -1,0 +1,419 @@
+// Stand-in for Excel's part (host program): this console program is what Excel does for the add-in and no more.
+// It creates the Excel stand-in (stubs/Office), loads the add-in shell as Excel loads a COM add-in
+// (IDTExtensibility2.OnConnection, OnStartupComplete, at the end OnDisconnection), hands the add-in's worksheet
+// functions to Excel's calculation, and then takes the user's actions as commands on standard input, one a line
+// ("help" lists them).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using Extensibility;
+using Microsoft.Office.Core;
+using Microsoft.Office.Interop.Excel;
+using SAS.FM.Common;
+using SAS.FM.ExcelAddin;
+
+namespace PririTor.Start
+{
+    public static class Program
+    {
+        private const string Help =
+@"Commands (one a line; <cell> and <range> are A1 references on the active sheet):
+  new                          add a workbook
+  open <file>                  open a workbook
+  save [<file>]                save the active workbook (as <file>)
+  close                        close the active workbook
+  book <name>                  activate a workbook
+  sheet <name>                 activate a worksheet of the active workbook
+  addsheet                     add a worksheet
+  select <range>               select a range
+  type <cell> <value>          type a value or a formula (=...) into a cell
+  calc                         recalculate
+  print [<sheet>]              print the cells of a sheet (default: the active one)
+  ribbon <id>                  click a ribbon control
+  ribbonstate <id>             show a ribbon control's label, enabled, visible and screen tip
+  menu [<id|tag|caption>]      list the add-in's menu, or click one of its items
+  rightclick <cell> [<item>]   right-click a cell: list the context menu, or click an item (id, tag or caption)
+  dblclick <cell>              double-click a cell
+  shapes                       list the shapes of the active sheet
+  shape <name>                 click a shape (button, drop-down, picture)
+  api <member>[.<member>...] [<args>]   call the macro API (Connect.FMAddIn); a member may take (<args>)
+  api <member> = <value>       set a property of the macro API
+  quit                         close Excel";
+
+        private static ApplicationClass _xl;
+        private static AddinConnect _shell;
+
+        [STAThread]
+        public static int Main(string[] args)
+        {
+            Trace.Listeners.Add(new ConsoleTraceListener(true));
+            _xl = new ApplicationClass();
+            _shell = new AddinConnect();
+            Array custom = new object[0];
+            _shell.OnConnection(_xl, ext_ConnectMode.ext_cm_Startup, _shell, ref custom);
+            if (_shell.Extension != null)
+                _xl.RegisterFunctions(_shell.Extension);
+            _xl.Workbooks.Add();
+            _shell.OnStartupComplete(ref custom);
+            Console.WriteLine("Excel is ready (" + (_shell.Extension == null ? "no add-in loaded" : "add-in " + _shell.Extension.GetType().FullName) + "). Type help for the commands.");
+
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                line = line.Trim();
+                if (line.Length == 0 || line.StartsWith("#"))
+                    continue;
+                Console.WriteLine("> " + line);
+                if (line == "quit")
+                    break;
+                try
+                {
+                    run(line);
+                }
+                catch (Exception ex)
+                {
+                    while (ex is TargetInvocationException && ex.InnerException != null)
+                        ex = ex.InnerException;
+                    Console.WriteLine("error: " + ex.GetType().Name + ": " + ex.Message);
+                }
+            }
+
+            _shell.OnBeginShutdown(ref custom);
+            _shell.OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
+            _xl.Quit();
+            return 0;
+        }
+
+        private static void run(string line)
+        {
+            int space = line.IndexOf(' ');
+            string command = space < 0 ? line : line.Substring(0, space);
+            string rest = space < 0 ? "" : line.Substring(space + 1).Trim();
+            string[] words = rest.Length == 0 ? new string[0] : rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            switch (command)
+            {
+                case "help":
+                    Console.WriteLine(Help);
+                    break;
+                case "new":
+                    Console.WriteLine(_xl.Workbooks.Add().Name);
+                    break;
+                case "open":
+                    Console.WriteLine(_xl.Workbooks.Open(rest).Name);
+                    break;
+                case "save":
+                    if (rest.Length == 0)
+                        activeBook().Save();
+                    else
+                        activeBook().SaveAs(rest);
+                    Console.WriteLine(activeBook().FullName);
+                    break;
+                case "close":
+                    activeBook().Close();
+                    break;
+                case "book":
+                    _xl.Workbooks[rest].Activate();
+                    break;
+                case "sheet":
+                    ((Worksheet)activeBook().Worksheets[rest]).Activate();
+                    break;
+                case "addsheet":
+                    Console.WriteLine(((Worksheet)activeBook().Worksheets.Add()).Name);
+                    break;
+                case "select":
+                    activeSheet().get_Range(rest).Select();
+                    break;
+                case "type":
+                    _xl.TypeInto(activeSheet().get_Range(words[0]), value(rest.Substring(words[0].Length).Trim()));
+                    break;
+                case "calc":
+                    _xl.Calculate();
+                    break;
+                case "print":
+                    print(rest.Length == 0 ? activeSheet() : (Worksheet)activeBook().Worksheets[rest]);
+                    break;
+                case "ribbon":
+                    Console.WriteLine(ribbon().OnAction(rest) ? "handled" : "not handled");
+                    break;
+                case "ribbonstate":
+                    Console.WriteLine("label: " + ribbon().GetLabel(rest) + "; enabled: " + ribbon().GetEnabled(rest)
+                        + "; visible: " + ribbon().GetVisible(rest) + "; screen tip: " + ribbon().GetScreentip(rest));
+                    break;
+                case "menu":
+                    if (rest.Length == 0)
+                        list(Addin.Menu.Controls, "");
+                    else
+                        click(Addin.Menu.Controls, rest);
+                    break;
+                case "rightclick":
+                    rightClick(words);
+                    break;
+                case "dblclick":
+                    Console.WriteLine(_xl.DoubleClick(activeSheet().get_Range(rest)) ? "cancelled" : "done");
+                    break;
+                case "shapes":
+                    foreach (Shape shape in activeSheet().Shapes)
+                        Console.WriteLine(shape.Name + "\t" + shape.TopLeftCell.Address + "\t" + shape.OnAction);
+                    break;
+                case "shape":
+                    Console.WriteLine(show(_xl.ClickShape(activeSheet().Shapes.Item(rest))));
+                    break;
+                case "api":
+                    Console.WriteLine(show(api(rest)));
+                    break;
+                default:
+                    Console.WriteLine("unknown command (help lists them)");
+                    break;
+            }
+        }
+
+        private static Workbook activeBook()
+        {
+            return _xl.ActiveWorkbook ?? throw new InvalidOperationException("No workbook is open.");
+        }
+
+        private static Worksheet activeSheet()
+        {
+            return (object)activeBook().ActiveSheet as Worksheet ?? throw new InvalidOperationException("The active sheet is not a worksheet.");
+        }
+
+        private static RibbonManager ribbon()
+        {
+            return Addin.Menu as RibbonManager ?? throw new InvalidOperationException("The shell has no ribbon.");
+        }
+
+        /// <summary>What the user typed: a number, TRUE/FALSE, or text (a formula when it starts with "=").</summary>
+        private static object value(string text)
+        {
+            double d;
+            if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out d))
+                return d;
+            if (string.Equals(text, "TRUE", StringComparison.OrdinalIgnoreCase))
+                return true;
+            if (string.Equals(text, "FALSE", StringComparison.OrdinalIgnoreCase))
+                return false;
+            return text;
+        }
+
+        private static void print(Worksheet ws)
+        {
+            Console.WriteLine("[" + ws.Name + "]");
+            foreach (Range cell in ws.UsedRange)
+            {
+                object v = cell.Value2;
+                string formula = cell.HasFormula is bool f && f ? "\t" + cell.Formula : "";
+                if (v != null || formula.Length > 0)
+                    Console.WriteLine(cell.get_Address(false, false) + "\t" + show(v) + formula);
+            }
+        }
+
+        private static void rightClick(string[] words)
+        {
+            CommandBar bar = _xl.RightClick(activeSheet().get_Range(words[0]));
+            if (bar == null)
+            {
+                Console.WriteLine("no context menu (the right-click was handled)");
+                return;
+            }
+            if (words.Length == 1)
+                list(bar.Controls, "");
+            else
+                click(bar.Controls, string.Join(" ", words.Skip(1)));
+        }
+
+        private static void list(CommandBarControls controls, string indent)
+        {
+            if (controls == null)
+                return;
+            foreach (CommandBarControl c in controls)
+            {
+                if (!c.Visible)
+                    continue;
+                Console.WriteLine(indent + c.Caption.Replace("&", "") + "\t[id " + c.Parameter + (c.Tag.Length > 0 ? ", tag " + c.Tag : "")
+                    + (c.Enabled ? "" : ", disabled") + "]");
+                if (c is CommandBarPopup)
+                    list(((CommandBarPopup)c).Controls, indent + "  ");
+            }
+        }
+
+        /// <summary>Clicks the control whose Parameter (id), Tag or caption is item, searching the popups too.</summary>
+        private static void click(CommandBarControls controls, string item)
+        {
+            CommandBarControl c = find(controls, item);
+            if (c == null)
+                throw new ArgumentException("No menu item " + item);
+            if (!c.Enabled)
+                throw new InvalidOperationException("The menu item " + item + " is disabled.");
+            c.Execute();
+            Console.WriteLine("clicked " + c.Caption.Replace("&", ""));
+        }
+
+        private static CommandBarControl find(CommandBarControls controls, string item)
+        {
+            if (controls == null)
+                return null;
+            foreach (CommandBarControl c in controls)
+            {
+                if (c.Parameter == item || c.Tag == item || string.Equals(c.Caption.Replace("&", ""), item, StringComparison.OrdinalIgnoreCase))
+                    return c;
+                if (c is CommandBarPopup)
+                {
+                    CommandBarControl inner = find(((CommandBarPopup)c).Controls, item);
+                    if (inner != null)
+                        return inner;
+                }
+            }
+            return null;
+        }
+
+        // ---- the macro API: what a macro does with Connect.FMAddIn, by reflection ----
+
+        /// <summary>Evaluates "Member(args).Member args" or "Member = value" from Connect.FMAddIn.</summary>
+        private static object api(string expression)
+        {
+            if (_shell.Extension == null)
+                throw new InvalidOperationException("No add-in is loaded.");
+            object target = _shell.Extension.GetType().GetProperty("FMAddIn").GetValue(_shell.Extension, null);
+
+            string assigned = null;
+            int eq = topLevelIndex(expression, '=');
+            if (eq >= 0)
+            {
+                assigned = expression.Substring(eq + 1).Trim();
+                expression = expression.Substring(0, eq).Trim();
+            }
+            string trailing = "";
+            int space = topLevelIndex(expression, ' ');
+            if (space >= 0)
+            {
+                trailing = expression.Substring(space + 1).Trim();
+                expression = expression.Substring(0, space);
+            }
+
+            List<string> segments = splitTopLevel(expression, '.');
+            for (int i = 0; i < segments.Count; i++)
+            {
+                string segment = segments[i];
+                bool last = i == segments.Count - 1;
+                List<string> args = new List<string>();
+                int open = segment.IndexOf('(');
+                string name = open < 0 ? segment : segment.Substring(0, open);
+                if (open >= 0)
+                    args.AddRange(splitTopLevel(segment.Substring(open + 1, segment.LastIndexOf(')') - open - 1), ','));
+                if (last && trailing.Length > 0)
+                    args.AddRange(splitWords(trailing));
+                args.RemoveAll(a => a.Length == 0);
+                if (last && assigned != null)
+                {
+                    PropertyInfo p = target.GetType().GetProperty(name);
+                    p.SetValue(target, convert(assigned, p.PropertyType), null);
+                    return p.GetValue(target, null);
+                }
+                target = member(target, name, args);
+            }
+            return target;
+        }
+
+        private static object member(object target, string name, List<string> args)
+        {
+            Type t = target.GetType();
+            foreach (MethodInfo m in t.GetMethods().Where(x => x.Name == name))
+            {
+                ParameterInfo[] ps = m.GetParameters();
+                if (ps.Length < args.Count || ps.Skip(args.Count).Any(p => !p.IsOptional))
+                    continue;
+                object[] values = new object[ps.Length];
+                for (int i = 0; i < ps.Length; i++)
+                    values[i] = i < args.Count ? convert(args[i], ps[i].ParameterType) : ps[i].DefaultValue;
+                return m.Invoke(target, values);
+            }
+            PropertyInfo prop = t.GetProperties().FirstOrDefault(p => p.Name == name && p.GetIndexParameters().Length == args.Count);
+            if (prop != null)
+            {
+                ParameterInfo[] ps = prop.GetIndexParameters();
+                return prop.GetValue(target, ps.Select((p, i) => convert(args[i], p.ParameterType)).ToArray());
+            }
+            PropertyInfo plain = t.GetProperty(name, Type.EmptyTypes);
+            if (plain != null)
+            {
+                object o = plain.GetValue(target, null);
+                // A collection property with arguments: its item.
+                return args.Count == 0 ? o : member(o, "Item", args);
+            }
+            throw new MissingMemberException(t.Name, name);
+        }
+
+        private static object convert(string text, Type type)
+        {
+            text = text.Trim();
+            if (text.Length >= 2 && text.StartsWith("\"") && text.EndsWith("\""))
+                text = text.Substring(1, text.Length - 2);
+            if (type.IsByRef)
+                type = type.GetElementType();
+            if (type == typeof(string) || type == typeof(object) && !double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out _))
+                return text;
+            if (type == typeof(object))
+                return double.Parse(text, CultureInfo.InvariantCulture);
+            if (type.IsEnum)
+                return Enum.Parse(type, text, true);
+            if (type == typeof(string[]))
+                return text.Split(';');
+            return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
+        }
+
+        private static int topLevelIndex(string s, char c)
+        {
+            int depth = 0;
+            bool quoted = false;
+            for (int i = 0; i < s.Length; i++)
+            {
+                if (s[i] == '"') quoted = !quoted;
+                else if (quoted) continue;
+                else if (s[i] == '(') depth++;
+                else if (s[i] == ')') depth--;
+                else if (s[i] == c && depth == 0) return i;
+            }
+            return -1;
+        }
+
+        private static List<string> splitTopLevel(string s, char separator)
+        {
+            List<string> parts = new List<string>();
+            int index;
+            while ((index = topLevelIndex(s, separator)) >= 0)
+            {
+                parts.Add(s.Substring(0, index).Trim());
+                s = s.Substring(index + 1);
+            }
+            parts.Add(s.Trim());
+            return parts;
+        }
+
+        private static List<string> splitWords(string s)
+        {
+            return splitTopLevel(s, ' ').Where(w => w.Length > 0).ToList();
+        }
+
+        /// <summary>A value as text; a collection shows its items.</summary>
+        private static string show(object v)
+        {
+            if (v == null)
+                return "(nothing)";
+            if (v is string || v.GetType().IsPrimitive || v is Enum)
+                return Convert.ToString(v, CultureInfo.InvariantCulture);
+            if (v is IEnumerable)
+            {
+                StringBuilder sb = new StringBuilder();
+                foreach (object item in (IEnumerable)v)
+                    sb.Append(sb.Length == 0 ? "" : "; ").Append(show(item));
+                return "[" + sb + "]";
+            }
+            return v.ToString();
+        }
+    }
+}
