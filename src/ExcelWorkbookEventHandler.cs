@@ -11,6 +11,27 @@ namespace PririTor
         private BookController m_Bookcontroller = null;
         private Workbook _wb = null;
 
+        public ExcelWorkbookEventHandler(BookController bookController, Workbook wb)
+        {
+            m_Bookcontroller = bookController;
+            _wb = wb;
+            _wb.Deactivate += deactivate;
+            _wb.SheetSelectionChange += sheetSelectionChange;
+            _wb.SheetChange += sheetChange;
+            _wb.SheetBeforeRightClick += sheetBeforeRightClick;
+            _wb.SheetBeforeDoubleClick += sheetBeforeDoubleClick;
+        }
+
+        public void Dispose()
+        {
+            _wb.Deactivate -= deactivate;
+            _wb.SheetSelectionChange -= sheetSelectionChange;
+            _wb.SheetChange -= sheetChange;
+            _wb.SheetBeforeRightClick -= sheetBeforeRightClick;
+            _wb.SheetBeforeDoubleClick -= sheetBeforeDoubleClick;
+            m_Bookcontroller = null;
+        }
+
         #region remove event handlers
         public void deactivate()
         {

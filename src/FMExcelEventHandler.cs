@@ -36,6 +36,32 @@ namespace PririTor
         public delegate void AppEventSheetSelectionChangeHandler(Worksheet Sh, Range Target);
         public event AppEventSheetSelectionChangeHandler AppEventSheetSelectionChange;
 
+        /// <summary>
+        /// Registers the handlers with the shell's Excel event source; Dispose unregisters them.
+        /// </summary>
+        public FMExcelEventHandler(ApplicationController excelAddin)
+        {
+            m_ExcelAddin = excelAddin;
+            _windowActivate = new AppEvents_WindowActivateEventHandler(WindowActivate);
+            _sheetSelectionChange = new AppEvents_SheetSelectionChangeEventHandler(SheetSelectionChange);
+            _sheetBeforeRightClick = new AppEvents_SheetBeforeRightClickEventHandler(SheetBeforeRightClick);
+            _sheetActivate = new AppEvents_SheetActivateEventHandler(SheetActivate);
+            _sheetCalculate = new AppEvents_SheetCalculateEventHandler(SheetCalculate);
+            _workbookOpen = new AppEvents_WorkbookOpenEventHandler(WorkbookOpen);
+            _workbookActivate = new AppEvents_WorkbookActivateEventHandler(WorkbookActivate);
+            _workbookBeforeSave = new AppEvents_WorkbookBeforeSaveEventHandler(WorkbookBeforeSave);
+            _workbookBeforeClose = new AppEvents_WorkbookBeforeCloseEventHandler(WorkbookBeforeClose);
+            ExcelEventHandler.getInstance().addDelegate(_windowActivate);
+            ExcelEventHandler.getInstance().addDelegate(_sheetSelectionChange);
+            ExcelEventHandler.getInstance().addDelegate(_sheetBeforeRightClick);
+            ExcelEventHandler.getInstance().addDelegate(_sheetActivate);
+            ExcelEventHandler.getInstance().addDelegate(_sheetCalculate);
+            ExcelEventHandler.getInstance().addDelegate(_workbookOpen);
+            ExcelEventHandler.getInstance().addDelegate(_workbookActivate);
+            ExcelEventHandler.getInstance().addDelegate(_workbookBeforeSave);
+            ExcelEventHandler.getInstance().addDelegate(_workbookBeforeClose);
+        }
+
         #region Dispose
 
         /// <summary>

@@ -218,6 +218,58 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
         }
     }
 
+    /// <summary>
+    /// The cube of a supplemental table: the source table's cube's dimensions with the detail dimension replaced by
+    /// the client's detail lines, plus the client's measures.
+    /// </summary>
+    public class SupplementalTableCube : Cube
+    {
+        /// <summary>The server's id of the table's supplemental schedule (-1 until known).</summary>
+        public int scheduleId = -1;
+        public readonly Cube sourceCube;
+        private readonly ClientDetailHierarchy _detail;
+        private readonly ClientMeasureHierarchy _measure;
+
+        public SupplementalTableCube(Cube sourceCube, string code, ClientDetailHierarchy detail, ClientMeasureHierarchy measure)
+        {
+            this.sourceCube = sourceCube;
+            _detail = detail;
+            _measure = measure;
+            Code = code;
+            if (sourceCube != null)
+            {
+                Id = sourceCube.Id;
+                Name = sourceCube.Name;
+                Description = sourceCube.Description;
+                serverProvider = sourceCube.serverProvider;
+                writeableFactSetID = sourceCube.writeableFactSetID;
+                reportingCurrencyCode = sourceCube.reportingCurrencyCode;
+                DTO = sourceCube.DTO;
+            }
+            List<Hierarchy> shared = sourceCube == null ? new List<Hierarchy>()
+                : sourceCube.hierarchies.Where(h => h != null && (detail == null || h.dimensionTypeId != detail.dimensionTypeId)).ToList();
+            List<Hierarchy> all = new List<Hierarchy>(shared);
+            if (detail != null)
+                all.Add(detail);
+            if (measure != null)
+                all.Add(measure);
+            hierarchies = all.ToArray();
+            // the source cube's hierarchies stay its own
+            foreach (Hierarchy h in shared)
+                h.cube = sourceCube;
+        }
+
+        public new ClientMeasureHierarchy getMeasureHierarchy()
+        {
+            return _measure;
+        }
+
+        public ClientDetailHierarchy getDetailHierarchy()
+        {
+            return _detail;
+        }
+    }
+
     public static class SupplementalUtils
     {
         /// <summary>The member code without the virtual-child suffix ("_VC", see Hierarchy.getVirtualChild).</summary>

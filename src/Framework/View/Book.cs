@@ -82,7 +82,11 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         {
             refreshManager = new RefreshManager(this);
             _providers[ODCSProviderName] = new ODCSWriteBackProvider(this);
-            writeBackManager.refreshAll += sender => refreshAllViews();
+            writeBackManager.refreshAll += sender =>
+            {
+                foreach (View v in views ?? new View[0])
+                    v.viewNeedsRefresh(true, false, false, false);
+            };
         }
 
         public Book(int version, string versionString, CommentControlInterface cci)

@@ -200,7 +200,11 @@ namespace SAS.FM.Common
         public int product;
     }
 
-    /// <summary>Where and as whom a session is logged on: host, port, secure, user, ticket, capabilities.</summary>
+    /// <summary>
+    /// Where and as whom a session is logged on: host, port, secure, user, ticket, capabilities. The session on the
+    /// server is FMServer.Instance.findSession(getOnlyTicketPortionOfTicketGrantingTicket()) (null once it ended);
+    /// further connections of the user log on with that ticket (single sign-on).
+    /// </summary>
     public class CommonServerProvider
     {
         private readonly string _host;
