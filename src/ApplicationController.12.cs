@@ -13,6 +13,7 @@ using SAS.FM.Common;
 using SAS.Shared.MSOffice;
 using Com.Sas.Ses.OfficeIntegration.View;
 using System.Linq;
+using AppMessageBox = Com.Sas.Ses.OfficeIntegration.Model.AppMessageBox;
 
 namespace PririTor
 {

@@ -19,21 +19,6 @@ using Com.Sas.Ses.OfficeIntegration.Model;
 using Com.Sas.Ses.OfficeIntegration.View;
 using Com.Sas.Ses.OfficeIntegration.Dialogs;
 using System.Runtime.InteropServices;
-using Com.Sas.Ses.OfficeIntegration.Services.HPF.Model;
-using Com.Sas.Ses.OfficeIntegration.Services.UserMessageDialog.Dialogs;
-using Com.Sas.Ses.OfficeIntegration.Services.UserMessageDialog.Controllers;
-using Com.Sas.Ses.OfficeIntegration.Services.MessageManagement.Services;
-using Com.Sas.Ses.OfficeIntegration.Services.MessageManagement.Dialogs;
-using Com.Sas.Ses.OfficeIntegration.Services.HPF.Controller;
-using Com.Sas.Ses.OfficeIntegration.Services.HPF.ADDIN;
-using Com.Sas.Ses.OfficeIntegration.Services.HPF.MenuController;
-using Com.Sas.Ses.OfficeIntegration.Services.TableItemMovement.Controller;
-using Com.Sas.Ses.OfficeIntegration.Services.TableItemMovement.Dialogs;
-using Com.Sas.Ses.OfficeIntegration.Services.Slicer.ServiceModels;
-using Com.Sas.Ses.OfficeIntegration.Services.Slicer.Controls;
-using Com.Sas.Ses.OfficeIntegration.Services.Slicer.IController;
-using Com.Sas.Ses.OfficeIntegration.Services.Slicer.Factory;
-using Com.Sas.Ses.OfficeIntegration.Services.Slicer.Interfaces;
 
 
 namespace PririTor

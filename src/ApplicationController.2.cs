@@ -16,6 +16,7 @@ using System.Windows.Forms;
 using System.Text;
 using System.Threading;
 using Global = Com.Sas.Ses.OfficeIntegration.Model.Global;
+using AppMessageBox = Com.Sas.Ses.OfficeIntegration.Model.AppMessageBox;
 
 namespace PririTor
 {

@@ -12,13 +12,11 @@ using Com.Sas.Ses.OfficeIntegration.Model;
 using Com.Sas.Ses.OfficeIntegration.Dialogs;
 
 using SAS.FM.Common;
-using SAS.FM.Services;
 using SAS.FM.ExcelAddin;
 using SAS.FM.Images;
 using System.Security.Cryptography.X509Certificates;
 
 using Excel = Microsoft.Office.Interop.Excel;
-using Com.Sas.Ses.OfficeIntegration.Model.Services;
 
 namespace PririTor
 {

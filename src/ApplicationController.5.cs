@@ -6,7 +6,6 @@ using System.Linq;
 using System.Resources;
 using System.Text;
 
-using Microsoft.Office.Tools.Common;
 using Microsoft.Office.Interop.Excel;
 
 using Excel = Microsoft.Office.Interop.Excel;

@@ -15,11 +15,9 @@ using Com.Sas.Ses.OfficeIntegration.View;
 using Com.Sas.Ses.OfficeIntegration.Model;
 
 using SAS.FM.Common;
-using SAS.Excel.Addin;
 using MMD = SAS.Shared.AddIn.MultiServer.MultiServerDialog;
 using MMDC = SAS.Shared.AddIn.MultiServer.MultiServerDialog.Constants;
 using System.Resources;
-using SAS.Excel.Addin.Dialogs;
 
 using SAS.FM.ExcelAddin;
 using Office = Microsoft.Office.Core;
@@ -27,6 +25,7 @@ using Office = Microsoft.Office.Core;
 using Constants = Com.Sas.Ses.OfficeIntegration.View.Constants;
 using Global = Com.Sas.Ses.OfficeIntegration.Model.Global;
 using CTWLaunchReason = Com.Sas.Ses.OfficeIntegration.Dialogs.Constants.CTWLaunchReason;
+using AppMessageBox = Com.Sas.Ses.OfficeIntegration.Model.AppMessageBox;
 
 #endregion Using Statements
 

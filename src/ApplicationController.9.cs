@@ -7,7 +7,6 @@ using System.Reflection;
 using System.Windows.Forms;
 using SAS.FM.Common;
 using System.Runtime.Remoting.Lifetime;
-using SAS.FM.AppCommon;
 
 using System.Xml.Serialization;
 
@@ -22,6 +21,8 @@ using Com.Sas.Ses.OfficeIntegration.Dialogs;
 using Global = Com.Sas.Ses.OfficeIntegration.Model.Global;
 using ModelConstants = Com.Sas.Ses.OfficeIntegration.Model.Constants;
 using DialogsConstants = Com.Sas.Ses.OfficeIntegration.Dialogs.Constants;
+using View = Com.Sas.Ses.OfficeIntegration.View.View;
+using AppMessageBox = Com.Sas.Ses.OfficeIntegration.Model.AppMessageBox;
 
 namespace PririTor
 {

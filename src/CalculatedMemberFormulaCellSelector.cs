@@ -5,7 +5,6 @@ namespace PririTor {
     using System.Windows.Forms;
 
     using Microsoft.Office.Interop.Excel;
-    using SAS.Tools.AuditTrail;
 
     using PririTor;
     using View = Com.Sas.Ses.OfficeIntegration.View;
@@ -14,7 +13,6 @@ namespace PririTor {
     using Dialogs = Com.Sas.Ses.OfficeIntegration.Dialogs;
     using Com.Sas.Ses.OfficeIntegration.Dialogs;
 
-    using static Com.Sas.Ses.OfficeIntegration.Module.LanguageFacade;
 
     /// <summary>
     /// Cell picker for editing a calculated member's formula; it starts from the member's current

@@ -2,8 +2,6 @@ using System;
 using System.Collections;
 using Extensibility;
 using Microsoft.Office.Interop.Excel;
-using Com.Sas.Ses.OfficeIntegration.Controller;
-using Com.Sas.Ses.OfficeIntegration.Helpers;
 using Com.Sas.Ses.OfficeIntegration.Model;
 using SAS.FM.ExcelAddin;
 using SAS.FM.Common;

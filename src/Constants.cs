@@ -5,7 +5,7 @@ namespace PririTor
     /// <summary>
     /// This class contains the common constants for the Excel Add-In.
     /// </summary>
-    public class Constants
+    public class Constants : Com.Sas.Ses.OfficeIntegration.View.Constants
     {
         #region Validation and formula constants
         public const string FMSValidateExceptionBadMemberCode = "FMSValidateExceptionBadMemberCode";

@@ -1,12 +1,9 @@
 using System;
 using Com.Sas.Ses.OfficeIntegration.View;
-using CommonConstants;
 using SAS.FM.Common;
 using SAS.FM.ExcelAddin;
-using SAS.FM.ExcelAddin.Objects;
 using SAS.Shared.MSOffice;
 using AMOXL = SAS.Shared.MSOffice.AMOXL;
-using CData = SAS.FM.Common.Data;
 
 
 namespace PririTor

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Runtime.InteropServices;
-using SAS.Shared.AddIns;
 using Com.Sas.Ses.OfficeIntegration.View;
 using Com.Sas.Ses.OfficeIntegration.Model;
 using Com.Sas.Ses.OfficeIntegration.Server.ODCS;

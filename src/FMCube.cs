@@ -4,7 +4,6 @@ using System.Linq;
 using static Com.Sas.Ses.OfficeIntegration.Model.CommonUtils;
 using static Com.Sas.Ses.OfficeIntegration.Model.Constants;
 using Com.Sas.Ses.OfficeIntegration.Model;
-using Com.Sas.Ses.OfficeIntegration.Model.Events;
 using System.Runtime.InteropServices;
 
 namespace PririTor

@@ -13,7 +13,6 @@ namespace PririTor
     using Com.Sas.Ses.OfficeIntegration.View;
     using Com.Sas.Ses.OfficeIntegration.Dialogs;
     using Com.Sas.Ses.OfficeIntegration.Service;
-    using Com.Sas.Ses.OfficeIntegration.ServiceClient;
 
     using System.Windows.Controls;
     using System.Windows.Media;
@@ -23,12 +22,10 @@ namespace PririTor
     using Style = Microsoft.Office.Interop.Excel.Style;
     using Constants_Model = Com.Sas.Ses.OfficeIntegration.Model.Constants;
     using Constants_View = Com.Sas.Ses.OfficeIntegration.View.Constants;
-    using Constants_Service = Com.Sas.Ses.OfficeIntegration.Service.Constants;
     using System.Runtime.CompilerServices;
     using System.Net.Security;
     using IFilter = Com.Sas.Ses.OfficeIntegration.Model.IFilter;
     using FilterDataItem = Com.Sas.Ses.OfficeIntegration.Model.FilterDataItem;
-    using TableFilter = Com.Sas.Ses.OfficeIntegration.View.TableFilter;
     using System.Timers;
     using FontStyle = System.Drawing.FontStyle;
     using Office = Microsoft.Office.Core;

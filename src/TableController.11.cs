@@ -7,21 +7,14 @@ using System.Windows.Forms;
 
 using Microsoft.Office.Interop.Excel;
 
-using Com.Sas.Ses.OfficeIntegration.Captions;
-using FMSCaptions = Com.Sas.Ses.OfficeIntegration.Captions.FMS;
 
 using Com.Sas.Ses.OfficeIntegration.Dialogs;
 using Com.Sas.Ses.OfficeIntegration.Model;
 
 using Com.Sas.Ses.OfficeIntegration.View;
-using Com.Sas.Ses.OfficeIntegration.Model.Impl;
 using Com.Sas.Ses.OfficeIntegration.Model.FMExcelService;
 
-using PririTor.Dialogs;
-using CyteRia.ServiceClients.ViewModel;
-using CyteRia.ServiceClients.MDXModel;
 using Microsoft.Office.Tools.Excel;
-using CyteRia.DataStore.Repository;
 
 namespace PririTor
 {

@@ -2,7 +2,6 @@ using Com.Sas.Ses.OfficeIntegration.Dialogs;
 using Com.Sas.Ses.OfficeIntegration.Model;
 using Com.Sas.Ses.OfficeIntegration.View;
 using Microsoft.Office.Interop.Excel;
-using Microsoft.Office.Tools.Ribbon;
 using SAS.FM.Common;
 using SAS.FM.ExcelAddin;
 using System;
@@ -10,6 +9,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Windows;
 using System.Windows.Forms;
+using AppMessageBox = Com.Sas.Ses.OfficeIntegration.Model.AppMessageBox;
 
 namespace PririTor
 {

@@ -8,29 +8,15 @@ using Microsoft.Office.Tools.Excel;
 
 using Com.Sas.Ses.OfficeIntegration.View;
 using Com.Sas.Ses.OfficeIntegration.Model;
-using Com.Sas.Ses.OfficeIntegration.Mapping;
-using Com.Sas.SES.OfficeIntegration.SPSSPluginHTML;
 using SAS.FM.Common;
 using Com.Sas.Ses.OfficeIntegration.Model.FMExcelService;
 using FMExcelService = Com.Sas.Ses.OfficeIntegration.Model.FMExcelService;
-using Com.Sas.Ses.OfficeIntegration.Model.FMFunctionService;
-using Com.Sas.Ses.OfficeIntegration.Model.Service.CalculatedMember;
 using Com.Sas.Ses.OfficeIntegration.Dialogs;
-using Com.Sas.Ses.OfficeIntegration.Model.FMWelcomePageService;
-using Com.Sas.Ses.OfficeIntegration.Model.ImportExport.FileOperator;
 using Com.Sas.Ses.OfficeIntegration.Server.ODCS;
-using Com.Sas.Ses.OfficeIntegration.Tasks;
 using Microsoft.Win32;
-using Microsoft.Office.Interop.Excel.Charts;
 using System.Management.Instrumentation;
-using Em = Com.Sas.Ses.OfficeIntegration.Model.ExceptionManager;
-using Microsoft.Office.Tools.Excel.Extensions;
-using Com.Sas.Ses.OfficeIntegration.Dialogs.FilterSelector;
 using System.Resources;
-using Com.Sas.SES.OfficeIntegration.SPSSPluginEngine;
-using Com.Sas.Ses.OfficeIntegration.Model.Logging.Usage;
-using Com.Sas.Ses.OfficeIntegration.Utils;
-using Com.Sas.Ses.OfficeIntegration.Model.SelfServAdmin;
+using AppMessageBox = Com.Sas.Ses.OfficeIntegration.Model.AppMessageBox;
 
 namespace PririTor
 {

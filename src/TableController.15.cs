@@ -1,6 +1,5 @@
 using Com.Sas.Ses.OfficeIntegration.Dialogs;
 using Com.Sas.Ses.OfficeIntegration.Model;
-using Com.Sas.Ses.OfficeIntegration.Model.OAuth;
 using Com.Sas.Ses.OfficeIntegration.Server.ODCS;
 using Com.Sas.Ses.OfficeIntegration.View;
 using Microsoft.Office.Interop.Excel;
@@ -16,6 +15,8 @@ using Workbook = Microsoft.Office.Interop.Excel.Workbook;
 using Global = Com.Sas.Ses.OfficeIntegration.Model.Global;
 using ModelConstants = Com.Sas.Ses.OfficeIntegration.Model.Constants;
 using CommonConstants = SAS.FM.Common.Constants;
+using View = Com.Sas.Ses.OfficeIntegration.View.View;
+using AppMessageBox = Com.Sas.Ses.OfficeIntegration.Model.AppMessageBox;
 
 namespace PririTor
 {

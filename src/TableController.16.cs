@@ -15,6 +15,7 @@ using Com.Sas.Ses.OfficeIntegration.View;
 using SAS.FM.Common;
 using SAS.FM.ExcelAddin;
 using SAS.FM.Images;
+using AppMessageBox = Com.Sas.Ses.OfficeIntegration.Model.AppMessageBox;
 
 
 namespace PririTor {

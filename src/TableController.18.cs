@@ -10,8 +10,8 @@ using static Com.Sas.Ses.OfficeIntegration.Model.Constants;
 using Com.Sas.Ses.OfficeIntegration.Server.ODCS;
 using Com.Sas.Ses.OfficeIntegration.View;
 using ExcelInterop = Microsoft.Office.Interop.Excel;
-using Function = Com.Sas.Ses.OfficeIntegration.Model.Function;
 using SAS.FM.Common;
+using View = Com.Sas.Ses.OfficeIntegration.View.View;
 
 namespace PririTor
 {

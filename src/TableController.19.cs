@@ -1,8 +1,6 @@
 using Com.Sas.Ses.OfficeIntegration.Dialogs;
-using Com.Sas.Ses.OfficeIntegration.Dialogs.Controls;
 using Com.Sas.Ses.OfficeIntegration.View;
 using Com.Sas.Ses.OfficeIntegration.Model;
-using Com.Sas.Ses.OfficeIntegration.Model.GroupBalanceBy;
 using SAS.FM.Common;
 using System.Drawing;
 using System.Windows.Forms;
@@ -19,6 +17,7 @@ using System.Linq;
 using static System.Linq.Queryable;
 using static System.Linq.Enumerable;
 using Constants = Com.Sas.Ses.OfficeIntegration.Model.Constants;
+using AppMessageBox = Com.Sas.Ses.OfficeIntegration.Model.AppMessageBox;
 
 namespace PririTor
 {

@@ -7,8 +7,6 @@ using Com.Sas.Ses.OfficeIntegration.Model;
 using static Com.Sas.Ses.OfficeIntegration.Model.Constants;
 using Com.Sas.Ses.OfficeIntegration.Server.ODCS;
 using Com.Sas.Ses.OfficeIntegration.View;
-using Com.Sas.Ses.OfficeIntegration.Model.CalculatedMembers;
-using Com.Sas.Ses.OfficeIntegration.DynamicData;
 using static Com.Sas.Ses.OfficeIntegration.View.Constants;
 
 namespace PririTor

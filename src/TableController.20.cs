@@ -12,6 +12,7 @@ using SAS.FM.Common;
 using SAS.Shared.MSOffice;
 
 using Table = Com.Sas.Ses.OfficeIntegration.View.Table;
+using View = Com.Sas.Ses.OfficeIntegration.View.View;
 using Range = Microsoft.Office.Interop.Excel.Range;
 using Global = Com.Sas.Ses.OfficeIntegration.Model.Global;
 

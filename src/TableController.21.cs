@@ -13,6 +13,7 @@ using SAS.FM.Common;
 using SAS.Shared.MSOffice;
 
 using Microsoft.Office.Interop.Excel;
+using AppMessageBox = Com.Sas.Ses.OfficeIntegration.Model.AppMessageBox;
 
 namespace PririTor
 {

@@ -14,6 +14,7 @@ using Com.Sas.Ses.OfficeIntegration.View;
 using Range = Microsoft.Office.Interop.Excel.Range;
 using Global = Com.Sas.Ses.OfficeIntegration.Model.Global;
 using Constants = Com.Sas.Ses.OfficeIntegration.Model.Constants;
+using AppMessageBox = Com.Sas.Ses.OfficeIntegration.Model.AppMessageBox;
 
 namespace PririTor
 {

@@ -18,7 +18,7 @@ using Com.Sas.Ses.OfficeIntegration.Dialogs;  // SES (C#) library assembly
 
 using antlr;
 using antlr.collections;
-using PririTor.Properties;
+using View = Com.Sas.Ses.OfficeIntegration.View.View;
 
 namespace PririTor
 {

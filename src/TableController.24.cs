@@ -7,7 +7,6 @@ using System.Resources;
 using System.Text;
 using System.Windows.Forms;
 using System.IO;
-using SAS.Shared.Addins;
 using SAS.Shared.MSOffice;
 using SAS.FM.Images;
 using Com.Sas.Ses.OfficeIntegration.Dialogs;
@@ -17,10 +16,7 @@ using Com.Sas.Ses.OfficeIntegration.Server.ODCS;
 using static Com.Sas.Ses.OfficeIntegration.Model.Global;
 using Excel = Microsoft.Office.Interop.Excel;
 using SAS.FM.Common;
-using SAS.OfficeIntegration.Common;
 using System.Runtime.InteropServices;
-using Com.Sas.Ses.OfficeIntegration.Serializable;
-using Com.Sas.Ses.OfficeIntegration.Server.Logging;
 
 namespace PririTor
 {

@@ -7,7 +7,6 @@ using System.Security.Principal;
 using System.Xml;
 using System.Xml.Serialization;
 using SAS.FM.Common;
-using SAS.FM.Common.Security;
 using SAS.FM.ExcelAddin;
 using Excel = Microsoft.Office.Interop.Excel;
 using Com.Sas.Ses.OfficeIntegration.View;

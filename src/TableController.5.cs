@@ -16,7 +16,6 @@ using SAS.FM.ExcelAddin;
 using SAS.FM.Images;
 using SAS.Shared.MSOffice;
 using Excel = Microsoft.Office.Interop.Excel;
-using Com.Sas.Ses.OfficeIntegration.View.Properties;
 
 
 namespace PririTor

@@ -14,7 +14,6 @@ using System.Diagnostics;
 using SAS.Shared.MSOffice;
 using Com.Sas.Ses.OfficeIntegration.Dialogs;
 using SAS.FM.ExcelAddin;
-using Com.Sas.Ses.OfficeIntegration.Exceptions;
 using Excel2 = Microsoft.Office.Interop.Excel;
 
 namespace PririTor

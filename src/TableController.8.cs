@@ -1,7 +1,6 @@
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Excel;
 using SAS.FM.Common;
-using SAS.FM.Common.Extensions;
 using SAS.FM.ExcelAddin;
 using SAS.FM.Images;
 using System;

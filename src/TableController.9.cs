@@ -12,10 +12,10 @@ using System.Xml.Serialization;
 using SAS.FM.ExcelAddin;
 using SAS.FM.Images;
 using SAS.FM.Common;
-using SAS.Shared.MSOffice.VSTO;
 using Com.Sas.Ses.OfficeIntegration.Model;
 using Com.Sas.Ses.OfficeIntegration.View;
 using Com.Sas.Ses.OfficeIntegration.Dialogs;
+using View = Com.Sas.Ses.OfficeIntegration.View.View;
 
 
 namespace PririTor

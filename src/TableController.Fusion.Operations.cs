@@ -9,14 +9,12 @@ using Extensibility;
 using System.Timers;
 using Com.Sas.Ses.OfficeIntegration.Dialogs;
 using Com.Sas.Ses.OfficeIntegration.Model;
-using Com.Sas.Ses.OfficeIntegration.Model.WriteBack;
 using Com.Sas.Ses.OfficeIntegration.Server.ODCS;
 using Com.Sas.Ses.OfficeIntegration.Model.FMExcelService;
 using Com.Sas.Ses.OfficeIntegration.View;
 using SAS.FM.Common;
 using SAS.FM.ExcelAddin;
-using Com.Sas.Ses.OfficeIntegration.Model.PivotTable;
-using Com.Sas.Ses.OfficeIntegration.Server.ClientPropertyValidation;
+using AppMessageBox = Com.Sas.Ses.OfficeIntegration.Model.AppMessageBox;
 
 namespace PririTor
 {

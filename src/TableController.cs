@@ -9,18 +9,10 @@ using System.Resources;
 using Com.Sas.Ses.OfficeIntegration.Dialogs;
 using SAS.FM.ExcelAddin;
 using System.Collections;
-using Com.Sas.Ses.OfficeIntegration.View.Events.Chart;
-using Com.Sas.Ses.OfficeIntegration.View.Events.Values;
 using System.Drawing;
 using SAS.FM.Common;
-using Com.Sas.Ses.OfficeIntegration.Dialogs.Controls;
-using Com.Sas.Ses.OfficeIntegration.View.Render;
-using Com.Sas.Ses.OfficeIntegration.View.Events.CalculatedMembers;
-using Com.Sas.Ses.OfficeIntegration.View.Modifications;
 using SAS.Shared.MSOffice;
-using Microsoft.Office.Tools.Excel.Extensions;
 using System.Windows.Media;
-using Com.Sas.Ses.OfficeIntegration.View.Events.Modifications;
 using System.Xml.Serialization;
 
 namespace PririTor

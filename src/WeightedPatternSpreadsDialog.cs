@@ -10,6 +10,7 @@ using Excel = Microsoft.Office.Interop.Excel;
 
 using Com.Sas.Ses.OfficeIntegration.Model;
 using SAS.FM.Common;
+using AppMessageBox = Com.Sas.Ses.OfficeIntegration.Model.AppMessageBox;
 
 namespace PririTor
 {

@@ -1,5 +1,4 @@
 using System;
-using Com.Sas.Ses.OfficeIntegration.Common;
 using Com.Sas.Ses.OfficeIntegration.Dialogs;
 
 

@@ -138,7 +138,11 @@ namespace PririTor.Start
                     print(rest.Length == 0 ? activeSheet() : (Worksheet)activeBook().Worksheets[rest]);
                     break;
                 case "ribbon":
-                    Console.WriteLine(ribbon().OnAction(rest) ? "handled" : "not handled");
+                    // Excel does not let a disabled control be clicked.
+                    if (!ribbon().GetEnabled(rest) || !ribbon().GetVisible(rest))
+                        throw new InvalidOperationException("The ribbon control " + rest + " is disabled or hidden.");
+                    ribbon().OnAction(rest);
+                    Console.WriteLine("clicked " + ribbon().GetLabel(rest));
                     break;
                 case "ribbonstate":
                     Console.WriteLine("label: " + ribbon().GetLabel(rest) + "; enabled: " + ribbon().GetEnabled(rest)

@@ -3,12 +3,15 @@ using System;
 namespace Com.Sas.Ses.OfficeIntegration.Model
 {
     /// <summary>The framework's model constants. Enums nested here are also reached by bare name via `using static`.</summary>
-    public static class Constants
+    public class Constants
     {
         public const string Character_Space = " ";
         public const string Character_CommaSpace = ", ";
         public const string CRLF = "\r\n";
         public const string Key_Separator = "|";
+        /// <summary>Appended to a member code to name its virtual child (the parent's own value).</summary>
+        public const string VirtualChild_Suffix = "_VC";
+        public const long TICKS_PER_SECOND = TimeSpan.TicksPerSecond;
 
         // The workbook's book XML: the version written now and the versions the reader still converts.
         public const int XML_Book_Version_40 = 40;
@@ -122,20 +125,25 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
         public const int NonFinancialRoleId = 8;
         public const int TimeRoleId = 11;
         public const int FrequencyRoleId = 18;
+        /// <summary>The detail lines of supplemental schedules.</summary>
+        public const int DetailRoleId = 20;
     }
 
-    /// <summary>Product states of the client (what the logged-on user may do with the open workbook).</summary>
+    /// <summary>
+    /// Product states of the client (what the open workbook is and what the user may do with it). The numbers of the
+    /// book kinds are the add-in's product numbers: 601 report, 602 data entry form, 603 design, 604 report building.
+    /// </summary>
     public enum ProductState
     {
-        NO_SERVER = 0, StateLoggedOutClient = NO_SERVER, COM_DISABLED,
-        FUNCTIONAL, READ_ONLY_FUNCTIONAL, OFFLINE_FUNCTIONAL, PROTECT_FUNCTIONAL, SAFE_VISIBILITY,
-        OFFLINE_CREATE, OFFLINE_MODIFY, OFFLINE_CAPTURE, OFFLINE_PROTECTION_CREATE, OFFLINE_VISIBILITY_CREATE,
-        UPLOAD_READ_ONLY, CLIENTCALC_OFFLINE, VIEWSINGLE, VIEWSERIES, COMPARISON,
-        PROD_STATE_CLIENT_MODIFYING_FORM_MODEL_PROTECTION_MAP, PROD_STATE_CLIENT_MODIFYING_FORM_MODEL_VISIBILITY_MAP,
+        NO_SERVER = 0, StateLoggedOutClient = NO_SERVER, COM_DISABLED = 1,
+        fmsReport = 601, FUNCTIONAL = 602, fmsDesign = 603, fmsBuilding = 604,
+        READ_ONLY_FUNCTIONAL = 605, OFFLINE_FUNCTIONAL = 606, PROTECT_FUNCTIONAL = 607, SAFE_VISIBILITY = 608,
+        OFFLINE_CREATE = 610, OFFLINE_MODIFY, OFFLINE_CAPTURE, OFFLINE_PROTECTION_CREATE, OFFLINE_VISIBILITY_CREATE,
+        UPLOAD_READ_ONLY = 620, CLIENTCALC_OFFLINE, VIEWSINGLE, VIEWSERIES, COMPARISON,
+        PROD_STATE_CLIENT_MODIFYING_FORM_MODEL_PROTECTION_MAP = 630, PROD_STATE_CLIENT_MODIFYING_FORM_MODEL_VISIBILITY_MAP,
         PROD_STATE_CLIENT_CALCULATING, PROD_STATE_CLIENT_CALCULATING_WITH_EXISTING_DATA,
-        BookNew, BookAttached, BookDisconnected, BookSubmitted_FS, BookSubmitted_DF,
-        WHILE_FORM_SUBMITTED_DEFINE, WHILE_FORM_SUBMITTED_DEFINE_VIS, WHILE_FORM_SUBMITTED_EDIT, WHILE_FORM_SUBMITTED_VIEW,
-        fmsDesign, fmsBuilding, fmsReport,
+        BookNew = 640, BookAttached, BookDisconnected, BookSubmitted_FS, BookSubmitted_DF,
+        WHILE_FORM_SUBMITTED_DEFINE = 650, WHILE_FORM_SUBMITTED_DEFINE_VIS, WHILE_FORM_SUBMITTED_EDIT, WHILE_FORM_SUBMITTED_VIEW,
     }
 
     /// <summary>The server-related product states under their FMS names.</summary>
@@ -149,10 +157,21 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
         public const ProductState SAFE_VISIBILITY = ProductState.SAFE_VISIBILITY;
     }
 
+    /// <summary>How a menu or toolbar button shows (the two client state versions name them differently).</summary>
     public enum ItemButtonState
     {
-        UNDEFINED = 0, BTN_STATE_DEFAULT, BTN_STATE_DISABLED, StateDisabled = BTN_STATE_DISABLED, BTN_STATE_HIDDEN,
-        DISABLED_2, DISABLED_3,
+        BTN_STATE_DEFAULT = 0, UNDEFINED = 0,
+        BTN_STATE_DISABLED = 1, DISABLED_2 = 1, StateDisabled = 1,
+        BTN_STATE_HIDDEN = 2, DISABLED_3 = 2,
+        BTN_STATE_DOWN = 3,
+    }
+
+    /// <summary>The answers of a state provider (StateProvider.itemReturnState / itemButtonState) as numbers.</summary>
+    public static class ClientState
+    {
+        public const int ClientStateEnabled = (int)ItemReturnState.ENABLED;
+        public const int ClientStateDisabled = (int)ItemReturnState.DISABLED;
+        public const int ClientStateButtonDown = (int)ItemButtonState.BTN_STATE_DOWN;
     }
 
     public enum ItemReturnState { DISABLED = 0, ENABLED = 1 }

@@ -159,7 +159,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
         /// Whether a crossing can be written: the cube-wide checks, then each member (rollups only when parents are
         /// writable, the target dimension's members of the user's target only).
         /// </summary>
-        public Constants.MemberWriteability getCellWriteability(TupleHM[] tuples, bool parentsAreWritable, bool isEnforceCellWriteability = true)
+        public Constants.MemberWriteability getCellWriteability(TupleHM[] tuples, bool parentsAreWritable = false, bool isEnforceCellWriteability = true)
         {
             Constants.MemberWriteability mw = fastCubeWritabilityChecks();
             if (mw == Constants.MemberWriteability.NON_WRITEABLE) return mw;
@@ -221,6 +221,8 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
             addMember(m, null);
             if (m != null && measure != null) _measures[m.Id] = measure;
         }
+
+        public SupplementalDataMeasureMember[] getSupplementalDataMeasureMembers() { return _measures.Values.ToArray(); }
 
         public SupplementalDataMeasureMember getSupplementalDataMeasureMember(Member m)
         {

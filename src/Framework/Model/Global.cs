@@ -7,13 +7,17 @@ using System.Windows.Forms;
 
 namespace Com.Sas.Ses.OfficeIntegration.Model
 {
-    /// <summary>
-    /// The settings and dialog provider that the add-in registers at start (Connect): configuration values and the
-    /// common message boxes that the framework shows through it.
-    /// </summary>
+    /// <summary>The add-in's controller as the framework reaches it: logging shared with the shell, configuration settings.</summary>
+    public interface IFMController
+    {
+        void DebugMessage(string msg, Global.DebugMessageLevel dbgMsgLvl);
+        void TraceException(Exception ex, string message, Global.DebugMessageLevel dbgMsgLvl);
+        string getConfigSetting(string key);
+    }
+
+    /// <summary>The dialog provider the add-in registers at start (Connect): the common message boxes.</summary>
     public interface ConfigurationsSettingsInterface
     {
-        string getConfigSetting(string key);
         DialogResult CommonMessageBox(string text, string caption);
         DialogResult CommonMessageBox(string text, string caption, MessageBoxButtons buttons);
         DialogResult CommonMessageBox(string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon);
@@ -53,13 +57,14 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
             TRACE = 5, SourceTrace = 5, VERBOSE_DEBUG = 5, DEBUG_METHODTRACE_VERBOSE = 5,
         }
 
-        /// <summary>The settings and dialog provider (Connect registers itself).</summary>
-        public static ConfigurationsSettingsInterface configSettings;
+        /// <summary>The add-in's controller (Connect registers itself): the configuration settings.</summary>
+        public static IFMController configSettings;
 
         /// <summary>True while a table's cube query runs (diagnostics of the legacy table path).</summary>
         public static bool bTableCubeQuery;
 
         private static int? _level;
+        private static bool _readingLevel;
 
         /// <summary>The configured level: setting "DebugLevel" (number or level name), else warnings.</summary>
         public static int Level
@@ -69,8 +74,12 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
                 if (_level == null)
                 {
                     int lvl = (int)DebugMessageLevel.WARNING;
+                    // Reading the settings may log; meanwhile the default level answers.
+                    if (_readingLevel) return lvl;
                     string s = null;
-                    try { s = configSettings?.getConfigSetting("DebugLevel"); } catch (Exception) { }
+                    _readingLevel = true;
+                    try { s = configSettings?.getConfigSetting("DebugLevel"); } catch (Exception) { } finally { _readingLevel = false; }
+                    if (configSettings == null) return lvl;
                     if (!string.IsNullOrEmpty(s))
                     {
                         if (int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out int n)) lvl = n;

@@ -204,6 +204,10 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
         [XmlIgnore] public bool filter;
         /// <summary>Members of the user's read security; null when everything is readable.</summary>
         [XmlIgnore] public HashSet<int> readableMemberIds;
+        [XmlIgnore] public HierarchyDTO hierarchyDTO;
+
+        /// <summary>The server's entity of the hierarchy's dimension (ID, code, name).</summary>
+        [XmlIgnore] public BaseEntityDTO DTO { get { return dimensionDTO; } }
 
         protected readonly List<Member> _members = new List<Member>();
         protected readonly List<Member> _roots = new List<Member>();
@@ -273,6 +277,18 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
             }
         }
 
+        /// <summary>The dimension's name in a member display mode (codes show the code, descriptions the description).</summary>
+        public string getDimensionDisplayString(DisplayMode mode)
+        {
+            switch (mode)
+            {
+                case DisplayMode.Code: return getDimensionDisplayString(DimensionDisplayMode.Code);
+                case DisplayMode.Description: case DisplayMode.DescriptionCode: return getDimensionDisplayString(DimensionDisplayMode.Description);
+                case DisplayMode.CodeName: case DisplayMode.CODE_WITH_DESCRIPTION: return getDimensionDisplayString(DimensionDisplayMode.All);
+                default: return getDimensionDisplayString(DimensionDisplayMode.Name);
+            }
+        }
+
         public virtual Member getMember(int id)
         {
             if (_byId.TryGetValue(id, out Member m)) return m;
@@ -294,8 +310,8 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
             if (!_virtualChildren.TryGetValue(parent.Id, out Member vc))
             {
                 vc = parent is AccountMember am
-                    ? new AccountMember(Member.getVCMemberID(parent.Id), parent.Code + "_VC", parent.Name, parent.Description, parent.dimensionDTO, am.accountType)
-                    : new Member(Member.getVCMemberID(parent.Id), parent.Code + "_VC", parent.Name, parent.Description, parent.dimensionDTO);
+                    ? new AccountMember(Member.getVCMemberID(parent.Id), parent.Code + Constants.VirtualChild_Suffix, parent.Name, parent.Description, parent.dimensionDTO, am.accountType)
+                    : new Member(Member.getVCMemberID(parent.Id), parent.Code + Constants.VirtualChild_Suffix, parent.Name, parent.Description, parent.dimensionDTO);
                 _virtualChildren[parent.Id] = vc;
             }
             return vc;
@@ -478,43 +494,60 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
     }
 
     /// <summary>
-    /// A hierarchy whose members the client narrows: the base hierarchy's members with a child list of its own per
-    /// member (allocation targets). Subclasses say which member kinds the server request filters and fill the lists.
+    /// A hierarchy whose members the client narrows (allocation targets): per member, a list of children of its own
+    /// instead of the base hierarchy's. Subclasses set the lists in overrideMembers (called once, when first asked)
+    /// and say which member kinds the member requests leave out.
     /// </summary>
     public class HierarchyOverride
     {
         protected Hierarchy _hierarchy;
         private readonly Dictionary<int, List<int>> _children = new Dictionary<int, List<int>>();
         private int _current;
+        private bool _overridden, _overriding;
 
         public HierarchyOverride(Hierarchy hierarchy) { _hierarchy = hierarchy; }
 
         public Hierarchy hierarchy { get { return _hierarchy; } }
 
         /// <summary>Bits of members the member request leaves out (see MembersAsTreeRequest.memberRequestExclusion).</summary>
-        public virtual int getHierarchyMemberRequestFilters() { return 0; }
+        protected virtual int getHierarchyMemberRequestFilters() { return 0; }
 
-        /// <summary>Sets the children lists; the default keeps the base hierarchy's.</summary>
-        public virtual void overrideMembers()
+        public int getMemberRequestFilters() { return getHierarchyMemberRequestFilters(); }
+
+        /// <summary>Sets the children lists (setChildren); the default overrides nothing.</summary>
+        protected virtual void overrideMembers() { }
+
+        private void ensure()
         {
-            foreach (Member m in _hierarchy.getMembers(true, false))
-            {
-                _current = m.Id;
-                setChildren(_hierarchy.getChildren(m).Select(c => c.Id).ToList());
-            }
+            if (_overridden || _overriding) return;
+            _overriding = true;
+            try { overrideMembers(); } finally { _overriding = false; _overridden = true; }
         }
 
+        /// <summary>The children of a member: its own list when overridden, else the base hierarchy's.</summary>
         public List<int> getChildren(int memberId)
         {
-            if (_children.Count == 0) overrideMembers();
+            ensure();
             _current = memberId;
-            return _children.TryGetValue(memberId, out var list) ? list : new List<int>();
+            if (_children.TryGetValue(memberId, out var list)) return list;
+            Member m = _hierarchy?.getMember(memberId);
+            return m == null ? new List<int>() : _hierarchy.getChildren(m).Select(c => c.Id).ToList();
         }
 
         /// <summary>Sets the children of the member last asked for through getChildren.</summary>
         public void setChildren(List<int> children) { _children[_current] = children ?? new List<int>(); }
 
         public void setChildren(int memberId, List<int> children) { _children[memberId] = children ?? new List<int>(); }
+
+        /// <summary>The members the override keeps (the overridden members and their children), or null when none.</summary>
+        public HashSet<int> getOverriddenMembers()
+        {
+            ensure();
+            if (_children.Count == 0) return null;
+            HashSet<int> ids = new HashSet<int>();
+            foreach (var kv in _children) { ids.Add(kv.Key); foreach (int c in kv.Value) ids.Add(c); }
+            return ids;
+        }
     }
 
     /// <summary>A crossing element: a member of a hierarchy.</summary>
@@ -597,10 +630,16 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
 
         public TupleHM[] getTuples(Query query) { return getTuples(query?.cube); }
 
-        /// <summary>Same members in every dimension of the other crossing that this one has.</summary>
-        public bool equals(Crossing other, Query query)
+        /// <summary>Same members in every dimension of the other crossing that this one has (a calculated value by its crossing codes).</summary>
+        public bool equals(Com.Sas.Ses.OfficeIntegration.View.CalculatedValue cv, Query query)
         {
-            if (other == null) return false;
+            Crossing other = cv as Crossing;
+            if (other == null)
+            {
+                if (cv == null || cv.crossingCodes == null || crossingCodes == null) return false;
+                var mine = new HashSet<string>(crossingCodes.Split(new[] { Constants.Key_Separator }, StringSplitOptions.RemoveEmptyEntries));
+                return mine.SetEquals(cv.crossingCodes.Split(new[] { Constants.Key_Separator }, StringSplitOptions.RemoveEmptyEntries));
+            }
             if (dimensionIds.Length != other.dimensionIds.Length) return false;
             for (int i = 0; i < dimensionIds.Length; i++)
             {

@@ -117,10 +117,10 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
         [XmlAttribute] public bool clientHierarchy;
         public QueryMember[] members = new QueryMember[0];
         /// <summary>Time periods shown before / after the selected ones (offsets), for rolling periods.</summary>
-        public int[] membersPeriodPre = new int[0];
-        public int[] membersPeriodPost = new int[0];
+        public int[] membersPeriodPre;
+        public int[] membersPeriodPost;
         /// <summary>Member property rules ("property=value") the members must satisfy.</summary>
-        public string[] propertyFilterRules = new string[0];
+        public string[] propertyFilterRules;
 
         public QueryHierarchy() { }
 
@@ -171,16 +171,8 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
                 {
                     block = block.Where(m => h.isReadable(m) && passesRules(m));
                     if (vcFilter) block = block.Where(m => !m.isVirtual());
-                    if (hierarchyOverride != null)
-                    {
-                        HashSet<int> allowed = null;
-                        foreach (Member m in h.getMembers(true, false))
-                        {
-                            var ch = hierarchyOverride.getChildren(m.Id);
-                            if (ch != null && ch.Count > 0) { allowed = allowed ?? new HashSet<int>(); foreach (int id in ch) allowed.Add(id); allowed.Add(m.Id); }
-                        }
-                        if (allowed != null) block = block.Where(m => allowed.Contains(m.Id));
-                    }
+                    HashSet<int> allowed = hierarchyOverride?.getOverriddenMembers();
+                    if (allowed != null) block = block.Where(m => allowed.Contains(m.Id));
                 }
                 Member[] arr = block.ToArray();
                 if (arr.Length > 0) blocks.Add(arr);

@@ -56,6 +56,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
                 if (_cube == null && cubeProvider != null && !string.IsNullOrEmpty(cubeCode))
                 {
                     try { _cube = cubeProvider.getCube(cubeCode); } catch (Exception ex) { Global.TraceException(ex, "Query.cube", Global.DebugMessageLevel.WARNING); }
+                    if (serverProvider == null && _cube != null) serverProvider = _cube.serverProvider;
                 }
                 return _cube;
             }
@@ -236,7 +237,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
         }
 
         /// <summary>The crossing of a cell: slicers, the row tuple and the column tuple, completed per mode.</summary>
-        public TupleHM[] getCrossing(QueryCoordinate qc, Constants.CrossingQueryMode mode, bool complete)
+        public TupleHM[] getCrossing(QueryCoordinate qc, Constants.CrossingQueryMode mode, bool complete = false)
         {
             if (qc == null) return new TupleHM[0];
             List<TupleHM> list = new List<TupleHM>();
@@ -297,6 +298,8 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
         }
 
         // ---------------------------------------------------------------------------------------- writeability
+
+        public Constants.MemberWriteability getMemberWriteability(Hierarchy h, Member m) { return getMemberWriteability(h, m, true); }
 
         public Constants.MemberWriteability getMemberWriteability(Hierarchy h, Member m, bool checkParents)
         {

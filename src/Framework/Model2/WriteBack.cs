@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using Com.Sas.Ses.OfficeIntegration.View;
 using Com.Sas.Ses.OfficeIntegration.Model.FMExcelService;
 using WriteBackReturn = Com.Sas.Ses.OfficeIntegration.Model.CommonUtils.WriteBackReturn;
 
@@ -165,28 +164,28 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
     }
 
     /// <summary>
-    /// A book's write context: the report and form ids and the selection ids, besides the WriteBackContext parts.
+    /// A book's write context: the report, form and form set ids, the form's target member and the members
+    /// excluded from the form's writes, besides the entity token and application type.
     /// </summary>
     public class BookWriteBackContext : WriteBackContext
     {
         public int reportId;
         public int formId;
         public int formSetId;
-        public int[] selectionIds;
 
         public BookWriteBackContext(int entityTokenId, string appTypeStr, int reportId, int formId, int formSetId,
-            int targetMemberId, int[] selectionIds)
-            : base(entityTokenId, appTypeStr, -1, targetMemberId, compress(selectionIds))
+            int targetMemberId, int[] excludedMemberIds)
+            : base(entityTokenId, appTypeStr, -1, targetMemberId, CommonUtils.compressIntArrayToString(excludedMemberIds))
         {
             this.reportId = reportId;
             this.formId = formId;
             this.formSetId = formSetId;
-            this.selectionIds = selectionIds ?? new int[0];
         }
 
-        private static string compress(int[] ids)
+        /// <summary>The dimension of the form's target member.</summary>
+        public void setTargetDimensionId(int dimensionId)
         {
-            return ids == null || ids.Length == 0 ? "" : string.Join(",", ids.Select(i => i.ToString()).ToArray());
+            targetDimensionId = dimensionId;
         }
     }
 
@@ -545,7 +544,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
 
         /// <summary>
         /// Sends the committed records of the given kinds to their providers; the handler gets every record's
-        /// result. The records are gone afterwards. Returns false when any record failed.
+        /// result and then shows the failures. The records are gone afterwards. Returns false when any record failed.
         /// </summary>
         public bool synchronize(int wbmMode, WriteBackResponseHandler wbrh)
         {
@@ -561,7 +560,9 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
                 if (g.Key != null)
                     g.Key.synchronize(g.ToList(), wbrh);
             }
-            return wbrh.failureDict.Values.Sum(l => l.Count) == failuresBefore;
+            bool ok = wbrh.failureDict.Values.Sum(l => l.Count) == failuresBefore;
+            wbrh.handleStoredFailures();
+            return ok;
         }
 
         /// <summary>Tells the listeners (the book's views) to re-query after a write.</summary>
@@ -576,7 +577,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
         {
             if (a.cubeCode != b.cubeCode || a.writeCrossing == null || b.writeCrossing == null)
                 return false;
-            return a.writeCrossing.crossingCodes == b.writeCrossing.crossingCodes;
+            return !string.IsNullOrEmpty(a.writeCrossing.crossingCodes) && a.writeCrossing.crossingCodes == b.writeCrossing.crossingCodes;
         }
     }
 
@@ -590,13 +591,13 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
             {
                 case WriteResultCodes.NO_ERROR: return WriteBackReturn.Success;
                 case WriteResultCodes.NOT_LEAF: return WriteBackReturn.FailureNotUpdateable;
-                case WriteResultCodes.READ_ONLY_USER: return WriteBackReturn.FailureSecurityError;
+                case WriteResultCodes.READ_ONLY_USER: return WriteBackReturn.FailureReadOnly_WBFailed;
                 case WriteResultCodes.PROTECTED: return WriteBackReturn.FailureDataProtection;
                 case WriteResultCodes.HELD: return WriteBackReturn.FailureDataProtection;
                 case WriteResultCodes.FORM_LOCKED: return WriteBackReturn.FailureFormLocked;
                 case WriteResultCodes.INVALID_CROSSING: return WriteBackReturn.FailureNotUpdateable;
-                case WriteResultCodes.INVALID_TOKEN: return WriteBackReturn.FailureFormLocked;
-                case WriteResultCodes.FORM_NOT_EDITABLE: return WriteBackReturn.FailureNotUpdateable;
+                case WriteResultCodes.INVALID_TOKEN: return WriteBackReturn.FailureSecurityError;
+                case WriteResultCodes.FORM_NOT_EDITABLE: return WriteBackReturn.FailureWBStopped_ReadOnly;
                 case WriteResultCodes.NOT_A_NUMBER: return WriteBackReturn.FailureNoDataValue;
                 default: return WriteBackReturn.FailureOther;
             }

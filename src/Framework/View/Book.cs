@@ -17,7 +17,7 @@ using ModelConstants = Com.Sas.Ses.OfficeIntegration.Model.Constants;
 namespace Com.Sas.Ses.OfficeIntegration.View
 {
     [XmlRoot("Book")]
-    public class Book : FormElement, CubeProviderInterface, WriteBackProviderWriteConsumerInterface
+    public class Book : FormElement, CubeProviderInterface, WriteBackProviderWriteConsumerInterface, OfflineInterface
     {
         public enum DPTokenAction { SETTING, CLEARING }
 
@@ -46,8 +46,8 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         public long numHiddenCalculatedValues;
         public long numCalculatedMemberTemplates;
         public string[] cubeCodes;
-        public Query[] queries;
-        public View[] views;
+        public Query[] queries = new Query[0];
+        public View[] views = new View[0];
         public DisplaySetting displaySetting;
 
         // ---- run-time state ----
@@ -101,7 +101,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
 
         public string toXML(bool indent)
         {
-            return CommonUtils.toXML<Book>(this, indent);
+            return Extensions.toXML<Book>(this, indent);
         }
 
         public int getFileVersion()
@@ -398,7 +398,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
 
         public BookWriteBackContext getWriteBackContext()
         {
-            return new BookWriteBackContext(entityToken, ModelConstants.FMS_APPTYPE_STR, reportID, formId, formSetId, formTargetMemberId, new int[0]);
+            return new BookWriteBackContext(entityToken, Constants.FMS_APPTYPE_STR, reportID, formId, formSetId, formTargetMemberId, new int[0]);
         }
 
         public WriteBackTransactionCookie beginTransaction(WriteBackConsumerInterface consumer, object owner)
@@ -596,13 +596,25 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         // offline and supplemental
         // =====================================================================================
 
-        /// <summary>Writes the committed records of an offline book to its local store.</summary>
+        /// <summary>Writes the committed records of an offline book (table, cube, crossing, value) to its local store.</summary>
         public bool saveLocalState(out string errorText)
         {
             errorText = null;
             if (ofld == null)
             {
                 errorText = "No local store.";
+                return false;
+            }
+            foreach (WriteBackData wbd in writeBackManager.getCommittedWriteBackDataobjects(ModelConstants.WBM_All))
+            {
+                if (wbd.writeCrossing == null)
+                    continue;
+                string key = (wbd.tableId ?? "") + ModelConstants.Key_Separator + wbd.cubeCode + ModelConstants.Key_Separator + wbd.writeCrossing.crossingCodes;
+                ofld.put("WriteBack", key, wbd.keyedInValue.ToString("R", System.Globalization.CultureInfo.InvariantCulture));
+            }
+            if (!ofld.save())
+            {
+                errorText = "The local store could not be written.";
                 return false;
             }
             return true;

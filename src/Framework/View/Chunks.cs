@@ -44,7 +44,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         }
 
         public ChunkType type;
-        public object value;
+        public object[,] value;
         public int startRow;
         public int startColumn;
         public int endRow;
@@ -138,11 +138,11 @@ namespace Com.Sas.Ses.OfficeIntegration.View
 
         public int getNumSlicers() { return _hierarchyIndexes.Length; }
 
-        /// <summary>View row of the member cell of slicer i.</summary>
-        public int getMemberRow(int i) { return startRow + i; }
+        /// <summary>Row of the member cell of slicer i, 1-based within the chunk.</summary>
+        public int getMemberRow(int i) { return i + 1; }
 
-        /// <summary>View column of the member cell of slicer i.</summary>
-        public int getMemberColumn(int i) { return startColumn + (width > 1 ? 1 : 0); }
+        /// <summary>Column of the member cell of slicer i, 1-based within the chunk (right of its label).</summary>
+        public int getMemberColumn(int i) { return width > 1 ? 2 : 1; }
 
         public bool isHidden(int i) { return _hidden != null && _hidden[i]; }
 
@@ -151,14 +151,17 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         /// <summary>How many members the slicer hierarchy i offers.</summary>
         public int getSlicerNumMembers(int i) { return _numMembers == null ? 0 : _numMembers[i]; }
 
-        /// <summary>Index, in the query's slicer chunk, of the hierarchy shown at (row, column) of this chunk; -1 if none.</summary>
+        /// <summary>
+        /// Index, in the query's slicer chunk, of the hierarchy shown at (row, column), 1-based within this chunk;
+        /// -1 if none.
+        /// </summary>
         public int getOrdinal(int row, int column)
         {
-            int i = row - startRow;
+            int i = row - 1;
             if (i < 0 || i >= _hierarchyIndexes.Length)
                 return -1;
-            if (_ordinals != null && _ordinals[i] != null && column - startColumn < _ordinals[i].Length && column >= startColumn)
-                return _ordinals[i][column - startColumn];
+            if (_ordinals != null && _ordinals[i] != null && column >= 1 && column - 1 < _ordinals[i].Length)
+                return _ordinals[i][column - 1];
             return _hierarchyIndexes[i];
         }
     }

@@ -2,7 +2,7 @@
 // and formula patterns of CDA formulas, style names, verb ids and option strings of tables.
 namespace Com.Sas.Ses.OfficeIntegration.View
 {
-    public class Constants
+    public class Constants : Com.Sas.Ses.OfficeIntegration.Model.Constants
     {
         // Worksheet functions the add-in serves (CDAInterfaces).
         public const string FMSConstantCDAGetMethodName = "CDAGet";
@@ -41,6 +41,8 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         public const string CDACXRate_Method_Signature = FMSConstantCDACXRateMethodName + "(\"{0}\"{1})";
 
         public const string FMSConstantFormatProtectionMapModeCreate = "create";
+        /// <summary>The application type written with each write-back record.</summary>
+        public const string FMS_APPTYPE_STR = "FM";
         public const int RefreshParms_Requery = 1;
 
         // Excel style names of the parts of a table.

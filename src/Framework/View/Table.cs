@@ -36,12 +36,14 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             public List<Member> members = new List<Member>();
         }
 
-        /// <summary>Version of the table's query: bumped at every change that needs a re-query.</summary>
-        public class TableQueryVersion
+        /// <summary>Version of the table's query: bumped at every change of the query (slicers, members, sort ...).</summary>
+        public class TableQueryVersion : Versioned
         {
-            public int current;
-            public Version toVersion() { return new Version(1, current); }
-            public void newVersion() { current++; }
+            public readonly Table table;
+            private int _number;
+            public TableQueryVersion(Table table) { this.table = table; }
+            public int versionNumber { get { return _number; } }
+            public void newVersion() { _number++; }
         }
 
         // ---- persisted form ----
@@ -62,7 +64,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         public bool enableslicerwrap;
         public SlicerChunk.DimensionsLoc slicersDimensionsLoc = SlicerChunk.DimensionsLoc.DISPLAY_NAME_ON_LHS;
         public bool slicersHorizontal;
-        public int slicersSpacer = 1;
+        public int slicersSpacer;
         public int slicersWrapThreshold;
         public string slicersHideSettings = SlicerChunk.HideSettings.VISIBLE.ToString();
         public bool applyNonTableVisibilityRules;
@@ -124,7 +126,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         [XmlIgnore] public ProtectionMap protectionMap;
         [XmlIgnore] public int numRenderedDataRows;
         [XmlIgnore] public int numRenderedDataColumns;
-        [XmlIgnore] public TableQueryVersion queryVersion = new TableQueryVersion();
+        [XmlIgnore] public TableQueryVersion queryVersion;
 
         public static PerfTimer ptResolveParms = new PerfTimer("Resolving calculated member parameters took {0}s.");
         public static PerfTimer ptResolveParmsGetAddress = new PerfTimer("Resolving calculated member addresses took {0}s.");
@@ -153,10 +155,14 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         private QueryResult _result = new QueryResult();
         private readonly Dictionary<int, Hierarchy> _styleHierarchies = new Dictionary<int, Hierarchy>();
         private readonly List<SupplementalTable> _attachedSupplementalTables = new List<SupplementalTable>();
-        private SortSliceTransform _sortMethod;
 
         public Table()
         {
+            queryVersion = new TableQueryVersion(this);
+            // Table actions that verbs name (Verb.actName) and that the table performs itself.
+            delegatesByName["Expand"] = Expand;
+            delegatesByName["ExpandAll"] = ExpandAll;
+            delegatesByName["Collapse"] = Collapse;
         }
 
         // =====================================================================================
@@ -260,6 +266,13 @@ namespace Com.Sas.Ses.OfficeIntegration.View
 
         public bool viewHasBeenRefreshedAtLeastOnce() { return _refreshedOnce; }
 
+        /// <summary>The query was changed: a new query version, and a re-query at the next refresh.</summary>
+        private void queryChanged()
+        {
+            queryVersion.newVersion();
+            viewNeedsRefresh(true, false, false, false);
+        }
+
         public bool doesViewNeedQuickRender() { return _refreshedOnce && !needsRequery; }
 
         public void refresh()
@@ -290,6 +303,8 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         private void runQuery()
         {
             Query q = getQuery();
+            if (q != null && q.cube != null)
+                applySharedSlicers(q);
             QueryResult r = q == null || q.cube == null ? new QueryResult() : q.execute();
             _result = r ?? new QueryResult();
             _rowTuples = _result.rowTuples.Select(t => t.Select(x => x.member).ToArray()).ToArray();
@@ -306,7 +321,6 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                     object v = i < _result.values.GetLength(0) && j < _result.values.GetLength(1) ? _result.values[i, j] : null;
                     _values[i, j] = v == null ? double.NaN : Convert.ToDouble(v);
                 }
-            queryVersion.newVersion();
         }
 
         private int ruleLevelAt(int r, int c)
@@ -341,16 +355,18 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                 Query q = getQuery();
                 for (int h = 0; h < n; h++)
                 {
-                    sv[h, 0] = _slicerHierarchies[h] == null ? "" : _slicerHierarchies[h].Name;
-                    sv[h, 1] = displayString(_slicerMembers[h]);
+                    sv[h, 0] = _slicerHierarchies[h] == null ? "" : _slicerHierarchies[h].getDimensionDisplayString(dimDisplayModeEnum);
+                    sv[h, 1] = label(_result.slicerTuples[h]);
                     idx[h] = h;
-                    Member[] nav = q.slicerQueryChunk.hierarchies[h].getNavigableMembersFlat(q.cube, q);
+                    QueryHierarchy qh = q != null && q.slicerQueryChunk != null && q.slicerQueryChunk.hierarchies != null
+                        && h < q.slicerQueryChunk.hierarchies.Length ? q.slicerQueryChunk.hierarchies[h] : null;
+                    Member[] nav = qh == null ? null : qh.getNavigableMembersFlat(q.cube, q);
                     numMembers[h] = nav == null ? 0 : nav.Length;
                     hidden[h] = hideAll;
                     ro[h] = readOnly || numMembers[h] <= 1;
                 }
                 list.Add(new SlicerChunk(top, 1, sv, idx, numMembers, hidden, ro, null));
-                top += n + Math.Max(slicersSpacer, 0);
+                top += n;
             }
             int dataTop = top + nColH;
             if (nColH > 0 && cols > 0)
@@ -363,7 +379,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                     {
                         Member m = _colTuples[t][h];
                         bool repeat = t > 0 && sameMembersUpTo(_colTuples[t - 1], _colTuples[t], h);
-                        cv[h, t] = repeat ? "" : displayString(m);
+                        cv[h, t] = repeat ? "" : label(_result.columnTuples[t][h]);
                         mem[h, t] = m;
                         ind[h, t] = depth(_colHierarchies[h], m);
                     }
@@ -379,28 +395,34 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                     {
                         Member m = _rowTuples[t][h];
                         bool repeat = t > 0 && sameMembersUpTo(_rowTuples[t - 1], _rowTuples[t], h);
-                        rv[t, h] = repeat ? "" : displayString(m);
+                        rv[t, h] = repeat ? "" : label(_result.rowTuples[t][h]);
                         mem[t, h] = m;
                         ind[t, h] = depth(_rowHierarchies[h], m);
                     }
                 list.Add(new HeaderChunk(Chunk.ChunkType.ROWAXIS, dataTop, 1, rv, ind, mem));
             }
             hasNoRenderCells = rows == 0 || cols == 0;
+            crossingLattice = buildLattice(getQuery());
             if (!hasNoRenderCells)
             {
                 object[,] dv = new object[rows, cols];
                 object[,] df = new object[rows, cols];
                 DataChunkAttributeMap map = new DataChunkAttributeMap(rows, cols);
-                Query q = getQuery();
+                Dictionary<string, CalculatedValue> cvs = new Dictionary<string, CalculatedValue>();
+                foreach (CalculatedValue cv in calculatedValues ?? new CalculatedValue[0])
+                    if (cv != null && cv.crossingCodes != null)
+                        cvs[cv.crossingCodes] = cv;
                 for (int r = 0; r < rows; r++)
                     for (int c = 0; c < cols; c++)
                     {
                         double v = _values[r, c];
+                        AccountMember a = accountAt(r, c);
                         if (!double.IsNaN(v))
-                        {
-                            Query.balanceType bt = q.getCrossingBalanceType(new QueryCoordinate(r, c));
-                            dv[r, c] = getValueForDisplay(v, bt, q.isStatisticalBalance(new QueryCoordinate(r, c))) / (scale == 0 ? 1 : scale);
-                        }
+                            dv[r, c] = getValueForDisplay(v, a == null || a.isDebit() ? Query.balanceType.Debit : Query.balanceType.Credit,
+                                a != null && a.isStatistical()) / (scale == 0 ? 1 : scale);
+                        CalculatedValue found;
+                        if (crossingLattice[r, c] != null && crossingLattice[r, c].crossingCodes != null && cvs.TryGetValue(crossingLattice[r, c].crossingCodes, out found))
+                            df[r, c] = found.getFormula();
                         map.setBit(r, c, cellBits(r, c));
                     }
                 list.Add(new DataChunk(dataTop, 1 + nRowH, dv, df, map));
@@ -412,7 +434,12 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             int right = chunks.Length == 0 ? 1 : chunks.Max(ch => ch.endColumn);
             _height = Math.Max(bottom, 1);
             _width = Math.Max(right, 1);
-            crossingLattice = buildLattice(q: getQuery());
+        }
+
+        /// <summary>The account member of a cell's crossing, if an account is on the table.</summary>
+        private AccountMember accountAt(int r, int c)
+        {
+            return _rowTuples[r].Concat(_colTuples[c]).Concat(_slicerMembers).OfType<AccountMember>().FirstOrDefault();
         }
 
         private Crossing[,] buildLattice(Query q)
@@ -479,15 +506,19 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             return d;
         }
 
-        private string displayString(Member m)
+        /// <summary>The label of a member as its query hierarchy shows it (name, code, description ...).</summary>
+        private static string label(TupleHM t)
         {
-            if (m == null)
+            if (t == null || t.member == null)
                 return "";
-            if (dimDisplayMode == "Code")
-                return m.Code;
-            if (dimDisplayMode == "Description" && !string.IsNullOrEmpty(m.Description))
-                return m.Description;
-            return string.IsNullOrEmpty(m.Name) ? m.Code : m.Name;
+            if (!string.IsNullOrEmpty(t.label))
+                return t.label;
+            return string.IsNullOrEmpty(t.member.Name) ? t.member.Code : t.member.Name;
+        }
+
+        private static string displayString(Member m)
+        {
+            return m == null ? "" : string.IsNullOrEmpty(m.Name) ? m.Code : m.Name;
         }
 
         private IEnumerable<Hierarchy> allHierarchies()
@@ -878,16 +909,16 @@ namespace Com.Sas.Ses.OfficeIntegration.View
 
         public Query.balanceType getCrossingBalanceType(ViewCoordinate vcoord)
         {
-            Query q = getQuery();
             QueryCoordinate qc = toQC(vcoord);
-            return q == null || qc == null ? Query.balanceType.Debit : q.getCrossingBalanceType(qc);
+            AccountMember a = qc == null ? null : accountAt(qc.row, qc.column);
+            return a == null || a.isDebit() ? Query.balanceType.Debit : Query.balanceType.Credit;
         }
 
         public bool isStatisticalBalance(ViewCoordinate vcoord)
         {
-            Query q = getQuery();
             QueryCoordinate qc = toQC(vcoord);
-            return q != null && qc != null && q.isStatisticalBalance(qc);
+            AccountMember a = qc == null ? null : accountAt(qc.row, qc.column);
+            return a != null && a.isStatistical() && a.statisticalBalance;
         }
 
         /// <summary>The displayed value: credits or debits negated as the table's display options say.</summary>
@@ -1053,9 +1084,28 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             return m != null && h.getParent(m) != null;
         }
 
-        public bool checkExpandEnabled(ViewCoordinate vcoord) { return checkDrillDownEnabled(vcoord); }
-        public bool checkCollapseEnabled(ViewCoordinate vcoord) { return checkDrillDownEnabled(vcoord); }
-        public bool checkCollapseOrExpandEnabled(ViewCoordinate vcoord) { return checkExpandEnabled(vcoord) || checkCollapseEnabled(vcoord); }
+        /// <summary>Whether some children of the header member at the cell are shown on its axis.</summary>
+        private bool isExpanded(ViewCoordinate vcoord)
+        {
+            Chunk ch = getChunk(vcoord);
+            Hierarchy h = headerHierarchy(vcoord);
+            Member m = h == null ? null : getMember(vcoord);
+            if (m == null)
+                return false;
+            bool rows = ch.type == Chunk.ChunkType.ROWAXIS;
+            int hi = rows ? vcoord.column - ch.startColumn : vcoord.row - ch.startRow;
+            foreach (Member[] tp in rows ? _rowTuples : _colTuples)
+            {
+                Member p = tp.Length > hi && tp[hi] != null ? h.getParent(tp[hi]) : null;
+                if (p != null && p.Id == m.Id)
+                    return true;
+            }
+            return false;
+        }
+
+        public bool checkExpandEnabled(ViewCoordinate vcoord) { return checkDrillDownEnabled(vcoord) && !isExpanded(vcoord); }
+        public bool checkCollapseEnabled(ViewCoordinate vcoord) { return isExpanded(vcoord); }
+        public bool checkCollapseOrExpandEnabled(ViewCoordinate vcoord) { return checkDrillDownEnabled(vcoord); }
         public bool checkHideEnabled(ViewCoordinate vcoord) { return headerHierarchy(vcoord) != null; }
         public bool checkFilterMembersEnabled(ViewCoordinate vcoord) { return headerHierarchy(vcoord) != null; }
         public bool checkUnfilterMembersEnabled(ViewCoordinate vcoord) { Query q = getQuery(); return headerHierarchy(vcoord) != null && q != null && q.isFiltered(); }
@@ -1066,9 +1116,12 @@ namespace Com.Sas.Ses.OfficeIntegration.View
 
         public CalculatedMember getCalculatedMember(string code, int dimTypeId)
         {
+            Query q = getQuery();
+            Hierarchy h = q == null || q.cube == null ? null : q.cube.getHierarchyByDimensionType(dimTypeId);
+            string dimCode = h == null ? null : h.dimensionTypeCode;
             foreach (CalculatedMember cm in getCalculatedMembers())
             {
-                if (cm != null && cm.code == code && cm.dimensionTypeId == dimTypeId)
+                if (cm != null && cm.code == code && (dimCode == null || string.Equals(cm.dimTypeCode, dimCode, StringComparison.OrdinalIgnoreCase)))
                     return cm;
             }
             return null;
@@ -1135,7 +1188,10 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             }
             if (cv == null)
             {
-                cv = new CalculatedValue(crossingLattice[qc.row, qc.column].crossingCodes, formula);
+                // A calculated value is kept as the crossing of its cell (Crossing is a CalculatedValue).
+                Crossing x = new Crossing(queriedTuples(qc.row, qc.column), getQuery());
+                x.formula = formula;
+                cv = x;
                 cv.setCalculatedValueInterface(_cvi);
                 calculatedValues = (calculatedValues ?? new CalculatedValue[0]).Concat(new[] { cv }).ToArray();
             }
@@ -1154,14 +1210,6 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             valueFilter = filterValues != null && filterValues != Constants.Table_filterValues_None;
             Query q = getQuery();
             return valueFilter || (filters != null && filters.Length > 0) || (q != null && q.isFiltered());
-        }
-
-        public bool filteringIsOn(out object valueFilter)
-        {
-            bool b;
-            bool ret = filteringIsOn(out b);
-            valueFilter = b;
-            return ret;
         }
 
         public void getIndivdualFilterValues(out bool filterNaNs, out bool filterZeros, out bool nanOnRowsOrColumns, out bool zerosOnRowsOrColumns)
@@ -1206,33 +1254,102 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             QueryChunk qc = qh.queryChunk;
             int idx = Array.IndexOf(qc.hierarchies, qh);
             qc.setMembers(idx, 0, keep);
-            viewNeedsRefresh(true, false, false, false);
+            queryChanged();
         }
 
+        /// <summary>Sorts the table (null: no sort) and re-queries.</summary>
         public void setSortMethod(SortSliceTransform sort)
         {
-            _sortMethod = sort;
-            viewNeedsRefresh(true, false, false, false);
+            Query q = getQuery();
+            if (q != null)
+                q.activeSort = sort;
+            queryChanged();
         }
 
+        /// <summary>The active sort and the header cell of the slice it sorts by (its measure).</summary>
         public SortInformation getSortInformation()
         {
-            return _sortMethod == null ? null : new SortInformation(_sortMethod);
+            Query q = getQuery();
+            SortSliceTransform s = q == null ? null : q.activeSort;
+            if (s == null)
+                return null;
+            bool rowsSorted = s.axis != ModelConstants.Axis.Columns;
+            Member[][] others = rowsSorted ? _colTuples : _rowTuples;
+            Hierarchy[] hs = rowsSorted ? _colHierarchies : _rowHierarchies;
+            Chunk header = getExistingChunk(rowsSorted ? Chunk.ChunkType.COLUMNAXIS : Chunk.ChunkType.ROWAXIS);
+            ViewCoordinate at = ViewCoordinate.Invalid;
+            for (int i = 0; header != null && i < others.Length; i++)
+            {
+                string codes = string.Join(ModelConstants.Key_Separator, others[i].Select((m, h) => (hs[h] == null ? "" : hs[h].dimensionTypeCode) + "=" + (m == null ? "" : m.Code)).ToArray());
+                if (string.IsNullOrEmpty(s.measure) ? i == 0 : codes == s.measure)
+                {
+                    at = rowsSorted ? new ViewCoordinate(header.endRow, header.startColumn + i) : new ViewCoordinate(header.startRow + i, header.endColumn);
+                    break;
+                }
+            }
+            return new SortInformation(s.sortOperationEnum, at);
         }
 
         public SharedSlicer[] getSharedSlicers() { return sharedSlicers ?? new SharedSlicer[0]; }
 
         public void setSharedSlicers(SharedSlicer[] s) { sharedSlicers = s; }
 
+        /// <summary>Whether the hierarchy's slicer follows another table's slicer.</summary>
         public bool isSharedSlicerListener(QueryHierarchy.DisplayHierarchy dh)
         {
-            return sharedSlicers != null && sharedSlicers.Length > 0;
+            if (sharedSlicers == null || dh == null)
+                return false;
+            return sharedSlicers.Any(s => s != null && s.sourceTableName != name && string.Equals(s.dimTypeCode, dh.dimensionTypeCode, StringComparison.OrdinalIgnoreCase));
         }
 
-        /// <summary>The shared slicers of a supplemental table: the slicers of its source table.</summary>
+        /// <summary>The shared slicers of a supplemental table: every slicer of its source table.</summary>
         public static SharedSlicer[] buildSharedSlicers(SupplementalTable st, Table source)
         {
-            return source == null ? new SharedSlicer[0] : source.getSharedSlicers();
+            Query q = source == null ? null : source.getQuery();
+            if (q == null || q.slicerQueryChunk == null || q.slicerQueryChunk.hierarchies == null)
+                return new SharedSlicer[0];
+            List<SharedSlicer> ret = new List<SharedSlicer>();
+            foreach (QueryHierarchy qh in q.slicerQueryChunk.hierarchies)
+            {
+                Hierarchy h = qh == null || q.cube == null ? null : qh.getMetaDataHierarchy(q.cube, q);
+                if (h != null)
+                    ret.Add(new SharedSlicer(h.dimensionTypeCode, source.name, h.Code));
+            }
+            return ret.ToArray();
+        }
+
+        /// <summary>Each slicer that follows another table takes that table's slicer member.</summary>
+        private void applySharedSlicers(Query q)
+        {
+            if (sharedSlicers == null || book == null || q.slicerQueryChunk == null || q.slicerQueryChunk.hierarchies == null)
+                return;
+            foreach (SharedSlicer s in sharedSlicers)
+            {
+                Table src = s == null || s.sourceTableName == name ? null : book.getView(s.sourceTableName) as Table;
+                Query sq = src == null ? null : src.getQuery();
+                if (sq == null || sq.slicerQueryChunk == null || sq.cube == null || q.cube == null)
+                    continue;
+                Hierarchy h = q.cube.getHierarchyByDimensionTypeCode(s.dimTypeCode);
+                int mine = Array.FindIndex(q.slicerQueryChunk.hierarchies, qh => qh != null && string.Equals(qh.code, s.dimTypeCode, StringComparison.OrdinalIgnoreCase));
+                int theirs = Array.FindIndex(sq.slicerQueryChunk.hierarchies, qh => qh != null && string.Equals(qh.code, s.dimTypeCode, StringComparison.OrdinalIgnoreCase));
+                if (h == null || mine < 0 || theirs < 0)
+                    continue;
+                Member m = src._slicerHierarchies.Length > theirs && src._slicerMembers.Length > theirs ? src._slicerMembers[theirs] : sq.getReadDefaultMember(h.dimensionTypeId);
+                Member own = m == null ? null : h.getMember(m.Code);
+                if (own != null)
+                    q.slicerQueryChunk.setMembers(mine, 0, new Member[] { own });
+            }
+        }
+
+        /// <summary>The table's query follows the query of the table its shared slicers come from.</summary>
+        public override void linkUnlinkViewRelationships()
+        {
+            Query q = getQuery();
+            if (q == null || book == null)
+                return;
+            SharedSlicer s = sharedSlicers == null ? null : sharedSlicers.FirstOrDefault(x => x != null && x.sourceTableName != name);
+            Table src = s == null ? null : book.getView(s.sourceTableName) as Table;
+            q.linkedQuery = src == null ? null : src.getQuery();
         }
 
         public void auditSharedSlicers()
@@ -1248,7 +1365,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             if (q == null || q.slicerQueryChunk == null || member == null)
                 return;
             q.slicerQueryChunk.setMembers(ordinal, 0, new Member[] { member });
-            viewNeedsRefresh(true, false, false, false);
+            queryChanged();
         }
 
         public void ChangeSlicers(int[] ordinals, Member[] members, bool refreshNow)
@@ -1273,7 +1390,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             if (qc == null || q == null)
                 return;
             qc.setDisplayedHierarchyMembers(hierarchyIndex, members, q.cube, q);
-            viewNeedsRefresh(true, false, false, false);
+            queryChanged();
         }
 
         public bool updateSlicersBasedOnVisibility(Dictionary<int, QueryChunkMember> visibleByOrdinal)
@@ -1369,7 +1486,11 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                 return;
             QueryChunk qc = qh.queryChunk;
             int idx = Array.IndexOf(qc.hierarchies, qh);
-            List<Member> shown = new List<Member>(qc.getMembers(0) == null ? new Member[0] : Enumerable.Range(0, qc.numTuples).Select(t => qc.getMember(idx, t)).Where(x => x != null).GroupBy(x => x.Id).Select(g => g.First()));
+            Chunk ch = getChunk(vc);
+            bool rows = ch.type == Chunk.ChunkType.ROWAXIS;
+            int hi = rows ? vc.column - ch.startColumn : vc.row - ch.startRow;
+            List<Member> shown = (rows ? _rowTuples : _colTuples).Select(tp => tp.Length > hi ? tp[hi] : null)
+                .Where(x => x != null).GroupBy(x => x.Id).Select(g => g.First()).ToList();
             int at = shown.FindIndex(x => x.Id == m.Id);
             if (how == "collapse")
             {
@@ -1383,7 +1504,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                 shown.InsertRange(at + 1, add);
             }
             qc.setMembers(idx, 0, shown.ToArray());
-            viewNeedsRefresh(true, false, false, false);
+            queryChanged();
         }
 
         private static void collect(Hierarchy h, Member m, bool all, List<Member> into)
@@ -1404,8 +1525,6 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             return false;
         }
 
-        public void invokedViewDependencyAttributeChangeEvent(Table source, SlicerChangeEventArgs e) { viewNeedsRefresh(true, false, false, false); }
-        public void invokedViewDependencyAttributeChangeEvent(Table source, ViewPivotOperationEventArgs e) { viewNeedsRefresh(true, false, false, false); }
 
         public void OnCrossingsUnhilited(object sender, CrossingsUnhilitedEventArgs e)
         {
@@ -1417,11 +1536,21 @@ namespace Com.Sas.Ses.OfficeIntegration.View
 
         public void setRefreshProtectionMap(bool b) { _refreshProtectionMap = b; }
 
+        /// <summary>The protection of the table's cells (rebuilt from the last result when asked to, or when marked).</summary>
         public ProtectionMap getProtectionMap(bool refresh)
         {
             if (refresh || _refreshProtectionMap || protectionMap == null)
             {
-                protectionMap = new ProtectionMap();
+                int rows = _rowTuples.Length, cols = _colTuples.Length;
+                int[,] levels = new int[rows, cols];
+                bool[,] writable = new bool[rows, cols];
+                for (int r = 0; r < rows; r++)
+                    for (int c = 0; c < cols; c++)
+                    {
+                        levels[r, c] = ruleLevelAt(r, c);
+                        writable[r, c] = writableAt(r, c);
+                    }
+                protectionMap = new ProtectionMap(levels, writable);
                 _refreshProtectionMap = false;
             }
             return protectionMap;
@@ -1442,7 +1571,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                 foreach (DimTypeMemberSelectorDTO s in r.dimTypeMemberSelectors)
                 {
                     TupleHM t = tuples.FirstOrDefault(x => x.hierarchy != null && x.hierarchy.dimensionTypeId == s.dimensionTypeId);
-                    if (t == null || t.member == null || s.memberIds == null || !s.memberIds.Any(id => id.Id == t.member.Id))
+                    if (t == null || t.member == null || s.memberIds == null || !s.memberIds.Any(id => id.id == t.member.Id))
                     {
                         all = false;
                         break;
@@ -1704,11 +1833,10 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                 st.viewNeedsRefresh(true, false, false, false);
         }
 
-        public Version getQueryVersion(bool bump)
+        /// <summary>A snapshot of the query's version; create: a new snapshot, not yet current when the query changed since.</summary>
+        public Version<TableQueryVersion> getQueryVersion(bool create)
         {
-            if (bump)
-                queryVersion.newVersion();
-            return queryVersion.toVersion();
+            return new Version<TableQueryVersion>(queryVersion, !create);
         }
 
         public void debugMemorySize(object level)
@@ -1734,21 +1862,86 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         public bool flipCredits { get { return displayCredits == Constants.Table_creditsDebitsDisplay_Negative; } }
         public bool flipDebits { get { return displayDebits == Constants.Table_creditsDebitsDisplay_Negative; } }
 
+        /// <summary>How dimension names are shown (dimDisplayMode as the hierarchy display mode).</summary>
         [XmlIgnore]
-        public MetaDataEntity.DisplayMode dimDisplayModeEnum
+        public Hierarchy.DimensionDisplayMode dimDisplayModeEnum
         {
             get
             {
-                MetaDataEntity.DisplayMode m;
-                return Enum.TryParse(dimDisplayMode, true, out m) ? m : default(MetaDataEntity.DisplayMode);
+                Hierarchy.DimensionDisplayMode m;
+                return Enum.TryParse(dimDisplayMode, true, out m) ? m : Hierarchy.DimensionDisplayMode.Name;
             }
         }
 
         public Table deepCopyViaXML()
         {
-            Table t = CommonUtils.deepCopyViaXML(this);
+            Table t = Extensions.deepCopyViaXML(this);
             t.book = book;
             return t;
+        }
+    }
+
+    /// <summary>
+    /// The protection of a table's cells as the server gave it with the last result: the rule bits (hold, protect,
+    /// visibility) and the writability of each query cell.
+    /// </summary>
+    public class ProtectionMap
+    {
+        /// <summary>Why a cell is protected (the name is the suffix of its description resource).</summary>
+        public enum ProtectedSource { DIM_MEM, FORM_RULE, HELD }
+
+        /// <summary>Why a cell is hidden (NULL: it is not).</summary>
+        public enum VisibilitySource { NULL, VISIBILITY_RULE }
+
+        private readonly int[,] _levels;
+        private readonly bool[,] _writable;
+
+        public ProtectionMap() : this(new int[0, 0], new bool[0, 0]) { }
+
+        public ProtectionMap(int[,] levels, bool[,] writable)
+        {
+            _levels = levels;
+            _writable = writable;
+        }
+
+        private int levelAt(QueryCoordinate qc)
+        {
+            return qc == null || qc.row < 0 || qc.column < 0 || qc.row >= _levels.GetLength(0) || qc.column >= _levels.GetLength(1) ? 0 : _levels[qc.row, qc.column];
+        }
+
+        public VisibilitySource getVisibilitySource(QueryCoordinate qc)
+        {
+            return (levelAt(qc) & CellRuleBits.VISIBILITY_NON_TABLE) != 0 ? VisibilitySource.VISIBILITY_RULE : VisibilitySource.NULL;
+        }
+
+        public List<ProtectedSource> getProtectedSources(QueryCoordinate qc)
+        {
+            List<ProtectedSource> ret = new List<ProtectedSource>();
+            int l = levelAt(qc);
+            if ((l & CellRuleBits.PROTECTION_FORM) != 0)
+                ret.Add(ProtectedSource.FORM_RULE);
+            if ((l & (CellRuleBits.HELD_FORM | CellRuleBits.HELD_FORM_SET)) != 0)
+                ret.Add(ProtectedSource.HELD);
+            return ret;
+        }
+
+        public bool visibilityRuleExists()
+        {
+            foreach (int l in _levels)
+                if ((l & CellRuleBits.VISIBILITY_NON_TABLE) != 0)
+                    return true;
+            return false;
+        }
+
+        public bool equals(ProtectionMap other)
+        {
+            if (other == null || other._levels.GetLength(0) != _levels.GetLength(0) || other._levels.GetLength(1) != _levels.GetLength(1))
+                return false;
+            for (int r = 0; r < _levels.GetLength(0); r++)
+                for (int c = 0; c < _levels.GetLength(1); c++)
+                    if (other._levels[r, c] != _levels[r, c] || other._writable[r, c] != _writable[r, c])
+                        return false;
+            return true;
         }
     }
 

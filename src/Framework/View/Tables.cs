@@ -68,7 +68,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
 
         public new OlapTable deepCopyViaXML()
         {
-            OlapTable t = CommonUtils.deepCopyViaXML(this);
+            OlapTable t = Extensions.deepCopyViaXML(this);
             t.book = book;
             return t;
         }
@@ -180,6 +180,14 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             supplementedAccountCodes = l.ToArray();
         }
 
+        /// <summary>Whether the account the details are under is one that is supplemented.</summary>
+        public bool isAccountSupplemented()
+        {
+            if (isEverythingSupplemented || supplementedAccountCodes == null)
+                return true;
+            return supplementedAccountCodes.Contains(detailHierarchyOwnerMemberCode);
+        }
+
         internal bool supplementsCrossing(Crossing crossing)
         {
             if (supplementedAccountCodes == null || crossing.crossingCodes == null)
@@ -221,6 +229,17 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         }
 
         // ---- hierarchies ----
+
+        /// <summary>The hierarchy of a dimension type in the source table's cube (else in this table's cube).</summary>
+        public Hierarchy getHierarchy(int dimensionTypeId)
+        {
+            Query sq = getSourceQuery();
+            Hierarchy h = sq == null || sq.cube == null ? null : sq.cube.getHierarchyByDimensionType(dimensionTypeId);
+            if (h != null)
+                return h;
+            Query q = getQuery();
+            return q == null || q.cube == null ? null : q.cube.getHierarchyByDimensionType(dimensionTypeId);
+        }
 
         public Hierarchy getHierarchy(string dimensionTypeCode)
         {
@@ -352,7 +371,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
 
         public new SupplementalTable deepCopyViaXML()
         {
-            SupplementalTable t = CommonUtils.deepCopyViaXML(this);
+            SupplementalTable t = Extensions.deepCopyViaXML(this);
             t.book = book;
             t._sdpi = _sdpi;
             return t;

@@ -2,6 +2,7 @@
 // refreshed (the book, its views); a Rendered element is drawn by a controller; a View is placed on a sheet.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Xml.Serialization;
 using Com.Sas.Ses.OfficeIntegration.Model;
 
@@ -63,8 +64,8 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         public string sheet;
         [XmlElement("row")] public int _row = 1;
         [XmlElement("column")] public int _column = 1;
-        [XmlElement("height")] public int _height;
-        [XmlElement("width")] public int _width;
+        [XmlElement("height")] public int _height = 1;
+        [XmlElement("width")] public int _width = 1;
 
         [XmlIgnore] public ViewInterface vi;
         [XmlIgnore] public bool isDeleting;
@@ -142,6 +143,26 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         {
         }
 
+        /// <summary>
+        /// This view's attributes changed (slicers, pivot, properties; e says which): the views that depend on it
+        /// (tables sharing its slicers, data tables drawn from it) are marked for a re-query.
+        /// </summary>
+        public virtual void invokedViewDependencyAttributeChangeEvent(View source, object e)
+        {
+            if (book == null || book.views == null || source == null)
+                return;
+            foreach (View v in book.views)
+            {
+                if (v == source)
+                    continue;
+                Table t = v as Table;
+                DataTable d = v as DataTable;
+                if ((t != null && t.sharedSlicers != null && t.sharedSlicers.Any(s => s != null && s.sourceTableName == source.name))
+                    || (d != null && d.sourceViewName == source.name))
+                    v.viewNeedsRefresh(true, false, false, false);
+            }
+        }
+
         public virtual void selectionChangeOnView(ViewCoordinate vcoord)
         {
             selection = vcoord;
@@ -172,6 +193,39 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         {
             needsRefresh = false;
             needsRequery = false;
+        }
+    }
+
+    /// <summary>Something whose changes are counted.</summary>
+    public interface Versioned
+    {
+        int versionNumber { get; }
+    }
+
+    /// <summary>
+    /// A snapshot of the version of an object: current while the object has not changed since the snapshot was
+    /// taken (or last updated).
+    /// </summary>
+    public class Version<T> where T : class, Versioned
+    {
+        public readonly T obj;
+        private int _seen;
+
+        public Version(T obj, bool current)
+        {
+            this.obj = obj;
+            _seen = current && obj != null ? obj.versionNumber : -1;
+        }
+
+        public bool current { get { return obj != null && obj.versionNumber == _seen; } }
+
+        /// <summary>Takes the object's present version; true when done.</summary>
+        public bool update()
+        {
+            if (obj == null)
+                return false;
+            _seen = obj.versionNumber;
+            return true;
         }
     }
 
@@ -284,7 +338,11 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         public string numberFormat;
     }
 
-    /// <summary>A value computed in Excel by a formula the user put at a data cell of a table.</summary>
+    /// <summary>
+    /// A value computed in Excel by a formula the user put at a data cell of a table. The table keeps each as the
+    /// Crossing of its cell (Crossing derives from it).
+    /// </summary>
+    [XmlInclude(typeof(Crossing))]
     public class CalculatedValue
     {
         /// <summary>The crossing of the cell, as member codes (Crossing.crossingCodes).</summary>

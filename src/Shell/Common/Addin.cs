@@ -3,6 +3,7 @@ using System.Collections;
 using System.Globalization;
 using Microsoft.Office.Interop.Excel;
 using Com.Sas.Ses.OfficeIntegration.Model;
+using SAS.FM.ExcelAddin;
 
 namespace SAS.FM.Common
 {
@@ -93,6 +94,7 @@ namespace SAS.FM.Common
             if (afterLogOn != null)
                 foreach (AfterLogOnEventHandler h in afterLogOn.GetInvocationList())
                     ok &= h();
+            ExcelController.raiseSessionState();
             return ok;
         }
 
@@ -106,7 +108,11 @@ namespace SAS.FM.Common
             return ok;
         }
 
-        internal void raiseAfterLogOff() { afterLogOff?.Invoke(); }
+        internal void raiseAfterLogOff()
+        {
+            afterLogOff?.Invoke();
+            ExcelController.raiseSessionState();
+        }
         internal void raiseRefresh() { refresh?.Invoke(); }
         internal void raiseRefreshAll() { refreshAll?.Invoke(); }
         internal void raiseRemoveDynamicData(string tempFileName) { removeDynamicData?.Invoke(tempFileName); }
@@ -168,11 +174,8 @@ namespace SAS.FM.Common
         /// <summary>Workbooks opened while the add-in was starting.</summary>
         public static ArrayList _alWorkbookWaiting = new ArrayList();
 
-        private readonly Application _app;
-
         public ExcelController(Application app)
         {
-            _app = app;
             app.WorkbookOpen += OnWorkbookOpen;
             app.WorkbookActivate += OnWorkbookActivate;
         }
@@ -198,6 +201,36 @@ namespace SAS.FM.Common
             ExcelEventHandler.getInstance().fireWorkbookActivate(wb);
         }
 
+        /// <summary>
+        /// Closing a workbook whose form or template the add-in has open for editing (the workbook's
+        /// BudgetEditMode / BudgetCreateMode properties, which the add-in writes as the workbook closes) with
+        /// unsaved changes: the add-in is asked to save the template (create mode) or the form to the server.
+        /// </summary>
+        public void OnWorkbookBeforeClose(Workbook wb, ref bool Cancel)
+        {
+            if (Cancel || wb == null || wb.Saved)
+                return;
+            bool create = documentProperty(wb, "BudgetCreateMode") == "1";
+            bool edit = documentProperty(wb, "BudgetEditMode") == "1";
+            if (create || edit)
+                Addin.Events.raiseSaveChangesBeforeClose(create);
+        }
+
+        private static string documentProperty(Workbook wb, string name)
+        {
+            try
+            {
+                foreach (Microsoft.Office.Core.DocumentProperty p in (IEnumerable)wb.CustomDocumentProperties)
+                    if (p.Name == name)
+                        return Convert.ToString(p.Value);
+            }
+            catch (Exception ex)
+            {
+                CommonGlobal.TraceException(ex, "Reading document property " + name, CommonGlobal.DebugMessageLevel.HIGH_VERBOSITY);
+            }
+            return null;
+        }
+
         /// <summary>Logs on without the dialog (macro API). Null arguments log on again with the credentials of
         /// the session's last log on; when there are none the log-on dialog is shown.</summary>
         public void batchJobLogOn(string environment, string userName, string password)
@@ -218,6 +251,15 @@ namespace SAS.FM.Common
                 Addin.Events.raiseAfterLogOn();
         }
 
+        /// <summary>Tells the add-ins whether the session is logged on: after log on and log off the refresh
+        /// button and the insert menu follow it.</summary>
+        internal static void raiseSessionState()
+        {
+            bool loggedOn = Addin.Server().IsLoggedOn();
+            Addin.Events.raiseSetRefreshToolButton(loggedOn);
+            Addin.Events.raiseSetInsertMenu(loggedOn);
+        }
+
         /// <summary>Runs one of the shell's commands (CommandIDs) as the menu would; false for an unknown one.</summary>
         public bool batchJob(int commandId)
         {
@@ -231,102 +273,8 @@ namespace SAS.FM.Common
                     return true;
                 case CommandIDs.LOGOFF:
                     return Addin.Menu.LogOff();
-                case CommandIDs.LOGON:
-                    Addin.Menu.LogOn();
-                    return Addin.Server().IsLoggedOn();
             }
             return false;
-        }
-    }
-
-    /// <summary>
-    /// Hands Excel's application events to the add-in handlers that register here (addDelegate), by the handler's
-    /// delegate type. Workbook open and activate come through the ExcelController, which holds them back while the
-    /// add-in starts.
-    /// </summary>
-    public class ExcelEventHandler
-    {
-        private static ExcelEventHandler _instance;
-        private Application _app;
-        private AppEvents_WorkbookOpenEventHandler _workbookOpen;
-        private AppEvents_WorkbookActivateEventHandler _workbookActivate;
-
-        public static ExcelEventHandler getInstance()
-        {
-            if (_instance == null)
-                _instance = new ExcelEventHandler();
-            return _instance;
-        }
-
-        /// <summary>The Excel whose events are handed on (set when the shell connects).</summary>
-        public void attach(Application app)
-        {
-            _app = app;
-        }
-
-        public void addDelegate(Delegate handler)
-        {
-            subscribe(handler, true);
-        }
-
-        public void removeDelegate(Delegate handler)
-        {
-            subscribe(handler, false);
-        }
-
-        internal void fireWorkbookOpen(Workbook wb)
-        {
-            _workbookOpen?.Invoke(wb);
-        }
-
-        internal void fireWorkbookActivate(Workbook wb)
-        {
-            _workbookActivate?.Invoke(wb);
-        }
-
-        private void subscribe(Delegate handler, bool add)
-        {
-            if (handler == null || _app == null)
-                return;
-            switch (handler)
-            {
-                case AppEvents_WorkbookOpenEventHandler h:
-                    if (add) _workbookOpen += h; else _workbookOpen -= h;
-                    break;
-                case AppEvents_WorkbookActivateEventHandler h:
-                    if (add) _workbookActivate += h; else _workbookActivate -= h;
-                    break;
-                case AppEvents_WorkbookBeforeSaveEventHandler h:
-                    if (add) _app.WorkbookBeforeSave += h; else _app.WorkbookBeforeSave -= h;
-                    break;
-                case AppEvents_WorkbookBeforeCloseEventHandler h:
-                    if (add) _app.WorkbookBeforeClose += h; else _app.WorkbookBeforeClose -= h;
-                    break;
-                case AppEvents_WindowActivateEventHandler h:
-                    if (add) _app.WindowActivate += h; else _app.WindowActivate -= h;
-                    break;
-                case AppEvents_SheetActivateEventHandler h:
-                    if (add) _app.SheetActivate += h; else _app.SheetActivate -= h;
-                    break;
-                case AppEvents_SheetCalculateEventHandler h:
-                    if (add) _app.SheetCalculate += h; else _app.SheetCalculate -= h;
-                    break;
-                case AppEvents_SheetSelectionChangeEventHandler h:
-                    if (add) _app.SheetSelectionChange += h; else _app.SheetSelectionChange -= h;
-                    break;
-                case AppEvents_SheetChangeEventHandler h:
-                    if (add) _app.SheetChange += h; else _app.SheetChange -= h;
-                    break;
-                case AppEvents_SheetBeforeRightClickEventHandler h:
-                    if (add) _app.SheetBeforeRightClick += h; else _app.SheetBeforeRightClick -= h;
-                    break;
-                case AppEvents_SheetBeforeDoubleClickEventHandler h:
-                    if (add) _app.SheetBeforeDoubleClick += h; else _app.SheetBeforeDoubleClick -= h;
-                    break;
-                default:
-                    CommonGlobal.DebugMessage("ExcelEventHandler: no Excel event for " + handler.GetType().Name, CommonGlobal.DebugMessageLevel.ERROR);
-                    break;
-            }
         }
     }
 }

@@ -38,9 +38,11 @@ namespace SAS.FM.Common
         public CommandBarPopup MembersMenu { get; private set; }
         public CommandBarPopup ToolsMenu { get; private set; }
 
-        /// <summary>Makes the menus (again, when they are gone) and raises afterCreateMenus.</summary>
+        /// <summary>Makes the menus when they are not made yet, and then raises afterCreateMenus.</summary>
         public void UpdateMenus()
         {
+            if (_menu != null)
+                return;
             CommandBar bar = null;
             try
             {
@@ -53,22 +55,19 @@ namespace SAS.FM.Common
             if (bar == null)
                 return;
 
-            if (_menu == null)
-            {
-                _menu = (CommandBarPopup)bar.Controls.Add(MsoControlType.msoControlPopup, Type.Missing, "FMSMenu", Type.Missing, true);
-                _menu.Caption = text("FMSMenuCaption");
-                FileMenu = addPopup("FMSFileMenu");
-                EditMenu = addPopup("FMSEditMenu");
-                ViewMenu = addPopup("FMSViewMenu");
-                InsertMenu = addPopup("FMSInsertMenu");
-                MembersMenu = addPopup("FMSMembersMenu");
-                ToolsMenu = addPopup("FMSToolsMenu");
-                addButton(CommandIDs.LOGON, "FMSMenuItemLogin");
-                addButton(CommandIDs.LOGOFF, "FMSMenuItemLogoff");
-                addButton(CommandIDs.REFRESH, "FMSMenuItemRefresh");
-                addButton(CommandIDs.REFRESH_ALL, "FMSMenuItemRefreshAll");
-                addButton(CommandIDs.ABOUT, "FMSMenuItemAboutCommon");
-            }
+            _menu = (CommandBarPopup)bar.Controls.Add(MsoControlType.msoControlPopup, Type.Missing, "FMSMenu", Type.Missing, true);
+            _menu.Caption = text("FMSMenuCaption");
+            FileMenu = addPopup("FMSFileMenu");
+            EditMenu = addPopup("FMSEditMenu");
+            ViewMenu = addPopup("FMSViewMenu");
+            InsertMenu = addPopup("FMSInsertMenu");
+            MembersMenu = addPopup("FMSMembersMenu");
+            ToolsMenu = addPopup("FMSToolsMenu");
+            addButton(CommandIDs.LOGON, "FMSMenuItemLogin");
+            addButton(CommandIDs.LOGOFF, "FMSMenuItemLogoff");
+            addButton(CommandIDs.REFRESH, "FMSMenuItemRefresh");
+            addButton(CommandIDs.REFRESH_ALL, "FMSMenuItemRefreshAll");
+            addButton(CommandIDs.ABOUT, "FMSMenuItemAboutCommon");
             Addin.Events.raiseAfterCreateMenus();
         }
 
@@ -94,7 +93,7 @@ namespace SAS.FM.Common
         }
 
         /// <summary>Runs one of the shell's commands; false for an id that is not the shell's.</summary>
-        public bool runCommand(int id)
+        private bool runCommand(int id)
         {
             switch (id)
             {

@@ -200,13 +200,18 @@ namespace SAS.FM.Common
             createSheet();
         }
 
+        /// <summary>Stores the strings; a null string (one that could not be made) leaves its column as it was.</summary>
         public void Save(string form, string user, string batchPublish, string cacheMetadata)
         {
             int last;
-            writeString(FormColumn, form, out last, false);
-            writeString(UserColumn, user, out last, false);
-            writeString(BatchPublishColumn, batchPublish, out last, false);
-            writeString(CacheMetadataColumn, cacheMetadata, out last, false);
+            if (form != null)
+                writeString(FormColumn, form, out last, false);
+            if (user != null)
+                writeString(UserColumn, user, out last, false);
+            if (batchPublish != null)
+                writeString(BatchPublishColumn, batchPublish, out last, false);
+            if (cacheMetadata != null)
+                writeString(CacheMetadataColumn, cacheMetadata, out last, false);
         }
 
         public string FormString { get { return read(FormColumn); } }

@@ -28,26 +28,11 @@ namespace SAS.FM.Common
         void postSOAPResponse(object o);
     }
 
-    /// <summary>Runs server calls inside the registered SOAPServiceInterface's pre/post calls.</summary>
+    /// <summary>The server calls' side of the add-in's SOAPServiceInterface.</summary>
     public static class SOAPService
     {
         /// <summary>The add-in registers itself here at start and clears it at unload.</summary>
         public static SOAPServiceInterface _soapServiceInterface;
-
-        public static T call<T>(Func<T> serviceCall)
-        {
-            SOAPServiceInterface ssi = _soapServiceInterface;
-            object state = ssi == null ? null : ssi.preSOAPResponse();
-            try
-            {
-                return serviceCall();
-            }
-            finally
-            {
-                if (ssi != null)
-                    ssi.postSOAPResponse(state);
-            }
-        }
     }
 
     /// <summary>

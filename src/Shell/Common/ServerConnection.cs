@@ -155,7 +155,7 @@ namespace SAS.FM.Common
             userName = user;
             lastError = null;
             ServerInformation = new CommonServerProvider(host, port, CommonGlobal.ConfigSettings.getBool("ServerSecure", false),
-                user, r.userId, r.ticket, r.capabilities);
+                r.userId, r.ticket, r.capabilities);
         }
 
         private static void parseEnvironment(string environment, out string host, out int port)
@@ -210,17 +210,15 @@ namespace SAS.FM.Common
         private readonly string _host;
         private readonly int _port;
         private readonly bool _secure;
-        private readonly string _userName;
         private readonly string _userId;
         private readonly string _ticket;
         private readonly List<string> _capabilities;
 
-        public CommonServerProvider(string host, int port, bool secure, string userName, string userId, string ticket, string[] capabilities)
+        public CommonServerProvider(string host, int port, bool secure, string userId, string ticket, string[] capabilities)
         {
             _host = host;
             _port = port;
             _secure = secure;
-            _userName = userName;
             _userId = userId;
             _ticket = ticket;
             _capabilities = new List<string>(capabilities ?? new string[0]);
@@ -229,7 +227,6 @@ namespace SAS.FM.Common
         public string getHostName() { return _host; }
         public int getPort() { return _port; }
         public bool getSecure() { return _secure; }
-        public string getUserName() { return _userName; }
         public string getUserId() { return _userId; }
 
         /// <summary>The session's ticket (what other connections of the user log on with).</summary>

@@ -50,6 +50,8 @@ namespace SAS.FM.ExcelAddin
                 Type type = typeof(AddinConnect).Assembly.GetType(typeName, true);
                 Extension = (IExtension)Activator.CreateInstance(type);
                 Extension.Initialize();
+                // After the add-in's own close handling, which writes the workbook's edit mode.
+                app.WorkbookBeforeClose += Addin.Excel.OnWorkbookBeforeClose;
             }
             catch (Exception ex)
             {

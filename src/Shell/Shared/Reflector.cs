@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Reflection;
-using Excel = Microsoft.Office.Interop.Excel;
 
 namespace SAS.Shared.MSOffice
 {
@@ -74,12 +73,6 @@ namespace SAS.Shared.MSOffice
         /// <summary>A cell of a worksheet, as the shell hands it on.</summary>
         public class Range
         {
-            public Range(Excel.Range xlRange)
-            {
-                this.xlRange = xlRange;
-            }
-
-            public Excel.Range xlRange { get; private set; }
         }
     }
 }
