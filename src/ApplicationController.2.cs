@@ -281,7 +281,7 @@ namespace PririTor
                     ServerConnection server = wb.Server();
                     if (server != null)
                     {
-                        BookController bookControllerFromCaller = this.getBookControllerFromCaller((object)excelObject, false);
+                        BookController bookControllerFromCaller = this.getBookControllerFromCaller(excelObject, false);
                         // The host name is shown only for a controller that is still logged in.
                         // Otherwise the status bar goes back to Excel's default.
                         if (bookControllerFromCaller != null && !bookControllerFromCaller.isLoggedOff())
@@ -605,7 +605,7 @@ namespace PririTor
                     User user = (User)null;
                     BatchPublish batchPublish;
                     CacheMetadata cacheMetadata;
-                    BookController bookController = BookController.buildBook(formLocation, userLocation, batchPublishLocation, cacheMetadataLocation, this._rmT, out user, out batchPublish, out cacheMetadata, wb.Server());
+                    Book bookController = BookController.buildBook(formLocation, userLocation, batchPublishLocation, cacheMetadataLocation, this._rmT, out user, out batchPublish, out cacheMetadata, wb.Server());
                     createController = bookController.offline;
                 }
                 if (createController)

@@ -666,6 +666,51 @@ namespace PririTor
 
         #endregion -- getVerbs --
 
+        #region -- verb handlers --
+
+        private void Comments(int row_Excel, int column_Excel, object userInfo)
+        {
+            _commentController.updateAndShowComments(row_Excel, column_Excel, true);
+        }
+
+        private void Forecast(int row_Excel, int column_Excel, object userInfo)
+        {
+            TableController tc = returnController(new ExcelCoordinate(row_Excel, column_Excel)) as TableController;
+            if (tc == null)
+                return;
+            ViewCoordinate vcoord = new ExcelCoordinate(row_Excel, column_Excel).toViewCoordinate(tc);
+            tc.RunForecast(vcoord.row, vcoord.column, userInfo, this);
+        }
+
+        private void OpRisk(int row_Excel, int column_Excel, object userInfo)
+        {
+            TableController tc = returnController(new ExcelCoordinate(row_Excel, column_Excel)) as TableController;
+            if (tc == null)
+                return;
+            ViewCoordinate vcoord = new ExcelCoordinate(row_Excel, column_Excel).toViewCoordinate(tc);
+            tc.RunOpRisk(vcoord.row, vcoord.column, userInfo, this);
+        }
+
+        private void EditProtectionMapVerb(int row_Excel, int column_Excel, object userInfo)
+        {
+            EditProtectionMap(row_Excel, column_Excel, userInfo, false);
+        }
+
+        private void VisibilityRules(int row_Excel, int column_Excel, object userInfo)
+        {
+            EditProtectionMap(row_Excel, column_Excel, userInfo, true);
+        }
+
+        /// <summary>
+        /// Shows the check-validation tab of the workbook's task pane.
+        /// </summary>
+        private void CheckValidation(int row_Excel, int column_Excel, object userInfo)
+        {
+            ShowCustomTaskPane(new Com.Sas.Ses.OfficeIntegration.Dialogs.CheckValidation(), CustomTaskPaneType.DataValidation);
+        }
+
+        #endregion -- verb handlers --
+
         #endregion -- Properties, Variables, etc. --
     }
 

@@ -441,6 +441,38 @@ namespace PririTor
     }
 
     /// <summary>
+    /// Puts the verbs of the view under the active cell into the cell's context menu, and returns them
+    /// under one cascade so that a click on one of them is found by its id.
+    /// </summary>
+    internal ControllerVerb BuildActionMenu(BookController bc, SASOfficeIntegrationModel.StateProvider sp)
+    {
+      Office.CommandBar cellMenu = applicationExcel.CommandBars[Constants.FMSConstantExcelWorksheetCellMenu];
+      ResetFMRightMouseMenus(cellMenu);
+      if (bc == null || sp == null)
+      {
+        return null;
+      }
+      Excel.Range activeCell = applicationExcel.ActiveCell;
+      ViewController vc = returnController(new ExcelCoordinate(activeCell.Row, activeCell.Column));
+      ControllerVerb[] verbs = (vc == null) ? null : vc.getAllVerbs(sp, bc.MenusAlwaysOn);
+      if (verbs == null || verbs.Length == 0)
+      {
+        return null;
+      }
+      List<SASOfficeIntegrationView.Verb> menuVerbs = new List<SASOfficeIntegrationView.Verb>();
+      foreach (ControllerVerb cv in verbs)
+      {
+        if (cv != null && cv.exposeOnMenu)
+        {
+          MenuHelper.AddItem(cellMenu.Controls, cv, new Office._CommandBarButtonEvents_ClickEventHandler(ButtonClickHandler));
+          menuVerbs.Add(cv.verb);
+        }
+      }
+      MenuHelper.setRMBMenuState(cellMenu.Controls, bc.MenusAlwaysOn);
+      return new ControllerVerb(new SASOfficeIntegrationView.VerbCascade { id = Constants.FMS_MainMenu_Actions_id, childVerbs = menuVerbs.ToArray() });
+    }
+
+    /// <summary>
     /// Handles menu and ribbon button clicks. Verbs that take the active cell's row and column
     /// cannot run while the cell is in edit mode, so the click is refused with an error before
     /// anything else.
@@ -727,7 +759,7 @@ namespace PririTor
         return null;
       }
 
-      foreach (ApplicationController.BookController bcFound in bcList)
+      foreach (BookController bcFound in bcList)
       {
         // Only a book that is both logged in and online has a ticket that can be passed on;
         // offline or logged-off books are skipped.

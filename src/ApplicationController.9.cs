@@ -91,7 +91,7 @@ namespace PririTor
                     // The active cell's position and the workbook's row and column limits are
                     // given to the wizard before it opens, so it can check that a table placed
                     // there fits on the sheet.
-                    newTableDialog.ITableVerification = new TableVerification(myActiveCell.Row, myActiveCell.Column, this.getWorkbookMaxRows(wb), this.getWorkbookMaxColumns(wb));
+                    newTableDialog.ITableVerification = new TableVerification(myActiveCell.Row, myActiveCell.Column, getWorkbookMaxRows(wb), getWorkbookMaxColumns(wb));
                 }
 
                 newTableDialog.ShowDialog();
@@ -740,6 +740,22 @@ namespace PririTor
                 heldCellType = ModelConstants.CELL_HELD_FORM;
 
             unsetAllCells(heldCellType);
+        }
+
+        /// <summary>
+        /// The book of the workbook as XML (the web template), or null when the workbook has no book.
+        /// </summary>
+        private string getXmlFromWorkbook(Workbook wb)
+        {
+            BookController bc = controllerFromWorkbook(wb);
+            if (bc == null || bc.book == null)
+                return null;
+            return bc.book.toXML(true);
+        }
+
+        private void ExportWorkbookToXML(string path, Workbook wb)
+        {
+            File.WriteAllText(path, getXmlFromWorkbook(wb));
         }
     }
 }

@@ -445,6 +445,20 @@ namespace PririTor
             return cs;
         }
 
+        /// <summary>
+        /// The view controller that owns the cell of the active sheet, or null.
+        /// </summary>
+        public ViewController returnController(ExcelCoordinate ecoord)
+        {
+            BookController bc = getActiveBookController();
+            if (bc == null)
+                return null;
+            using (ExcelTypeWrapper<Worksheet> activeSheet = this.applicationExcel.eoa_ActiveSheet())
+            {
+                return bc.getController(ecoord, activeSheet.excelObject);
+            }
+        }
+
         private bool Events_OnButtonClick(string menuId)
         {
             try

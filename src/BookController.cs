@@ -2677,6 +2677,32 @@ namespace PririTor
             }
         }
 
+        /// <summary>
+        /// Adds the book's own verbs to the cell's context menu before it shows; OnClick runs them.
+        /// </summary>
+        public void OnBeforeRightClick(Worksheet ws, Range r, ref bool cancel)
+        {
+            if (!isOwner(ws))
+            {
+                return;
+            }
+            cleanRMBMenus();
+            using (ExcelTypeWrapper<Application> xlApp = workbook.eoa_Application())
+            {
+                CommandBar cellMenu = xlApp.excelObject.CommandBars[Constants.FMSConstantExcelWorksheetCellMenu];
+                ServerConnection conn = Addin.Server(workbook);
+                StateProvider sp = StateProvider.createStateProvider(new ClientState(conn, this, new ExcelCoordinate(r.Row, r.Column), r, conn.isFMSInstalled));
+                if (_clickEventHandler == null)
+                {
+                    _clickEventHandler = new _CommandBarButtonEvents_ClickEventHandler(OnClick);
+                }
+                foreach (ControllerVerb controllerVerb in getVerbs(sp, _menusAlwaysOn))
+                {
+                    _commandButtonControlAL.Add(MenuHelper.AddItem(cellMenu.Controls, controllerVerb, _clickEventHandler));
+                }
+            }
+        }
+
         public void OnBeforeDoubleClick(Worksheet ws, Range r, ref bool cancel)
         {
             cancel = false;
@@ -5107,7 +5133,7 @@ namespace PririTor
             }
         }
 
-        public string SavePendingRecords(int wbdsToBeSynced, bool forceSaveAll)
+        public string SavePendingRecords(int wbdsToBeSynced, bool forceSaveAll = false)
         {
             return SavePendingRecords(wbdsToBeSynced, forceSaveAll, false);
         }

@@ -68,11 +68,11 @@ namespace PririTor
                 {
                     foreach (BorderDisplaySetting bds in lds.borders)
                     {
-                        Constants location = mapStyleLocation(bds.location);
+                        Microsoft.Office.Interop.Excel.Constants location = mapStyleLocation(bds.location);
                         // Workbook styles accept only the four outer edges, so other locations
                         // such as diagonals or inside borders are skipped. An unknown name maps to
                         // xlBottom and still writes the bottom edge.
-                        if (location == Constants.xlLeft || location == Constants.xlTop || location == Constants.xlBottom || location == Constants.xlRight)
+                        if (location == Microsoft.Office.Interop.Excel.Constants.xlLeft || location == Microsoft.Office.Interop.Excel.Constants.xlTop || location == Microsoft.Office.Interop.Excel.Constants.xlBottom || location == Microsoft.Office.Interop.Excel.Constants.xlRight)
                         {
                             // The Constants values for the four edges are cast straight to
                             // XlBordersIndex, so this relies on the two enums sharing those
@@ -364,15 +364,15 @@ namespace PririTor
                 return XlBordersIndex.xlEdgeBottom;
             }
         }
-        public static Constants mapStyleLocation(string location)
+        public static Microsoft.Office.Interop.Excel.Constants mapStyleLocation(string location)
         {
-            if (location != null && Enum.IsDefined(typeof(Constants), location))
+            if (location != null && Enum.IsDefined(typeof(Microsoft.Office.Interop.Excel.Constants), location))
             {
-                return (Constants)Enum.Parse(typeof(Constants), location, true);
+                return (Microsoft.Office.Interop.Excel.Constants)Enum.Parse(typeof(Microsoft.Office.Interop.Excel.Constants), location, true);
             }
             else
             {
-                return Constants.xlBottom;
+                return Microsoft.Office.Interop.Excel.Constants.xlBottom;
             }
         }
         /// <summary>

@@ -293,7 +293,7 @@ namespace PririTor
                 currentMember = member._member;
 
             QueryHierarchy qh = new QueryHierarchy(this.DimensionTypeCode);
-            qh.displayModeEnum = dm;
+            qh.displayModeEnum = (MetaDataEntity.DisplayMode)dm;
             qh.showAllMember = this._showAllMember;
             Member[] selectedMembers;
             Com.Sas.Ses.OfficeIntegration.Dialogs.SelectSlicerMembers dialog;
@@ -409,7 +409,7 @@ namespace PririTor
                 currentMember = fmMember._member;
 
             QueryHierarchy qh = new QueryHierarchy(this.DimensionTypeCode);
-            qh.displayModeEnum = dm;
+            qh.displayModeEnum = (MetaDataEntity.DisplayMode)dm;
             qh.vcFilter = this.VCFilter;
             qh.showAllMember = this._showAllMember;
             int excludeCount = 0;
@@ -802,7 +802,7 @@ namespace PririTor
                 // held locally.
                 if (this._fmTable != null)
                 {
-                    return this.QueryHierarchy.displayModeEnum;
+                    return (FMAddIn.fmDisplayMode)this.QueryHierarchy.displayModeEnum;
                 }
                 else
                 {
@@ -813,7 +813,7 @@ namespace PririTor
             {
                 if (this._fmTable != null)
                 {
-                    this.QueryHierarchy.displayModeEnum = value;
+                    this.QueryHierarchy.displayModeEnum = (MetaDataEntity.DisplayMode)value;
                 }
                 else
                 {

@@ -749,7 +749,7 @@ namespace PririTor
 			
 			Com.Sas.Ses.OfficeIntegration.View.Chunk.ChunkType chunkType = Com.Sas.Ses.OfficeIntegration.View.Chunk.ChunkType.Unknown;
 			
-			if (area == FMAddIn.fmArea.Overall)
+			if (area == FMAddIn.fmArea.Table)
 			{
 				height = this._view.height;
 				width = this._view.width;

@@ -69,7 +69,7 @@ namespace PririTor
                         _formSetId = _bc.user.budget.formSetId;
                         _formSetName = _bc.user.budget.formSetName;
                         _formTemplateId = _bc.user.budget.formTemplateId;
-                        _budgetMode = _bc.user.budget.getBudgetMode();
+                        _budgetMode = _bc.user.budget.isModeCreate() ? FMAddIn.fmBudgetMode.Create : FMAddIn.fmBudgetMode.Entry;
                         _workflowMethod = _bc.user.budget.workflowMethod;
                     }
                     _lockName = _bc.user.lockName;

@@ -253,7 +253,7 @@ namespace PririTor
                 rangeScratch.Clear();
             }
             _formulaCellRow = 0;
-            ArrayList formulaCells = _bookController.formulaCells;
+            var formulaCells = _bookController.formulaCells;
         }
 
         protected virtual void onSaveCache(int ct, ArrayList cache, Excel.Range rangeScratch)

@@ -60,7 +60,7 @@ namespace PririTor
 			// A selection change is replayed with the active cell to make menu enabled states
 			// recompute; with no active cell, nothing is refreshed.
 			if (activeCell != null)
-				this.ApplicationController.m_EventHelper.SheetSelectionChange(workSheet, activeCell);
+				ApplicationController.m_EventHelper.SheetSelectionChange(workSheet, activeCell);
 		}
 
 		public bool checkUnfilterMembersEnabled(ViewCoordinate vcoord)

@@ -58,12 +58,11 @@ namespace PririTor
           return; 
         }
       
-        // p is built with false and q with true, and SpreadItem takes q before p; keep that
-        // argument order when changing either call.
+        // SpreadItem takes q before p; keep that argument order when changing either call.
         SortedDictionary<int, List<KeyValuePair<ViewCoordinate, Object>>> q = null;
         SortedDictionary<int, List<KeyValuePair<ViewCoordinate, Object>>> p = null;
-        if (!getDictionaryFromRange(fullEcoord, out p, false)) { return; }
-        if (!getDictionaryFromRange(fullEcoord, out q, true)) { return; }
+        if (!getDictionaryFromRange(fullEcoord, out p)) { return; }
+        if (!getDictionaryFromRange(fullEcoord, out q)) { return; }
 
         SpreadOptions spreadOptions = null;
 

@@ -595,11 +595,11 @@ namespace PririTor
         {
             // BeginInvoke queues the dialog on the control's thread and returns at once, so the
             // caller does not wait for the dialog.
-            this.BeginInvoke(new ShowRankFilter(this.showRankFilter), new object[] { isFilter, dfuInfo });
+            BeginInvoke(new ShowRankFilter(this.showRankFilter), new object[] { isFilter, dfuInfo });
         }
         public void showDataFilterDialog(DataFilterUserInfo dfuInfo)
         {
-            this.BeginInvoke(new ShowDataFilter(this.showDataFilter), new object[] { dfuInfo });
+            BeginInvoke(new ShowDataFilter(this.showDataFilter), new object[] { dfuInfo });
         }
         public void createFilter(int row_excel, int column_excel, object userInfo)
         {

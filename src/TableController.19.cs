@@ -333,7 +333,7 @@ namespace PririTor
             axisChosen = Constants.Axis.Rows;
             thms = new List<TupleHM>();
 
-            Range ar = base.getActiveCell();
+            Range ar = getActiveCell();
             ExcelCoordinate ec;
             ViewController vc;
 

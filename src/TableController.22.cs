@@ -202,7 +202,7 @@ namespace PririTor
             if (!details.Exists)
             {
 
-                Com.Sas.Ses.OfficeIntegration.View.CommentControlInterface comments = Com.Sas.Ses.OfficeIntegration.View.CommentController.Instance();
+                Com.Sas.Ses.OfficeIntegration.View.CommentControlInterface comments = CommentController.Instance();
 
                 Com.Sas.Ses.OfficeIntegration.View.Book detailBook = new Com.Sas.Ses.OfficeIntegration.View.Book(Constants.XML_Book_Version, Constants.XML_Book_Version_String, comments);
 

@@ -241,7 +241,7 @@ namespace PririTor
 
 				if (cdaexists)
 				{
-                    Dictionary<Chunk, Dictionary<DataChunkCoordinate, DataChunkExtension>> cdac = bkController.formulaCells;
+                    var cdac = bkController.formulaCells;
                     // The cache is cleared after the write so that it is rebuilt from the new cell
                     // contents.
                     bkController.nukeCDACache();
@@ -831,7 +831,7 @@ namespace PririTor
 						ptExcel.start("createRanges and Range.Font.Bold");
 						// Neighbouring cells are merged into a limited number of ranges, so that
 						// each property is set once per range and not once per cell.
-						ArrayList sebang = this.createRanges(bFormula, defaultLimitRangesToCombine);
+						var sebang = this.createRanges(bFormula, defaultLimitRangesToCombine);
 						foreach (Excel.Range r in sebang)
 						{ 
 							r.Font.Bold = true;
@@ -841,14 +841,14 @@ namespace PririTor
 				}
 				if (bangNaRDateList.Count > 0)
 				{
-					ArrayList sebang = this.createRanges(bangNaRDateList, defaultLimitRangesToCombine);
+					var sebang = this.createRanges(bangNaRDateList, defaultLimitRangesToCombine);
 					foreach (Excel.Range r in sebang) {
                         r.NumberFormat = dateOnlyNumFmt;
                     }
 				}
 				if (bangNaRTimestampList.Count > 0)
 				{
-					ArrayList sebang = this.createRanges(bangNaRTimestampList, defaultLimitRangesToCombine);
+					var sebang = this.createRanges(bangNaRTimestampList, defaultLimitRangesToCombine);
 					foreach (Excel.Range r in sebang)
 					{
                         r.NumberFormat = dateAndTimeNumFmt; 
@@ -856,7 +856,7 @@ namespace PririTor
 				}
 				if (bangNaRIntList.Count > 0)
 				{
-					ArrayList sebang = this.createRanges(bangNaRIntList, defaultLimitRangesToCombine);
+					var sebang = this.createRanges(bangNaRIntList, defaultLimitRangesToCombine);
 					foreach (Excel.Range r in sebang)
 					{
                         r.NumberFormat = Constants.Excel_CellFormat_General;
@@ -864,7 +864,7 @@ namespace PririTor
 				} 
 				if (bangNaRStringList.Count > 0)
 				{
-					ArrayList sebang = this.createRanges(bangNaRStringList, defaultLimitRangesToCombine);
+					var sebang = this.createRanges(bangNaRStringList, defaultLimitRangesToCombine);
 					foreach (Excel.Range r in sebang)
 					{
                         r.NumberFormat = Constants.Excel_CellFormat_Text;

@@ -541,7 +541,7 @@ namespace PririTor
                         chunkRange.IndentLevel = 0;
                         ExcelRangeHelper.setValue(chunkRange, (object[,])chunk.value);
 
-                        getTableButton(chunk, Button.Presets.NONE);
+                        getTableButton(chunk, 0);
                     }
                     else if (chunk.type == Chunk.ChunkType.ROW_HEADER)
                     {

@@ -716,6 +716,18 @@ namespace PririTor
             }
             return false;
         }
+        /// <summary>
+        /// The union of the two ranges; either may be null.
+        /// </summary>
+        protected Microsoft.Office.Interop.Excel.Range addToRange(Microsoft.Office.Interop.Excel.Range existing, Microsoft.Office.Interop.Excel.Range toAdd)
+        {
+            if (toAdd == null)
+                return existing;
+            if (existing == null)
+                return toAdd;
+            return existing.Application.Union(existing, toAdd);
+        }
+
         public void deleteCommandButtons()
         {
             if (_commandButtonControlAL != null)

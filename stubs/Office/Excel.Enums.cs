@@ -13,6 +13,7 @@ namespace Microsoft.Office.Interop.Excel
     public enum XlHAlign { xlHAlignGeneral = 1, xlHAlignLeft = -4131, xlHAlignCenter = -4108, xlHAlignRight = -4152, xlHAlignDistributed = -4117, xlHAlignJustify = -4130, xlHAlignFill = 5, xlHAlignCenterAcrossSelection = 7 }
     public enum XlVAlign { xlVAlignBottom = -4107, xlVAlignCenter = -4108, xlVAlignTop = -4160, xlVAlignDistributed = -4117, xlVAlignJustify = -4130 }
     public enum XlBordersIndex { xlDiagonalDown = 5, xlDiagonalUp = 6, xlEdgeLeft = 7, xlEdgeTop = 8, xlEdgeBottom = 9, xlEdgeRight = 10, xlInsideVertical = 11, xlInsideHorizontal = 12 }
+    public enum Constants { xlBottom = -4107, xlLeft = -4131, xlRight = -4152, xlTop = -4160 }
     public enum XlBorderWeight { xlHairline = 1, xlThin = 2, xlMedium = -4138, xlThick = 4 }
     public enum XlLineStyle { xlContinuous = 1, xlDash = -4115, xlDot = -4118, xlDouble = -4119, xlLineStyleNone = -4142 }
     public enum XlPattern { xlPatternSolid = 1, xlPatternAutomatic = -4105, xlPatternNone = -4142 }

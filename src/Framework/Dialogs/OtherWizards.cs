@@ -217,7 +217,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Dialogs
         private readonly Hierarchy[] _crossingHierarchies;
 
         public AllocationWizard(double allocateValue, QueryHierarchy queryHierarchy, Query query, Member[] crossingMembers,
-            Hierarchy[] crossingHierarchies, AllocationHierarchy allocationHierarchy, Table table, bool isSlicer, ProductState productState)
+            Hierarchy[] crossingHierarchies, PririTor.TableController.AllocationHierarchy allocationHierarchy, Table table, bool isSlicer, ProductState productState)
         {
             this.allocateValue = allocateValue;
             _crossingMembers = crossingMembers ?? new Member[0];
@@ -244,7 +244,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Dialogs
             if (queryHierarchy != null && query != null && query.cube != null)
                 targets = queryHierarchy.getNavigableMembersFlat(query.cube, query);
             if ((targets == null || targets.Length == 0) && allocationHierarchy != null)
-                targets = MemberText.allMembers(allocationHierarchy);
+                targets = MemberText.allMembers(allocationHierarchy.hierarchy);
             foreach (Member m in targets ?? new Member[0])
                 clbTargets.Items.Add(new ListItem<Member>(m, MemberText.caption(m)));
 

@@ -296,6 +296,10 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
             cubeCode = query != null ? query.cubeCode : null;
         }
 
+        public FormatCell(TupleHM[] tuples, Query query) : this(new Crossing(tuples, query), query)
+        {
+        }
+
         /// <summary>True when this format is for the same cell: the same crossing of the same model.</summary>
         public bool equals(Crossing other, Query query)
         {

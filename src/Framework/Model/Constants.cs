@@ -6,6 +6,11 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
     public class Constants
     {
         public const string Character_Space = " ";
+        /// <summary>No form set or form chosen (a target provider without an override).</summary>
+        public const int invalidFormSetID = -1;
+        public const int invalidFormID = -1;
+        /// <summary>createIMAP statuses: the server's IMAPStatus codes.</summary>
+        public enum IMAPCreationResult { FM_IMAP_SUCCESS = Com.Sas.Ses.OfficeIntegration.Model.FMExcelService.IMAPStatus.SUCCESS }
         public const string Character_CommaSpace = ", ";
         public const string CRLF = "\r\n";
         public const string Key_Separator = "|";

@@ -251,7 +251,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
 
         public Hierarchy getDetailHierarchy() { return getHierarchy(detailHierarchyDimensionTypeCode); }
 
-        public Hierarchy getMeasureHierarchy() { return getHierarchy(measureHierarchyDimensionTypeCode); }
+        public ClientMeasureHierarchy getMeasureHierarchy() { return getHierarchy(measureHierarchyDimensionTypeCode) as ClientMeasureHierarchy; }
 
         public SupplementalDataHierarchy getSupplementalDataHierarchy(Hierarchy h)
         {

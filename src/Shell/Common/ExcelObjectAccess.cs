@@ -193,5 +193,22 @@ namespace SAS.FM.Common
         {
             return wrap(() => ((Workbooks)workbooks.collection).Open(fileName, updateLinks, readOnly), caller);
         }
+
+        /// <summary>The workbook's server connection.</summary>
+        public static ServerConnection Server(this Workbook wb)
+        {
+            return Addin.Server(wb);
+        }
+
+        /// <summary>Puts a value, or an array of values for a larger range, into the range.</summary>
+        public static void setValue(this Range range, object value)
+        {
+            range.Value2 = value;
+        }
+
+        public static object getValue(this Range range)
+        {
+            return range.Value2;
+        }
     }
 }
