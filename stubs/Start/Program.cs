@@ -43,6 +43,8 @@ namespace PririTor.Start
   shape <name>                 click a shape (button, drop-down, picture)
   api <member>[.<member>...] [<args>]   call the macro API (Connect.FMAddIn); a member may take (<args>)
   api <member> = <value>       set a property of the macro API
+  dialog <form> <call>[; ...]  answer the next <form> dialog the add-in shows: run the calls on it (members of the
+                               form, as with api), then press its OK button (or Cancel when the last call is cancel)
   quit                         close Excel";
 
         private static ApplicationClass _xl;
@@ -52,14 +54,7 @@ namespace PririTor.Start
         public static int Main(string[] args)
         {
             Trace.Listeners.Add(new ConsoleTraceListener(true));
-            _xl = new ApplicationClass();
-            _shell = new AddinConnect();
-            Array custom = new object[0];
-            _shell.OnConnection(_xl, ext_ConnectMode.ext_cm_Startup, _shell, ref custom);
-            if (_shell.Extension != null)
-                _xl.RegisterFunctions(_shell.Extension);
-            _xl.Workbooks.Add();
-            _shell.OnStartupComplete(ref custom);
+            Start();
             Console.WriteLine("Excel is ready (" + (_shell.Extension == null ? "no add-in loaded" : "add-in " + _shell.Extension.GetType().FullName) + "). Type help for the commands.");
 
             string line;
@@ -82,14 +77,39 @@ namespace PririTor.Start
                     Console.WriteLine("error: " + ex.GetType().Name + ": " + ex.Message);
                 }
             }
-
-            _shell.OnBeginShutdown(ref custom);
-            _shell.OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
-            _xl.Quit();
+            Stop();
             return 0;
         }
 
-        private static void run(string line)
+        /// <summary>The Excel that the start plays.</summary>
+        public static ApplicationClass Excel { get { return _xl; } }
+
+        /// <summary>Starts Excel and loads the add-in shell as Excel does.</summary>
+        public static void Start()
+        {
+            // WPF can't be had under Mono: its stand-in answers for it.
+            PririTor.WpfStandIn.Loader.Register();
+            _xl = new ApplicationClass();
+            _shell = new AddinConnect();
+            Array custom = new object[0];
+            _shell.OnConnection(_xl, ext_ConnectMode.ext_cm_Startup, _shell, ref custom);
+            if (_shell.Extension != null)
+                _xl.RegisterFunctions(_shell.Extension);
+            _xl.Workbooks.Add();
+            _shell.OnStartupComplete(ref custom);
+        }
+
+        /// <summary>Unloads the add-in and closes Excel.</summary>
+        public static void Stop()
+        {
+            Array custom = new object[0];
+            _shell.OnBeginShutdown(ref custom);
+            _shell.OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
+            _xl.Quit();
+        }
+
+        /// <summary>Carries out one command line.</summary>
+        public static void run(string line)
         {
             int space = line.IndexOf(' ');
             string command = space < 0 ? line : line.Substring(0, space);
@@ -169,6 +189,15 @@ namespace PririTor.Start
                     break;
                 case "api":
                     Console.WriteLine(show(api(rest)));
+                    break;
+                case "dialog":
+                    _answers.Add(new KeyValuePair<string, string>(words[0], rest.Substring(words[0].Length).Trim()));
+                    if (_dialogTimer == null)
+                    {
+                        _dialogTimer = new System.Windows.Forms.Timer { Interval = 50 };
+                        _dialogTimer.Tick += answerDialogs;
+                        _dialogTimer.Start();
+                    }
                     break;
                 default:
                     Console.WriteLine("unknown command (help lists them)");
@@ -282,8 +311,37 @@ namespace PririTor.Start
         {
             if (_shell.Extension == null)
                 throw new InvalidOperationException("No add-in is loaded.");
-            object target = _shell.Extension.GetType().GetProperty("FMAddIn").GetValue(_shell.Extension, null);
+            return evaluate(_shell.Extension.GetType().GetProperty("FMAddIn").GetValue(_shell.Extension, null), expression);
+        }
 
+        private static readonly List<KeyValuePair<string, string>> _answers = new List<KeyValuePair<string, string>>();
+        private static System.Windows.Forms.Timer _dialogTimer;
+
+        /// <summary>Answers a dialog the add-in shows, as the user would (the dialog command).</summary>
+        private static void answerDialogs(object sender, EventArgs e)
+        {
+            foreach (System.Windows.Forms.Form form in System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().ToList())
+            {
+                int index = _answers.FindIndex(a => a.Key == form.GetType().Name);
+                if (index < 0 || !form.Visible)
+                    continue;
+                string calls = _answers[index].Value;
+                _answers.RemoveAt(index);
+                List<string> parts = splitTopLevel(calls, ';').Where(c => c.Length > 0).ToList();
+                bool cancel = parts.Count > 0 && parts[parts.Count - 1] == "cancel";
+                foreach (string call in parts.Where(c => c != "cancel" && c != "ok"))
+                    Console.WriteLine(show(evaluate(form, call)));
+                System.Windows.Forms.IButtonControl button = cancel ? form.CancelButton : form.AcceptButton;
+                if (button != null)
+                    button.PerformClick();
+                else
+                    form.DialogResult = cancel ? System.Windows.Forms.DialogResult.Cancel : System.Windows.Forms.DialogResult.OK;
+            }
+        }
+
+        /// <summary>Evaluates member[.member...] [args] or member = value on the target.</summary>
+        private static object evaluate(object target, string expression)
+        {
             string assigned = null;
             int eq = topLevelIndex(expression, '=');
             if (eq >= 0)
@@ -315,6 +373,12 @@ namespace PririTor.Start
                 if (last && assigned != null)
                 {
                     PropertyInfo p = target.GetType().GetProperty(name);
+                    if (p == null)
+                    {
+                        FieldInfo f = target.GetType().GetField(name);
+                        f.SetValue(target, convert(assigned, f.FieldType));
+                        return f.GetValue(target);
+                    }
                     p.SetValue(target, convert(assigned, p.PropertyType), null);
                     return p.GetValue(target, null);
                 }
@@ -349,6 +413,9 @@ namespace PririTor.Start
                 // A collection property with arguments: its item.
                 return args.Count == 0 ? o : member(o, "Item", args);
             }
+            FieldInfo field = t.GetField(name);
+            if (field != null)
+                return args.Count == 0 ? field.GetValue(target) : member(field.GetValue(target), "Item", args);
             throw new MissingMemberException(t.Name, name);
         }
 

@@ -31,7 +31,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         public int formId = -1;
         public int formSetId = -1;
         public int formTargetMemberId = -1;
-        public string reportCreator;
+        public string reportCreator = "";
         public Comment.CommentScope reportScope;
         public bool commentsAllowed;
         public bool writebackOnRefresh = true;
