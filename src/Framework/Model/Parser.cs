@@ -48,7 +48,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
         {
             int count = 0;
             AST first = tree.getFirstChild();
-            if (!skipTopNode && isBinaryOperator(tree))
+            if (!skipTopNode && first != null && isBinaryOperator(tree))
             {
                 count += print(first, buffer, false);
                 buffer.Append(tree.getText());
