@@ -273,6 +273,7 @@ namespace PririTor
 				// separately so callers can tell them apart.
 				switch (chunk.type)
 				{
+					case ChunkType.ROWAXIS:
 					case ChunkType.ROW_HEADER:
 						cellType = CellType.HeaderCell;
 						break;

@@ -171,12 +171,12 @@ namespace Microsoft.Office.Interop.Excel
                 if (RefParser.TryParse(part, out string sheet, out Rect rect))
                 {
                     if (sheet != null)
-                        target = book.sheets.find(sheet) ?? throw new ArgumentException("No sheet " + sheet);
+                        target = book.sheets.find(sheet) ?? throw new System.Runtime.InteropServices.COMException("No sheet " + sheet, unchecked((int)0x800A03EC));
                     areas.Add(rect);
                 }
                 else
                 {
-                    NameImpl n = names.find(part) ?? book.names.find(part) ?? throw new ArgumentException("Not a reference or name: " + part);
+                    NameImpl n = names.find(part) ?? book.names.find(part) ?? throw new System.Runtime.InteropServices.COMException("Not a reference or name: " + part, unchecked((int)0x800A03EC));
                     RangeImpl nr = (RangeImpl)n.RefersToRange;
                     target = nr.ws;
                     areas.AddRange(nr.areas);

@@ -57,12 +57,12 @@ namespace Com.Sas.Ses.OfficeIntegration.Dialogs
             string reason;
             if (string.IsNullOrWhiteSpace(formula))
             {
-                MessageBox.Show(owner, "Enter a formula.", owner.Text);
+                Com.Sas.Ses.OfficeIntegration.Model.AppMessageBox.Show("Enter a formula.", owner.Text);
                 return false;
             }
             if (!cmd._cmhi.validateFormula(formula, out reason, cmd))
             {
-                MessageBox.Show(owner, string.IsNullOrEmpty(reason) ? "The formula is not valid." : reason, owner.Text);
+                Com.Sas.Ses.OfficeIntegration.Model.AppMessageBox.Show(string.IsNullOrEmpty(reason) ? "The formula is not valid." : reason, owner.Text);
                 return false;
             }
             return true;
@@ -249,12 +249,12 @@ namespace Com.Sas.Ses.OfficeIntegration.Dialogs
             string code = tbCode.Text.Trim();
             if (h == null || code.Length == 0)
             {
-                MessageBox.Show(this, "Choose the dimension and enter a code.", Text);
+                Com.Sas.Ses.OfficeIntegration.Model.AppMessageBox.Show("Choose the dimension and enter a code.", Text);
                 return false;
             }
             if (_cmd._cm == null && _cmd._cmhi.isValidMemberCode(code, h))
             {
-                MessageBox.Show(this, "A member with this code already exists.", Text);
+                Com.Sas.Ses.OfficeIntegration.Model.AppMessageBox.Show("A member with this code already exists.", Text);
                 return false;
             }
             CalculatedMember cm = _cmd._cm ?? new CalculatedMember();

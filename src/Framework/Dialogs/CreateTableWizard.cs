@@ -211,6 +211,9 @@ namespace SESWizards
 
             models.SelectedIndexChanged += (s, e) => modelChanged();
             Cube[] cubes = book != null ? book.getCubes() : null;
+            // A new book has no models yet: the server's are offered.
+            if ((cubes == null || cubes.Length == 0) && book != null && book.serverProvider is ServerProvider)
+                cubes = ((ServerProvider)book.serverProvider).getCubeList().Select(dto => book.getCube(dto.code)).Where(x => x != null).ToArray();
             if (cubes != null)
                 foreach (Cube c in cubes)
                     models.Items.Add(new ListItem<Cube>(c, string.IsNullOrEmpty(c.Description) ? c.Code : c.Code + " - " + c.Description));
@@ -426,7 +429,7 @@ namespace SESWizards
             Hierarchy[] slicers = axis(lbSlicers);
             if (c == null || rows.Length == 0 || columns.Length == 0)
             {
-                MessageBox.Show(this, "Choose a model and put at least one dimension on the rows and one on the columns.", Text);
+                Com.Sas.Ses.OfficeIntegration.Model.AppMessageBox.Show("Choose a model and put at least one dimension on the rows and one on the columns.", Text);
                 return false;
             }
 
@@ -442,7 +445,7 @@ namespace SESWizards
                 string message;
                 if (!ITableVerification.isSizeValid(slicers.Length, false, columnBreaks.ToArray(), rowBreaks.ToArray(), out message))
                 {
-                    MessageBox.Show(this, message, Text);
+                    Com.Sas.Ses.OfficeIntegration.Model.AppMessageBox.Show(message, Text);
                     return false;
                 }
             }

@@ -225,7 +225,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Dialogs
         {
             if (members.CheckedItems.Count == 0)
             {
-                MessageBox.Show(this, "Choose at least one member.", Text);
+                Com.Sas.Ses.OfficeIntegration.Model.AppMessageBox.Show("Choose at least one member.", Text);
                 return false;
             }
             _changed = true;
@@ -591,7 +591,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Dialogs
         {
             if (lbColumns.Items.Count == 0 || lbRows.Items.Count == 0)
             {
-                MessageBox.Show(this, "Put at least one dimension on the columns and one on the rows.", Text);
+                Com.Sas.Ses.OfficeIntegration.Model.AppMessageBox.Show("Put at least one dimension on the columns and one on the rows.", Text);
                 return false;
             }
             _columns = read(lbColumns);

@@ -132,12 +132,12 @@ namespace Com.Sas.Ses.OfficeIntegration.Dialogs
             ListItem<Hierarchy> measure = cbMeasureHierarchy.SelectedItem as ListItem<Hierarchy>;
             if (t == null || detail == null || measure == null || detail.value == measure.value)
             {
-                MessageBox.Show(this, "Choose a source table and two different dimensions for the details and the measures.", Text);
+                Com.Sas.Ses.OfficeIntegration.Model.AppMessageBox.Show("Choose a source table and two different dimensions for the details and the measures.", Text);
                 return false;
             }
             if (clbMeasureMembers.CheckedItems.Count == 0)
             {
-                MessageBox.Show(this, "Choose at least one measure.", Text);
+                Com.Sas.Ses.OfficeIntegration.Model.AppMessageBox.Show("Choose at least one measure.", Text);
                 return false;
             }
             string providerCode = tbProviderCode.Text.Trim();
@@ -270,12 +270,12 @@ namespace Com.Sas.Ses.OfficeIntegration.Dialogs
             double value;
             if (!double.TryParse(tbValue.Text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value))
             {
-                MessageBox.Show(this, "Enter a number to allocate.", Text);
+                Com.Sas.Ses.OfficeIntegration.Model.AppMessageBox.Show("Enter a number to allocate.", Text);
                 return false;
             }
             if (clbTargets.CheckedItems.Count == 0)
             {
-                MessageBox.Show(this, "Choose the members to allocate to.", Text);
+                Com.Sas.Ses.OfficeIntegration.Model.AppMessageBox.Show("Choose the members to allocate to.", Text);
                 return false;
             }
             allocateValue = value;
@@ -287,7 +287,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Dialogs
             {
                 if (allocationWeightByModel == null)
                 {
-                    MessageBox.Show(this, "Choose the weighting model.", Text);
+                    Com.Sas.Ses.OfficeIntegration.Model.AppMessageBox.Show("Choose the weighting model.", Text);
                     return false;
                 }
                 int[] chosen = clbDrivers.CheckedItems.Cast<ListItem<int>>().Select(i => i.value).ToArray();

@@ -149,7 +149,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Dialogs
             {
                 if (tbName.Text.Trim().Length == 0)
                 {
-                    MessageBox.Show(this, "The name cannot be empty.", Text);
+                    Com.Sas.Ses.OfficeIntegration.Model.AppMessageBox.Show("The name cannot be empty.", Text);
                     return false;
                 }
                 return true;
@@ -316,7 +316,7 @@ namespace SAS.FM.Common
             else if (!string.IsNullOrEmpty(_validExtension) && !name.EndsWith(_validExtension, StringComparison.OrdinalIgnoreCase))
                 reason = "The name must end with " + _validExtension + ".";
             if (reason != null && displayAlertMessage)
-                MessageBox.Show(this, reason, Text);
+                Com.Sas.Ses.OfficeIntegration.Model.AppMessageBox.Show(reason, Text);
             return reason == null;
         }
 

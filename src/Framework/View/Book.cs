@@ -17,7 +17,7 @@ using ModelConstants = Com.Sas.Ses.OfficeIntegration.Model.Constants;
 namespace Com.Sas.Ses.OfficeIntegration.View
 {
     [XmlRoot("Book")]
-    public class Book : FormElement, CubeProviderInterface, WriteBackProviderWriteConsumerInterface, OfflineInterface
+    public class Book : FormElement, CubeProviderInterface, WriteBackProviderWriteConsumerInterface, OfflineInterface, ConversionInterface
     {
         public enum DPTokenAction { SETTING, CLEARING }
 
@@ -240,6 +240,8 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             views = (views ?? new View[0]).Concat(new[] { v }).ToArray();
             if (vei != null)
                 vei.onCreate(v);
+            // a new view is queried and drawn at once
+            refreshSpecifiedViews(new List<string> { v.name }, true);
         }
 
         public void removeView(View v)
@@ -578,6 +580,8 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         public void convertMemberAttributeHierarchyNameToCode() { upgraded(); }
         public void convertMemberPropertyMSRsToSourcePFRs() { upgraded(); }
         public void convertFloatingTimeRulesToPreventOverlap() { upgraded(); }
+
+        public void convertFromVersion(int fileVersion) { upgraded(); }
 
         /// <summary>The book's form is the current one once read: it is saved with the current version.</summary>
         private void upgraded()

@@ -1,6 +1,7 @@
 // Client framework (Com.Sas.Ses.OfficeIntegration.Model): the menu/ribbon state queries that the add-in's
 // ClientState answers: which items are enabled, pressed, and how they are labelled.
 using System;
+using System.Collections.Generic;
 
 namespace Com.Sas.Ses.OfficeIntegration.Model
 {
@@ -325,8 +326,38 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
         {
             if (_state == null)
                 return (int)ItemReturnState.DISABLED;
+            // Items that depend on the cell are the client state's to judge; the others follow the connection.
+            if (!coordinateItems.Contains(item))
+                return _state.getFMConnectionState() == ConnectionState.LOGGEDON ? (int)ItemReturnState.ENABLED : (int)ItemReturnState.DISABLED;
             return _state.isCoordinateOk(item, userData) ? (int)ItemReturnState.ENABLED : (int)ItemReturnState.DISABLED;
         }
+
+        /// <summary>The items whose state depends on the cell (those the client state judges).</summary>
+        private static readonly HashSet<ClientStateItem> coordinateItems = new HashSet<ClientStateItem>
+        {
+            ClientStateItem.AddDetailMember, ClientStateItem.AddGroupRowCol, ClientStateItem.AddGroupRowColSelected,
+            ClientStateItem.AddRollupRowCol, ClientStateItem.Adjust, ClientStateItem.Allocate,
+            ClientStateItem.AllocationWeight, ClientStateItem.AssignApprover, ClientStateItem.CheckForm,
+            ClientStateItem.CheckInForm, ClientStateItem.CheckOut, ClientStateItem.Collapse,
+            ClientStateItem.CopyForm, ClientStateItem.CreateFormLocal, ClientStateItem.CreateFormSupp,
+            ClientStateItem.CubeName, ClientStateItem.CustomActionFile, ClientStateItem.CustomMenuItem,
+            ClientStateItem.DeleteContents, ClientStateItem.DeleteDetail, ClientStateItem.DeleteRowCol,
+            ClientStateItem.DrillDown, ClientStateItem.DrillUp, ClientStateItem.Expand, ClientStateItem.FreezeCells,
+            ClientStateItem.Hide, ClientStateItem.HoldForm, ClientStateItem.Login, ClientStateItem.MoreLess,
+            ClientStateItem.NewForm, ClientStateItem.NextForm, ClientStateItem.NodeList, ClientStateItem.OpenForm,
+            ClientStateItem.ParamCopyContiguousForm, ClientStateItem.ParamCopyForm, ClientStateItem.PreviousForm,
+            ClientStateItem.PromptExpand, ClientStateItem.Rank, ClientStateItem.RankDimension,
+            ClientStateItem.RankMembers, ClientStateItem.Reallocate, ClientStateItem.ReallocateTable,
+            ClientStateItem.RepeatSpread, ClientStateItem.ResolveReconcile, ClientStateItem.SaveFormLocal,
+            ClientStateItem.SelectForm, ClientStateItem.SelectProtectionMap, ClientStateItem.SelectQuery,
+            ClientStateItem.SelectVisibilityMap, ClientStateItem.SendBackForm, ClientStateItem.ShowSuppTable,
+            ClientStateItem.Slice, ClientStateItem.Spread, ClientStateItem.SpreadRange,
+            ClientStateItem.TableSupplementalDetail, ClientStateItem.UnholdForm, ClientStateItem.UpdateEditor,
+            ClientStateItem.UpdateOwner, ClientStateItem.UploadAndClose, ClientStateItem.UploadAndSave,
+            ClientStateItem.UseNodeDisplayLabels, ClientStateItem.ValueCell, ClientStateItem.ViewForm,
+            ClientStateItem.ViewProtected, ClientStateItem.ViewProtectedDelta, ClientStateItem.ViewSupplementalInfo,
+            ClientStateItem.XlCell, ClientStateItem.XlRange
+        };
 
         /// <summary>The button state (pressed, disabled, hidden ...) of a toggle item, as its number.</summary>
         public int itemButtonState(ClientStateItem item)
