@@ -184,7 +184,8 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
 
         public void resetQueryCache() { result = null; invalidate(); }
 
-        public bool isDoingQuery() { return _doingQuery; }
+        /// <summary>True while the query runs and once it has a result (its cells show query data).</summary>
+        public bool isDoingQuery() { return _doingQuery || result != null; }
 
         public bool isRanked() { return activeRank != null; }
         public bool isFiltered() { return dataFilters != null && dataFilters.Length > 0 && !string.IsNullOrEmpty(appliedDataFilter); }

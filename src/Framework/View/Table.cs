@@ -420,6 +420,8 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                         if (!double.IsNaN(v))
                             dv[r, c] = getValueForDisplay(v, a == null || a.isDebit() ? Query.balanceType.Debit : Query.balanceType.Credit,
                                 a != null && a.isStatistical()) / (scale == 0 ? 1 : scale);
+                        // what the cell holds: its value, or the formula of a calculated value
+                        df[r, c] = dv[r, c];
                         CalculatedValue found;
                         if (crossingLattice[r, c] != null && crossingLattice[r, c].crossingCodes != null && cvs.TryGetValue(crossingLattice[r, c].crossingCodes, out found))
                             df[r, c] = found.getFormula();
