@@ -40,11 +40,19 @@ namespace PririTor.Tests
                 Program.run(line);
         }
 
+        /// <summary>The port of the server's HTTP endpoint on this machine (PRIRITOR_TEST_PORT, else the settings' 8561).</summary>
+        public static string Port { get { return Environment.GetEnvironmentVariable("PRIRITOR_TEST_PORT") ?? "8561"; } }
+
+        public void LogOn(string user = "planner", string password = "plan2026")
+        {
+            Do("api Login 127.0.0.1:" + Port + " " + user + " " + password);
+        }
+
         /// <summary>Logs on as the planner and creates a table of accounts by year for the US at B2.</summary>
         public void LogOnWithTable(string columns = "TIME")
         {
-            Do("api Login 127.0.0.1:8561 planner plan2026",
-               "dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(" + columns + "); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US)",
+            LogOn();
+            Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(" + columns + "); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US)",
                "select B2",
                "ribbon FMSMenuItemCreateTable");
         }
