@@ -465,11 +465,33 @@ namespace PririTor
         if (cv != null && cv.exposeOnMenu)
         {
           MenuHelper.AddItem(cellMenu.Controls, cv, new Office._CommandBarButtonEvents_ClickEventHandler(ButtonClickHandler));
-          menuVerbs.Add(cv.verb);
+          menuVerbs.Add(onView(cv.verb, vc));
         }
       }
       MenuHelper.setRMBMenuState(cellMenu.Controls, bc.MenusAlwaysOn);
       return new ControllerVerb(new SASOfficeIntegrationView.VerbCascade { id = Constants.FMS_MainMenu_Actions_id, childVerbs = menuVerbs.ToArray() });
+    }
+
+    /// <summary>
+    /// The view's verb as the click handlers call it, with the sheet row and column: they become the
+    /// view's coordinates, as the view's own menu click does (ViewController.OnClick).
+    /// </summary>
+    private static SASOfficeIntegrationView.Verb onView(SASOfficeIntegrationView.Verb v, ViewController vc)
+    {
+      SASOfficeIntegrationView.Verb ret = v is SASOfficeIntegrationView.VerbCascade
+        ? new SASOfficeIntegrationView.VerbCascade { childVerbs = (((SASOfficeIntegrationView.VerbCascade)v).childVerbs ?? new SASOfficeIntegrationView.Verb[0]).Select(c => onView(c, vc)).ToArray() }
+        : new SASOfficeIntegrationView.Verb();
+      ret.name = v.name; ret.tag = v.tag; ret.id = v.id; ret.enabled = v.enabled; ret.userInfo = v.userInfo;
+      if (v.act != null)
+        ret.act = (row, column, userInfo) =>
+        {
+          SASOfficeIntegrationView.ViewCoordinate vcoord = new ExcelCoordinate(row, column).toViewCoordinate(vc);
+          vc.beforeDoVerb(v);
+          if (vc.canDoVerb(vcoord, v))
+            v.act(vcoord.row, vcoord.column, userInfo);
+          vc.afterDoVerb(v);
+        };
+      return ret;
     }
 
     /// <summary>

@@ -28,6 +28,33 @@ namespace PririTor.Tests
         {
             Program.Start();
             Do("api MessageBoxEnabled = false");
+            _watchdog = new System.Windows.Forms.Timer { Interval = 500 };
+            _watchdog.Tick += cancelForgottenDialogs;
+            _watchdog.Start();
+        }
+
+        /// <summary>Dialogs the add-in showed that no test answered: closed after a few seconds so that a test fails, not hangs.</summary>
+        public static readonly System.Collections.Generic.List<string> Unanswered = new System.Collections.Generic.List<string>();
+
+        private readonly System.Windows.Forms.Timer _watchdog;
+        private readonly System.Collections.Generic.Dictionary<System.Windows.Forms.Form, DateTime> _seen = new System.Collections.Generic.Dictionary<System.Windows.Forms.Form, DateTime>();
+
+        private void cancelForgottenDialogs(object sender, EventArgs e)
+        {
+            foreach (System.Windows.Forms.Form form in System.Windows.Forms.Application.OpenForms)
+            {
+                if (!form.Visible || !form.Modal)
+                    continue;
+                DateTime first;
+                if (!_seen.TryGetValue(form, out first))
+                    _seen[form] = DateTime.Now;
+                else if ((DateTime.Now - first).TotalSeconds > 5)
+                {
+                    Unanswered.Add(form.GetType().Name + ": " + form.Text);
+                    form.DialogResult = System.Windows.Forms.DialogResult.Cancel;
+                    return;
+                }
+            }
         }
 
         public ApplicationClass Excel { get { return Program.Excel; } }
@@ -59,6 +86,10 @@ namespace PririTor.Tests
 
         public object Cell(string address) { return Sheet.get_Range(address).Value2; }
 
-        public void Dispose() { Program.Stop(); }
+        public void Dispose()
+        {
+            _watchdog.Stop();
+            Program.Stop();
+        }
     }
 }

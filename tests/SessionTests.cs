@@ -1,17 +1,129 @@
+using System;
+using System.Linq;
+using Com.Sas.Ses.OfficeIntegration.Model;
+using Com.Sas.Ses.OfficeIntegration.Server.ODCS;
+using Com.Sas.Ses.OfficeIntegration.Service;
+using Microsoft.Office.Interop.Excel;
+using SAS.FM.Common;
 using Xunit;
 
 namespace PririTor.Tests
 {
+    /// <summary>The session jobs (1-6): start, log on, tables, refresh, save and reopen, log off, the ribbon.</summary>
     public class SessionTests
     {
+        private static readonly int[] dimensions = { 1, 2, 3, 4, 5 };
+        /// <summary>Net income, US, FY2026, USD, amount: the table's C6.</summary>
+        private static readonly int[] netIncome = { 101, 202, 301, 401, 501 };
+
+        /// <summary>Another user's session on the server.</summary>
+        private static FMServerSession otherUser()
+        {
+            FMAuthenticationService auth = FMServer.Instance.getFMAuthenticationService();
+            return auth.getSession(auth.logon(new FMAuthenticationService.logonRequest { userName = "planner", password = "plan2026" }).ticket);
+        }
+
+        private static double serverValue(int[] crossing)
+        {
+            FMServerSession other = otherUser();
+            double v = other.getODCS().getCellValues(new getCellValuesRequest { vcubeId = 1, dimensionIds = dimensions, crossings = new[] { crossing } })[0].value;
+            other.logoff();
+            return v;
+        }
+
+        /// <summary>Another user adds to RENT for the US in February 2026 straight on the server.</summary>
+        private static void addRentOnServer(double amount)
+        {
+            int[] rent = { 107, 202, 304, 401, 501 };
+            double old = serverValue(rent);
+            FMServerSession other = otherUser();
+            other.getODCS().writeCells(new writeCellsRequest
+            {
+                vcubeId = 1, factSetId = 1, dimensionIds = dimensions,
+                crossings = new[] { rent }, values = new[] { (double.IsNaN(old) ? 0 : old) + amount }
+            });
+            other.logoff();
+        }
+
+        [Fact]
+        public void StartLoadsTheAddInAndItsRibbonFollowsTheLogOn()
+        {
+            using (Session s = new Session())
+            {
+                RibbonManager ribbon = (RibbonManager)Addin.Menu;
+                Assert.IsType<Connect>(PririTor.Start.Program.Extension);
+                Assert.Equal("Create Table", ribbon.GetLabel("FMSMenuItemCreateTable"));
+                Assert.False(ribbon.GetEnabled("FMSMenuItemCreateTable"));
+                s.LogOn();
+                Assert.True(ribbon.GetEnabled("FMSMenuItemCreateTable"));
+            }
+        }
+
+        [Fact]
+        public void WrongPasswordIsRefused()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOn("planner", "wrong");
+                Assert.False(Addin.Server().IsLoggedOn());
+                Assert.Throws<InvalidOperationException>(() => s.Do("ribbon FMSMenuItemCreateTable"));
+            }
+        }
+
         [Fact]
         public void LogOnAndCreateTableDrawsServerValues()
         {
             using (Session s = new Session())
             {
                 s.LogOnWithTable();
+                Assert.Equal("United States", s.Cell("C2"));
+                Assert.Equal("Fiscal year 2026", s.Cell("C5"));
                 Assert.Equal("Net income", s.Cell("B6"));
-                Assert.Equal(2060.0, s.Cell("C6"));
+                Assert.Equal(serverValue(netIncome), s.Cell("C6"));
+            }
+        }
+
+        [Fact]
+        public void RefreshShowsAValueChangedOnTheServer()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                double before = (double)s.Cell("C6");
+                addRentOnServer(50);
+                Assert.Equal(before, s.Cell("C6"));
+                s.Do("ribbon FMSMenuItemRefresh");
+                Assert.Equal(before - 50, s.Cell("C6"));
+            }
+        }
+
+        [Fact]
+        public void SavedWorkbookKeepsItsTablesForTheNextLogOn()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "priritor-session.xlsx");
+                s.Do("save " + path, "close", "api Logoff", "open " + path);
+                Assert.True(new HiddenWorksheet(s.Excel.ActiveWorkbook).Exists);
+                s.LogOn();
+                s.Do("ribbon FMSMenuItemRefresh");
+                Assert.Equal("Net income", s.Cell("B6"));
+                Assert.Equal(serverValue(netIncome), s.Cell("C6"));
+            }
+        }
+
+        [Fact]
+        public void LogOffReleasesTheSessionAndDisablesTheCommands()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                RibbonManager ribbon = (RibbonManager)Addin.Menu;
+                Assert.True(ribbon.GetEnabled("FMSMenuItemRefresh"));
+                s.Do("api Logoff");
+                Assert.False(Addin.Server().IsLoggedOn());
+                Assert.False(ribbon.GetEnabled("FMSMenuItemRefresh"));
             }
         }
     }

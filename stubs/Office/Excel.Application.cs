@@ -25,6 +25,7 @@ namespace Microsoft.Office.Interop.Excel
         bool EnableEvents { get; set; }
         bool DisplayAlerts { get; set; }
         bool ScreenUpdating { get; set; }
+        int SheetsInNewWorkbook { get; set; }
         XlCalculation Calculation { get; set; }
         XlMousePointer Cursor { get; set; }
         dynamic CutCopyMode { get; set; }
@@ -140,6 +141,8 @@ namespace Microsoft.Office.Interop.Excel
         public bool EnableEvents { get; set; } = true;
         public bool DisplayAlerts { get; set; } = true;
         public bool ScreenUpdating { get; set; } = true;
+        /// <summary>The number of worksheets a new workbook gets (Excel's option; 1 since Excel 2013, 3 before).</summary>
+        public int SheetsInNewWorkbook { get; set; } = 1;
         public XlCalculation Calculation { get; set; } = XlCalculation.xlCalculationAutomatic;
         public XlMousePointer Cursor { get; set; } = XlMousePointer.xlDefault;
         public dynamic CutCopyMode { get; set; } = false;
@@ -346,7 +349,8 @@ namespace Microsoft.Office.Interop.Excel
         public Workbook Add(object Template = null)
         {
             var wb = new WorkbookImpl(app, app.nextBookName(), null);
-            wb.addSheet("Sheet1", null, false);
+            for (int i = 1; i <= Math.Max(1, app.SheetsInNewWorkbook); i++)
+                wb.addSheet("Sheet" + i, null, false);
             list.Add(wb);
             app.Fire("NewWorkbook", new object[] { wb });
             wb.Activate();

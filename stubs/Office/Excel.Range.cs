@@ -52,7 +52,7 @@ namespace Microsoft.Office.Interop.Excel
         dynamic NumberFormat { get; set; }
         dynamic NumberFormatLocal { get; set; }
         dynamic Style { get; set; }
-        dynamic HorizontalAlignment { get; set; }
+        object HorizontalAlignment { get; set; }
         dynamic VerticalAlignment { get; set; }
         dynamic WrapText { get; set; }
         dynamic IndentLevel { get; set; }
@@ -351,7 +351,7 @@ namespace Microsoft.Office.Interop.Excel
 
         public dynamic NumberFormat { get => fmt("NumberFormat"); set => fmt("NumberFormat", (object)value); }
         public dynamic NumberFormatLocal { get => fmt("NumberFormat"); set => fmt("NumberFormat", (object)value); }
-        public dynamic HorizontalAlignment { get => fmt("HorizontalAlignment"); set => fmt("HorizontalAlignment", (object)value); }
+        public object HorizontalAlignment { get => fmt("HorizontalAlignment"); set => fmt("HorizontalAlignment", value); }
         public dynamic VerticalAlignment { get => fmt("VerticalAlignment"); set => fmt("VerticalAlignment", (object)value); }
         public dynamic WrapText { get => fmt("WrapText"); set => fmt("WrapText", (object)value); }
         public dynamic IndentLevel { get => fmt("IndentLevel"); set => fmt("IndentLevel", Convert.ToInt32(value)); }
@@ -836,7 +836,7 @@ namespace Microsoft.Office.Interop.Excel
         Interior Interior { get; }
         Borders Borders { get; }
         dynamic NumberFormat { get; set; }
-        dynamic HorizontalAlignment { get; set; }
+        object HorizontalAlignment { get; set; }
         dynamic VerticalAlignment { get; set; }
         dynamic WrapText { get; set; }
         dynamic IndentLevel { get; set; }
@@ -887,6 +887,7 @@ namespace Microsoft.Office.Interop.Excel
         int Count { get; }
         Style this[object Index] { get; }
         Style Add(string Name, object BasedOn = null);
+        void Merge(object Workbook);
     }
 
     public sealed class StylesImpl : Styles
@@ -912,6 +913,13 @@ namespace Microsoft.Office.Interop.Excel
             if (basis != null) s.copyFrom(basis);
             list.Add(s);
             return s;
+        }
+
+        /// <summary>Copies the styles of another workbook into this one (same names are replaced).</summary>
+        public void Merge(object Workbook)
+        {
+            foreach (StyleImpl s in ((WorkbookImpl)Workbook).styles.list)
+                (find(s.Name) ?? (StyleImpl)Add(s.Name)).copyFrom(s);
         }
     }
 

@@ -178,6 +178,9 @@ namespace Microsoft.Office.Interop.Excel
                 {
                     NameImpl n = names.find(part) ?? book.names.find(part) ?? throw new System.Runtime.InteropServices.COMException("Not a reference or name: " + part, unchecked((int)0x800A03EC));
                     RangeImpl nr = (RangeImpl)n.RefersToRange;
+                    // as in Excel, a sheet's Range gives a name only where it refers to that sheet
+                    if (nr.ws != this)
+                        throw new System.Runtime.InteropServices.COMException("The name " + part + " refers to another sheet", unchecked((int)0x800A03EC));
                     target = nr.ws;
                     areas.AddRange(nr.areas);
                 }

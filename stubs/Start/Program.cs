@@ -81,6 +81,9 @@ namespace PririTor.Start
             return 0;
         }
 
+        /// <summary>The add-in the shell loaded.</summary>
+        public static object Extension { get { return _shell.Extension; } }
+
         /// <summary>The Excel that the start plays.</summary>
         public static ApplicationClass Excel { get { return _xl; } }
 
@@ -106,6 +109,11 @@ namespace PririTor.Start
             _shell.OnBeginShutdown(ref custom);
             _shell.OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
             _xl.Quit();
+            // The dialog timer ticks only on the thread that made it: the next start (maybe on another thread) makes its own.
+            if (_dialogTimer != null)
+                _dialogTimer.Dispose();
+            _dialogTimer = null;
+            _answers.Clear();
         }
 
         /// <summary>Carries out one command line.</summary>

@@ -370,14 +370,14 @@ namespace SESWizards
         }
 
         /// <summary>
-        /// The members a dimension shows: those chosen, else for a slicer its read default (or first member),
-        /// else its top-level members.
+        /// The members a dimension shows: those chosen (a slicer shows the first and offers them all in its
+        /// selector), else for a slicer its read default (or first member), else its top-level members.
         /// </summary>
         private Member[] membersFor(Hierarchy h, bool slicer)
         {
             List<Member> chosen = _chosenMembers.ContainsKey(h) ? _chosenMembers[h] : new List<Member>();
             if (chosen.Count > 0)
-                return slicer ? new Member[] { chosen[0] } : chosen.ToArray();
+                return chosen.ToArray();
             Member[] all = MemberText.allMembers(h);
             if (slicer)
             {

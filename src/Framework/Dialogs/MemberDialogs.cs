@@ -137,7 +137,8 @@ namespace Com.Sas.Ses.OfficeIntegration.Dialogs
                 if (i == ordIndex && currentMember != null)
                     current = currentMember;
 
-                ComboBox cb = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 380, Enabled = !readOnly };
+                // A read-only table (a report) still lets its slicer members be chosen: only its data is read-only.
+                ComboBox cb = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 380 };
                 foreach (Member m in candidates)
                 {
                     int index = cb.Items.Add(new ListItem<Member>(m, MemberText.treeCaption(md, m)));
@@ -205,7 +206,8 @@ namespace Com.Sas.Ses.OfficeIntegration.Dialogs
             Text = "Show members";
             ClientSize = new Size(380, 420);
             DialogLayout.AddOkCancel(this, apply);
-            members = new CheckedListBox { Dock = DockStyle.Fill, CheckOnClick = true, Enabled = !readOnly };
+            // A read-only table (a report) still chooses the members it shows: only its data is read-only.
+            members = new CheckedListBox { Dock = DockStyle.Fill, CheckOnClick = true };
             Controls.Add(members);
             members.BringToFront();
 
@@ -278,7 +280,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Dialogs
                 members.SetItemChecked(i, false);
 
             Panel top = new Panel { Dock = DockStyle.Top, Height = 150 };
-            styles = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(8, 22), Width = 360, Enabled = !readOnly };
+            styles = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(8, 22), Width = 360 };
             if (styleWrappers != null)
                 foreach (StyleWrapper sw in styleWrappers)
                     styles.Items.Add(sw);
@@ -559,6 +561,18 @@ namespace Com.Sas.Ses.OfficeIntegration.Dialogs
                 target.SelectedItem = item;
                 return;
             }
+        }
+
+        /// <summary>Selects the hierarchy of a dimension (code) in its list and moves it to the list named to (Columns, Rows, Slicers, Available).</summary>
+        public void move(string dimensionCode, string to)
+        {
+            foreach (ListBox source in new ListBox[] { lbAvailable, lbColumns, lbRows, lbSlicers })
+                source.SelectedIndex = -1;
+            foreach (ListBox source in new ListBox[] { lbAvailable, lbColumns, lbRows, lbSlicers })
+                foreach (ListItem<Hierarchy> item in source.Items)
+                    if (string.Equals(item.value.dimensionTypeCode, dimensionCode, StringComparison.OrdinalIgnoreCase))
+                        source.SelectedItem = item;
+            moveSelectedTo(to == "Columns" ? lbColumns : to == "Rows" ? lbRows : to == "Slicers" ? lbSlicers : lbAvailable);
         }
 
         private void fill()

@@ -20,6 +20,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Dialogs
         public TabControl pages;
         public TextBox tbName;
         public CheckBox cbFreezeCells;
+        public ComboBox cbScale;
         public CheckBox cbRefreshActiveSheetOnly;
         public CheckBox cbWritebackOnRefresh;
         public NumericUpDown nudWritebackSeconds;
@@ -47,6 +48,10 @@ namespace Com.Sas.Ses.OfficeIntegration.Dialogs
             FlowLayoutPanel layout = page("Layout");
             tbName = DialogLayout.AddField(layout, "Name", new TextBox { Text = table != null ? table.name : "", ReadOnly = true, Width = 380 });
             cbFreezeCells = DialogLayout.AddField(layout, null, new CheckBox { Text = "Freeze headers", AutoSize = true, Checked = table != null && table.freezeCells, Enabled = table != null && !table.readOnly || isAdmin });
+            // Values are shown divided by the scale (Table.scale, as the macro ScaleValue sets it).
+            cbScale = DialogLayout.AddField(layout, "Show values in", new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 200 });
+            cbScale.Items.AddRange(new object[] { 1.0, 1000.0, 1000000.0 });
+            cbScale.SelectedItem = table != null && cbScale.Items.Contains(table.scale) ? (object)table.scale : 1.0;
             if (!string.IsNullOrEmpty(reportPath))
                 layout.Controls.Add(new Label { Text = "Created by: " + reportPath, AutoSize = true });
 
@@ -87,7 +92,10 @@ namespace Com.Sas.Ses.OfficeIntegration.Dialogs
         private bool apply()
         {
             if (_table != null)
+            {
                 _table.freezeCells = cbFreezeCells.Checked;
+                _table.scale = (double)cbScale.SelectedItem;
+            }
             return true;
         }
 

@@ -202,6 +202,8 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
         /// <summary>Joins the session of the shell's log-on (its ticket); a session that has ended is opened again by ticket.</summary>
         public void login(SAS.FM.Common.CommonServerProvider csp)
         {
+            // No connection given: the shell's current log-on (a log on after a log off has a new ticket).
+            if (csp == null) csp = SAS.FM.Common.Addin.Server().ServerInformation;
             if (csp != null) _csp = csp;
             if (_csp == null) throw new InvalidOperationException("No server connection to log on with.");
             string ticket = _csp.getOnlyTicketPortionOfTicketGrantingTicket();

@@ -144,6 +144,8 @@ namespace Com.Sas.Ses.OfficeIntegration.View
 
         // the laid-out result of the last refresh
         private bool _refreshedOnce;
+        private bool _requeried;
+        private bool _rulesChanged;
         private bool _refreshProtectionMap = true;
         private Member[][] _rowTuples = new Member[0][];
         private Member[][] _colTuples = new Member[0][];
@@ -163,6 +165,9 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             delegatesByName["Expand"] = Expand;
             delegatesByName["ExpandAll"] = ExpandAll;
             delegatesByName["Collapse"] = Collapse;
+            delegatesByName["DrillDown"] = DrillDown;
+            delegatesByName["DrillUp"] = DrillUp;
+            delegatesByName["HideMember"] = HideMember;
         }
 
         // =====================================================================================
@@ -273,7 +278,8 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             viewNeedsRefresh(true, false, false, false);
         }
 
-        public bool doesViewNeedQuickRender() { return _refreshedOnce && !needsRequery; }
+        /// <summary>Only the changed cells are drawn again: the table was drawn before and this refresh did not re-query.</summary>
+        public bool doesViewNeedQuickRender() { return _refreshedOnce && !needsRequery && !_requeried; }
 
         public void refresh()
         {
@@ -291,7 +297,9 @@ namespace Com.Sas.Ses.OfficeIntegration.View
 
         protected override void doRefresh()
         {
-            if (needsRequery || chunks == null)
+            _requeried = needsRequery || chunks == null || _rulesChanged;
+            _rulesChanged = false;
+            if (_requeried)
                 runQuery();
             layout();
             needsRefresh = false;
@@ -306,7 +314,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             if (q != null && q.cube != null)
                 applySharedSlicers(q);
             QueryResult r = q == null || q.cube == null ? new QueryResult() : q.execute();
-            _result = r ?? new QueryResult();
+            _result = withoutFilteredSlices(r ?? new QueryResult());
             _rowTuples = _result.rowTuples.Select(t => t.Select(x => x.member).ToArray()).ToArray();
             _colTuples = _result.columnTuples.Select(t => t.Select(x => x.member).ToArray()).ToArray();
             _slicerMembers = _result.slicerTuples.Select(x => x.member).ToArray();
@@ -321,6 +329,37 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                     object v = i < _result.values.GetLength(0) && j < _result.values.GetLength(1) ? _result.values[i, j] : null;
                     _values[i, j] = v == null ? double.NaN : Convert.ToDouble(v);
                 }
+        }
+
+        /// <summary>The result less its row and column slices that hold every member of a member combination of filters.</summary>
+        private QueryResult withoutFilteredSlices(QueryResult r)
+        {
+            if (filters == null || filters.Length == 0)
+                return r;
+            Func<TupleHM[], bool> shown = t => !filters.Any(f => f != null && f.memberIds.Length > 0 && f.memberIds.Select((m, i) =>
+                t.Any(x => x.member != null && x.member.Id == m && x.hierarchy != null && x.hierarchy.dimensionTypeId == f.dimensionIds[i])).All(b => b));
+            int[] rows = Enumerable.Range(0, r.rowCount).Where(i => shown(r.rowTuples[i])).ToArray();
+            int[] cols = Enumerable.Range(0, r.columnCount).Where(i => shown(r.columnTuples[i])).ToArray();
+            return new QueryResult
+            {
+                slicerTuples = r.slicerTuples,
+                rowTuples = rows.Select(i => r.rowTuples[i]).ToArray(),
+                columnTuples = cols.Select(i => r.columnTuples[i]).ToArray(),
+                values = pick(r.values, rows, cols),
+                writable = pick(r.writable, rows, cols),
+                writeCodes = pick(r.writeCodes, rows, cols),
+                ruleLevels = pick(r.ruleLevels, rows, cols)
+            };
+        }
+
+        private static T[,] pick<T>(T[,] a, int[] rows, int[] cols)
+        {
+            T[,] b = new T[rows.Length, cols.Length];
+            for (int i = 0; i < rows.Length; i++)
+                for (int j = 0; j < cols.Length; j++)
+                    if (rows[i] < a.GetLength(0) && cols[j] < a.GetLength(1))
+                        b[i, j] = a[rows[i], cols[j]];
+            return b;
         }
 
         private int ruleLevelAt(int r, int c)
@@ -363,7 +402,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                     Member[] nav = qh == null ? null : qh.getNavigableMembersFlat(q.cube, q);
                     numMembers[h] = nav == null ? 0 : nav.Length;
                     hidden[h] = hideAll;
-                    ro[h] = readOnly || numMembers[h] <= 1;
+                    ro[h] = numMembers[h] <= 1;   // a report table (data read-only) still lets its slicers change
                 }
                 list.Add(new SlicerChunk(top, 1, sv, idx, numMembers, hidden, ro, null));
                 top += n;
@@ -427,7 +466,8 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                             df[r, c] = found.getFormula();
                         map.setBit(r, c, cellBits(r, c));
                     }
-                list.Add(new DataChunk(dataTop, 1 + nRowH, dv, df, map));
+                // The data chunk comes first: macro crossings (FMCrossing) take chunk 0 as the data area.
+                list.Insert(0, new DataChunk(dataTop, 1 + nRowH, dv, df, map));
             }
             numRenderedDataRows = hasNoRenderCells ? 0 : rows;
             numRenderedDataColumns = hasNoRenderCells ? 0 : cols;
@@ -1110,7 +1150,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         public bool checkCollapseOrExpandEnabled(ViewCoordinate vcoord) { return checkDrillDownEnabled(vcoord); }
         public bool checkHideEnabled(ViewCoordinate vcoord) { return headerHierarchy(vcoord) != null; }
         public bool checkFilterMembersEnabled(ViewCoordinate vcoord) { return headerHierarchy(vcoord) != null; }
-        public bool checkUnfilterMembersEnabled(ViewCoordinate vcoord) { Query q = getQuery(); return headerHierarchy(vcoord) != null && q != null && q.isFiltered(); }
+        public bool checkUnfilterMembersEnabled(ViewCoordinate vcoord) { return filters != null && filters.Length > 0; }
 
         public bool hasCalculatedMembers() { return calculatedMembers != null && calculatedMembers.Length > 0; }
         public bool hasEnabledCalculatedMembers() { return hasCalculatedMembers(); }
@@ -1245,18 +1285,27 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             return q != null && q.activeRank != null ? q.activeRank.ToString() : "";
         }
 
-        /// <summary>Filters the members of the header at vcoord to the given ones (userInfo: Member[]), then re-queries.</summary>
+        /// <summary>
+        /// Filters out the member combination of the header cell at vcoord (its member and the outer members of its
+        /// tuple) into filters (Unfilter members lists them), then re-queries.
+        /// </summary>
         public void FilterMembers(ViewCoordinate vcoord, object userInfo)
         {
             Query q = getQuery();
-            QueryHierarchy qh = getQueryHierarchy(vcoord);
-            Member[] keep = userInfo as Member[];
-            if (q == null || qh == null || keep == null)
+            Chunk ch = getChunk(vcoord);
+            if (q == null || ch == null || (ch.type != Chunk.ChunkType.ROWAXIS && ch.type != Chunk.ChunkType.COLUMNAXIS))
                 return;
-            QueryChunk qc = qh.queryChunk;
-            int idx = Array.IndexOf(qc.hierarchies, qh);
-            qc.setMembers(idx, 0, keep);
+            bool rows = ch.type == Chunk.ChunkType.ROWAXIS;
+            int t = rows ? vcoord.row - ch.startRow : vcoord.column - ch.startColumn;
+            int h = rows ? vcoord.column - ch.startColumn : vcoord.row - ch.startRow;
+            TupleHM[][] tuples = rows ? _result.rowTuples : _result.columnTuples;
+            if (t < 0 || t >= tuples.Length)
+                return;
+            Crossing c = new Crossing(tuples[t].Take(h + 1).ToArray(), q);
+            if (filters == null || !filters.Any(f => f != null && f.crossingCodes == c.crossingCodes))
+                filters = (filters ?? new Crossing[0]).Concat(new[] { c }).ToArray();
             queryChanged();
+            refresh(true, false);
         }
 
         /// <summary>Sorts the table (null: no sort) and re-queries.</summary>
@@ -1266,6 +1315,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             if (q != null)
                 q.activeSort = sort;
             queryChanged();
+            refresh(true, false);
         }
 
         /// <summary>The active sort and the header cell of the slice it sorts by (its measure).</summary>
@@ -1378,12 +1428,13 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                 refresh(true, false);
         }
 
-        public Member[] getFilteredSlicerMembers(int ordinal)
+        /// <summary>The members a slicer offers, by the dimension type id of its hierarchy (SlicerCombo keys them so).</summary>
+        public Member[] getFilteredSlicerMembers(int dimTypeId)
         {
             Query q = getQuery();
-            if (q == null || q.slicerQueryChunk == null || ordinal < 0 || ordinal >= q.slicerQueryChunk.numHierarchies)
-                return new Member[0];
-            return q.slicerQueryChunk.hierarchies[ordinal].getNavigableMembersFlat(q.cube, q) ?? new Member[0];
+            QueryHierarchy qh = q == null || q.slicerQueryChunk == null ? null
+                : q.slicerQueryChunk.hierarchies.FirstOrDefault(h => h != null && h.getDimTypeId(q.cube) == dimTypeId);
+            return qh == null ? new Member[0] : qh.getNavigableMembersFlat(q.cube, q) ?? new Member[0];
         }
 
         public void SetDisplayedMembers(int hierarchyIndex, Member[][] members, QueryChunk qc)
@@ -1476,6 +1527,10 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         public void Expand(int row, int column, object userInfo) { navigate(row, column, "expand"); }
         public void ExpandAll(int row, int column, object userInfo) { navigate(row, column, "expandAll"); }
         public void Collapse(int row, int column, object userInfo) { navigate(row, column, "collapse"); }
+        /// <summary>Drill down: the member's children take its place; drill up: its parent takes the place of it and its siblings.</summary>
+        public void DrillDown(int row, int column, object userInfo) { navigate(row, column, "drillDown"); }
+        public void DrillUp(int row, int column, object userInfo) { navigate(row, column, "drillUp"); }
+        public void HideMember(int row, int column, object userInfo) { navigate(row, column, "hide"); }
 
         private void navigate(int row, int column, string how)
         {
@@ -1498,6 +1553,27 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             {
                 shown.RemoveAll(x => isDescendant(h, x, m));
             }
+            else if (how == "hide")
+            {
+                shown.RemoveAt(at);
+            }
+            else if (how == "drillUp")
+            {
+                Member p = h.getParent(m);
+                if (p == null)
+                    return;
+                at = shown.FindIndex(x => x.Id == p.Id || isDescendant(h, x, p));
+                shown.RemoveAll(x => x.Id == p.Id || isDescendant(h, x, p));
+                shown.Insert(Math.Min(at, shown.Count), p);
+            }
+            else if (how == "drillDown")
+            {
+                Member[] children = h.getMembers(m, false, false) ?? new Member[0];
+                if (children.Length == 0)
+                    return;
+                shown.RemoveAt(at);
+                shown.InsertRange(at, children.Where(x => !shown.Any(s => s.Id == x.Id)));
+            }
             else
             {
                 List<Member> add = new List<Member>();
@@ -1505,8 +1581,10 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                 add.RemoveAll(x => shown.Any(s => s.Id == x.Id));
                 shown.InsertRange(at + 1, add);
             }
-            qc.setMembers(idx, 0, shown.ToArray());
+            // the shown members become the one block of the hierarchy (its other blocks are among them)
+            qc.setDisplayedHierarchyMembers(idx, new[] { shown.ToArray() }, q.cube, q);
             queryChanged();
+            refresh(true, false);
         }
 
         private static void collect(Hierarchy h, Member m, bool all, List<Member> into)
@@ -1536,7 +1614,8 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         // protection map
         // =====================================================================================
 
-        public void setRefreshProtectionMap(bool b) { _refreshProtectionMap = b; }
+        /// <summary>Marks the protection map stale: the rules changed on the server, so the next refresh re-queries.</summary>
+        public void setRefreshProtectionMap(bool b) { _refreshProtectionMap = b; _rulesChanged = b; }
 
         /// <summary>The protection of the table's cells (rebuilt from the last result when asked to, or when marked).</summary>
         public ProtectionMap getProtectionMap(bool refresh)

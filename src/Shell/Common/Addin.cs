@@ -13,7 +13,7 @@ namespace SAS.FM.Common
     /// </summary>
     public static class Addin
     {
-        private static readonly AddinEvents _events = new AddinEvents();
+        private static AddinEvents _events = new AddinEvents();
         private static readonly ServerConnection _server = new ServerConnection();
 
         /// <summary>The menus and ribbon the shell built (null before the shell connected to Excel).</summary>
@@ -22,6 +22,12 @@ namespace SAS.FM.Common
         public static AddinEvents Events
         {
             get { return _events; }
+        }
+
+        /// <summary>An unloaded extension's handlers go with it (a later load registers its own).</summary>
+        internal static void dropHandlers()
+        {
+            _events = new AddinEvents();
         }
 
         /// <summary>The shell's Excel controller (null before the shell connected to Excel).</summary>

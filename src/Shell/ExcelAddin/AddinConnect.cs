@@ -70,6 +70,7 @@ namespace SAS.FM.ExcelAddin
             if (Extension != null)
                 Extension.Terminate();
             Extension = null;
+            Addin.dropHandlers();
             if (Addin.Server().IsLoggedOn())
                 Addin.Server().LogOff();
         }

@@ -1,0 +1,215 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Com.Sas.Ses.OfficeIntegration.Model;
+using Com.Sas.Ses.OfficeIntegration.Server.ODCS;
+using Com.Sas.Ses.OfficeIntegration.Service;
+using PririTor.Start;
+using SAS.FM.Common;
+using SAS.FM.ExcelAddin;
+using Xunit;
+using Book = Com.Sas.Ses.OfficeIntegration.View.Book;
+
+namespace PririTor.Tests
+{
+    /// <summary>Jobs 40-42: the macro API (Connect.FMAddIn) against the server's replacement.</summary>
+    public class MacroApiTests
+    {
+        /// <summary>What the start's api command answers (its last printed line).</summary>
+        private static string Api(Session s, string expression)
+        {
+            StringWriter w = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(w);
+            try
+            {
+                s.Do("api " + expression);
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return w.ToString().Trim().Split('\n').Last().Trim();
+        }
+
+        private static double Number(Session s, string expression)
+        {
+            return double.Parse(Api(s, expression), CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>The macro object as a macro gets it (Connect.FMAddIn of the extension Excel loaded).</summary>
+        private static FMAddIn AddIn()
+        {
+            AddinConnect shell = (AddinConnect)typeof(Program).GetField("_shell", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            return ((Connect)shell.Extension).FMAddIn;
+        }
+
+        /// <summary>The US budget form's workbook (its hidden sheet holds the form's user), logged on, with a data entry
+        /// table at B2: columns C5.. Q1, Jan, Feb, Mar; rows 6.. GROSS_MARGIN, RENT, SALARIES.</summary>
+        private static Session OpenForm()
+        {
+            Session s = new Session();
+            HiddenWorksheet hidden = new HiddenWorksheet(s.Excel.ActiveWorkbook);
+            hidden.Create();
+            User user = new User { lockName = "BUD_US" };
+            user.budget.formId = 11;
+            user.budget.formSetId = 1;
+            user.budget.formTemplateId = 21;
+            user.budget.targetDimensionId = 2;
+            user.budget.targetMemberId = 202;
+            hidden.Save(new Book(Constants.XML_Book_Version, Constants.XML_Book_Version_String, null).toXML(false), user.toXML(false), "", null);
+            s.LogOn();
+            s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US); setMembers(ACCOUNT,\"GROSS_MARGIN;RENT;SALARIES\"); setMembers(TIME,\"2026_Q1;2026_01;2026_02;2026_03\")",
+                 "select B2",
+                 "ribbon FMSMenuItemInsertDataEntryTable");
+            return s;
+        }
+
+        /// <summary>The value the server holds for a US/USD/AMOUNT crossing of the plan.</summary>
+        private static double Server(string account, string time)
+        {
+            FMAuthenticationService auth = FMServer.Instance.getFMAuthenticationService();
+            var r = auth.logon(new FMAuthenticationService.logonRequest { userName = "viewer", password = "view2026" });
+            ODCSWebServiceInterface odcs = auth.getSession(r.ticket).getODCS();
+            int[] ids = new[] { account, "US", time, "USD", "AMOUNT" }.Select(code => odcs.getMembers(new getMembersRequest { memberCodes = new[] { code } })[0].ID).ToArray();
+            return odcs.getCellValues(new getCellValuesRequest { vcubeId = 1, dimensionIds = new[] { 1, 2, 3, 4, 5 }, crossings = new[] { ids } })[0].value;
+        }
+
+        [Fact]
+        public void SessionAndDiscovery()
+        {
+            using (Session s = new Session())
+            {
+                Assert.Equal("False", Api(s, "Login 127.0.0.1:" + Session.Port + " planner wrong"));
+                Assert.Equal("False", Api(s, "IsLoggedIn"));
+                s.LogOnWithTable();
+                Assert.Equal("True", Api(s, "IsLoggedIn"));
+                Assert.Equal("5.6.2", Api(s, "VersionID"));
+                Assert.Equal("127.0.0.1", Api(s, "Server"));
+                Assert.Equal(Session.Port, Api(s, "Port"));
+                Assert.Equal("False", Api(s, "Secure"));
+                Assert.Equal("http://127.0.0.1:" + Session.Port, Api(s, "URL"));
+                Assert.Equal("planner", Api(s, "User.UserName"));
+                Assert.Equal("1", Api(s, "Tables.Count"));
+                Assert.Equal("Table1", Api(s, "findTable(Sheet1,6,3).Name"));
+                Assert.Equal("(nothing)", Api(s, "findTable(Sheet1,9,9)"));
+                Assert.Equal("Operating plan", Api(s, "Cube(PLAN).Name"));
+                Assert.Equal("PLAN", Api(s, "Cubes.Item(PLAN).Code"));
+                Assert.Equal("FailedNoValueChange", Api(s, "enumString fmWriteBackReturn 3"));
+                Assert.Equal("True", Api(s, "SetNamedValue Region West"));
+                Assert.Equal("West", Api(s, "GetNamedValue Region"));
+                Assert.Equal("True", Api(s, "traceWrite hello"));
+                Assert.Equal("True", Api(s, "Logoff"));
+                Assert.Equal("False", Api(s, "IsLoggedIn"));
+                Assert.Equal("True", Api(s, "LoginSharedCredentials"));
+                Assert.Equal("True", Api(s, "IsLoggedIn"));
+                Assert.Equal(s.Cell("C6"), Number(s, "findTable(Sheet1,6,3).Crossing(6,3).Value"));
+            }
+        }
+
+        [Fact]
+        public void EventsReachTheMacroHandlers()
+        {
+            using (Session s = new Session())
+            {
+                FMAddIn addIn = AddIn();
+                List<string> seen = new List<string>();
+                bool allowLogOff = false;
+                FMAddInDelegate on = () => seen.Add("logon"), off = () => seen.Add("logoff"), refresh = () => seen.Add("refresh");
+                FMAddInDelegateCancel before = () => { seen.Add("before"); return allowLogOff; };
+                addIn.AfterLogOn += on;
+                addIn.BeforeLogOff += before;
+                addIn.AfterLogOff += off;
+                addIn.AfterRefresh += refresh;
+                try
+                {
+                    s.LogOnWithTable();
+                    Assert.Equal("True", Api(s, "Refresh"));
+                    Assert.Equal("False", Api(s, "Logoff"));
+                    Assert.Equal("True", Api(s, "IsLoggedIn"));
+                    allowLogOff = true;
+                    Assert.Equal("True", Api(s, "Logoff"));
+                    Assert.Equal(new[] { "logon", "refresh", "before", "before", "logoff" }, seen);
+                }
+                finally
+                {
+                    addIn.AfterLogOn -= on;
+                    addIn.BeforeLogOff -= before;
+                    addIn.AfterLogOff -= off;
+                    addIn.AfterRefresh -= refresh;
+                }
+            }
+        }
+
+        [Fact]
+        public void TableLayoutReadAndShape()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                string t = "findTable(Sheet1,6,3).";
+                Assert.Equal(new[] { "2", "7", "2", "3" }, new[] { "startRow", "endRow", "startColumn", "endColumn" }.Select(p => Api(s, t + "Position Table " + p)));
+                Assert.Equal("6", Api(s, t + "Position Data startRow"));
+                Assert.Equal("5", Api(s, t + "Position Column startRow"));
+                Assert.Equal("2", Api(s, t + "Position Row startColumn"));
+                Assert.Equal("2", Api(s, t + "Position Slicer startRow"));
+                Assert.Equal("PLAN", Api(s, t + "Model"));
+                Assert.Equal("5", Api(s, t + "Hierarchies.Count"));
+                Assert.Equal("2", Api(s, t + "Crossings.Count"));
+                Assert.Equal(s.Cell("C6"), Number(s, t + "Crossing(6,3).Value"));
+                Assert.Contains("NET_INCOME", Api(s, t + "Crossing(6,3).DimensionMembers"));
+                Assert.Equal("True", Api(s, t + "isDataArea Sheet1 7 3"));
+                Assert.Equal("False", Api(s, t + "isDataArea Sheet1 7 2"));
+
+                FMTable table = AddIn().findTable("Sheet1", 6, 3);
+                FMMember netIncome = table.Hierarchies["ACCOUNT"].Members["NET_INCOME"];
+                table.Expand(netIncome);
+                Assert.Equal("Gross margin", s.Cell("B7"));
+                table.Collapse(netIncome);
+                Assert.Equal("Headcount", s.Cell("B7"));
+                table.Refresh(true);
+                Assert.Equal("Net income", s.Cell("B6"));
+            }
+        }
+
+        [Fact]
+        public void TableWriteReturnCodes()
+        {
+            using (Session s = OpenForm())
+            {
+                string t = "findTable(Sheet1,7,5).";
+                double rent = Server("RENT", "2026_02") + 10;
+                Assert.Equal("Succeeded", Api(s, t + "Write 7 5 " + rent.ToString(CultureInfo.InvariantCulture)));
+                Assert.Equal(rent, Server("RENT", "2026_02"));
+                Assert.Equal("FailedNoValueChange", Api(s, t + "Write 7 5 " + rent.ToString(CultureInfo.InvariantCulture)));
+                Assert.Equal("FailedReadOnly", Api(s, t + "Write 6 5 1"));
+            }
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                Assert.Equal("False", Api(s, "findTable(Sheet1,6,3).Writeable 7 3"));
+                Assert.Equal("FailedCantUpdateForm", Api(s, "findTable(Sheet1,6,3).Write 7 3 5"));
+            }
+        }
+
+        [Fact]
+        public void CubeCrossingQueryAndWrite()
+        {
+            string[,] dims = { { "ACCOUNT", "SALARIES" }, { "ORGANIZATION", "US" }, { "TIME", "2026_03" }, { "CURRENCY", "USD" }, { "MEASURE", "AMOUNT" } };
+            using (Session s = OpenForm())
+            {
+                FMCube cube = AddIn().Cube("PLAN");
+                FMCrossing crossing = cube.Crossing(dims);
+                cube.Crossings.Add(crossing);
+                cube.ExecuteQuery();
+                double salaries = Server("SALARIES", "2026_03");
+                Assert.Equal(salaries, cube.getValue(crossing));
+                Assert.Equal(FMAddIn.fmWriteBackReturn.Succeeded, cube.Write(crossing, salaries + 5));
+                Assert.Equal(salaries + 5, Server("SALARIES", "2026_03"));
+            }
+        }
+    }
+}

@@ -1,0 +1,136 @@
+using Xunit;
+
+namespace PririTor.Tests
+{
+    /// <summary>Building and shaping tables (jobs 7-18), each through the start's commands.</summary>
+    public class TablesTests
+    {
+        [Fact]
+        public void ExpandDrillDownDrillUpCollapseAndHideMemberReshapeTheRows()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                s.Do("select B6", "ribbon FMSMenuItemExpand");
+                Assert.Equal(new object[] { "Net income", "Gross margin", "Operating expenses", "Headcount", null },
+                    new[] { s.Cell("B6"), s.Cell("B7"), s.Cell("B8"), s.Cell("B9"), s.Cell("B10") });
+                Assert.Equal(400.0, s.Cell("C8"));
+                Assert.Null(s.Cell("C10"));
+                s.Do("select B6", "ribbon FMSMenuItemCollapse");
+                Assert.Equal(new object[] { "Net income", "Headcount", null }, new[] { s.Cell("B6"), s.Cell("B7"), s.Cell("B8") });
+                s.Do("select B6", "ribbon FMSMenuItemExpandAll");
+                Assert.Equal("Sales", s.Cell("B8"));
+                Assert.Equal(3300.0, s.Cell("C8"));
+                s.Do("select B6", "ribbon FMSMenuItemCollapse", "select B6", "ribbon FMSMenuItemDrillDown");
+                Assert.Equal(new object[] { "Gross margin", "Operating expenses", "Headcount" }, new[] { s.Cell("B6"), s.Cell("B7"), s.Cell("B8") });
+                s.Do("select B7", "ribbon FMSMenuItemDrillUp");
+                Assert.Equal(new object[] { "Net income", "Headcount", null }, new[] { s.Cell("B6"), s.Cell("B7"), s.Cell("B8") });
+                s.Do("select B6", "ribbon FMSMenuItemHideMember");
+                Assert.Equal("Headcount", s.Cell("B6"));
+                Assert.Equal(12.0, s.Cell("C6"));
+            }
+        }
+
+        [Fact]
+        public void PivotSwapsRowsAndColumns()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                s.Do("dialog Pivot move(TIME,Rows); move(ACCOUNT,Columns)", "rightclick B6 FMSMenuItemRMBPivot");
+                Assert.Equal(new object[] { "Net income", "Headcount" }, new[] { s.Cell("C5"), s.Cell("D5") });
+                Assert.Equal("Fiscal year 2026", s.Cell("B6"));
+                Assert.Equal(new object[] { 2060.0, 12.0 }, new[] { s.Cell("C6"), s.Cell("D6") });
+            }
+        }
+
+        [Fact]
+        public void SlicerButtonChangesThePage()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOn();
+                s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US;GERMANY); setMembers(CURRENCY,EUR)",
+                     "select B2", "ribbon FMSMenuItemCreateTable");
+                Assert.Equal("United States", s.Cell("C2"));
+                s.Do("dialog SelectSlicerMembers memberChoices.GetValue(0).SelectedIndex = 1", "shape Table1_Slicer_0");
+                Assert.Equal("Germany", s.Cell("C2"));
+                Assert.Equal(520.0, s.Cell("C6"));   // sales 600 less rent 80, in euros
+            }
+        }
+
+        [Fact]
+        public void TablePropertiesScaleTheValues()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                s.Do("dialog TableProperties cbScale.SelectedIndex = 1", "rightclick C6 FMSMenuItemRMBTableProperties");
+                Assert.Equal(2.06, (double)s.Cell("C6"), 6);
+                Assert.Equal(0.012, (double)s.Cell("C7"), 6);
+            }
+        }
+            [Fact]
+        public void InsertDataEntryTableDrawsAnEntryTable()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOn();
+                s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US); setMembers(ACCOUNT,SALES;COGS); setMembers(TIME,2026_01)",
+                     "select B2", "ribbon FMSMenuItemInsertDataEntryTable");
+                Assert.Equal(new object[] { "January 2026", "Sales", 1000.0, "Cost of goods sold", 400.0 },
+                    new[] { s.Cell("C5"), s.Cell("B6"), s.Cell("C6"), s.Cell("B7"), s.Cell("C7") });
+                // a data-entry table draws its cells in the entry styles (a report table as plain data); without a
+                // form to write to, they stay read only
+                Assert.Equal("FM Entry Data Read Only", ((Microsoft.Office.Interop.Excel.Style)s.Sheet.get_Range("C6").Style).Name);
+            }
+        }
+
+        [Fact]
+        public void CopyTableDrawsTheCopyOnANewSheet()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                s.Do("rightclick C6 FMSMenuItemRMBCopyTable");
+                Assert.NotEqual("Sheet1", s.Sheet.Name);
+                Assert.Equal(new object[] { "Net income", 2060.0, "Headcount", 12.0 }, new[] { s.Cell("A5"), s.Cell("B5"), s.Cell("A6"), s.Cell("B6") });
+                s.Do("sheet Sheet1");
+                Assert.Equal(new object[] { "Net income", 2060.0 }, new[] { s.Cell("B6"), s.Cell("C6") });
+            }
+        }
+
+        [Fact]
+        public void ShowMembersThenFilterAndUnfilterAMember()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                // the members list is in hierarchy order: net income 0, gross margin 1, sales 2 ... rent 6, headcount 7
+                s.Do("dialog ShowMemberDialog members.SetItemChecked(0,false); members.SetItemChecked(7,false); members.SetItemChecked(2,true); members.SetItemChecked(5,true); members.SetItemChecked(6,true)",
+                     "rightclick B6 FMSMenuItemRMBTableShowMembers");
+                Assert.Equal(new object[] { "Sales", "Salaries", "Rent", null }, new[] { s.Cell("B6"), s.Cell("B7"), s.Cell("B8"), s.Cell("B9") });
+                s.Do("rightclick B7 FMSMenuItemRMBTableFilterMembers");
+                Assert.Equal(new object[] { "Sales", "Rent", 100.0, null }, new[] { s.Cell("B6"), s.Cell("B7"), s.Cell("C7"), s.Cell("B8") });
+                s.Do("dialog FilterMembers filterList.SetItemChecked(0,false)", "rightclick B7 FMSMenuItemRMBTableUnfilterMembers");
+                Assert.Equal(new object[] { "Sales", "Salaries", 300.0, "Rent" }, new[] { s.Cell("B6"), s.Cell("B7"), s.Cell("C7"), s.Cell("B8") });
+            }
+        }
+
+        [Fact]
+        public void SortOrdersTheRowsByTheColumnValues()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                s.Do("select B6", "ribbon FMSMenuItemExpand", "rightclick C6 FMSMenuItemRMBTableSortAscending");
+                Assert.Equal(new object[] { 12.0, 400.0, 2060.0, 2460.0 }, new[] { s.Cell("C6"), s.Cell("C7"), s.Cell("C8"), s.Cell("C9") });
+                Assert.Equal("Headcount", s.Cell("B6"));
+                s.Do("rightclick C6 FMSMenuItemRMBTableSortDescending");
+                Assert.Equal(new object[] { "Gross margin", "Net income", "Operating expenses", "Headcount" }, new[] { s.Cell("B6"), s.Cell("B7"), s.Cell("B8"), s.Cell("B9") });
+                s.Do("rightclick C6 FMSMenuItemRMBTableSortNone");
+                Assert.Equal(new object[] { "Net income", "Gross margin" }, new[] { s.Cell("B6"), s.Cell("B7") });
+            }
+        }
+    }
+}
