@@ -444,10 +444,18 @@ namespace PririTor
     /// Puts the verbs of the view under the active cell into the cell's context menu, and returns them
     /// under one cascade so that a click on one of them is found by its id.
     /// </summary>
+    private readonly List<Office.CommandBarControl> _actionMenuControls = new List<Office.CommandBarControl>();
+
     internal ControllerVerb BuildActionMenu(BookController bc, SASOfficeIntegrationModel.StateProvider sp)
     {
       Office.CommandBar cellMenu = applicationExcel.CommandBars[Constants.FMSConstantExcelWorksheetCellMenu];
       ResetFMRightMouseMenus(cellMenu);
+      // the items of the previous cell go first
+      foreach (Office.CommandBarControl control in _actionMenuControls)
+      {
+        try { control.Delete(true); } catch (Exception) { }
+      }
+      _actionMenuControls.Clear();
       if (bc == null || sp == null)
       {
         return null;
@@ -464,7 +472,7 @@ namespace PririTor
       {
         if (cv != null && cv.exposeOnMenu)
         {
-          MenuHelper.AddItem(cellMenu.Controls, cv, new Office._CommandBarButtonEvents_ClickEventHandler(ButtonClickHandler));
+          _actionMenuControls.AddRange(MenuHelper.AddItem(cellMenu.Controls, cv, new Office._CommandBarButtonEvents_ClickEventHandler(ButtonClickHandler)));
           menuVerbs.Add(onView(cv.verb, vc));
         }
       }

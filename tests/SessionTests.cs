@@ -113,6 +113,26 @@ namespace PririTor.Tests
             }
         }
 
+        private static string[] contextMenu(Session s, string cell)
+        {
+            s.Do("select " + cell);
+            Microsoft.Office.Core.CommandBar bar = s.Excel.RightClick(s.Sheet.get_Range(cell));
+            return bar.Controls.Cast<Microsoft.Office.Core.CommandBarControl>().Select(c => (string)c.Tag).Where(t => !string.IsNullOrEmpty(t)).ToArray();
+        }
+
+        [Fact]
+        public void ContextMenuOffersTheTableCommandsOnlyInsideTheTable()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                string[] inTable = contextMenu(s, "C6");
+                Assert.Contains("FMSMenuItemRMBTableProperties", inTable);
+                Assert.Contains("FMSMenuItemRMBConvertToCDA", inTable);
+                Assert.DoesNotContain("FMSMenuItemRMBTableProperties", contextMenu(s, "H20"));
+            }
+        }
+
         [Fact]
         public void LogOffReleasesTheSessionAndDisablesTheCommands()
         {

@@ -132,5 +132,50 @@ namespace PririTor.Tests
                 Assert.Equal(new object[] { "Net income", "Gross margin" }, new[] { s.Cell("B6"), s.Cell("B7") });
             }
         }
+            [Fact]
+        public void FormulaTypedIntoATableCellSurvivesRefresh()
+        {
+            using (Session s = new Session())
+            {
+                // the US budget form's workbook (its hidden sheet holds the form's user), so the data-entry table is writable
+                SAS.FM.Common.HiddenWorksheet hidden = new SAS.FM.Common.HiddenWorksheet(s.Excel.ActiveWorkbook);
+                hidden.Create();
+                Com.Sas.Ses.OfficeIntegration.Model.User user = new Com.Sas.Ses.OfficeIntegration.Model.User { lockName = "BUD_US" };
+                user.budget.formId = 11;
+                user.budget.formSetId = 1;
+                user.budget.formTemplateId = 21;
+                user.budget.targetDimensionId = 2;
+                user.budget.targetMemberId = 202;
+                Com.Sas.Ses.OfficeIntegration.View.Book book = new Com.Sas.Ses.OfficeIntegration.View.Book(Com.Sas.Ses.OfficeIntegration.Model.Constants.XML_Book_Version,
+                    Com.Sas.Ses.OfficeIntegration.Model.Constants.XML_Book_Version_String, null) { formId = 11, formSetId = 1, formTargetMemberId = 202 };
+                hidden.Save(book.toXML(false), user.toXML(false), "", null);
+                s.LogOn();
+                s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US); setMembers(ACCOUNT,RENT;SALARIES); setMembers(TIME,2026_05)",
+                     "select B2", "ribbon FMSMenuItemInsertDataEntryTable");
+                Assert.Equal("Salaries", s.Cell("B7"));
+                System.IO.StringWriter w = new System.IO.StringWriter();
+                System.Diagnostics.TextWriterTraceListener l = new System.Diagnostics.TextWriterTraceListener(w);
+                System.Diagnostics.Trace.Listeners.Add(l);
+                s.Do("type C7 =C6*2", "print");
+                System.Console.WriteLine("J11 after type: " + s.Sheet.get_Range("C7").Formula + " ro=" + ((Microsoft.Office.Interop.Excel.Style)s.Sheet.get_Range("C7").Style).Name);
+                s.Do("ribbon FMSMenuItemRefresh", "print");
+                System.Diagnostics.Trace.Listeners.Remove(l);
+                System.Console.WriteLine("J11 trace: " + w);
+                Assert.Equal("=C6*2", s.Sheet.get_Range("C7").Formula);
+            }
+        }
+            [Fact]
+        public void SavedCellFormattingSurvivesRefreshUntilRemoved()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                s.Sheet.get_Range("C6").Font.Bold = true;   // the user formats a data cell
+                s.Do("select C6", "rightclick C6 FMSMenuItemRMBSaveModifications", "ribbon FMSMenuItemRefresh");
+                Assert.True((bool)s.Sheet.get_Range("C6").Font.Bold);
+                s.Do("select C6", "rightclick C6 FMSMenuItemRMBRemoveModifications", "ribbon FMSMenuItemRefresh");
+                Assert.False((bool)s.Sheet.get_Range("C6").Font.Bold);
+            }
+        }
     }
 }

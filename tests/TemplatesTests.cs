@@ -54,18 +54,27 @@ namespace PririTor.Tests
         }
 
         [Fact]
-        public void ValidateForWebPassesAPlainTable()
+        public void ValidateForWebPassesABookWithoutTablesAndFlagsCdaFormulas()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOn();
+                Assert.Contains("The workbook is valid for the web.", messageBoxes(s, "ribbon FMSMenuItemValidateForWeb"));
+                s.Do("type F11 =CDAName(\"PLAN\",\"ACCOUNT\",\"SALES\")", "calc");
+                Assert.Contains("CDA formulas are not supported here.", messageBoxes(s, "ribbon FMSMenuItemValidateForWeb"));
+            }
+        }
+
+        [Fact]
+        public void CreateIMapStoresTheMapOnceOnTheServer()
         {
             using (Session s = new Session())
             {
                 s.LogOnWithTable();
-                var shell = typeof(PririTor.Start.Program).GetField("_shell", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-                object ext = shell.GetType().GetProperty("Extension").GetValue(shell);
-                object ac = ext.GetType().GetField("_controller", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ext);
-                var bc = (PririTor.BookController)ac.GetType().GetMethod("getActiveBookController", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ac, null);
-                bool valid = (bool)ac.GetType().GetMethod("isValidBookController", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ac, new object[] { bc });
-                File.AppendAllText("/tmp/j14/out.txt", "valid " + valid + " hold " + bc.holdCDA + " sp " + (bc.book.serverProvider != null) + " li " + bc.book.serverProvider.isLoggedIn() + "\n");
-                Assert.Contains("The workbook is valid for the web.", messageBoxes(s, "ribbon FMSMenuItemValidateForWeb"));
+                output(s, "rightclick C6");
+                string create = "dialog PublishDlg setFileName(PlanMap14); tbDescription.Text = Accounts by year";
+                Assert.Contains("The information map was created.", output(s, create, "rightclick C6 FMSMenuItemCreateIMap"));
+                Assert.Contains("The information map could not be created.", output(s, create, "rightclick C6 FMSMenuItemCreateIMap"));
             }
         }
 

@@ -16,7 +16,7 @@ namespace PririTor.Tests
         /// log on and a data entry table at B2: slicers B2:C4, columns C5.. (Q1, Jan, Feb, Mar), rows 6.. (GROSS_MARGIN,
         /// then the accounts given). Data cells: row 7 the first account, column D January.
         /// </summary>
-        private static Session OpenForm(string accounts = "SALES;COGS")
+        private static Session OpenForm(string accounts = "SALES;COGS", string times = "2026_Q1;2026_01;2026_02;2026_03")
         {
             Session s = new Session();
             HiddenWorksheet hidden = new HiddenWorksheet(s.Excel.ActiveWorkbook);
@@ -30,7 +30,7 @@ namespace PririTor.Tests
             Book book = new Book(Constants.XML_Book_Version, Constants.XML_Book_Version_String, null) { formId = 11, formSetId = 1, formTargetMemberId = 202 };
             hidden.Save(book.toXML(false), user.toXML(false), "", null);
             s.LogOn();
-            s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US); setMembers(ACCOUNT,\"GROSS_MARGIN;" + accounts + "\"); setMembers(TIME,\"2026_Q1;2026_01;2026_02;2026_03\")",
+            s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US); setMembers(ACCOUNT,\"GROSS_MARGIN;" + accounts + "\"); setMembers(TIME,\"" + times + "\")",
                  "select B2",
                  "ribbon FMSMenuItemInsertDataEntryTable");
             return s;
@@ -125,12 +125,25 @@ namespace PririTor.Tests
             {
                 s.Do("rightclick E8 FMSMenuItemRMBProtectCell");
                 Assert.Equal(CellRuleBits.PROTECTION_FORM, Rules("RENT", "2026_02") & CellRuleBits.PROTECTION_FORM);
-                System.Console.WriteLine("PROT " + output(s, "type E8 5", "ribbon FMSMenuItemRefresh", "print"));
+                string o = output(s, "type E8 5", "ribbon FMSMenuItemRefresh"); System.Console.WriteLine("PROT " + o);
+                Assert.Contains("The cell is protected.", o);
                 Assert.True(double.IsNaN(Server("RENT", "2026_02")));
                 s.Do("rightclick E8 FMSMenuItemRMBUnprotectCell");
                 Assert.Equal(0, Rules("RENT", "2026_02") & CellRuleBits.PROTECTION_FORM);
-                System.Console.WriteLine("UNPROT " + output(s, "type E8 5", "ribbon FMSMenuItemRefresh"));
+                s.Do("type E8 5", "ribbon FMSMenuItemRefresh");
                 Assert.Equal(5.0, Server("RENT", "2026_02"));
+            }
+        }
+
+        [Fact]
+        public void UnassignMovesTheRowTotalIntoTheActiveCell()
+        {
+            using (Session s = OpenForm("SALARIES;RENT", "2026_Q2;2026_04;2026_05;2026_06"))
+            {
+                s.Do("type D8 10", "type E8 20", "ribbon FMSMenuItemRefresh", "select D8:E8", "rightclick D8 FMSMenuItemRMBUnassign", "ribbon FMSMenuItemRefresh");
+                Assert.Equal(30.0, Server("RENT", "2026_04"));
+                Assert.Equal(0.0, Server("RENT", "2026_05"));
+                Assert.Equal(30.0, s.Cell("D8"));
             }
         }
     }
