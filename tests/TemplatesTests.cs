@@ -71,10 +71,9 @@ namespace PririTor.Tests
             using (Session s = new Session())
             {
                 s.LogOnWithTable();
-                output(s, "rightclick C6");
                 string create = "dialog PublishDlg setFileName(PlanMap14); tbDescription.Text = Accounts by year";
-                Assert.Contains("The information map was created.", output(s, create, "rightclick C6 FMSMenuItemCreateIMap"));
-                Assert.Contains("The information map could not be created.", output(s, create, "rightclick C6 FMSMenuItemCreateIMap"));
+                Assert.Contains("The information map was created.", output(s, create, "select C6", "ribbon FMSMenuItemCreateIMap"));
+                Assert.Contains("The information map could not be created.", output(s, create, "select C6", "ribbon FMSMenuItemCreateIMap"));
             }
         }
 

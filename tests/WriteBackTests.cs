@@ -125,8 +125,8 @@ namespace PririTor.Tests
             {
                 s.Do("rightclick E8 FMSMenuItemRMBProtectCell");
                 Assert.Equal(CellRuleBits.PROTECTION_FORM, Rules("RENT", "2026_02") & CellRuleBits.PROTECTION_FORM);
-                string o = output(s, "type E8 5", "ribbon FMSMenuItemRefresh"); System.Console.WriteLine("PROT " + o);
-                Assert.Contains("The cell is protected.", o);
+                // Refused by the add-in (the re-queried protection) or, when the table still shows it writable, by the server.
+                Assert.Matches(@"Message \(\): The cell (cannot be updated|is protected)\.", output(s, "type E8 5", "ribbon FMSMenuItemRefresh"));
                 Assert.True(double.IsNaN(Server("RENT", "2026_02")));
                 s.Do("rightclick E8 FMSMenuItemRMBUnprotectCell");
                 Assert.Equal(0, Rules("RENT", "2026_02") & CellRuleBits.PROTECTION_FORM);

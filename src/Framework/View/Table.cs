@@ -1894,6 +1894,22 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         {
             if (book == null || !isDataCell(vcoord))
                 return;
+            // A formula typed into a data cell is kept as a calculated value of the cell's crossing: registered
+            // first, the controller finds its cell and reads the formula back (CalculatedValueInterface.getFormula).
+            if (_cvi != null && findCalculatedValue(vcoord) == null)
+            {
+                bool cancelled;
+                updateCalculatedValue(vcoord, "=", out cancelled);
+                CalculatedValue cv = findCalculatedValue(vcoord);
+                string f = cv == null ? null : _cvi.getFormula(cv);
+                if (f != null && f.StartsWith("="))
+                    cv.formula = f;
+                else
+                    removeCalculatedValue(cv);
+            }
+            // a formula whose value is not a number has nothing to write back
+            if (!(newValue is double) && findCalculatedValue(vcoord) != null)
+                return;
             Query q = getQuery();
             DataChunkCoordinate dcc = vcoord.toDataChunkCoordinate(getDataChunk());
             Crossing x = new Crossing(getQueriedCrossing(vcoord, false), q);
