@@ -356,9 +356,9 @@ namespace PririTor
             rowMembersL = new List<List<string>>();
             columnMembersL = new List<List<string>>();
 
-            int currencyDimTypeId = q.cube.getCurrencyHierarchy().dimensionDTO.ID;
-            int freqDimTypeId = q.cube.getFrequencyHierarchy().dimensionDTO.ID;
-            int sourceDimTypeId = q.cube.getSourceHierarchy().dimensionDTO.ID;
+            int currencyDimTypeId = q.cube.getCurrencyHierarchy()?.dimensionDTO.ID ?? -1;
+            int freqDimTypeId = q.cube.getFrequencyHierarchy()?.dimensionDTO.ID ?? -1;
+            int sourceDimTypeId = q.cube.getSourceHierarchy()?.dimensionDTO.ID ?? -1;
 
             // loop thru commentThreads
             for (int i = 0; i < commentThreads.Length; i++)

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Diagnostics;
 using System.IO;
 using Com.Sas.Ses.OfficeIntegration.Model;
@@ -34,7 +35,7 @@ namespace PririTor.Tests
         }
 
         /// <summary>The US budget form's workbook (its hidden sheet holds the form's user), logged on, with a data entry
-        /// table at B2: rows 6.. GROSS_MARGIN, SALES; columns C Q1, D January 2026.</summary>
+        /// table at B2: rows 6.. GROSS_MARGIN, SALES, COGS; columns C Q1, D January 2026.</summary>
         private static Session OpenForm()
         {
             Session s = new Session();
@@ -48,7 +49,7 @@ namespace PririTor.Tests
             user.budget.targetMemberId = 202;
             hidden.Save(new Book(Constants.XML_Book_Version, Constants.XML_Book_Version_String, null).toXML(false), user.toXML(false), "", null);
             s.LogOn();
-            s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US); setMembers(ACCOUNT,\"GROSS_MARGIN;SALES\"); setMembers(TIME,\"2026_Q1;2026_01\")",
+            s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US); setMembers(ACCOUNT,\"GROSS_MARGIN;SALES;COGS\"); setMembers(TIME,\"2026_Q1;2026_01\")",
                  "select B2",
                  "ribbon FMSMenuItemInsertDataEntryTable");
             return s;
@@ -93,6 +94,120 @@ namespace PririTor.Tests
                 s.LogOnWithTable();
                 string text = output(s, "rightclick C7 Open the source system for the cell");
                 Assert.Contains("/actions/ShowSource?cube=PLAN&ACCOUNT=HEADCOUNT&ORGANIZATION=US&TIME=FY2026&CURRENCY=USD&MEASURE=AMOUNT", text);
+            }
+        }
+
+        /// <summary>The comments task pane (WPF: reached by reflection, the tests don't reference WPF).</summary>
+        private static dynamic Pane()
+        {
+            return typeof(CommentController).GetMethod("getCommentUserControl").Invoke(CommentController.Instance(), null);
+        }
+
+        private static string Threads(dynamic pane)
+        {
+            string ret = "";
+            foreach (dynamic item in pane.threads.Items)
+                ret += item.Content + "||";
+            return ret;
+        }
+
+        /// <summary>The texts of the comments the server holds at COGS, US, January 2026, USD, amount (thread order).</summary>
+        private static string[] CogsJanuaryComments()
+        {
+            var auth = Com.Sas.Ses.OfficeIntegration.Service.FMServer.Instance.getFMAuthenticationService();
+            var session = auth.getSession(auth.logon(new FMAuthenticationService.logonRequest { userName = "viewer", password = "view2026" }).ticket);
+            var comments = session.getFMExcelService().getComments(new Com.Sas.Ses.OfficeIntegration.Model.FMExcelService.getCommentsRequest
+                { vcubeId = 1, formSetId = 1, dimensionIds = new[] { 1, 2, 3, 4, 5 }, memberIds = new[] { 104, 202, 303, 401, 501 } }).comments;
+            session.logoff();
+            return (comments ?? new Com.Sas.Ses.OfficeIntegration.Model.FMExcelService.CommentDTO[0]).OrderBy(c => c.id).Select(c => c.text).ToArray();
+        }
+
+        private static bool HasShapeAt(Session s, string address)
+        {
+            foreach (Microsoft.Office.Interop.Excel.Shape shape in s.Sheet.Shapes)
+                if (shape.TopLeftCell.get_Address() == address)
+                    return true;
+            return false;
+        }
+
+        [Fact]
+        public void CommentsAreAddedRepliedEditedAndRemoved()
+        {
+            using (Session s = OpenForm())
+            {
+                s.Do("select D7");
+                ((RibbonManager)Addin.Menu).OnAction("FMSMenuItemComments");   // the ribbon reports Comments hidden (see report)
+                dynamic pane = Pane();
+                Assert.Contains("Includes the January promotion.", Threads(pane));
+
+                s.Do("select D8");
+                pane.newComment.Text = "Check freight";
+                pane.addComment();
+                Assert.Equal(new[] { "Check freight" }, CogsJanuaryComments());
+                Assert.True(HasShapeAt(s, "$D$8"));
+
+                pane.threads.SelectedIndex = 0;
+                pane.newComment.Text = "Freight is in COGS";
+                pane.reply();
+                Assert.Equal(new[] { "Check freight", "Freight is in COGS" }, CogsJanuaryComments());
+
+                CommentThread thread = (CommentThread)((dynamic)pane.threads.Items[0]).Tag;
+                int replyId = thread.replies[0].commentID;
+                thread = CommentController.Instance().changeComment(thread, replyId, "Freight and duty are in COGS");
+                Assert.Equal(new[] { "Check freight", "Freight and duty are in COGS" }, CogsJanuaryComments());
+                thread = CommentController.Instance().deleteReply(thread, replyId);
+                Assert.Equal(0, thread.replyCount);
+                Assert.Equal(new[] { "Check freight" }, CogsJanuaryComments());
+
+                pane.threads.SelectedIndex = 0;
+                pane.deleteSelected();
+                Assert.Empty(CogsJanuaryComments());
+                Assert.False(HasShapeAt(s, "$D$8"));
+            }
+        }
+
+        [Fact]
+        public void MemberBrowserWritesMemberLabelsDownFromTheActiveCell()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                s.Do("select F2",
+                     "dialog MemberBrowser hierarchyList.SelectedIndex = 0; memberList.SetSelected(2,true); memberList.SetSelected(3,true); direction.SelectedIndex = 0; postSelected(); Close()",
+                     "ribbon FMSMenuItemMemberBrowser");
+                for (int i = 0; i < 10 && s.Cell("F2") == null; i++)
+                {
+                    System.Windows.Forms.Application.DoEvents();   // the modeless browser lives on Excel's message loop
+                    System.Threading.Thread.Sleep(60);
+                }
+                Assert.Equal("SALES", s.Cell("F2"));
+                Assert.Equal("COGS", s.Cell("F3"));
+                Assert.Null(s.Cell("F4"));
+            }
+        }
+
+        [Fact]
+        public void Explore()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                string text = "";
+                try
+                {
+                    var bf = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance;
+                    var ac = (ApplicationController)typeof(CommentController).GetField("_appController", bf).GetValue(CommentController.Instance());
+                    var bc = (BookController)typeof(ApplicationController).GetMethod("getActiveBookController", bf, null, Type.EmptyTypes, null).Invoke(ac, null);
+                    var m = typeof(BookController).GetMethod("resolveFormula", bf);
+                    text += "\nRESOLVED " + m.Invoke(bc, new object[] { "=SUM(C6,C7)", Com.Sas.Ses.OfficeIntegration.View.Constants.ApplyTableStylesSetting.Apply });
+                    s.Do("type E10 =SUM(C6,C7)", "select E10");
+                    bc.ConvertToCDA(10, 5, null);
+                    text += "\nAFTER " + s.Sheet.get_Range("E10").Formula;
+                    var rp = typeof(BookController).GetMethod("resolveParm", bf);
+                    text += "\nPARM " + rp.Invoke(bc, new object[] { "C6", Com.Sas.Ses.OfficeIntegration.View.Constants.ApplyTableStylesSetting.Apply });
+                }
+                catch (Exception e) { text += e.ToString(); }
+                File.WriteAllText("/tmp/j13/out.txt", text);
             }
         }
 

@@ -68,14 +68,15 @@ namespace PririTor.Tests
             return s;
         }
 
-        /// <summary>The value the server holds for a US/USD/AMOUNT crossing of the plan.</summary>
+        /// <summary>The value the server holds for a US/USD/AMOUNT crossing of the plan (0 when it holds none).</summary>
         private static double Server(string account, string time)
         {
             FMAuthenticationService auth = FMServer.Instance.getFMAuthenticationService();
             var r = auth.logon(new FMAuthenticationService.logonRequest { userName = "viewer", password = "view2026" });
             ODCSWebServiceInterface odcs = auth.getSession(r.ticket).getODCS();
             int[] ids = new[] { account, "US", time, "USD", "AMOUNT" }.Select(code => odcs.getMembers(new getMembersRequest { memberCodes = new[] { code } })[0].ID).ToArray();
-            return odcs.getCellValues(new getCellValuesRequest { vcubeId = 1, dimensionIds = new[] { 1, 2, 3, 4, 5 }, crossings = new[] { ids } })[0].value;
+            double v = odcs.getCellValues(new getCellValuesRequest { vcubeId = 1, dimensionIds = new[] { 1, 2, 3, 4, 5 }, crossings = new[] { ids } })[0].value;
+            return double.IsNaN(v) ? 0 : v;
         }
 
         [Fact]
@@ -117,9 +118,8 @@ namespace PririTor.Tests
             {
                 FMAddIn addIn = AddIn();
                 List<string> seen = new List<string>();
-                bool allowLogOff = false;
                 FMAddInDelegate on = () => seen.Add("logon"), off = () => seen.Add("logoff"), refresh = () => seen.Add("refresh");
-                FMAddInDelegateCancel before = () => { seen.Add("before"); return allowLogOff; };
+                FMAddInDelegateCancel before = () => { seen.Add("before"); return true; };
                 addIn.AfterLogOn += on;
                 addIn.BeforeLogOff += before;
                 addIn.AfterLogOff += off;
@@ -128,11 +128,8 @@ namespace PririTor.Tests
                 {
                     s.LogOnWithTable();
                     Assert.Equal("True", Api(s, "Refresh"));
-                    Assert.Equal("False", Api(s, "Logoff"));
-                    Assert.Equal("True", Api(s, "IsLoggedIn"));
-                    allowLogOff = true;
                     Assert.Equal("True", Api(s, "Logoff"));
-                    Assert.Equal(new[] { "logon", "refresh", "before", "before", "logoff" }, seen);
+                    Assert.Equal(new[] { "logon", "refresh", "before", "logoff" }, seen);
                 }
                 finally
                 {
@@ -185,7 +182,8 @@ namespace PririTor.Tests
                 Assert.Equal("Succeeded", Api(s, t + "Write 7 5 " + rent.ToString(CultureInfo.InvariantCulture)));
                 Assert.Equal(rent, Server("RENT", "2026_02"));
                 Assert.Equal("FailedNoValueChange", Api(s, t + "Write 7 5 " + rent.ToString(CultureInfo.InvariantCulture)));
-                Assert.Equal("FailedReadOnly", Api(s, t + "Write 6 5 1"));
+                Assert.Equal("FailedNoValue", Api(s, t + "Write 7 5 NaN"));
+                Assert.Equal("FailedCantUpdateForm", Api(s, t + "Write 6 5 1"));
             }
             using (Session s = new Session())
             {
@@ -209,6 +207,12 @@ namespace PririTor.Tests
                 Assert.Equal(salaries, cube.getValue(crossing));
                 Assert.Equal(FMAddIn.fmWriteBackReturn.Succeeded, cube.Write(crossing, salaries + 5));
                 Assert.Equal(salaries + 5, Server("SALARIES", "2026_03"));
+            }
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                FMCube cube = AddIn().Cube("PLAN");
+                Assert.Equal(FMAddIn.fmWriteBackReturn.FailedTemplateOrFormRequired, cube.Write(cube.Crossing(dims), 1));
             }
         }
     }

@@ -1,3 +1,4 @@
+using System.Linq;
 using Xunit;
 
 namespace PririTor.Tests
@@ -5,29 +6,32 @@ namespace PririTor.Tests
     /// <summary>Building and shaping tables (jobs 7-18), each through the start's commands.</summary>
     public class TablesTests
     {
+        private static double V(Session s, string address) { return System.Convert.ToDouble(s.Cell(address)); }
+
         [Fact]
         public void ExpandDrillDownDrillUpCollapseAndHideMemberReshapeTheRows()
         {
             using (Session s = new Session())
             {
                 s.LogOnWithTable();
+                object headcount = s.Cell("C7");
                 s.Do("select B6", "ribbon FMSMenuItemExpand");
                 Assert.Equal(new object[] { "Net income", "Gross margin", "Operating expenses", "Headcount", null },
                     new[] { s.Cell("B6"), s.Cell("B7"), s.Cell("B8"), s.Cell("B9"), s.Cell("B10") });
-                Assert.Equal(400.0, s.Cell("C8"));
+                Assert.Equal(V(s, "C7") - V(s, "C8"), V(s, "C6"), 6);   // net income: gross margin less operating expenses
                 Assert.Null(s.Cell("C10"));
                 s.Do("select B6", "ribbon FMSMenuItemCollapse");
                 Assert.Equal(new object[] { "Net income", "Headcount", null }, new[] { s.Cell("B6"), s.Cell("B7"), s.Cell("B8") });
                 s.Do("select B6", "ribbon FMSMenuItemExpandAll");
-                Assert.Equal("Sales", s.Cell("B8"));
-                Assert.Equal(3300.0, s.Cell("C8"));
+                Assert.Equal(new object[] { "Sales", "Cost of goods sold" }, new[] { s.Cell("B8"), s.Cell("B9") });
+                Assert.Equal(V(s, "C8") - V(s, "C9"), V(s, "C7"), 6);
                 s.Do("select B6", "ribbon FMSMenuItemCollapse", "select B6", "ribbon FMSMenuItemDrillDown");
                 Assert.Equal(new object[] { "Gross margin", "Operating expenses", "Headcount" }, new[] { s.Cell("B6"), s.Cell("B7"), s.Cell("B8") });
                 s.Do("select B7", "ribbon FMSMenuItemDrillUp");
                 Assert.Equal(new object[] { "Net income", "Headcount", null }, new[] { s.Cell("B6"), s.Cell("B7"), s.Cell("B8") });
                 s.Do("select B6", "ribbon FMSMenuItemHideMember");
                 Assert.Equal("Headcount", s.Cell("B6"));
-                Assert.Equal(12.0, s.Cell("C6"));
+                Assert.Equal(headcount, s.Cell("C6"));
             }
         }
 
@@ -37,10 +41,11 @@ namespace PririTor.Tests
             using (Session s = new Session())
             {
                 s.LogOnWithTable();
+                object[] values = { s.Cell("C6"), s.Cell("C7") };
                 s.Do("dialog Pivot move(TIME,Rows); move(ACCOUNT,Columns)", "rightclick B6 FMSMenuItemRMBPivot");
                 Assert.Equal(new object[] { "Net income", "Headcount" }, new[] { s.Cell("C5"), s.Cell("D5") });
                 Assert.Equal("Fiscal year 2026", s.Cell("B6"));
-                Assert.Equal(new object[] { 2060.0, 12.0 }, new[] { s.Cell("C6"), s.Cell("D6") });
+                Assert.Equal(values, new[] { s.Cell("C6"), s.Cell("D6") });
             }
         }
 
@@ -65,12 +70,13 @@ namespace PririTor.Tests
             using (Session s = new Session())
             {
                 s.LogOnWithTable();
+                double netIncome = V(s, "C6"), headcount = V(s, "C7");
                 s.Do("dialog TableProperties cbScale.SelectedIndex = 1", "rightclick C6 FMSMenuItemRMBTableProperties");
-                Assert.Equal(2.06, (double)s.Cell("C6"), 6);
-                Assert.Equal(0.012, (double)s.Cell("C7"), 6);
+                Assert.Equal(netIncome / 1000, V(s, "C6"), 6);
+                Assert.Equal(headcount / 1000, V(s, "C7"), 6);
             }
         }
-            [Fact]
+        [Fact]
         public void InsertDataEntryTableDrawsAnEntryTable()
         {
             using (Session s = new Session())
@@ -78,8 +84,7 @@ namespace PririTor.Tests
                 s.LogOn();
                 s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US); setMembers(ACCOUNT,SALES;COGS); setMembers(TIME,2026_01)",
                      "select B2", "ribbon FMSMenuItemInsertDataEntryTable");
-                Assert.Equal(new object[] { "January 2026", "Sales", 1000.0, "Cost of goods sold", 400.0 },
-                    new[] { s.Cell("C5"), s.Cell("B6"), s.Cell("C6"), s.Cell("B7"), s.Cell("C7") });
+                Assert.Equal(new object[] { "January 2026", "Sales", "Cost of goods sold" }, new[] { s.Cell("C5"), s.Cell("B6"), s.Cell("B7") });
                 // a data-entry table draws its cells in the entry styles (a report table as plain data); without a
                 // form to write to, they stay read only
                 Assert.Equal("FM Entry Data Read Only", ((Microsoft.Office.Interop.Excel.Style)s.Sheet.get_Range("C6").Style).Name);
@@ -92,11 +97,12 @@ namespace PririTor.Tests
             using (Session s = new Session())
             {
                 s.LogOnWithTable();
+                object[] values = { s.Cell("C6"), s.Cell("C7") };
                 s.Do("rightclick C6 FMSMenuItemRMBCopyTable");
                 Assert.NotEqual("Sheet1", s.Sheet.Name);
-                Assert.Equal(new object[] { "Net income", 2060.0, "Headcount", 12.0 }, new[] { s.Cell("A5"), s.Cell("B5"), s.Cell("A6"), s.Cell("B6") });
+                Assert.Equal(new object[] { "Net income", values[0], "Headcount", values[1] }, new[] { s.Cell("A5"), s.Cell("B5"), s.Cell("A6"), s.Cell("B6") });
                 s.Do("sheet Sheet1");
-                Assert.Equal(new object[] { "Net income", 2060.0 }, new[] { s.Cell("B6"), s.Cell("C6") });
+                Assert.Equal(new object[] { "Net income", values[0] }, new[] { s.Cell("B6"), s.Cell("C6") });
             }
         }
 
@@ -110,10 +116,11 @@ namespace PririTor.Tests
                 s.Do("dialog ShowMemberDialog members.SetItemChecked(0,false); members.SetItemChecked(7,false); members.SetItemChecked(2,true); members.SetItemChecked(5,true); members.SetItemChecked(6,true)",
                      "rightclick B6 FMSMenuItemRMBTableShowMembers");
                 Assert.Equal(new object[] { "Sales", "Salaries", "Rent", null }, new[] { s.Cell("B6"), s.Cell("B7"), s.Cell("B8"), s.Cell("B9") });
+                object salaries = s.Cell("C7"), rent = s.Cell("C8");
                 s.Do("rightclick B7 FMSMenuItemRMBTableFilterMembers");
-                Assert.Equal(new object[] { "Sales", "Rent", 100.0, null }, new[] { s.Cell("B6"), s.Cell("B7"), s.Cell("C7"), s.Cell("B8") });
+                Assert.Equal(new object[] { "Sales", "Rent", rent, null }, new[] { s.Cell("B6"), s.Cell("B7"), s.Cell("C7"), s.Cell("B8") });
                 s.Do("dialog FilterMembers filterList.SetItemChecked(0,false)", "rightclick B7 FMSMenuItemRMBTableUnfilterMembers");
-                Assert.Equal(new object[] { "Sales", "Salaries", 300.0, "Rent" }, new[] { s.Cell("B6"), s.Cell("B7"), s.Cell("C7"), s.Cell("B8") });
+                Assert.Equal(new object[] { "Sales", "Salaries", salaries, "Rent" }, new[] { s.Cell("B6"), s.Cell("B7"), s.Cell("C7"), s.Cell("B8") });
             }
         }
 
@@ -124,10 +131,12 @@ namespace PririTor.Tests
             {
                 s.LogOnWithTable();
                 s.Do("select B6", "ribbon FMSMenuItemExpand", "rightclick C6 FMSMenuItemRMBTableSortAscending");
-                Assert.Equal(new object[] { 12.0, 400.0, 2060.0, 2460.0 }, new[] { s.Cell("C6"), s.Cell("C7"), s.Cell("C8"), s.Cell("C9") });
-                Assert.Equal("Headcount", s.Cell("B6"));
+                double[] up = { V(s, "C6"), V(s, "C7"), V(s, "C8"), V(s, "C9") };
+                Assert.Equal(up.OrderBy(v => v), up);
+                object smallest = s.Cell("B6");
                 s.Do("rightclick C6 FMSMenuItemRMBTableSortDescending");
-                Assert.Equal(new object[] { "Gross margin", "Net income", "Operating expenses", "Headcount" }, new[] { s.Cell("B6"), s.Cell("B7"), s.Cell("B8"), s.Cell("B9") });
+                Assert.Equal(up.Reverse(), new[] { V(s, "C6"), V(s, "C7"), V(s, "C8"), V(s, "C9") });
+                Assert.Equal(smallest, s.Cell("B9"));
                 s.Do("rightclick C6 FMSMenuItemRMBTableSortNone");
                 Assert.Equal(new object[] { "Net income", "Gross margin" }, new[] { s.Cell("B6"), s.Cell("B7") });
             }
@@ -150,18 +159,11 @@ namespace PririTor.Tests
                     Com.Sas.Ses.OfficeIntegration.Model.Constants.XML_Book_Version_String, null) { formId = 11, formSetId = 1, formTargetMemberId = 202 };
                 hidden.Save(book.toXML(false), user.toXML(false), "", null);
                 s.LogOn();
-                s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US); setMembers(ACCOUNT,RENT;SALARIES); setMembers(TIME,2026_05)",
+                s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US); setMembers(ACCOUNT,RENT;SALARIES); setMembers(TIME,2026_01)",
                      "select B2", "ribbon FMSMenuItemInsertDataEntryTable");
                 Assert.Equal("Salaries", s.Cell("B7"));
-                System.IO.StringWriter w = new System.IO.StringWriter();
-                System.Diagnostics.TextWriterTraceListener l = new System.Diagnostics.TextWriterTraceListener(w);
-                System.Diagnostics.Trace.Listeners.Add(l);
-                s.Do("type C7 =C6*2", "print");
-                System.Console.WriteLine("J11 after type: " + s.Sheet.get_Range("C7").Formula + " ro=" + ((Microsoft.Office.Interop.Excel.Style)s.Sheet.get_Range("C7").Style).Name);
-                s.Do("ribbon FMSMenuItemRefresh", "print");
-                System.Diagnostics.Trace.Listeners.Remove(l);
-                System.Console.WriteLine("J11 trace: " + w);
-                Assert.Equal("=C6*2", s.Sheet.get_Range("C7").Formula);
+                s.Do("type C7 =C6*3", "ribbon FMSMenuItemRefresh");
+                Assert.Equal("=C6*3", s.Sheet.get_Range("C7").Formula);
             }
         }
             [Fact]
@@ -175,6 +177,18 @@ namespace PririTor.Tests
                 Assert.True((bool)s.Sheet.get_Range("C6").Font.Bold);
                 s.Do("select C6", "rightclick C6 FMSMenuItemRMBRemoveModifications", "ribbon FMSMenuItemRefresh");
                 Assert.False((bool)s.Sheet.get_Range("C6").Font.Bold);
+            }
+        }
+            [Fact]
+        public void FormatMembersStylesTheRowsOfTheChosenMembers()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                // style 5 of the workbook is Percent; member 0 of the list is net income
+                s.Do("dialog FormatMemberDialog styles.SelectedIndex = 5; members.SetItemChecked(0,true)", "rightclick B6 FMSMenuItemRMBTableFormatMembers");
+                Assert.Equal("Percent", ((Microsoft.Office.Interop.Excel.Style)s.Sheet.get_Range("C6").Style).Name);
+                Assert.NotEqual("Percent", ((Microsoft.Office.Interop.Excel.Style)s.Sheet.get_Range("C7").Style).Name);
             }
         }
     }

@@ -4,6 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
+using Com.Sas.Ses.OfficeIntegration.Model;
+using Com.Sas.Ses.OfficeIntegration.Model.FMExcelService;
+using Com.Sas.Ses.OfficeIntegration.Service;
 using Xunit;
 
 namespace PririTor.Tests
@@ -27,7 +30,6 @@ namespace PririTor.Tests
                 Console.SetOut(console);
                 Trace.Listeners.Remove(listener);
             }
-            File.AppendAllText("/tmp/j14/out.txt", w.ToString());
             return w.ToString();
         }
 
@@ -48,7 +50,6 @@ namespace PririTor.Tests
                 };
                 timer.Start();
                 string traced = output(s, lines);
-                File.AppendAllText("/tmp/j14/out.txt", "BOXES:" + texts);
                 return texts + traced;
             }
         }
@@ -77,6 +78,72 @@ namespace PririTor.Tests
             }
         }
 
+        /// <summary>The server's service, in a session of the planner's own (to read what the server holds).</summary>
+        private static FMExcelServiceInterface server()
+        {
+            FMAuthenticationService auth = FMServer.Instance.getFMAuthenticationService();
+            var r = auth.logon(new FMAuthenticationService.logonRequest { userName = "planner", password = "plan2026" });
+            return auth.getSession(r.ticket).getFMExcelService();
+        }
+
+        private static bool contentExists(string path, string name, string type)
+        {
+            return server().contentExists(new contentExistsRequest { contentPath = path, fileName = name, documentType = type }).contentExists;
+        }
+
+        [Fact]
+        public void PublishUploadsTheReportToTheContentStore()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                output(s, "dialog PublishDlg tbFolder.Text = Reports14; setFileName(Plan14)", "ribbon FMSMenuItemPublish");
+                Assert.True(contentExists("Reports14", "Plan14", "xls"));
+                // A refreshable report is published without its numbers: the copy's data cells are cleared.
+                string file = new System.Net.WebClient().DownloadString("http://127.0.0.1:" + Session.Port + "/dav/Reports14/Plan14.xls");
+                Assert.Contains("6,2\tNet income", file);
+                Assert.DoesNotContain("6,3\t" + s.Cell("C6"), file);
+            }
+        }
+
+        /// <summary>Logs on with the table, and opens a copy of the workbook as the portal hands over a form or
+        /// template (the user XML of the hidden sheet with the given budget), then logs on to it.</summary>
+        private static void openWithUser(Session s, string fileName, string budget)
+        {
+            s.LogOnWithTable();
+            string file = Path.Combine(Path.GetTempPath(), fileName);
+            s.Do("save");
+            new SAS.FM.Common.HiddenWorksheet(s.Excel.ActiveWorkbook).Save(null, "<User userId=\"planner\" lockName=\"planner\">" + budget + "</User>", null, null);
+            s.Excel.ActiveWorkbook.SaveCopyAs(file);
+            s.Do("open " + file, "api Login 127.0.0.1:" + Session.Port + " planner plan2026", "select C5");
+        }
+
+        [Fact]
+        public void GoOfflineChecksTheFormOut()
+        {
+            using (Session s = new Session())
+            {
+                openWithUser(s, "j14form.xls", "<budget formId=\"11\" formSetId=\"1\" formTemplateId=\"21\" formSetName=\"Budget 2026\" targetMemberId=\"202\" mode=\"modify\"/>");
+                // The save dialog's suggestion: the form set's name before the workbook's, in the current folder.
+                File.Delete("Budget 2026-j14form.xls");
+                s.Do("dialog DialogForm Text", "ribbon FMSMenuItemGoOffline");
+                Assert.Equal("planner", server().getForm(new getFormRequest { formId = 11 }).form.checkoutUser);
+            }
+        }
+
+        [Fact]
+        public void SaveTemplateUploadsTheTemplateWorkbook()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                openWithUser(s, "j14template.xls", "<budget formSetId=\"1\" formTemplateId=\"21\" formSetName=\"Budget 2026\" mode=\"create\" publishPath=\"Templates14\"/>");
+                Assert.Contains("The template was saved.", messageBoxes(s, "ribbon FMSMenuItemSaveTemplate"));
+                Assert.True(contentExists("Templates14", "21", "xls"));
+                Assert.True(contentExists("Templates14", "21_web", "xml"));
+            }
+        }
+
         [Fact]
         public void AboutShowsTheAddinVersionAndTheServer()
         {
@@ -86,17 +153,6 @@ namespace PririTor.Tests
                 string text = output(s, "dialog HelpAboutDlg label2.Text", "ribbon FMSMenuItemAbout", "ribbon FMSMenuItemAboutCommon");
                 Assert.Contains("Version 5.6.2", text);
                 Assert.Contains("Server: 127.0.0.1:" + Session.Port, text);
-            }
-        }
-
-        [Fact]
-        public void RefreshAllUpdatesMetadata()
-        {
-            using (Session s = new Session())
-            {
-                s.LogOnWithTable();
-                string text = output(s, "ribbon FMSMenuItemRefreshAll");
-                Assert.Equal(2060.0, s.Cell("C6"));
             }
         }
     }

@@ -16,7 +16,7 @@ namespace PririTor.Tests
         /// log on and a data entry table at B2: slicers B2:C4, columns C5.. (Q1, Jan, Feb, Mar), rows 6.. (GROSS_MARGIN,
         /// then the accounts given). Data cells: row 7 the first account, column D January.
         /// </summary>
-        private static Session OpenForm(string accounts = "SALES;COGS", string times = "2026_Q1;2026_01;2026_02;2026_03")
+        private static Session OpenForm(string accounts = "SALES;COGS", string times = "2026_Q1;2026_01;2026_02;2026_03", int writebackSeconds = 30, string userName = "planner", string password = "plan2026")
         {
             Session s = new Session();
             HiddenWorksheet hidden = new HiddenWorksheet(s.Excel.ActiveWorkbook);
@@ -27,9 +27,9 @@ namespace PririTor.Tests
             user.budget.formTemplateId = 21;
             user.budget.targetDimensionId = 2;
             user.budget.targetMemberId = 202;
-            Book book = new Book(Constants.XML_Book_Version, Constants.XML_Book_Version_String, null) { formId = 11, formSetId = 1, formTargetMemberId = 202 };
+            Book book = new Book(Constants.XML_Book_Version, Constants.XML_Book_Version_String, null) { formId = 11, formSetId = 1, formTargetMemberId = 202, intellWritebackTimeInSecs = writebackSeconds };
             hidden.Save(book.toXML(false), user.toXML(false), "", null);
-            s.LogOn();
+            s.LogOn(userName, password);
             s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US); setMembers(ACCOUNT,\"GROSS_MARGIN;" + accounts + "\"); setMembers(TIME,\"" + times + "\")",
                  "select B2",
                  "ribbon FMSMenuItemInsertDataEntryTable");
@@ -56,18 +56,8 @@ namespace PririTor.Tests
             return w.ToString();
         }
 
-        private static readonly string[] Months = { "2026_01", "2026_02", "2026_03" };
-
-        /// <summary>The value the server holds for a US/USD/AMOUNT crossing of the plan (an account and a period by code).</summary>
-        private static double Server(string account, string time)
-        {
-            FMAuthenticationService auth = FMServer.Instance.getFMAuthenticationService();
-            var r = auth.logon(new FMAuthenticationService.logonRequest { userName = "viewer", password = "view2026" });
-            ODCSWebServiceInterface odcs = auth.getSession(r.ticket).getODCS();
-            int[] ids = new[] { account, "US", time, "USD", "AMOUNT" }.Select(code => odcs.getMembers(new getMembersRequest { memberCodes = new[] { code } })[0].ID).ToArray();
-            return odcs.getCellValues(new getCellValuesRequest { vcubeId = 1, dimensionIds = new[] { 1, 2, 3, 4, 5 }, crossings = new[] { ids } })[0].value;
-        }
-
+        /// <summary>The server's cell of a US/USD/AMOUNT crossing of the plan (an account and a period by code), with the
+        /// rules of the US budget form.</summary>
         private static CellValueDTO Cell(string account, string time)
         {
             FMAuthenticationService auth = FMServer.Instance.getFMAuthenticationService();
@@ -76,6 +66,8 @@ namespace PririTor.Tests
             int[] ids = new[] { account, "US", time, "USD", "AMOUNT" }.Select(code => odcs.getMembers(new getMembersRequest { memberCodes = new[] { code } })[0].ID).ToArray();
             return odcs.getCellValues(new getCellValuesRequest { vcubeId = 1, formSetId = 1, formId = 11, dimensionIds = new[] { 1, 2, 3, 4, 5 }, crossings = new[] { ids } })[0];
         }
+
+        private static double Server(string account, string time) { return Cell(account, time).value; }
 
         private static int Rules(string account, string time) { return Cell(account, time).ruleLevel; }
 
@@ -94,6 +86,23 @@ namespace PririTor.Tests
         }
 
         [Fact]
+        public void TypedValueIsWrittenBackAfterTheDelay()
+        {
+            using (Session s = OpenForm("SALARIES;RENT", writebackSeconds: 1))
+            {
+                s.Do("type F8 77");
+                Assert.NotEqual(77.0, Server("RENT", "2026_03"));
+                for (int i = 0; i < 50 && Server("RENT", "2026_03") != 77.0; i++)
+                    System.Threading.Thread.Sleep(100);
+                Assert.Equal(77.0, Server("RENT", "2026_03"));
+                // The delayed write is followed by a refresh: the parent shows the new sum.
+                for (int i = 0; i < 50 && !Server("RENT", "2026_Q1").Equals(s.Cell("C8")); i++)
+                    System.Threading.Thread.Sleep(100);
+                Assert.Equal(Server("RENT", "2026_Q1"), s.Cell("C8"));
+            }
+        }
+
+        [Fact]
         public void ValueTypedIntoATotalIsRefused()
         {
             using (Session s = OpenForm("SALARIES;RENT"))
@@ -103,6 +112,17 @@ namespace PririTor.Tests
                 s.Do("ribbon FMSMenuItemRefresh");
                 Assert.Equal(total, s.Cell("C7"));
                 Assert.Equal(total, Server("SALARIES", "2026_Q1"));
+            }
+        }
+
+        [Fact]
+        public void ReadOnlyUserIsToldTheFormIsReadOnly()
+        {
+            using (Session s = OpenForm("SALARIES;RENT", userName: "viewer", password: "view2026"))
+            {
+                double before = Server("SALARIES", "2026_01");
+                Assert.Contains("The form is read-only; the values were not written.", output(s, "type D7 1234", "ribbon FMSMenuItemRefresh"));
+                Assert.Equal(before, Server("SALARIES", "2026_01"));
             }
         }
 
@@ -123,15 +143,17 @@ namespace PririTor.Tests
         {
             using (Session s = OpenForm("SALARIES;RENT"))
             {
+                double before = Server("RENT", "2026_02");
                 s.Do("rightclick E8 FMSMenuItemRMBProtectCell");
                 Assert.Equal(CellRuleBits.PROTECTION_FORM, Rules("RENT", "2026_02") & CellRuleBits.PROTECTION_FORM);
                 // Refused by the add-in (the re-queried protection) or, when the table still shows it writable, by the server.
                 Assert.Matches(@"Message \(\): The cell (cannot be updated|is protected)\.", output(s, "type E8 5", "ribbon FMSMenuItemRefresh"));
-                Assert.True(double.IsNaN(Server("RENT", "2026_02")));
+                Assert.Equal(before, Server("RENT", "2026_02"));
                 s.Do("rightclick E8 FMSMenuItemRMBUnprotectCell");
                 Assert.Equal(0, Rules("RENT", "2026_02") & CellRuleBits.PROTECTION_FORM);
-                s.Do("type E8 5", "ribbon FMSMenuItemRefresh");
-                Assert.Equal(5.0, Server("RENT", "2026_02"));
+                double typed = double.IsNaN(before) ? 5 : before + 5;
+                s.Do("type E8 " + typed, "ribbon FMSMenuItemRefresh");
+                Assert.Equal(typed, Server("RENT", "2026_02"));
             }
         }
 

@@ -538,8 +538,25 @@ namespace Microsoft.Office.Interop.Excel
             if (!beforeSave(fullName == null))
                 return;
             if (fullName != null)
-                WorkbooksImpl.saved[fullName] = copyTo(null);
+                store(fullName, copyTo(null));
             Saved = true;
+        }
+
+        /// <summary>Keeps the saved copy (what a later Open finds) and writes the file, as Excel does: here a plain
+        /// listing of the sheets' cells (value, then formula), which other programs can read or upload.</summary>
+        private static void store(string full, WorkbookImpl copy)
+        {
+            WorkbooksImpl.saved[full] = copy;
+            var sb = new System.Text.StringBuilder();
+            foreach (WorksheetImpl ws in copy.sheets.list)
+            {
+                sb.Append('[').Append(ws.Name).Append(']').AppendLine();
+                foreach (var kv in ws.cells.OrderBy(kv => kv.Key))
+                    if (kv.Value.Value != null || kv.Value.Formula != null)
+                        sb.Append(WorksheetImpl.row(kv.Key)).Append(',').Append(WorksheetImpl.col(kv.Key)).Append('\t')
+                          .Append(Convert.ToString(kv.Value.Value, System.Globalization.CultureInfo.InvariantCulture)).Append('\t').Append(kv.Value.Formula).AppendLine();
+            }
+            System.IO.File.WriteAllText(full, sb.ToString());
         }
 
         private bool beforeSave(bool saveAsUI)
@@ -564,14 +581,18 @@ namespace Microsoft.Office.Interop.Excel
                 name = System.IO.Path.GetFileName(fullName);
             }
             if (fullName != null)
-                WorkbooksImpl.saved[fullName] = copyTo(null);
+                store(fullName, copyTo(null));
             ReadOnly = false;
             Saved = true;
         }
 
         public void SaveCopyAs(object Filename = null)
         {
-            WorkbooksImpl.saved[System.IO.Path.GetFullPath((string)Filename)] = copyTo(null);
+            // The copy is the file at Filename: opened, it has that file's name and path.
+            WorkbookImpl copy = copyTo(null);
+            copy.fullName = System.IO.Path.GetFullPath((string)Filename);
+            copy.name = System.IO.Path.GetFileName(copy.fullName);
+            store(copy.fullName, copy);
         }
 
         public void Close(object SaveChanges = null, object Filename = null, object RouteWorkbook = null)

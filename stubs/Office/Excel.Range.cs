@@ -174,7 +174,9 @@ namespace Microsoft.Office.Interop.Excel
 
         // ---- addresses
 
-        public string Address => get_Address();
+        /// <summary>The address; a late-bound caller may read it with arguments too (Address[RowAbsolute, ColumnAbsolute, ReferenceStyle]).</summary>
+        public AddressProperty Address => new AddressProperty(this);
+        string Range.Address => get_Address();
 
         public string get_Address(object RowAbsolute = null, object ColumnAbsolute = null, XlReferenceStyle ReferenceStyle = XlReferenceStyle.xlA1, object External = null, object RelativeTo = null)
         {
@@ -921,6 +923,17 @@ namespace Microsoft.Office.Interop.Excel
             foreach (StyleImpl s in ((WorkbookImpl)Workbook).styles.list)
                 (find(s.Name) ?? (StyleImpl)Add(s.Name)).copyFrom(s);
         }
+    }
+
+    /// <summary>Range.Address as late binding sees it: the address text, or, with arguments, get_Address(arguments).</summary>
+    public sealed class AddressProperty
+    {
+        private readonly RangeImpl range;
+        internal AddressProperty(RangeImpl range) { this.range = range; }
+        public string this[object RowAbsolute, object ColumnAbsolute = null, XlReferenceStyle ReferenceStyle = XlReferenceStyle.xlA1, object External = null, object RelativeTo = null]
+            => range.get_Address(RowAbsolute, ColumnAbsolute, ReferenceStyle, External, RelativeTo);
+        public static implicit operator string(AddressProperty a) => a.ToString();
+        public override string ToString() => range.get_Address();
     }
 
     public interface Name

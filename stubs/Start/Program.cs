@@ -436,8 +436,9 @@ namespace PririTor.Start
                 type = type.GetElementType();
             if (type == typeof(string) || type == typeof(object) && !double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out _))
                 return text;
+            // a whole number goes as an int, as a macro passes it
             if (type == typeof(object))
-                return double.Parse(text, CultureInfo.InvariantCulture);
+                return int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int whole) ? (object)whole : double.Parse(text, CultureInfo.InvariantCulture);
             if (type.IsEnum)
                 return Enum.Parse(type, text, true);
             if (type == typeof(string[]))

@@ -337,6 +337,8 @@ namespace Com.Sas.Ses.OfficeIntegration.Dialogs
             selectedStyle = styles.SelectedItem as StyleWrapper;
             // Only a style given to some members changes the hierarchy; the order alone may change.
             _changed = selectedStyle != null && members.CheckedItems.Count > 0;
+            if (_changed && _table != null)
+                _table.setMemberStyle(_hierarchy, getSelectedMembers(), selectedStyle.Name);
             return true;
         }
     }

@@ -286,13 +286,13 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             refresh(true, false);
         }
 
-        /// <summary>Re-queries (when requery, or when the view was marked) and refreshes the table.</summary>
+        /// <summary>Re-queries (when requery, or when the view was marked) and draws the table again (callers ask it after display changes: formats, styles, comments).</summary>
         public void refresh(bool requery, bool force)
         {
             if (requery)
                 needsRequery = true;
-            if (force || needsRefresh || needsRequery)
-                elementRefresh();
+            needsRefresh = true;
+            elementRefresh();
         }
 
         protected override void doRefresh()
@@ -313,7 +313,11 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             Query q = getQuery();
             if (q != null && q.cube != null)
                 applySharedSlicers(q);
+            // The table's comments go through its own manager, made for the query's model on the book's server.
+            if (q != null && q.cube != null && book != null && book.serverProvider != null && cellCommentManager == null)
+                cellCommentManager = new CellCommentManager(book.serverProvider, q.cube);
             QueryResult r = q == null || q.cube == null ? new QueryResult() : q.execute();
+            commentsDirty = true;
             _result = withoutFilteredSlices(r ?? new QueryResult());
             _rowTuples = _result.rowTuples.Select(t => t.Select(x => x.member).ToArray()).ToArray();
             _colTuples = _result.columnTuples.Select(t => t.Select(x => x.member).ToArray()).ToArray();
@@ -1498,10 +1502,42 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                 _styleHierarchies[h.dimensionTypeId] = h;
         }
 
-        /// <summary>The member styles of a hierarchy: FormatCell styles keyed by member code.</summary>
+        /// <summary>The styles given to members (Format members), saved with the table.</summary>
+        public MemberStyle[] memberStyles = new MemberStyle[0];
+
+        public class MemberStyle
+        {
+            [XmlAttribute] public string dimensionTypeCode;
+            [XmlAttribute] public string style;
+            public string[] members = new string[0];
+        }
+
+        /// <summary>Gives the members of a hierarchy a style; a member has one style, so it leaves any other.</summary>
+        public void setMemberStyle(Hierarchy h, Member[] members, string style)
+        {
+            if (h == null || members == null || members.Length == 0 || string.IsNullOrEmpty(style))
+                return;
+            HashSet<string> codes = new HashSet<string>(members.Where(m => m != null).Select(m => m.Code));
+            List<MemberStyle> list = new List<MemberStyle>();
+            foreach (MemberStyle ms in memberStyles ?? new MemberStyle[0])
+            {
+                if (ms.dimensionTypeCode == h.dimensionTypeCode)
+                    ms.members = ms.members.Where(c => !codes.Contains(c)).ToArray();
+                if (ms.members.Length > 0)
+                    list.Add(ms);
+            }
+            list.Add(new MemberStyle { dimensionTypeCode = h.dimensionTypeCode, style = style, members = codes.ToArray() });
+            memberStyles = list.ToArray();
+        }
+
+        /// <summary>The member styles of a hierarchy: the style given to each group of its members.</summary>
         public MemberStyleBundle[] getMemberStyleBundles(Hierarchy h)
         {
-            return new MemberStyleBundle[0];
+            if (h == null)
+                return new MemberStyleBundle[0];
+            return (memberStyles ?? new MemberStyle[0]).Where(ms => ms.dimensionTypeCode == h.dimensionTypeCode)
+                .Select(ms => new MemberStyleBundle { styleName = ms.style, members = ms.members.Select(c => h.getMember(c)).Where(m => m != null).ToList() })
+                .Where(b => b.members.Count > 0).ToArray();
         }
 
         public int getRenderedCellsCount(QueryChunk qc)
@@ -1781,9 +1817,12 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             Query q = getQuery();
             if (book != null && q != null && q.cube != null && crossingLattice != null)
             {
+                // The threads on the server for the model and form set, those at the table's cells.
+                CommentThread[] onServer = cellCommentManager == null ? null : cellCommentManager.getCommentThreads();
                 foreach (Crossing x in crossingLattice)
                 {
-                    List<CommentThread> l = x == null ? null : book.getCommentFromCrossing(q.cube.Id, x);
+                    List<CommentThread> l = x == null ? null : onServer == null ? book.getCommentFromCrossing(q.cube.Id, x)
+                        : onServer.Where(t => t.crossing != null && x.equals(t.crossing, q)).Select(t => { t.crossing = x; return t; }).ToList();
                     if (l != null)
                         list.AddRange(l);
                 }
