@@ -2827,6 +2827,7 @@ namespace PririTor
                                 if (control != null && control is CommandBarButton)
                                 {
                                     ((CommandBarButton)control).Click -= _clickEventHandler;
+                                    control.Delete(true);
                                 }
                             }
                         }

@@ -92,6 +92,9 @@ namespace PririTor.Tests
             using (Session s = new Session())
             {
                 s.LogOnWithTable();
+                string labelMenu = output(s, "rightclick B6");   // a label: only the action that runs on labels is offered
+                Assert.Contains("Explain how a total is built", labelMenu);
+                Assert.DoesNotContain("Open the source system", labelMenu);
                 string text = output(s, "rightclick C7 Open the source system for the cell");
                 Assert.Contains("/actions/ShowSource?cube=PLAN&ACCOUNT=HEADCOUNT&ORGANIZATION=US&TIME=FY2026&CURRENCY=USD&MEASURE=AMOUNT", text);
             }
@@ -187,27 +190,32 @@ namespace PririTor.Tests
         }
 
         [Fact]
-        public void Explore()
+        public void TableIsExportedAndFormulaConvertedAndCdaTableCreated()
         {
             using (Session s = new Session())
             {
                 s.LogOnWithTable();
-                string text = "";
-                try
-                {
-                    var bf = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance;
-                    var ac = (ApplicationController)typeof(CommentController).GetField("_appController", bf).GetValue(CommentController.Instance());
-                    var bc = (BookController)typeof(ApplicationController).GetMethod("getActiveBookController", bf, null, Type.EmptyTypes, null).Invoke(ac, null);
-                    var m = typeof(BookController).GetMethod("resolveFormula", bf);
-                    text += "\nRESOLVED " + m.Invoke(bc, new object[] { "=SUM(C6,C7)", Com.Sas.Ses.OfficeIntegration.View.Constants.ApplyTableStylesSetting.Apply });
-                    s.Do("type E10 =SUM(C6,C7)", "select E10");
-                    bc.ConvertToCDA(10, 5, null);
-                    text += "\nAFTER " + s.Sheet.get_Range("E10").Formula;
-                    var rp = typeof(BookController).GetMethod("resolveParm", bf);
-                    text += "\nPARM " + rp.Invoke(bc, new object[] { "C6", Com.Sas.Ses.OfficeIntegration.View.Constants.ApplyTableStylesSetting.Apply });
-                }
-                catch (Exception e) { text += e.ToString(); }
-                File.WriteAllText("/tmp/j13/out.txt", text);
+                s.Do("dialog CopyAsCDA Controls(textBoxGetTablePosition).Text = H12",
+                     "rightclick C6 FMSMenuItemRMBExportToCDA",
+                     "type E10 =SUM(C6,C7)",
+                     "rightclick E10 FMSMenuItemRMBConvertToCDA",
+                     "calc");
+                string at = "\"TIME\", \"FY2026\", \"ORGANIZATION\", \"US\", \"CURRENCY\", \"USD\", \"MEASURE\", \"AMOUNT\")";
+                string netIncome = "CDAGet(\"PLAN\", \"ACCOUNT\", \"NET_INCOME\", " + at, headcount = "CDAGet(\"PLAN\", \"ACCOUNT\", \"HEADCOUNT\", " + at;
+                Assert.Equal("=" + netIncome, ((string)s.Sheet.get_Range("H12").Formula).TrimEnd());   // the add-in ends the formula with a line feed
+                Assert.Equal(s.Cell("C6"), s.Cell("H12"));
+                Assert.Equal("=SUM(" + netIncome + "," + headcount + ")", s.Sheet.get_Range("E10").Formula);
+
+                s.Do("addsheet", "select B2",
+                     "dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US)",
+                     "ribbon FMSMenuItemCreateCDATable", "calc");
+                Assert.Equal("Scale", s.Cell("B2"));
+                Assert.Equal(1.0, s.Cell("D2"));
+                Assert.Equal("PLAN", s.Cell("C5"));
+                Assert.Equal("NET_INCOME", s.Cell("B13"));
+                Assert.Equal("Net income", s.Cell("C13"));
+                Assert.Equal("Fiscal year 2026", s.Cell("D12"));
+                Assert.Equal("=CDAGet($C$5, $C$9, D$11, $C$10, $B13)*$D$4*$D$2", s.Sheet.get_Range("D13").Formula);
             }
         }
 

@@ -800,8 +800,8 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
         }
 
         /// <summary>
-        /// Takes the range as the table's header when it is one: at least three rows of a label and a number
-        /// (scale, debits, credits), the model's code below them when the range reaches it.
+        /// Takes the range as the table's header when it is one: at least three rows of a label and a number in the
+        /// last column (scale, debits, credits), the model's code below them when the range reaches it.
         /// </summary>
         public bool create(Excel.Range headerRange)
         {
@@ -819,7 +819,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
             for (int i = 0; i < 3; i++)
             {
                 string label = cells[r0 + i, c0] as string;
-                if (string.IsNullOrEmpty(label) || !CrossingWriteBack.toDouble(cells[r0 + i, c0 + 1], out numbers[i]))
+                if (string.IsNullOrEmpty(label) || !CrossingWriteBack.toDouble(cells[r0 + i, c0 + cols - 1], out numbers[i]))
                     return false;
             }
             scale = numbers[0];

@@ -53,14 +53,15 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         // ---- run-time state ----
         private ServerProviderInterface _serverProvider;
         [XmlIgnore] public bool readOnly;
-        [XmlIgnore] public bool offline;
+        // Kept with the book: a workbook saved offline is known as offline when it is opened again (with its local store).
+        public bool offline;
         [XmlIgnore] public bool wborOverride;
         [XmlIgnore] public bool writingToServerAllowed = true;
         [XmlIgnore] public bool showContributingComments;
         [XmlIgnore] public bool destroyTransientData;
         [XmlIgnore] public bool inBookRefresh;
         [XmlIgnore] public int entityToken = -1;
-        [XmlIgnore] public string ldmFileName;
+        public string ldmFileName;
         [XmlIgnore] public OfflineData ofld;
         [XmlIgnore] public Table inCalculatedMembersDialogOwner;
         [XmlIgnore] public ViewEventInterface vei;

@@ -326,6 +326,9 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
         {
             if (_state == null)
                 return (int)ItemReturnState.DISABLED;
+            // A custom action on the cell (userData: the action) is judged as the client state judges custom actions.
+            if (item == ClientStateItem.CLIENT_STATE_ITEM_CAN_VIEW_FIXTURE_ACTION)
+                item = ClientStateItem.CustomActionFile;
             // Items that depend on the cell are the client state's to judge; the others follow the connection.
             if (!coordinateItems.Contains(item))
                 return _state.getFMConnectionState() == ConnectionState.LOGGEDON ? (int)ItemReturnState.ENABLED : (int)ItemReturnState.DISABLED;

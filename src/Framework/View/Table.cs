@@ -1754,17 +1754,18 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             return Constants.FMSConstantCDAGetMethodName + "(\"" + q.cubeCode + "\"" + args + ")";
         }
 
-        /// <summary>Header of a CDA table: the cube, scale and flip cells (3 x 2).</summary>
+        /// <summary>Header of a CDA table: the scale and flip cells (3 x 3: the label, then the value in the third column,
+        /// the column the CDA formulas refer to; the model's code goes below the middle column).</summary>
         public object[,] getCDAStyleHeader()
         {
             Query q = getQuery();
-            object[,] ret = new object[3, 2];
+            object[,] ret = new object[3, 3];
             ret[0, 0] = "Scale";
-            ret[0, 1] = scale;
+            ret[0, 2] = scale;
             ret[1, 0] = "Debits";
-            ret[1, 1] = displayDebits == Constants.Table_creditsDebitsDisplay_Negative ? -1 : 1;
+            ret[1, 2] = displayDebits == Constants.Table_creditsDebitsDisplay_Negative ? -1 : 1;
             ret[2, 0] = "Credits";
-            ret[2, 1] = displayCredits == Constants.Table_creditsDebitsDisplay_Negative ? -1 : 1;
+            ret[2, 2] = displayCredits == Constants.Table_creditsDebitsDisplay_Negative ? -1 : 1;
             return ret;
         }
 
