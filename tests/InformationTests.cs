@@ -14,54 +14,15 @@ namespace PririTor.Tests
     {
         private const string GermanyRent = "\"ACCOUNT\",\"RENT\",\"ORGANIZATION\",\"GERMANY\",\"TIME\",\"2026_01\",\"CURRENCY\",\"EUR\",\"MEASURE\",\"AMOUNT\"";
 
-        /// <summary>What the commands printed and traced (the add-in's messages go to the trace while message boxes are off).</summary>
-        private static string output(Session s, params string[] lines)
-        {
-            StringWriter w = new StringWriter();
-            TextWriter console = Console.Out;
-            TextWriterTraceListener listener = new TextWriterTraceListener(w);
-            Trace.Listeners.Add(listener);
-            Console.SetOut(w);
-            try
-            {
-                s.Do(lines);
-            }
-            finally
-            {
-                Console.SetOut(console);
-                Trace.Listeners.Remove(listener);
-            }
-            return w.ToString();
-        }
 
-        /// <summary>The US budget form's workbook (its hidden sheet holds the form's user), logged on, with a data entry
-        /// table at B2: rows 6.. GROSS_MARGIN, SALES, COGS; columns C Q1, D January 2026.</summary>
-        private static Session OpenForm()
-        {
-            Session s = new Session();
-            HiddenWorksheet hidden = new HiddenWorksheet(s.Excel.ActiveWorkbook);
-            hidden.Create();
-            User user = new User { lockName = "BUD_US" };
-            user.budget.formId = 11;
-            user.budget.formSetId = 1;
-            user.budget.formTemplateId = 21;
-            user.budget.targetDimensionId = 2;
-            user.budget.targetMemberId = 202;
-            hidden.Save(new Book(Constants.XML_Book_Version, Constants.XML_Book_Version_String, null).toXML(false), user.toXML(false), "", null);
-            s.LogOn();
-            s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US); setMembers(ACCOUNT,\"GROSS_MARGIN;SALES;COGS\"); setMembers(TIME,\"2026_Q1;2026_01\")",
-                 "select B2",
-                 "ribbon FMSMenuItemInsertDataEntryTable");
-            return s;
-        }
 
         [Fact]
         public void CellInformationExplainsTheCell()
         {
-            using (Session s = OpenForm())
+            using (Session s = Session.OpenForm("SALES;COGS", "2026_Q1;2026_01"))
             {
-                Assert.Contains("The cell can be written to.\nThe data was read.", output(s, "rightclick D7 FMSMenuItemRMBCellInformation"));
-                Assert.Contains("The cell cannot be written to.\nThe data was read.", output(s, "rightclick C6 FMSMenuItemRMBCellInformation"));
+                Assert.Contains("The cell can be written to.\nThe data was read.", s.Output("rightclick D7 FMSMenuItemRMBCellInformation"));
+                Assert.Contains("The cell cannot be written to.\nThe data was read.", s.Output("rightclick C6 FMSMenuItemRMBCellInformation"));
             }
         }
 
@@ -92,10 +53,10 @@ namespace PririTor.Tests
             using (Session s = new Session())
             {
                 s.LogOnWithTable();
-                string labelMenu = output(s, "rightclick B6");   // a label: only the action that runs on labels is offered
+                string labelMenu = s.Output("rightclick B6");   // a label: only the action that runs on labels is offered
                 Assert.Contains("Explain how a total is built", labelMenu);
                 Assert.DoesNotContain("Open the source system", labelMenu);
-                string text = output(s, "rightclick C7 Open the source system for the cell");
+                string text = s.Output("rightclick C7 Open the source system for the cell");
                 Assert.Contains("/actions/ShowSource?cube=PLAN&ACCOUNT=HEADCOUNT&ORGANIZATION=US&TIME=FY2026&CURRENCY=USD&MEASURE=AMOUNT", text);
             }
         }
@@ -136,7 +97,7 @@ namespace PririTor.Tests
         [Fact]
         public void CommentsAreAddedRepliedEditedAndRemoved()
         {
-            using (Session s = OpenForm())
+            using (Session s = Session.OpenForm("SALES;COGS", "2026_Q1;2026_01"))
             {
                 s.Do("select D7");
                 ((RibbonManager)Addin.Menu).OnAction("FMSMenuItemComments");   // the ribbon reports Comments hidden (see report)

@@ -47,35 +47,11 @@ namespace PririTor.Tests
             return ((Connect)shell.Extension).FMAddIn;
         }
 
-        /// <summary>The US budget form's workbook (its hidden sheet holds the form's user), logged on, with a data entry
-        /// table at B2: columns C5.. Q1, Jan, Feb, Mar; rows 6.. GROSS_MARGIN, RENT, SALARIES.</summary>
-        private static Session OpenForm()
-        {
-            Session s = new Session();
-            HiddenWorksheet hidden = new HiddenWorksheet(s.Excel.ActiveWorkbook);
-            hidden.Create();
-            User user = new User { lockName = "BUD_US" };
-            user.budget.formId = 11;
-            user.budget.formSetId = 1;
-            user.budget.formTemplateId = 21;
-            user.budget.targetDimensionId = 2;
-            user.budget.targetMemberId = 202;
-            hidden.Save(new Book(Constants.XML_Book_Version, Constants.XML_Book_Version_String, null).toXML(false), user.toXML(false), "", null);
-            s.LogOn();
-            s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US); setMembers(ACCOUNT,\"GROSS_MARGIN;RENT;SALARIES\"); setMembers(TIME,\"2026_Q1;2026_01;2026_02;2026_03\")",
-                 "select B2",
-                 "ribbon FMSMenuItemInsertDataEntryTable");
-            return s;
-        }
 
         /// <summary>The value the server holds for a US/USD/AMOUNT crossing of the plan (0 when it holds none).</summary>
         private static double Server(string account, string time)
         {
-            FMAuthenticationService auth = FMServer.Instance.getFMAuthenticationService();
-            var r = auth.logon(new FMAuthenticationService.logonRequest { userName = "viewer", password = "view2026" });
-            ODCSWebServiceInterface odcs = auth.getSession(r.ticket).getODCS();
-            int[] ids = new[] { account, "US", time, "USD", "AMOUNT" }.Select(code => odcs.getMembers(new getMembersRequest { memberCodes = new[] { code } })[0].ID).ToArray();
-            double v = odcs.getCellValues(new getCellValuesRequest { vcubeId = 1, dimensionIds = new[] { 1, 2, 3, 4, 5 }, crossings = new[] { ids } })[0].value;
+            double v = Session.ServerCell(account, time).value;
             return double.IsNaN(v) ? 0 : v;
         }
 
@@ -175,7 +151,7 @@ namespace PririTor.Tests
         [Fact]
         public void TableWriteReturnCodes()
         {
-            using (Session s = OpenForm())
+            using (Session s = Session.OpenForm("RENT;SALARIES"))
             {
                 string t = "findTable(Sheet1,7,5).";
                 double rent = Server("RENT", "2026_02") + 10;
@@ -197,7 +173,7 @@ namespace PririTor.Tests
         public void CubeCrossingQueryAndWrite()
         {
             string[,] dims = { { "ACCOUNT", "SALARIES" }, { "ORGANIZATION", "US" }, { "TIME", "2026_03" }, { "CURRENCY", "USD" }, { "MEASURE", "AMOUNT" } };
-            using (Session s = OpenForm())
+            using (Session s = Session.OpenForm("RENT;SALARIES"))
             {
                 FMCube cube = AddIn().Cube("PLAN");
                 FMCrossing crossing = cube.Crossing(dims);

@@ -1,8 +1,16 @@
 // Test helper: plays Excel's part through the start (stubs/Start) and reads the stand-in's cells.
 using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
+using Com.Sas.Ses.OfficeIntegration.Model;
+using Com.Sas.Ses.OfficeIntegration.Server.ODCS;
+using Com.Sas.Ses.OfficeIntegration.Service;
+using Com.Sas.Ses.OfficeIntegration.View;
 using Microsoft.Office.Interop.Excel;
 using PririTor.Start;
+using SAS.FM.Common;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -85,6 +93,62 @@ namespace PririTor.Tests
         }
 
         public object Cell(string address) { return Sheet.get_Range(address).Value2; }
+
+        /// <summary>
+        /// The US budget form's workbook as the portal hands it to Excel (its hidden sheet holds the form's user), then
+        /// log on and a data entry table at B2: slicers B2:C4, columns C5.. (the periods given), rows 6.. (GROSS_MARGIN,
+        /// then the accounts given).
+        /// </summary>
+        public static Session OpenForm(string accounts = "SALES;COGS", string times = "2026_Q1;2026_01;2026_02;2026_03", int writebackSeconds = 30, string userName = "planner", string password = "plan2026")
+        {
+            Session s = new Session();
+            HiddenWorksheet hidden = new HiddenWorksheet(s.Excel.ActiveWorkbook);
+            hidden.Create();
+            User user = new User { lockName = "BUD_US" };
+            user.budget.formId = 11;
+            user.budget.formSetId = 1;
+            user.budget.formTemplateId = 21;
+            user.budget.targetDimensionId = 2;
+            user.budget.targetMemberId = 202;
+            Book book = new Book(Com.Sas.Ses.OfficeIntegration.Model.Constants.XML_Book_Version, Com.Sas.Ses.OfficeIntegration.Model.Constants.XML_Book_Version_String, null) { formId = 11, formSetId = 1, formTargetMemberId = 202, intellWritebackTimeInSecs = writebackSeconds };
+            hidden.Save(book.toXML(false), user.toXML(false), "", null);
+            s.LogOn(userName, password);
+            s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US); setMembers(ACCOUNT,\"GROSS_MARGIN;" + accounts + "\"); setMembers(TIME,\"" + times + "\")",
+                 "select B2",
+                 "ribbon FMSMenuItemInsertDataEntryTable");
+            return s;
+        }
+
+        /// <summary>What the commands printed and traced (the add-in's messages go to the trace while message boxes are off).</summary>
+        public string Output(params string[] lines)
+        {
+            StringWriter w = new StringWriter();
+            TextWriter console = Console.Out;
+            TextWriterTraceListener listener = new TextWriterTraceListener(w);
+            Trace.Listeners.Add(listener);
+            Console.SetOut(w);
+            try
+            {
+                Do(lines);
+            }
+            finally
+            {
+                Console.SetOut(console);
+                Trace.Listeners.Remove(listener);
+            }
+            return w.ToString();
+        }
+
+        /// <summary>The server's cell of a US/USD/AMOUNT crossing of the plan (an account and a period by code), with the
+        /// rules of the US budget form, as another user reads it.</summary>
+        public static CellValueDTO ServerCell(string account, string time)
+        {
+            FMAuthenticationService auth = FMServer.Instance.getFMAuthenticationService();
+            var r = auth.logon(new FMAuthenticationService.logonRequest { userName = "viewer", password = "view2026" });
+            ODCSWebServiceInterface odcs = auth.getSession(r.ticket).getODCS();
+            int[] ids = new[] { account, "US", time, "USD", "AMOUNT" }.Select(code => odcs.getMembers(new getMembersRequest { memberCodes = new[] { code } })[0].ID).ToArray();
+            return odcs.getCellValues(new getCellValuesRequest { vcubeId = 1, formSetId = 1, formId = 11, dimensionIds = new[] { 1, 2, 3, 4, 5 }, crossings = new[] { ids } })[0];
+        }
 
         public void Dispose()
         {

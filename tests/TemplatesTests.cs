@@ -13,25 +13,6 @@ namespace PririTor.Tests
 {
     public class TemplatesTests
     {
-        /// <summary>What the commands printed and traced (the add-in's messages go to the trace while message boxes are off).</summary>
-        private static string output(Session s, params string[] lines)
-        {
-            StringWriter w = new StringWriter();
-            TextWriter console = Console.Out;
-            TextWriterTraceListener listener = new TextWriterTraceListener(w);
-            Trace.Listeners.Add(listener);
-            Console.SetOut(w);
-            try
-            {
-                s.Do(lines);
-            }
-            finally
-            {
-                Console.SetOut(console);
-                Trace.Listeners.Remove(listener);
-            }
-            return w.ToString();
-        }
 
         /// <summary>The texts of the message boxes the commands showed (Excel's own MessageBox, not the shell's),
         /// each closed with OK as the user would.</summary>
@@ -49,7 +30,7 @@ namespace PririTor.Tests
                     }
                 };
                 timer.Start();
-                string traced = output(s, lines);
+                string traced = s.Output(lines);
                 return texts + traced;
             }
         }
@@ -73,8 +54,8 @@ namespace PririTor.Tests
             {
                 s.LogOnWithTable();
                 string create = "dialog PublishDlg setFileName(PlanMap14); tbDescription.Text = Accounts by year";
-                Assert.Contains("The information map was created.", output(s, create, "select C6", "ribbon FMSMenuItemCreateIMap"));
-                Assert.Contains("The information map could not be created.", output(s, create, "select C6", "ribbon FMSMenuItemCreateIMap"));
+                Assert.Contains("The information map was created.", s.Output(create, "select C6", "ribbon FMSMenuItemCreateIMap"));
+                Assert.Contains("The information map could not be created.", s.Output(create, "select C6", "ribbon FMSMenuItemCreateIMap"));
             }
         }
 
@@ -97,7 +78,7 @@ namespace PririTor.Tests
             using (Session s = new Session())
             {
                 s.LogOnWithTable();
-                output(s, "dialog PublishDlg tbFolder.Text = Reports14; setFileName(Plan14)", "ribbon FMSMenuItemPublish");
+                s.Output("dialog PublishDlg tbFolder.Text = Reports14; setFileName(Plan14)", "ribbon FMSMenuItemPublish");
                 Assert.True(contentExists("Reports14", "Plan14", "xls"));
                 // A refreshable report is published without its numbers: the copy's data cells are cleared.
                 string file = new System.Net.WebClient().DownloadString("http://127.0.0.1:" + Session.Port + "/dav/Reports14/Plan14.xls");
@@ -141,7 +122,7 @@ namespace PririTor.Tests
                 s.Do("dialog DialogForm Text", "ribbon FMSMenuItemGoOffline");
                 Assert.Equal("planner", server().getForm(new getFormRequest { formId = 11 }).form.checkoutUser);
                 // Opened again it works from its local store; logging on asks to go online and checks the form in.
-                string text = output(s, "open " + Path.GetFullPath("Budget 2026-j14form.xls"), "api Login 127.0.0.1:" + Session.Port + " planner plan2026");
+                string text = s.Output("open " + Path.GetFullPath("Budget 2026-j14form.xls"), "api Login 127.0.0.1:" + Session.Port + " planner plan2026");
                 Assert.Contains("Check it in and go back online? -> Yes", text);
                 Assert.Null(server().getForm(new getFormRequest { formId = 11 }).form.checkoutUser);
             }
@@ -165,7 +146,7 @@ namespace PririTor.Tests
             using (Session s = new Session())
             {
                 s.LogOnWithTable();
-                string text = output(s, "dialog HelpAboutDlg label2.Text", "ribbon FMSMenuItemAbout", "ribbon FMSMenuItemAboutCommon");
+                string text = s.Output("dialog HelpAboutDlg label2.Text", "ribbon FMSMenuItemAbout", "ribbon FMSMenuItemAboutCommon");
                 Assert.Contains("Version 5.6.2", text);
                 Assert.Contains("Server: 127.0.0.1:" + Session.Port, text);
             }

@@ -11,70 +11,17 @@ namespace PririTor.Tests
     /// <summary>Jobs 19-25: enter data into a data entry table of the US budget form and write it back.</summary>
     public class WriteBackTests
     {
-        /// <summary>
-        /// The US budget form's workbook as the portal hands it to Excel (its hidden sheet holds the form's user), then
-        /// log on and a data entry table at B2: slicers B2:C4, columns C5.. (Q1, Jan, Feb, Mar), rows 6.. (GROSS_MARGIN,
-        /// then the accounts given). Data cells: row 7 the first account, column D January.
-        /// </summary>
-        private static Session OpenForm(string accounts = "SALES;COGS", string times = "2026_Q1;2026_01;2026_02;2026_03", int writebackSeconds = 30, string userName = "planner", string password = "plan2026")
-        {
-            Session s = new Session();
-            HiddenWorksheet hidden = new HiddenWorksheet(s.Excel.ActiveWorkbook);
-            hidden.Create();
-            User user = new User { lockName = "BUD_US" };
-            user.budget.formId = 11;
-            user.budget.formSetId = 1;
-            user.budget.formTemplateId = 21;
-            user.budget.targetDimensionId = 2;
-            user.budget.targetMemberId = 202;
-            Book book = new Book(Constants.XML_Book_Version, Constants.XML_Book_Version_String, null) { formId = 11, formSetId = 1, formTargetMemberId = 202, intellWritebackTimeInSecs = writebackSeconds };
-            hidden.Save(book.toXML(false), user.toXML(false), "", null);
-            s.LogOn(userName, password);
-            s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US); setMembers(ACCOUNT,\"GROSS_MARGIN;" + accounts + "\"); setMembers(TIME,\"" + times + "\")",
-                 "select B2",
-                 "ribbon FMSMenuItemInsertDataEntryTable");
-            return s;
-        }
 
-        /// <summary>What the commands printed and traced (the add-in's messages go to the trace while message boxes are off).</summary>
-        private static string output(Session s, params string[] lines)
-        {
-            System.IO.StringWriter w = new System.IO.StringWriter();
-            System.IO.TextWriter console = System.Console.Out;
-            System.Diagnostics.TextWriterTraceListener listener = new System.Diagnostics.TextWriterTraceListener(w);
-            System.Diagnostics.Trace.Listeners.Add(listener);
-            System.Console.SetOut(w);
-            try
-            {
-                s.Do(lines);
-            }
-            finally
-            {
-                System.Console.SetOut(console);
-                System.Diagnostics.Trace.Listeners.Remove(listener);
-            }
-            return w.ToString();
-        }
 
-        /// <summary>The server's cell of a US/USD/AMOUNT crossing of the plan (an account and a period by code), with the
-        /// rules of the US budget form.</summary>
-        private static CellValueDTO Cell(string account, string time)
-        {
-            FMAuthenticationService auth = FMServer.Instance.getFMAuthenticationService();
-            var r = auth.logon(new FMAuthenticationService.logonRequest { userName = "viewer", password = "view2026" });
-            ODCSWebServiceInterface odcs = auth.getSession(r.ticket).getODCS();
-            int[] ids = new[] { account, "US", time, "USD", "AMOUNT" }.Select(code => odcs.getMembers(new getMembersRequest { memberCodes = new[] { code } })[0].ID).ToArray();
-            return odcs.getCellValues(new getCellValuesRequest { vcubeId = 1, formSetId = 1, formId = 11, dimensionIds = new[] { 1, 2, 3, 4, 5 }, crossings = new[] { ids } })[0];
-        }
 
-        private static double Server(string account, string time) { return Cell(account, time).value; }
+        private static double Server(string account, string time) { return Session.ServerCell(account, time).value; }
 
-        private static int Rules(string account, string time) { return Cell(account, time).ruleLevel; }
+        private static int Rules(string account, string time) { return Session.ServerCell(account, time).ruleLevel; }
 
         [Fact]
         public void TypedValuesAreWrittenBackAndParentsSumThem()
         {
-            using (Session s = OpenForm())
+            using (Session s = Session.OpenForm())
             {
                 s.Do("type F8 310", "type E8 450", "ribbon FMSMenuItemRefresh");
                 Assert.Equal(310.0, Server("COGS", "2026_03"));
@@ -88,7 +35,7 @@ namespace PririTor.Tests
         [Fact]
         public void TypedValueIsWrittenBackAfterTheDelay()
         {
-            using (Session s = OpenForm("SALARIES;RENT", writebackSeconds: 1))
+            using (Session s = Session.OpenForm("SALARIES;RENT", writebackSeconds: 1))
             {
                 s.Do("type F8 77");
                 Assert.NotEqual(77.0, Server("RENT", "2026_03"));
@@ -105,10 +52,10 @@ namespace PririTor.Tests
         [Fact]
         public void ValueTypedIntoATotalIsRefused()
         {
-            using (Session s = OpenForm("SALARIES;RENT"))
+            using (Session s = Session.OpenForm("SALARIES;RENT"))
             {
                 double total = (double)s.Cell("C7");
-                Assert.Contains("The cell cannot be updated.", output(s, "type C7 99"));
+                Assert.Contains("The cell cannot be updated.", s.Output("type C7 99"));
                 s.Do("ribbon FMSMenuItemRefresh");
                 Assert.Equal(total, s.Cell("C7"));
                 Assert.Equal(total, Server("SALARIES", "2026_Q1"));
@@ -118,10 +65,10 @@ namespace PririTor.Tests
         [Fact]
         public void ReadOnlyUserIsToldTheFormIsReadOnly()
         {
-            using (Session s = OpenForm("SALARIES;RENT", userName: "viewer", password: "view2026"))
+            using (Session s = Session.OpenForm("SALARIES;RENT", userName: "viewer", password: "view2026"))
             {
                 double before = Server("SALARIES", "2026_01");
-                Assert.Contains("The form is read-only; the values were not written.", output(s, "type D7 1234", "ribbon FMSMenuItemRefresh"));
+                Assert.Contains("The form is read-only; the values were not written.", s.Output("type D7 1234", "ribbon FMSMenuItemRefresh"));
                 Assert.Equal(before, Server("SALARIES", "2026_01"));
             }
         }
@@ -129,7 +76,7 @@ namespace PririTor.Tests
         [Fact]
         public void HoldAndUnholdSetTheRuleOnTheServer()
         {
-            using (Session s = OpenForm("SALARIES;RENT"))
+            using (Session s = Session.OpenForm("SALARIES;RENT"))
             {
                 s.Do("rightclick E7 FMSMenuItemRMBHoldCell");
                 Assert.NotEqual(0, Rules("SALARIES", "2026_02") & (CellRuleBits.HELD_FORM | CellRuleBits.HELD_FORM_SET));
@@ -141,13 +88,13 @@ namespace PririTor.Tests
         [Fact]
         public void ProtectedCellRefusesValuesUntilUnprotected()
         {
-            using (Session s = OpenForm("SALARIES;RENT"))
+            using (Session s = Session.OpenForm("SALARIES;RENT"))
             {
                 double before = Server("RENT", "2026_02");
                 s.Do("rightclick E8 FMSMenuItemRMBProtectCell");
                 Assert.Equal(CellRuleBits.PROTECTION_FORM, Rules("RENT", "2026_02") & CellRuleBits.PROTECTION_FORM);
                 // Refused by the add-in (the re-queried protection) or, when the table still shows it writable, by the server.
-                Assert.Matches(@"Message \(\): The cell (cannot be updated|is protected)\.", output(s, "type E8 5", "ribbon FMSMenuItemRefresh"));
+                Assert.Matches(@"Message \(\): The cell (cannot be updated|is protected)\.", s.Output("type E8 5", "ribbon FMSMenuItemRefresh"));
                 Assert.Equal(before, Server("RENT", "2026_02"));
                 s.Do("rightclick E8 FMSMenuItemRMBUnprotectCell");
                 Assert.Equal(0, Rules("RENT", "2026_02") & CellRuleBits.PROTECTION_FORM);
@@ -160,7 +107,7 @@ namespace PririTor.Tests
         [Fact]
         public void UnassignMovesTheRowTotalIntoTheActiveCell()
         {
-            using (Session s = OpenForm("SALARIES;RENT", "2026_Q2;2026_04;2026_05;2026_06"))
+            using (Session s = Session.OpenForm("SALARIES;RENT", "2026_Q2;2026_04;2026_05;2026_06"))
             {
                 s.Do("type D8 10", "type E8 20", "ribbon FMSMenuItemRefresh", "select D8:E8", "rightclick D8 FMSMenuItemRMBUnassign", "ribbon FMSMenuItemRefresh");
                 Assert.Equal(30.0, Server("RENT", "2026_04"));
