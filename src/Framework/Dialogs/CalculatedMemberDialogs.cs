@@ -161,7 +161,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Dialogs
     public class CalculatedMemberWizard : Form
     {
         /// <summary>The strings of the calculated member dialogs, by key.</summary>
-        public static class ResMgr
+        public class ResMgr
         {
             private static readonly ResourceManager _rm = new ResourceManager("PririTor.Translate", typeof(CalculatedMemberWizard).Assembly);
 

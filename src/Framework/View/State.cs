@@ -367,7 +367,11 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
         {
             if (_state == null)
                 return 0;
-            return (int)_state.getButtonState(item);
+            ItemButtonState state = _state.getButtonState(item);
+            // a toggle that the client state leaves undefined is shown while the connection is up
+            if (state == ItemButtonState.UNDEFINED && !coordinateItems.Contains(item) && _state.getFMConnectionState() == ConnectionState.LOGGEDON)
+                return (int)ItemButtonState.BTN_STATE_DOWN;
+            return (int)state;
         }
 
         public string getLabel(ClientStateItem item)
