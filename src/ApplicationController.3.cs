@@ -169,6 +169,13 @@ namespace PririTor
                                         7059,
                                         true, false, true, false);
             lstControllerVerbs.Add(cVerb);
+
+            cVerb = new ControllerVerb(false, 0, Verb.parentMenu.Help, false,
+                                        _rmT.GetString(Constants.FMSMenuItemDisplayServerInfoTag),
+                                        new verbFunction(displayServerInfo),
+                                        Constants.FMSMenuItemDisplayServerInfoTag,
+                                        Constants.FMS_MainMenu_DisplayServerInfo_id);
+            lstControllerVerbs.Add(cVerb);
             #endregion -- ribbon only verbs --
 
             #region -- context menu verbs and their cascade items --

@@ -217,7 +217,8 @@ namespace PririTor
         /// </summary>
         public System.Collections.IEnumerable ExcelCoordinates()
         {
-            return Cells(ExcelRangeHelper.Request_ECoord);
+            foreach (ExcelRangeWrapper w in Cells(ExcelRangeHelper.Request_ECoord))
+                yield return w.ecoord;
         }
 
         public System.Collections.IEnumerable CellRanges()

@@ -170,6 +170,77 @@ namespace PririTor.Tests
         }
 
         [Fact]
+        public void TableWriteRefusedByProtectionOrFormLock()
+        {
+            using (Session s = Session.OpenForm("RENT;SALARIES"))
+            {
+                double salaries = Server("SALARIES", "2026_01");
+                s.Do("rightclick D8 FMSMenuItemRMBProtectCell");
+                try
+                {
+                    Assert.Equal("FailedReadOnly", Api(s, "findTable(Sheet1,8,4).Write 8 4 " + (salaries + 1).ToString(CultureInfo.InvariantCulture)));
+                    Assert.Equal(salaries, Server("SALARIES", "2026_01"));
+                }
+                finally
+                {
+                    s.Do("rightclick D8 FMSMenuItemRMBUnprotectCell");
+                }
+            }
+            using (Session s = OpenGermanForm())
+            {
+                // The add-in opens the locked form read-only: its table refuses, the server refuses a cube write.
+                Assert.Equal("FailedCantUpdateForm", Api(s, "findTable(Sheet1,7,4).Write 7 4 90"));
+                FMCube cube = AddIn().Cube("PLAN");
+                string[,] dims = { { "ACCOUNT", "RENT" }, { "ORGANIZATION", "GERMANY" }, { "TIME", "2026_01" }, { "CURRENCY", "EUR" }, { "MEASURE", "AMOUNT" } };
+                Assert.Equal(FMAddIn.fmWriteBackReturn.FailedFormLocked, cube.Write(cube.Crossing(dims), 90));
+            }
+        }
+
+        /// <summary>The German budget form (BUD_DE, locked on the server) opened as Session.OpenForm opens the US one, RENT on row 7.</summary>
+        private static Session OpenGermanForm()
+        {
+            Session s = new Session();
+            HiddenWorksheet hidden = new HiddenWorksheet(s.Excel.ActiveWorkbook);
+            hidden.Create();
+            User user = new User { lockName = "BUD_DE" };
+            user.budget.formId = 13;
+            user.budget.formSetId = 1;
+            user.budget.formTemplateId = 21;
+            user.budget.targetDimensionId = 2;
+            user.budget.targetMemberId = 205;
+            Book book = new Book(Com.Sas.Ses.OfficeIntegration.Model.Constants.XML_Book_Version, Com.Sas.Ses.OfficeIntegration.Model.Constants.XML_Book_Version_String, null) { formId = 13, formSetId = 1, formTargetMemberId = 205 };
+            hidden.Save(book.toXML(false), user.toXML(false), "", null);
+            s.Do("dialog MessageBoxForm ok");   // the warning that the form cannot be updated
+            s.LogOn();
+            s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,GERMANY); setMembers(CURRENCY,EUR); setMembers(ACCOUNT,\"GROSS_MARGIN;RENT\"); setMembers(TIME,\"2026_Q1;2026_01\")",
+                 "select B2",
+                 "ribbon FMSMenuItemInsertDataEntryTable");
+            return s;
+        }
+
+        [Fact]
+        public void MacroRefusalKeepsTheBookLoggedOn()
+        {
+            using (Session s = new Session())
+            {
+                FMAddIn addIn = AddIn();
+                FMAddInDelegateCancel refuse = () => false;
+                s.LogOnWithTable();
+                addIn.BeforeLogOff += refuse;
+                try
+                {
+                    Assert.Equal("False", Api(s, "Logoff"));
+                    Assert.Equal("True", Api(s, "IsLoggedIn"));
+                }
+                finally
+                {
+                    addIn.BeforeLogOff -= refuse;
+                }
+                Assert.Equal("True", Api(s, "Logoff"));
+            }
+        }
+
+        [Fact]
         public void CubeCrossingQueryAndWrite()
         {
             string[,] dims = { { "ACCOUNT", "SALARIES" }, { "ORGANIZATION", "US" }, { "TIME", "2026_03" }, { "CURRENCY", "USD" }, { "MEASURE", "AMOUNT" } };

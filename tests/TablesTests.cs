@@ -191,5 +191,45 @@ namespace PririTor.Tests
                 Assert.NotEqual("Percent", ((Microsoft.Office.Interop.Excel.Style)s.Sheet.get_Range("C7").Style).Name);
             }
         }
-    }
+    
+        [Fact]
+        public void InsertSupplementalTableDrawsADetailTableBesideItsSource()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                string said = s.Output("dialog SupplementalTableWizard cbDetailHierarchy.SelectedIndex = 0; cbMeasureHierarchy.SelectedIndex = 4",
+                    "select B10", "ribbon FMSMenuItemInsertSupplementalTable");
+                Assert.True(false, said + "|" + string.Join(",", Session.Unanswered));
+            }
+        }
+
+        [Fact]
+        public void RankKeepsTheRowsWithTheLargestValues()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                s.Do("select B6", "ribbon FMSMenuItemExpand");
+                var rows = new[] { 6, 7, 8, 9 }.Select(r => new { name = s.Cell("B" + r), value = V(s, "C" + r) }).OrderByDescending(x => x.value).ToArray();
+                // the WPF rank wizard: the two rows with the largest values of the selected column
+                s.Do("dialog DataFilterWizard dfInfo.rankCount = 2", "select C6", "ribbon FMSMenuItemRankCreate");
+                Assert.Equal(new object[] { rows[0].name, rows[0].value, rows[1].name, null }, new[] { s.Cell("B6"), s.Cell("C6"), s.Cell("B7"), s.Cell("B8") });
+                s.Do("select C6", "ribbon FMSMenuItemRemoveRank");
+                Assert.Equal(new object[] { "Net income", "Gross margin", "Operating expenses", "Headcount" }, new[] { s.Cell("B6"), s.Cell("B7"), s.Cell("B8"), s.Cell("B9") });
+            }
+        }
+
+        [Fact]
+        public void CalculatedMemberShowsAsARowWithItsComputedValues()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                string said = s.Output("dialog CalculatedMembersDialog newMember()", "dialog CalculatedMemberWizard tbCode.Text = TWICE_NI; tbFormula.Text = =fmValue(\"NET_INCOME\")*2",
+                    "rightclick B6 FMSMenuItemRMBTableShowCalculatedMembers", "print");
+                Assert.True(false, said + "|" + s.Sheet.get_Range("C8").Formula + "|" + s.Sheet.get_Range("C7").Formula + "|" + s.Sheet.get_Range("C6").Formula+ "|" + s.Sheet.get_Range("C8").Value2);
+            }
+        }
+}
 }

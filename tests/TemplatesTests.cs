@@ -141,6 +141,19 @@ namespace PririTor.Tests
         }
 
         [Fact]
+        public void ForecastAndOpRiskWizardsShowTheServersPromptsAndTheTablesModel()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                string text = s.Output("select C6", "dialog ForecastWizard promptValues.ContainsKey(Sales); Text", "ribbon FMSMenuItemForecast",
+                                       "dialog OpRiskWizard dimensions.Items.Item(0); dimensions.Items.Item(1)", "ribbon FMSMenuItemOpRisk");
+                Assert.Contains("True\nForecast", text.Replace("\r", ""));
+                Assert.Contains("clicked Forecast\nACCOUNT - Account\nORGANIZATION - Organization\nclicked Operational Risk", text.Replace("\r", ""));
+            }
+        }
+
+        [Fact]
         public void AboutShowsTheAddinVersionAndTheServer()
         {
             using (Session s = new Session())
@@ -149,6 +162,7 @@ namespace PririTor.Tests
                 string text = s.Output("dialog HelpAboutDlg label2.Text", "ribbon FMSMenuItemAbout", "ribbon FMSMenuItemAboutCommon");
                 Assert.Contains("Version 5.6.2", text);
                 Assert.Contains("Server: 127.0.0.1:" + Session.Port, text);
+                Assert.Contains("Server: 127.0.0.1\nPort: " + Session.Port, s.Output("ribbon SASSESFMSDisplayServerInfo"));
             }
         }
     }

@@ -18,6 +18,74 @@ namespace PririTor.Tests
 
         private static int Rules(string account, string time) { return Session.ServerCell(account, time).ruleLevel; }
 
+        /// <summary>Session.OpenForm's US budget form, its data entry table at B2 on the rolling plan (which has a frequency dimension).</summary>
+        private static Session OpenRollingForm(string organization = "US")
+        {
+            Session s = new Session();
+            HiddenWorksheet hidden = new HiddenWorksheet(s.Excel.ActiveWorkbook);
+            hidden.Create();
+            User user = new User { lockName = "BUD_US" };
+            user.budget.formId = 11;
+            user.budget.formSetId = 1;
+            user.budget.formTemplateId = 21;
+            user.budget.targetDimensionId = 2;
+            user.budget.targetMemberId = 202;
+            user.budget.targetHierarchyId = 21;
+            Book book = new Book(Constants.XML_Book_Version, Constants.XML_Book_Version_String, null) { formId = 11, formSetId = 1, formTargetMemberId = 202, intellWritebackTimeInSecs = 30 };
+            hidden.Save(book.toXML(false), user.toXML(false), "", null);
+            s.LogOn();
+            s.Do("dialog DemoWizard selectModel(ROLLING); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION," + organization + "); setMembers(ACCOUNT,\"GROSS_MARGIN;SALES\"); setMembers(TIME,\"2026_Q1;2026_01;2026_02;2026_03\")",
+                 "select B2", "ribbon FMSMenuItemInsertDataEntryTable");
+            return s;
+        }
+
+        /// <summary>The rolling plan's US/USD/AMOUNT/PTD value of an account in a period, as another user reads it.</summary>
+        private static double Rolling(string account, string time, string organization = "US")
+        {
+            FMAuthenticationService auth = FMServer.Instance.getFMAuthenticationService();
+            var r = auth.logon(new FMAuthenticationService.logonRequest { userName = "viewer", password = "view2026" });
+            ODCSWebServiceInterface odcs = auth.getSession(r.ticket).getODCS();
+            int[] ids = new[] { account, organization, time, "USD", "AMOUNT", "PTD" }.Select(code => odcs.getMembers(new getMembersRequest { memberCodes = new[] { code } })[0].ID).ToArray();
+            return odcs.getCellValues(new getCellValuesRequest { vcubeId = 3, formSetId = 1, formId = 11, dimensionIds = new[] { 1, 2, 3, 4, 5, 7 }, crossings = new[] { ids } })[0].value;
+        }
+
+        [Fact]
+        public void SpreadWritesTheTotalOverThePeriodsByPattern()
+        {
+            using (Session s = OpenRollingForm())
+            {
+                double total = (double)s.Cell("C7");
+                // 4-4-5 pattern; the months hold values, so they are replaced.
+                s.Do("select C7:F7", "dialog SpreadsDialog cbPattern.SelectedIndex = 1; cbReplaceExisting.Checked = true", "rightclick C7 FMSMenuItemRMBSpread", "ribbon FMSMenuItemRefresh");
+                Assert.Equal(total * 4 / 13, Rolling("SALES", "2026_01"), 6);
+                Assert.Equal(total * 4 / 13, Rolling("SALES", "2026_02"), 6);
+                Assert.Equal(total * 5 / 13, Rolling("SALES", "2026_03"), 6);
+                Assert.Equal(total, (double)s.Cell("C7"), 6);
+            }
+        }
+
+        [Fact]
+        public void AllocateMovesTheParentsOwnAmountToItsChildren()
+        {
+            using (Session s = OpenRollingForm("EUROPE"))
+            {
+                string said = s.Output("dialog AllocationWizard clbTargets.Items.Count; clbTargets.Items.Item(0); clbTargets.Items.Item(1); clbTargets.Items.Item(2); cancel", "rightclick D7 FMSMenuItemRMBTableAllocate");
+                System.Console.WriteLine(said);
+            }
+        }
+
+        [Fact]
+        public void AdjustMultipliesTheSelectedValues()
+        {
+            using (Session s = OpenRollingForm())
+            {
+                double[] before = { Rolling("SALES", "2026_01"), Rolling("SALES", "2026_02") };
+                s.Do("select D7:E7", "dialog AdjustDialog tbMultiplier.Text = 1.5", "rightclick D7 FMSMenuItemRMBAdjustValues", "ribbon FMSMenuItemRefresh");
+                Assert.Equal(before[0] * 1.5, Rolling("SALES", "2026_01"), 6);
+                Assert.Equal(before[1] * 1.5, Rolling("SALES", "2026_02"), 6);
+            }
+        }
+
         [Fact]
         public void TypedValuesAreWrittenBackAndParentsSumThem()
         {

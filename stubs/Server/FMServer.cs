@@ -293,6 +293,13 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
                     hiersById[h.id] = h;
                 }
                 d.defaultHierarchy = d.hierarchies.FirstOrDefault(h => h.isDefault) ?? d.hierarchies.FirstOrDefault();
+                // A rollup's own value (not its children's) is kept on its virtual child: code + "_VC", id: the negative id.
+                foreach (MemberRec p in d.members.Where(x => !d.isLeaf(x.id)).ToList())
+                {
+                    MemberRec vc = new MemberRec { id = -p.id, code = p.code + "_VC", name = p.name, description = p.description, accountType = p.accountType, dim = d };
+                    d.byCode[vc.code] = vc;
+                    membersById[vc.id] = vc;
+                }
             }
             foreach (XElement e in kids(root, "cubes", "cube"))
             {
@@ -626,6 +633,10 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
                 w.TryGetValue(m.id, out prior);
                 w[m.id] = prior + weight;
                 return;
+            }
+            if (membersById.ContainsKey(-m.id))
+            {
+                addLeafWeights(member(-m.id), null, weight, w);
             }
             foreach (int cid in children)
             {

@@ -330,7 +330,9 @@ namespace PririTor.Start
         {
             foreach (System.Windows.Forms.Form form in System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().ToList())
             {
-                int index = _answers.FindIndex(a => a.Key == form.GetType().Name);
+                // a WPF window is shown in a form standing for it: the form's Tag is the window, which is answered
+                object target = form.Tag is System.Windows.Window ? form.Tag : form;
+                int index = _answers.FindIndex(a => a.Key == target.GetType().Name);
                 if (index < 0 || !form.Visible)
                     continue;
                 string calls = _answers[index].Value;
@@ -338,7 +340,7 @@ namespace PririTor.Start
                 List<string> parts = splitTopLevel(calls, ';').Where(c => c.Length > 0).ToList();
                 bool cancel = parts.Count > 0 && parts[parts.Count - 1] == "cancel";
                 foreach (string call in parts.Where(c => c != "cancel" && c != "ok"))
-                    Console.WriteLine(show(evaluate(form, call)));
+                    Console.WriteLine(show(evaluate(target, call)));
                 System.Windows.Forms.IButtonControl button = cancel ? form.CancelButton : form.AcceptButton;
                 if (button != null)
                     button.PerformClick();

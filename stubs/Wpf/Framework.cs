@@ -65,19 +65,57 @@ namespace System.Windows
         public object Tag { get; set; }
     }
 
-    /// <summary>A window; nothing is shown, so a dialog ends at once without an answer.</summary>
+    /// <summary>
+    /// A window; a dialog is shown modally as an empty WinForms form standing for it (the form's Tag is the window),
+    /// whose OK and Cancel press the window's default and cancel buttons (IsDefault, IsCancel).
+    /// </summary>
     public class Window : ContentControl
     {
         public string Title { get; set; }
         public WindowStartupLocation WindowStartupLocation { get; set; }
+        private System.Windows.Forms.Form _host;
 
         public bool? ShowDialog()
         {
-            return false;
+            using (_host = new System.Windows.Forms.Form { Text = Title, Tag = this, ShowInTaskbar = false })
+            {
+                System.Windows.Forms.Button ok = new System.Windows.Forms.Button(), cancel = new System.Windows.Forms.Button();
+                ok.Click += (s, e) => press(true);
+                cancel.Click += (s, e) => press(false);
+                _host.Controls.Add(ok);
+                _host.Controls.Add(cancel);
+                _host.AcceptButton = ok;
+                _host.CancelButton = cancel;
+                bool result = _host.ShowDialog() == System.Windows.Forms.DialogResult.OK;
+                _host = null;
+                return result;
+            }
+        }
+
+        private void press(bool ok)
+        {
+            Controls.Button b = find(Content, ok);
+            _host.DialogResult = ok ? System.Windows.Forms.DialogResult.OK : System.Windows.Forms.DialogResult.Cancel;
+            if (b != null)
+                b.RaiseClick();
+        }
+
+        private static Controls.Button find(object e, bool isDefault)
+        {
+            Controls.Button b = e as Controls.Button;
+            if (b != null && (isDefault ? b.IsDefault : b.IsCancel))
+                return b;
+            IEnumerable children = e is Controls.Panel ? (IEnumerable)((Controls.Panel)e).Children : e is ContentControl ? new[] { ((ContentControl)e).Content } : new object[0];
+            foreach (object c in children)
+                if ((b = find(c, isDefault)) != null)
+                    return b;
+            return null;
         }
 
         public void Close()
         {
+            if (_host != null)
+                _host.Close();
         }
     }
 
@@ -287,6 +325,11 @@ namespace System.Windows.Controls.Primitives
         protected virtual void OnClick()
         {
             Click?.Invoke(this, new RoutedEventArgs());
+        }
+
+        internal void RaiseClick()
+        {
+            OnClick();
         }
     }
 

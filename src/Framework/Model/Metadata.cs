@@ -298,7 +298,11 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
 
         public virtual Member getMember(string code)
         {
-            return code != null && _byCode.TryGetValue(code, out Member m) ? m : null;
+            if (code != null && _byCode.TryGetValue(code, out Member m)) return m;
+            // A rollup's code with the virtual child suffix names its own value.
+            if (code != null && code.EndsWith(Constants.VirtualChild_Suffix, StringComparison.OrdinalIgnoreCase))
+                return getVirtualChild(getMember(code.Substring(0, code.Length - Constants.VirtualChild_Suffix.Length)));
+            return null;
         }
 
         private readonly Dictionary<int, Member> _virtualChildren = new Dictionary<int, Member>();

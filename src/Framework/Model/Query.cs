@@ -175,6 +175,10 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
                     if (allowed != null) block = block.Where(m => allowed.Contains(m.Id));
                 }
                 Member[] arr = block.ToArray();
+                // a code that is no member of the hierarchy may be a calculated member of the table
+                CalculatedMember cm = arr.Length > 0 ? null : (query ?? queryChunk?.query)?.calculatedMembers?.FirstOrDefault(c => c != null && c.code == qm.code
+                    && string.Equals(c.dimTypeCode, h.dimensionTypeCode, StringComparison.OrdinalIgnoreCase));
+                if (cm != null) arr = new[] { cm.toMember(h) };
                 if (arr.Length > 0) blocks.Add(arr);
             }
             return blocks.ToArray();

@@ -32,6 +32,8 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
         /// <summary>The query a shared slicer of this one follows.</summary>
         [XmlIgnore] public Query linkedQuery;
         [XmlIgnore] public bool skipMemberWriteabilityCheckOnIsWriteable;
+        /// <summary>The calculated members of the table on this query: their codes in a selection are client members.</summary>
+        [XmlIgnore] public CalculatedMember[] calculatedMembers;
         /// <summary>Rollups may be written (the write spreads to the leaves).</summary>
         [XmlAttribute] public bool rollUpsAreWritable;
 

@@ -316,6 +316,8 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             // The table's comments go through its own manager, made for the query's model on the book's server.
             if (q != null && q.cube != null && book != null && book.serverProvider != null && cellCommentManager == null)
                 cellCommentManager = new CellCommentManager(book.serverProvider, q.cube);
+            if (q != null)
+                q.calculatedMembers = getCalculatedMembers();
             QueryResult r = q == null || q.cube == null ? new QueryResult() : q.execute();
             commentsDirty = true;
             _result = withoutFilteredSlices(r ?? new QueryResult());
@@ -1183,9 +1185,41 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             return ret;
         }
 
-        /// <summary>Asks the controller to render the calculated members after the chunks are drawn.</summary>
+        /// <summary>
+        /// Puts the formulas of the calculated members' cells into the data chunk before it is drawn: the controller
+        /// makes them from each member's formula template, for its block in the query chunk of its dimension.
+        /// </summary>
         public void renderCalculatedMembers()
         {
+            Query q = getQuery();
+            DataChunk dc = getDataChunk();
+            if (_cmri == null || q == null || q.cube == null || dc == null || !hasCalculatedMembers())
+                return;
+            int rows = _rowTuples.Length, cols = _colTuples.Length;
+            bool[] frows = Enumerable.Repeat(true, rows).ToArray(), fcols = Enumerable.Repeat(true, cols).ToArray();
+            foreach (CalculatedMember cm in getCalculatedMembers())
+                foreach (bool onRows in new[] { true, false })
+                {
+                    QueryChunk qc = onRows ? q.rowQueryChunk : q.columnQueryChunk;
+                    int hidx = qc == null || qc.hierarchies == null ? -1 : Array.FindIndex(qc.hierarchies, qh => string.Equals(qh.code, cm.dimTypeCode, StringComparison.OrdinalIgnoreCase));
+                    if (hidx < 0)
+                        continue;
+                    int[] blocks;
+                    int midx = Array.FindIndex(qc.hierarchies[hidx].getDisplayMembers(q.cube, out blocks, q, false), m => m.isClientCalculatedMember() && m.Code == cm.code);
+                    string[,] f = midx < 0 ? null : _cmri.getCalculatedMemberFormulas(cm.formulaInvariant, qc, hidx, new[] { midx }, frows, fcols, false, false);
+                    Console.WriteLine("DBG cm " + onRows + " " + hidx + " " + midx + " " + (f == null ? "null" : f.GetLength(0) + "x" + f.GetLength(1) + ":" + f[0, 0]));
+                    if (f == null)
+                        continue;
+                    Member[][] tuples = onRows ? _rowTuples : _colTuples;
+                    for (int t = 0; t < tuples.Length; t++)
+                    {
+                        Member m = hidx < tuples[t].Length ? tuples[t][hidx] : null;
+                        if (m == null || !m.isClientCalculatedMember() || m.Code != cm.code)
+                            continue;
+                        for (int o = 0; o < f.GetLength(1) && o < (onRows ? cols : rows); o++)
+                            dc.formula[onRows ? t : o, onRows ? o : t] = f[0, o];
+                    }
+                }
         }
 
         // =====================================================================================
@@ -1883,6 +1917,8 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             if (qwb != null && qwb.dccoord != null && qwb.dccoord.isValid())
             {
                 DataChunk dc = getDataChunk();
+                if (dc != null && dc.attributeMap.isProtected(qwb.dccoord))
+                    return WriteBackReturn.FailureDataProtection;
                 if (dc == null || !dc.attributeMap.isWritable(qwb.dccoord))
                     return WriteBackReturn.FailureNotUpdateable;
             }

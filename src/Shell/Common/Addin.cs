@@ -104,14 +104,15 @@ namespace SAS.FM.Common
             return ok;
         }
 
-        /// <summary>False when a handler refuses the log off.</summary>
+        /// <summary>False when a handler refuses the log off. The latest subscribers (the macro objects) are asked
+        /// first and a refusal stops the rest: the add-in's own handler, subscribed at load, logs the books out.</summary>
         internal bool raiseBeforeLogOff()
         {
-            bool ok = true;
-            if (beforeLogOff != null)
-                foreach (BeforeLogoffEventHandler h in beforeLogOff.GetInvocationList())
-                    ok &= h();
-            return ok;
+            Delegate[] handlers = beforeLogOff != null ? beforeLogOff.GetInvocationList() : new Delegate[0];
+            for (int i = handlers.Length - 1; i >= 0; i--)
+                if (!((BeforeLogoffEventHandler)handlers[i])())
+                    return false;
+            return true;
         }
 
         internal void raiseAfterLogOff()
