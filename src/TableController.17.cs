@@ -391,8 +391,9 @@ namespace PririTor
                 // Brings the user back to the table's sheet after work on the hidden sheet.
                 ws.Activate();
             }
-            catch(Exception)
+            catch(Exception DBGE)
             {
+                Console.WriteLine("DBGCC " + DBGE);
                 //just let this fail
             }
             finally

@@ -99,7 +99,8 @@ namespace PririTor.Tests
         /// log on and a data entry table at B2: slicers B2:C4, columns C5.. (the periods given), rows 6.. (GROSS_MARGIN,
         /// then the accounts given).
         /// </summary>
-        public static Session OpenForm(string accounts = "SALES;COGS", string times = "2026_Q1;2026_01;2026_02;2026_03", int writebackSeconds = 30, string userName = "planner", string password = "plan2026")
+        public static Session OpenForm(string accounts = "SALES;COGS", string times = "2026_Q1;2026_01;2026_02;2026_03", int writebackSeconds = 30, string userName = "planner", string password = "plan2026",
+            string model = "PLAN", string organization = "US", int targetHierarchyId = 0)
         {
             Session s = new Session();
             HiddenWorksheet hidden = new HiddenWorksheet(s.Excel.ActiveWorkbook);
@@ -110,10 +111,12 @@ namespace PririTor.Tests
             user.budget.formTemplateId = 21;
             user.budget.targetDimensionId = 2;
             user.budget.targetMemberId = 202;
+            if (targetHierarchyId > 0)
+                user.budget.targetHierarchyId = targetHierarchyId;
             Book book = new Book(Com.Sas.Ses.OfficeIntegration.Model.Constants.XML_Book_Version, Com.Sas.Ses.OfficeIntegration.Model.Constants.XML_Book_Version_String, null) { formId = 11, formSetId = 1, formTargetMemberId = 202, intellWritebackTimeInSecs = writebackSeconds };
             hidden.Save(book.toXML(false), user.toXML(false), "", null);
             s.LogOn(userName, password);
-            s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US); setMembers(ACCOUNT,\"GROSS_MARGIN;" + accounts + "\"); setMembers(TIME,\"" + times + "\")",
+            s.Do("dialog DemoWizard selectModel(" + model + "); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION," + organization + "); setMembers(ACCOUNT,\"GROSS_MARGIN;" + accounts + "\"); setMembers(TIME,\"" + times + "\")",
                  "select B2",
                  "ribbon FMSMenuItemInsertDataEntryTable");
             return s;

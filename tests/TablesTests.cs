@@ -226,9 +226,23 @@ namespace PririTor.Tests
             using (Session s = new Session())
             {
                 s.LogOnWithTable();
-                string said = s.Output("dialog CalculatedMembersDialog newMember()", "dialog CalculatedMemberWizard tbCode.Text = TWICE_NI; tbFormula.Text = =fmValue(\"NET_INCOME\")*2",
-                    "rightclick B6 FMSMenuItemRMBTableShowCalculatedMembers", "print");
-                Assert.True(false, said + "|" + s.Sheet.get_Range("C8").Formula + "|" + s.Sheet.get_Range("C7").Formula + "|" + s.Sheet.get_Range("C6").Formula+ "|" + s.Sheet.get_Range("C8").Value2);
+                s.Do("dialog CalculatedMembersDialog newMember()", "dialog CalculatedMemberWizard tbCode.Text = NI_AGAIN; tbFormula.Text = =fmValue(\"NET_INCOME\")",
+                     "rightclick B6 FMSMenuItemRMBTableShowCalculatedMembers");
+                // the new row, below the server's rows, holds the formula the member's template resolves to
+                Assert.Equal(new object[] { "Net income", "Headcount", "NI_AGAIN" }, new[] { s.Cell("B6"), s.Cell("B7"), s.Cell("B8") });
+                Assert.StartsWith("=CDAGet(", (string)s.Sheet.get_Range("C8").Formula);
+                Assert.Equal(s.Cell("C6"), s.Cell("C8"));
+            }
+        }
+
+        [Fact]
+        public void CreateChartMakesAPivotChartOfTheTable()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                string said = s.Output("rightclick C6 FMSMenuItemRMBCreateChart");
+                Assert.True(false, said + "|" + s.Sheet.Name + "|" + s.Sheet.ChartObjects().Count);
             }
         }
 }

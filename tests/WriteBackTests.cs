@@ -21,25 +21,10 @@ namespace PririTor.Tests
         /// <summary>Session.OpenForm's US budget form, its data entry table at B2 on the rolling plan (which has a frequency dimension).</summary>
         private static Session OpenRollingForm(string organization = "US")
         {
-            Session s = new Session();
-            HiddenWorksheet hidden = new HiddenWorksheet(s.Excel.ActiveWorkbook);
-            hidden.Create();
-            User user = new User { lockName = "BUD_US" };
-            user.budget.formId = 11;
-            user.budget.formSetId = 1;
-            user.budget.formTemplateId = 21;
-            user.budget.targetDimensionId = 2;
-            user.budget.targetMemberId = 202;
-            user.budget.targetHierarchyId = 21;
-            Book book = new Book(Constants.XML_Book_Version, Constants.XML_Book_Version_String, null) { formId = 11, formSetId = 1, formTargetMemberId = 202, intellWritebackTimeInSecs = 30 };
-            hidden.Save(book.toXML(false), user.toXML(false), "", null);
-            s.LogOn();
-            s.Do("dialog DemoWizard selectModel(ROLLING); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION," + organization + "); setMembers(ACCOUNT,\"GROSS_MARGIN;SALES\"); setMembers(TIME,\"2026_Q1;2026_01;2026_02;2026_03\")",
-                 "select B2", "ribbon FMSMenuItemInsertDataEntryTable");
-            return s;
+            return Session.OpenForm("SALES", model: "ROLLING", organization: organization, targetHierarchyId: 21);
         }
 
-        /// <summary>The rolling plan's US/USD/AMOUNT/PTD value of an account in a period, as another user reads it.</summary>
+        /// <summary>The rolling plan's USD/AMOUNT/PTD value of an account of an organization (US by default) in a period, as another user reads it.</summary>
         private static double Rolling(string account, string time, string organization = "US")
         {
             FMAuthenticationService auth = FMServer.Instance.getFMAuthenticationService();
@@ -69,9 +54,28 @@ namespace PririTor.Tests
         {
             using (Session s = OpenRollingForm("EUROPE"))
             {
-                string said = s.Output("dialog AllocationWizard clbTargets.Items.Count; clbTargets.Items.Item(0); clbTargets.Items.Item(1); clbTargets.Items.Item(2); cancel", "rightclick D7 FMSMenuItemRMBTableAllocate");
-                System.Console.WriteLine(said);
+                double own = Rolling("SALES", "2026_01", "EUROPE_VC"), france = Rolling("SALES", "2026_01", "FRANCE"), germany = Rolling("SALES", "2026_01", "GERMANY");
+                // Targets: EUROPE, FRANCE, GERMANY; evenly, offsetting the source.
+                s.Do("dialog AllocationWizard clbTargets.SetItemChecked(1,true); clbTargets.SetItemChecked(2,true)", "rightclick D7 FMSMenuItemRMBTableAllocate", "ribbon FMSMenuItemRefresh");
+                Assert.Equal(0.0, Rolling("SALES", "2026_01", "EUROPE_VC"));
+                Assert.Equal((double.IsNaN(france) ? 0 : france) + own / 2, Rolling("SALES", "2026_01", "FRANCE"));
+                Assert.Equal((double.IsNaN(germany) ? 0 : germany) + own / 2, Rolling("SALES", "2026_01", "GERMANY"));
             }
+        }
+
+        [Fact]
+        public void AdjustWithoutAFrequencyAndAllocateWithoutAnOwnAmountAreRefused()
+        {
+            // The plan has no frequency dimension: adjusting its values is refused, nothing is written.
+            using (Session s = Session.OpenForm("SALARIES;RENT"))
+            {
+                double before = Server("RENT", "2026_01");
+                Assert.Contains("Values cannot be adjusted across members of different frequencies.", s.Output("select D8", "rightclick D8 FMSMenuItemRMBAdjustValues", "ribbon FMSMenuItemRefresh"));
+                Assert.Equal(before, Server("RENT", "2026_01"));
+            }
+            // Europe holds no amount of its own in February: there is nothing to allocate.
+            using (Session s = OpenRollingForm("EUROPE"))
+                Assert.Contains("There is no amount to allocate in the source cell.", s.Output("rightclick E7 FMSMenuItemRMBTableAllocate"));
         }
 
         [Fact]

@@ -159,7 +159,9 @@ namespace Microsoft.Office.Interop.Excel
         public Window ActiveWindow => books.active?.window;
         public Range Cells => ((WorksheetImpl)ActiveSheet)?.Cells;
         public RangeIndexer Range => new RangeIndexer((a, b) => get_Range(a, b));
-        public Range get_Range(object Cell1, object Cell2 = null) => ((WorksheetImpl)ActiveSheet).get_Range(Cell1, Cell2);
+        // as in Excel, the application's Range gives a name of the active workbook on whichever sheet it refers to
+        public Range get_Range(object Cell1, object Cell2 = null) => Cell2 == null && Cell1 is string s && ((WorksheetImpl)ActiveSheet).book.names.find(s) is NameImpl n
+            ? n.RefersToRange : ((WorksheetImpl)ActiveSheet).get_Range(Cell1, Cell2);
         public CommandBars CommandBars => commandBars;
         public WorksheetFunction WorksheetFunction => new WorksheetFunction();
 

@@ -715,7 +715,9 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
                 CubeRec c = server.cubeById(request.vcubeId);
                 int[] others = server.align(c, request.otherDimensionIdList ?? new int[0], request.otherMemberIdList ?? new int[0], false);
                 int[] dest = request.destinationMemberIdList ?? new int[0];
-                int[] source = others == null ? null : withMember(c, others, request.allocationDimensionId, request.sourceMemberId);
+                // A rollup source gives its own amount: the one kept on its virtual child.
+                int sourceId = server.member(-request.sourceMemberId) != null ? -request.sourceMemberId : request.sourceMemberId;
+                int[] source = others == null ? null : withMember(c, others, request.allocationDimensionId, sourceId);
                 if (source == null || dest.Length == 0)
                 {
                     return invalid(request.vcubeId);

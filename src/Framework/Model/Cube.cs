@@ -89,8 +89,9 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
         public Hierarchy getFrequencyHierarchy() { return byRole(DimensionTypeRoles.FrequencyRoleId); }
         public Hierarchy getSourceHierarchy() { return byRole(DimensionTypeRoles.SourceRoleId); }
         public Hierarchy getMeasureHierarchy() { return byRole(DimensionTypeRoles.MeasureRoleId); }
-        /// <summary>The analysis dimension (a pivot's data field): an analysis-role dimension, else the accounts.</summary>
-        public Hierarchy getAnalysisHierarchy() { return byRole(DimensionTypeRoles.AnalysisRoleId) ?? getAccountHierarchy(); }
+        /// <summary>The analysis dimension (a pivot's data field): the measure-role (3) dimension, as the data table's callers
+        /// take role 3 for it, else an analysis-role dimension, else the accounts.</summary>
+        public Hierarchy getAnalysisHierarchy() { return byRole(DimensionTypeRoles.MeasureRoleId) ?? byRole(DimensionTypeRoles.AnalysisRoleId) ?? getAccountHierarchy(); }
 
         /// <summary>The hierarchy of the form set's target dimension (the user's target provider).</summary>
         public Hierarchy getTargetHierarchy()

@@ -742,16 +742,19 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             return includeSlicers ? null : getQueryHierarchy(dimTypeId, true);
         }
 
-        /// <summary>The members of the analysis (account) dimension shown on the table.</summary>
+        /// <summary>The members of the analysis dimension shown on the table.</summary>
         public List<Member> getDisplayedAnalysisMembers()
         {
             List<Member> ret = new List<Member>();
             Hierarchy[][] axes = { _rowHierarchies, _colHierarchies };
             Member[][][] tuples = { _rowTuples, _colTuples };
+            Query q = getQuery();
+            Hierarchy analysis = q == null || q.cube == null ? null : q.cube.getAnalysisHierarchy();
             for (int a = 0; a < 2; a++)
                 for (int h = 0; h < axes[a].Length; h++)
                 {
-                    if (axes[a][h] == null || axes[a][h].dimensionTypeId != DimensionTypeRoles.AccountRoleId && (int)axes[a][h].dimensionTypeRole != (int)ModelConstants.DimensionTypeRole.Account)
+                    // the members of the analysis dimension (the cube's, see Cube.getAnalysisHierarchy)
+                    if (axes[a][h] == null || analysis == null || axes[a][h].dimensionTypeId != analysis.dimensionTypeId)
                         continue;
                     foreach (Member[] t in tuples[a])
                         if (t.Length > h && t[h] != null && !ret.Any(m => m.Id == t[h].Id))
@@ -1207,7 +1210,6 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                     int[] blocks;
                     int midx = Array.FindIndex(qc.hierarchies[hidx].getDisplayMembers(q.cube, out blocks, q, false), m => m.isClientCalculatedMember() && m.Code == cm.code);
                     string[,] f = midx < 0 ? null : _cmri.getCalculatedMemberFormulas(cm.formulaInvariant, qc, hidx, new[] { midx }, frows, fcols, false, false);
-                    Console.WriteLine("DBG cm " + onRows + " " + hidx + " " + midx + " " + (f == null ? "null" : f.GetLength(0) + "x" + f.GetLength(1) + ":" + f[0, 0]));
                     if (f == null)
                         continue;
                     Member[][] tuples = onRows ? _rowTuples : _colTuples;
@@ -1217,7 +1219,8 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                         if (m == null || !m.isClientCalculatedMember() || m.Code != cm.code)
                             continue;
                         for (int o = 0; o < f.GetLength(1) && o < (onRows ? cols : rows); o++)
-                            dc.formula[onRows ? t : o, onRows ? o : t] = f[0, o];
+                            // the cell holds the formula; Excel computes its value
+                            dc.formula[onRows ? t : o, onRows ? o : t] = dc.value[onRows ? t : o, onRows ? o : t] = f[0, o];
                     }
                 }
         }
