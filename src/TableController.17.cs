@@ -391,9 +391,8 @@ namespace PririTor
                 // Brings the user back to the table's sheet after work on the hidden sheet.
                 ws.Activate();
             }
-            catch(Exception DBGE)
+            catch(Exception)
             {
-                Console.WriteLine("DBGCC " + DBGE);
                 //just let this fail
             }
             finally

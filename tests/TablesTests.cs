@@ -198,9 +198,12 @@ namespace PririTor.Tests
             using (Session s = new Session())
             {
                 s.LogOnWithTable();
-                string said = s.Output("dialog SupplementalTableWizard cbDetailHierarchy.SelectedIndex = 0; cbMeasureHierarchy.SelectedIndex = 4",
-                    "select B10", "ribbon FMSMenuItemInsertSupplementalTable");
-                Assert.True(false, said + "|" + string.Join(",", Session.Unanswered));
+                // details by account (dimension 0 of the model), measures (dimension 4) on the columns, at B10
+                s.Do("dialog SupplementalTableWizard cbDetailHierarchy.SelectedIndex = 0; cbMeasureHierarchy.SelectedIndex = 4",
+                     "select B10", "ribbon FMSMenuItemInsertSupplementalTable");
+                // on the source's sheet its slicers are hidden (B10:C12); the total line is the source's focused account
+                Assert.Equal(new object[] { null, "Amount", "Net income" }, new[] { s.Cell("B10"), s.Cell("C13"), s.Cell("B14") });
+                Assert.Equal(new object[] { "Net income", "Headcount" }, new[] { s.Cell("B6"), s.Cell("B7") });
             }
         }
 
@@ -241,8 +244,14 @@ namespace PririTor.Tests
             using (Session s = new Session())
             {
                 s.LogOnWithTable();
-                string said = s.Output("rightclick C6 FMSMenuItemRMBCreateChart");
-                Assert.True(false, said + "|" + s.Sheet.Name + "|" + s.Sheet.ChartObjects().Count);
+                object netIncome = s.Cell("C6");
+                s.Do("rightclick C6 FMSMenuItemRMBCreateChart");
+                // the chart sits on the table's sheet; its pivot reads the table's cells, one line a crossing, on the data sheet
+                Assert.Equal("Sheet1", s.Sheet.Name);
+                Assert.Equal(1, ((Microsoft.Office.Interop.Excel.ChartObjects)s.Sheet.ChartObjects()).Count);
+                Microsoft.Office.Interop.Excel.Worksheet data = (Microsoft.Office.Interop.Excel.Worksheet)s.Excel.ActiveWorkbook.Worksheets["Table1_DataTable_WS"];
+                Assert.Equal(new object[] { "Net income", "Fiscal year 2026", netIncome, "Headcount" },
+                    new[] { data.get_Range("C2").Value2, data.get_Range("D2").Value2, data.get_Range("E2").Value2, data.get_Range("C3").Value2 });
             }
         }
 }

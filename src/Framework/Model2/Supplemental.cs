@@ -247,7 +247,8 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
                 DTO = sourceCube.DTO;
             }
             List<Hierarchy> shared = sourceCube == null ? new List<Hierarchy>()
-                : sourceCube.hierarchies.Where(h => h != null && (detail == null || h.dimensionTypeId != detail.dimensionTypeId)).ToList();
+                : sourceCube.hierarchies.Where(h => h != null && (detail == null || h.dimensionTypeId != detail.dimensionTypeId)
+                    && (measure == null || h.dimensionTypeId != measure.dimensionTypeId)).ToList();
             List<Hierarchy> all = new List<Hierarchy>(shared);
             if (detail != null)
                 all.Add(detail);

@@ -153,6 +153,36 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             return t == null ? null : t.getQuery();
         }
 
+        /// <summary>The table's query, on the table's own cube (made at the first use): the source cube's hierarchies with
+        /// the detail dimension as the client's detail lines (the owner member, then the lines) and the measures chosen.</summary>
+        public override Query getQuery()
+        {
+            Query q = base.getQuery();
+            Cube source = q == null ? null : q.cube;
+            if (source == null || source is SupplementalTableCube)
+                return q;
+            Hierarchy d = source.hierarchies.FirstOrDefault(h => h.dimensionTypeCode == detailHierarchyDimensionTypeCode);
+            Hierarchy m = source.hierarchies.FirstOrDefault(h => h.dimensionTypeCode == measureHierarchyDimensionTypeCode);
+            if (d == null || m == null)
+                return q;
+            ClientDetailHierarchy detail = new ClientDetailHierarchy(d.Id, d.Code, d.Name, d.Description, d.dimensionDTO);
+            Member owner = d.getMember(detailHierarchyOwnerMemberCode);
+            if (owner != null)
+                detail.addDetailMember(owner, new SupplementalDataDetailMember { code = owner.Code, name = owner.Name }, null);
+            int id = -1;
+            foreach (SupplementalDataDetailMember line in detailMembers)
+                detail.addDetailMember(new Member(id--, line.code, line.name, line.description, d.dimensionDTO), line, owner);
+            ClientMeasureHierarchy measure = new ClientMeasureHierarchy(m.Id, m.Code, m.Name, m.Description, m.dimensionDTO);
+            foreach (string code in measureMemberCodes ?? new string[0])
+            {
+                Member mm = m.getMember(code);
+                if (mm != null)
+                    measure.addMeasureMember(mm, new SupplementalDataMember { code = mm.Code, name = mm.Name, isFM = isBuiltInFMProvider() });
+            }
+            q.cube = new SupplementalTableCube(source, source.Code, detail, measure) { scheduleId = scheduleId };
+            return q;
+        }
+
         /// <summary>The source table's model changed: this table re-queries.</summary>
         public void syncSourceModelChange()
         {
