@@ -254,5 +254,43 @@ namespace PririTor.Tests
                     new[] { data.get_Range("C2").Value2, data.get_Range("D2").Value2, data.get_Range("E2").Value2, data.get_Range("C3").Value2 });
             }
         }
+
+        [Fact]
+        public void DataFilterKeepsTheRowsAboveTheThresholdUntilRemoved()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                s.Do("select B6", "ribbon FMSMenuItemExpand");
+                var rows = new[] { 6, 7, 8, 9 }.Select(r => new { name = s.Cell("B" + r), value = V(s, "C" + r) }).ToArray();
+                double threshold = rows.Select(r => r.value).OrderBy(v => v).ElementAt(1);
+                // the WPF data filter dialog in its form: keep the rows whose value in the selected column is above the second smallest
+                s.Do("dialog DataFilterDialog cbComparison.SelectedIndex = 0; tbValue.Text = " + threshold.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                     "select C6", "ribbon FMSMenuItemFilter");
+                var kept = rows.Where(r => r.value > threshold).ToArray();
+                Assert.Equal(2, kept.Length);
+                Assert.Equal(new object[] { kept[0].name, kept[0].value, kept[1].name, null }, new[] { s.Cell("B6"), s.Cell("C6"), s.Cell("B7"), s.Cell("B8") });
+                // the dialog's Remove filter button (the ribbon's Remove filters has no verb in the add-in)
+                s.Do("dialog DataFilterDialog btnClear", "select C6", "ribbon FMSMenuItemFilter");
+                Assert.Equal(rows.Select(r => r.name).ToArray(), new[] { s.Cell("B6"), s.Cell("B7"), s.Cell("B8"), s.Cell("B9") });
+            }
+        }
+
+        [Fact]
+        public void DataFilterDialogCancelledKeepsTheAppliedFilter()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                s.Do("select B6", "ribbon FMSMenuItemExpand");
+                string netIncome = V(s, "C6").ToString(System.Globalization.CultureInfo.InvariantCulture);
+                s.Do("dialog DataFilterDialog cbComparison.SelectedIndex = 3; tbValue.Text = " + netIncome, "select C6", "ribbon FMSMenuItemFilter");
+                object[] filtered = new[] { s.Cell("B6"), s.Cell("B7"), s.Cell("B8"), s.Cell("B9") };
+                Assert.Contains("Net income", filtered);
+                // the opposite comparison, then Cancel: the table keeps the filter it had
+                s.Do("dialog DataFilterDialog cbComparison.SelectedIndex = 0; tbValue.Text = " + netIncome + "; cancel", "select C6", "ribbon FMSMenuItemFilter");
+                Assert.Equal(filtered, new[] { s.Cell("B6"), s.Cell("B7"), s.Cell("B8"), s.Cell("B9") });
+            }
+        }
 }
 }

@@ -187,5 +187,17 @@ namespace PririTor.Tests
                 Assert.Equal(30.0, s.Cell("D8"));
             }
         }
+
+        [Fact]
+        public void NewSupplementalDetailLineShowsUnderItsTotalLine()
+        {
+            using (Session s = Session.OpenForm("RENT", "2026_01"))
+            {
+                s.Do("dialog SupplementalTableWizard cbDetailHierarchy.SelectedIndex = 0; cbMeasureHierarchy.SelectedIndex = 4",
+                     "select B10", "ribbon FMSMenuItemInsertSupplementalTable", "rightclick B14 FMSMenuItemRMBNew");
+                // the total line (the source's focused account), then the new detail line under it
+                Assert.Equal(new object[] { "Amount", "Gross margin", "GROSS_MARGIN_1" }, new[] { s.Cell("C13"), s.Cell("B14"), s.Cell("B15") });
+            }
+        }
     }
 }

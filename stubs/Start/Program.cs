@@ -44,7 +44,9 @@ namespace PririTor.Start
   api <member>[.<member>...] [<args>]   call the macro API (Connect.FMAddIn); a member may take (<args>)
   api <member> = <value>       set a property of the macro API
   dialog <form> <call>[; ...]  answer the next <form> dialog the add-in shows: run the calls on it (members of the
-                               form, as with api), then press its OK button (or Cancel when the last call is cancel)
+                               form, as with api), then press its OK button (or Cancel when the last call is cancel);
+                               a WPF control hosted in a form is answered by its own type name; then the button
+                               the last call names is pressed, or else its default (or cancel) button
   quit                         close Excel";
 
         private static ApplicationClass _xl;
@@ -332,6 +334,10 @@ namespace PririTor.Start
             {
                 // a WPF window is shown in a form standing for it: the form's Tag is the window, which is answered
                 object target = form.Tag is System.Windows.Window ? form.Tag : form;
+                // a WPF control hosted in a form (ElementHost) is answered by the control's type name
+                System.Windows.UIElement hosted = form.Controls.OfType<System.Windows.Forms.Integration.ElementHost>().Select(h => h.Child).FirstOrDefault();
+                if (hosted != null && target == form && _answers.Any(a => a.Key == hosted.GetType().Name))
+                    target = hosted;
                 int index = _answers.FindIndex(a => a.Key == target.GetType().Name);
                 if (index < 0 || !form.Visible)
                     continue;
@@ -339,14 +345,33 @@ namespace PririTor.Start
                 _answers.RemoveAt(index);
                 List<string> parts = splitTopLevel(calls, ';').Where(c => c.Length > 0).ToList();
                 bool cancel = parts.Count > 0 && parts[parts.Count - 1] == "cancel";
+                object last = null;
                 foreach (string call in parts.Where(c => c != "cancel" && c != "ok"))
-                    Console.WriteLine(show(evaluate(target, call)));
+                    Console.WriteLine(show(last = evaluate(target, call)));
                 System.Windows.Forms.IButtonControl button = cancel ? form.CancelButton : form.AcceptButton;
-                if (button != null)
+                System.Windows.Controls.Button wpf = target != hosted ? null : last as System.Windows.Controls.Button ?? wpfButton(hosted, !cancel);
+                if (wpf != null)
+                    // as the user's click: WPF raises Click from the button's OnClick
+                    typeof(System.Windows.Controls.Primitives.ButtonBase).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(wpf, null);
+                else if (button != null)
                     button.PerformClick();
                 else
                     form.DialogResult = cancel ? System.Windows.Forms.DialogResult.Cancel : System.Windows.Forms.DialogResult.OK;
             }
+        }
+
+        /// <summary>The default (or cancel) button of a WPF element's tree.</summary>
+        private static System.Windows.Controls.Button wpfButton(object e, bool isDefault)
+        {
+            System.Windows.Controls.Button b = e as System.Windows.Controls.Button;
+            if (b != null && (isDefault ? b.IsDefault : b.IsCancel))
+                return b;
+            IEnumerable children = e is System.Windows.Controls.Panel ? (IEnumerable)((System.Windows.Controls.Panel)e).Children
+                : e is System.Windows.Controls.ContentControl ? new[] { ((System.Windows.Controls.ContentControl)e).Content } : new object[0];
+            foreach (object c in children)
+                if ((b = wpfButton(c, isDefault)) != null)
+                    return b;
+            return null;
         }
 
         /// <summary>Evaluates member[.member...] [args] or member = value on the target.</summary>

@@ -348,8 +348,17 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             d.code = detailHierarchyOwnerMemberCode + "_" + (detailMembers.Count + 1);
             d.name = d.code;
             detailMembers.Add(d);
-            viewNeedsRefresh(false, false, true, false);
+            addToDetailHierarchy(d);
+            viewNeedsRefresh(true, false, true, false);
             return true;
+        }
+
+        /// <summary>A line added after the table's cube was made becomes a member under the owner in its detail hierarchy.</summary>
+        private void addToDetailHierarchy(SupplementalDataDetailMember d)
+        {
+            ClientDetailHierarchy h = getSupplementalTableCube() == null ? null : getSupplementalTableCube().getDetailHierarchy();
+            if (h != null)
+                h.addDetailMember(new Member(-detailMembers.Count - 1000, d.code, d.name, d.description, h.dimensionDTO), d, h.getMember(detailHierarchyOwnerMemberCode));
         }
 
         public bool copyDetailMember(ViewCoordinate vcoord, object controller)
@@ -441,6 +450,8 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         {
             if (filter == null)
                 return null;
+            if (filter is SliceTransforms)
+                return (SliceTransforms)filter;
             SliceTransforms st = new SliceTransforms();
             st.name = filter.ToString();
             return st;
