@@ -199,5 +199,20 @@ namespace PririTor.Tests
                 Assert.Equal(new object[] { "Amount", "Gross margin", "GROSS_MARGIN_1" }, new[] { s.Cell("C13"), s.Cell("B14"), s.Cell("B15") });
             }
         }
+
+        [Fact]
+        public void ReallocateWritesTheRollupBackOverItsLeavesInTheirProportions()
+        {
+            using (Session s = OpenRollingForm("EUROPE"))
+            {
+                double total = (double)s.Cell("D7"), own = Rolling("SALES", "2026_01", "EUROPE_VC"), france = Rolling("SALES", "2026_01", "FRANCE");
+                string output = s.Output("select D7", "rightclick D7 FMSMenuItemRMBCellRealloc", "ribbon FMSMenuItemRefresh");
+                Assert.Contains("Reallocation request for 1 cells", output);
+                Assert.DoesNotContain("cannot be updated", output);
+                Assert.Equal(own, Rolling("SALES", "2026_01", "EUROPE_VC"), 6);
+                Assert.Equal(france, Rolling("SALES", "2026_01", "FRANCE"), 6);
+                Assert.Equal(total, (double)s.Cell("D7"), 6);
+            }
+        }
     }
 }

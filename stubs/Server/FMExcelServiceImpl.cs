@@ -804,10 +804,15 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
 
         public reallocateTableResponse reallocateTable(reallocateTableRequest wrapper)
         {
+            return new reallocateTableResponse { tableReallocationResult = reallocate(wrapper.request, double.NaN) };
+        }
+
+        /// <summary>Allocates the crossing's value (or the written value, when not NaN) over its leaves.</summary>
+        internal TableReallocationResult reallocate(TableReallocationRequest request, double written)
+        {
             lock (server.sync)
             {
                 server.live(_session);
-                TableReallocationRequest request = wrapper.request;
                 TableReallocationResult result = new TableReallocationResult { results = new int[0], failureDimensionIds = new int[0], compressedFailureMemberIds = new string[0] };
                 int[] dimIds = request.dimensionIds ?? new int[0];
                 CubeRec c = server.cubes.FirstOrDefault(x => x.factSetId == request.factSetId && dimIds.All(d => x.dims.Any(y => y.id == d)))
@@ -817,10 +822,10 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
                 {
                     result.hasError = true;
                     result.results = new[] { WriteResultCodes.INVALID_CROSSING };
-                    return new reallocateTableResponse { tableReallocationResult = result };
+                    return result;
                 }
                 HierRec[] hiers = c.dims.Select(d => d.defaultHierarchy).ToArray();
-                double total = server.valueOf(c, at, hiers);
+                double total = double.IsNaN(written) ? server.valueOf(c, at, hiers) : written;
                 if (double.IsNaN(total))
                 {
                     total = 0.0;
@@ -898,7 +903,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
                     result.failureDimensionIds = c.dims.Select(d => d.id).ToArray();
                     result.compressedFailureMemberIds = c.dims.Select((d, k) => string.Join(",", failed.Select(f => f[k]).Distinct())).ToArray();
                 }
-                return new reallocateTableResponse { tableReallocationResult = result };
+                return result;
             }
         }
 

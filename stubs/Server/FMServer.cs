@@ -886,6 +886,13 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
                 return WriteResultCodes.NOT_A_NUMBER;
             }
             int code = writeCode(s, c, members, formSetId, formId, token);
+            if (code == WriteResultCodes.NOT_LEAF)
+            {
+                // A written roll-up is allocated over its leaves, in proportion to their values.
+                TableReallocationResult r = ((FMExcelServiceImpl)s.getFMExcelService()).reallocate(new TableReallocationRequest
+                    { factSetId = c.factSetId, dimensionIds = c.dims.Select(d => d.id).ToArray(), readMemberIds = members, token = token }, value);
+                return r.hasError ? r.results.First(x => x != WriteResultCodes.NO_ERROR) : WriteResultCodes.NO_ERROR;
+            }
             if (code == WriteResultCodes.NO_ERROR && skipHeld &&
                 (ruleLevelAt(c, members, formSetId, formId) & (CellRuleBits.HELD_FORM | CellRuleBits.HELD_FORM_SET)) != 0)
             {

@@ -1017,6 +1017,10 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         {
             if (isWriteable(false) && (bitsAt(vcoord) & DataChunkAttributeMap.WRITABLE) != 0)
                 return ModelConstants.MemberWriteability.WRITABLE;
+            QueryCoordinate qc = toQC(vcoord);
+            // a roll-up (not of time) of a writeable table: writing it makes the server allocate it
+            if (isCellAllocateable(vcoord) && !queriedTuples(qc.row, qc.column).Any(t => t.hierarchy.dimensionTypeRole == DimensionTypeRoles.TimeRoleId && t.hierarchy.hasChildren(t.member)))
+                return ModelConstants.MemberWriteability.RollUpAllowed;
             return ModelConstants.MemberWriteability.NON_WRITEABLE;
         }
 
@@ -1922,7 +1926,8 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                 DataChunk dc = getDataChunk();
                 if (dc != null && dc.attributeMap.isProtected(qwb.dccoord))
                     return WriteBackReturn.FailureDataProtection;
-                if (dc == null || !dc.attributeMap.isWritable(qwb.dccoord))
+                // a reallocation (sameValueOk) writes back roll-ups, which processReallocationVcoords checked
+                if (dc == null || !dc.attributeMap.isWritable(qwb.dccoord) && !cwb.sameValueOk)
                     return WriteBackReturn.FailureNotUpdateable;
             }
             rc = cwb.verifyAndUpdateNumber();
