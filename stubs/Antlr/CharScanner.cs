@@ -7,17 +7,20 @@ using System.Text;
 
 namespace antlr
 {
-    /// <summary>Characters with lookahead: LA(1) is the next one; mark/rewind return to a position.</summary>
-    public abstract class InputBuffer
+    /// <summary>
+    /// Lookahead over a stream of items: items are pulled only as far ahead as asked, and mark/rewind return to an
+    /// earlier position (the base of the character and the token buffers).
+    /// </summary>
+    public abstract class LookaheadBuffer<T>
     {
-        protected readonly List<char> queue = new List<char>();
-        private int pos;
+        protected readonly List<T> queue = new List<T>();
+        protected int pos;
         private int markers;
 
-        /// <summary>Makes at least amount characters available from the current position (EOF_CHAR past the end).</summary>
+        /// <summary>Makes at least amount items available from the current position.</summary>
         protected abstract void fill(int amount);
 
-        public virtual char LA(int i)
+        protected T ahead(int i)
         {
             fill(i);
             return queue[pos + i - 1];
@@ -27,6 +30,7 @@ namespace antlr
         {
             fill(1);
             pos++;
+            // Without marks, items already behind us are no longer needed.
             if (markers == 0 && pos > 256)
             {
                 queue.RemoveRange(0, pos);
@@ -45,6 +49,16 @@ namespace antlr
             pos = mark;
             if (markers > 0)
                 markers--;
+        }
+    }
+
+    /// <summary>Characters with lookahead: LA(1) is the next one; mark/rewind return to a position.</summary>
+    public abstract class InputBuffer : LookaheadBuffer<char>
+    {
+        /// <summary>The i-th character ahead (EOF_CHAR past the end).</summary>
+        public virtual char LA(int i)
+        {
+            return ahead(i);
         }
 
         protected int available() { return queue.Count - pos; }

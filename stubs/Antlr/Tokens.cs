@@ -63,19 +63,16 @@ namespace antlr
     /// Lookahead over a token stream: tokens are pulled from the stream only when LA/LT asks that far
     /// ahead, and mark/rewind return to an earlier position.
     /// </summary>
-    public class TokenBuffer
+    public class TokenBuffer : LookaheadBuffer<IToken>
     {
         protected TokenStream input;
-        private readonly List<IToken> queue = new List<IToken>();
-        private int pos;
-        private int markers;
 
         public TokenBuffer(TokenStream input)
         {
             this.input = input;
         }
 
-        private void fill(int amount)
+        protected override void fill(int amount)
         {
             while (queue.Count - pos < amount)
                 queue.Add(input.nextToken());
@@ -83,38 +80,12 @@ namespace antlr
 
         public virtual IToken LT(int i)
         {
-            fill(i);
-            return queue[pos + i - 1];
+            return ahead(i);
         }
 
         public virtual int LA(int i)
         {
             return LT(i).Type;
-        }
-
-        public virtual void consume()
-        {
-            fill(1);
-            pos++;
-            // Without marks, tokens already behind us are no longer needed.
-            if (markers == 0 && pos > 64)
-            {
-                queue.RemoveRange(0, pos);
-                pos = 0;
-            }
-        }
-
-        public virtual int mark()
-        {
-            markers++;
-            return pos;
-        }
-
-        public virtual void rewind(int mark)
-        {
-            pos = mark;
-            if (markers > 0)
-                markers--;
         }
     }
 
