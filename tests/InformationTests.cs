@@ -36,7 +36,7 @@ namespace PririTor.Tests
                 s.Do("rightclick C7 FMSMenuItemRMBShowDetails");
                 Assert.NotEqual("Book1", s.Excel.ActiveWorkbook.Name);
                 Assert.Equal("Sheet3", s.Sheet.Name);
-                Assert.Equal("Account", s.Cell("A1"));
+                Assert.Equal("ACCOUNT", s.Cell("A1"));
                 Assert.Equal("Author", s.Cell("H1"));
                 Assert.Equal("HEADCOUNT", s.Cell("A2"));
                 Assert.Equal("2026_01", s.Cell("C2"));
@@ -44,6 +44,31 @@ namespace PririTor.Tests
                 Assert.Equal(12.0, s.Cell("J2"));
                 Assert.Null(s.Cell("A3"));
                 Assert.Equal("Total", s.Cell("J4"));
+            }
+        }
+
+        [Fact]
+        public void DetailsDrillToTheSupplementalLinesForAUserWhoTrustsTheServerToSaveThem()
+        {
+            CommonGlobal.ConfigSettings["TrustRating"] = "SAVE_SUPPLEMENTAL";
+            try
+            {
+                using (Session s = new Session())
+                {
+                    s.Excel.SheetsInNewWorkbook = 3;
+                    s.LogOn();
+                    s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US); setMembers(ACCOUNT,RENT)",
+                         "select B2", "ribbon FMSMenuItemCreateTable", "rightclick C6 FMSMenuItemRMBShowDetails");
+                    Assert.Equal("supplemental", s.Cell("F4"));
+                    string button = s.Output("shapes").Split('\n').First(l => l.Contains("FMSUPPDETAIL")).Split('\t')[0];
+                    s.Do("shape " + button);
+                    Assert.Equal("LINE_1", s.Cell("F2"));
+                    Assert.Equal("LINE_2", s.Cell("F3"));
+                }
+            }
+            finally
+            {
+                CommonGlobal.ConfigSettings["TrustRating"] = "Trusted";
             }
         }
 

@@ -617,7 +617,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
                 }
 
                 int cur = c.dims.FindIndex(d => d.role == "CURRENCY"), time = c.dims.FindIndex(d => d.role == "TIME");
-                List<string> headers = c.dims.Select(d => d.name).ToList();
+                List<string> headers = c.dims.Select(d => d.code).ToList();
                 headers.Add("Fact type");
                 headers.Add("Schedule");
                 CellDetailsDTO dto = new CellDetailsDTO

@@ -184,10 +184,14 @@ namespace SAS.FM.Common
             return _disableMenus;
         }
 
-        /// <summary>The user logs on to the server of the settings only, which is trusted.</summary>
+        /// <summary>The trust the user gave the server of the settings (setting TrustRating, Trusted when not set);
+        /// untrusted while logged off.</summary>
         public TrustRating getTrustLevel()
         {
-            return ServerInformation == null ? TrustRating.Untrusted : TrustRating.Trusted;
+            TrustRating rating;
+            if (ServerInformation == null)
+                return TrustRating.Untrusted;
+            return Enum.TryParse(CommonGlobal.ConfigSettings["TrustRating"], out rating) ? rating : TrustRating.Trusted;
         }
 
         #endregion
