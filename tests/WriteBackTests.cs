@@ -1,4 +1,5 @@
 using System.Linq;
+using Com.Sas.Ses.OfficeIntegration.Dialogs;
 using Com.Sas.Ses.OfficeIntegration.Model;
 using Com.Sas.Ses.OfficeIntegration.Server.ODCS;
 using Com.Sas.Ses.OfficeIntegration.Service;
@@ -173,6 +174,28 @@ namespace PririTor.Tests
                 double typed = double.IsNaN(before) ? 5 : before + 5;
                 s.Do("type E8 " + typed, "ribbon FMSMenuItemRefresh");
                 Assert.Equal(typed, Server("RENT", "2026_02"));
+            }
+        }
+
+        /// <summary>The protection map and visibility rules of the form's model: the dialog's members, then Protect (Hide) and Remove.</summary>
+        [Fact]
+        public void ProtectionMapAndVisibilityRulesSetTheModelsRuleAtTheChosenCrossing()
+        {
+            using (Session s = Session.OpenForm("SALARIES;RENT"))
+            {
+                foreach (string verb in new[] { "FMSMenuItemRMBEditProtectionMap", "FMSMenuItemRMBVisibilityRules" })
+                {
+                    int bit = verb.EndsWith("Map") ? CellRuleBits.PROTECTION_FORM : CellRuleBits.VISIBILITY_NON_TABLE;
+                    s.Do("select E8", "ribbon " + verb);
+                    ProtectionMapDialog d = System.Windows.Forms.Application.OpenForms.OfType<ProtectionMapDialog>().Single();
+                    foreach (string[] choice in new[] { new[] { "ACCOUNT", "RENT" }, new[] { "ORGANIZATION", "US" }, new[] { "TIME", "2026_02" } })
+                        d.memberChoices[choice[0]].SelectedItem = d.memberChoices[choice[0]].Items.Cast<ListItem<Member>>().First(i => i.value.Code == choice[1]);
+                    d.btnProtect.PerformClick();
+                    Assert.Equal(bit, Rules("RENT", "2026_02") & bit);
+                    d.btnRemove.PerformClick();
+                    Assert.Equal(0, Rules("RENT", "2026_02") & bit);
+                    d.Close();
+                }
             }
         }
 

@@ -806,9 +806,11 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
             return true;
         }
 
+        /// <summary>The rules in force in a form set's form; a rule of no form set is the model's own (its protection map),
+        /// in force in every form set.</summary>
         internal IEnumerable<CellProtectionRuleDTO> rulesOf(int formSetId, int formId)
         {
-            return rules.Where(r => (formSetId < 0 || r.formSetId == formSetId) && (r.formId <= 0 || formId <= 0 || r.formId == formId));
+            return rules.Where(r => (formSetId < 0 || r.formSetId < 0 || r.formSetId == formSetId) && (r.formId <= 0 || formId <= 0 || r.formId == formId));
         }
 
         internal int ruleLevelAt(CubeRec c, int[] members, int formSetId, int formId)

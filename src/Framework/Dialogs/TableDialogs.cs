@@ -224,7 +224,8 @@ namespace Com.Sas.Ses.OfficeIntegration.Dialogs
             {
                 Crossing crossing = getCrossing(_query ?? t.getQuery());
                 new CellMetadataHandler().setRuleAtCrossing(fields.spi, fields.formSetId, fields.formId, t, new Crossing[] { crossing },
-                    _protectType, ModelConstants.CELL_PROTECTION_PROTECT_BLOCK_RULETYPE, remove);
+                    _protectType == ModelConstants.CELL_PROTECTION_PROTECT_TYPE_WRITE ? ModelConstants.CELL_PROTECTION_FORM : ModelConstants.CELL_VISIBILITY_NON_TABLE,
+                    ModelConstants.CELL_PROTECTION_PROTECT_BLOCK_RULETYPE, remove);
             }
             foreach (Table t in tables)
                 t.refresh(true, false);

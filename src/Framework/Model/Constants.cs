@@ -147,7 +147,10 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
         UPLOAD_READ_ONLY = 620, CLIENTCALC_OFFLINE, VIEWSINGLE, VIEWSERIES, COMPARISON,
         PROD_STATE_CLIENT_MODIFYING_FORM_MODEL_PROTECTION_MAP = 630, PROD_STATE_CLIENT_MODIFYING_FORM_MODEL_VISIBILITY_MAP,
         PROD_STATE_CLIENT_CALCULATING, PROD_STATE_CLIENT_CALCULATING_WITH_EXISTING_DATA,
-        BookNew = 640, BookAttached, BookDisconnected, BookSubmitted_FS, BookSubmitted_DF,
+        // The book states under the names the protection map reads: a new form, a form attached to its server form,
+        // a book of queries disconnected from any form, a read-only (submitted) data form.
+        BookNew = OFFLINE_CREATE, BookAttached = OFFLINE_MODIFY, BookDisconnected = COM_DISABLED, BookSubmitted_DF = UPLOAD_READ_ONLY,
+        BookSubmitted_FS = 644,
         WHILE_FORM_SUBMITTED_DEFINE = 650, WHILE_FORM_SUBMITTED_DEFINE_VIS, WHILE_FORM_SUBMITTED_EDIT, WHILE_FORM_SUBMITTED_VIEW,
     }
 
