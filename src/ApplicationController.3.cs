@@ -176,6 +176,13 @@ namespace PririTor
                                         Constants.FMSMenuItemDisplayServerInfoTag,
                                         Constants.FMS_MainMenu_DisplayServerInfo_id);
             lstControllerVerbs.Add(cVerb);
+
+            cVerb = new ControllerVerb(false, 0, Verb.parentMenu.Help, false,
+                                        _rmT.GetString(Constants.FMSMenuItemUpdateMetaDataTag),
+                                        new verbFunction(updateMetaData),
+                                        Constants.FMSMenuItemUpdateMetaDataTag,
+                                        Constants.FMS_MainMenu_UpdateMetaData_id);
+            lstControllerVerbs.Add(cVerb);
             #endregion -- ribbon only verbs --
 
             #region -- context menu verbs and their cascade items --
