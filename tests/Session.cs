@@ -32,9 +32,10 @@ namespace PririTor.Tests
     /// <summary>Excel with the add-in loaded, driven by the start's commands.</summary>
     public sealed class Session : IDisposable
     {
-        public Session()
+        /// <summary>Starts Excel (with the given command line: workbooks to open, switches) and the add-in.</summary>
+        public Session(params string[] excelCommandLine)
         {
-            Program.Start();
+            Program.Start(excelCommandLine);
             Do("api MessageBoxEnabled = false");
             _watchdog = new System.Windows.Forms.Timer { Interval = 500 };
             _watchdog.Tick += cancelForgottenDialogs;

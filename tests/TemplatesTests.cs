@@ -87,6 +87,25 @@ namespace PririTor.Tests
             }
         }
 
+        [Fact]
+        public void BatchPublishAtStartPublishesTheWorkbookOfExcelsCommandLine()
+        {
+            string book = Path.Combine(Path.GetTempPath(), "j34batch.xls"), settings = Path.Combine(Path.GetTempPath(), "j34batch.xml");
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                s.Do("save " + book);
+            }
+            File.WriteAllText(settings, "<BatchPublish/>");
+            // Excel started with the workbook and the switch: the add-in logs on again, publishes it and Excel quits.
+            using (Session s = new Session(book, "/FM_BATCHPUBLISH:" + settings))
+            {
+                Assert.True(contentExists("Reports", "j34batch", "xls"));
+                Assert.Contains("6,2\tNet income", new System.Net.WebClient().DownloadString("http://127.0.0.1:" + Session.Port + "/dav/Reports/j34batch.xls"));
+                Assert.True(s.Excel.Quitted);
+            }
+        }
+
         /// <summary>Logs on with the table, and opens a copy of the workbook as the portal hands over a form or
         /// template (the user XML of the hidden sheet with the given budget), then logs on to it.</summary>
         private static void openWithUser(Session s, string fileName, string budget)
@@ -112,19 +131,27 @@ namespace PririTor.Tests
         }
 
         [Fact]
-        public void GoOfflineChecksTheFormOutAndLogOnChecksItIn()
+        public void ValueTypedOfflineReachesTheServerWhenLogOnChecksTheFormIn()
         {
-            using (Session s = new Session())
+            using (Session s = Session.OpenForm("SALES", "2026_Q2;2026_04"))
             {
-                openWithUser(s, "j14form.xls", "<budget formId=\"11\" formSetId=\"1\" formTemplateId=\"21\" formSetName=\"Budget 2026\" targetMemberId=\"202\" mode=\"modify\"/>");
-                // The save dialog's suggestion: the form set's name before the workbook's, in the current folder.
-                File.Delete("Budget 2026-j14form.xls");
+                s.Do("save " + Path.GetFullPath("j37form.xls"));
+                object total = s.Cell("C7");
+                // The save dialog's suggestion: the form set's name (none here) and a dash before the workbook's name.
+                File.Delete("-j37form.xls");
                 s.Do("dialog DialogForm Text", "ribbon FMSMenuItemGoOffline");
                 Assert.Equal("planner", server().getForm(new getFormRequest { formId = 11 }).form.checkoutUser);
-                // Opened again it works from its local store; logging on asks to go online and checks the form in.
-                string text = s.Output("open " + Path.GetFullPath("Budget 2026-j14form.xls"), "api Login 127.0.0.1:" + Session.Port + " planner plan2026");
-                Assert.Contains("Check it in and go back online? -> Yes", text);
+                // Opened again it draws from its local store; a value typed there is kept with the saved workbook.
+                string open = "open " + Path.GetFullPath("-j37form.xls");
+                s.Do(open, "type D7 37", "save", "close", open);
+                Assert.Equal(total, s.Cell("C7"));
+                Assert.Equal(37.0, s.Cell("D7"));
+                Assert.NotEqual(37.0, Session.ServerCell("SALES", "2026_04").value);
+                // Logging on asks to go online, checks the form in and sends the value.
+                Assert.Contains("Check it in and go back online? -> Yes", s.Output("api Login 127.0.0.1:" + Session.Port + " planner plan2026"));
                 Assert.Null(server().getForm(new getFormRequest { formId = 11 }).form.checkoutUser);
+                Assert.Equal(37.0, Session.ServerCell("SALES", "2026_04").value);
+                Assert.Equal(37.0, s.Cell("D7"));
             }
         }
 

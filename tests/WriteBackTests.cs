@@ -51,6 +51,36 @@ namespace PririTor.Tests
         }
 
         [Fact]
+        public void EvenSpreadWritesWhatItsPreviewShows()
+        {
+            using (Session s = OpenRollingForm())
+            {
+                double total = (double)s.Cell("C7");
+                // Even, replacing the months' values: the preview first (its grid's values row), then OK.
+                string output = s.Output("select C7:F7", "dialog PreviewSpreadDialog dataGridView1.Rows(1).Cells(1).Value; dataGridView1.Rows(1).Cells(3).Value",
+                    "dialog SpreadsDialog cbPattern.SelectedIndex = 0; cbReplaceExisting.Checked = true; btnPreview.PerformClick()", "rightclick C7 FMSMenuItemRMBSpread", "ribbon FMSMenuItemRefresh");
+                Assert.Contains((total / 3).ToString() + "\n" + (total / 3).ToString(), output.Replace("\r", ""));
+                Assert.Equal(total / 3, Rolling("SALES", "2026_01"), 6);
+                Assert.Equal(total / 3, Rolling("SALES", "2026_03"), 6);
+                Assert.Equal(total / 3, (double)s.Cell("E7"), 6);
+            }
+        }
+
+        [Fact]
+        public void CustomWeightsSpreadTheTotalInTheirProportions()
+        {
+            using (Session s = OpenRollingForm())
+            {
+                double total = (double)s.Cell("C7");
+                // Custom weights 1, 2, 3 (separated by the user's list separator, here the comma).
+                s.Do("select C7:F7", "dialog SpreadsDialog cbPattern.SelectedIndex = 4; tbWeights.Text = \"1,2,3\"; cbReplaceExisting.Checked = true", "rightclick C7 FMSMenuItemRMBSpread", "ribbon FMSMenuItemRefresh");
+                Assert.Equal(total / 6, Rolling("SALES", "2026_01"), 6);
+                Assert.Equal(total / 2, Rolling("SALES", "2026_03"), 6);
+                Assert.Equal(total / 3, (double)s.Cell("E7"), 6);
+            }
+        }
+
+        [Fact]
         public void AllocateMovesTheParentsOwnAmountToItsChildren()
         {
             using (Session s = OpenRollingForm("EUROPE"))
@@ -88,6 +118,19 @@ namespace PririTor.Tests
                 s.Do("select D7:E7", "dialog AdjustDialog tbMultiplier.Text = 1.5", "rightclick D7 FMSMenuItemRMBAdjustValues", "ribbon FMSMenuItemRefresh");
                 Assert.Equal(before[0] * 1.5, Rolling("SALES", "2026_01"), 6);
                 Assert.Equal(before[1] * 1.5, Rolling("SALES", "2026_02"), 6);
+            }
+        }
+
+        [Fact]
+        public void AdjustAddsToTheSelectedValues()
+        {
+            using (Session s = OpenRollingForm())
+            {
+                double[] before = { Rolling("SALES", "2026_02"), Rolling("SALES", "2026_03") };
+                s.Do("select E7:F7", "dialog AdjustDialog rbOffset.Checked = true; tbAdd.Text = 50", "rightclick E7 FMSMenuItemRMBAdjustValues", "ribbon FMSMenuItemRefresh");
+                Assert.Equal(before[0] + 50, Rolling("SALES", "2026_02"), 6);
+                Assert.Equal(before[1] + 50, Rolling("SALES", "2026_03"), 6);
+                Assert.Equal(before[1] + 50, (double)s.Cell("F7"), 6);
             }
         }
 
@@ -220,6 +263,105 @@ namespace PririTor.Tests
                      "select B10", "ribbon FMSMenuItemInsertSupplementalTable", "rightclick B14 FMSMenuItemRMBNew");
                 // the total line (the source's focused account), then the new detail line under it
                 Assert.Equal(new object[] { "Amount", "Gross margin", "GROSS_MARGIN_1" }, new[] { s.Cell("C13"), s.Cell("B14"), s.Cell("B15") });
+            }
+        }
+
+        /// <summary>The rows of the form set's supplemental schedule of a code, as another user reads them.</summary>
+        private static Com.Sas.Ses.OfficeIntegration.Model.FMExcelService.SupplementalRowDTO[] ScheduleRows(string code)
+        {
+            FMAuthenticationService auth = FMServer.Instance.getFMAuthenticationService();
+            var r = auth.logon(new FMAuthenticationService.logonRequest { userName = "viewer", password = "view2026" });
+            Com.Sas.Ses.OfficeIntegration.Model.FMExcelService.SupplementalScheduleDTO schedule = auth.getSession(r.ticket).getFMExcelService().getSupplementalSchedules(new Com.Sas.Ses.OfficeIntegration.Model.FMExcelService.getSupplementalSchedulesRequest { formSetId = 1 })
+                .schedules.FirstOrDefault(x => x.code == code);
+            return schedule == null ? new Com.Sas.Ses.OfficeIntegration.Model.FMExcelService.SupplementalRowDTO[0] : schedule.rows;
+        }
+
+        /// <summary>
+        /// Session.OpenForm's US budget form on one period with a supplemental table at B10 detailing the period (its own
+        /// schedule, Table1_period): slicers hidden B10:C12, Amount at C13, the total line at row 14, the lines below.
+        /// </summary>
+        private static Session OpenSupplemental(string time)
+        {
+            Session s = Session.OpenForm("RENT", time);
+            s.Do("dialog SupplementalTableWizard cbDetailHierarchy.SelectedIndex = 2; cbMeasureHierarchy.SelectedIndex = 4", "select B10", "ribbon FMSMenuItemInsertSupplementalTable");
+            return s;
+        }
+
+        [Fact]
+        public void SaveSupplementalStoresTheNewDetailLineOnTheServer()
+        {
+            using (Session s = OpenSupplemental("2026_01"))
+                s.Do("rightclick B14 FMSMenuItemRMBNew", "type C15 250", "rightclick C15 FMSMenuItemSaveSupplementalTable");
+            var row = ScheduleRows("Table1_2026_01").Single();
+            Assert.Equal(new object[] { "2026_01_1", "GROSS_MARGIN,US,2026_01,USD,AMOUNT", 250.0 }, new object[] { row.detailMemberCode, string.Join(",", row.memberCodes), row.value });
+            // a new workbook's table reads the line back, under the total line (the lines' sum)
+            using (Session s = OpenSupplemental("2026_01"))
+                Assert.Equal(new object[] { 250.0, "2026_01_1", 250.0 }, new[] { s.Cell("C14"), s.Cell("B15"), s.Cell("C15") });
+        }
+
+        [Fact]
+        public void SaveSupplementalWritesTheLinesTotalToTheSourceCell()
+        {
+            using (Session s = Session.OpenForm("COGS", "2026_06"))
+            {
+                // June's details of COGS only (the wizard's fourth account): the source's cell C7 is one the form writes
+                s.Do("dialog SupplementalTableWizard cbDetailHierarchy.SelectedIndex = 2; cbMeasureHierarchy.SelectedIndex = 4; cbEverything.Checked = false; clbAccounts.SetItemChecked(3,true)",
+                     "select B10", "ribbon FMSMenuItemInsertSupplementalTable", "rightclick B14 FMSMenuItemRMBNew", "rightclick B14 FMSMenuItemRMBNew",
+                     "type C15 30", "type C16 45", "ribbon FMSMenuItemSaveSupplementalTable", "ribbon FMSMenuItemRefresh");
+                Assert.Equal(75.0, Server("COGS", "2026_06"));
+                Assert.Equal(new object[] { 75.0, 75.0 }, new[] { s.Cell("C7"), s.Cell("C14") });
+            }
+        }
+
+        [Fact]
+        public void EditSupplementalDetailSavesItsDescription()
+        {
+            using (Session s = OpenSupplemental("2026_05"))
+            {
+                s.Do("rightclick B14 FMSMenuItemRMBNew", "dialog EditSupplementalDetailDialog tbDescription.Text = \"Printer lease\"", "rightclick B15 FMSMenuItemRMBSuppEdit",
+                     "type C15 40", "rightclick C15 FMSMenuItemSaveSupplementalTable", "ribbon FMSMenuItemRefresh");
+                Assert.Equal(new object[] { "2026_05_1", 40.0 }, new[] { s.Cell("B15"), s.Cell("C15") });
+            }
+            Assert.Equal("Printer lease", ScheduleRows("Table1_2026_05").Single().detailMemberDescription);
+        }
+
+        [Fact]
+        public void DeleteSupplementalDetailRemovesItsRowsFromTheServer()
+        {
+            using (Session s = OpenSupplemental("2026_03"))
+            {
+                s.Do("rightclick B14 FMSMenuItemRMBNew", "type C15 70", "rightclick C15 FMSMenuItemSaveSupplementalTable");
+                Assert.Single(ScheduleRows("Table1_2026_03"));
+                s.Do("rightclick B15 FMSMenuItemRMBDelete", "ribbon FMSMenuItemRefresh");
+                Assert.Empty(ScheduleRows("Table1_2026_03"));
+                Assert.Null(s.Cell("B15"));
+            }
+        }
+
+        [Fact]
+        public void PasteDetailsCopiesALinesValuesToAnotherLine()
+        {
+            using (Session s = OpenSupplemental("2026_Q2"))
+            {
+                s.Do("rightclick B14 FMSMenuItemRMBNew", "rightclick B14 FMSMenuItemRMBNew", "type C15 12", "select C15", "rightclick C15 FMSMenuItemRMBSuppCopy",
+                     "select C16", "rightclick C16 FMSMenuItemRMBSuppPaste", "rightclick C16 FMSMenuItemSaveSupplementalTable", "ribbon FMSMenuItemRefresh");
+                Assert.Equal(new object[] { "2026_Q2_2", 12.0 }, new[] { s.Cell("B16"), s.Cell("C16") });
+            }
+            Assert.Equal(new[] { 12.0, 12.0 }, ScheduleRows("Table1_2026_Q2").OrderBy(r => r.detailMemberCode).Select(r => r.value).ToArray());
+        }
+
+        [Fact]
+        public void ReallocateTableReallocatesItsRollupsOverTheirLeavesInTheirProportions()
+        {
+            using (Session s = Session.OpenForm())
+            {
+                // The gross margin is sales less cost of goods sold: each keeps its own amount.
+                double sales = Server("SALES", "2026_01"), cogs = Server("COGS", "2026_01"), margin = (double)s.Cell("C6");
+                string output = s.Output("rightclick D7 FMSMenuItemRMBTableRealloc", "ribbon FMSMenuItemRefresh");
+                Assert.Matches(@"Reallocate table total cells: [1-9]\d*, number of failures: 0", output);
+                Assert.Equal(sales, Server("SALES", "2026_01"), 6);
+                Assert.Equal(cogs, Server("COGS", "2026_01"), 6);
+                Assert.Equal(margin, (double)s.Cell("C6"), 6);
             }
         }
 

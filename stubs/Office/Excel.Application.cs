@@ -149,6 +149,8 @@ namespace Microsoft.Office.Interop.Excel
         /// <summary>A string, or false when Excel shows its own text.</summary>
         public dynamic StatusBar { get; set; } = false;
         public bool Quitted { get; private set; }
+        /// <summary>Excel's command line (its program, then its arguments): the process's, unless the start gave Excel another.</summary>
+        public string[] CommandLineArgs { get; set; } = Environment.GetCommandLineArgs();
 
         // ---- active things
         public Workbooks Workbooks => books;
@@ -388,8 +390,13 @@ namespace Microsoft.Office.Interop.Excel
         {
             list.Add(wb);
             wb.Saved = true;
+            // While its Open events run, the workbook opening is Excel's active one; its Activate events follow.
+            WorkbookImpl before = active;
+            active = wb;
             wb.Fire("Open", new object[0]);
             app.Fire("WorkbookOpen", new object[] { wb });
+            if (active == wb)
+                active = before;
             wb.Activate();
         }
 

@@ -284,6 +284,8 @@ namespace Com.Sas.Ses.OfficeIntegration.Model.FMExcelService
         /// <summary>-1 for a new row.</summary>
         public int rowId;
         public string detailMemberCode;
+        public string detailMemberName;
+        public string detailMemberDescription;
         /// <summary>The crossing of the row: dimension codes and member codes, aligned.</summary>
         public string[] dimensionCodes;
         public string[] memberCodes;
@@ -391,9 +393,10 @@ namespace Com.Sas.Ses.OfficeIntegration.Model.FMExcelService
     public class getSupplementalSchedulesRequest { public int formSetId; }
     public class getSupplementalSchedulesResponse { public SupplementalScheduleDTO[] schedules; }
 
-    /// <summary>Adds (rowId -1) or replaces rows of a schedule; rows of deletedRowIds go.</summary>
-    public class saveSupplementalRowsRequest { public int scheduleId; public SupplementalRowDTO[] rows; public int[] deletedRowIds; }
-    public class saveSupplementalRowsResponse { public int[] rowIds; }
+    /// <summary>Adds (rowId -1) or replaces rows of a schedule; rows of deletedRowIds go. An unknown schedule is made with
+    /// scheduleCode in the form set, on the model modelCode.</summary>
+    public class saveSupplementalRowsRequest { public int scheduleId; public string scheduleCode; public int formSetId; public string modelCode; public SupplementalRowDTO[] rows; public int[] deletedRowIds; }
+    public class saveSupplementalRowsResponse { public int scheduleId; public int[] rowIds; }
 
     public class setSupplementalDetailsScopeRequest { public int formSetId; public int scope; }
 

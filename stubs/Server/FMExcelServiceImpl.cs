@@ -423,6 +423,8 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
             {
                 rowId = r.id,
                 detailMemberCode = r.detail.code,
+                detailMemberName = r.detail.name,
+                detailMemberDescription = r.detail.description,
                 dimensionCodes = s.cube.dims.Select(d => d.code).ToArray(),
                 memberCodes = r.members.Select(m => server.member(m).code).ToArray(),
                 value = r.value,
@@ -459,6 +461,20 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
                 server.live(_session);
                 requireWriter("change supplemental schedules");
                 ScheduleRec s = server.schedules.FirstOrDefault(x => x.id == request.scheduleId);
+                if (s == null && !string.IsNullOrEmpty(request.scheduleCode) && !string.IsNullOrEmpty(request.modelCode))
+                {
+                    // the first save of a table's details makes its schedule; its lines are of the detail dimension
+                    s = new ScheduleRec
+                    {
+                        id = server.nextId++,
+                        code = request.scheduleCode,
+                        name = request.scheduleCode,
+                        formSet = formSet(request.formSetId),
+                        cube = server.cubeByCode(request.modelCode),
+                        detailDim = server.dims.First(d => d.role == "DETAIL"),
+                    };
+                    server.schedules.Add(s);
+                }
                 if (s == null)
                 {
                     throw new ArgumentException("No supplemental schedule " + request.scheduleId + ".");
@@ -469,9 +485,23 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
                 foreach (SupplementalRowDTO dto in request.rows ?? new SupplementalRowDTO[0])
                 {
                     MemberRec detail;
-                    if (dto.detailMemberCode == null || !s.detailDim.byCode.TryGetValue(dto.detailMemberCode, out detail))
+                    if (dto.detailMemberCode == null)
                     {
-                        throw new ArgumentException("No detail line " + dto.detailMemberCode + ".");
+                        throw new ArgumentException("A row without its detail line.");
+                    }
+                    if (!s.detailDim.byCode.TryGetValue(dto.detailMemberCode, out detail))
+                    {
+                        // a line the user added: the schedule keeps it (a member of no hierarchy)
+                        detail = s.rows.Select(r => r.detail).FirstOrDefault(d => string.Equals(d.code, dto.detailMemberCode, StringComparison.OrdinalIgnoreCase))
+                            ?? new MemberRec { id = server.nextId++, code = dto.detailMemberCode, name = dto.detailMemberName ?? dto.detailMemberCode, dim = s.detailDim };
+                    }
+                    if (dto.detailMemberName != null && !s.detailDim.byCode.ContainsKey(detail.code))
+                    {
+                        detail.name = dto.detailMemberName;
+                    }
+                    if (dto.detailMemberDescription != null && !s.detailDim.byCode.ContainsKey(detail.code))
+                    {
+                        detail.description = dto.detailMemberDescription;
                     }
                     int[] members = membersByCodes(s.cube, dto.dimensionCodes, dto.memberCodes, true);
                     if (members == null)
@@ -491,7 +521,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
                     row.timestamp = FMServer.nowMillis();
                     ids.Add(row.id);
                 }
-                return new saveSupplementalRowsResponse { rowIds = ids.ToArray() };
+                return new saveSupplementalRowsResponse { scheduleId = s.id, rowIds = ids.ToArray() };
             }
         }
 
@@ -802,9 +832,49 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
             return w;
         }
 
+        /// <summary>
+        /// The table's own dimensions come as -1 (the server resolves them): every roll-up crossing of their members
+        /// (in the default hierarchy; the other dimensions at the members read) is reallocated over its leaves, the
+        /// widest first, so that an inner roll-up is reallocated after the one that holds it.
+        /// </summary>
         public reallocateTableResponse reallocateTable(reallocateTableRequest wrapper)
         {
-            return new reallocateTableResponse { tableReallocationResult = reallocate(wrapper.request, double.NaN) };
+            TableReallocationRequest request = wrapper.request;
+            int[] dimIds = request.dimensionIds ?? new int[0], reads = request.readMemberIds ?? new int[0];
+            TableReallocationResult all = new TableReallocationResult { results = new int[0], failureDimensionIds = new int[0], compressedFailureMemberIds = new string[0] };
+            lock (server.sync)
+            {
+                List<int[]> crossings = new List<int[]> { new int[0] };
+                for (int i = 0; i < reads.Length; i++)
+                {
+                    DimRec d = server.dimById(i < dimIds.Length ? dimIds[i] : -1);
+                    IEnumerable<int> members = reads[i] != -1 || d == null || d.defaultHierarchy == null ? new[] { reads[i] } : d.defaultHierarchy.parents.Keys.OrderBy(m => m).ToArray();
+                    crossings = crossings.SelectMany(x => members.Select(m => x.Concat(new[] { m }).ToArray())).ToList();
+                }
+                Func<int[], int> width = x => x.Select(m => server.member(m) == null ? 1 : server.leafWeights(server.member(m), server.member(m).dim.defaultHierarchy).Count).Aggregate(1, (a, b) => a * b);
+                try
+                {
+                    foreach (int[] x in crossings.Where(x => x.Any(m => server.member(m) != null && !server.member(m).dim.isLeaf(m))).OrderByDescending(width))
+                    {
+                        request.readMemberIds = x;
+                        TableReallocationResult r = reallocate(request, double.NaN);
+                        all.results = all.results.Concat(r.results).ToArray();
+                        all.numTotalCells += r.numTotalCells;
+                        all.numFailureCells += r.numFailureCells;
+                        if (r.hasError && !all.hasError)
+                        {
+                            all.failureDimensionIds = r.failureDimensionIds;
+                            all.compressedFailureMemberIds = r.compressedFailureMemberIds;
+                        }
+                        all.hasError |= r.hasError;
+                    }
+                }
+                finally
+                {
+                    request.readMemberIds = reads;
+                }
+            }
+            return new reallocateTableResponse { tableReallocationResult = all };
         }
 
         /// <summary>Allocates the crossing's value (or the written value, when not NaN) over its leaves.</summary>
@@ -873,7 +943,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
                 }
                 double remaining = total - fixedSum;
                 double[] w = free.Select(i => manual ? (double)request.weights[i]
-                    : weightCube != null ? weightAt(weightCube, c, leaves[i].Key) : Math.Abs(storedOrZero(c, leaves[i].Key))).ToArray();
+                    : weightCube != null ? weightAt(weightCube, c, leaves[i].Key) : leaves[i].Value * storedOrZero(c, leaves[i].Key)).ToArray();
                 if (w.Sum() == 0.0 && free.Count > 0)
                 {
                     w = free.Select(i => 1.0).ToArray();
@@ -890,7 +960,9 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
                 {
                     KeyValuePair<int[], double> leaf = leaves[free[j]];
                     double v = leaf.Value * remaining * w[j] / wsum;
-                    if (v != 0.0 || server.facts.ContainsKey(FMServer.factKey(c, leaf.Key)))
+                    // a leaf that keeps its value (but for rounding) is left as it was written
+                    FactRec kept;
+                    if (server.facts.TryGetValue(FMServer.factKey(c, leaf.Key), out kept) ? Math.Abs(kept.value - v) > 1e-9 * Math.Max(1.0, Math.Abs(v)) : v != 0.0)
                     {
                         server.store(c, leaf.Key, v, userName);
                     }

@@ -2,7 +2,8 @@
 // It creates the Excel stand-in (stubs/Office), loads the add-in shell as Excel loads a COM add-in
 // (IDTExtensibility2.OnConnection, OnStartupComplete, at the end OnDisconnection), hands the add-in's worksheet
 // functions to Excel's calculation, and then takes the user's actions as commands on standard input, one a line
-// ("help" lists them).
+// ("help" lists them). Its arguments are Excel's command line: workbooks to open and switches for the add-in
+// (e.g. /FM_BATCHPUBLISH[:<settings file>]: publish the workbook at start, then quit).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -56,11 +57,11 @@ namespace PririTor.Start
         public static int Main(string[] args)
         {
             Trace.Listeners.Add(new ConsoleTraceListener(true));
-            Start();
+            Start(args);
             Console.WriteLine("Excel is ready (" + (_shell.Extension == null ? "no add-in loaded" : "add-in " + _shell.Extension.GetType().FullName) + "). Type help for the commands.");
 
             string line;
-            while ((line = Console.ReadLine()) != null)
+            while (!_xl.Quitted && (line = Console.ReadLine()) != null)
             {
                 line = line.Trim();
                 if (line.Length == 0 || line.StartsWith("#"))
@@ -89,18 +90,24 @@ namespace PririTor.Start
         /// <summary>The Excel that the start plays.</summary>
         public static ApplicationClass Excel { get { return _xl; } }
 
-        /// <summary>Starts Excel and loads the add-in shell as Excel does.</summary>
-        public static void Start()
+        /// <summary>Starts Excel with the given command line (workbooks to open, switches) and loads the add-in shell as
+        /// Excel does; without a workbook to open Excel starts with a new one.</summary>
+        public static void Start(params string[] commandLine)
         {
             // WPF can't be had under Mono: its stand-in answers for it.
             PririTor.WpfStandIn.Loader.Register();
             _xl = new ApplicationClass();
+            _xl.CommandLineArgs = new[] { _xl.CommandLineArgs[0] }.Concat(commandLine).ToArray();
+            foreach (string arg in commandLine)
+                if (!arg.StartsWith("-") && !arg.StartsWith("/") || System.IO.File.Exists(arg))
+                    _xl.Workbooks.Open(arg);
             _shell = new AddinConnect();
             Array custom = new object[0];
             _shell.OnConnection(_xl, ext_ConnectMode.ext_cm_Startup, _shell, ref custom);
             if (_shell.Extension != null)
                 _xl.RegisterFunctions(_shell.Extension);
-            _xl.Workbooks.Add();
+            if (_xl.Workbooks.Count == 0)
+                _xl.Workbooks.Add();
             _shell.OnStartupComplete(ref custom);
         }
 
@@ -346,8 +353,21 @@ namespace PririTor.Start
                 List<string> parts = splitTopLevel(calls, ';').Where(c => c.Length > 0).ToList();
                 bool cancel = parts.Count > 0 && parts[parts.Count - 1] == "cancel";
                 object last = null;
-                foreach (string call in parts.Where(c => c != "cancel" && c != "ok"))
-                    Console.WriteLine(show(last = evaluate(target, call)));
+                // a call may open a dialog of its own inside this tick, which (under Mono) this timer won't tick into: another answers it
+                System.Windows.Forms.Timer outer = _dialogTimer;
+                _dialogTimer = new System.Windows.Forms.Timer { Interval = 50 };
+                _dialogTimer.Tick += answerDialogs;
+                _dialogTimer.Start();
+                try
+                {
+                    foreach (string call in parts.Where(c => c != "cancel" && c != "ok"))
+                        Console.WriteLine(show(last = evaluate(target, call)));
+                }
+                finally
+                {
+                    _dialogTimer.Dispose();
+                    _dialogTimer = outer;
+                }
                 System.Windows.Forms.IButtonControl button = cancel ? form.CancelButton : form.AcceptButton;
                 System.Windows.Controls.Button wpf = target != hosted ? null : last as System.Windows.Controls.Button ?? wpfButton(hosted, !cancel);
                 if (wpf != null)
@@ -448,7 +468,8 @@ namespace PririTor.Start
                 // A collection property with arguments: its item.
                 return args.Count == 0 ? o : member(o, "Item", args);
             }
-            FieldInfo field = t.GetField(name);
+            // a form's controls are named by their fields, private ones too (as the user sees every control)
+            FieldInfo field = t.GetField(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
             if (field != null)
                 return args.Count == 0 ? field.GetValue(target) : member(field.GetValue(target), "Item", args);
             throw new MissingMemberException(t.Name, name);

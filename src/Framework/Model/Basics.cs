@@ -95,9 +95,24 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
     public class CommandLineArgs
     {
         private static CommandLineArgs _instance;
+        private static object _excel;
         private readonly Dictionary<string, string> _values = new Dictionary<string, string>(StringComparer.Ordinal);
 
-        public static CommandLineArgs Instance { get { return _instance ?? (_instance = new CommandLineArgs(Environment.GetCommandLineArgs().Skip(1).ToArray())); } }
+        /// <summary>The parameters of the Excel the shell is connected to (read again when Excel is started again).</summary>
+        public static CommandLineArgs Instance
+        {
+            get
+            {
+                object excel = SAS.FM.ExcelAddin.Singleton.Instance.xlApp;
+                if (_instance == null || _excel != excel)
+                {
+                    string[] line = (excel as Microsoft.Office.Interop.Excel.ApplicationClass)?.CommandLineArgs ?? Environment.GetCommandLineArgs();
+                    _instance = new CommandLineArgs(line.Skip(1).ToArray());
+                    _excel = excel;
+                }
+                return _instance;
+            }
+        }
 
         public CommandLineArgs(string[] args)
         {
@@ -149,7 +164,8 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
         public enum BatchPublishType { BatchPublish_Embedded, BatchPublish_File }
 
         private static BatchPublishArgs _instance;
-        public static BatchPublishArgs Instance { get { return _instance ?? (_instance = new BatchPublishArgs(CommandLineArgs.Instance)); } }
+        private static CommandLineArgs _args;
+        public static BatchPublishArgs Instance { get { return _instance != null && _args == CommandLineArgs.Instance ? _instance : (_instance = new BatchPublishArgs(_args = CommandLineArgs.Instance)); } }
 
         public bool performBatchPublish;
         public BatchPublishType type;

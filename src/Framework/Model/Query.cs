@@ -324,6 +324,11 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
                 Member[][] blocks = d.blocks.Select(b => b.Select(code => h.getMember(code)).Where(m => m != null).ToArray()).Where(b => b.Length > 0).ToArray();
                 if (blocks.Length > 0) return blocks;
             }
+            // A form's target dimension (its members cleared when the form's book is prepared) shows the form's target.
+            TargetProviderInterface tpi = c.serverProvider?.getTPI();
+            Member target = slicer && (qh.members == null || qh.members.Length == 0) && tpi != null && h.dimensionTypeId == tpi.getTargetDimension()
+                ? h.getMember(tpi.getTargetMember(h.dimensionTypeId, h.Id)) : null;
+            if (target != null) return new[] { new[] { target } };
             Member[][] nav = qh.getNavigableMembers(c, unfiltered, q);
             if (slicer && nav.Length > 0 && nav[0].Length > 0) return new[] { new[] { nav[0][0] } };
             if (slicer)

@@ -365,7 +365,14 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
             }
         }
 
-        private void fetchValues(QueryResult r)
+        /// <summary>Reads the values of the last result's cells again through the given service (a book going offline keeps them).</summary>
+        public void fetchValues(ODCSWebServiceInterface service)
+        {
+            if (result != null)
+                fetchValues(new QueryResult { slicerTuples = result.slicerTuples, rowTuples = result.rowTuples, columnTuples = result.columnTuples }, service);
+        }
+
+        private void fetchValues(QueryResult r, ODCSWebServiceInterface service = null)
         {
             int nr = r.rowCount, nc = r.columnCount;
             r.values = new object[nr, nc];
@@ -374,8 +381,8 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
             r.ruleLevels = new int[nr, nc];
             Cube c = cube;
             if (c == null || nr == 0 || nc == 0) return;
-            ODCSWebServiceInterface odcs = serverProvider?.getODCS();
-            if (odcs == null || serverProvider.isOffline()) return;
+            ODCSWebServiceInterface odcs = service ?? serverProvider?.getODCS();
+            if (odcs == null) return;
             // Client hierarchies (supplemental detail lines, measures) are not the server's: they are left out.
             int[] dims = c.hierarchies.Select(h => h.dimensionTypeId).ToArray();
             int[] hiers = c.hierarchies.Select(h => h.Id).ToArray();
@@ -387,7 +394,8 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
                 {
                     TupleHM[] x = getCrossing(c, r.slicerTuples.Concat(r.rowTuples[i]).Concat(r.columnTuples[j]).ToArray(), Constants.CrossingQueryMode.GENERIC, false);
                     int[] ids = new int[dims.Length];
-                    bool ok = !x.Any(t => !t.hierarchy.isServer() || t.member.isClientCalculatedMember() || t.member.isMemberPropertyValue());
+                    // a supplemental table's server members (its total line, its measures) are read as the server's
+                    bool ok = !x.Any(t => !(t.hierarchy.isServer() || c is SupplementalTableCube && t.member.isServer()) || t.member.isClientCalculatedMember() || t.member.isMemberPropertyValue());
                     for (int d = 0; d < dims.Length; d++)
                     {
                         TupleHM t = x.FirstOrDefault(y => y.hierarchy.dimensionTypeId == dims[d]);
@@ -412,6 +420,16 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
             {
                 int i = k / nc, j = k % nc;
                 CellValueDTO v = cells[k];
+                object dv;
+                bool dw;
+                // the cells of a supplemental table's detail lines hold what the lines hold, its total line their sum
+                if (c is SupplementalTableCube && ((SupplementalTableCube)c).getDetailValue(
+                    getCrossing(c, r.slicerTuples.Concat(r.rowTuples[i]).Concat(r.columnTuples[j]).ToArray(), Constants.CrossingQueryMode.GENERIC, false), out dv, out dw))
+                {
+                    r.values[i, j] = dv;
+                    r.writable[i, j] = dw;
+                    continue;
+                }
                 if (v == null || !serverCell[k]) continue;
                 r.values[i, j] = v.hasData && !double.IsNaN(v.value) ? (object)v.value : null;
                 r.writable[i, j] = v.writable;

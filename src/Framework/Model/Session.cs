@@ -74,6 +74,77 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
     /// <summary>What a book offline works on instead of the server (the book with its local data).</summary>
     public interface OfflineInterface
     {
+        OfflineData getOfflineData();
+    }
+
+    /// <summary>
+    /// The ODCS answers a book works with offline, kept in its local data: given the server, it asks the server and
+    /// keeps what it answers (the metadata of the cubes, the values of crossings); without, it answers from what was
+    /// kept. Other requests need the server.
+    /// </summary>
+    public class LocalODCS : ODCSWebServiceInterface
+    {
+        private readonly OfflineData _data;
+        private readonly ODCSWebServiceInterface _server;
+
+        public LocalODCS(OfflineData data, ODCSWebServiceInterface server)
+        {
+            _data = data;
+            _server = server;
+        }
+
+        private T kept<T>(string table, string key, Func<ODCSWebServiceInterface, T> ask) where T : class
+        {
+            if (_server == null) return _data.get(table, key).fromXML<T>();
+            T answer = ask(_server);
+            if (answer != null) _data.put(table, key, answer.toXML(false));
+            return answer;
+        }
+
+        private ODCSWebServiceInterface server
+        {
+            get { if (_server == null) throw new InvalidOperationException("The workbook is offline."); return _server; }
+        }
+
+        /// <summary>Keeps the metadata of a cube: its dimensions, their hierarchies and their members.</summary>
+        public void keepCube(string code, int[] locales)
+        {
+            VCubeDTO cube = (getCubes(new getCubesRequest { formSetId = -1, localeIdList = locales }) ?? new VCubeDTO[0]).FirstOrDefault(c => string.Equals(c.code, code, StringComparison.OrdinalIgnoreCase));
+            if (cube == null) return;
+            foreach (DimensionDTO dim in getDimensions(new getDimensionsRequest { vcubeId = cube.ID }) ?? new DimensionDTO[0])
+                foreach (HierarchyDTO h in getHierarchies(new getHierarchiesRequest { dimensionId = dim.ID }) ?? new HierarchyDTO[0])
+                    getMembersAsTree(new getMembersAsTreeRequest { hierarchyId = h.ID, localeIdList = locales });
+        }
+
+        public VCubeDTO[] getCubes(getCubesRequest request) { return kept("Cubes", request.formSetId.ToString(CultureInfo.InvariantCulture), s => s.getCubes(request)); }
+        public DimensionDTO[] getDimensions(getDimensionsRequest request) { return kept("Dimensions", request.vcubeId.ToString(CultureInfo.InvariantCulture), s => s.getDimensions(request)); }
+        public HierarchyDTO[] getHierarchies(getHierarchiesRequest request) { return kept("Hierarchies", request.dimensionId.ToString(CultureInfo.InvariantCulture), s => s.getHierarchies(request)); }
+
+        public MemberDTO[] getMembersAsTree(getMembersAsTreeRequest request)
+        {
+            string key = request.hierarchyId + "/" + string.Join(",", request.rootMemberIds ?? new int[0]) + "/" + request.depth;
+            return kept("Members", key, s => s.getMembersAsTree(request));
+        }
+
+        /// <summary>The values of the crossings (one by one as kept; a crossing not kept has none).</summary>
+        public CellValueDTO[] getCellValues(getCellValuesRequest request)
+        {
+            CellValueDTO[] cells = _server != null ? _server.getCellValues(request) : new CellValueDTO[request.crossings.Length];
+            for (int k = 0; k < request.crossings.Length && k < cells.Length; k++)
+            {
+                string key = request.vcubeId + ":" + string.Join(",", request.crossings[k]);
+                if (_server == null) cells[k] = _data.get("Values", key).fromXML<CellValueDTO>();
+                else if (cells[k] != null) _data.put("Values", key, cells[k].toXML(false));
+            }
+            return cells;
+        }
+
+        public MemberDTO[] getMembers(getMembersRequest request) { return server.getMembers(request); }
+        public WritebackResult writeCells(writeCellsRequest request) { return server.writeCells(request); }
+        public getExchangeRateResponse getExchangeRate(getExchangeRateRequest request) { return server.getExchangeRate(request); }
+        public CellProtectionRuleDTO[] getCellProtectionRules(getCellProtectionRulesRequest request) { return server.getCellProtectionRules(request); }
+        public CellProtectionRuleDTO[] setCellProtectionRules(setCellProtectionRulesRequest request) { return server.setCellProtectionRules(request); }
+        public void removeCellProtectionRules(removeCellProtectionRulesRequest request) { server.removeCellProtectionRules(request); }
     }
 
     /// <summary>Where a book's local (offline) data is kept: a hidden sheet or a file.</summary>
@@ -202,7 +273,9 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
         /// <summary>Joins the session of the shell's log-on (its ticket); a session that has ended is opened again by ticket.</summary>
         public void login(SAS.FM.Common.CommonServerProvider csp)
         {
-            // No connection given: the shell's current log-on (a log on after a log off has a new ticket).
+            // No connection given: the shell's current log-on (a log on after a log off has a new ticket); when the shell
+            // is not logged on (Excel started by a batch job) it logs on again as its last user, or asks.
+            if (csp == null && !SAS.FM.Common.Addin.Server().IsLoggedOn()) SAS.FM.Common.Addin.Excel.batchJobLogOn(null, null, null);
             if (csp == null) csp = SAS.FM.Common.Addin.Server().ServerInformation;
             if (csp != null) _csp = csp;
             if (_csp == null) throw new InvalidOperationException("No server connection to log on with.");
@@ -284,7 +357,12 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
         }
 
         public FMExcelServiceInterface getFMExcelService() { return session.getFMExcelService(); }
-        public ODCSWebServiceInterface getODCS() { return session.getODCS(); }
+        /// <summary>The server's ODCS; offline, the answers kept in the book's local data.</summary>
+        public ODCSWebServiceInterface getODCS()
+        {
+            OfflineData local = _offline ? _offlineInterface?.getOfflineData() : null;
+            return local != null ? new LocalODCS(local, null) : session.getODCS();
+        }
         public FMAuthenticationService getFMAuthenticationService() { return session.getFMAuthenticationService(); }
 
         /// <summary>The cubes of the server (for the user's form set when there is one).</summary>

@@ -125,6 +125,10 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
         public int memberState = MemberState_Saved;
         /// <summary>The provider's id of the line (-1 until saved).</summary>
         public int rowId = -1;
+        /// <summary>The line's values by crossing (SupplementalUtils.rowKey), the provider's row ids of the saved ones, and the keys changed since.</summary>
+        [System.Xml.Serialization.XmlIgnore] public Dictionary<string, double> values = new Dictionary<string, double>();
+        [System.Xml.Serialization.XmlIgnore] public Dictionary<string, int> rowIds = new Dictionary<string, int>();
+        [System.Xml.Serialization.XmlIgnore] public HashSet<string> changedKeys = new HashSet<string>();
     }
 
     /// <summary>What a supplemental table says about its model and user (SupplementalTable implements it).</summary>
@@ -205,15 +209,30 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
             return _schedules.TryGetValue(scheduleId, out s) ? s : null;
         }
 
-        /// <summary>Saves changed and new lines of a schedule and removes deleted ones; returns the lines' ids.</summary>
-        public int[] saveRows(int scheduleId, SupplementalRowDTO[] rows, int[] deletedRowIds)
+        /// <summary>The schedule of the form set with the given code, read from the server (null when there is none yet).</summary>
+        public SupplementalScheduleDTO findSchedule(SupplementalDataModelEnvironment modelEnv, string scheduleCode)
+        {
+            synchSupplementalSchedules(modelEnv, null, true, null);
+            return _schedules.Values.FirstOrDefault(s => string.Equals(s.code, scheduleCode, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// Saves changed and new lines of a schedule and removes deleted ones; returns the lines' ids. A schedule not yet
+        /// on the server (scheduleId -1) is made there with the code, for the model; scheduleId is then its id.
+        /// </summary>
+        public int[] saveRows(SupplementalDataModelEnvironment modelEnv, string scheduleCode, ref int scheduleId, SupplementalRowDTO[] rows, int[] deletedRowIds)
         {
             saveSupplementalRowsRequest req = new saveSupplementalRowsRequest();
             req.scheduleId = scheduleId;
+            req.scheduleCode = scheduleCode;
+            req.formSetId = modelEnv != null ? modelEnv.formId : -1;
+            req.modelCode = modelEnv != null ? modelEnv.modelCode : null;
             req.rows = rows ?? new SupplementalRowDTO[0];
             req.deletedRowIds = deletedRowIds ?? new int[0];
             saveSupplementalRowsResponse resp = _serverProvider.getFMExcelService().saveSupplementalRows(req);
             _schedules.Remove(scheduleId);
+            if (resp != null && resp.scheduleId > 0)
+                scheduleId = resp.scheduleId;
             return resp == null ? new int[0] : resp.rowIds;
         }
     }
@@ -269,6 +288,40 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
         {
             return _detail;
         }
+
+        /// <summary>The code of the member the detail lines are under (the total line).</summary>
+        public string detailOwnerCode;
+
+        /// <summary>
+        /// The value of a cell of a detail line (null when it has none), as the line holds it; writable as its measure's
+        /// edit rule allows. On the total line: the sum of the lines, when they hold values there. False otherwise (the
+        /// cell is the server's).
+        /// </summary>
+        public bool getDetailValue(TupleHM[] crossing, out object value, out bool writable)
+        {
+            value = null;
+            writable = false;
+            TupleHM d = crossing == null ? null : crossing.FirstOrDefault(t => t != null && t.hierarchy == _detail);
+            if (d == null || d.member == null)
+                return false;
+            string key = SupplementalUtils.rowKey(crossing, _detail, detailOwnerCode);
+            if (d.member.Code == detailOwnerCode)
+            {
+                double[] values = _detail.detailMembers.Where(l => l.code != detailOwnerCode && l.values.ContainsKey(key)).Select(l => l.values[key]).ToArray();
+                value = values.Sum();
+                return values.Length > 0;
+            }
+            SupplementalDataDetailMember line = _detail.getSupplementalDataDetailMember(d.member);
+            if (line == null)
+                return false;
+            double v;
+            if (line.values.TryGetValue(key, out v))
+                value = v;
+            TupleHM m = crossing.FirstOrDefault(t => t != null && t.hierarchy == _measure);
+            SupplementalDataMeasureMember measure = m == null || _measure == null ? null : _measure.getSupplementalDataMeasureMember(m.member);
+            writable = measure == null || measure.isEditable(line);
+            return true;
+        }
     }
 
     public static class SupplementalUtils
@@ -280,6 +333,24 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
             if (code != null && code.Length > suffix.Length && code.EndsWith(suffix, StringComparison.OrdinalIgnoreCase))
                 return code.Substring(0, code.Length - suffix.Length);
             return code;
+        }
+
+        /// <summary>A detail line's crossing as the provider keeps it: dimension=member codes in dimension order, the owner for the detail dimension.</summary>
+        public static string rowKey(TupleHM[] crossing, Hierarchy detail, string ownerCode)
+        {
+            return rowKey(crossing.Where(t => t != null && t.member != null && t.hierarchy != null)
+                .Select(t => new KeyValuePair<string, string>(t.hierarchy.dimensionTypeCode, t.hierarchy == detail ? ownerCode : t.member.Code)));
+        }
+
+        public static string rowKey(IEnumerable<KeyValuePair<string, string>> codes)
+        {
+            return string.Join("|", codes.OrderBy(p => p.Key, StringComparer.Ordinal).Select(p => p.Key + "=" + p.Value).ToArray());
+        }
+
+        /// <summary>The dimension and member codes of a row key.</summary>
+        public static KeyValuePair<string, string>[] parseRowKey(string key)
+        {
+            return key.Split('|').Select(p => p.Split('=')).Select(p => new KeyValuePair<string, string>(p[0], p[1])).ToArray();
         }
     }
 }

@@ -532,6 +532,12 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
             return _committed.Where(w => (w.getWBMKind() & wbmMode) != 0).ToList();
         }
 
+        /// <summary>Commits a record made outside a transaction (a supplemental table's changes at its save).</summary>
+        public void commit(WriteBackData wbd)
+        {
+            _committed.Add(wbd);
+        }
+
         public void removeCommittedItems(WriteBackData wbd)
         {
             _committed.Remove(wbd);

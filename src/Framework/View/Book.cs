@@ -23,6 +23,8 @@ namespace Com.Sas.Ses.OfficeIntegration.View
 
         /// <summary>Name of the provider that writes facts through the ODCS service.</summary>
         public const string ODCSProviderName = "ODCS";
+        /// <summary>The write-back provider of the supplemental tables' detail lines.</summary>
+        public const string SupplementalProviderName = "Supplemental";
 
         // ---- persisted form ----
         public int version;
@@ -83,6 +85,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         {
             refreshManager = new RefreshManager(this);
             _providers[ODCSProviderName] = new ODCSWriteBackProvider(this);
+            _providers[SupplementalProviderName] = new SupplementalWriteBackProvider(this);
             writeBackManager.refreshAll += sender =>
             {
                 foreach (View v in views ?? new View[0])
@@ -189,7 +192,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             if (_cubes == null)
                 _cubes = new Dictionary<string, Cube>();
             Cube c;
-            if (!_cubes.TryGetValue(code, out c) && _serverProvider != null && !offline)
+            if (!_cubes.TryGetValue(code, out c) && _serverProvider != null)
             {
                 try
                 {
@@ -317,11 +320,44 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                         v.elementRefresh();
                 }
                 _viewsToRefresh.Clear();
+                if (offline)
+                    restoreLocalWrites();
             }
             finally
             {
                 inBookRefresh = false;
                 refreshManager.afterRefresh();
+            }
+        }
+
+        /// <summary>An offline book opened again: the edits kept in its local store are committed records again, through
+        /// their tables (they go to the server when the form is checked in).</summary>
+        private void restoreLocalWrites()
+        {
+            if (ofld == null || !ofld.data.Tables.Contains("WriteBack") || writeBackManager.anyCommittedWorkToBeSynced(ModelConstants.WBM_All))
+                return;
+            foreach (System.Data.DataRow row in ofld.data.Tables["WriteBack"].Rows.Cast<System.Data.DataRow>().ToList())
+            {
+                // table | cube | crossing codes (DIM=CODE|...)
+                string[] key = ((string)row["key"]).Split(new[] { ModelConstants.Key_Separator }, 3, StringSplitOptions.None);
+                Table table = getView(key[0]) as Table;
+                Cube cube = key.Length == 3 ? getCube(key[1]) : null;
+                if (table == null || cube == null)
+                    continue;
+                TupleHM[] tuples = key[2].Split(new[] { ModelConstants.Key_Separator }, StringSplitOptions.None).Select(pair =>
+                {
+                    string[] dm = pair.Split('=');
+                    Hierarchy h = cube.getHierarchyByDimensionTypeCode(dm[0]);
+                    Member m = h == null || dm.Length != 2 ? null : h.getMember(dm[1]);
+                    return m == null ? null : new TupleHM(m, h, string.Empty);
+                }).ToArray();
+                if (tuples.Any(t => t == null))
+                    continue;
+                Crossing crossing = new Crossing(tuples, cube);
+                double value = double.Parse((string)row["value"], System.Globalization.CultureInfo.InvariantCulture) / (table.scale == 0 ? 1 : table.scale);
+                beginTransaction(table, null);
+                write(table, null, new CrossingWriteBack(this, cube.Code, crossing, crossing, value, null));
+                endTransaction(table, null);
             }
         }
 
@@ -434,6 +470,10 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             writeBackManager.endTransaction(consumer, wbrh, wasError);
             if (writeBackManager.inTransaction() || wasError)
                 return;
+            // Offline, the records are kept in the local store (saved with the workbook) until the form is checked in.
+            string localError;
+            if (offline && ofld != null)
+                saveLocalState(out localError);
             if ((!writebackOnRefresh || wborOverride) && !offline && writingToServerAllowed)
             {
                 string msg;
@@ -601,7 +641,12 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         // offline and supplemental
         // =====================================================================================
 
-        /// <summary>Writes the committed records of an offline book (table, cube, crossing, value) to its local store.</summary>
+        public OfflineData getOfflineData() { return ofld; }
+
+        /// <summary>
+        /// Writes the committed records of an offline book (table, cube, crossing, value) to its local store; a book
+        /// going offline also keeps there the metadata of its cubes and the values of its tables, which it draws from offline.
+        /// </summary>
         public bool saveLocalState(out string errorText)
         {
             errorText = null;
@@ -610,12 +655,33 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                 errorText = "No local store.";
                 return false;
             }
+            if (!offline && serverProvider != null)
+            {
+                LocalODCS local = new LocalODCS(ofld, serverProvider.getODCS());
+                foreach (Cube c in getCubes())
+                    local.keepCube(c.Code, serverProvider.getLocaleids());
+                foreach (Query q in queries ?? new Query[0])
+                    q?.fetchValues(local);
+            }
             foreach (WriteBackData wbd in writeBackManager.getCommittedWriteBackDataobjects(ModelConstants.WBM_All))
             {
                 if (wbd.writeCrossing == null)
                     continue;
                 string key = (wbd.tableId ?? "") + ModelConstants.Key_Separator + wbd.cubeCode + ModelConstants.Key_Separator + wbd.writeCrossing.crossingCodes;
                 ofld.put("WriteBack", key, wbd.keyedInValue.ToString("R", System.Globalization.CultureInfo.InvariantCulture));
+                // The local values hold the edit, so that the book draws it offline.
+                Cube c = getCube(wbd.cubeCode);
+                if (c == null)
+                    continue;
+                string valueKey = c.Id + ":" + string.Join(",", c.hierarchies.Select(h =>
+                {
+                    int i = Array.IndexOf(wbd.writeCrossing.dimensionIds, h.dimensionTypeId);
+                    return i < 0 ? 0 : Math.Abs(wbd.writeCrossing.memberIds[i]);
+                }));
+                CellValueDTO cell = ofld.get("Values", valueKey).fromXML<CellValueDTO>() ?? new CellValueDTO { writable = true };
+                cell.value = wbd.keyedInValue;
+                cell.hasData = true;
+                ofld.put("Values", valueKey, cell.toXML(false));
             }
             if (!ofld.save())
             {
@@ -723,6 +789,36 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         /// <summary>Failures stay in failureDict for the caller.</summary>
         public override void handleStoredFailures()
         {
+        }
+    }
+
+    /// <summary>Saves the detail lines of the supplemental tables of the records (one record per table with changes) to their providers.</summary>
+    internal class SupplementalWriteBackProvider : WriteBackProviderInterface
+    {
+        private readonly Book _book;
+
+        public SupplementalWriteBackProvider(Book book)
+        {
+            _book = book;
+        }
+
+        public WriteBackData createWriteBackData(WriteBackConsumerInformation wbci)
+        {
+            return new WriteBackData(wbci) { wbpi = this, supplemental = true };
+        }
+
+        public void synchronize(List<WriteBackData> records, WriteBackResponseHandler wbrh)
+        {
+            foreach (IGrouping<string, WriteBackData> g in records.GroupBy(r => r.tableId))
+            {
+                SupplementalTable st = _book.getView(g.Key) as SupplementalTable;
+                bool ok = st != null && st.saveDetails();
+                foreach (WriteBackData wbd in g)
+                {
+                    if (wbrh != null)
+                        wbrh.processPostprocessingResult(ok ? WriteBackReturn.Success : WriteBackReturn.FailureOther, wbd);
+                }
+            }
         }
     }
 

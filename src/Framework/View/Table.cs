@@ -474,6 +474,9 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                     }
                 // The data chunk comes first: macro crossings (FMCrossing) take chunk 0 as the data area.
                 list.Insert(0, new DataChunk(dataTop, 1 + nRowH, dv, df, map));
+                // a supplemental table's total line is its first data row; the save reads the row below the chunk
+                if (this is SupplementalTable)
+                    list.Add(new Chunk(Chunk.ChunkType.TotalChunkResult, dataTop - 1, 1 + nRowH, new object[1, cols]));
             }
             numRenderedDataRows = hasNoRenderCells ? 0 : rows;
             numRenderedDataColumns = hasNoRenderCells ? 0 : cols;
@@ -611,7 +614,8 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         {
             if (type == Chunk.ChunkType.SLICERAXIS)
                 return slicersHideSettings != SlicerChunk.HideSettings.HIDE_ALL.ToString();
-            return true;
+            // the totals chunk only tells the supplemental save where the total line is
+            return type != Chunk.ChunkType.TotalChunkResult;
         }
 
         /// <summary>The chunk type (rows, columns, slicers) that holds each of the given dimension types.</summary>
@@ -1083,7 +1087,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
 
         private bool isDataCell(ViewCoordinate vcoord) { return toQC(vcoord) != null; }
 
-        private bool isWritableCell(ViewCoordinate vcoord)
+        protected bool isWritableCell(ViewCoordinate vcoord)
         {
             return isDataCell(vcoord) && isWriteable(false) && (bitsAt(vcoord) & DataChunkAttributeMap.WRITABLE) != 0;
         }

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Serialization;
 using Com.Sas.Ses.OfficeIntegration.Model;
+using Com.Sas.Ses.OfficeIntegration.Model.FMExcelService;
 
 namespace Com.Sas.Ses.OfficeIntegration.View
 {
@@ -169,9 +170,10 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             Member owner = d.getMember(detailHierarchyOwnerMemberCode);
             if (owner != null)
                 detail.addDetailMember(owner, new SupplementalDataDetailMember { code = owner.Code, name = owner.Name }, null);
+            loadSavedLines();
             int id = -1;
-            foreach (SupplementalDataDetailMember line in detailMembers)
-                detail.addDetailMember(new Member(id--, line.code, line.name, line.description, d.dimensionDTO), line, owner);
+            foreach (SupplementalDataDetailMember line in detailMembers.Where(x => (x.memberState & SupplementalDataDetailMember.MemberState_Deleted) == 0))
+                detail.addDetailMember(new Member(id--, line.code, line.name, line.description, d.dimensionDTO) { clientMember = true }, line, owner);
             ClientMeasureHierarchy measure = new ClientMeasureHierarchy(m.Id, m.Code, m.Name, m.Description, m.dimensionDTO);
             foreach (string code in measureMemberCodes ?? new string[0])
             {
@@ -179,8 +181,118 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                 if (mm != null)
                     measure.addMeasureMember(mm, new SupplementalDataMember { code = mm.Code, name = mm.Name, isFM = isBuiltInFMProvider() });
             }
-            q.cube = new SupplementalTableCube(source, source.Code, detail, measure) { scheduleId = scheduleId };
+            q.cube = new SupplementalTableCube(source, source.Code, detail, measure) { scheduleId = scheduleId, detailOwnerCode = detailHierarchyOwnerMemberCode };
             return q;
+        }
+
+        /// <summary>The lines the built-in provider keeps under the owner (in the schedule of the table's code), with their values.</summary>
+        private void loadSavedLines()
+        {
+            FMSupplementalDataProvider p = _sdpi as FMSupplementalDataProvider;
+            SupplementalScheduleDTO s = p == null || book == null ? null : p.findSchedule(getSupplementalDataModelEnvironment(), scheduleCode);
+            if (s == null)
+                return;
+            scheduleId = s.id;
+            foreach (SupplementalRowDTO r in s.rows ?? new SupplementalRowDTO[0])
+            {
+                int k = Array.IndexOf(r.dimensionCodes, detailHierarchyDimensionTypeCode);
+                if (k < 0 || r.memberCodes[k] != detailHierarchyOwnerMemberCode)
+                    continue;
+                SupplementalDataDetailMember line = detailMembers.FirstOrDefault(x => x.code == r.detailMemberCode);
+                if (line == null)
+                    detailMembers.Add(line = new SupplementalDataDetailMember { code = r.detailMemberCode, name = r.detailMemberName, description = r.detailMemberDescription });
+                string key = SupplementalUtils.rowKey(r.dimensionCodes.Select((dc, i) => new KeyValuePair<string, string>(dc, r.memberCodes[i])));
+                line.rowIds[key] = r.rowId;
+                if (!line.changedKeys.Contains(key))
+                    line.values[key] = r.value;
+            }
+        }
+
+        /// <summary>The table's cube is made again (its lines changed) at the next use of its query.</summary>
+        private void resetCube()
+        {
+            Query q = base.getQuery();
+            SupplementalTableCube c = q == null ? null : q.cube as SupplementalTableCube;
+            if (c != null)
+                q.cube = c.sourceCube;
+            viewNeedsRefresh(true, false, false, false);
+        }
+
+        /// <summary>A value typed into a detail line's cell: the line keeps it until Save supplemental sends it to the provider.</summary>
+        public override void change(ViewCoordinate vcoord, object newValue, WriteBackResponseHandler wbrh)
+        {
+            SupplementalTableCube cube = getSupplementalTableCube();
+            TupleHM[] x = cube == null ? null : getQueriedCrossing(vcoord, false);
+            TupleHM d = x == null ? null : x.FirstOrDefault(t => t.hierarchy == cube.getDetailHierarchy());
+            SupplementalDataDetailMember line = d == null || d.member.Code == detailHierarchyOwnerMemberCode ? null : cube.getDetailHierarchy().getSupplementalDataDetailMember(d.member);
+            if (line == null)
+            {
+                base.change(vcoord, newValue, wbrh);
+                return;
+            }
+            double v;
+            if (!isWritableCell(vcoord) || !CrossingWriteBack.toDouble(newValue, out v))
+            {
+                if (wbrh != null)
+                {
+                    wbrh.processPreprocessingFailure(new Crossing(x, getQuery()), CommonUtils.WriteBackReturn.FailureNotUpdateable);
+                    wbrh.handleStoredFailures();
+                }
+                return;
+            }
+            string key = SupplementalUtils.rowKey(x, cube.getDetailHierarchy(), detailHierarchyOwnerMemberCode);
+            line.values[key] = v;
+            line.changedKeys.Add(key);
+            // the total line shows the new sum
+            refresh(true, false);
+        }
+
+        /// <summary>
+        /// Sends the lines' changes to the provider: the changed values of the lines (all values of a line whose name or
+        /// description changed), and the rows of deleted lines to remove. The lines are read again afterwards.
+        /// </summary>
+        public bool saveDetails()
+        {
+            FMSupplementalDataProvider p = _sdpi as FMSupplementalDataProvider;
+            if (p == null)
+                return false;
+            List<SupplementalRowDTO> rows = new List<SupplementalRowDTO>();
+            List<int> deleted = new List<int>();
+            foreach (SupplementalDataDetailMember line in detailMembers)
+            {
+                if ((line.memberState & SupplementalDataDetailMember.MemberState_Deleted) != 0)
+                {
+                    deleted.AddRange(line.rowIds.Values);
+                    continue;
+                }
+                foreach (string key in ((line.memberState & SupplementalDataDetailMember.MemberState_Changed) != 0 ? (IEnumerable<string>)line.values.Keys : line.changedKeys).ToArray())
+                {
+                    KeyValuePair<string, string>[] codes = SupplementalUtils.parseRowKey(key);
+                    int rowId;
+                    rows.Add(new SupplementalRowDTO
+                    {
+                        rowId = line.rowIds.TryGetValue(key, out rowId) ? rowId : -1,
+                        detailMemberCode = line.code,
+                        detailMemberName = line.name,
+                        detailMemberDescription = line.description,
+                        dimensionCodes = codes.Select(c => c.Key).ToArray(),
+                        memberCodes = codes.Select(c => c.Value).ToArray(),
+                        value = line.values[key],
+                    });
+                }
+            }
+            int id = scheduleId;
+            p.saveRows(getSupplementalDataModelEnvironment(), scheduleCode, ref id, rows.ToArray(), deleted.ToArray());
+            scheduleId = id;
+            detailMembers.RemoveAll(l => (l.memberState & SupplementalDataDetailMember.MemberState_Deleted) != 0);
+            foreach (SupplementalDataDetailMember line in detailMembers)
+            {
+                line.changedKeys.Clear();
+                if (line.values.Count > 0)
+                    line.memberState = SupplementalDataDetailMember.MemberState_Saved;
+            }
+            resetCube();
+            return true;
         }
 
         /// <summary>The source table's model changed: this table re-queries.</summary>
@@ -345,7 +457,10 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                 return false;
             SupplementalDataDetailMember d = new SupplementalDataDetailMember();
             d.memberState = SupplementalDataDetailMember.MemberState_NewlyAdded;
-            d.code = detailHierarchyOwnerMemberCode + "_" + (detailMembers.Count + 1);
+            int n = detailMembers.Count + 1;
+            while (detailMembers.Any(x => x.code == detailHierarchyOwnerMemberCode + "_" + n))
+                n++;
+            d.code = detailHierarchyOwnerMemberCode + "_" + n;
             d.name = d.code;
             detailMembers.Add(d);
             addToDetailHierarchy(d);
@@ -358,7 +473,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         {
             ClientDetailHierarchy h = getSupplementalTableCube() == null ? null : getSupplementalTableCube().getDetailHierarchy();
             if (h != null)
-                h.addDetailMember(new Member(-detailMembers.Count - 1000, d.code, d.name, d.description, h.dimensionDTO), d, h.getMember(detailHierarchyOwnerMemberCode));
+                h.addDetailMember(new Member(-detailMembers.Count - 1000, d.code, d.name, d.description, h.dimensionDTO) { clientMember = true }, d, h.getMember(detailHierarchyOwnerMemberCode));
         }
 
         public bool copyDetailMember(ViewCoordinate vcoord, object controller)
@@ -372,7 +487,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             d.name = m.Name;
             d.description = m.Description;
             detailMembers.Add(d);
-            viewNeedsRefresh(false, false, true, false);
+            resetCube();
             return true;
         }
 
@@ -388,7 +503,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                 detailMembers.Add(d);
             }
             d.memberState |= SupplementalDataDetailMember.MemberState_Deleted;
-            viewNeedsRefresh(false, false, true, false);
+            resetCube();
             return true;
         }
 
@@ -406,6 +521,33 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         public void scrapeTotalsAndReplacementCMsToSave(object[,] values, bool includeTotals, bool forceSaveAll)
         {
             _savedTotals = values;
+            // the total line's sums of the lines go to the source's cells (that are writable) before the lines are saved
+            SupplementalTableCube cube = getSupplementalTableCube();
+            DataChunk dc = getDataChunk();
+            for (int j = 0; book != null && cube != null && cube.sourceCube != null && dc != null && values != null && j < values.GetLength(1); j++)
+            {
+                TupleHM[] x = getQueriedCrossing(new ViewCoordinate(dc.startRow, dc.startColumn + j), false);
+                object sum;
+                bool w;
+                double total;
+                if (!cube.getDetailValue(x, out sum, out w) || !CrossingWriteBack.toDouble(values[0, j], out total))
+                    continue;
+                TupleHM[] sx = x.Select(t => cube.sourceCube.getHierarchyByDimensionType(t.hierarchy.dimensionTypeId))
+                    .Select((h, i) => new TupleHM(h == null ? null : h.getMember(x[i].member.Code), h, "")).ToArray();
+                if (sx.Any(t => t.member == null) || cube.sourceCube.getCellWriteability(sx) != Com.Sas.Ses.OfficeIntegration.Model.Constants.MemberWriteability.Default)
+                    continue;
+                Crossing wc = new Crossing(sx, cube.sourceCube);
+                book.writeBackManager.commit(book.getWriteBackProvider(Book.ODCSProviderName).createWriteBackData(new WriteBackConsumerInformation
+                {
+                    keyedInCrossing = wc, writeCrossing = wc, cubeCode = cube.sourceCube.Code, tableId = name, keyedInValue = total, dependsOnSuppWriteback = true,
+                }));
+            }
+            // lines added, changed or deleted since the last save: a record of the table goes to the supplemental provider
+            if (book == null || !detailMembers.Any(l => l.memberState != SupplementalDataDetailMember.MemberState_Saved || l.changedKeys.Count > 0)
+                || book.writeBackManager.getCommittedWriteBackDataobjects(Com.Sas.Ses.OfficeIntegration.Model.Constants.WBM_supp).Any(w => w.tableId == name))
+                return;
+            WriteBackProviderInterface p = book.getWriteBackProvider(Book.SupplementalProviderName);
+            book.writeBackManager.commit(p.createWriteBackData(new WriteBackConsumerInformation { tableId = name, cubeCode = getQuery() == null ? null : getQuery().cubeCode }));
         }
 
         public new SupplementalTable deepCopyViaXML()

@@ -183,6 +183,10 @@ namespace SAS.FM.Common
 
         public ExcelController(Application app)
         {
+            // Workbooks Excel opened before it connected the shell (those of its command line) wait as well.
+            foreach (Workbook wb in app.Workbooks)
+                if (!_alWorkbookWaiting.Contains(wb))
+                    _alWorkbookWaiting.Add(wb);
             app.WorkbookOpen += OnWorkbookOpen;
             app.WorkbookActivate += OnWorkbookActivate;
         }

@@ -25,6 +25,8 @@ namespace SAS.FM.Common
         }
 
         private string _password;
+        /// <summary>The server ("host:port") of the last log on.</summary>
+        private string _lastEnvironment;
         private bool _disableMenus;
 
         /// <summary>Where and as whom the session is logged on (null while logged off).</summary>
@@ -112,7 +114,7 @@ namespace SAS.FM.Common
         internal bool LogOnAgain()
         {
             CommonServerProvider csp = ServerInformation;
-            string environment = csp == null ? null : csp.getHostName() + ":" + csp.getPort();
+            string environment = csp == null ? _lastEnvironment : csp.getHostName() + ":" + csp.getPort();
             return LogOn(environment, userName, _password);
         }
 
@@ -152,6 +154,7 @@ namespace SAS.FM.Common
 
         private void connected(string host, int port, string user, FMAuthenticationService.logonResponse r)
         {
+            _lastEnvironment = host + ":" + port;
             userName = user;
             lastError = null;
             ServerInformation = new CommonServerProvider(host, port, CommonGlobal.ConfigSettings.getBool("ServerSecure", false),
