@@ -234,7 +234,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Model.FMExcelService
         public string tableId;
         public int targetCurrencyMemberId;
         public int token;
-        /// <summary>Manual weights, one per leaf (in member-id order of the leaves); empty: see weightVCubeId.</summary>
+        /// <summary>With a weighting cube: the dimensions off the table (the weighting cube is read at the leaves on the others).</summary>
         public int[] weights;
         /// <summary>Cube whose values at the same leaves weight the spread; -1: proportional to current values.</summary>
         public int weightVCubeId;

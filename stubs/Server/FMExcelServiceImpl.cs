@@ -912,7 +912,6 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
                 HashSet<int> excluded = new HashSet<int>(request.excludedMemberIds ?? new int[0]);
                 HashSet<string> protectedCells = protectedKeys(c, request.dataProtectionQuery);
                 CubeRec weightCube = request.weightVCubeId > 0 ? server.cubeById(request.weightVCubeId) : null;
-                bool manual = request.weights != null && request.weights.Length == leaves.Count && request.weights.Any(x => x != 0);
 
                 List<int> codes = new List<int>();
                 List<int[]> failed = new List<int[]>();
@@ -942,8 +941,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
                     free.Add(i);
                 }
                 double remaining = total - fixedSum;
-                double[] w = free.Select(i => manual ? (double)request.weights[i]
-                    : weightCube != null ? weightAt(weightCube, c, leaves[i].Key) : leaves[i].Value * storedOrZero(c, leaves[i].Key)).ToArray();
+                double[] w = free.Select(i => weightCube != null ? weightAt(weightCube, c, leaves[i].Key) : leaves[i].Value * storedOrZero(c, leaves[i].Key)).ToArray();
                 if (w.Sum() == 0.0 && free.Count > 0)
                 {
                     w = free.Select(i => 1.0).ToArray();
