@@ -97,11 +97,11 @@ namespace PririTor.Tests
 
         /// <summary>
         /// The US budget form's workbook as the portal hands it to Excel (its hidden sheet holds the form's user), then
-        /// log on and a data entry table at B2: slicers B2:C4, columns C5.. (the periods given), rows 6.. (GROSS_MARGIN,
+        /// log on and a data entry table (in the form's design, budgetMode "create": a table) at B2: slicers B2:C4, columns C5.. (the periods given), rows 6.. (GROSS_MARGIN,
         /// then the accounts given).
         /// </summary>
         public static Session OpenForm(string accounts = "SALES;COGS", string times = "2026_Q1;2026_01;2026_02;2026_03", int writebackSeconds = 30, string userName = "planner", string password = "plan2026",
-            string model = "PLAN", string organization = "US", int targetHierarchyId = 0)
+            string model = "PLAN", string organization = "US", int targetHierarchyId = 0, string budgetMode = null)
         {
             Session s = new Session();
             HiddenWorksheet hidden = new HiddenWorksheet(s.Excel.ActiveWorkbook);
@@ -112,6 +112,7 @@ namespace PririTor.Tests
             user.budget.formTemplateId = 21;
             user.budget.targetDimensionId = 2;
             user.budget.targetMemberId = 202;
+            user.budget.mode = budgetMode;
             if (targetHierarchyId > 0)
                 user.budget.targetHierarchyId = targetHierarchyId;
             Book book = new Book(Com.Sas.Ses.OfficeIntegration.Model.Constants.XML_Book_Version, Com.Sas.Ses.OfficeIntegration.Model.Constants.XML_Book_Version_String, null) { formId = 11, formSetId = 1, formTargetMemberId = 202, intellWritebackTimeInSecs = writebackSeconds };
@@ -119,7 +120,7 @@ namespace PririTor.Tests
             s.LogOn(userName, password);
             s.Do("dialog DemoWizard selectModel(" + model + "); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION," + organization + "); setMembers(ACCOUNT,\"GROSS_MARGIN;" + accounts + "\"); setMembers(TIME,\"" + times + "\")",
                  "select B2",
-                 "ribbon FMSMenuItemInsertDataEntryTable");
+                 budgetMode == "create" ? "ribbon FMSMenuItemCreateTable" : "ribbon FMSMenuItemInsertDataEntryTable");
             return s;
         }
 

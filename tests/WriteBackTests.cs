@@ -80,6 +80,19 @@ namespace PririTor.Tests
             }
         }
 
+        /// <summary>In the form's design the table's weighting model and the dimensions users may edit are chosen; the saved book keeps them.</summary>
+        [Fact]
+        public void AllocationWeightingKeepsTheChosenModelWithTheTable()
+        {
+            using (Session s = Session.OpenForm("SALES", budgetMode: "create"))
+            {
+                string output = s.Output("dialog AllocationWeighting cbModel.Text; clbEditable.SetItemChecked(0, true)", "rightclick D7 FMSMenuItemRMBTableAllocWeighting",
+                    "save " + System.IO.Path.Combine(System.IO.Path.GetTempPath(), "priritor-weighting.xlsx"));
+                Assert.Contains("PLAN\n", output.Replace("\r", ""));
+                Assert.Contains("<cubeCode>PLAN</cubeCode><editableDimTypeCodes><DimTypeCodeXml code=\"ORGANIZATION\" /></editableDimTypeCodes>", new HiddenWorksheet(s.Excel.ActiveWorkbook).FormString);
+            }
+        }
+
         [Fact]
         public void AllocateMovesTheParentsOwnAmountToItsChildren()
         {
