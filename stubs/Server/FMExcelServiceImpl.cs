@@ -495,13 +495,10 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
                         detail = s.rows.Select(r => r.detail).FirstOrDefault(d => string.Equals(d.code, dto.detailMemberCode, StringComparison.OrdinalIgnoreCase))
                             ?? new MemberRec { id = server.nextId++, code = dto.detailMemberCode, name = dto.detailMemberName ?? dto.detailMemberCode, dim = s.detailDim };
                     }
-                    if (dto.detailMemberName != null && !s.detailDim.byCode.ContainsKey(detail.code))
+                    if (!s.detailDim.byCode.ContainsKey(detail.code))
                     {
-                        detail.name = dto.detailMemberName;
-                    }
-                    if (dto.detailMemberDescription != null && !s.detailDim.byCode.ContainsKey(detail.code))
-                    {
-                        detail.description = dto.detailMemberDescription;
+                        detail.name = dto.detailMemberName ?? detail.name;
+                        detail.description = dto.detailMemberDescription ?? detail.description;
                     }
                     int[] members = membersByCodes(s.cube, dto.dimensionCodes, dto.memberCodes, true);
                     if (members == null)

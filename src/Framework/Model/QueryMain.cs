@@ -387,6 +387,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
             int[] dims = c.hierarchies.Select(h => h.dimensionTypeId).ToArray();
             int[] hiers = c.hierarchies.Select(h => h.Id).ToArray();
             int[][] crossings = new int[nr * nc][];
+            TupleHM[][] tuples = new TupleHM[nr * nc][];
             bool[] serverCell = new bool[nr * nc];
             for (int i = 0; i < nr; i++)
             {
@@ -402,6 +403,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
                         ids[d] = t == null ? 0 : Math.Abs(t.member.Id);
                     }
                     crossings[i * nc + j] = ids;
+                    tuples[i * nc + j] = x;
                     serverCell[i * nc + j] = ok;
                 }
             }
@@ -423,8 +425,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
                 object dv;
                 bool dw;
                 // the cells of a supplemental table's detail lines hold what the lines hold, its total line their sum
-                if (c is SupplementalTableCube && ((SupplementalTableCube)c).getDetailValue(
-                    getCrossing(c, r.slicerTuples.Concat(r.rowTuples[i]).Concat(r.columnTuples[j]).ToArray(), Constants.CrossingQueryMode.GENERIC, false), out dv, out dw))
+                if (c is SupplementalTableCube && ((SupplementalTableCube)c).getDetailValue(tuples[k], out dv, out dw))
                 {
                     r.values[i, j] = dv;
                     r.writable[i, j] = dw;

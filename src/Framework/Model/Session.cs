@@ -132,11 +132,17 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
             CellValueDTO[] cells = _server != null ? _server.getCellValues(request) : new CellValueDTO[request.crossings.Length];
             for (int k = 0; k < request.crossings.Length && k < cells.Length; k++)
             {
-                string key = request.vcubeId + ":" + string.Join(",", request.crossings[k]);
+                string key = valueKey(request.vcubeId, request.crossings[k]);
                 if (_server == null) cells[k] = _data.get("Values", key).fromXML<CellValueDTO>();
                 else if (cells[k] != null) _data.put("Values", key, cells[k].toXML(false));
             }
             return cells;
+        }
+
+        /// <summary>Where the value of a cube's crossing (member ids in the order of the cube's dimensions) is kept.</summary>
+        public static string valueKey(int vcubeId, int[] crossing)
+        {
+            return vcubeId + ":" + string.Join(",", crossing);
         }
 
         public MemberDTO[] getMembers(getMembersRequest request) { return server.getMembers(request); }

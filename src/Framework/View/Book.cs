@@ -673,11 +673,11 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                 Cube c = getCube(wbd.cubeCode);
                 if (c == null)
                     continue;
-                string valueKey = c.Id + ":" + string.Join(",", c.hierarchies.Select(h =>
+                string valueKey = LocalODCS.valueKey(c.Id, c.hierarchies.Select(h =>
                 {
                     int i = Array.IndexOf(wbd.writeCrossing.dimensionIds, h.dimensionTypeId);
                     return i < 0 ? 0 : Math.Abs(wbd.writeCrossing.memberIds[i]);
-                }));
+                }).ToArray());
                 CellValueDTO cell = ofld.get("Values", valueKey).fromXML<CellValueDTO>() ?? new CellValueDTO { writable = true };
                 cell.value = wbd.keyedInValue;
                 cell.hasData = true;
