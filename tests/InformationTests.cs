@@ -103,8 +103,7 @@ namespace PririTor.Tests
         /// <summary>The texts of the comments the server holds at COGS, US, January 2026, USD, amount (thread order).</summary>
         private static string[] CogsJanuaryComments()
         {
-            var auth = Com.Sas.Ses.OfficeIntegration.Service.FMServer.Instance.getFMAuthenticationService();
-            var session = auth.getSession(auth.logon(new FMAuthenticationService.logonRequest { userName = "viewer", password = "view2026" }).ticket);
+            var session = Session.Viewer();
             var comments = session.getFMExcelService().getComments(new Com.Sas.Ses.OfficeIntegration.Model.FMExcelService.getCommentsRequest
                 { vcubeId = 1, formSetId = 1, dimensionIds = new[] { 1, 2, 3, 4, 5 }, memberIds = new[] { 104, 202, 303, 401, 501 } }).comments;
             session.logoff();

@@ -144,15 +144,27 @@ namespace PririTor.Tests
             return w.ToString();
         }
 
+        /// <summary>The server as another, read-only, user sees it.</summary>
+        public static FMServerSession Viewer()
+        {
+            FMAuthenticationService auth = FMServer.Instance.getFMAuthenticationService();
+            return auth.getSession(auth.logon(new FMAuthenticationService.logonRequest { userName = "viewer", password = "view2026" }).ticket);
+        }
+
         /// <summary>The server's cell of a US/USD/AMOUNT crossing of the plan (an account and a period by code), with the
         /// rules of the US budget form, as another user reads it.</summary>
         public static CellValueDTO ServerCell(string account, string time)
         {
-            FMAuthenticationService auth = FMServer.Instance.getFMAuthenticationService();
-            var r = auth.logon(new FMAuthenticationService.logonRequest { userName = "viewer", password = "view2026" });
-            ODCSWebServiceInterface odcs = auth.getSession(r.ticket).getODCS();
-            int[] ids = new[] { account, "US", time, "USD", "AMOUNT" }.Select(code => odcs.getMembers(new getMembersRequest { memberCodes = new[] { code } })[0].ID).ToArray();
-            return odcs.getCellValues(new getCellValuesRequest { vcubeId = 1, formSetId = 1, formId = 11, dimensionIds = new[] { 1, 2, 3, 4, 5 }, crossings = new[] { ids } })[0];
+            return ServerCell(1, new[] { 1, 2, 3, 4, 5 }, account, "US", time, "USD", "AMOUNT");
+        }
+
+        /// <summary>The server's cell of a model's crossing (members by code, in the order of the dimensions given), with the
+        /// rules of the US budget form, as another user reads it.</summary>
+        public static CellValueDTO ServerCell(int vcubeId, int[] dimensionIds, params string[] memberCodes)
+        {
+            ODCSWebServiceInterface odcs = Viewer().getODCS();
+            int[] ids = memberCodes.Select(code => odcs.getMembers(new getMembersRequest { memberCodes = new[] { code } })[0].ID).ToArray();
+            return odcs.getCellValues(new getCellValuesRequest { vcubeId = vcubeId, formSetId = 1, formId = 11, dimensionIds = dimensionIds, crossings = new[] { ids } })[0];
         }
 
         public void Dispose()

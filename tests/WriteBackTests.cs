@@ -28,11 +28,7 @@ namespace PririTor.Tests
         /// <summary>The rolling plan's USD/AMOUNT/PTD value of an account of an organization (US by default) in a period, as another user reads it.</summary>
         private static double Rolling(string account, string time, string organization = "US")
         {
-            FMAuthenticationService auth = FMServer.Instance.getFMAuthenticationService();
-            var r = auth.logon(new FMAuthenticationService.logonRequest { userName = "viewer", password = "view2026" });
-            ODCSWebServiceInterface odcs = auth.getSession(r.ticket).getODCS();
-            int[] ids = new[] { account, organization, time, "USD", "AMOUNT", "PTD" }.Select(code => odcs.getMembers(new getMembersRequest { memberCodes = new[] { code } })[0].ID).ToArray();
-            return odcs.getCellValues(new getCellValuesRequest { vcubeId = 3, formSetId = 1, formId = 11, dimensionIds = new[] { 1, 2, 3, 4, 5, 7 }, crossings = new[] { ids } })[0].value;
+            return Session.ServerCell(3, new[] { 1, 2, 3, 4, 5, 7 }, account, organization, time, "USD", "AMOUNT", "PTD").value;
         }
 
         [Fact]
@@ -282,9 +278,7 @@ namespace PririTor.Tests
         /// <summary>The rows of the form set's supplemental schedule of a code, as another user reads them.</summary>
         private static Com.Sas.Ses.OfficeIntegration.Model.FMExcelService.SupplementalRowDTO[] ScheduleRows(string code)
         {
-            FMAuthenticationService auth = FMServer.Instance.getFMAuthenticationService();
-            var r = auth.logon(new FMAuthenticationService.logonRequest { userName = "viewer", password = "view2026" });
-            Com.Sas.Ses.OfficeIntegration.Model.FMExcelService.SupplementalScheduleDTO schedule = auth.getSession(r.ticket).getFMExcelService().getSupplementalSchedules(new Com.Sas.Ses.OfficeIntegration.Model.FMExcelService.getSupplementalSchedulesRequest { formSetId = 1 })
+            Com.Sas.Ses.OfficeIntegration.Model.FMExcelService.SupplementalScheduleDTO schedule = Session.Viewer().getFMExcelService().getSupplementalSchedules(new Com.Sas.Ses.OfficeIntegration.Model.FMExcelService.getSupplementalSchedulesRequest { formSetId = 1 })
                 .schedules.FirstOrDefault(x => x.code == code);
             return schedule == null ? new Com.Sas.Ses.OfficeIntegration.Model.FMExcelService.SupplementalRowDTO[0] : schedule.rows;
         }
