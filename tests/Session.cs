@@ -96,31 +96,20 @@ namespace PririTor.Tests
         public object Cell(string address) { return Sheet.get_Range(address).Value2; }
 
         /// <summary>
-        /// The US budget form's workbook as the portal hands it to Excel (its hidden sheet holds the form's user), then
-        /// log on and a data entry table (in the form's design, budgetMode "create": a table) at B2: slicers B2:C4, columns C5.. (the periods given), rows 6.. (GROSS_MARGIN,
-        /// then the accounts given).
+        /// The US budget form as the portal hands it over to the user (portal BUD_US; budgetMode "create": its form set's
+        /// template to design), then a data entry table (in the design: a table) at B2: slicers B2:C4, columns C5.. (the
+        /// periods given), rows 6.. (GROSS_MARGIN, then the accounts given); the book's write-back delay set by a macro. The target hierarchy is the one the portal gives (the target dimension's default, 21).
         /// </summary>
         public static Session OpenForm(string accounts = "SALES;COGS", string times = "2026_Q1;2026_01;2026_02;2026_03", int writebackSeconds = 30, string userName = "planner", string password = "plan2026",
             string model = "PLAN", string organization = "US", int targetHierarchyId = 0, string budgetMode = null)
         {
             Session s = new Session();
-            HiddenWorksheet hidden = new HiddenWorksheet(s.Excel.ActiveWorkbook);
-            hidden.Create();
-            User user = new User { lockName = "BUD_US" };
-            user.budget.formId = 11;
-            user.budget.formSetId = 1;
-            user.budget.formTemplateId = 21;
-            user.budget.targetDimensionId = 2;
-            user.budget.targetMemberId = 202;
-            user.budget.mode = budgetMode;
-            if (targetHierarchyId > 0)
-                user.budget.targetHierarchyId = targetHierarchyId;
-            Book book = new Book(Com.Sas.Ses.OfficeIntegration.Model.Constants.XML_Book_Version, Com.Sas.Ses.OfficeIntegration.Model.Constants.XML_Book_Version_String, null) { formId = 11, formSetId = 1, formTargetMemberId = 202, intellWritebackTimeInSecs = writebackSeconds };
-            hidden.Save(book.toXML(false), user.toXML(false), "", null);
-            s.LogOn(userName, password);
-            s.Do("dialog DemoWizard selectModel(" + model + "); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION," + organization + "); setMembers(ACCOUNT,\"GROSS_MARGIN;" + accounts + "\"); setMembers(TIME,\"" + times + "\")",
+            s.Do("portal BUD_US " + userName + " " + password + (budgetMode == "create" ? " template" : ""),
+                 "dialog DemoWizard selectModel(" + model + "); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION," + organization + "); setMembers(ACCOUNT,\"GROSS_MARGIN;" + accounts + "\"); setMembers(TIME,\"" + times + "\")",
                  "select B2",
                  budgetMode == "create" ? "ribbon FMSMenuItemCreateTable" : "ribbon FMSMenuItemInsertDataEntryTable");
+            if (writebackSeconds != 30)
+                s.Do("api BookController.book.intellWritebackTimeInSecs = " + writebackSeconds);
             return s;
         }
 

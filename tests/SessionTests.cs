@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Com.Sas.Ses.OfficeIntegration.Model;
+using Com.Sas.Ses.OfficeIntegration.Model.FMExcelService;
 using Com.Sas.Ses.OfficeIntegration.Server.ODCS;
 using Com.Sas.Ses.OfficeIntegration.Service;
 using Microsoft.Office.Interop.Excel;
@@ -144,6 +145,25 @@ namespace PririTor.Tests
                 s.Do("api Logoff");
                 Assert.False(Addin.Server().IsLoggedOn());
                 Assert.False(ribbon.GetEnabled("FMSMenuItemRefresh"));
+            }
+        }
+
+        /// <summary>The portal hands the US budget form over: refused with a wrong password; writable, its lock held,
+        /// to the planner; read-only, with the server's refusal of the lock, to the viewer.</summary>
+        [Fact]
+        public void PortalHandsTheFormOverWritableToThePlannerAndReadOnlyToTheViewer()
+        {
+            using (Session s = new Session())
+            {
+                Assert.Contains("not opened", s.Output("portal BUD_US planner wrong"));
+                Assert.Contains("opened Book2", s.Output("portal BUD_US planner plan2026"));
+                Assert.Contains("False", s.Output("api BookController.book.readOnly"));
+                Assert.Equal("planner", Session.Viewer().getFMExcelService().getForm(new getFormRequest { formId = 11 }).form.lockedBy);
+            }
+            using (Session s = new Session())
+            {
+                Assert.Contains("The user viewer may only read.", s.Output("portal BUD_US viewer view2026"));
+                Assert.Contains("True", s.Output("api BookController.book.readOnly"));
             }
         }
     }

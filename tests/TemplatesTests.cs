@@ -137,12 +137,12 @@ namespace PririTor.Tests
             {
                 s.Do("save " + Path.GetFullPath("j37form.xls"));
                 object total = s.Cell("C7");
-                // The save dialog's suggestion: the form set's name (none here) and a dash before the workbook's name.
-                File.Delete("-j37form.xls");
+                // The save dialog's suggestion: the form set's name and a dash before the workbook's name.
+                File.Delete("Budget 2026-j37form.xls");
                 s.Do("dialog DialogForm Text", "ribbon FMSMenuItemGoOffline");
                 Assert.Equal("planner", server().getForm(new getFormRequest { formId = 11 }).form.checkoutUser);
                 // Opened again it draws from its local store; a value typed there is kept with the saved workbook.
-                string open = "open " + Path.GetFullPath("-j37form.xls");
+                string open = "open " + Path.GetFullPath("Budget 2026-j37form.xls");
                 s.Do(open, "type D7 37", "save", "close", open);
                 Assert.Equal(total, s.Cell("C7"));
                 Assert.Equal(37.0, s.Cell("D7"));

@@ -379,7 +379,7 @@ namespace Microsoft.Office.Interop.Excel
                 if (!System.IO.File.Exists(full))
                     throw new System.IO.FileNotFoundException("Excel cannot find the file", full);
                 wb = new WorkbookImpl(app, System.IO.Path.GetFileName(full), full);
-                wb.addSheet("Sheet1", null, false);
+                wb.read(full);
             }
             wb.ReadOnly = ReadOnly is bool b && b;
             open(wb);
@@ -559,13 +559,40 @@ namespace Microsoft.Office.Interop.Excel
             var sb = new System.Text.StringBuilder();
             foreach (WorksheetImpl ws in copy.sheets.list)
             {
-                sb.Append('[').Append(ws.Name).Append(']').AppendLine();
+                sb.Append('[').Append(ws.Name).Append(']').Append(ws.Visible == XlSheetVisibility.xlSheetVisible ? "" : "\t" + (int)ws.Visible).AppendLine();
                 foreach (var kv in ws.cells.OrderBy(kv => kv.Key))
                     if (kv.Value.Value != null || kv.Value.Formula != null)
                         sb.Append(WorksheetImpl.row(kv.Key)).Append(',').Append(WorksheetImpl.col(kv.Key)).Append('\t')
                           .Append(Convert.ToString(kv.Value.Value, System.Globalization.CultureInfo.InvariantCulture)).Append('\t').Append(kv.Value.Formula).AppendLine();
             }
             System.IO.File.WriteAllText(full, sb.ToString());
+        }
+
+        /// <summary>Reads back the listing that store wrote (a sheet per "[name]" line, then "row,column\tvalue\tformula"
+        /// lines); a file that is no listing opens as an empty Sheet1.</summary>
+        internal void read(string full)
+        {
+            WorksheetImpl ws = null;
+            foreach (string line in System.IO.File.ReadAllLines(full))
+            {
+                string[] parts = line.Split(new[] { '\t' }, 3);
+                if (line.StartsWith("[") && parts[0].EndsWith("]"))
+                {
+                    ws = addSheet(parts[0].Substring(1, parts[0].Length - 2), null, false);
+                    if (parts.Length > 1)
+                        ws.Visible = (XlSheetVisibility)int.Parse(parts[1]);
+                }
+                else if (ws != null && parts.Length == 3)
+                {
+                    string[] rc = parts[0].Split(',');
+                    Cell c = ws.cell(int.Parse(rc[0]), int.Parse(rc[1]));
+                    c.Value = double.TryParse(parts[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double d) ? d
+                        : bool.TryParse(parts[1], out bool b) ? b : (object)(parts[1].Length == 0 ? null : parts[1]);
+                    c.Formula = parts[2].Length == 0 ? null : parts[2];
+                }
+            }
+            if (sheets.list.Count == 0)
+                addSheet("Sheet1", null, false);
         }
 
         private bool beforeSave(bool saveAsUI)

@@ -342,7 +342,8 @@ namespace Com.Sas.Ses.OfficeIntegration.Model.FMExcelService
     // Requests and responses
     // ======================================================================================================
 
-    public class getFormRequest { public int formId; }
+    /// <summary>A form by id, or by its code when formCode is given.</summary>
+    public class getFormRequest { public int formId; public string formCode; }
     public class getFormResponse { public FormDTO form; }
 
     public class getFormSetRequest { public int formSetId; }

@@ -81,7 +81,13 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
             lock (server.sync)
             {
                 server.live(_session);
-                return new getFormResponse { form = toDTO(form(request.formId)) };
+                FormRec f = request.formCode == null ? form(request.formId)
+                    : server.formSets.SelectMany(x => x.forms).FirstOrDefault(x => string.Equals(x.code, request.formCode, StringComparison.OrdinalIgnoreCase));
+                if (f == null)
+                {
+                    throw new ArgumentException("No form " + request.formCode + ".");
+                }
+                return new getFormResponse { form = toDTO(f) };
             }
         }
 

@@ -48,6 +48,8 @@ namespace PririTor.Start
                                form, as with api), then press its OK button (or Cancel when the last call is cancel);
                                a WPF control hosted in a form is answered by its own type name; then the button
                                the last call names is pressed, or else its default (or cancel) button
+  portal <form> <user> <password> [template]   the portal hands a form over (by its code, e.g. BUD_US) to the user,
+                               or with template its form set's template to design: Excel opens it, the add-in logs on
   quit                         close Excel";
 
         private static ApplicationClass _xl;
@@ -215,6 +217,10 @@ namespace PririTor.Start
                         _dialogTimer.Tick += answerDialogs;
                         _dialogTimer.Start();
                     }
+                    break;
+                case "portal":
+                    RedirectLoader loader = new RedirectLoader();
+                    Console.WriteLine(loader.Load(words[0], words[1], words[2], words.Length > 3 && words[3] == "template") ? "opened " + loader.LoadedWorkbook.Name : "not opened");
                     break;
                 default:
                     Console.WriteLine("unknown command (help lists them)");

@@ -181,16 +181,4 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
 
         public void complete() { performBatchPublish = false; }
     }
-
-    /// <summary>The loader that opens a workbook handed over by a redirect (portal launch); its state.</summary>
-    public class RedirectLoader
-    {
-        public enum LoadStateEnum { None, Loading, Success, FileFinishedLoading, Failed }
-
-        public LoadStateEnum LoadState;
-        /// <summary>The user XML that came with the redirect.</summary>
-        public string UserString;
-        /// <summary>The workbook that the redirect loaded.</summary>
-        public Microsoft.Office.Interop.Excel.Workbook LoadedWorkbook;
-    }
 }

@@ -191,7 +191,7 @@ namespace SAS.FM.Common
             app.WorkbookActivate += OnWorkbookActivate;
         }
 
-        /// <summary>The loader of a redirected file, when the shell was started with one (none here).</summary>
+        /// <summary>The loader of the form the portal is handing over (null when none is).</summary>
         public RedirectLoader RedirectLoader { get; internal set; }
 
         public void OnWorkbookOpen(Workbook wb)

@@ -81,8 +81,8 @@ namespace SAS.FM.Common
         }
 
         /// <summary>Logs on to the server given as "host[:port]" (empty: the settings' server). False, with
-        /// lastError, when the server refuses the user or password.</summary>
-        public bool LogOn(string environment, string user, string password)
+        /// lastError, when the server refuses the user or password. local: from Excel, not the portal.</summary>
+        public bool LogOn(string environment, string user, string password, bool local = true)
         {
             string host;
             int port;
@@ -99,7 +99,7 @@ namespace SAS.FM.Common
                 });
                 connected(host, port, user, r);
                 _password = password;
-                localLogOn = true;
+                localLogOn = local;
                 return true;
             }
             catch (UnauthorizedAccessException ex)
