@@ -335,6 +335,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                     object v = i < _result.values.GetLength(0) && j < _result.values.GetLength(1) ? _result.values[i, j] : null;
                     _values[i, j] = v == null ? double.NaN : Convert.ToDouble(v);
                 }
+            getProtectionMap(true);
         }
 
         /// <summary>The result less its row and column slices that hold every member of a member combination of filters.</summary>
@@ -1021,6 +1022,8 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         {
             if (isWriteable(false) && (bitsAt(vcoord) & DataChunkAttributeMap.WRITABLE) != 0)
                 return ModelConstants.MemberWriteability.WRITABLE;
+            if (isFormProtected(vcoord))
+                return ModelConstants.MemberWriteability.CELLWRITE_LOCKED_BY_FORMULA;
             QueryCoordinate qc = toQC(vcoord);
             // a roll-up (not of time) of a writeable table: writing it makes the server allocate it
             if (isCellAllocateable(vcoord) && !queriedTuples(qc.row, qc.column).Any(t => t.hierarchy.dimensionTypeRole == DimensionTypeRoles.TimeRoleId && t.hierarchy.hasChildren(t.member)))
@@ -1073,7 +1076,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             return (ruleLevelAt(vcoord) & CellRuleBits.PROTECTION_FORM) != 0;
         }
 
-        public bool isFloatProtected(ViewCoordinate vcoord) { return isFormProtected(vcoord); }
+        public bool isFloatProtected(ViewCoordinate vcoord) { return (bitsAt(vcoord) & DataChunkAttributeMap.PROTECTED_MEMBER) != 0; }
 
         public bool isFormHeld(ViewCoordinate vcoord)
         {
