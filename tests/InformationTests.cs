@@ -34,7 +34,6 @@ namespace PririTor.Tests
         {
             using (Session s = new Session())
             {
-                s.Excel.SheetsInNewWorkbook = 3;   // the details go on the third sheet of a new workbook
                 s.LogOnWithTable();
                 s.Do("rightclick C7 FMSMenuItemRMBShowDetails");
                 Assert.NotEqual("Book1", s.Excel.ActiveWorkbook.Name);
@@ -58,7 +57,6 @@ namespace PririTor.Tests
             {
                 using (Session s = new Session())
                 {
-                    s.Excel.SheetsInNewWorkbook = 3;
                     s.LogOn();
                     s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US); setMembers(ACCOUNT,RENT)",
                          "select B2", "ribbon FMSMenuItemCreateTable", "rightclick C6 FMSMenuItemRMBShowDetails");

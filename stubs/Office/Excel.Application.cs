@@ -141,8 +141,8 @@ namespace Microsoft.Office.Interop.Excel
         public bool EnableEvents { get; set; } = true;
         public bool DisplayAlerts { get; set; } = true;
         public bool ScreenUpdating { get; set; } = true;
-        /// <summary>The number of worksheets a new workbook gets (Excel's option; 1 since Excel 2013, 3 before).</summary>
-        public int SheetsInNewWorkbook { get; set; } = 1;
+        /// <summary>The number of worksheets a new workbook gets (Excel's option; 3 in the Excel the add-in targets, 1 since Excel 2013).</summary>
+        public int SheetsInNewWorkbook { get; set; } = 3;
         public XlCalculation Calculation { get; set; } = XlCalculation.xlCalculationAutomatic;
         public XlMousePointer Cursor { get; set; } = XlMousePointer.xlDefault;
         public dynamic CutCopyMode { get; set; } = false;
@@ -708,6 +708,8 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic Add(object Before = null, object After = null, object Count = null, object Type = null)
         {
             WorksheetImpl after = After as WorksheetImpl;
+            if (after == null && !(Before is WorksheetImpl))
+                Before = book.activeSheet;   // Excel puts the new sheet before the active one
             if (after == null && Before is WorksheetImpl before)
                 after = list.IndexOf(before) > 0 ? list[list.IndexOf(before) - 1] : null;
             WorksheetImpl ws = book.addSheet(null, after, false);
