@@ -82,6 +82,7 @@ namespace PririTor.Tests
                 string labelMenu = s.Output("rightclick B6");   // a label: only the action that runs on labels is offered
                 Assert.Contains("Explain how a total is built", labelMenu);
                 Assert.DoesNotContain("Open the source system", labelMenu);
+                Assert.Contains(":" + Session.Port + "/actions/ExplainTotal", s.Output("rightclick B6 Explain how a total is built"));
                 string text = s.Output("rightclick C7 Open the source system for the cell");
                 Assert.Contains("/actions/ShowSource?cube=PLAN&ACCOUNT=HEADCOUNT&ORGANIZATION=US&TIME=FY2026&CURRENCY=USD&MEASURE=AMOUNT", text);
             }

@@ -516,7 +516,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Model.FMExcelService
         public int[] memberIdList;
         public int vCubeId;
     }
-    /// <summary>resultUrl: http://127.0.0.1:{port}/actions/{name}?cube={code}&amp;{DIM}={MEMBER}..., answered by
+    /// <summary>resultUrl: http://127.0.0.1:{port}/actions/{name}?cube={code}&amp;{DIM}={MEMBER}... (a label's: no query), answered by
     /// the server's HTTP endpoint.</summary>
     public class runActionResponse { public string resultUrl; }
 

@@ -1205,6 +1205,10 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
                 {
                     throw new ArgumentException("No custom action " + request.actionName + ".");
                 }
+                if (request.vCubeId < 0 && server.baseUrl != null && server.formSets.SelectMany(f => f.actions).Any(a => a.name == request.actionName && a.onLabels))
+                {
+                    return new runActionResponse { resultUrl = server.baseUrl + "/actions/" + Uri.EscapeDataString(request.actionName) };   // a label: no crossing
+                }
                 CubeRec c = server.cubeById(request.vCubeId);
                 int[] at = server.align(c, request.dimensionIdList, request.memberIdList, false);
                 if (at == null)

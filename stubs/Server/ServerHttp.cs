@@ -215,7 +215,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
             {
                 Com.Sas.Ses.OfficeIntegration.Model.FMExcelService.CustomActionDTO a = formSets.SelectMany(f => f.actions).FirstOrDefault(x => x.name == name);
                 CubeRec c = cubes.FirstOrDefault(x => string.Equals(x.code, req.QueryString["cube"], StringComparison.OrdinalIgnoreCase));
-                if (a == null || c == null)
+                if (a == null || c == null && req.QueryString["cube"] != null)
                 {
                     reply(ctx.Response, 404, "text/plain", Encoding.UTF8.GetBytes("No action " + name + " or model"));
                     return;
@@ -223,7 +223,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
                 List<int> dimIds = new List<int>(), memberIds = new List<int>();
                 html.Append("<html><body><h1>").Append(SecurityElement.Escape(a.name)).Append("</h1><p>")
                     .Append(SecurityElement.Escape(a.desc)).Append("</p><table>");
-                foreach (DimRec d in c.dims)
+                foreach (DimRec d in c == null ? new List<DimRec>() : c.dims)   // a label's action has no crossing
                 {
                     MemberRec m;
                     string code = req.QueryString[d.code];
@@ -235,7 +235,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
                             .Append(SecurityElement.Escape(m.code)).Append("</td><td>").Append(SecurityElement.Escape(m.name)).Append("</td></tr>");
                     }
                 }
-                int[] at = align(c, dimIds.ToArray(), memberIds.ToArray(), false);
+                int[] at = c == null ? null : align(c, dimIds.ToArray(), memberIds.ToArray(), false);
                 double v = at == null ? double.NaN : valueOf(c, at, c.dims.Select(d => d.defaultHierarchy).ToArray());
                 html.Append("</table><p>Value: ").Append(double.IsNaN(v) ? "no data" : v.ToString("R", CultureInfo.InvariantCulture))
                     .Append("</p></body></html>");
