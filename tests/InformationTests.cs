@@ -23,6 +23,9 @@ namespace PririTor.Tests
             {
                 Assert.Contains("The cell can be written to.\nThe data was read.", s.Output("rightclick D7 FMSMenuItemRMBCellInformation"));
                 Assert.Contains("The cell cannot be written to.\nThe data was read.", s.Output("rightclick C6 FMSMenuItemRMBCellInformation"));
+                s.Do("rightclick D7 FMSMenuItemRMBHoldCell", "rightclick D8 FMSMenuItemRMBProtectCell", "ribbon FMSMenuItemRefresh");
+                Assert.Contains("The cell can be written to.\nThe value is held on this form set.", s.Output("rightclick D7 FMSMenuItemRMBCellInformation"));
+                Assert.Contains("The cell is protected by a rule of the form.\nThe data was read.", s.Output("rightclick D8 FMSMenuItemRMBCellInformation"));
             }
         }
 
@@ -31,7 +34,6 @@ namespace PririTor.Tests
         {
             using (Session s = new Session())
             {
-                s.Excel.SheetsInNewWorkbook = 3;   // the details go on the third sheet of a new workbook
                 s.LogOnWithTable();
                 s.Do("rightclick C7 FMSMenuItemRMBShowDetails");
                 Assert.NotEqual("Book1", s.Excel.ActiveWorkbook.Name);
@@ -55,7 +57,6 @@ namespace PririTor.Tests
             {
                 using (Session s = new Session())
                 {
-                    s.Excel.SheetsInNewWorkbook = 3;
                     s.LogOn();
                     s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US); setMembers(ACCOUNT,RENT)",
                          "select B2", "ribbon FMSMenuItemCreateTable", "rightclick C6 FMSMenuItemRMBShowDetails");
@@ -81,6 +82,7 @@ namespace PririTor.Tests
                 string labelMenu = s.Output("rightclick B6");   // a label: only the action that runs on labels is offered
                 Assert.Contains("Explain how a total is built", labelMenu);
                 Assert.DoesNotContain("Open the source system", labelMenu);
+                Assert.Contains(":" + Session.Port + "/actions/ExplainTotal", s.Output("rightclick B6 Explain how a total is built"));
                 string text = s.Output("rightclick C7 Open the source system for the cell");
                 Assert.Contains("/actions/ShowSource?cube=PLAN&ACCOUNT=HEADCOUNT&ORGANIZATION=US&TIME=FY2026&CURRENCY=USD&MEASURE=AMOUNT", text);
             }
