@@ -163,11 +163,6 @@ namespace PririTor.Tests
                 s.Do("select F2",
                      "dialog MemberBrowser hierarchyList.SelectedIndex = 0; memberList.SetSelected(2,true); memberList.SetSelected(3,true); direction.SelectedIndex = 0; postSelected(); Close()",
                      "ribbon FMSMenuItemMemberBrowser");
-                for (int i = 0; i < 10 && s.Cell("F2") == null; i++)
-                {
-                    System.Windows.Forms.Application.DoEvents();   // the modeless browser lives on Excel's message loop
-                    System.Threading.Thread.Sleep(60);
-                }
                 Assert.Equal("SALES", s.Cell("F2"));
                 Assert.Equal("COGS", s.Cell("F3"));
                 Assert.Null(s.Cell("F4"));

@@ -124,6 +124,9 @@ namespace PririTor.Tests
             using (Session s = OpenRollingForm())
             {
                 double[] before = { Rolling("SALES", "2026_01"), Rolling("SALES", "2026_02") };
+                // OK with text that is no number is refused by the OK button: nothing is written
+                s.Do("select D7:E7", "dialog AdjustDialog tbMultiplier.Text = 110%", "rightclick D7 FMSMenuItemRMBAdjustValues");
+                Assert.Equal(before[0], Rolling("SALES", "2026_01"));
                 s.Do("select D7:E7", "dialog AdjustDialog tbMultiplier.Text = 1.5", "rightclick D7 FMSMenuItemRMBAdjustValues", "ribbon FMSMenuItemRefresh");
                 Assert.Equal(before[0] * 1.5, Rolling("SALES", "2026_01"), 6);
                 Assert.Equal(before[1] * 1.5, Rolling("SALES", "2026_02"), 6);

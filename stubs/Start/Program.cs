@@ -47,7 +47,11 @@ namespace PririTor.Start
   dialog <form> <call>[; ...]  answer the next <form> dialog the add-in shows: run the calls on it (members of the
                                form, as with api), then press its OK button (or Cancel when the last call is cancel);
                                a WPF control hosted in a form is answered by its own type name; then the button
-                               the last call names is pressed, or else its default (or cancel) button
+                               the last call names is pressed, or else its default (or cancel) button, or else the
+                               button that gives OK (or Cancel); a modeless form open already, or opened by the next
+                               command, is answered then; a message box an answer opens is answered by another dialog
+                               (dialog MessageBoxForm ok)
+  wait <seconds>               let Excel's message loop run (timers, modeless forms) for that long
   quit                         close Excel";
 
         private static ApplicationClass _xl;
@@ -215,11 +219,19 @@ namespace PririTor.Start
                         _dialogTimer.Tick += answerDialogs;
                         _dialogTimer.Start();
                     }
+                    answerDialogs(null, EventArgs.Empty);
+                    break;
+                case "wait":
+                    for (DateTime end = DateTime.Now.AddSeconds(double.Parse(rest, CultureInfo.InvariantCulture)); DateTime.Now < end; System.Threading.Thread.Sleep(20))
+                        System.Windows.Forms.Application.DoEvents();
                     break;
                 default:
                     Console.WriteLine("unknown command (help lists them)");
                     break;
             }
+            // a modeless form the command opened waits on Excel's message loop: answered now
+            if (_answers.Count > 0 && command != "dialog")
+                answerDialogs(null, EventArgs.Empty);
         }
 
         private static Workbook activeBook()
@@ -362,22 +374,35 @@ namespace PririTor.Start
                 {
                     foreach (string call in parts.Where(c => c != "cancel" && c != "ok"))
                         Console.WriteLine(show(last = evaluate(target, call)));
+                    System.Windows.Forms.DialogResult result = cancel ? System.Windows.Forms.DialogResult.Cancel : System.Windows.Forms.DialogResult.OK;
+                    System.Windows.Forms.IButtonControl button = (cancel ? form.CancelButton : form.AcceptButton) ?? resultButton(form, result);
+                    System.Windows.Controls.Button wpf = target != hosted ? null : last as System.Windows.Controls.Button ?? wpfButton(hosted, !cancel);
+                    if (wpf != null)
+                        // as the user's click: WPF raises Click from the button's OnClick
+                        typeof(System.Windows.Controls.Primitives.ButtonBase).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(wpf, null);
+                    else if (button != null)
+                        button.PerformClick();
+                    else
+                        form.DialogResult = result;
                 }
                 finally
                 {
                     _dialogTimer.Dispose();
                     _dialogTimer = outer;
                 }
-                System.Windows.Forms.IButtonControl button = cancel ? form.CancelButton : form.AcceptButton;
-                System.Windows.Controls.Button wpf = target != hosted ? null : last as System.Windows.Controls.Button ?? wpfButton(hosted, !cancel);
-                if (wpf != null)
-                    // as the user's click: WPF raises Click from the button's OnClick
-                    typeof(System.Windows.Controls.Primitives.ButtonBase).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(wpf, null);
-                else if (button != null)
-                    button.PerformClick();
-                else
-                    form.DialogResult = cancel ? System.Windows.Forms.DialogResult.Cancel : System.Windows.Forms.DialogResult.OK;
             }
+        }
+
+        /// <summary>The button of a form that gives the result (a form whose OK button is not its default one).</summary>
+        private static System.Windows.Forms.Button resultButton(System.Windows.Forms.Control c, System.Windows.Forms.DialogResult result)
+        {
+            foreach (System.Windows.Forms.Control child in c.Controls)
+            {
+                System.Windows.Forms.Button b = child as System.Windows.Forms.Button;
+                if (b != null && b.DialogResult == result || (b = resultButton(child, result)) != null)
+                    return b;
+            }
+            return null;
         }
 
         /// <summary>The default (or cancel) button of a WPF element's tree.</summary>
