@@ -790,6 +790,11 @@ namespace PririTor
 		{
 			Com.Sas.Ses.OfficeIntegration.Model.Global.DebugMessage("Publish(...) function is called.", Com.Sas.Ses.OfficeIntegration.Model.Global.DebugMessageLevel.VERBOSE_DEBUG);
 			Publish pub = new Publish(this, applicationExcel);
+			// The publish copies the workbook with SaveCopyAs, which does not go through the add-in's
+			// before-save step: it is run first, as Save template does.
+			bool cancelled = false;
+			if (applicationExcel.ActiveWorkbook != null)
+				OnWorkbookBeforeSave(applicationExcel.ActiveWorkbook, false, ref cancelled);
 			pub.publishReport();
 		}
 		//------------------------------------------------------------------------------------//
