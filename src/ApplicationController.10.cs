@@ -192,12 +192,9 @@ namespace PririTor
                         logout(obc, true, true);
                         _bcm.Remove(obc);
                     }
-                    // Builds a sibling path by appending "_copy" before the first dot of the full
-                    // path, e.g. "C:\r\Q1.xlsx" gives "C:\r\Q1_copy.xlsx". The split is on the
-                    // first dot anywhere in the path, so a dot in a folder name puts the suffix
-                    // there, and a path with no dot leaves parts with one element and the next
-                    // lines throw.
-                    string[] parts = wk.FullName.Split(new char[] { '.' }, 2);
+                    // Builds a sibling path by appending "_copy" before the file's extension,
+                    // e.g. "C:\r\Q1.xlsx" gives "C:\r\Q1_copy.xlsx".
+                    string[] parts = { System.IO.Path.ChangeExtension(wk.FullName, null), System.IO.Path.GetExtension(wk.FullName).TrimStart('.') };
                     parts[0] = parts[0] + "_copy";
                     string altName = parts[0] + "." + parts[1];
                     string realName = wk.FullName;
@@ -551,9 +548,8 @@ namespace PririTor
                 if (wk != null)
                 {
                     // Same "_copy" naming as in purgeTableContents: the suffix goes before the
-                    // first dot in the whole path, so a path without a dot makes parts[1] throw
-                    // inside this finally block and the workbook is then neither saved nor closed.
-                    string[] parts = wk.FullName.Split(new char[] { '.' }, 2);
+                    // file's extension.
+                    string[] parts = { System.IO.Path.ChangeExtension(wk.FullName, null), System.IO.Path.GetExtension(wk.FullName).TrimStart('.') };
                     parts[0] = parts[0] + "_copy";
                     string altName = parts[0] + "." + parts[1];
                     string realName = wk.FullName;

@@ -82,6 +82,8 @@ namespace PririTor.Tests
                 Assert.True(contentExists("Reports14", "Plan14", "xls"));
                 // A refreshable report is published without its numbers: the copy's data cells are cleared.
                 string file = new System.Net.WebClient().DownloadString("http://127.0.0.1:" + Session.Port + "/dav/Reports14/Plan14.xls");
+                // published before the workbook's first save, it keeps its table
+                Assert.DoesNotContain("<views />", file);
                 Assert.Contains("6,2\tNet income", file);
                 Assert.DoesNotContain("6,3\t" + s.Cell("C6"), file);
             }
@@ -161,7 +163,11 @@ namespace PririTor.Tests
             using (Session s = new Session())
             {
                 openWithUser(s, "j14template.xls", "<budget formSetId=\"1\" formTemplateId=\"21\" formSetName=\"Budget 2026\" mode=\"create\" publishPath=\"Templates14\"/>");
-                Assert.Contains("The template was saved.", messageBoxes(s, "ribbon FMSMenuItemSaveTemplate"));
+                // the documents folder of a user named first.last
+                SAS.FM.Common.CommonGlobal.ConfigSettings["DefaultDocumentsFolder"] = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "first.last")).FullName;
+                try { Assert.Contains("The template was saved.", messageBoxes(s, "ribbon FMSMenuItemSaveTemplate")); }
+                finally { SAS.FM.Common.CommonGlobal.ConfigSettings["DefaultDocumentsFolder"] = null; }
+                Assert.True(s.Excel.EnableEvents);
                 Assert.True(contentExists("Templates14", "21", "xls"));
                 Assert.True(contentExists("Templates14", "21_web", "xml"));
             }
