@@ -886,9 +886,8 @@ namespace PririTor
             string def = Path.Combine(locationdir, ret);
 
             string lctotal = Thread.CurrentThread.CurrentUICulture.Name;
-            // Takes the first two letters of the culture name; an invariant culture name is empty,
-            // so Substring throws.
-            string lc = lctotal.Substring(0, 2);// de, fr, em, etc
+            // Takes the first two letters of the culture name; an invariant culture name is empty.
+            string lc = lctotal.Length < 2 ? lctotal : lctotal.Substring(0, 2);// de, fr, em, etc
 
             string total = Path.Combine(Path.Combine(locationdir, lctotal), ret);
             string partial = Path.Combine(Path.Combine(locationdir, lc), ret);

@@ -196,6 +196,9 @@ namespace PririTor.Tests
                 Assert.Contains("Version 5.6.2", text);
                 Assert.Contains("Server: 127.0.0.1:" + Session.Port, text);
                 Assert.Contains("Server: 127.0.0.1\nPort: " + Session.Port, s.Output("ribbon SASSESFMSDisplayServerInfo"));
+                // Help reaches the Windows help viewer's call (not here) where the UI culture is the invariant one
+                System.Threading.Thread.CurrentThread.CurrentUICulture = System.Globalization.CultureInfo.InvariantCulture;
+                Assert.Contains("hhctrl", s.Output("ribbon FMSMenuItemHelp"));
             }
         }
     }
