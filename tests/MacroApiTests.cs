@@ -149,6 +149,22 @@ namespace PririTor.Tests
         }
 
         [Fact]
+        public void TableSlicersMembersAndPivotFromTheStart()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOn();
+                s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,\"US;GERMANY\"); setMembers(CURRENCY,EUR); setMembers(ACCOUNT,\"SALES;COGS;RENT\")",
+                     "select B2", "ribbon FMSMenuItemCreateTable");
+                string t = "findTable(Sheet1,6,3).";
+                Assert.Equal("2", Api(s, t + "Hierarchies.Item(ORGANIZATION).AvailableMembers.Count"));
+                Assert.Equal("True", Api(s, t + "Hierarchies.Item(ORGANIZATION).ChangeSlicer GERMANY"));
+                Assert.Equal("Germany", s.Cell("C2"));
+                Assert.Equal(600.0, s.Cell("C6"));
+            }
+        }
+
+        [Fact]
         public void TableWriteReturnCodes()
         {
             using (Session s = Session.OpenForm("RENT;SALARIES"))

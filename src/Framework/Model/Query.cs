@@ -135,6 +135,8 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
 
         public Hierarchy getMetaDataHierarchy(Cube cube, Query query)
         {
+            // a table's hierarchy has no cube of its own: the query's is the one
+            cube = cube ?? query?.cube;
             if (cube == null) return null;
             Hierarchy h = query?.getClientHierarchy(code);
             if (h == null && !string.IsNullOrEmpty(hierarchyCode)) h = cube.getHierarchy(hierarchyCode);

@@ -1462,17 +1462,18 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         /// <summary>Sets the selected member of slicer ordinal and re-queries.</summary>
         public void ChangeSlicer(int ordinal, Member member)
         {
-            Query q = getQuery();
-            if (q == null || q.slicerQueryChunk == null || member == null)
-                return;
-            q.slicerQueryChunk.setMembers(ordinal, 0, new Member[] { member });
-            queryChanged();
+            ChangeSlicers(new[] { ordinal }, new[] { member }, true);
         }
 
         public void ChangeSlicers(int[] ordinals, Member[] members, bool refreshNow)
         {
+            Query q = getQuery();
+            if (q == null || q.slicerQueryChunk == null)
+                return;
             for (int i = 0; i < ordinals.Length && i < members.Length; i++)
-                ChangeSlicer(ordinals[i], members[i]);
+                if (members[i] != null)
+                    q.slicerQueryChunk.setMembers(ordinals[i], 0, new Member[] { members[i] });
+            queryChanged();
             if (refreshNow)
                 refresh(true, false);
         }
