@@ -154,13 +154,18 @@ namespace PririTor.Tests
             using (Session s = new Session())
             {
                 s.LogOn();
-                s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,\"US;GERMANY\"); setMembers(CURRENCY,EUR); setMembers(ACCOUNT,\"SALES;COGS;RENT\")",
+                s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,\"US;GERMANY\"); setMembers(CURRENCY,EUR); setMembers(ACCOUNT,\"RENT;GROSS_MARGIN;SALARIES\")",
                      "select B2", "ribbon FMSMenuItemCreateTable");
                 string t = "findTable(Sheet1,6,3).";
                 Assert.Equal("2", Api(s, t + "Hierarchies.Item(ORGANIZATION).AvailableMembers.Count"));
                 Assert.Equal("True", Api(s, t + "Hierarchies.Item(ORGANIZATION).ChangeSlicer GERMANY"));
                 Assert.Equal("Germany", s.Cell("C2"));
-                Assert.Equal(600.0, s.Cell("C6"));
+                Assert.Equal(80.0, s.Cell("C6"));
+                string account = t + "Hierarchies.Item(ACCOUNT).";
+                Assert.Equal("3", Api(s, account + "DisplayedMembers.Count"));
+                Assert.Equal("7 2", Api(s, account + "Members.Item(GROSS_MARGIN).Row") + " " + Api(s, account + "Members.Item(GROSS_MARGIN).Column"));
+                s.Do("api " + account + "Members.Item(GROSS_MARGIN).Expand");
+                Assert.Equal("Sales", s.Cell("B8"));
             }
         }
 

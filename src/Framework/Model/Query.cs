@@ -154,12 +154,13 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
             return h == null ? -1 : h.dimensionTypeId;
         }
 
-        /// <summary>The members of each selection (one block per QueryMember), filtered by the property rules and vcFilter.</summary>
+        /// <summary>The members of the selections in blocks (the server members of consecutive selections, a calculated member), filtered by the property rules and vcFilter.</summary>
         public Member[][] getNavigableMembers(Cube cube, bool unfiltered, Query query)
         {
             Hierarchy h = getMetaDataHierarchy(cube, query);
             if (h == null) return new Member[0][];
             List<Member[]> blocks = new List<Member[]>();
+            bool lastServer = false;
             QueryMember[] sel = members;
             if (sel == null || sel.Length == 0)
             {
@@ -181,7 +182,11 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
                 CalculatedMember cm = arr.Length > 0 ? null : (query ?? queryChunk?.query)?.calculatedMembers?.FirstOrDefault(c => c != null && c.code == qm.code
                     && string.Equals(c.dimTypeCode, h.dimensionTypeCode, StringComparison.OrdinalIgnoreCase));
                 if (cm != null) arr = new[] { cm.toMember(h) };
-                if (arr.Length > 0) blocks.Add(arr);
+                if (arr.Length == 0) continue;
+                // the server members of consecutive selections make one block; a calculated member is a block of its own
+                if (cm == null && lastServer) blocks[blocks.Count - 1] = blocks[blocks.Count - 1].Concat(arr).ToArray();
+                else blocks.Add(arr);
+                lastServer = cm == null;
             }
             return blocks.ToArray();
         }
