@@ -152,6 +152,9 @@ namespace PririTor
 				Com.Sas.Ses.OfficeIntegration.Model.Hierarchy[] _rowsHierarchiesTmp;
 				
 				_tableController.PrePivot(out _columnsHierarchiesTmp, out _rowsHierarchiesTmp, out _sliceHierarchiesTmp, out _narrativeHierarchiesTmp, out newColumnByMembers, out newRowByMembers);
+				// PrePivot leaves the slicers and the available hierarchies null where there are none (its other callers test for it)
+				_sliceHierarchiesTmp = _sliceHierarchiesTmp ?? new Com.Sas.Ses.OfficeIntegration.Model.Hierarchy[0];
+				_narrativeHierarchiesTmp = _narrativeHierarchiesTmp ?? new Com.Sas.Ses.OfficeIntegration.Model.Hierarchy[0];
 				
 				//move to defined role and position
 				System.Collections.ArrayList rowsAL = new System.Collections.ArrayList();
@@ -201,6 +204,7 @@ namespace PririTor
 				
 				columnsAL.Remove(replaceDim);
 				rowsAL.Remove(replaceDim);
+				slicersAL.Remove(replaceDim);
 				availAL.Remove(replaceDim);
 				
 				

@@ -166,6 +166,14 @@ namespace PririTor.Tests
                 Assert.Equal("7 2", Api(s, account + "Members.Item(GROSS_MARGIN).Row") + " " + Api(s, account + "Members.Item(GROSS_MARGIN).Column"));
                 s.Do("api " + account + "Members.Item(GROSS_MARGIN).Expand");
                 Assert.Equal("Sales", s.Cell("B8"));
+                // every hierarchy is placed: none is left available
+                for (int i = 0; i < 2; i++)
+                {
+                    Assert.Equal("True", Api(s, t + "Pivot ORGANIZATION Column 1"));
+                    Assert.Equal("Germany", s.Cell("D5"));
+                    Assert.Equal("True", Api(s, t + "Pivot ORGANIZATION Slicer 0"));
+                    Assert.Equal("Organization", s.Cell("B2"));
+                }
             }
         }
 
