@@ -149,7 +149,7 @@ namespace PririTor.Tests
         }
 
         [Fact]
-        public void TableSlicersMembersAndPivotFromTheStart()
+        public void TableSlicersMembersPivotAndBatchWriteFromTheStart()
         {
             using (Session s = new Session())
             {
@@ -174,6 +174,14 @@ namespace PririTor.Tests
                     Assert.Equal("True", Api(s, t + "Pivot ORGANIZATION Slicer 0"));
                     Assert.Equal("Organization", s.Cell("B2"));
                 }
+            }
+            using (Session s = Session.OpenForm("RENT;SALARIES"))
+            {
+                double rent = Server("RENT", "2026_02") + 7;
+                s.Do("api $t = findTable(Sheet1,7,5)", "api $t.TransactionBegin", "api $c = $t.Crossing(7,5)", "api $c.NewValue = " + rent.ToString(CultureInfo.InvariantCulture));
+                Assert.Equal(rent - 7, Server("RENT", "2026_02"));
+                s.Do("api $t.BatchWrite");
+                Assert.Equal(rent, Server("RENT", "2026_02"));
             }
         }
 
@@ -272,23 +280,24 @@ namespace PririTor.Tests
         [Fact]
         public void CubeCrossingQueryAndWrite()
         {
-            string[,] dims = { { "ACCOUNT", "SALARIES" }, { "ORGANIZATION", "US" }, { "TIME", "2026_03" }, { "CURRENCY", "USD" }, { "MEASURE", "AMOUNT" } };
+            string[] query = { "api $cube = Cube(PLAN)", "api $x = $cube.Crossing {ACCOUNT,SALARIES;ORGANIZATION,US;TIME,2026_03;CURRENCY,USD;MEASURE,AMOUNT}", "api $cube.Crossings.Add $x", "api $cube.ExecuteQuery" };
+            double salaries = Server("SALARIES", "2026_03");
             using (Session s = Session.OpenForm("RENT;SALARIES"))
             {
-                FMCube cube = AddIn().Cube("PLAN");
-                FMCrossing crossing = cube.Crossing(dims);
-                cube.Crossings.Add(crossing);
-                cube.ExecuteQuery();
-                double salaries = Server("SALARIES", "2026_03");
-                Assert.Equal(salaries, cube.getValue(crossing));
-                Assert.Equal(FMAddIn.fmWriteBackReturn.Succeeded, cube.Write(crossing, salaries + 5));
-                Assert.Equal(salaries + 5, Server("SALARIES", "2026_03"));
+                s.Do(query);
+                Assert.Equal(salaries, Number(s, "$cube.getValue $x"));
+                Assert.Equal("Succeeded", Api(s, "$cube.Write $x " + (salaries + 5).ToString(CultureInfo.InvariantCulture)));
+            }
+            using (Session s = Session.OpenForm("RENT;SALARIES"))
+            {
+                s.Do(query);
+                Assert.Equal(salaries + 5, Number(s, "$cube.getValue $x"));
             }
             using (Session s = new Session())
             {
                 s.LogOnWithTable();
-                FMCube cube = AddIn().Cube("PLAN");
-                Assert.Equal(FMAddIn.fmWriteBackReturn.FailedTemplateOrFormRequired, cube.Write(cube.Crossing(dims), 1));
+                s.Do(query);
+                Assert.Equal("FailedTemplateOrFormRequired", Api(s, "$cube.Write $x 1"));
             }
         }
     }

@@ -44,6 +44,8 @@ namespace PririTor.Start
   shape <name>                 click a shape (button, drop-down, picture)
   api <member>[.<member>...] [<args>]   call the macro API (Connect.FMAddIn); a member may take (<args>)
   api <member> = <value>       set a property of the macro API
+  api $<name> = <member>...    keep the result under $<name>: a later api line starts from it ($<name>.<member>)
+                               or passes it as an argument; {a,b;c,d} is a 2-D array argument (rows by ;)
   dialog <form> <call>[; ...]  answer the next <form> dialog the add-in shows: run the calls on it (members of the
                                form, as with api), then press its OK button (or Cancel when the last call is cancel);
                                a WPF control hosted in a form is answered by its own type name; then the button
@@ -123,6 +125,7 @@ namespace PririTor.Start
                 _dialogTimer.Dispose();
             _dialogTimer = null;
             _answers.Clear();
+            _kept.Clear();
         }
 
         /// <summary>Carries out one command line.</summary>
@@ -328,8 +331,16 @@ namespace PririTor.Start
         {
             if (_shell.Extension == null)
                 throw new InvalidOperationException("No add-in is loaded.");
-            return evaluate(_shell.Extension.GetType().GetProperty("FMAddIn").GetValue(_shell.Extension, null), expression);
+            object addIn = _shell.Extension.GetType().GetProperty("FMAddIn").GetValue(_shell.Extension, null);
+            int eq = topLevelIndex(expression, '=');
+            string name = eq < 0 ? "" : expression.Substring(0, eq).Trim();
+            if (name.StartsWith("$") && name.IndexOf('.') < 0)
+                return _kept[name] = evaluate(addIn, expression.Substring(eq + 1).Trim());
+            return evaluate(addIn, expression);
         }
+
+        /// <summary>The results kept by api lines ($name = ...), by name.</summary>
+        private static readonly Dictionary<string, object> _kept = new Dictionary<string, object>();
 
         private static readonly List<KeyValuePair<string, string>> _answers = new List<KeyValuePair<string, string>>();
         private static System.Windows.Forms.Timer _dialogTimer;
@@ -416,6 +427,11 @@ namespace PririTor.Start
             for (int i = 0; i < segments.Count; i++)
             {
                 string segment = segments[i];
+                if (i == 0 && _kept.ContainsKey(segment))
+                {
+                    target = _kept[segment];
+                    continue;
+                }
                 bool last = i == segments.Count - 1;
                 List<string> args = new List<string>();
                 int open = segment.IndexOf('(');
@@ -478,6 +494,17 @@ namespace PririTor.Start
         private static object convert(string text, Type type)
         {
             text = text.Trim();
+            if (_kept.ContainsKey(text))
+                return _kept[text];
+            if (text.StartsWith("{") && text.EndsWith("}"))
+            {
+                string[][] rows = text.Substring(1, text.Length - 2).Split(';').Select(r => r.Split(',')).ToArray();
+                string[,] array = new string[rows.Length, rows[0].Length];
+                for (int r = 0; r < rows.Length; r++)
+                    for (int c = 0; c < rows[r].Length; c++)
+                        array[r, c] = rows[r][c].Trim();
+                return array;
+            }
             if (text.Length >= 2 && text.StartsWith("\"") && text.EndsWith("\""))
                 text = text.Substring(1, text.Length - 2);
             if (type.IsByRef)
@@ -502,8 +529,8 @@ namespace PririTor.Start
             {
                 if (s[i] == '"') quoted = !quoted;
                 else if (quoted) continue;
-                else if (s[i] == '(') depth++;
-                else if (s[i] == ')') depth--;
+                else if (s[i] == '(' || s[i] == '{') depth++;
+                else if (s[i] == ')' || s[i] == '}') depth--;
                 else if (s[i] == c && depth == 0) return i;
             }
             return -1;
