@@ -149,6 +149,43 @@ namespace PririTor.Tests
         }
 
         [Fact]
+        public void TableSlicersMembersPivotAndBatchWriteFromTheStart()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOn();
+                s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,\"US;GERMANY\"); setMembers(CURRENCY,EUR); setMembers(ACCOUNT,\"RENT;GROSS_MARGIN;SALARIES\")",
+                     "select B2", "ribbon FMSMenuItemCreateTable");
+                string t = "findTable(Sheet1,6,3).";
+                Assert.Equal("2", Api(s, t + "Hierarchies.Item(ORGANIZATION).AvailableMembers.Count"));
+                Assert.Equal("True", Api(s, t + "Hierarchies.Item(ORGANIZATION).ChangeSlicer GERMANY"));
+                Assert.Equal("Germany", s.Cell("C2"));
+                Assert.Equal(80.0, s.Cell("C6"));
+                string account = t + "Hierarchies.Item(ACCOUNT).";
+                Assert.Equal("3", Api(s, account + "DisplayedMembers.Count"));
+                Assert.Equal("7 2", Api(s, account + "Members.Item(GROSS_MARGIN).Row") + " " + Api(s, account + "Members.Item(GROSS_MARGIN).Column"));
+                s.Do("api " + account + "Members.Item(GROSS_MARGIN).Expand");
+                Assert.Equal("Sales", s.Cell("B8"));
+                // every hierarchy is placed: none is left available
+                for (int i = 0; i < 2; i++)
+                {
+                    Assert.Equal("True", Api(s, t + "Pivot ORGANIZATION Column 1"));
+                    Assert.Equal("Germany", s.Cell("D5"));
+                    Assert.Equal("True", Api(s, t + "Pivot ORGANIZATION Slicer 0"));
+                    Assert.Equal("Organization", s.Cell("B2"));
+                }
+            }
+            using (Session s = Session.OpenForm("RENT;SALARIES"))
+            {
+                double rent = Server("RENT", "2026_02") + 7;
+                s.Do("api $t = findTable(Sheet1,7,5)", "api $t.TransactionBegin", "api $c = $t.Crossing(7,5)", "api $c.NewValue = " + rent.ToString(CultureInfo.InvariantCulture));
+                Assert.Equal(rent - 7, Server("RENT", "2026_02"));
+                s.Do("api $t.BatchWrite");
+                Assert.Equal(rent, Server("RENT", "2026_02"));
+            }
+        }
+
+        [Fact]
         public void TableWriteReturnCodes()
         {
             using (Session s = Session.OpenForm("RENT;SALARIES"))
@@ -243,23 +280,24 @@ namespace PririTor.Tests
         [Fact]
         public void CubeCrossingQueryAndWrite()
         {
-            string[,] dims = { { "ACCOUNT", "SALARIES" }, { "ORGANIZATION", "US" }, { "TIME", "2026_03" }, { "CURRENCY", "USD" }, { "MEASURE", "AMOUNT" } };
+            string[] query = { "api $cube = Cube(PLAN)", "api $x = $cube.Crossing {ACCOUNT,SALARIES;ORGANIZATION,US;TIME,2026_03;CURRENCY,USD;MEASURE,AMOUNT}", "api $cube.Crossings.Add $x", "api $cube.ExecuteQuery" };
+            double salaries = Server("SALARIES", "2026_03");
             using (Session s = Session.OpenForm("RENT;SALARIES"))
             {
-                FMCube cube = AddIn().Cube("PLAN");
-                FMCrossing crossing = cube.Crossing(dims);
-                cube.Crossings.Add(crossing);
-                cube.ExecuteQuery();
-                double salaries = Server("SALARIES", "2026_03");
-                Assert.Equal(salaries, cube.getValue(crossing));
-                Assert.Equal(FMAddIn.fmWriteBackReturn.Succeeded, cube.Write(crossing, salaries + 5));
-                Assert.Equal(salaries + 5, Server("SALARIES", "2026_03"));
+                s.Do(query);
+                Assert.Equal(salaries, Number(s, "$cube.getValue $x"));
+                Assert.Equal("Succeeded", Api(s, "$cube.Write $x " + (salaries + 5).ToString(CultureInfo.InvariantCulture)));
+            }
+            using (Session s = Session.OpenForm("RENT;SALARIES"))
+            {
+                s.Do(query);
+                Assert.Equal(salaries + 5, Number(s, "$cube.getValue $x"));
             }
             using (Session s = new Session())
             {
                 s.LogOnWithTable();
-                FMCube cube = AddIn().Cube("PLAN");
-                Assert.Equal(FMAddIn.fmWriteBackReturn.FailedTemplateOrFormRequired, cube.Write(cube.Crossing(dims), 1));
+                s.Do(query);
+                Assert.Equal("FailedTemplateOrFormRequired", Api(s, "$cube.Write $x 1"));
             }
         }
     }
