@@ -95,11 +95,13 @@ namespace PririTor.Tests
             using (Session s = OpenRollingForm("EUROPE"))
             {
                 double own = Rolling("SALES", "2026_01", "EUROPE_VC"), france = Rolling("SALES", "2026_01", "FRANCE"), germany = Rolling("SALES", "2026_01", "GERMANY");
-                // Targets: EUROPE, FRANCE, GERMANY; evenly, offsetting the source.
-                s.Do("dialog AllocationWizard clbTargets.SetItemChecked(1,true); clbTargets.SetItemChecked(2,true)", "rightclick D7 FMSMenuItemRMBTableAllocate", "ribbon FMSMenuItemRefresh");
+                // Targets: EUROPE, FRANCE, GERMANY; evenly, offsetting the source: half to France, then what is left offered and given to both.
+                s.Do("dialog AllocationWizard tbValue.Text = " + own / 2 + "; clbTargets.SetItemChecked(1,true)", "rightclick D7 FMSMenuItemRMBTableAllocate");
+                string output = s.Output("dialog AllocationWizard tbValue.Text; clbTargets.SetItemChecked(1,true); clbTargets.SetItemChecked(2,true)", "rightclick D7 FMSMenuItemRMBTableAllocate", "ribbon FMSMenuItemRefresh");
+                Assert.StartsWith(own / 2 + "\n", output.Replace("\r", ""));
                 Assert.Equal(0.0, Rolling("SALES", "2026_01", "EUROPE_VC"));
-                Assert.Equal((double.IsNaN(france) ? 0 : france) + own / 2, Rolling("SALES", "2026_01", "FRANCE"));
-                Assert.Equal((double.IsNaN(germany) ? 0 : germany) + own / 2, Rolling("SALES", "2026_01", "GERMANY"));
+                Assert.Equal((double.IsNaN(france) ? 0 : france) + own * 3 / 4, Rolling("SALES", "2026_01", "FRANCE"));
+                Assert.Equal((double.IsNaN(germany) ? 0 : germany) + own / 4, Rolling("SALES", "2026_01", "GERMANY"));
             }
         }
 

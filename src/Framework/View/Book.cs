@@ -314,6 +314,8 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             try
             {
                 refreshManager.beforeRefresh();
+                // the values may have been written since: the direct CDA functions ask the server again
+                htCDA.Clear();
                 foreach (View v in (views ?? new View[0]).ToArray())
                 {
                     if (v.needsRefresh || v.needsRequery || _viewsToRefresh.Contains(v.name))
@@ -407,6 +409,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         /// <summary>After a write to a cube, the views on that cube re-query.</summary>
         public void refreshOnWriteback(Cube cube)
         {
+            htCDA.Clear();
             foreach (Table t in (views ?? new View[0]).OfType<Table>())
             {
                 Query q = t.getQuery();
