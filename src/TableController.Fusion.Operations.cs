@@ -133,6 +133,9 @@ namespace PririTor
                                         if (myTable.isCellSpreadable(vCoord))
                                         {
                                             double myValue = myTable.getQueryResultValue(vCoord);
+                                            // an empty cell (NaN in the query's result) counts as Excel's empty cell: zero
+                                            if (double.IsNaN(myValue))
+                                                myValue = 0;
                                             // Zero cells are dropped because clearing them changes
                                             // nothing, but the active cell is always kept since it
                                             // is where the total is written.

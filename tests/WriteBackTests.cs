@@ -258,7 +258,8 @@ namespace PririTor.Tests
         {
             using (Session s = Session.OpenForm("SALARIES;RENT", "2026_Q2;2026_04;2026_05;2026_06"))
             {
-                s.Do("type D8 10", "type E8 20", "ribbon FMSMenuItemRefresh", "select D8:E8", "rightclick D8 FMSMenuItemRMBUnassign", "ribbon FMSMenuItemRefresh");
+                // June (F8) is empty
+                s.Do("type D8 10", "type E8 20", "ribbon FMSMenuItemRefresh", "select D8:F8", "rightclick D8 FMSMenuItemRMBUnassign", "ribbon FMSMenuItemRefresh");
                 Assert.Equal(30.0, Server("RENT", "2026_04"));
                 Assert.Equal(0.0, Server("RENT", "2026_05"));
                 Assert.Equal(30.0, s.Cell("D8"));
