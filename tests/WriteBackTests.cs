@@ -82,9 +82,12 @@ namespace PririTor.Tests
         {
             using (Session s = Session.OpenForm("SALES", budgetMode: "create"))
             {
+                // opened again, the dialog shows the kept choice, and OK keeps it
                 string output = s.Output("dialog AllocationWeighting cbModel.Text; clbEditable.SetItemChecked(0, true)", "rightclick D7 FMSMenuItemRMBTableAllocWeighting",
+                    "dialog AllocationWeighting clbEditable.GetItemChecked(0)", "rightclick D7 FMSMenuItemRMBTableAllocWeighting",
                     "save " + System.IO.Path.Combine(System.IO.Path.GetTempPath(), "priritor-weighting.xlsx"));
                 Assert.Contains("PLAN\n", output.Replace("\r", ""));
+                Assert.Contains("True\n", output.Replace("\r", ""));
                 Assert.Contains("<cubeCode>PLAN</cubeCode><editableDimTypeCodes><DimTypeCodeXml code=\"ORGANIZATION\" /></editableDimTypeCodes>", new HiddenWorksheet(s.Excel.ActiveWorkbook).FormString);
             }
         }

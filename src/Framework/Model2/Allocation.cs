@@ -21,7 +21,9 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
             this.hierarchy = hierarchy;
             this.member = member;
             this.targetCube = targetCube;
-            allowEdits = targetCube;
+            // the table's choice once its weighting is kept (a model chosen), else the target dimension
+            AutomaticAllocation kept = table == null ? null : table.automaticAllocation;
+            allowEdits = kept != null && !string.IsNullOrEmpty(kept.cubeCode) ? kept.editableDimTypeCodes.Any(d => d.code == hierarchy.dimensionTypeCode) : targetCube;
         }
 
         /// <summary>The member as the table's automatic allocation keeps it: dimension type code = member code.</summary>
