@@ -378,6 +378,28 @@ namespace PririTor.Tests
             }
         }
 
+        /// <summary>The macro reallocates in the Europe budget form (BUD_EU), whose template allocates automatically: a data entry table of Europe's plan at B2, opened as Session.OpenForm opens the US form.</summary>
+        [Fact]
+        public void MacroReallocatesWhereTheFormsTemplateAllocatesAutomatically()
+        {
+            using (Session s = new Session())
+            {
+                HiddenWorksheet hidden = new HiddenWorksheet(s.Excel.ActiveWorkbook);
+                hidden.Create();
+                User user = new User { lockName = "BUD_EU" };
+                user.budget.formId = 14;
+                user.budget.formSetId = 1;
+                user.budget.formTemplateId = 22;
+                user.budget.targetDimensionId = 2;
+                user.budget.targetMemberId = 203;
+                hidden.Save(new Book(Constants.XML_Book_Version, Constants.XML_Book_Version_String, null) { formId = 14, formSetId = 1, formTargetMemberId = 203 }.toXML(false), user.toXML(false), "", null);
+                s.LogOn();
+                s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,EUROPE); setMembers(ACCOUNT,\"GROSS_MARGIN;SALES\"); setMembers(TIME,\"2026_Q1;2026_01\")",
+                     "select B2", "ribbon FMSMenuItemInsertDataEntryTable");
+                Assert.Matches("(?s)^Succeeded\n.*Succeeded$", s.Output("api Table(Table1).Reallocate(6, 4)", "api Table(Table1).ReallocateTable").Replace("\r", "").Trim());
+            }
+        }
+
         [Fact]
         public void ReallocateWritesTheRollupBackOverItsLeavesInTheirProportions()
         {

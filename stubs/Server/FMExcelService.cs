@@ -175,6 +175,8 @@ namespace Com.Sas.Ses.OfficeIntegration.Model.FMExcelService
         public int formSetId;
         /// <summary>The target member the template is for; null or id -1: the form set's default template.</summary>
         public MemberID targetMemberID;
+        /// <summary>Whether the template's tables allocate automatically (reallocation by the tables' allocation weights).</summary>
+        public bool automaticAllocation;
     }
 
     /// <summary>The leaf facts under a crossing. Facts are rows: crossings holds columnHeaders.Length labels per

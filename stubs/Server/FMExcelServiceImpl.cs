@@ -323,6 +323,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
                 description = t.description,
                 formSetId = t.formSetId,
                 targetMemberID = new MemberID { id = t.targetMemberId },
+                automaticAllocation = t.automaticAllocation,
             };
         }
 

@@ -352,6 +352,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
                         description = (string)te.Attribute("description") ?? "",
                         formSetId = fs.id,
                         targetMemberId = te.Attribute("targetMember") == null ? -1 : fs.targetDim.byCode[(string)te.Attribute("targetMember")].id,
+                        automaticAllocation = boolAttr(te, "automaticAllocation", false),
                     });
                 }
                 foreach (XElement fe in e.Elements("form"))
@@ -1194,6 +1195,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
     {
         public int id, formSetId, targetMemberId;
         public string name, description;
+        public bool automaticAllocation;
     }
 
     internal sealed class ScheduleRec

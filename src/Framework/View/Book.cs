@@ -241,6 +241,13 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             if (v == null)
                 return;
             v.book = this;
+            // a form's new table allocates automatically where the template of the form's target member says so
+            Table t = v as Table;
+            if (t != null && formSetId > 0 && serverProvider != null)
+            {
+                FormTemplateDTO template = serverProvider.getFMExcelService().getFormTemplate(new getFormTemplateRequest { formSetId = formSetId, targetMemberId = new MemberID { id = formTargetMemberId } }).response;
+                t.automaticAllocation.enabled = template != null && template.automaticAllocation;
+            }
             views = (views ?? new View[0]).Concat(new[] { v }).ToArray();
             if (vei != null)
                 vei.onCreate(v);
