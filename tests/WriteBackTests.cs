@@ -63,6 +63,19 @@ namespace PririTor.Tests
         }
 
         [Fact]
+        public void EvenSpreadKeepsAHeldMonth()
+        {
+            using (Session s = OpenRollingForm())
+            {
+                double total = (double)s.Cell("C7"), february = Rolling("SALES", "2026_02");
+                s.Do("rightclick E7 FMSMenuItemRMBHoldCell", "select C7:F7", "dialog SpreadsDialog cbPattern.SelectedIndex = 0; cbReplaceExisting.Checked = true", "rightclick C7 FMSMenuItemRMBSpread", "ribbon FMSMenuItemRefresh", "rightclick E7 FMSMenuItemRMBUnHoldCell");
+                Assert.Equal(february, Rolling("SALES", "2026_02"));
+                Assert.Equal((total - february) / 2, Rolling("SALES", "2026_01"), 6);
+                Assert.Equal((total - february) / 2, Rolling("SALES", "2026_03"), 6);
+            }
+        }
+
+        [Fact]
         public void CustomWeightsSpreadTheTotalInTheirProportions()
         {
             using (Session s = OpenRollingForm())

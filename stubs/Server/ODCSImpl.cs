@@ -265,7 +265,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
                     r.values[i] = value;
                     r.results[i] = members == null
                         ? WriteResultCodes.INVALID_CROSSING
-                        : server.write(_session, c, members, value, request.formSetId, request.formId, request.token, false);
+                        : server.write(_session, c, members, value, request.formSetId, request.formId, request.token, true);
                 }
                 r.hasError = r.results.Any(x => x != WriteResultCodes.NO_ERROR);
                 return r;

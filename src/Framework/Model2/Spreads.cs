@@ -426,6 +426,9 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                     result.Add(spread);
                 }
             }
+            // the preview shows the held cells; they are not written
+            if (!preview)
+                result = result.Select(l => l.Where(kvp => !isHeld(kvp.Key)).ToList()).ToList();
             result.RemoveAll(l => l.Count == 0);
             destResultList = result;
             if (!preview)
@@ -473,7 +476,9 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                 return SpreadReturnCode.NO_SRC;
 
             double[] existing = cells.Select(c => value(c.Value)).ToArray();
-            bool anyNonZero = existing.Any(e => !double.IsNaN(e) && e != 0);
+            // a held cell keeps its value: the others take the amount less it
+            bool[] held = cells.Select(c => isHeld(c.Key)).ToArray();
+            bool anyNonZero = existing.Where((e, i) => !held[i]).Any(e => !double.IsNaN(e) && e != 0);
             if (anyNonZero && !so.spreadReplaceExisting)
                 return SpreadReturnCode.NOOVERWRITE;
 
@@ -483,12 +488,14 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                 amount += existing.Where(e => !double.IsNaN(e)).Sum();
             if (keep)
                 amount -= existing.Where(e => !double.IsNaN(e)).Sum();
+            else
+                amount -= existing.Where((e, i) => held[i] && !double.IsNaN(e)).Sum();
 
             double[] w = new double[cells.Count];
             for (int i = 0; i < w.Length; i++)
             {
                 bool kept = keep && !double.IsNaN(existing[i]) && existing[i] != 0;
-                w[i] = kept ? 0 : pattern[i % pattern.Length];
+                w[i] = kept || held[i] ? 0 : pattern[i % pattern.Length];
             }
             double total = w.Sum();
             if (total == 0)
@@ -498,7 +505,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             {
                 double e = double.IsNaN(existing[i]) ? 0 : existing[i];
                 double v;
-                if (keep && w[i] == 0)
+                if ((keep || held[i]) && w[i] == 0)
                     v = e;
                 else
                 {
@@ -521,6 +528,11 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         private bool isVC(ViewCoordinate vc)
         {
             return _table != null && !_table.isCellSpreadable(vc);
+        }
+
+        private bool isHeld(ViewCoordinate vc)
+        {
+            return _table != null && (_table.isFormHeld(vc) || _table.isFormsetHeld(vc));
         }
 
         private static bool isHorizontal(SpreadDirection d)
