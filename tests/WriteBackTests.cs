@@ -63,6 +63,19 @@ namespace PririTor.Tests
         }
 
         [Fact]
+        public void EvenSpreadKeepsAHeldMonth()
+        {
+            using (Session s = OpenRollingForm())
+            {
+                double total = (double)s.Cell("C7"), february = Rolling("SALES", "2026_02");
+                s.Do("rightclick E7 FMSMenuItemRMBHoldCell", "select C7:F7", "dialog SpreadsDialog cbPattern.SelectedIndex = 0; cbReplaceExisting.Checked = true", "rightclick C7 FMSMenuItemRMBSpread", "ribbon FMSMenuItemRefresh", "rightclick E7 FMSMenuItemRMBUnHoldCell");
+                Assert.Equal(february, Rolling("SALES", "2026_02"));
+                Assert.Equal((total - february) / 2, Rolling("SALES", "2026_01"), 6);
+                Assert.Equal((total - february) / 2, Rolling("SALES", "2026_03"), 6);
+            }
+        }
+
+        [Fact]
         public void CustomWeightsSpreadTheTotalInTheirProportions()
         {
             using (Session s = OpenRollingForm())
@@ -82,9 +95,12 @@ namespace PririTor.Tests
         {
             using (Session s = Session.OpenForm("SALES", budgetMode: "create"))
             {
+                // opened again, the dialog shows the kept choice, and OK keeps it
                 string output = s.Output("dialog AllocationWeighting cbModel.Text; clbEditable.SetItemChecked(0, true)", "rightclick D7 FMSMenuItemRMBTableAllocWeighting",
+                    "dialog AllocationWeighting clbEditable.GetItemChecked(0)", "rightclick D7 FMSMenuItemRMBTableAllocWeighting",
                     "save " + System.IO.Path.Combine(System.IO.Path.GetTempPath(), "priritor-weighting.xlsx"));
                 Assert.Contains("PLAN\n", output.Replace("\r", ""));
+                Assert.Contains("True\n", output.Replace("\r", ""));
                 Assert.Contains("<cubeCode>PLAN</cubeCode><editableDimTypeCodes><DimTypeCodeXml code=\"ORGANIZATION\" /></editableDimTypeCodes>", new HiddenWorksheet(s.Excel.ActiveWorkbook).FormString);
             }
         }
@@ -95,11 +111,13 @@ namespace PririTor.Tests
             using (Session s = OpenRollingForm("EUROPE"))
             {
                 double own = Rolling("SALES", "2026_01", "EUROPE_VC"), france = Rolling("SALES", "2026_01", "FRANCE"), germany = Rolling("SALES", "2026_01", "GERMANY");
-                // Targets: EUROPE, FRANCE, GERMANY; evenly, offsetting the source.
-                s.Do("dialog AllocationWizard clbTargets.SetItemChecked(1,true); clbTargets.SetItemChecked(2,true)", "rightclick D7 FMSMenuItemRMBTableAllocate", "ribbon FMSMenuItemRefresh");
+                // Targets: EUROPE, FRANCE, GERMANY; evenly, offsetting the source: half to France, then what is left offered and given to both.
+                s.Do("dialog AllocationWizard tbValue.Text = " + own / 2 + "; clbTargets.SetItemChecked(1,true)", "rightclick D7 FMSMenuItemRMBTableAllocate");
+                string output = s.Output("dialog AllocationWizard tbValue.Text; clbTargets.SetItemChecked(1,true); clbTargets.SetItemChecked(2,true)", "rightclick D7 FMSMenuItemRMBTableAllocate", "ribbon FMSMenuItemRefresh");
+                Assert.StartsWith(own / 2 + "\n", output.Replace("\r", ""));
                 Assert.Equal(0.0, Rolling("SALES", "2026_01", "EUROPE_VC"));
-                Assert.Equal((double.IsNaN(france) ? 0 : france) + own / 2, Rolling("SALES", "2026_01", "FRANCE"));
-                Assert.Equal((double.IsNaN(germany) ? 0 : germany) + own / 2, Rolling("SALES", "2026_01", "GERMANY"));
+                Assert.Equal((double.IsNaN(france) ? 0 : france) + own * 3 / 4, Rolling("SALES", "2026_01", "FRANCE"));
+                Assert.Equal((double.IsNaN(germany) ? 0 : germany) + own / 4, Rolling("SALES", "2026_01", "GERMANY"));
             }
         }
 
@@ -259,7 +277,8 @@ namespace PririTor.Tests
         {
             using (Session s = Session.OpenForm("SALARIES;RENT", "2026_Q2;2026_04;2026_05;2026_06"))
             {
-                s.Do("type D8 10", "type E8 20", "ribbon FMSMenuItemRefresh", "select D8:E8", "rightclick D8 FMSMenuItemRMBUnassign", "ribbon FMSMenuItemRefresh");
+                // June (F8) is empty
+                s.Do("type D8 10", "type E8 20", "ribbon FMSMenuItemRefresh", "select D8:F8", "rightclick D8 FMSMenuItemRMBUnassign", "ribbon FMSMenuItemRefresh");
                 Assert.Equal(30.0, Server("RENT", "2026_04"));
                 Assert.Equal(0.0, Server("RENT", "2026_05"));
                 Assert.Equal(30.0, s.Cell("D8"));
@@ -372,6 +391,28 @@ namespace PririTor.Tests
                 Assert.Equal(sales, Server("SALES", "2026_01"), 6);
                 Assert.Equal(cogs, Server("COGS", "2026_01"), 6);
                 Assert.Equal(margin, (double)s.Cell("C6"), 6);
+            }
+        }
+
+        /// <summary>The macro reallocates in the Europe budget form (BUD_EU), whose template allocates automatically: a data entry table of Europe's plan at B2, opened as Session.OpenForm opens the US form.</summary>
+        [Fact]
+        public void MacroReallocatesWhereTheFormsTemplateAllocatesAutomatically()
+        {
+            using (Session s = new Session())
+            {
+                HiddenWorksheet hidden = new HiddenWorksheet(s.Excel.ActiveWorkbook);
+                hidden.Create();
+                User user = new User { lockName = "BUD_EU" };
+                user.budget.formId = 14;
+                user.budget.formSetId = 1;
+                user.budget.formTemplateId = 22;
+                user.budget.targetDimensionId = 2;
+                user.budget.targetMemberId = 203;
+                hidden.Save(new Book(Constants.XML_Book_Version, Constants.XML_Book_Version_String, null) { formId = 14, formSetId = 1, formTargetMemberId = 203 }.toXML(false), user.toXML(false), "", null);
+                s.LogOn();
+                s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,EUROPE); setMembers(ACCOUNT,\"GROSS_MARGIN;SALES\"); setMembers(TIME,\"2026_Q1;2026_01\")",
+                     "select B2", "ribbon FMSMenuItemInsertDataEntryTable");
+                Assert.Matches("(?s)^Succeeded\n.*Succeeded$", s.Output("api Table(Table1).Reallocate(6, 4)", "api Table(Table1).ReallocateTable").Replace("\r", "").Trim());
             }
         }
 

@@ -241,6 +241,13 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             if (v == null)
                 return;
             v.book = this;
+            // a form's new table allocates automatically where the template of the form's target member says so
+            Table t = v as Table;
+            if (t != null && formSetId > 0 && serverProvider != null)
+            {
+                FormTemplateDTO template = serverProvider.getFMExcelService().getFormTemplate(new getFormTemplateRequest { formSetId = formSetId, targetMemberId = new MemberID { id = formTargetMemberId } }).response;
+                t.automaticAllocation.enabled = template != null && template.automaticAllocation;
+            }
             views = (views ?? new View[0]).Concat(new[] { v }).ToArray();
             if (vei != null)
                 vei.onCreate(v);
@@ -314,6 +321,8 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             try
             {
                 refreshManager.beforeRefresh();
+                // the values may have been written since: the direct CDA functions ask the server again
+                htCDA.Clear();
                 foreach (View v in (views ?? new View[0]).ToArray())
                 {
                     if (v.needsRefresh || v.needsRequery || _viewsToRefresh.Contains(v.name))
@@ -407,6 +416,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         /// <summary>After a write to a cube, the views on that cube re-query.</summary>
         public void refreshOnWriteback(Cube cube)
         {
+            htCDA.Clear();
             foreach (Table t in (views ?? new View[0]).OfType<Table>())
             {
                 Query q = t.getQuery();
