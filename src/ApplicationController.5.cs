@@ -476,8 +476,44 @@ namespace PririTor
           menuVerbs.Add(onView(cv.verb, vc));
         }
       }
+      // then the application's own cell-menu verbs, where getVerbs places them; a click runs them as the ribbon does
+      foreach (ControllerVerb cv in applicationCellMenuVerbs())
+      {
+        _actionMenuControls.AddRange(MenuHelper.AddItem(cellMenu.Controls, cv, (Office.CommandBarButton b, ref bool handled) => handled = Events_OnButtonClick(b.Tag)));
+      }
       MenuHelper.setRMBMenuState(cellMenu.Controls, bc.MenusAlwaysOn);
       return new ControllerVerb(new SASOfficeIntegrationView.VerbCascade { id = Constants.FMS_MainMenu_Actions_id, childVerbs = menuVerbs.ToArray() });
+    }
+
+    /// <summary>
+    /// The application's verbs of the cell menu that no view gives: the view group (drill, expand, collapse), hide
+    /// member, create information map and the analytics cascade (its header with the verbs whose parent it is), each
+    /// in the state the ribbon gives it.
+    /// </summary>
+    private List<ControllerVerb> applicationCellMenuVerbs()
+    {
+      ControllerVerb[] all = getVerbs();
+      Func<SASOfficeIntegrationView.Verb, SASOfficeIntegrationView.Verb, SASOfficeIntegrationView.Verb> withState = (from, to) =>
+      {
+        to.name = from.name; to.tag = from.tag; to.id = from.id; to.act = delegate { Events_OnButtonClick(from.tag); };
+        to.enabled = getButtonState(from.tag, true);
+        return to;
+      };
+      List<ControllerVerb> ret = new List<ControllerVerb>();
+      foreach (ControllerVerb cv in all)
+      {
+        SASOfficeIntegrationView.Verb v = cv.verb;
+        if (v.ParentMenu == SASOfficeIntegrationView.Verb.parentMenu.viewRMB || v.tag == Constants.FMSMenuItemHideMembertag || v.tag == Constants.FMSMenuItemCreateIMapTag)
+          ret.Add(new ControllerVerb(withState(v, new SASOfficeIntegrationView.Verb())) { separatorBefore = cv.separatorBefore });
+        else if (v.tag == Constants.FMSMenuItemAnalytics)
+        {
+          SASOfficeIntegrationView.VerbCascade analytics = new SASOfficeIntegrationView.VerbCascade { name = v.name, tag = v.tag, id = v.id };
+          analytics.childVerbs = all.Where(c => c.verb.ParentMenu == SASOfficeIntegrationView.Verb.parentMenu.analytics).Select(c => withState(c.verb, new SASOfficeIntegrationView.Verb())).ToArray();
+          analytics.enabled = analytics.childVerbs.Any(c => c.enabled);
+          ret.Add(new ControllerVerb(analytics));
+        }
+      }
+      return ret;
     }
 
     /// <summary>

@@ -25,11 +25,11 @@ namespace PririTor.Tests
                 s.Do("select B6", "ribbon FMSMenuItemExpandAll");
                 Assert.Equal(new object[] { "Sales", "Cost of goods sold" }, new[] { s.Cell("B8"), s.Cell("B9") });
                 Assert.Equal(V(s, "C8") - V(s, "C9"), V(s, "C7"), 6);
-                s.Do("select B6", "ribbon FMSMenuItemCollapse", "select B6", "ribbon FMSMenuItemDrillDown");
+                s.Do("select B6", "ribbon FMSMenuItemCollapse", "rightclick B6 FMSMenuItemDrillDown");   // the cell menu's view items run as the ribbon's
                 Assert.Equal(new object[] { "Gross margin", "Operating expenses", "Headcount" }, new[] { s.Cell("B6"), s.Cell("B7"), s.Cell("B8") });
                 s.Do("select B7", "ribbon FMSMenuItemDrillUp");
                 Assert.Equal(new object[] { "Net income", "Headcount", null }, new[] { s.Cell("B6"), s.Cell("B7"), s.Cell("B8") });
-                s.Do("select B6", "ribbon FMSMenuItemHideMember");
+                s.Do("rightclick B6 FMSMenuItemHideMember");
                 Assert.Equal("Headcount", s.Cell("B6"));
                 Assert.Equal(headcount, s.Cell("C6"));
             }
