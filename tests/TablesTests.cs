@@ -36,6 +36,20 @@ namespace PririTor.Tests
         }
 
         [Fact]
+        public void DoubleClickOnAMemberHeaderExpandsOrCollapsesIt()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                s.Do("dblclick B6");
+                Assert.Equal("Gross margin", s.Cell("B7"));
+                s.Do("dblclick B6");
+                Assert.Equal("Headcount", s.Cell("B7"));
+                Assert.False(s.Excel.DoubleClick(s.Sheet.get_Range("C6")));   // a data cell is left to Excel's editing
+            }
+        }
+
+        [Fact]
         public void PivotSwapsRowsAndColumns()
         {
             using (Session s = new Session())

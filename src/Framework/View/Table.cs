@@ -2006,9 +2006,15 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             book.endTransaction(this, wbrh);
         }
 
+        /// <summary>
+        /// A double-click on a member header (a cell whose member the client state lets hide) expands the member, or
+        /// collapses it when it is expanded.
+        /// </summary>
         public override Verb getDefaultVerb(StateProvider sp)
         {
-            return null;
+            if (sp.itemReturnState(ClientStateItem.Hide) != State.ENABLED)
+                return null;
+            return new Verb("Expand", (row, column, userInfo) => navigate(row, column, isExpanded(new ViewCoordinate(row, column)) ? "collapse" : "expand"), "Expand", 0, true);
         }
 
         public override void viewOnDelete()
