@@ -460,6 +460,11 @@ namespace PririTor
       {
         return null;
       }
+      // a book whose session has ended (log off runs this before the shell's connection closes) shows the logged-off state
+      if (!bc.book.offline && (bc.book.serverProvider == null || !bc.book.serverProvider.isLoggedIn()))
+      {
+        sp = SASOfficeIntegrationModel.StateProvider.createStateProvider(new LoggedOffClientState());
+      }
       Excel.Range activeCell = applicationExcel.ActiveCell;
       ViewController vc = returnController(new ExcelCoordinate(activeCell.Row, activeCell.Column));
       ControllerVerb[] verbs = (vc == null) ? null : vc.getAllVerbs(sp, bc.MenusAlwaysOn);
@@ -477,7 +482,7 @@ namespace PririTor
         }
       }
       // then the application's own cell-menu verbs, where getVerbs places them; a click runs them as the ribbon does
-      foreach (ControllerVerb cv in applicationCellMenuVerbs())
+      foreach (ControllerVerb cv in applicationCellMenuVerbs(bc, sp))
       {
         _actionMenuControls.AddRange(MenuHelper.AddItem(cellMenu.Controls, cv, (Office.CommandBarButton b, ref bool handled) => handled = Events_OnButtonClick(b.Tag)));
       }
@@ -488,15 +493,16 @@ namespace PririTor
     /// <summary>
     /// The application's verbs of the cell menu that no view gives: the view group (drill, expand, collapse), hide
     /// member, create information map and the analytics cascade (its header with the verbs whose parent it is), each
-    /// in the state the ribbon gives it.
+    /// in the state the ribbon gives it at the cell.
     /// </summary>
-    private List<ControllerVerb> applicationCellMenuVerbs()
+    private List<ControllerVerb> applicationCellMenuVerbs(BookController bc, SASOfficeIntegrationModel.StateProvider sp)
     {
       ControllerVerb[] all = getVerbs();
       Func<SASOfficeIntegrationView.Verb, SASOfficeIntegrationView.Verb, SASOfficeIntegrationView.Verb> withState = (from, to) =>
       {
         to.name = from.name; to.tag = from.tag; to.id = from.id; to.act = delegate { Events_OnButtonClick(from.tag); };
-        to.enabled = getButtonState(from.tag, true);
+        bool pressed;
+        setEnabled(from.id, sp, bc, out to.enabled, out pressed);
         return to;
       };
       List<ControllerVerb> ret = new List<ControllerVerb>();

@@ -141,9 +141,11 @@ namespace PririTor.Tests
                 s.LogOnWithTable();
                 RibbonManager ribbon = (RibbonManager)Addin.Menu;
                 Assert.True(ribbon.GetEnabled("FMSMenuItemRefresh"));
-                s.Do("api Logoff");
+                s.Do("select C6", "api Logoff");
                 Assert.False(Addin.Server().IsLoggedOn());
                 Assert.False(ribbon.GetEnabled("FMSMenuItemRefresh"));
+                // the cell menu of the cell selected at log off offers none of the add-in's items
+                Assert.DoesNotContain(s.Excel.RightClick(s.Sheet.get_Range("C6")).Controls.Cast<Microsoft.Office.Core.CommandBarControl>(), c => c.Enabled && c.Parameter.Length > 0);
             }
         }
     }
