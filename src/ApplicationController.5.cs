@@ -460,6 +460,11 @@ namespace PririTor
       {
         return null;
       }
+      // a book whose session has ended (log off runs this before the shell's connection closes) shows the logged-off state
+      if (!bc.book.offline && (bc.book.serverProvider == null || !bc.book.serverProvider.isLoggedIn()))
+      {
+        sp = SASOfficeIntegrationModel.StateProvider.createStateProvider(new LoggedOffClientState());
+      }
       Excel.Range activeCell = applicationExcel.ActiveCell;
       ViewController vc = returnController(new ExcelCoordinate(activeCell.Row, activeCell.Column));
       ControllerVerb[] verbs = (vc == null) ? null : vc.getAllVerbs(sp, bc.MenusAlwaysOn);
@@ -476,8 +481,45 @@ namespace PririTor
           menuVerbs.Add(onView(cv.verb, vc));
         }
       }
+      // then the application's own cell-menu verbs, where getVerbs places them; a click runs them as the ribbon does
+      foreach (ControllerVerb cv in applicationCellMenuVerbs(bc, sp))
+      {
+        _actionMenuControls.AddRange(MenuHelper.AddItem(cellMenu.Controls, cv, (Office.CommandBarButton b, ref bool handled) => handled = Events_OnButtonClick(b.Tag)));
+      }
       MenuHelper.setRMBMenuState(cellMenu.Controls, bc.MenusAlwaysOn);
       return new ControllerVerb(new SASOfficeIntegrationView.VerbCascade { id = Constants.FMS_MainMenu_Actions_id, childVerbs = menuVerbs.ToArray() });
+    }
+
+    /// <summary>
+    /// The application's verbs of the cell menu that no view gives: the view group (drill, expand, collapse), hide
+    /// member, create information map and the analytics cascade (its header with the verbs whose parent it is), each
+    /// in the state the ribbon gives it at the cell.
+    /// </summary>
+    private List<ControllerVerb> applicationCellMenuVerbs(BookController bc, SASOfficeIntegrationModel.StateProvider sp)
+    {
+      ControllerVerb[] all = getVerbs();
+      Func<SASOfficeIntegrationView.Verb, SASOfficeIntegrationView.Verb, SASOfficeIntegrationView.Verb> withState = (from, to) =>
+      {
+        to.name = from.name; to.tag = from.tag; to.id = from.id; to.act = delegate { Events_OnButtonClick(from.tag); };
+        bool pressed;
+        setEnabled(from.id, sp, bc, out to.enabled, out pressed);
+        return to;
+      };
+      List<ControllerVerb> ret = new List<ControllerVerb>();
+      foreach (ControllerVerb cv in all)
+      {
+        SASOfficeIntegrationView.Verb v = cv.verb;
+        if (v.ParentMenu == SASOfficeIntegrationView.Verb.parentMenu.viewRMB || v.tag == Constants.FMSMenuItemHideMembertag || v.tag == Constants.FMSMenuItemCreateIMapTag)
+          ret.Add(new ControllerVerb(withState(v, new SASOfficeIntegrationView.Verb())) { separatorBefore = cv.separatorBefore });
+        else if (v.tag == Constants.FMSMenuItemAnalytics)
+        {
+          SASOfficeIntegrationView.VerbCascade analytics = new SASOfficeIntegrationView.VerbCascade { name = v.name, tag = v.tag, id = v.id };
+          analytics.childVerbs = all.Where(c => c.verb.ParentMenu == SASOfficeIntegrationView.Verb.parentMenu.analytics).Select(c => withState(c.verb, new SASOfficeIntegrationView.Verb())).ToArray();
+          analytics.enabled = analytics.childVerbs.Any(c => c.enabled);
+          ret.Add(new ControllerVerb(analytics));
+        }
+      }
+      return ret;
     }
 
     /// <summary>
