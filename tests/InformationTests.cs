@@ -125,6 +125,7 @@ namespace PririTor.Tests
         {
             using (Session s = Session.OpenForm("SALES;COGS", "2026_Q1;2026_01"))
             {
+                Assert.True(HasShapeAt(s, "$D$7"));
                 s.Do("select D7");
                 ((RibbonManager)Addin.Menu).OnAction("FMSMenuItemComments");   // the ribbon reports Comments hidden (see report)
                 dynamic pane = Pane();
@@ -134,6 +135,7 @@ namespace PririTor.Tests
                 pane.newComment.Text = "Check freight";
                 pane.addComment();
                 Assert.Equal(new[] { "Check freight" }, CogsJanuaryComments());
+                s.Do("ribbon FMSMenuItemRefresh");
                 Assert.True(HasShapeAt(s, "$D$8"));
 
                 pane.threads.SelectedIndex = 0;

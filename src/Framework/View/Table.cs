@@ -449,6 +449,8 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             }
             hasNoRenderCells = rows == 0 || cols == 0;
             crossingLattice = buildLattice(getQuery());
+            // the threads on the server at the table's cells get their indicators
+            CommentThread[] commented = showComments && cellCommentManager != null && !book.offline && !hasNoRenderCells ? cellCommentManager.getCommentThreads() : new CommentThread[0];
             if (!hasNoRenderCells)
             {
                 object[,] dv = new object[rows, cols];
@@ -471,7 +473,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                         CalculatedValue found;
                         if (crossingLattice[r, c] != null && crossingLattice[r, c].crossingCodes != null && cvs.TryGetValue(crossingLattice[r, c].crossingCodes, out found))
                             df[r, c] = found.getFormula();
-                        map.setBit(r, c, cellBits(r, c));
+                        map.setBit(r, c, cellBits(r, c) | (crossingLattice[r, c] != null && commented.Any(t => t.crossing != null && crossingLattice[r, c].equals(t.crossing, getQuery())) ? DataChunkAttributeMap.CELL_COMMENT : 0));
                     }
                 // The data chunk comes first: macro crossings (FMCrossing) take chunk 0 as the data area.
                 list.Insert(0, new DataChunk(dataTop, 1 + nRowH, dv, df, map));
