@@ -130,6 +130,8 @@ namespace PririTor.Tests
                 ((RibbonManager)Addin.Menu).OnAction("FMSMenuItemComments");   // the ribbon reports Comments hidden (see report)
                 dynamic pane = Pane();
                 Assert.Contains("Includes the January promotion.", Threads(pane));
+                s.Do("ribbon FMSMenuItemRefresh", "select D7");   // the thread fetched again is listed once
+                Assert.Equal(Threads(pane).IndexOf("January promotion"), Threads(pane).LastIndexOf("January promotion"));
 
                 s.Do("select D8");
                 pane.newComment.Text = "Check freight";

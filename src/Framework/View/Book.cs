@@ -570,7 +570,11 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             string key = crossing.crossingCodes ?? "";
             if (!byCrossing.TryGetValue(key, out list))
                 byCrossing[key] = list = new List<CommentThread>();
-            if (!list.Contains(thread))
+            // a thread fetched again is a new object: the comment's id tells it apart
+            int at = list.FindIndex(t => t.comment.commentID == thread.comment.commentID);
+            if (at >= 0)
+                list[at] = thread;
+            else
                 list.Add(thread);
         }
 
@@ -580,7 +584,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             if (thread == null || !_comments.TryGetValue(cubeId, out byCrossing))
                 return;
             foreach (List<CommentThread> l in byCrossing.Values)
-                l.Remove(thread);
+                l.RemoveAll(t => t.comment.commentID == thread.comment.commentID);
         }
 
         public List<CommentThread> getCommentFromCrossing(int cubeId, Crossing crossing)
