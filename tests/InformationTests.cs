@@ -125,15 +125,19 @@ namespace PririTor.Tests
         {
             using (Session s = Session.OpenForm("SALES;COGS", "2026_Q1;2026_01"))
             {
+                Assert.True(HasShapeAt(s, "$D$7"));
                 s.Do("select D7");
                 ((RibbonManager)Addin.Menu).OnAction("FMSMenuItemComments");   // the ribbon reports Comments hidden (see report)
                 dynamic pane = Pane();
                 Assert.Contains("Includes the January promotion.", Threads(pane));
+                s.Do("ribbon FMSMenuItemRefresh", "select D7");   // the thread fetched again is listed once
+                Assert.Equal(Threads(pane).IndexOf("January promotion"), Threads(pane).LastIndexOf("January promotion"));
 
                 s.Do("select D8");
                 pane.newComment.Text = "Check freight";
                 pane.addComment();
                 Assert.Equal(new[] { "Check freight" }, CogsJanuaryComments());
+                s.Do("ribbon FMSMenuItemRefresh");
                 Assert.True(HasShapeAt(s, "$D$8"));
 
                 pane.threads.SelectedIndex = 0;
