@@ -98,12 +98,14 @@ namespace PririTor.Tests
                 s.LogOnWithTable();
                 s.Do("save " + book);
             }
-            File.WriteAllText(settings, "<BatchPublish/>");
-            // Excel started with the workbook and the switch: the add-in logs on again, publishes it and Excel quits.
+            File.WriteAllText(settings, "<BatchPublish contentPath=\"Batch23\" fileName=\"Plan23\" documentType=\"xls\"/>");
+            // Excel started with the workbook and the switch, in a start of its own (nobody logged on before): the user
+            // answers the log on, the add-in publishes the workbook as the settings say and Excel quits.
+            typeof(SAS.FM.Common.ServerConnection).GetField("_password", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(SAS.FM.Common.Addin.Server(), null);
+            PririTor.Start.Program.run("dialog LogonDialog _server.Text = 127.0.0.1:" + Session.Port + "; _user.Text = planner; _password.Text = plan2026");
             using (Session s = new Session(book, "/FM_BATCHPUBLISH:" + settings))
             {
-                Assert.True(contentExists("Reports", "j34batch", "xls"));
-                Assert.Contains("6,2\tNet income", new System.Net.WebClient().DownloadString("http://127.0.0.1:" + Session.Port + "/dav/Reports/j34batch.xls"));
+                Assert.Contains("6,2\tNet income", new System.Net.WebClient().DownloadString("http://127.0.0.1:" + Session.Port + "/dav/Batch23/Plan23.xls"));
                 Assert.True(s.Excel.Quitted);
             }
         }

@@ -61,18 +61,37 @@ namespace PririTor.Start
         public static int Main(string[] args)
         {
             Trace.Listeners.Add(new ConsoleTraceListener(true));
-            Start(args);
+            // The user's lines are read as they come, so that they are taken while Excel starts too (a dialog at start-up, as the
+            // log on of a batch publish, is answered): one a tick of Excel's message loop.
+            System.Collections.Concurrent.BlockingCollection<string> input = new System.Collections.Concurrent.BlockingCollection<string>();
+            new System.Threading.Thread(() => { string read; while ((read = Console.ReadLine()) != null) input.Add(read); input.CompleteAdding(); }) { IsBackground = true }.Start();
+            bool quit = false;
+            using (System.Windows.Forms.Timer starting = new System.Windows.Forms.Timer { Interval = 50 })
+            {
+                starting.Tick += (o, e) => { string early; if (!quit && input.TryTake(out early)) quit = !command(early); };
+                starting.Start();
+                Start(args);
+            }
             Console.WriteLine("Excel is ready (" + (_shell.Extension == null ? "no add-in loaded" : "add-in " + _shell.Extension.GetType().FullName) + "). Type help for the commands.");
 
             string line;
-            while (!_xl.Quitted && (line = Console.ReadLine()) != null)
+            while (!quit && !_xl.Quitted && input.TryTake(out line, -1) && command(line))
+            {
+            }
+            Stop();
+            return 0;
+        }
+
+        /// <summary>Takes one line of the user's: false for quit.</summary>
+        private static bool command(string line)
+        {
             {
                 line = line.Trim();
                 if (line.Length == 0 || line.StartsWith("#"))
-                    continue;
+                    return true;
                 Console.WriteLine("> " + line);
                 if (line == "quit")
-                    break;
+                    return false;
                 try
                 {
                     run(line);
@@ -84,8 +103,7 @@ namespace PririTor.Start
                     Console.WriteLine("error: " + ex.GetType().Name + ": " + ex.Message);
                 }
             }
-            Stop();
-            return 0;
+            return true;
         }
 
         /// <summary>The add-in the shell loaded.</summary>

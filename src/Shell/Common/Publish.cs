@@ -135,22 +135,24 @@ namespace SAS.FM.Common
             }
         }
 
-        /// <summary>Publishes the active workbook as batch publishing asks, without a dialog: under its own name
-        /// into the settings' folder (PublishFolder), as a refreshable report.</summary>
+        /// <summary>Publishes the active workbook as batch publishing asks, without a dialog: under the settings' file
+        /// name (else their report name, else the workbook's own name), of their document type (else xls), into their
+        /// content path (else the settings' folder, PublishFolder), as a refreshable report.</summary>
         public void publishReport(BatchPublish batchPublish)
         {
             Workbook wb = _app.ActiveWorkbook;
             if (wb == null || batchPublish == null)
                 return;
-            publish(wb, CommonGlobal.ConfigSettings["PublishFolder"] ?? "", Path.GetFileNameWithoutExtension(wb.Name), true);
+            publish(wb, batchPublish.contentPath ?? CommonGlobal.ConfigSettings["PublishFolder"] ?? "",
+                batchPublish.fileName ?? batchPublish.reportName ?? Path.GetFileNameWithoutExtension(wb.Name), true, batchPublish.documentType ?? "xls");
         }
 
-        private void publish(Workbook wb, string folder, string name, bool dynamic)
+        private void publish(Workbook wb, string folder, string name, bool dynamic, string documentType = "xls")
         {
             StringBuilder sb = new StringBuilder(name);
             replaceInvalidFileChars(sb);
             name = sb.ToString();
-            string temp = Path.Combine(Path.GetTempPath(), name + ".xls");
+            string temp = Path.Combine(Path.GetTempPath(), name + "." + documentType);
             try
             {
                 wb.SaveCopyAs(temp);
@@ -159,7 +161,7 @@ namespace SAS.FM.Common
                 else
                     Addin.Events.raiseRemoveDynamicData(temp);
                 DavRequest dav = new DavRequest(Addin.Server().ServerInformation);
-                if (!dav.uploadToDav(temp, name, folder, "xls"))
+                if (!dav.uploadToDav(temp, name, folder, documentType))
                     AppMessageBox.Show(_rm.GetString("FMSMessagePublishFailed"), _rm.GetString("FMSMessageBoxCaptionPublish"));
             }
             finally
