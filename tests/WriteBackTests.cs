@@ -247,6 +247,22 @@ namespace PririTor.Tests
             }
         }
 
+        [Fact]
+        public void ViewersProtectIsRefusedWithAMessage()
+        {
+            using (Session s = Session.OpenForm("SALARIES;RENT", userName: "viewer", password: "view2026"))
+            {
+                // the cell menu's Protect takes no cell of the read-only form; the protection map's Protect is refused by the server
+                s.Do("rightclick E8 FMSMenuItemRMBProtectCell", "select E8", "ribbon FMSMenuItemRMBEditProtectionMap");
+                System.IO.StringWriter w = new System.IO.StringWriter();
+                System.Diagnostics.Trace.Listeners.Add(new System.Diagnostics.TextWriterTraceListener(w, "refusal"));
+                System.Windows.Forms.Application.OpenForms.OfType<ProtectionMapDialog>().Single().btnProtect.PerformClick();
+                System.Diagnostics.Trace.Listeners.Remove("refusal");
+                Assert.Contains("Access denied: you have no permission for this form.", w.ToString());
+                Assert.Equal(0, Rules("RENT", "2026_02") & CellRuleBits.PROTECTION_FORM);
+            }
+        }
+
         /// <summary>The protection map and visibility rules of the form's model: the dialog's members, then Protect (Hide) and Remove.</summary>
         [Fact]
         public void ProtectionMapAndVisibilityRulesSetTheModelsRuleAtTheChosenCrossing()

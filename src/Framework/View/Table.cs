@@ -1092,7 +1092,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             return isDataCell(vcoord) && isWriteable(false) && (bitsAt(vcoord) & DataChunkAttributeMap.WRITABLE) != 0;
         }
 
-        public bool menuIsProtectableCell(ViewCoordinate vcoord) { return isDataCell(vcoord) && !readOnly; }
+        public bool menuIsProtectableCell(ViewCoordinate vcoord) { return isDataCell(vcoord) && isWriteable(false); }
         public bool menuIsHoldableCell(ViewCoordinate vcoord) { return isWritableCell(vcoord) && !isFormHeld(vcoord) && !isFormsetHeld(vcoord); }
         public bool menuIsUnHoldableCell(ViewCoordinate vcoord) { return isDataCell(vcoord) && (isFormHeld(vcoord) || isFormsetHeld(vcoord)); }
         public bool isCellSpreadable(ViewCoordinate vcoord) { return isWritableCell(vcoord); }
