@@ -169,6 +169,13 @@ namespace PririTor
             return this._controller.TableSort();
         }
         //-------------------------------------------------
+        // Saves the supplemental details (a supplemental table's Save button)
+        //-------------------------------------------------
+        public string SaveSupplemental()
+        {
+            return this._controller.SaveSupplemental();
+        }
+        //-------------------------------------------------
         // Retrieves an individual CDARate
         //-------------------------------------------------
         public double CDARate(string resultsModel, string rateType, string rateMember, string analysisMember, string timeMember, string[] dimensionMemberTuples)

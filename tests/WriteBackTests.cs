@@ -333,7 +333,8 @@ namespace PririTor.Tests
         public void SaveSupplementalStoresTheNewDetailLineOnTheServer()
         {
             using (Session s = OpenSupplemental("2026_01"))
-                s.Do("rightclick B14 FMSMenuItemRMBNew", "type C15 250", "rightclick C15 FMSMenuItemSaveSupplementalTable");
+                // the table's Save button in the sheet, over its corner
+                s.Do("rightclick B14 FMSMenuItemRMBNew", "type C15 250", "shape Table2_Button_0");
             var row = ScheduleRows("Table1_2026_01").Single();
             Assert.Equal(new object[] { "2026_01_1", "GROSS_MARGIN,US,2026_01,USD,AMOUNT", 250.0 }, new object[] { row.detailMemberCode, string.Join(",", row.memberCodes), row.value });
             // a new workbook's table reads the line back, under the total line (the lines' sum)

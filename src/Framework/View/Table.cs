@@ -477,6 +477,9 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                 // a supplemental table's total line is its first data row; the save reads the row below the chunk
                 if (this is SupplementalTable)
                     list.Add(new Chunk(Chunk.ChunkType.TotalChunkResult, dataTop - 1, 1 + nRowH, new object[1, cols]));
+                // and its Save button sits in the corner over its row labels (the selector)
+                if (this is SupplementalTable && nRowH > 0 && nColH > 0)
+                    list.Add(new Chunk(Chunk.ChunkType.SELECTOR, top, 1, new object[1, nRowH]));
             }
             numRenderedDataRows = hasNoRenderCells ? 0 : rows;
             numRenderedDataColumns = hasNoRenderCells ? 0 : cols;
