@@ -250,6 +250,22 @@ namespace PririTor.Tests
             }
         }
 
+        [Fact]
+        public void ViewersProtectIsRefusedWithAMessage()
+        {
+            using (Session s = Session.OpenForm("SALARIES;RENT", userName: "viewer", password: "view2026"))
+            {
+                // the cell menu's Protect takes no cell of the read-only form; the protection map's Protect is refused by the server
+                s.Do("rightclick E8 FMSMenuItemRMBProtectCell", "select E8", "ribbon FMSMenuItemRMBEditProtectionMap");
+                System.IO.StringWriter w = new System.IO.StringWriter();
+                System.Diagnostics.Trace.Listeners.Add(new System.Diagnostics.TextWriterTraceListener(w, "refusal"));
+                System.Windows.Forms.Application.OpenForms.OfType<ProtectionMapDialog>().Single().btnProtect.PerformClick();
+                System.Diagnostics.Trace.Listeners.Remove("refusal");
+                Assert.Contains("Access denied: you have no permission for this form.", w.ToString());
+                Assert.Equal(0, Rules("RENT", "2026_02") & CellRuleBits.PROTECTION_FORM);
+            }
+        }
+
         /// <summary>The protection map and visibility rules of the form's model: the dialog's members, then Protect (Hide) and Remove.</summary>
         [Fact]
         public void ProtectionMapAndVisibilityRulesSetTheModelsRuleAtTheChosenCrossing()
@@ -320,7 +336,8 @@ namespace PririTor.Tests
         public void SaveSupplementalStoresTheNewDetailLineOnTheServer()
         {
             using (Session s = OpenSupplemental("2026_01"))
-                s.Do("rightclick B14 FMSMenuItemRMBNew", "type C15 250", "rightclick C15 FMSMenuItemSaveSupplementalTable");
+                // the table's Save button in the sheet, over its corner
+                s.Do("rightclick B14 FMSMenuItemRMBNew", "type C15 250", "shape Table2_Button_0");
             var row = ScheduleRows("Table1_2026_01").Single();
             Assert.Equal(new object[] { "2026_01_1", "GROSS_MARGIN,US,2026_01,USD,AMOUNT", 250.0 }, new object[] { row.detailMemberCode, string.Join(",", row.memberCodes), row.value });
             // a new workbook's table reads the line back, under the total line (the lines' sum)

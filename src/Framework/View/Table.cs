@@ -480,6 +480,9 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                 // a supplemental table's total line is its first data row; the save reads the row below the chunk
                 if (this is SupplementalTable)
                     list.Add(new Chunk(Chunk.ChunkType.TotalChunkResult, dataTop - 1, 1 + nRowH, new object[1, cols]));
+                // and its Save button sits in the corner over its row labels (the selector)
+                if (this is SupplementalTable && nRowH > 0 && nColH > 0)
+                    list.Add(new Chunk(Chunk.ChunkType.SELECTOR, top, 1, new object[1, nRowH]));
             }
             numRenderedDataRows = hasNoRenderCells ? 0 : rows;
             numRenderedDataColumns = hasNoRenderCells ? 0 : cols;
@@ -1097,7 +1100,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             return isDataCell(vcoord) && isWriteable(false) && (bitsAt(vcoord) & DataChunkAttributeMap.WRITABLE) != 0;
         }
 
-        public bool menuIsProtectableCell(ViewCoordinate vcoord) { return isDataCell(vcoord) && !readOnly; }
+        public bool menuIsProtectableCell(ViewCoordinate vcoord) { return isDataCell(vcoord) && isWriteable(false); }
         public bool menuIsHoldableCell(ViewCoordinate vcoord) { return isWritableCell(vcoord) && !isFormHeld(vcoord) && !isFormsetHeld(vcoord); }
         public bool menuIsUnHoldableCell(ViewCoordinate vcoord) { return isDataCell(vcoord) && (isFormHeld(vcoord) || isFormsetHeld(vcoord)); }
         public bool isCellSpreadable(ViewCoordinate vcoord) { return isWritableCell(vcoord); }
