@@ -104,7 +104,7 @@ namespace PririTor.Tests
             string model = "PLAN", string organization = "US", int targetHierarchyId = 0, string budgetMode = null)
         {
             Session s = new Session();
-            s.Do("portal BUD_US " + userName + " " + password + (budgetMode == "create" ? " template" : ""),
+            s.Do("portal 127.0.0.1:" + Session.Port + " BUD_US " + userName + " " + password + (budgetMode == "create" ? " template" : ""),
                  "dialog DemoWizard selectModel(" + model + "); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION," + organization + "); setMembers(ACCOUNT,\"GROSS_MARGIN;" + accounts + "\"); setMembers(TIME,\"" + times + "\")",
                  "select B2",
                  budgetMode == "create" ? "ribbon FMSMenuItemCreateTable" : "ribbon FMSMenuItemInsertDataEntryTable");

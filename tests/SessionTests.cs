@@ -155,14 +155,14 @@ namespace PririTor.Tests
         {
             using (Session s = new Session())
             {
-                Assert.Contains("not opened", s.Output("portal BUD_US planner wrong"));
-                Assert.Contains("opened Book2", s.Output("portal BUD_US planner plan2026"));
+                Assert.Contains("not opened", s.Output("portal 127.0.0.1:" + Session.Port + " BUD_US planner wrong"));
+                Assert.Contains("opened Book2", s.Output("portal 127.0.0.1:" + Session.Port + " BUD_US planner plan2026"));
                 Assert.Contains("False", s.Output("api BookController.book.readOnly"));
                 Assert.Equal("planner", Session.Viewer().getFMExcelService().getForm(new getFormRequest { formId = 11 }).form.lockedBy);
             }
             using (Session s = new Session())
             {
-                Assert.Contains("The user viewer may only read.", s.Output("portal BUD_US viewer view2026"));
+                Assert.Contains("The user viewer may only read.", s.Output("portal 127.0.0.1:" + Session.Port + " BUD_US viewer view2026"));
                 Assert.Contains("True", s.Output("api BookController.book.readOnly"));
             }
         }

@@ -167,6 +167,27 @@ namespace PririTor.Tests
             }
         }
 
+        /// <summary>The form set's template designed and saved: the next hand-over of a form opens it with its tables.</summary>
+        [Fact]
+        public void HandOverAfterSaveTemplateOpensTheTemplatesTables()
+        {
+            using (Session s = Session.OpenForm("SALES", "2026_Q1", budgetMode: "create"))
+            {
+                try
+                {
+                    Assert.Contains("The template was saved.", messageBoxes(s, "ribbon FMSMenuItemSaveTemplate"));
+                    s.Do("save " + Path.Combine(Path.GetTempPath(), "j19design.xls"), "close");
+                    Assert.Contains("opened BUD_US.xls", s.Output("portal 127.0.0.1:" + Session.Port + " BUD_US planner plan2026"));
+                    Assert.Equal("Sales", s.Cell("B7"));
+                    Assert.Equal(Session.ServerCell("SALES", "2026_Q1").value, s.Cell("C7"));
+                }
+                finally
+                {
+                    server().deleteContent(new deleteContentRequest { contentPath = "BUDGET2026", fileName = "21", documentType = "xls" });
+                }
+            }
+        }
+
         [Fact]
         public void ForecastAndOpRiskWizardsShowTheServersPromptsAndTheTablesModel()
         {

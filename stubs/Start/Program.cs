@@ -48,8 +48,9 @@ namespace PririTor.Start
                                form, as with api), then press its OK button (or Cancel when the last call is cancel);
                                a WPF control hosted in a form is answered by its own type name; then the button
                                the last call names is pressed, or else its default (or cancel) button
-  portal <form> <user> <password> [template]   the portal hands a form over (by its code, e.g. BUD_US) to the user,
-                               or with template its form set's template to design: Excel opens it, the add-in logs on
+  portal <server> <form> <user> <password> [template]   the portal of the server (host:port) hands a form over (by
+                               its code, e.g. BUD_US) to the user, or with template its form set's template to design:
+                               Excel opens it and the add-in logs on to it
   quit                         close Excel";
 
         private static ApplicationClass _xl;
@@ -220,7 +221,7 @@ namespace PririTor.Start
                     break;
                 case "portal":
                     RedirectLoader loader = new RedirectLoader();
-                    Console.WriteLine(loader.Load(words[0], words[1], words[2], words.Length > 3 && words[3] == "template") ? "opened " + loader.LoadedWorkbook.Name : "not opened");
+                    Console.WriteLine(loader.Load(words[0], words[1], words[2], words[3], words.Length > 4 && words[4] == "template") ? "opened " + loader.LoadedWorkbook.Name : "not opened");
                     break;
                 default:
                     Console.WriteLine("unknown command (help lists them)");

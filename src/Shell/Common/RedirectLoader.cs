@@ -26,9 +26,10 @@ namespace SAS.FM.Common
         /// <summary>The workbook that the hand-over opened.</summary>
         public Workbook LoadedWorkbook;
 
-        /// <summary>Hands the form of the code over to the user; with template, its form set's template to design
-        /// (create mode). False when the log on, the form or the add-ins' log on failed.</summary>
-        public bool Load(string formCode, string userName, string password, bool template)
+        /// <summary>Hands the form of the code over to the user on the server ("host:port", empty: the settings'); with
+        /// template, its form set's template to design (create mode). False when the log on, the form or the add-ins'
+        /// log on failed.</summary>
+        public bool Load(string environment, string formCode, string userName, string password, bool template)
         {
             ServerConnection server = Addin.Server();
             Addin.Excel.RedirectLoader = this;
@@ -36,7 +37,7 @@ namespace SAS.FM.Common
             server.quitPortalLogOn = false;
             try
             {
-                if (!server.LogOn(null, userName, password, false))
+                if (!server.LogOn(environment, userName, password, false))
                 {
                     AppMessageBox.Show(server.lastError, null);
                     LoadState = LoadStateEnum.Failed;
