@@ -106,27 +106,14 @@ namespace PririTor.Tests
             }
         }
 
-        /// <summary>Logs on with the table, and opens a copy of the workbook as the portal hands over a form or
-        /// template (the user XML of the hidden sheet with the given budget), then logs on to it.</summary>
-        private static void openWithUser(Session s, string fileName, string budget)
-        {
-            s.LogOnWithTable();
-            string file = Path.Combine(Path.GetTempPath(), fileName);
-            s.Do("save");
-            new SAS.FM.Common.HiddenWorksheet(s.Excel.ActiveWorkbook).Save(null, "<User userId=\"planner\" lockName=\"planner\">" + budget + "</User>", null, null);
-            s.Excel.ActiveWorkbook.SaveCopyAs(file);
-            s.Do("open " + file, "api Login 127.0.0.1:" + Session.Port + " planner plan2026", "select C5");
-        }
-
         [Fact]
         public void SaveUserFormUploadsTheFormWorkbook()
         {
-            using (Session s = new Session())
+            using (Session s = Session.OpenForm())
             {
-                openWithUser(s, "j14userform.xls", "<budget formId=\"11\" formSetId=\"1\" formTemplateId=\"21\" formSetName=\"Budget 2026\" targetMemberId=\"202\" mode=\"modify\" publishPath=\"Forms14\"/>");
                 Assert.Contains("The form was saved.", messageBoxes(s, "ribbon FMSMenuItemSaveUserForm"));
-                // The user's form template is named by its form set.
-                Assert.True(contentExists("Forms14", "1", "xls"));
+                // The user's form template is named by its form set, in the form set's folder.
+                Assert.True(contentExists("BUDGET2026", "1", "xls"));
             }
         }
 
@@ -155,27 +142,17 @@ namespace PririTor.Tests
             }
         }
 
+        /// <summary>The form set's template designed and saved (the workbook and its web template): the next hand-over of
+        /// a form opens it with its tables.</summary>
         [Fact]
-        public void SaveTemplateUploadsTheTemplateWorkbook()
-        {
-            using (Session s = new Session())
-            {
-                openWithUser(s, "j14template.xls", "<budget formSetId=\"1\" formTemplateId=\"21\" formSetName=\"Budget 2026\" mode=\"create\" publishPath=\"Templates14\"/>");
-                Assert.Contains("The template was saved.", messageBoxes(s, "ribbon FMSMenuItemSaveTemplate"));
-                Assert.True(contentExists("Templates14", "21", "xls"));
-                Assert.True(contentExists("Templates14", "21_web", "xml"));
-            }
-        }
-
-        /// <summary>The form set's template designed and saved: the next hand-over of a form opens it with its tables.</summary>
-        [Fact]
-        public void HandOverAfterSaveTemplateOpensTheTemplatesTables()
+        public void SaveTemplateUploadsTheTemplateThatTheNextHandOverOpens()
         {
             using (Session s = Session.OpenForm("SALES", "2026_Q1", budgetMode: "create"))
             {
                 try
                 {
                     Assert.Contains("The template was saved.", messageBoxes(s, "ribbon FMSMenuItemSaveTemplate"));
+                    Assert.True(contentExists("BUDGET2026", "21_web", "xml"));
                     s.Do("save " + Path.Combine(Path.GetTempPath(), "j19design.xls"), "close");
                     Assert.Contains("opened BUD_US.xls", s.Output("portal 127.0.0.1:" + Session.Port + " BUD_US planner plan2026"));
                     Assert.Equal("Sales", s.Cell("B7"));
