@@ -196,22 +196,11 @@ namespace PririTor.Tests
             }
         }
 
-        /// <summary>The German budget form (BUD_DE, locked on the server) opened as Session.OpenForm opens the US one, RENT on row 7.</summary>
+        /// <summary>The German budget form (BUD_DE, locked on the server) handed over as Session.OpenForm hands over the US one, RENT on row 7.</summary>
         private static Session OpenGermanForm()
         {
             Session s = new Session();
-            HiddenWorksheet hidden = new HiddenWorksheet(s.Excel.ActiveWorkbook);
-            hidden.Create();
-            User user = new User { lockName = "BUD_DE" };
-            user.budget.formId = 13;
-            user.budget.formSetId = 1;
-            user.budget.formTemplateId = 21;
-            user.budget.targetDimensionId = 2;
-            user.budget.targetMemberId = 205;
-            Book book = new Book(Com.Sas.Ses.OfficeIntegration.Model.Constants.XML_Book_Version, Com.Sas.Ses.OfficeIntegration.Model.Constants.XML_Book_Version_String, null) { formId = 13, formSetId = 1, formTargetMemberId = 205 };
-            hidden.Save(book.toXML(false), user.toXML(false), "", null);
-            s.Do("dialog MessageBoxForm ok");   // the warning that the form cannot be updated
-            s.LogOn();
+            s.Do("portal 127.0.0.1:" + Session.Port + " BUD_DE planner plan2026");
             s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,GERMANY); setMembers(CURRENCY,EUR); setMembers(ACCOUNT,\"GROSS_MARGIN;RENT\"); setMembers(TIME,\"2026_Q1;2026_01\")",
                  "select B2",
                  "ribbon FMSMenuItemInsertDataEntryTable");

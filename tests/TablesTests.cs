@@ -144,23 +144,9 @@ namespace PririTor.Tests
             [Fact]
         public void FormulaTypedIntoATableCellSurvivesRefresh()
         {
-            using (Session s = new Session())
+            // the US budget form handed over by the portal, so the data-entry table is writable
+            using (Session s = Session.OpenForm("SALARIES;RENT", "2026_01"))
             {
-                // the US budget form's workbook (its hidden sheet holds the form's user), so the data-entry table is writable
-                SAS.FM.Common.HiddenWorksheet hidden = new SAS.FM.Common.HiddenWorksheet(s.Excel.ActiveWorkbook);
-                hidden.Create();
-                Com.Sas.Ses.OfficeIntegration.Model.User user = new Com.Sas.Ses.OfficeIntegration.Model.User { lockName = "BUD_US" };
-                user.budget.formId = 11;
-                user.budget.formSetId = 1;
-                user.budget.formTemplateId = 21;
-                user.budget.targetDimensionId = 2;
-                user.budget.targetMemberId = 202;
-                Com.Sas.Ses.OfficeIntegration.View.Book book = new Com.Sas.Ses.OfficeIntegration.View.Book(Com.Sas.Ses.OfficeIntegration.Model.Constants.XML_Book_Version,
-                    Com.Sas.Ses.OfficeIntegration.Model.Constants.XML_Book_Version_String, null) { formId = 11, formSetId = 1, formTargetMemberId = 202 };
-                hidden.Save(book.toXML(false), user.toXML(false), "", null);
-                s.LogOn();
-                s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US); setMembers(ACCOUNT,RENT;SALARIES); setMembers(TIME,2026_01)",
-                     "select B2", "ribbon FMSMenuItemInsertDataEntryTable");
                 Assert.Equal("Salaries", s.Cell("B7"));
                 s.Do("type C7 =C6*3", "ribbon FMSMenuItemRefresh");
                 Assert.Equal("=C6*3", s.Sheet.get_Range("C7").Formula);
