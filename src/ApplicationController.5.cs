@@ -484,7 +484,7 @@ namespace PririTor
       // then the application's own cell-menu verbs, where getVerbs places them; a click runs them as the ribbon does
       foreach (ControllerVerb cv in applicationCellMenuVerbs(bc, sp))
       {
-        _actionMenuControls.AddRange(MenuHelper.AddItem(cellMenu.Controls, cv, (Office.CommandBarButton b, ref bool handled) => handled = Events_OnButtonClick(b.Tag)));
+        _actionMenuControls.AddRange(MenuHelper.AddItem(cellMenu.Controls, cv, (Office.CommandBarButton b, ref bool handled) => { handled = Events_OnButtonClick(b.Tag); rebuildCellMenu(); }));
       }
       MenuHelper.setRMBMenuState(cellMenu.Controls, bc.MenusAlwaysOn);
       return new ControllerVerb(new SASOfficeIntegrationView.VerbCascade { id = Constants.FMS_MainMenu_Actions_id, childVerbs = menuVerbs.ToArray() });
@@ -522,11 +522,20 @@ namespace PririTor
       return ret;
     }
 
+    /// <summary>The cell menu follows what a verb changed at the active cell (Hold offers Unhold) without a new selection.</summary>
+    private void rebuildCellMenu()
+    {
+      using (SASFMCommon.ExcelTypeWrapper<Excel.Worksheet> sheet = applicationExcel.eoa_ActiveSheet())
+      {
+        OnSelectionChange(sheet.excelObject, applicationExcel.ActiveCell);
+      }
+    }
+
     /// <summary>
     /// The view's verb as the click handlers call it, with the sheet row and column: they become the
     /// view's coordinates, as the view's own menu click does (ViewController.OnClick).
     /// </summary>
-    private static SASOfficeIntegrationView.Verb onView(SASOfficeIntegrationView.Verb v, ViewController vc)
+    private SASOfficeIntegrationView.Verb onView(SASOfficeIntegrationView.Verb v, ViewController vc)
     {
       SASOfficeIntegrationView.Verb ret = v is SASOfficeIntegrationView.VerbCascade
         ? new SASOfficeIntegrationView.VerbCascade { childVerbs = (((SASOfficeIntegrationView.VerbCascade)v).childVerbs ?? new SASOfficeIntegrationView.Verb[0]).Select(c => onView(c, vc)).ToArray() }
@@ -540,6 +549,7 @@ namespace PririTor
           if (vc.canDoVerb(vcoord, v))
             v.act(vcoord.row, vcoord.column, userInfo);
           vc.afterDoVerb(v);
+          rebuildCellMenu();
         };
       return ret;
     }

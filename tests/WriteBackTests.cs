@@ -211,6 +211,18 @@ namespace PririTor.Tests
         }
 
         [Fact]
+        public void ReportOffersNeitherHoldNorRepeatSpreadNorSpreadOnASlicer()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                Assert.Throws<System.InvalidOperationException>(() => s.Do("rightclick C6 FMSMenuItemRMBHoldCell"));   // disabled
+                Assert.Throws<System.ArgumentException>(() => s.Do("rightclick C6 FMSMenuItemRMBRepeatSpread"));   // not offered
+                Assert.Throws<System.ArgumentException>(() => s.Do("rightclick C2 FMSMenuItemRMBSpread"));
+            }
+        }
+
+        [Fact]
         public void ProtectedCellRefusesValuesUntilUnprotected()
         {
             using (Session s = Session.OpenForm("SALARIES;RENT"))

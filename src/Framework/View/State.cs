@@ -329,11 +329,26 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
             // A custom action on the cell (userData: the action) is judged as the client state judges custom actions.
             if (item == ClientStateItem.CLIENT_STATE_ITEM_CAN_VIEW_FIXTURE_ACTION)
                 item = ClientStateItem.CustomActionFile;
+            // The table's items that the client state judges under its own names.
+            ClientStateItem judged;
+            if (judgedAs.TryGetValue(item, out judged))
+                item = judged;
             // Items that depend on the cell are the client state's to judge; the others follow the connection.
             if (!coordinateItems.Contains(item))
                 return _state.getFMConnectionState() == ConnectionState.LOGGEDON ? (int)ItemReturnState.ENABLED : (int)ItemReturnState.DISABLED;
             return _state.isCoordinateOk(item, userData) ? (int)ItemReturnState.ENABLED : (int)ItemReturnState.DISABLED;
         }
+
+        private static readonly Dictionary<ClientStateItem, ClientStateItem> judgedAs = new Dictionary<ClientStateItem, ClientStateItem>
+        {
+            { ClientStateItem.CLIENT_STATE_ITEM_CAN_ADJUST_VALUES, ClientStateItem.Adjust },
+            { ClientStateItem.CLIENT_STATE_ITEM_CAN_SPREAD, ClientStateItem.Spread },
+            { ClientStateItem.CLIENT_STATE_ITEM_CAN_REPEAT_SPREAD, ClientStateItem.RepeatSpread },
+            { ClientStateItem.CLIENT_STATE_ITEM_CAN_CALC_CAS, ClientStateItem.Allocate },
+            { ClientStateItem.CLIENT_STATE_ITEM_CAN_HOLD_CELL, ClientStateItem.HoldForm },
+            { ClientStateItem.CLIENT_STATE_ITEM_CAN_SHOW_FILTER, ClientStateItem.OpenForm },
+            { ClientStateItem.CLIENT_STATE_ITEM_CAN_SHOW_UNFILTER, ClientStateItem.MoreLess }
+        };
 
         /// <summary>The items whose state depends on the cell (those the client state judges).</summary>
         private static readonly HashSet<ClientStateItem> coordinateItems = new HashSet<ClientStateItem>
