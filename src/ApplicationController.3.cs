@@ -635,6 +635,14 @@ namespace PririTor
             lstControllerVerbs.Add(cVerb);
 
             cVerb = new ControllerVerb(false, 0, Verb.parentMenu.tools, false,
+                                        _rmT.GetString(Constants.FMSMenuItemRemoveFiltersTag),
+                                        null,
+                                        Constants.FMSMenuItemRemoveFiltersTag,
+                                       7119, false, false, true, true);
+            cVerb.makeTCVerb("RemoveFilters");
+            lstControllerVerbs.Add(cVerb);
+
+            cVerb = new ControllerVerb(false, 0, Verb.parentMenu.tools, false,
                                         _rmT.GetString(Constants.FMSMenuItemMenuRankTag),
                                         null,
                                         Constants.FMSMenuItemMenuRankTag,

@@ -131,6 +131,7 @@ namespace PririTor
             delegatesByName.Add("Filter", createFilter);
             delegatesByName.Add("Rank", rank);
             delegatesByName.Add("RemoveRank", removeRank);
+            delegatesByName.Add("RemoveFilters", removeFilter);
         }
 
         //tracking methods immediately below

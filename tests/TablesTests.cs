@@ -284,8 +284,7 @@ namespace PririTor.Tests
                 var kept = rows.Where(r => r.value > threshold).ToArray();
                 Assert.Equal(2, kept.Length);
                 Assert.Equal(new object[] { kept[0].name, kept[0].value, kept[1].name, null }, new[] { s.Cell("B6"), s.Cell("C6"), s.Cell("B7"), s.Cell("B8") });
-                // the dialog's Remove filter button (the ribbon's Remove filters has no verb in the add-in)
-                s.Do("dialog DataFilterDialog btnClear", "select C6", "ribbon FMSMenuItemFilter");
+                s.Do("select C6", "ribbon FMSMenuItemRemoveFilters");
                 Assert.Equal(rows.Select(r => r.name).ToArray(), new[] { s.Cell("B6"), s.Cell("B7"), s.Cell("B8"), s.Cell("B9") });
             }
         }
