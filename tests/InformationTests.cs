@@ -145,12 +145,12 @@ namespace PririTor.Tests
                 pane.reply();
                 Assert.Equal(new[] { "Check freight", "Freight is in COGS" }, CogsJanuaryComments());
 
-                CommentThread thread = (CommentThread)((dynamic)pane.threads.Items[0]).Tag;
-                int replyId = thread.replies[0].commentID;
-                thread = CommentController.Instance().changeComment(thread, replyId, "Freight and duty are in COGS");
+                pane.replies.SelectedIndex = 0;
+                pane.newComment.Text = "Freight and duty are in COGS";
+                pane.editSelected();
                 Assert.Equal(new[] { "Check freight", "Freight and duty are in COGS" }, CogsJanuaryComments());
-                thread = CommentController.Instance().deleteReply(thread, replyId);
-                Assert.Equal(0, thread.replyCount);
+                pane.replies.SelectedIndex = 0;
+                pane.deleteSelectedReply();
                 Assert.Equal(new[] { "Check freight" }, CogsJanuaryComments());
 
                 pane.threads.SelectedIndex = 0;

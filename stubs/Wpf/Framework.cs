@@ -148,6 +148,10 @@ namespace System.Windows.Controls
         Bottom
     }
 
+    public delegate void SelectionChangedEventHandler(object sender, SelectionChangedEventArgs e);
+
+    public class SelectionChangedEventArgs : RoutedEventArgs { }
+
     public class Control : FrameworkElement
     {
         public event MouseButtonEventHandler MouseDoubleClick;
@@ -348,6 +352,8 @@ namespace System.Windows.Controls.Primitives
     /// <summary>An items control with one selected item; the selection follows the items.</summary>
     public abstract class Selector : ItemsControl
     {
+        public event Controls.SelectionChangedEventHandler SelectionChanged;
+
         private object _selectedItem;
         private int _selectedIndex = -1;
 
@@ -356,8 +362,11 @@ namespace System.Windows.Controls.Primitives
             get { return _selectedItem; }
             set
             {
+                object was = _selectedItem;
                 _selectedIndex = Items.IndexOf(value);
                 _selectedItem = _selectedIndex < 0 ? null : value;
+                if (was != _selectedItem && SelectionChanged != null)
+                    SelectionChanged(this, new Controls.SelectionChangedEventArgs());
             }
         }
 
