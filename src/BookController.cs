@@ -4767,7 +4767,7 @@ namespace PririTor
                                 listEndRow++;
                             }
 
-                            Range listEnd = (Range)bodyRange[listEndRow - 1, slicerLabelColumn + 1 + 1];
+                            Range listEnd = (Range)bodyRange[listEndRow, slicerLabelColumn + 1 + 1];
                             object[] validationArgs = new object[4];
                             validationArgs[0] = XlDVType.xlValidateList;
                             validationArgs[1] = XlDVAlertStyle.xlValidAlertStop;

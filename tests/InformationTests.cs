@@ -203,10 +203,13 @@ namespace PririTor.Tests
                 Assert.Equal("Scale", s.Cell("B2"));
                 Assert.Equal(1.0, s.Cell("D2"));
                 Assert.Equal("PLAN", s.Cell("C5"));
-                Assert.Equal("NET_INCOME", s.Cell("B13"));
-                Assert.Equal("Net income", s.Cell("C13"));
-                Assert.Equal("Fiscal year 2026", s.Cell("D12"));
-                Assert.Equal("=CDAGet($C$5, $C$9, D$11, $C$10, $B13)*$D$4*$D$2", s.Sheet.get_Range("D13").Formula);
+                Assert.Equal("NET_INCOME", s.Cell("B16"));
+                Assert.Equal("Net income", s.Cell("C16"));
+                Assert.Equal("Fiscal year 2026", s.Cell("D15"));
+                // each slicer in the formulas, its cell offering the members of the hidden row below it
+                Assert.Equal("=CDAGet($C$5, $C$12, D$14, $C$13, $B16, $C$6, $D$6, $C$8, $D$8, $C$10, $D$10)*$D$4*$D$2", s.Sheet.get_Range("D16").Formula);
+                Assert.Equal("=$D$7", s.Sheet.get_Range("D6").Validation.Formula1);
+                Assert.True((bool)s.Sheet.get_Range("D7").EntireRow.Hidden);
             }
         }
 

@@ -517,21 +517,31 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
         {
             QueryResult r = result ?? execute();
             int nSlicers = r.slicerTuples.Length;
+            // a slicer of the CDA table (all, when none are named) is followed by the hidden rows of its members: its cell's list
+            bool[] listed = r.slicerTuples.Select(th => cdaSlicerDimCodes == null || cdaSlicerDimCodes.Contains(th.hierarchy.dimensionTypeCode)).ToArray();
+            Member[][] lists = Enumerable.Range(0, nSlicers).Select(s => listed[s] && _slicer != null && s < _slicer.numHierarchies
+                ? _slicer.hierarchies[s].getNavigableMembersFlat(cube, this) ?? new Member[0] : new Member[0]).ToArray();
+            int nSlicerRows = nSlicers + lists.Sum(l => l.Length);
             int colH = _column?.numHierarchies ?? 0, rowH = _row?.numHierarchies ?? 0;
             int nRowT = _row == null || rowH == 0 ? 0 : r.rowCount, nColT = _column == null || colH == 0 ? 0 : r.columnCount;
-            int slicerStart = 1, colHierStart = slicerStart + nSlicers, rowHierStart = colHierStart + colH;
+            int slicerStart = 1, colHierStart = slicerStart + nSlicerRows, rowHierStart = colHierStart + colH;
             int gridStartRow = rowHierStart + rowH + colH, gridStartCol = rowH;
             int nRows = gridStartRow + colH + nRowT, nCols = Math.Max(3, gridStartCol + rowH + nColT);
             string[,] t = new string[nRows, nCols];
             for (int i = 0; i < nRows; i++) for (int j = 0; j < nCols; j++) t[i, j] = string.Empty;
             t[0, 1] = cubeCode ?? string.Empty;
-            slicerDisplayStatus = new int[nSlicers];
-            for (int s = 0; s < nSlicers; s++)
+            slicerDisplayStatus = new int[nSlicerRows];
+            for (int s = 0, at = slicerStart; s < nSlicers; s++)
             {
                 TupleHM th = r.slicerTuples[s];
-                t[slicerStart + s, 1] = th.hierarchy.dimensionTypeCode;
-                t[slicerStart + s, 2] = th.member.Code;
-                slicerDisplayStatus[s] = cdaSlicerDimCodes == null || cdaSlicerDimCodes.Contains(th.hierarchy.dimensionTypeCode) ? 1 : 0;
+                t[at, 1] = th.hierarchy.dimensionTypeCode;
+                t[at, 2] = th.member.Code;
+                slicerDisplayStatus[at++ - slicerStart] = listed[s] ? 2 : 0;
+                foreach (Member m in lists[s])
+                {
+                    t[at, 2] = m.Code;
+                    slicerDisplayStatus[at++ - slicerStart] = 1;
+                }
             }
             for (int k = 0; k < colH; k++) t[colHierStart + k, 1] = _column.hierarchies[k].dimensionTypeCode;
             for (int k = 0; k < rowH; k++) t[rowHierStart + k, 1] = _row.hierarchies[k].dimensionTypeCode;
