@@ -441,6 +441,8 @@ namespace PririTor
                 ServerProviderInterface server = getBookController().book.serverProvider;
 
                 getForecastPromptValsXMLRequest request = new getForecastPromptValsXMLRequest();
+                // the prompts of the table's model
+                request.vcubeId = ((Table)view).getQuery().cube.Id;
                 ForecastResponse response = server.getFMExcelService().getForecastPromptValsXML(request).forecastResponse;
 
                 bool showDialog;

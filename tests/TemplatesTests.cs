@@ -178,13 +178,17 @@ namespace PririTor.Tests
         [Fact]
         public void ForecastAndOpRiskWizardsShowTheServersPromptsAndTheTablesModel()
         {
-            using (Session s = new Session())
+            using (Session s = Session.OpenForm("SALES", "2026_01;2026_02;2026_03"))
             {
-                s.LogOnWithTable();
-                string text = s.Output("select C6", "dialog ForecastWizard promptValues.ContainsKey(Sales); Text", "ribbon FMSMenuItemForecast",
+                string text = s.Output("select C7", "dialog ForecastWizard promptValues.ContainsKey(Sales); _boxes.Item(Periods).Text = 1",
+                                       "dialog PublishDlg tbFolder.Text = Forecasts23; setFileName(Plan23)", "ribbon FMSMenuItemForecast",
                                        "dialog OpRiskWizard dimensions.Items.Item(0); dimensions.Items.Item(1)", "ribbon FMSMenuItemOpRisk");
-                Assert.Contains("True\nForecast", text.Replace("\r", ""));
+                Assert.Contains("True\n1\n", text.Replace("\r", ""));
                 Assert.Contains("clicked Forecast\nACCOUNT - Account\nORGANIZATION - Organization\nclicked Operational Risk", text.Replace("\r", ""));
+                // the forecast published: the trend of the table's sales over its three months, for April
+                double a = (double)s.Cell("C7"), c = (double)s.Cell("E7"), mean = (a + (double)s.Cell("D7") + c) / 3;
+                string output = new System.Net.WebClient().DownloadString("http://127.0.0.1:" + Session.Port + "/dav/Forecasts23/Plan23");
+                Assert.Contains("SALES\t2026_04\t" + (mean + c - a).ToString(System.Globalization.CultureInfo.InvariantCulture), output);
             }
         }
 

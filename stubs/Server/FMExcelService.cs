@@ -63,6 +63,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Model.FMExcelService
         void deleteContent(deleteContentRequest request);
         createIMAPResponse createIMAP(createIMAPRequest request);
         getForecastPromptValsXMLResponse getForecastPromptValsXML(getForecastPromptValsXMLRequest request);
+        runForecastResponse runForecast(runForecastRequest request);
     }
 
     // ======================================================================================================
@@ -538,4 +539,10 @@ namespace Com.Sas.Ses.OfficeIntegration.Model.FMExcelService
     /// <summary>vcubeId -1: every cube.</summary>
     public class getForecastPromptValsXMLRequest { public int vcubeId = -1; }
     public class getForecastPromptValsXMLResponse { public ForecastResponse forecastResponse; }
+
+    /// <summary>The analytics' forecast: series of values over a model's time members (ids, in their order), carried on
+    /// for the periods asked.</summary>
+    public class runForecastRequest { public int vcubeId; public int[] timeMemberIds; public double[][] series; public int periods; }
+    /// <summary>The periods forecast (the time members that follow the last one, at its level) and each series' values there.</summary>
+    public class runForecastResponse { public string[] periodCodes; public double[][] values; }
 }

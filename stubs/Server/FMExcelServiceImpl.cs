@@ -1295,7 +1295,34 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
                     }
                     prompts.Add(ce);
                 }
+                // the forecast's own prompt: how many periods ahead
+                prompts.Add(new XElement("horizon", new XAttribute("name", "Periods"), new XAttribute("value", "3")));
                 return new getForecastPromptValsXMLResponse { forecastResponse = new ForecastResponse { promptValsXML = prompts.ToString(SaveOptions.DisableFormatting) } };
+            }
+        }
+
+        /// <summary>A linear trend (least squares) of each series over its periods, carried on for the periods asked.</summary>
+        public runForecastResponse runForecast(runForecastRequest request)
+        {
+            lock (server.sync)
+            {
+                server.live(_session);
+                DimRec time = server.cubes.First(c => c.id == request.vcubeId).dims.First(d => d.role == "TIME");
+                HierRec h = time.defaultHierarchy;
+                int last = request.timeMemberIds[request.timeMemberIds.Length - 1];
+                List<MemberRec> level = time.members.Where(m => h.contains(m.id) && h.levelOf(m.id) == h.levelOf(last)).ToList();
+                int at = level.FindIndex(m => m.id == last);
+                string[] codes = Enumerable.Range(1, request.periods)
+                    .Select(k => at + k < level.Count ? level[at + k].code : level[level.Count - 1].code + "+" + (at + k - level.Count + 1)).ToArray();
+                double[][] values = request.series.Select(y =>
+                {
+                    // the periods without a value (NaN) are left out of the trend
+                    List<int> xs = Enumerable.Range(0, y.Length).Where(x => !double.IsNaN(y[x])).ToList();
+                    double mx = xs.Count == 0 ? 0 : xs.Average(), my = xs.Count == 0 ? 0 : xs.Average(x => y[x]);
+                    double sxx = xs.Sum(x => (x - mx) * (x - mx)), slope = sxx == 0 ? 0 : xs.Sum(x => (x - mx) * (y[x] - my)) / sxx;
+                    return Enumerable.Range(1, request.periods).Select(k => my + slope * (y.Length - 1 + k - mx)).ToArray();
+                }).ToArray();
+                return new runForecastResponse { periodCodes = codes, values = values };
             }
         }
     }

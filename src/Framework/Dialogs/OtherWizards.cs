@@ -350,9 +350,9 @@ namespace Com.Sas.Ses.OfficeIntegration.Dialogs
     }
 
     /// <summary>
-    /// Shows the forecast prompts the server sent for the table and lets the user set them. The forecast
-    /// itself runs on the analytics server, which this installation does not have: the wizard stops after
-    /// the prompts.
+    /// Shows the forecast prompts the server sent for the table and lets the user set them; OK runs the forecast
+    /// they describe (Periods ahead) on the server, over the table's data, and publishes its output where the
+    /// document manager asks.
     /// </summary>
     public class ForecastWizard : Form
     {
@@ -371,7 +371,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Dialogs
             {
                 foreach (KeyValuePair<string, TextBox> kv in _boxes)
                     promptValues[kv.Key] = kv.Value.Text;
-                return true;
+                return forecast(table, server, documentManager);
             });
             FlowLayoutPanel body = DialogLayout.AddBody(this);
             if (table != null)
@@ -380,6 +380,53 @@ namespace Com.Sas.Ses.OfficeIntegration.Dialogs
             foreach (KeyValuePair<string, string> kv in promptValues)
                 _boxes[kv.Key] = DialogLayout.AddField(body, kv.Key, new TextBox { Text = kv.Value, Width = 360 });
             showDialog = table != null && promptValues.Count > 0;
+        }
+
+        /// <summary>A series a row of the table's data over the time members of its columns (or a column over those of its
+        /// rows), forecast by the server for the periods of the prompt; the output (series, period, value a line) is
+        /// published under the name and folder the document manager asks for. False when the prompt is no number.</summary>
+        private bool forecast(Table table, ServerProviderInterface server, DocumentManagerInterface documentManager)
+        {
+            int periods;
+            string text;
+            if (!promptValues.TryGetValue("Periods", out text) || !int.TryParse(text, out periods) || periods < 1)
+                return false;
+            Chunk[] chunks = table.chunks ?? new Chunk[0];
+            HeaderChunk rows = chunks.OfType<HeaderChunk>().FirstOrDefault(c => c.type == Chunk.ChunkType.ROWAXIS);
+            HeaderChunk columns = chunks.OfType<HeaderChunk>().FirstOrDefault(c => c.type == Chunk.ChunkType.COLUMNAXIS);
+            Chunk data = chunks.FirstOrDefault(c => c.type == Chunk.ChunkType.DATA);
+            if (rows == null || columns == null || data == null)
+                return true;
+            Member[] across = Enumerable.Range(0, columns.members.GetLength(1)).Select(c => columns.members[columns.members.GetLength(0) - 1, c]).ToArray();
+            Member[] down = Enumerable.Range(0, rows.members.GetLength(0)).Select(r => rows.members[r, rows.members.GetLength(1) - 1]).ToArray();
+            bool timeAcross = across.Any(m => m != null && m.dimensionDTO != null && m.dimensionDTO.role == "TIME");
+            Member[] times = timeAcross ? across : down, names = timeAcross ? down : across;
+            double[][] series = names.Select((n, i) => times.Select((t, j) =>
+            {
+                double v;
+                object o = timeAcross ? data.value[i, j] : data.value[j, i];
+                return o != null && double.TryParse(Convert.ToString(o, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? v : double.NaN;
+            }).ToArray()).ToArray();
+            Model.FMExcelService.runForecastResponse r = server.getFMExcelService().runForecast(new Model.FMExcelService.runForecastRequest
+            {
+                vcubeId = table.getQuery().cube.Id, timeMemberIds = times.Select(t => t.Id).ToArray(), series = series, periods = periods
+            });
+            System.Text.StringBuilder output = new System.Text.StringBuilder();
+            for (int i = 0; i < names.Length; i++)
+                for (int k = 0; k < r.periodCodes.Length; k++)
+                    output.Append(names[i] == null ? "" : names[i].Code).Append('\t').Append(r.periodCodes[k]).Append('\t')
+                          .Append(r.values[i][k].ToString(CultureInfo.InvariantCulture)).AppendLine();
+            documentManager.setFileName(System.IO.Path.GetFileNameWithoutExtension(workbookName) + "_forecast");
+            documentManager.showDialog();
+            if (documentManager.closeReason() != DialogResult.OK)
+                return false;
+            string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), documentManager.getFileName() + ".txt");
+            System.IO.File.WriteAllText(file, output.ToString());
+            string url;
+            documentManager.saveDocument(file, documentManager.getFileName(), documentManager.contentType(), documentManager.folderPath(),
+                documentManager.description(), true, file, out url);
+            System.IO.File.Delete(file);
+            return true;
         }
 
         /// <summary>Each element without children is a prompt: its name attribute (or tag) and value attribute (or text).</summary>
