@@ -209,6 +209,8 @@ namespace PririTor
                 += new SAS.FM.Common.AddinEvents.RemoveDynamicDataEventHandler(removeDynamicData);
             SAS.FM.Common.Addin.Events.saveDynamicData
                 += new SAS.FM.Common.AddinEvents.SaveDynamicDataEventHandler(saveDynamicData);
+            SAS.FM.Common.Addin.Events.applySlicerSet
+                += new SAS.FM.Common.AddinEvents.ApplySlicerSetEventHandler(applySlicerSet);
             SAS.FM.Common.Addin.Events.setRefreshToolButton
                 += new SAS.FM.Common.AddinEvents.SetRefreshButtonEventHandler(setRefreshToolButton);
             SAS.FM.Common.Addin.Events.saveChangesBeforeClose
@@ -889,6 +891,39 @@ namespace PririTor
 		public void saveDynamicData(string tempFileName)
 		{
 			this.purgeTableContents(tempFileName, this.getActiveBookController());
+		}
+
+		/// <summary>A batch publish's slicer set (DIMENSION=member code, ';' between them): each table of the active book
+		/// with a slicer of the dimension that offers the member shows it; the book's state is kept for the copy.</summary>
+		public void applySlicerSet(string slicerSet)
+		{
+			BookController bc = this.getActiveBookController();
+			if (bc == null || bc.viewControllers == null)
+				return;
+			foreach (ViewController vc in bc.viewControllers)
+			{
+				Table table = vc.view as Table;
+				Query q = table == null ? null : table.getQuery();
+				if (q == null || q.slicerQueryChunk == null)
+					continue;
+				List<int> ordinals = new List<int>();
+				List<Member> members = new List<Member>();
+				foreach (string pair in slicerSet.Split(';'))
+				{
+					string[] dm = pair.Split('=');
+					int ordinal = Array.FindIndex(q.slicerQueryChunk.hierarchies, h => h != null && h.dimensionTypeCode == dm[0].Trim());
+					foreach (Member m in ordinal < 0 || dm.Length < 2 ? new Member[0] : q.slicerQueryChunk.hierarchies[ordinal].getNavigableMembersFlat(q.cube, q))
+						if (m.Code == dm[1].Trim())
+						{
+							ordinals.Add(ordinal);
+							members.Add(m);
+							break;
+						}
+				}
+				table.ChangeSlicers(ordinals.ToArray(), members.ToArray(), true);
+			}
+			bool cancelled = false;
+			OnWorkbookBeforeSave(bc.workbook, false, ref cancelled);
 		}
 
 		public void removeDynamicData(string tempFileName)

@@ -95,17 +95,20 @@ namespace PririTor.Tests
             string book = Path.Combine(Path.GetTempPath(), "j34batch.xls"), settings = Path.Combine(Path.GetTempPath(), "j34batch.xml");
             using (Session s = new Session())
             {
-                s.LogOnWithTable();
-                s.Do("save " + book);
+                s.LogOn();
+                s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US;GERMANY)",
+                     "select B2", "ribbon FMSMenuItemCreateTable", "save " + book);
             }
-            File.WriteAllText(settings, "<BatchPublish contentPath=\"Batch23\" fileName=\"Plan23\" documentType=\"xls\"/>");
+            File.WriteAllText(settings, "<BatchPublish contentPath=\"Batch23\" fileName=\"Plan23\" documentType=\"xls\"><slicerSets><string>ORGANIZATION=GERMANY</string></slicerSets></BatchPublish>");
             // Excel started with the workbook and the switch, in a start of its own (nobody logged on before): the user
             // answers the log on, the add-in publishes the workbook as the settings say and Excel quits.
             typeof(SAS.FM.Common.ServerConnection).GetField("_password", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(SAS.FM.Common.Addin.Server(), null);
             PririTor.Start.Program.run("dialog LogonDialog _server.Text = 127.0.0.1:" + Session.Port + "; _user.Text = planner; _password.Text = plan2026");
             using (Session s = new Session(book, "/FM_BATCHPUBLISH:" + settings))
             {
-                Assert.Contains("6,2\tNet income", new System.Net.WebClient().DownloadString("http://127.0.0.1:" + Session.Port + "/dav/Batch23/Plan23.xls"));
+                string file = new System.Net.WebClient().DownloadString("http://127.0.0.1:" + Session.Port + "/dav/Batch23/Plan23_GERMANY.xls");
+                Assert.Contains("6,2\tNet income", file);
+                Assert.Contains("2,3\tGermany", file);
                 Assert.True(s.Excel.Quitted);
             }
         }

@@ -66,6 +66,8 @@ namespace SAS.FM.Common
         public delegate string OnRibbonLabelActionEventHandler(string id);
         public delegate void RemoveDynamicDataEventHandler(string tempFileName);
         public delegate void SaveDynamicDataEventHandler(string tempFileName);
+        /// <summary>A batch publish's slicer set (DIMENSION=member code, ';' between them) for the book's tables.</summary>
+        public delegate void ApplySlicerSetEventHandler(string slicerSet);
         public delegate void SaveChangesEventHandler(bool Template);
         public delegate void SetInsertMenuEventHandler(bool enabled);
         public delegate void SetRefreshButtonEventHandler(bool enabled);
@@ -78,6 +80,7 @@ namespace SAS.FM.Common
         public event AddinEventHandler refreshAll;
         public event RemoveDynamicDataEventHandler removeDynamicData;
         public event SaveDynamicDataEventHandler saveDynamicData;
+        public event ApplySlicerSetEventHandler applySlicerSet;
         public event SetRefreshButtonEventHandler setRefreshToolButton;
         public event SaveChangesEventHandler saveChangesBeforeClose;
         public event SetInsertMenuEventHandler setInsertMenu;
@@ -124,6 +127,7 @@ namespace SAS.FM.Common
         internal void raiseRefreshAll() { refreshAll?.Invoke(); }
         internal void raiseRemoveDynamicData(string tempFileName) { removeDynamicData?.Invoke(tempFileName); }
         internal void raiseSaveDynamicData(string tempFileName) { saveDynamicData?.Invoke(tempFileName); }
+        internal void raiseApplySlicerSet(string slicerSet) { applySlicerSet?.Invoke(slicerSet); }
         internal void raiseSetRefreshToolButton(bool enabled) { setRefreshToolButton?.Invoke(enabled); }
         internal void raiseSaveChangesBeforeClose(bool template) { saveChangesBeforeClose?.Invoke(template); }
         internal void raiseSetInsertMenu(bool enabled) { setInsertMenu?.Invoke(enabled); }

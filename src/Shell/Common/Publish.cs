@@ -137,14 +137,25 @@ namespace SAS.FM.Common
 
         /// <summary>Publishes the active workbook as batch publishing asks, without a dialog: under the settings' file
         /// name (else their report name, else the workbook's own name), of their document type (else xls), into their
-        /// content path (else the settings' folder, PublishFolder), as a refreshable report.</summary>
+        /// content path (else the settings' folder, PublishFolder), as a refreshable report. With slicer sets, one publish a
+        /// set: the tables' slicers show the set's members, and the name ends with their codes.</summary>
         public void publishReport(BatchPublish batchPublish)
         {
             Workbook wb = _app.ActiveWorkbook;
             if (wb == null || batchPublish == null)
                 return;
-            publish(wb, batchPublish.contentPath ?? CommonGlobal.ConfigSettings["PublishFolder"] ?? "",
-                batchPublish.fileName ?? batchPublish.reportName ?? Path.GetFileNameWithoutExtension(wb.Name), true, batchPublish.documentType ?? "xls");
+            string folder = batchPublish.contentPath ?? CommonGlobal.ConfigSettings["PublishFolder"] ?? "";
+            string name = batchPublish.fileName ?? batchPublish.reportName ?? Path.GetFileNameWithoutExtension(wb.Name);
+            if (batchPublish.slicerSets == null || batchPublish.slicerSets.Length == 0)
+                publish(wb, folder, name, true, batchPublish.documentType ?? "xls");
+            foreach (string set in batchPublish.slicerSets ?? new string[0])
+            {
+                Addin.Events.raiseApplySlicerSet(set);
+                string codes = "";
+                foreach (string pair in set.Split(';'))
+                    codes += "_" + pair.Substring(pair.IndexOf('=') + 1).Trim();
+                publish(wb, folder, name + codes, true, batchPublish.documentType ?? "xls");
+            }
         }
 
         private void publish(Workbook wb, string folder, string name, bool dynamic, string documentType = "xls")
