@@ -95,17 +95,20 @@ namespace PririTor.Tests
             string book = Path.Combine(Path.GetTempPath(), "j34batch.xls"), settings = Path.Combine(Path.GetTempPath(), "j34batch.xml");
             using (Session s = new Session())
             {
-                s.LogOnWithTable();
-                s.Do("save " + book);
+                s.LogOn();
+                s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US;GERMANY)",
+                     "select B2", "ribbon FMSMenuItemCreateTable", "save " + book);
             }
-            File.WriteAllText(settings, "<BatchPublish contentPath=\"Batch23\" fileName=\"Plan23\" documentType=\"xls\"/>");
+            File.WriteAllText(settings, "<BatchPublish contentPath=\"Batch23\" fileName=\"Plan23\" documentType=\"xls\"><slicerSets><string>ORGANIZATION=GERMANY</string></slicerSets></BatchPublish>");
             // Excel started with the workbook and the switch, in a start of its own (nobody logged on before): the user
             // answers the log on, the add-in publishes the workbook as the settings say and Excel quits.
             typeof(SAS.FM.Common.ServerConnection).GetField("_password", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(SAS.FM.Common.Addin.Server(), null);
             PririTor.Start.Program.run("dialog LogonDialog _server.Text = 127.0.0.1:" + Session.Port + "; _user.Text = planner; _password.Text = plan2026");
             using (Session s = new Session(book, "/FM_BATCHPUBLISH:" + settings))
             {
-                Assert.Contains("6,2\tNet income", new System.Net.WebClient().DownloadString("http://127.0.0.1:" + Session.Port + "/dav/Batch23/Plan23.xls"));
+                string file = new System.Net.WebClient().DownloadString("http://127.0.0.1:" + Session.Port + "/dav/Batch23/Plan23_GERMANY.xls");
+                Assert.Contains("6,2\tNet income", file);
+                Assert.Contains("2,3\tGermany", file);
                 Assert.True(s.Excel.Quitted);
             }
         }
@@ -176,13 +179,17 @@ namespace PririTor.Tests
         [Fact]
         public void ForecastAndOpRiskWizardsShowTheServersPromptsAndTheTablesModel()
         {
-            using (Session s = new Session())
+            using (Session s = Session.OpenForm("SALES", "2026_01;2026_02;2026_03"))
             {
-                s.LogOnWithTable();
-                string text = s.Output("select C6", "dialog ForecastWizard promptValues.ContainsKey(Sales); Text", "ribbon FMSMenuItemForecast",
+                string text = s.Output("select C7", "dialog ForecastWizard promptValues.ContainsKey(Sales); _boxes.Item(Periods).Text = 1",
+                                       "dialog PublishDlg tbFolder.Text = Forecasts23; setFileName(Plan23)", "ribbon FMSMenuItemForecast",
                                        "dialog OpRiskWizard dimensions.Items.Item(0); dimensions.Items.Item(1)", "ribbon FMSMenuItemOpRisk");
-                Assert.Contains("True\nForecast", text.Replace("\r", ""));
+                Assert.Contains("True\n1\n", text.Replace("\r", ""));
                 Assert.Contains("clicked Forecast\nACCOUNT - Account\nORGANIZATION - Organization\nclicked Operational Risk", text.Replace("\r", ""));
+                // the forecast published: the trend of the table's sales over its three months, for April
+                double a = (double)s.Cell("C7"), c = (double)s.Cell("E7"), mean = (a + (double)s.Cell("D7") + c) / 3;
+                string output = new System.Net.WebClient().DownloadString("http://127.0.0.1:" + Session.Port + "/dav/Forecasts23/Plan23");
+                Assert.Contains("SALES\t2026_04\t" + (mean + c - a).ToString(System.Globalization.CultureInfo.InvariantCulture), output);
             }
         }
 
