@@ -175,6 +175,20 @@ namespace PririTor.Tests
             }
         }
 
+        /// <summary>A table of the form's target dimension on rows, its member chosen: log on again re-reads it as the form's target, not the whole hierarchy.</summary>
+        [Fact]
+        public void ChosenMembersAreKeptAcrossLogOn()
+        {
+            using (Session s = Session.OpenForm())
+            {
+                s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ORGANIZATION); putOnColumns(TIME); putOnSlicers(ACCOUNT); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US); setMembers(TIME,2026_01)",
+                     "select B12", "ribbon FMSMenuItemInsertDataEntryTable", "api Logoff");
+                s.LogOn();
+                s.Do("ribbon FMSMenuItemRefresh");
+                Assert.Equal(new object[] { "United States", null }, new[] { s.Cell("B16"), s.Cell("B17") });
+            }
+        }
+
         [Fact]
         public void TypedValueIsWrittenBackAfterTheDelay()
         {

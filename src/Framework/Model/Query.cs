@@ -326,7 +326,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
             }
             // A form's target dimension (its members cleared when the form's book is prepared) shows the form's target.
             TargetProviderInterface tpi = c.serverProvider?.getTPI();
-            Member target = slicer && (qh.members == null || qh.members.Length == 0) && tpi != null && h.dimensionTypeId == tpi.getTargetDimension()
+            Member target = (qh.members == null || qh.members.Length == 0) && tpi != null && h.dimensionTypeId == tpi.getTargetDimension()
                 ? h.getMember(tpi.getTargetMember(h.dimensionTypeId, h.Id)) : null;
             if (target != null) return new[] { new[] { target } };
             Member[][] nav = qh.getNavigableMembers(c, unfiltered, q);
