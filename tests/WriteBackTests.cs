@@ -195,6 +195,11 @@ namespace PririTor.Tests
                 double before = Server("SALARIES", "2026_01");
                 Assert.Contains("The form is read-only; the values were not written.", s.Output("type D7 1234", "ribbon FMSMenuItemRefresh"));
                 Assert.Equal(before, Server("SALARIES", "2026_01"));
+                // the planner who logs on next gets the lock and writes
+                s.Do("api Logoff");
+                s.LogOn();
+                s.Do("type D7 1234", "ribbon FMSMenuItemRefresh");
+                Assert.Equal(1234.0, Server("SALARIES", "2026_01"));
             }
         }
 

@@ -54,7 +54,11 @@ namespace Com.Sas.Ses.OfficeIntegration.View
 
         // ---- run-time state ----
         private ServerProviderInterface _serverProvider;
-        [XmlIgnore] public bool readOnly;
+        /// <summary>Set when the book's controller is made (the workbook or its user is read-only), then by a session whose
+        /// lock or rights do not allow writing; reset (at log on and log off) returns it to the value it was made with.</summary>
+        [XmlIgnore] public bool readOnly { get { return _readOnly; } set { _readOnly = value; if (_madeReadOnly == null) _madeReadOnly = value; } }
+        private bool _readOnly;
+        private bool? _madeReadOnly;
         // Kept with the book: a workbook saved offline is known as offline when it is opened again (with its local store).
         public bool offline;
         [XmlIgnore] public bool wborOverride;
@@ -131,6 +135,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             _cubes = null;
             linkQueries();
             htCDA.Clear();
+            _readOnly = _madeReadOnly ?? _readOnly;
         }
 
         /// <summary>The session with the server; the book's queries and cubes use it.</summary>
