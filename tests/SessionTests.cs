@@ -60,13 +60,15 @@ namespace PririTor.Tests
         }
 
         [Fact]
-        public void WrongPasswordIsRefused()
+        public void WrongPasswordOrUnknownHostIsRefused()
         {
             using (Session s = new Session())
             {
                 s.LogOn("planner", "wrong");
                 Assert.False(Addin.Server().IsLoggedOn());
                 Assert.Throws<InvalidOperationException>(() => s.Do("ribbon FMSMenuItemCreateTable"));
+                s.Do("api Login nosuchhost.invalid:" + Session.Port + " planner plan2026");
+                Assert.False(Addin.Server().IsLoggedOn());
             }
         }
 

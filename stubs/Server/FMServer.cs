@@ -122,6 +122,11 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
 
         internal FMServerSession logon(string userName, string password, string hostName, int port)
         {
+            // Only this machine answers: any other host is as unreachable as a server that is not there.
+            if (!string.IsNullOrEmpty(hostName) && !isLoopback(hostName) && !string.Equals(hostName, System.Net.Dns.GetHostName(), StringComparison.OrdinalIgnoreCase))
+            {
+                throw new System.Net.WebException("Unable to connect to the remote server " + hostName + ".", System.Net.WebExceptionStatus.ConnectFailure);
+            }
             UserRec user;
             lock (sync)
             {

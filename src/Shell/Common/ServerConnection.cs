@@ -81,7 +81,7 @@ namespace SAS.FM.Common
         }
 
         /// <summary>Logs on to the server given as "host[:port]" (empty: the settings' server). False, with
-        /// lastError, when the server refuses the user or password.</summary>
+        /// lastError, when the server refuses the user or password or cannot be reached.</summary>
         public bool LogOn(string environment, string user, string password)
         {
             string host;
@@ -102,7 +102,7 @@ namespace SAS.FM.Common
                 localLogOn = true;
                 return true;
             }
-            catch (UnauthorizedAccessException ex)
+            catch (Exception ex) when (ex is UnauthorizedAccessException || ex is System.Net.WebException)
             {
                 lastError = ex.Message;
                 CommonGlobal.DebugMessage("Log on failed: " + ex.Message, CommonGlobal.DebugMessageLevel.ERROR);
