@@ -197,6 +197,7 @@ namespace PririTor.Tests
                 Assert.Equal(s.Cell("C6"), s.Cell("H12"));
                 Assert.Equal("=SUM(" + netIncome + "," + headcount + ")", s.Sheet.get_Range("E10").Formula);
 
+                object tableValue = s.Cell("C6");
                 s.Do("addsheet", "select B2",
                      "dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US)",
                      "ribbon FMSMenuItemCreateCDATable", "calc");
@@ -208,6 +209,7 @@ namespace PririTor.Tests
                 Assert.Equal("Fiscal year 2026", s.Cell("D15"));
                 // each slicer in the formulas, its cell offering the members of the hidden row below it
                 Assert.Equal("=CDAGet($C$5, $C$12, D$14, $C$13, $B16, $C$6, $D$6, $C$8, $D$8, $C$10, $D$10)*$D$4*$D$2", s.Sheet.get_Range("D16").Formula);
+                Assert.Equal(tableValue, s.Cell("D16"));   // the table's own value (US, USD)
                 Assert.Equal("=$D$7", s.Sheet.get_Range("D6").Validation.Formula1);
                 Assert.True((bool)s.Sheet.get_Range("D7").EntireRow.Hidden);
             }

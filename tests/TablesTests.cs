@@ -164,6 +164,7 @@ namespace PririTor.Tests
                 Assert.Equal("Salaries", s.Cell("B7"));
                 s.Do("type C7 =C6*3", "ribbon FMSMenuItemRefresh");
                 Assert.Equal("=C6*3", s.Sheet.get_Range("C7").Formula);
+                Assert.Equal(3 * (double)s.Cell("C6"), s.Cell("C7"));
             }
         }
             [Fact]
@@ -229,12 +230,12 @@ namespace PririTor.Tests
             using (Session s = new Session())
             {
                 s.LogOnWithTable();
-                s.Do("dialog CalculatedMembersDialog newMember()", "dialog CalculatedMemberWizard tbCode.Text = NI_AGAIN; tbFormula.Text = =fmValue(\"NET_INCOME\")",
+                s.Do("dialog CalculatedMembersDialog newMember()", "dialog CalculatedMemberWizard tbCode.Text = NI_AGAIN; tbFormula.Text = =fmValue(\"NET_INCOME\")-fmValue(\"HEADCOUNT\")",
                      "rightclick B6 FMSMenuItemRMBTableShowCalculatedMembers");
                 // the new row, below the server's rows, holds the formula the member's template resolves to
                 Assert.Equal(new object[] { "Net income", "Headcount", "NI_AGAIN" }, new[] { s.Cell("B6"), s.Cell("B7"), s.Cell("B8") });
                 Assert.StartsWith("=CDAGet(", (string)s.Sheet.get_Range("C8").Formula);
-                Assert.Equal(s.Cell("C6"), s.Cell("C8"));
+                Assert.Equal((double)s.Cell("C6") - (double)s.Cell("C7"), s.Cell("C8"));
             }
         }
 

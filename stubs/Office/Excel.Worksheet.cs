@@ -598,8 +598,9 @@ namespace Microsoft.Office.Interop.Excel
         }));
     }
 
-    /// <summary>Calculates a formula that is a call of one of the registered add-in's worksheet functions, with literal,
-    /// cell-reference and nested-call arguments. Other formulas are not calculated (they keep their value).</summary>
+    /// <summary>Calculates a formula of + - * / with parentheses over numbers, cell references and calls of the registered
+    /// add-in's worksheet functions (with literal, cell-reference and nested-call arguments). Other formulas are not
+    /// calculated (they keep their value).</summary>
     internal static class Calc
     {
         internal static int Error(XlCVError e) => unchecked((int)0x800A0000) + (int)e;
@@ -644,8 +645,7 @@ namespace Microsoft.Office.Interop.Excel
             if (p.s.StartsWith("=")) p.pos = 1;
             try
             {
-                if (!p.call(out value))
-                    return false;
+                value = p.expr();
                 p.skip();
                 if (p.pos != p.s.Length)
                     return false;
@@ -670,6 +670,71 @@ namespace Microsoft.Office.Interop.Excel
             internal int pos, row, col;
 
             internal void skip() { while (pos < s.Length && char.IsWhiteSpace(s[pos])) pos++; }
+
+            private static readonly Regex numeral = new Regex(@"\G(\d+\.?\d*|\.\d+)([eE][+-]?\d+)?");
+
+            /// <summary>Terms joined by + and -.</summary>
+            internal object expr()
+            {
+                object v = term();
+                for (skip(); pos < s.Length && (s[pos] == '+' || s[pos] == '-'); skip())
+                    v = arith(s[pos++], v, term());
+                return v;
+            }
+
+            private object term()
+            {
+                object v = factor();
+                for (skip(); pos < s.Length && (s[pos] == '*' || s[pos] == '/'); skip())
+                    v = arith(s[pos++], v, factor());
+                return v;
+            }
+
+            /// <summary>A signed factor, a parenthesis, a string, a call, a number or a cell's value.</summary>
+            private object factor()
+            {
+                skip();
+                if (pos >= s.Length) throw new NotAFunction();
+                char ch = s[pos];
+                if (ch == '-' || ch == '+') { pos++; return arith(ch, 0.0, factor()); }
+                if (ch == '"') return argument();
+                if (ch == '(')
+                {
+                    pos++;
+                    object v = expr();
+                    skip();
+                    if (pos >= s.Length || s[pos++] != ')') throw new NotAFunction();
+                    return v;
+                }
+                if (call(out object value)) return value;
+                Match m = numeral.Match(s, pos);
+                if (!m.Success) m = reference.Match(s, pos);
+                if (!m.Success || m.Index != pos) throw new NotAFunction();
+                pos += m.Length;
+                if (char.IsDigit(ch) || ch == '.') return double.Parse(m.Value, CultureInfo.InvariantCulture);
+                var r = (RangeImpl)ws.get_Range(m.Value);
+                return r.areas.Count == 1 && r.areas[0].Size == 1 ? r.ws.peek(r.areas[0].R1, r.areas[0].C1)?.Value : Error(XlCVError.xlErrValue);
+            }
+
+            private static object arith(char op, object a, object b)
+            {
+                if (IsError(a)) return a;
+                if (IsError(b)) return b;
+                double x, y;
+                if (!number(a, out x) || !number(b, out y)) return Error(XlCVError.xlErrValue);
+                if (op == '/' && y == 0) return Error(XlCVError.xlErrDiv0);
+                return op == '+' ? x + y : op == '-' ? x - y : op == '*' ? x * y : x / y;
+            }
+
+            /// <summary>A value as Excel's arithmetic reads it: empty is 0, TRUE 1, a string of a number that number.</summary>
+            private static bool number(object v, out double d)
+            {
+                d = v is bool b ? (b ? 1 : 0) : 0;
+                if (v == null || v is bool) return true;
+                if (v is string str) return double.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out d);
+                d = Convert.ToDouble(v, CultureInfo.InvariantCulture);
+                return true;
+            }
 
             /// <summary>Parses "[prefix!]Name(args)" and calls the function.</summary>
             internal bool call(out object value)
