@@ -237,6 +237,7 @@ namespace PririTor.Tests
                      "type F20 =TableDebitPos(\"Table1\")",
                      "type F21 =GetNamedValue(\"Region\")",
                      "type F22 =CDAGet(\"PLAN\",\"ACCOUNT\",\"NO_SUCH\",\"ORGANIZATION\",\"US\",\"TIME\",\"2026_01\",\"CURRENCY\",\"USD\",\"MEASURE\",\"AMOUNT\")",
+                     "type F23 =CDAName(\"PLAN\",\"ACCOUNT\",NoSheet!A1)",
                      "calc");
                 Assert.Equal(80.0, s.Cell("F10"));
                 Assert.Equal("Sales", s.Cell("F11"));
@@ -252,6 +253,7 @@ namespace PririTor.Tests
                 Assert.Equal("West", s.Cell("F21"));
                 // NaN from the add-in: Excel shows #NUM!.
                 Assert.Equal((int)Microsoft.Office.Interop.Excel.XlCVError.xlErrNum | unchecked((int)0x800A0000), s.Cell("F22"));
+                Assert.Equal((int)Microsoft.Office.Interop.Excel.XlCVError.xlErrRef | unchecked((int)0x800A0000), s.Cell("F23"));   // a bad reference
             }
         }
     }

@@ -165,6 +165,7 @@ namespace PririTor.Tests
                 s.Do("type C7 =C6*3", "ribbon FMSMenuItemRefresh");
                 Assert.Equal("=C6*3", s.Sheet.get_Range("C7").Formula);
                 Assert.Equal(3 * (double)s.Cell("C6"), s.Cell("C7"));
+                Assert.Contains("=Sheet1!C6*3", s.Output("print FMHiddenBook"));   // the kept formula still points at C6
             }
         }
             [Fact]

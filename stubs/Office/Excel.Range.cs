@@ -636,8 +636,11 @@ namespace Microsoft.Office.Interop.Excel
             foreach (var m in moved)
             {
                 int r = dest.Row + m.r, c = dest.Column + m.c;
-                if (m.cell.Formula != null)
+                // a copy shifts the references, a cut keeps them on the cells they pointed at (qualified on another sheet)
+                if (m.cell.Formula != null && !cut)
                     m.cell.Formula = RefParser.R1C1ToA1(RefParser.A1ToR1C1(m.cell.Formula, A.R1 + m.r, A.C1 + m.c), r, c);
+                else if (m.cell.Formula != null && dest.ws != ws)
+                    m.cell.Formula = RefParser.Qualify(m.cell.Formula, ws.Name);
                 dest.ws.cells[WorksheetImpl.key(r, c)] = m.cell;
             }
             dest.ws.raiseChange(dest);

@@ -580,6 +580,11 @@ namespace Microsoft.Office.Interop.Excel
             return m.Groups[1].Value + (range ? one + ":" + m.Groups[6].Value + ColumnLetters(c2) + m.Groups[8].Value + r2 : one);
         }));
 
+        /// <summary>The formula with the references that name no sheet qualified with the sheet's name: cells cut to another
+        /// sheet keep pointing at the cells they pointed at.</summary>
+        internal static string Qualify(string formula, string sheet) => outsideStrings(formula, s => refInFormula.Replace(s, m =>
+            m.Groups[1].Success ? m.Value : (Regex.IsMatch(sheet, @"^[A-Za-z_][A-Za-z0-9_.]*$") ? sheet : "'" + sheet.Replace("'", "''") + "'") + "!" + m.Value));
+
         internal static string A1ToR1C1(string formula, int row, int col) => outsideStrings(formula, s => a1InFormula.Replace(s, m =>
         {
             int c = ColumnNumber(m.Groups[2].Value), r = int.Parse(m.Groups[4].Value);
@@ -594,6 +599,7 @@ namespace Microsoft.Office.Interop.Excel
             bool rAbs = rs.Length > 0 && rs[0] != '[', cAbs = cs.Length > 0 && cs[0] != '[';
             int r = rAbs ? int.Parse(rs) : row + (rs.Length == 0 ? 0 : int.Parse(rs.Trim('[', ']')));
             int c = cAbs ? int.Parse(cs) : col + (cs.Length == 0 ? 0 : int.Parse(cs.Trim('[', ']')));
+            if (r < 1 || c < 1) return "#REF!";   // moved off the sheet
             return (cAbs ? "$" : "") + ColumnLetters(c) + (rAbs ? "$" : "") + r;
         }));
     }
@@ -653,7 +659,7 @@ namespace Microsoft.Office.Interop.Excel
             catch (NotAFunction) { return false; }
             catch (Exception e) when (e is ErrorArgument || e is FormatException || e is InvalidCastException || e is OverflowException)
             {
-                value = Error(XlCVError.xlErrValue);
+                value = e is ErrorArgument a ? a.error : Error(XlCVError.xlErrValue);
                 return true;
             }
             if (value is double d && (double.IsNaN(d) || double.IsInfinity(d)))
@@ -697,7 +703,7 @@ namespace Microsoft.Office.Interop.Excel
                 if (pos >= s.Length) throw new NotAFunction();
                 char ch = s[pos];
                 if (ch == '-' || ch == '+') { pos++; return arith(ch, 0.0, factor()); }
-                if (ch == '"') return argument();
+                if (ch == '"' || string.CompareOrdinal(s, pos, "#REF!", 0, 5) == 0) return argument();
                 if (ch == '(')
                 {
                     pos++;
@@ -712,7 +718,9 @@ namespace Microsoft.Office.Interop.Excel
                 if (!m.Success || m.Index != pos) throw new NotAFunction();
                 pos += m.Length;
                 if (char.IsDigit(ch) || ch == '.') return double.Parse(m.Value, CultureInfo.InvariantCulture);
-                var r = (RangeImpl)ws.get_Range(m.Value);
+                RangeImpl r;
+                try { r = (RangeImpl)ws.get_Range(m.Value); }
+                catch (System.Runtime.InteropServices.COMException) { return Error(XlCVError.xlErrRef); }
                 return r.areas.Count == 1 && r.areas[0].Size == 1 ? r.ws.peek(r.areas[0].R1, r.areas[0].C1)?.Value : Error(XlCVError.xlErrValue);
             }
 
@@ -822,6 +830,7 @@ namespace Microsoft.Office.Interop.Excel
                     return r.cellsInAreas().Select(p => r.ws.peek(p.Item1, p.Item2)?.Value).ToArray();
                 }
                 catch (ArgumentException) { throw new NotAFunction(); }
+                catch (System.Runtime.InteropServices.COMException) { return Error(XlCVError.xlErrRef); }   // no such cell or sheet
             }
 
             private object invoke(string name, List<object> args)
@@ -869,6 +878,6 @@ namespace Microsoft.Office.Interop.Excel
             }
         }
 
-        private sealed class ErrorArgument : Exception { internal ErrorArgument(int e) { } }
+        private sealed class ErrorArgument : Exception { internal readonly int error; internal ErrorArgument(int e) { error = e; } }
     }
 }
