@@ -192,6 +192,7 @@ namespace PririTor.Tests
                 Assert.Equal(s.Cell("C6"), s.Cell("H12"));
                 Assert.Equal("=SUM(" + netIncome + "," + headcount + ")", s.Sheet.get_Range("E10").Formula);
 
+                object tableValue = s.Cell("C6");
                 s.Do("addsheet", "select B2",
                      "dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US)",
                      "ribbon FMSMenuItemCreateCDATable", "calc");
@@ -203,6 +204,7 @@ namespace PririTor.Tests
                 Assert.Equal("Fiscal year 2026", s.Cell("D15"));
                 // each slicer in the formulas, its cell offering the members of the hidden row below it
                 Assert.Equal("=CDAGet($C$5, $C$12, D$14, $C$13, $B16, $C$6, $D$6, $C$8, $D$8, $C$10, $D$10)*$D$4*$D$2", s.Sheet.get_Range("D16").Formula);
+                Assert.Equal(tableValue, s.Cell("D16"));   // the table's own value (US, USD)
                 Assert.Equal("=$D$7", s.Sheet.get_Range("D6").Validation.Formula1);
                 Assert.True((bool)s.Sheet.get_Range("D7").EntireRow.Hidden);
             }
@@ -230,6 +232,7 @@ namespace PririTor.Tests
                      "type F20 =TableDebitPos(\"Table1\")",
                      "type F21 =GetNamedValue(\"Region\")",
                      "type F22 =CDAGet(\"PLAN\",\"ACCOUNT\",\"NO_SUCH\",\"ORGANIZATION\",\"US\",\"TIME\",\"2026_01\",\"CURRENCY\",\"USD\",\"MEASURE\",\"AMOUNT\")",
+                     "type F23 =CDAName(\"PLAN\",\"ACCOUNT\",NoSheet!A1)",
                      "calc");
                 Assert.Equal(80.0, s.Cell("F10"));
                 Assert.Equal("Sales", s.Cell("F11"));
@@ -245,6 +248,7 @@ namespace PririTor.Tests
                 Assert.Equal("West", s.Cell("F21"));
                 // NaN from the add-in: Excel shows #NUM!.
                 Assert.Equal((int)Microsoft.Office.Interop.Excel.XlCVError.xlErrNum | unchecked((int)0x800A0000), s.Cell("F22"));
+                Assert.Equal((int)Microsoft.Office.Interop.Excel.XlCVError.xlErrRef | unchecked((int)0x800A0000), s.Cell("F23"));   // a bad reference
             }
         }
     }

@@ -580,6 +580,11 @@ namespace Microsoft.Office.Interop.Excel
             return m.Groups[1].Value + (range ? one + ":" + m.Groups[6].Value + ColumnLetters(c2) + m.Groups[8].Value + r2 : one);
         }));
 
+        /// <summary>The formula with the references that name no sheet qualified with the sheet's name: cells cut to another
+        /// sheet keep pointing at the cells they pointed at.</summary>
+        internal static string Qualify(string formula, string sheet) => outsideStrings(formula, s => refInFormula.Replace(s, m =>
+            m.Groups[1].Success ? m.Value : (Regex.IsMatch(sheet, @"^[A-Za-z_][A-Za-z0-9_.]*$") ? sheet : "'" + sheet.Replace("'", "''") + "'") + "!" + m.Value));
+
         internal static string A1ToR1C1(string formula, int row, int col) => outsideStrings(formula, s => a1InFormula.Replace(s, m =>
         {
             int c = ColumnNumber(m.Groups[2].Value), r = int.Parse(m.Groups[4].Value);
@@ -594,12 +599,14 @@ namespace Microsoft.Office.Interop.Excel
             bool rAbs = rs.Length > 0 && rs[0] != '[', cAbs = cs.Length > 0 && cs[0] != '[';
             int r = rAbs ? int.Parse(rs) : row + (rs.Length == 0 ? 0 : int.Parse(rs.Trim('[', ']')));
             int c = cAbs ? int.Parse(cs) : col + (cs.Length == 0 ? 0 : int.Parse(cs.Trim('[', ']')));
+            if (r < 1 || c < 1) return "#REF!";   // moved off the sheet
             return (cAbs ? "$" : "") + ColumnLetters(c) + (rAbs ? "$" : "") + r;
         }));
     }
 
-    /// <summary>Calculates a formula that is a call of one of the registered add-in's worksheet functions, with literal,
-    /// cell-reference and nested-call arguments. Other formulas are not calculated (they keep their value).</summary>
+    /// <summary>Calculates a formula of + - * / with parentheses over numbers, cell references and calls of the registered
+    /// add-in's worksheet functions (with literal, cell-reference and nested-call arguments). Other formulas are not
+    /// calculated (they keep their value).</summary>
     internal static class Calc
     {
         internal static int Error(XlCVError e) => unchecked((int)0x800A0000) + (int)e;
@@ -644,8 +651,7 @@ namespace Microsoft.Office.Interop.Excel
             if (p.s.StartsWith("=")) p.pos = 1;
             try
             {
-                if (!p.call(out value))
-                    return false;
+                value = p.expr();
                 p.skip();
                 if (p.pos != p.s.Length)
                     return false;
@@ -653,7 +659,7 @@ namespace Microsoft.Office.Interop.Excel
             catch (NotAFunction) { return false; }
             catch (Exception e) when (e is ErrorArgument || e is FormatException || e is InvalidCastException || e is OverflowException)
             {
-                value = Error(XlCVError.xlErrValue);
+                value = e is ErrorArgument a ? a.error : Error(XlCVError.xlErrValue);
                 return true;
             }
             if (value is double d && (double.IsNaN(d) || double.IsInfinity(d)))
@@ -670,6 +676,73 @@ namespace Microsoft.Office.Interop.Excel
             internal int pos, row, col;
 
             internal void skip() { while (pos < s.Length && char.IsWhiteSpace(s[pos])) pos++; }
+
+            private static readonly Regex numeral = new Regex(@"\G(\d+\.?\d*|\.\d+)([eE][+-]?\d+)?");
+
+            /// <summary>Terms joined by + and -.</summary>
+            internal object expr()
+            {
+                object v = term();
+                for (skip(); pos < s.Length && (s[pos] == '+' || s[pos] == '-'); skip())
+                    v = arith(s[pos++], v, term());
+                return v;
+            }
+
+            private object term()
+            {
+                object v = factor();
+                for (skip(); pos < s.Length && (s[pos] == '*' || s[pos] == '/'); skip())
+                    v = arith(s[pos++], v, factor());
+                return v;
+            }
+
+            /// <summary>A signed factor, a parenthesis, a string, a call, a number or a cell's value.</summary>
+            private object factor()
+            {
+                skip();
+                if (pos >= s.Length) throw new NotAFunction();
+                char ch = s[pos];
+                if (ch == '-' || ch == '+') { pos++; return arith(ch, 0.0, factor()); }
+                if (ch == '"' || string.CompareOrdinal(s, pos, "#REF!", 0, 5) == 0) return argument();
+                if (ch == '(')
+                {
+                    pos++;
+                    object v = expr();
+                    skip();
+                    if (pos >= s.Length || s[pos++] != ')') throw new NotAFunction();
+                    return v;
+                }
+                if (call(out object value)) return value;
+                Match m = numeral.Match(s, pos);
+                if (!m.Success) m = reference.Match(s, pos);
+                if (!m.Success || m.Index != pos) throw new NotAFunction();
+                pos += m.Length;
+                if (char.IsDigit(ch) || ch == '.') return double.Parse(m.Value, CultureInfo.InvariantCulture);
+                RangeImpl r;
+                try { r = (RangeImpl)ws.get_Range(m.Value); }
+                catch (System.Runtime.InteropServices.COMException) { return Error(XlCVError.xlErrRef); }
+                return r.areas.Count == 1 && r.areas[0].Size == 1 ? r.ws.peek(r.areas[0].R1, r.areas[0].C1)?.Value : Error(XlCVError.xlErrValue);
+            }
+
+            private static object arith(char op, object a, object b)
+            {
+                if (IsError(a)) return a;
+                if (IsError(b)) return b;
+                double x, y;
+                if (!number(a, out x) || !number(b, out y)) return Error(XlCVError.xlErrValue);
+                if (op == '/' && y == 0) return Error(XlCVError.xlErrDiv0);
+                return op == '+' ? x + y : op == '-' ? x - y : op == '*' ? x * y : x / y;
+            }
+
+            /// <summary>A value as Excel's arithmetic reads it: empty is 0, TRUE 1, a string of a number that number.</summary>
+            private static bool number(object v, out double d)
+            {
+                d = v is bool b ? (b ? 1 : 0) : 0;
+                if (v == null || v is bool) return true;
+                if (v is string str) return double.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out d);
+                d = Convert.ToDouble(v, CultureInfo.InvariantCulture);
+                return true;
+            }
 
             /// <summary>Parses "[prefix!]Name(args)" and calls the function.</summary>
             internal bool call(out object value)
@@ -757,6 +830,7 @@ namespace Microsoft.Office.Interop.Excel
                     return r.cellsInAreas().Select(p => r.ws.peek(p.Item1, p.Item2)?.Value).ToArray();
                 }
                 catch (ArgumentException) { throw new NotAFunction(); }
+                catch (System.Runtime.InteropServices.COMException) { return Error(XlCVError.xlErrRef); }   // no such cell or sheet
             }
 
             private object invoke(string name, List<object> args)
@@ -804,6 +878,6 @@ namespace Microsoft.Office.Interop.Excel
             }
         }
 
-        private sealed class ErrorArgument : Exception { internal ErrorArgument(int e) { } }
+        private sealed class ErrorArgument : Exception { internal readonly int error; internal ErrorArgument(int e) { error = e; } }
     }
 }
