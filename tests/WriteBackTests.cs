@@ -37,6 +37,7 @@ namespace PririTor.Tests
             using (Session s = OpenRollingForm())
             {
                 double total = (double)s.Cell("C7");
+                Assert.Contains("Select more than one cell to spread over.", s.Output("select D7", "rightclick D7 FMSMenuItemRMBSpread"));
                 // 4-4-5 pattern; the months hold values, so they are replaced.
                 s.Do("select C7:F7", "dialog SpreadsDialog cbPattern.SelectedIndex = 1; cbReplaceExisting.Checked = true", "rightclick C7 FMSMenuItemRMBSpread", "ribbon FMSMenuItemRefresh");
                 Assert.Equal(total * 4 / 13, Rolling("SALES", "2026_01"), 6);
@@ -142,7 +143,8 @@ namespace PririTor.Tests
             using (Session s = OpenRollingForm())
             {
                 double[] before = { Rolling("SALES", "2026_01"), Rolling("SALES", "2026_02") };
-                s.Do("select D7:E7", "dialog AdjustDialog tbMultiplier.Text = 1.5", "rightclick D7 FMSMenuItemRMBAdjustValues", "ribbon FMSMenuItemRefresh");
+                // by the plain number
+                Assert.StartsWith("Multiply by\n", s.Output("select D7:E7", "dialog AdjustDialog rbMultiplier.Text; tbMultiplier.Text = 1.5", "rightclick D7 FMSMenuItemRMBAdjustValues", "ribbon FMSMenuItemRefresh").Replace("\r", ""));
                 Assert.Equal(before[0] * 1.5, Rolling("SALES", "2026_01"), 6);
                 Assert.Equal(before[1] * 1.5, Rolling("SALES", "2026_02"), 6);
             }
@@ -237,6 +239,8 @@ namespace PririTor.Tests
             {
                 s.Do("rightclick E7 FMSMenuItemRMBHoldCell");
                 Assert.NotEqual(0, Rules("SALARIES", "2026_02") & (CellRuleBits.HELD_FORM | CellRuleBits.HELD_FORM_SET));
+                // the server refuses a value typed into the held cell, as held
+                Assert.Contains("The cell is held.", s.Output("type E7 5", "ribbon FMSMenuItemRefresh"));
                 s.Do("rightclick E7 FMSMenuItemRMBUnHoldCell");
                 Assert.Equal(0, Rules("SALARIES", "2026_02") & (CellRuleBits.HELD_FORM | CellRuleBits.HELD_FORM_SET));
             }
@@ -270,7 +274,9 @@ namespace PririTor.Tests
                 s.Do("rightclick E8 FMSMenuItemRMBProtectCell", "select E8", "ribbon FMSMenuItemRMBEditProtectionMap");
                 System.IO.StringWriter w = new System.IO.StringWriter();
                 System.Diagnostics.Trace.Listeners.Add(new System.Diagnostics.TextWriterTraceListener(w, "refusal"));
-                System.Windows.Forms.Application.OpenForms.OfType<ProtectionMapDialog>().Single().btnProtect.PerformClick();
+                ProtectionMapDialog map = System.Windows.Forms.Application.OpenForms.OfType<ProtectionMapDialog>().Single();
+                map.btnProtect.PerformClick();
+                map.Close();
                 System.Diagnostics.Trace.Listeners.Remove("refusal");
                 Assert.Contains("Access denied: you have no permission for this form.", w.ToString());
                 Assert.Equal(0, Rules("RENT", "2026_02") & CellRuleBits.PROTECTION_FORM);
@@ -296,6 +302,11 @@ namespace PririTor.Tests
                     Assert.Equal(0, Rules("RENT", "2026_02") & bit);
                     d.Close();
                 }
+                // a rule in force is listed by its members
+                s.Do("rightclick E8 FMSMenuItemRMBProtectCell", "select E8", "ribbon FMSMenuItemRMBEditProtectionMap", "rightclick E8 FMSMenuItemRMBUnprotectCell");
+                ProtectionMapDialog map = System.Windows.Forms.Application.OpenForms.OfType<ProtectionMapDialog>().Single();
+                Assert.Contains(map.lbRules.Items.Cast<string>(), r => r.Contains(": ACCOUNT=RENT, TIME=2026_02, ORGANIZATION=US"));
+                map.Close();
             }
         }
 

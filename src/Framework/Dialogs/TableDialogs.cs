@@ -173,7 +173,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Dialogs
             lbRules = DialogLayout.AddField(body, "Rules in force", new ListBox { Width = 400, Height = 80 });
             if (rules != null)
                 foreach (KeyValuePair<int, CellMetadataHandler.RuleObject> kv in rules)
-                    lbRules.Items.Add(kv.Key + ": " + kv.Value);
+                    lbRules.Items.Add(kv.Key + ": " + string.Join(", ", kv.Value.memberIds.Select(d => ruleMembers(d.Key, d.Value))));
             foreach (KeyValuePair<string, TreeMemberObject> kv in _hierarchies)
             {
                 Hierarchy h = kv.Value.hierarchy;
@@ -196,6 +196,13 @@ namespace Com.Sas.Ses.OfficeIntegration.Dialogs
             CancelButton = close;
             Shown += (s, e) => isProtectionMapDialogOpen = true;
             FormClosed += (s, e) => isProtectionMapDialogOpen = false;
+        }
+
+        /// <summary>A rule's members of one dimension type as the rules list shows them: dimension=member codes.</summary>
+        private string ruleMembers(int dimensionTypeId, int[] memberIds)
+        {
+            Hierarchy h = _cube == null ? null : _cube.getHierarchyByDimensionType(dimensionTypeId);
+            return (h == null ? dimensionTypeId.ToString() : h.dimensionTypeCode) + "=" + string.Join(";", memberIds.Select(id => h == null || h.getMember(id) == null ? id.ToString() : h.getMember(id).Code));
         }
 
         /// <summary>The crossing of the chosen members.</summary>
