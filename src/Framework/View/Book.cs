@@ -243,7 +243,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             v.book = this;
             // a form's new table allocates automatically where the template of the form's target member says so
             Table t = v as Table;
-            if (t != null && formSetId > 0 && serverProvider != null)
+            if (t != null && formSetId > 0 && serverProvider != null && !offline)
             {
                 FormTemplateDTO template = serverProvider.getFMExcelService().getFormTemplate(new getFormTemplateRequest { formSetId = formSetId, targetMemberId = new MemberID { id = formTargetMemberId } }).response;
                 t.automaticAllocation.enabled = template != null && template.automaticAllocation;
