@@ -248,7 +248,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             v.book = this;
             // a form's new table allocates automatically where the template of the form's target member says so
             Table t = v as Table;
-            if (t != null && formSetId > 0 && serverProvider != null)
+            if (t != null && formSetId > 0 && serverProvider != null && !offline)
             {
                 FormTemplateDTO template = serverProvider.getFMExcelService().getFormTemplate(new getFormTemplateRequest { formSetId = formSetId, targetMemberId = new MemberID { id = formTargetMemberId } }).response;
                 t.automaticAllocation.enabled = template != null && template.automaticAllocation;
@@ -918,7 +918,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                 case WriteResultCodes.NOT_LEAF: return WriteBackReturn.FailureNotUpdateable;
                 case WriteResultCodes.READ_ONLY_USER: return WriteBackReturn.FailureReadOnly_WBFailed;
                 case WriteResultCodes.PROTECTED: return WriteBackReturn.FailureDataProtection;
-                case WriteResultCodes.HELD: return WriteBackReturn.FailureDataProtection;
+                case WriteResultCodes.HELD: return WriteBackReturn.FailureHeld;
                 case WriteResultCodes.FORM_LOCKED: return WriteBackReturn.FailureFormLocked;
                 case WriteResultCodes.INVALID_TOKEN: return WriteBackReturn.FailureSecurityError;
                 case WriteResultCodes.FORM_NOT_EDITABLE: return WriteBackReturn.FailureWBStopped_ReadOnly;
