@@ -248,7 +248,7 @@ namespace PririTor.Tests
                 s.Do("rightclick E7 FMSMenuItemRMBHoldCell");
                 Assert.NotEqual(0, Rules("SALARIES", "2026_02") & (CellRuleBits.HELD_FORM | CellRuleBits.HELD_FORM_SET));
                 // the server refuses a value typed into the held cell, as held
-                Assert.Contains("The cell is held.", s.Output("type E7 5", "ribbon FMSMenuItemRefresh"));
+                Assert.Contains("The cell is protected or held.", s.Output("type E7 5", "ribbon FMSMenuItemRefresh"));
                 s.Do("rightclick E7 FMSMenuItemRMBUnHoldCell");
                 Assert.Equal(0, Rules("SALARIES", "2026_02") & (CellRuleBits.HELD_FORM | CellRuleBits.HELD_FORM_SET));
             }
@@ -275,7 +275,7 @@ namespace PririTor.Tests
                 s.Do("rightclick E8 FMSMenuItemRMBProtectCell");
                 Assert.Equal(CellRuleBits.PROTECTION_FORM, Rules("RENT", "2026_02") & CellRuleBits.PROTECTION_FORM);
                 // Refused by the add-in (the re-queried protection) or, when the table still shows it writable, by the server.
-                Assert.Matches(@"Message \(\): The cell (cannot be updated|is protected)\.", s.Output("type E8 5", "ribbon FMSMenuItemRefresh"));
+                Assert.Matches(@"Message \(\): The cell (cannot be updated|is protected or held)\.", s.Output("type E8 5", "ribbon FMSMenuItemRefresh"));
                 Assert.Equal(before, Server("RENT", "2026_02"));
                 s.Do("rightclick E8 FMSMenuItemRMBUnprotectCell");
                 Assert.Equal(0, Rules("RENT", "2026_02") & CellRuleBits.PROTECTION_FORM);

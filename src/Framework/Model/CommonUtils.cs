@@ -24,7 +24,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
             FailureWBStopped_WBFailed, FailureWBStopped_SparseNotEntered, FailureSecurityError,
             FailureServerRejectedCheckCellScript, FailureCalculateIndexScriptInternalError,
             FailureAdjustDoesNotExistInComposition, FailureAdjustInvalidForRecalculatedAggregation,
-            DisplayMessageOnFailure, FailureOther, FailureHeld,
+            DisplayMessageOnFailure, FailureOther,
         }
 
         /// <summary>Counts of failures by code, kept by the write-back that is running.</summary>
@@ -116,8 +116,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
                 case WriteBackReturn.NO_CUBE: return "The table has no model to write to.";
                 case WriteBackReturn.FailureNotUpdateable: return "The cell cannot be updated.";
                 case WriteBackReturn.FailureNoDataValue: return "The value entered is not a number.";
-                case WriteBackReturn.FailureDataProtection: return "The cell is protected.";
-                case WriteBackReturn.FailureHeld: return "The cell is held.";
+                case WriteBackReturn.FailureDataProtection: return "The cell is protected or held.";
                 case WriteBackReturn.FailureValueUnchanged: return "The value is unchanged.";
                 case WriteBackReturn.FailureFormWillNotCalculateWithXRates: return "The form will not calculate with the exchange rates in place.";
                 case WriteBackReturn.FailureTableWillNotCalculateWithXRates: return "The table will not calculate with the exchange rates in place.";

@@ -599,7 +599,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
                 case WriteResultCodes.NOT_LEAF: return WriteBackReturn.FailureNotUpdateable;
                 case WriteResultCodes.READ_ONLY_USER: return WriteBackReturn.FailureReadOnly_WBFailed;
                 case WriteResultCodes.PROTECTED: return WriteBackReturn.FailureDataProtection;
-                case WriteResultCodes.HELD: return WriteBackReturn.FailureHeld;
+                case WriteResultCodes.HELD: return WriteBackReturn.FailureDataProtection;
                 case WriteResultCodes.FORM_LOCKED: return WriteBackReturn.FailureFormLocked;
                 case WriteResultCodes.INVALID_CROSSING: return WriteBackReturn.FailureNotUpdateable;
                 case WriteResultCodes.INVALID_TOKEN: return WriteBackReturn.FailureSecurityError;
