@@ -172,6 +172,8 @@ namespace PririTor
                 this.saveTemplate(0, 0, (object)null);
             else
                 this.saveUserForm(0, 0, (object)null);
+            // the next save (of this workbook if the close is cancelled, or of another) asks again
+            this.isClosing = false;
         }
 
         /// <summary>

@@ -152,6 +152,8 @@ namespace PririTor.Tests
                 Assert.Null(server().getForm(new getFormRequest { formId = 11 }).form.checkoutUser);
                 Assert.Equal(37.0, Session.ServerCell("SALES", "2026_04").value);
                 Assert.Equal(37.0, s.Cell("D7"));
+                // Go Offline's own close of the workbook was no closing save: Save Form still asks
+                Assert.Contains("Save the form", messageBoxes(s, "ribbon FMSMenuItemSaveUserForm"));
             }
         }
 

@@ -215,11 +215,12 @@ namespace SAS.FM.Common
         /// <summary>
         /// Closing a workbook whose form or template the add-in has open for editing (the workbook's
         /// BudgetEditMode / BudgetCreateMode properties, which the add-in writes as the workbook closes) with
-        /// unsaved changes: the add-in is asked to save the template (create mode) or the form to the server.
+        /// unsaved changes: the add-in is asked to save the template (create mode) or the form to the server. A close made
+        /// with Excel's alerts off (as the add-in's own close after Go Offline) is no close the user asked to save.
         /// </summary>
         public void OnWorkbookBeforeClose(Workbook wb, ref bool Cancel)
         {
-            if (Cancel || wb == null || wb.Saved)
+            if (Cancel || wb == null || wb.Saved || !wb.Application.DisplayAlerts)
                 return;
             bool create = documentProperty(wb, "BudgetCreateMode") == "1";
             bool edit = documentProperty(wb, "BudgetEditMode") == "1";
