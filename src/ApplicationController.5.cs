@@ -456,14 +456,21 @@ namespace PririTor
         try { control.Delete(true); } catch (Exception) { }
       }
       _actionMenuControls.Clear();
+      // a book whose session has ended (log off runs this before the shell's connection closes) shows the logged-off state
+      if (bc != null && sp != null && !bc.book.offline && (bc.book.serverProvider == null || !bc.book.serverProvider.isLoggedIn()))
+      {
+        sp = SASOfficeIntegrationModel.StateProvider.createStateProvider(new LoggedOffClientState());
+      }
+      // the shell's classic menus hold the application's verbs of their kind, in the state the ribbon gives them
+      foreach (ControllerVerb cv in getVerbs())
+      {
+        Office.CommandBarPopup menu = classicMenu(cv.verb.ParentMenu);
+        if (menu != null)
+          _actionMenuControls.AddRange(MenuHelper.AddItem(menu.Controls, new ControllerVerb(withState(cv.verb, bc, sp)) { separatorBefore = cv.separatorBefore }, ribbonVerbClick));
+      }
       if (bc == null || sp == null)
       {
         return null;
-      }
-      // a book whose session has ended (log off runs this before the shell's connection closes) shows the logged-off state
-      if (!bc.book.offline && (bc.book.serverProvider == null || !bc.book.serverProvider.isLoggedIn()))
-      {
-        sp = SASOfficeIntegrationModel.StateProvider.createStateProvider(new LoggedOffClientState());
       }
       Excel.Range activeCell = applicationExcel.ActiveCell;
       ViewController vc = returnController(new ExcelCoordinate(activeCell.Row, activeCell.Column));
@@ -484,7 +491,7 @@ namespace PririTor
       // then the application's own cell-menu verbs, where getVerbs places them; a click runs them as the ribbon does
       foreach (ControllerVerb cv in applicationCellMenuVerbs(bc, sp))
       {
-        _actionMenuControls.AddRange(MenuHelper.AddItem(cellMenu.Controls, cv, (Office.CommandBarButton b, ref bool handled) => { handled = Events_OnButtonClick(b.Tag); rebuildCellMenu(); }));
+        _actionMenuControls.AddRange(MenuHelper.AddItem(cellMenu.Controls, cv, ribbonVerbClick));
       }
       MenuHelper.setRMBMenuState(cellMenu.Controls, bc.MenusAlwaysOn);
       return new ControllerVerb(new SASOfficeIntegrationView.VerbCascade { id = Constants.FMS_MainMenu_Actions_id, childVerbs = menuVerbs.ToArray() });
@@ -498,28 +505,58 @@ namespace PririTor
     private List<ControllerVerb> applicationCellMenuVerbs(BookController bc, SASOfficeIntegrationModel.StateProvider sp)
     {
       ControllerVerb[] all = getVerbs();
-      Func<SASOfficeIntegrationView.Verb, SASOfficeIntegrationView.Verb, SASOfficeIntegrationView.Verb> withState = (from, to) =>
-      {
-        to.name = from.name; to.tag = from.tag; to.id = from.id; to.act = delegate { Events_OnButtonClick(from.tag); };
-        bool pressed;
-        setEnabled(from.id, sp, bc, out to.enabled, out pressed);
-        return to;
-      };
       List<ControllerVerb> ret = new List<ControllerVerb>();
       foreach (ControllerVerb cv in all)
       {
         SASOfficeIntegrationView.Verb v = cv.verb;
         if (v.ParentMenu == SASOfficeIntegrationView.Verb.parentMenu.viewRMB || v.tag == Constants.FMSMenuItemHideMembertag || v.tag == Constants.FMSMenuItemCreateIMapTag)
-          ret.Add(new ControllerVerb(withState(v, new SASOfficeIntegrationView.Verb())) { separatorBefore = cv.separatorBefore });
+          ret.Add(new ControllerVerb(withState(v, bc, sp)) { separatorBefore = cv.separatorBefore });
         else if (v.tag == Constants.FMSMenuItemAnalytics)
         {
           SASOfficeIntegrationView.VerbCascade analytics = new SASOfficeIntegrationView.VerbCascade { name = v.name, tag = v.tag, id = v.id };
-          analytics.childVerbs = all.Where(c => c.verb.ParentMenu == SASOfficeIntegrationView.Verb.parentMenu.analytics).Select(c => withState(c.verb, new SASOfficeIntegrationView.Verb())).ToArray();
+          analytics.childVerbs = all.Where(c => c.verb.ParentMenu == SASOfficeIntegrationView.Verb.parentMenu.analytics).Select(c => withState(c.verb, bc, sp)).ToArray();
           analytics.enabled = analytics.childVerbs.Any(c => c.enabled);
           ret.Add(new ControllerVerb(analytics));
         }
       }
       return ret;
+    }
+
+    /// <summary>A copy of an application verb (a cascade with its children) in the state the ribbon gives it; a click runs it as the ribbon does.</summary>
+    private SASOfficeIntegrationView.Verb withState(SASOfficeIntegrationView.Verb from, BookController bc, SASOfficeIntegrationModel.StateProvider sp)
+    {
+      SASOfficeIntegrationView.VerbCascade cascade = from as SASOfficeIntegrationView.VerbCascade;
+      SASOfficeIntegrationView.Verb to = cascade == null ? new SASOfficeIntegrationView.Verb()
+        : new SASOfficeIntegrationView.VerbCascade { childVerbs = (cascade.childVerbs ?? new SASOfficeIntegrationView.Verb[0]).Select(c => withState(c, bc, sp)).ToArray() };
+      to.name = from.name; to.tag = from.tag; to.id = from.id; to.act = delegate { Events_OnButtonClick(from.tag); };
+      bool pressed;
+      if (bc == null || sp == null)
+        to.enabled = false;
+      else
+        setEnabled(from.id, sp, bc, out to.enabled, out pressed);
+      return to;
+    }
+
+    private void ribbonVerbClick(Office.CommandBarButton button, ref bool handled)
+    {
+      handled = Events_OnButtonClick(button.Tag);
+      rebuildCellMenu();
+    }
+
+    /// <summary>The shell's classic menu of the verbs of a kind: File the workbook's (ribbon only), Edit the cell's, View
+    /// the drill and expand verbs, Insert the tables', Members the members' and Tools the tools'; null for the others.</summary>
+    private static Office.CommandBarPopup classicMenu(SASOfficeIntegrationView.Verb.parentMenu parent)
+    {
+      switch (parent)
+      {
+        case SASOfficeIntegrationView.Verb.parentMenu.ribbonOnly: return Addin.Menu.FileMenu;
+        case SASOfficeIntegrationView.Verb.parentMenu.cellRMB: return Addin.Menu.EditMenu;
+        case SASOfficeIntegrationView.Verb.parentMenu.viewRMB: return Addin.Menu.ViewMenu;
+        case SASOfficeIntegrationView.Verb.parentMenu.etlTab: return Addin.Menu.InsertMenu;
+        case SASOfficeIntegrationView.Verb.parentMenu.dataFilters: return Addin.Menu.MembersMenu;
+        case SASOfficeIntegrationView.Verb.parentMenu.tools: return Addin.Menu.ToolsMenu;
+      }
+      return null;
     }
 
     /// <summary>The cell menu follows what a verb changed at the active cell (Hold offers Unhold) without a new selection.</summary>

@@ -56,6 +56,8 @@ namespace PririTor.Tests
                 Assert.False(ribbon.GetEnabled("FMSMenuItemCreateTable"));
                 s.LogOn();
                 Assert.True(ribbon.GetEnabled("FMSMenuItemCreateTable"));
+                // the shell's Insert menu holds the table verbs, in the ribbon's state
+                Assert.Contains(Addin.Menu.InsertMenu.Controls.Cast<Microsoft.Office.Core.CommandBarControl>(), c => c.Tag == "FMSMenuItemCreateTable" && c.Enabled);
             }
         }
 
