@@ -36,6 +36,18 @@ namespace PririTor.Tests
         }
 
         [Fact]
+        public void CreateTableOffersTheServersModelsOnceTheBookHasATable()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                s.Do("dialog DemoWizard selectModel(DRIVERS); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(MEASURE)", "select B20", "ribbon FMSMenuItemCreateTable");
+                // the drivers model has no currency; its world headcount is 10 + 6 + 4
+                Assert.Equal(new object[] { "Organization", "Measure", "Headcount", 20.0 }, new[] { s.Cell("B20"), s.Cell("B21"), s.Cell("B24"), s.Cell("C24") });
+            }
+        }
+
+        [Fact]
         public void PivotSwapsRowsAndColumns()
         {
             using (Session s = new Session())

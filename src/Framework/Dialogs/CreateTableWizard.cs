@@ -211,9 +211,9 @@ namespace SESWizards
 
             models.SelectedIndexChanged += (s, e) => modelChanged();
             Cube[] cubes = book != null ? book.getCubes() : null;
-            // A new book has no models yet: the server's are offered.
-            if ((cubes == null || cubes.Length == 0) && book != null && book.serverProvider is ServerProvider)
-                cubes = ((ServerProvider)book.serverProvider).getCubeList().Select(dto => book.getCube(dto.code)).Where(x => x != null).ToArray();
+            // The book's models first, then the server's others.
+            if (book != null && book.serverProvider is ServerProvider)
+                cubes = (cubes ?? new Cube[0]).Concat(((ServerProvider)book.serverProvider).getCubeList().Select(dto => book.getCube(dto.code)).Where(x => x != null)).Distinct().ToArray();
             if (cubes != null)
                 foreach (Cube c in cubes)
                     models.Items.Add(new ListItem<Cube>(c, string.IsNullOrEmpty(c.Description) ? c.Code : c.Code + " - " + c.Description));
