@@ -114,6 +114,7 @@ namespace PririTor
                     // Ensure that Web Area is the correct size no matter what its being created with.
                     myTable.column = activeCell.Column;
                     myTable.row = activeCell.Row;
+                    myTable.sheet = activeCell.Worksheet.Name;
                     myTable.height = 2;
                     myTable.width = 2;
                     try
