@@ -91,6 +91,22 @@ namespace PririTor.Tests
         [Fact]
         public void InsertDataEntryTableDrawsAnEntryTable()
         {
+        [Fact]
+        public void SupplementalTableOnAnotherSheetShowsItsSlicersAndFollowsTheSourcesPage()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOn();
+                s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US;GERMANY); setMembers(CURRENCY,EUR)",
+                     "select B2", "ribbon FMSMenuItemCreateTable", "addsheet");
+                string detail = s.Sheet.Name;
+                s.Do("dialog SupplementalTableWizard cbDetailHierarchy.SelectedIndex = 0; cbMeasureHierarchy.SelectedIndex = 4", "select B2", "ribbon FMSMenuItemInsertSupplementalTable");
+                Assert.Equal(new object[] { "Organization", "United States", "Net income", "" }, new[] { s.Cell("B2"), s.Cell("C2"), s.Cell("B6"), s.Cell("C6") });
+                s.Do("sheet Sheet1", "dialog SelectSlicerMembers memberChoices.GetValue(0).SelectedIndex = 1", "shape Table1_Slicer_0", "sheet " + detail);
+                Assert.Equal(new object[] { "Germany", 520.0 }, new[] { s.Cell("C2"), s.Cell("C6") });
+            }
+        }
+
             using (Session s = new Session())
             {
                 s.LogOn();

@@ -1473,8 +1473,12 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         {
             for (int i = 0; i < ordinals.Length && i < members.Length; i++)
                 ChangeSlicer(ordinals[i], members[i]);
-            if (refreshNow)
-                refresh(true, false);
+            if (!refreshNow)
+                return;
+            refresh(true, false);
+            // the tables that follow this one's slicers (its supplemental tables among them) show the new page too
+            if (book != null)
+                book.refreshSpecifiedViews((book.views ?? new View[0]).OfType<Table>().Where(t => t != this && t.getSharedSlicers().Any(x => x != null && x.sourceTableName == name)).Select(t => t.name).ToList(), true);
         }
 
         /// <summary>The members a slicer offers, by the dimension type id of its hierarchy (SlicerCombo keys them so).</summary>
