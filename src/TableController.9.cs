@@ -693,7 +693,14 @@ namespace PririTor
                 }
                 if (calculatedValue == null)
                 {
+                    Chunk[] laidOut = ((Table)view).chunks;
                     managePivot(vcoord, newValue, newFormula, selectedCoordDict, rangeDict);
+                    // a label edit that pivoted the table writes nothing: its cell now lies in the new layout
+                    if (((Table)view).chunks != laidOut)
+                    {
+                        this.scrubCVRange();
+                        return;
+                    }
                 }
             }
 

@@ -48,6 +48,21 @@ namespace PririTor.Tests
         }
 
         [Fact]
+        public void PivotClearsWhatNoChunkCoversAndALabelClearedToPivotWritesNothing()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                s.Do("dialog Pivot move(ORGANIZATION,Rows)", "rightclick B6 FMSMenuItemRMBPivot");
+                // the third slicer's line is now the corner above the row labels
+                Assert.Equal(new object[] { "Measure", null, null, "United States" }, new[] { s.Cell("B3"), s.Cell("B4"), s.Cell("C4"), s.Cell("C6") });
+                // clearing an organization label takes the organization off the rows: its cell is now a data cell, not written to
+                Assert.DoesNotContain("not written", s.Output("type C6 "));
+                Assert.Equal(new object[] { "Headcount", 12.0 }, new[] { s.Cell("B6"), s.Cell("C6") });
+            }
+        }
+
+        [Fact]
         public void PivotSwapsRowsAndColumns()
         {
             using (Session s = new Session())

@@ -486,6 +486,20 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             _height = Math.Max(bottom, 1);
             _width = Math.Max(right, 1);
         }
+            // the cells of the table no chunk covers are cleared of what an earlier layout left there
+            bool[,] covered = new bool[bottom + 1, right + 1];
+            foreach (Chunk ch in chunks)
+                for (int r = Math.Max(ch.startRow, 1); r <= ch.endRow; r++)
+                    for (int c = Math.Max(ch.startColumn, 1); c <= ch.endColumn; c++)
+                        covered[r, c] = true;
+            for (int r = 1; r <= bottom; r++)
+                for (int c = 1, e; c <= right; c = e + 1)
+                {
+                    for (e = c; !covered[r, c] && e < right && !covered[r, e + 1]; e++) { }
+                    if (!covered[r, c])
+                        list.Add(new Chunk(Chunk.ChunkType.CLEARMARKER, r, c, new object[1, e - c + 1]));
+                }
+            chunks = list.ToArray();
 
         /// <summary>The account member of a cell's crossing, if an account is on the table.</summary>
         private AccountMember accountAt(int r, int c)
