@@ -228,10 +228,12 @@ namespace PririTor.Tests
             using (Session s = new Session())
             {
                 s.LogOnWithTable();
-                // style 5 of the workbook is Percent; member 0 of the list is net income
-                s.Do("dialog FormatMemberDialog styles.SelectedIndex = 5; members.SetItemChecked(0,true)", "rightclick B6 FMSMenuItemRMBTableFormatMembers");
-                Assert.Equal("Percent", ((Microsoft.Office.Interop.Excel.Style)s.Sheet.get_Range("C6").Style).Name);
-                Assert.NotEqual("Percent", ((Microsoft.Office.Interop.Excel.Style)s.Sheet.get_Range("C7").Style).Name);
+                // Show members opened again checks the rows the table shows: OK keeps them
+                s.Do("select B6", "ribbon FMSMenuItemExpand", "dialog ShowMemberDialog", "rightclick B6 FMSMenuItemRMBTableShowMembers");
+                Assert.Equal(new object[] { "Gross margin", "Headcount" }, new[] { s.Cell("B7"), s.Cell("B9") });
+                // style 5 of the workbook is Percent; members 0 and 4 of the list are net income and operating expenses (rows 1 and 3)
+                s.Do("dialog FormatMemberDialog styles.SelectedIndex = 5; members.SetItemChecked(0,true); members.SetItemChecked(4,true)", "rightclick B6 FMSMenuItemRMBTableFormatMembers");
+                Assert.Equal(new[] { true, false, true }, new[] { "C6", "C7", "C8" }.Select(a => ((Microsoft.Office.Interop.Excel.Style)s.Sheet.get_Range(a).Style).Name == "Percent"));
             }
         }
     

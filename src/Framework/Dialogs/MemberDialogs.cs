@@ -211,7 +211,9 @@ namespace Com.Sas.Ses.OfficeIntegration.Dialogs
             Controls.Add(members);
             members.BringToFront();
 
-            Member[] shown = (qh != null && cube != null) ? (qh.getNavigableMembersFlat(cube, query) ?? new Member[0]) : new Member[0];
+            // the members the table shows now (after an earlier choice or a drill), not those the query started with
+            int[] blockIndices;
+            Member[] shown = (qh != null && cube != null) ? (qh.getDisplayMembers(cube, out blockIndices, query, false) ?? new Member[0]) : new Member[0];
             HashSet<string> shownCodes = new HashSet<string>(shown.Where(m => m != null).Select(m => m.Code));
             foreach (Member m in MemberText.allMembers(_hierarchy))
             {

@@ -1611,7 +1611,8 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             return qc == q.rowQueryChunk ? _rowTuples.Length : qc == q.columnQueryChunk ? _colTuples.Length : qc.numHierarchies;
         }
 
-        public Member getRenderedCellMember(QueryChunk qc, int tuple, int hierarchy)
+        /// <summary>The member of a hierarchy (position on its axis) in a rendered cell (tuple) of the axis.</summary>
+        public Member getRenderedCellMember(QueryChunk qc, int hierarchy, int cellIndex)
         {
             Query q = getQuery();
             if (q == null || qc == null)
@@ -1619,7 +1620,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             Member[][] t = qc == q.rowQueryChunk ? _rowTuples : qc == q.columnQueryChunk ? _colTuples : null;
             if (t == null)
                 return hierarchy < _slicerMembers.Length ? _slicerMembers[hierarchy] : null;
-            return tuple < t.Length && hierarchy < t[tuple].Length ? t[tuple][hierarchy] : null;
+            return cellIndex < t.Length && hierarchy < t[cellIndex].Length ? t[cellIndex][hierarchy] : null;
         }
 
         /// <summary>Expands the header member at (row, column) of the view to its children.</summary>
