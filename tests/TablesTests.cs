@@ -269,6 +269,25 @@ namespace PririTor.Tests
         }
 
         [Fact]
+        public void RankFilterAndSortFromTheSecondColumnJudgeThatColumn()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOn();
+                s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US); setMembers(ACCOUNT,SALES;COGS;SALARIES;RENT); setMembers(TIME,2026_Q1;2026_02)",
+                     "select B2", "ribbon FMSMenuItemCreateTable");
+                // February (column D, a child of the quarter in C) has values for sales (1100) and cost of goods sold (440) only
+                s.Do("dialog DataFilterWizard dfInfo.rankCount = 3", "select D6", "ribbon FMSMenuItemRankCreate");
+                Assert.Equal(new object[] { "Sales", "Cost of goods sold", null }, new[] { s.Cell("B6"), s.Cell("B7"), s.Cell("B8") });
+                s.Do("select D6", "ribbon FMSMenuItemRemoveRank", "dialog DataFilterDialog cbComparison.SelectedIndex = 0; tbValue.Text = 500", "select D6", "ribbon FMSMenuItemFilter");
+                Assert.Equal(new object[] { "Sales", null }, new[] { s.Cell("B6"), s.Cell("B7") });
+                s.Do("dialog DataFilterDialog btnClear", "select D6", "ribbon FMSMenuItemFilter", "rightclick D6 FMSMenuItemRMBTableSortAscending");
+                Assert.Equal(new object[] { "Cost of goods sold", "Sales" }, new[] { s.Cell("B6"), s.Cell("B7") });
+                Assert.Contains("SortIndicator_Table1\t$D$5", s.Output("shapes"));
+            }
+        }
+
+        [Fact]
         public void CalculatedMemberShowsAsARowWithItsComputedValues()
         {
             using (Session s = new Session())

@@ -23,18 +23,24 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
         [XmlAttribute] public string comparison;
         [XmlAttribute] public double compareValue;
 
-        /// <summary>Index of the other axis's slice named by measure (its tuple codes are all in measure), or -1.</summary>
-        protected int measureIndex(QueryResult r, List<int> others, bool rowsAreSlices)
+        /// <summary>Index of the other axis's slice named by measure (its tuple codes are all in measure; of those the
+        /// deepest, as the measure holds a cell's members and their superiors), or -1.</summary>
+        public int measureIndex(QueryResult r, List<int> others, bool rowsAreSlices)
         {
             if (others.Count == 0) return -1;
             if (string.IsNullOrEmpty(measure)) return others[0];
             HashSet<string> codes = new HashSet<string>(measure.Split(new[] { Constants.Key_Separator }, StringSplitOptions.RemoveEmptyEntries));
+            int found = -1, foundDepth = -1;
             foreach (int o in others)
             {
                 TupleHM[] t = rowsAreSlices ? r.columnTuples[o] : r.rowTuples[o];
-                if (t.Length > 0 && t.All(x => codes.Contains((x.hierarchy?.dimensionTypeCode ?? "") + "=" + (x.member?.Code ?? "")))) return o;
+                if (t.Length == 0 || !t.All(x => codes.Contains((x.hierarchy?.dimensionTypeCode ?? "") + "=" + (x.member?.Code ?? "")))) continue;
+                int depth = 0;
+                foreach (TupleHM x in t)
+                    for (Member p = x.member == null || x.hierarchy == null ? null : x.hierarchy.getParent(x.member); p != null; p = x.hierarchy.getParent(p)) depth++;
+                if (depth > foundDepth) { found = o; foundDepth = depth; }
             }
-            return -1;
+            return found;
         }
 
         protected static double? valueAt(QueryResult r, int slice, int other, bool rowsAreSlices)
@@ -297,8 +303,12 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
         /// <summary>The query's transform: a rank, or a filter.</summary>
         public object getRankOrFilter(Com.Sas.Ses.OfficeIntegration.View.Table table)
         {
+            // the measure is the picked cell's slice of the opposite axis: its members on the other axis's hierarchies only
+            Query q = table?.getQuery();
+            QueryChunk opposite = q == null ? null : userInfo.axisSelected == Constants.Axis.Columns ? q.rowQueryChunk : q.columnQueryChunk;
             string measure = userInfo.xings != null && userInfo.xings.Count > 0
-                ? string.Join(Constants.Key_Separator, userInfo.xings.Select(t => (t.hierarchy?.dimensionTypeCode ?? "") + "=" + (t.member?.Code ?? "")))
+                ? string.Join(Constants.Key_Separator, userInfo.xings.Where(t => opposite == null || opposite.hierarchies.Any(h => h != null && string.Equals(h.code, t.hierarchy?.dimensionTypeCode, StringComparison.OrdinalIgnoreCase)))
+                    .Select(t => (t.hierarchy?.dimensionTypeCode ?? "") + "=" + (t.member?.Code ?? "")))
                 : userInfo.selectorString;
             if (isFilter)
                 return new SliceTransforms { name = "Filter " + comparison + " " + compareValue, axis = userInfo.axisSelected, measure = measure, comparison = comparison, compareValue = compareValue };

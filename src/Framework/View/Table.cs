@@ -741,6 +741,9 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             return null;
         }
 
+            // a data cell: the innermost row hierarchy (as getMember gives its member)
+            if (ch.type == Chunk.ChunkType.DATA && q.rowQueryChunk != null && q.rowQueryChunk.hierarchies.Length > 0)
+                return q.rowQueryChunk.hierarchies[q.rowQueryChunk.hierarchies.Length - 1];
         /// <summary>The query hierarchy of a dimension type, wherever it is in the query.</summary>
         public QueryHierarchy getQueryHierarchy(int dimTypeId, bool includeSlicers)
         {
@@ -1390,18 +1393,11 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                 return null;
             bool rowsSorted = s.axis != ModelConstants.Axis.Columns;
             Member[][] others = rowsSorted ? _colTuples : _rowTuples;
-            Hierarchy[] hs = rowsSorted ? _colHierarchies : _rowHierarchies;
             Chunk header = getExistingChunk(rowsSorted ? Chunk.ChunkType.COLUMNAXIS : Chunk.ChunkType.ROWAXIS);
-            ViewCoordinate at = ViewCoordinate.Invalid;
-            for (int i = 0; header != null && i < others.Length; i++)
-            {
-                string codes = string.Join(ModelConstants.Key_Separator, others[i].Select((m, h) => (hs[h] == null ? "" : hs[h].dimensionTypeCode) + "=" + (m == null ? "" : m.Code)).ToArray());
-                if (string.IsNullOrEmpty(s.measure) ? i == 0 : codes == s.measure)
-                {
-                    at = rowsSorted ? new ViewCoordinate(header.endRow, header.startColumn + i) : new ViewCoordinate(header.startRow + i, header.endColumn);
-                    break;
-                }
-            }
+            // the slice the sort sorts by (the measure is the sorting cell's whole crossing)
+            int i = header == null ? -1 : s.measureIndex(_result, Enumerable.Range(0, others.Length).ToList(), rowsSorted);
+            ViewCoordinate at = i < 0 ? ViewCoordinate.Invalid
+                : rowsSorted ? new ViewCoordinate(header.endRow, header.startColumn + i) : new ViewCoordinate(header.startRow + i, header.endColumn);
             return new SortInformation(s.sortOperationEnum, at);
         }
 
