@@ -299,6 +299,10 @@ namespace PririTor.Tests
                 Assert.Equal(new object[] { "Net income", "Headcount", "NI_AGAIN" }, new[] { s.Cell("B6"), s.Cell("B7"), s.Cell("B8") });
                 Assert.StartsWith("=CDAGet(", (string)s.Sheet.get_Range("C8").Formula);
                 Assert.Equal(s.Cell("C6"), s.Cell("C8"));
+                // its formula edited in its properties
+                s.Do("dialog CalculatedMembersDialog editSelected()", "dialog CalculatedMemberProperties tbFormula.Text = =fmValue(\"HEADCOUNT\")",
+                     "rightclick B6 FMSMenuItemRMBTableShowCalculatedMembers");
+                Assert.Equal(s.Cell("C7"), s.Cell("C8"));
             }
         }
 

@@ -75,7 +75,8 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
             set
             {
                 _userLocale = value;
-                if (_cmi != null) { _invariant = null; _invariant = _cmi.getFormulaTemplate(this, false) ?? value; }
+                // the new template is stored (on the hidden sheet), then read back in its invariant form
+                if (_cmi != null) { _cmi.setFormulaTemplate(this, value, true); _invariant = null; _invariant = _cmi.getFormulaTemplate(this, false) ?? value; }
                 else if (_invariant == null) _invariant = value;
             }
         }

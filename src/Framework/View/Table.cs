@@ -318,6 +318,9 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                 cellCommentManager = new CellCommentManager(book.serverProvider, q.cube);
             if (q != null)
                 q.calculatedMembers = getCalculatedMembers();
+            // members made since the controller set the table up keep their templates where the others are kept
+            foreach (CalculatedMember cm in getCalculatedMembers())
+                cm.setCalculatedMemberInterface(_cmi);
             QueryResult r = q == null || q.cube == null ? new QueryResult() : q.execute();
             commentsDirty = true;
             _result = withoutFilteredSlices(r ?? new QueryResult());
@@ -483,9 +486,6 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             chunks = list.ToArray();
             int bottom = chunks.Length == 0 ? 1 : chunks.Max(ch => ch.endRow);
             int right = chunks.Length == 0 ? 1 : chunks.Max(ch => ch.endColumn);
-            _height = Math.Max(bottom, 1);
-            _width = Math.Max(right, 1);
-        }
             // the cells of the table no chunk covers are cleared of what an earlier layout left there
             bool[,] covered = new bool[bottom + 1, right + 1];
             foreach (Chunk ch in chunks)
@@ -500,6 +500,9 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                         list.Add(new Chunk(Chunk.ChunkType.CLEARMARKER, r, c, new object[1, e - c + 1]));
                 }
             chunks = list.ToArray();
+            _height = Math.Max(bottom, 1);
+            _width = Math.Max(right, 1);
+        }
 
         /// <summary>The account member of a cell's crossing, if an account is on the table.</summary>
         private AccountMember accountAt(int r, int c)
@@ -738,12 +741,12 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                 return q.columnQueryChunk.hierarchies[vcoord.row - ch.startRow];
             if (ch.type == Chunk.ChunkType.SLICERAXIS)
                 return q.slicerQueryChunk.hierarchies[vcoord.row - ch.startRow];
-            return null;
-        }
-
             // a data cell: the innermost row hierarchy (as getMember gives its member)
             if (ch.type == Chunk.ChunkType.DATA && q.rowQueryChunk != null && q.rowQueryChunk.hierarchies.Length > 0)
                 return q.rowQueryChunk.hierarchies[q.rowQueryChunk.hierarchies.Length - 1];
+            return null;
+        }
+
         /// <summary>The query hierarchy of a dimension type, wherever it is in the query.</summary>
         public QueryHierarchy getQueryHierarchy(int dimTypeId, bool includeSlicers)
         {
