@@ -48,6 +48,18 @@ namespace PririTor.Tests
         }
 
         [Fact]
+        public void ValidateForWebPassesAPlainTableAndChecksABookOfTwo()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                Assert.Contains("The workbook is valid for the web.", messageBoxes(s, "ribbon FMSMenuItemValidateForWeb"));
+                s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME)", "select B20", "ribbon FMSMenuItemCreateTable");
+                Assert.Contains("The workbook is valid for the web.", messageBoxes(s, "ribbon FMSMenuItemValidateForWeb"));
+            }
+        }
+
+        [Fact]
         public void CreateIMapStoresTheMapOnceOnTheServer()
         {
             using (Session s = new Session())

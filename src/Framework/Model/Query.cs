@@ -272,7 +272,9 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
         private QueryHierarchy[] _hierarchies = new QueryHierarchy[0];
         [XmlAttribute] public bool slicer;
         /// <summary>Tuples are the cross product of the hierarchies' members (else one list, tuple i of member i).</summary>
-        [XmlAttribute] public bool crossproduct = true;
+        [XmlAttribute("crossproduct")] public bool crossproductChosen = true;
+        /// <summary>The tuples are a cross product of more than one hierarchy (the members of one hierarchy are a plain list).</summary>
+        [XmlIgnore] public bool crossproduct { get { return crossproductChosen && _hierarchies.Length > 1; } }
         [XmlIgnore] public Query query;
 
         /// <summary>Displayed members per hierarchy (blocks), as member codes, when set by the user (slicer choice, drill).</summary>
