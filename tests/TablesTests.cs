@@ -92,21 +92,6 @@ namespace PririTor.Tests
         }
 
         [Fact]
-        public void TablePropertiesScaleTheValues()
-        {
-            using (Session s = new Session())
-            {
-                s.LogOnWithTable();
-                double netIncome = V(s, "C6"), headcount = V(s, "C7");
-                s.Do("dialog TableProperties cbScale.SelectedIndex = 1", "rightclick C6 FMSMenuItemRMBTableProperties");
-                Assert.Equal(netIncome / 1000, V(s, "C6"), 6);
-                Assert.Equal(headcount / 1000, V(s, "C7"), 6);
-            }
-        }
-        [Fact]
-        public void InsertDataEntryTableDrawsAnEntryTable()
-        {
-        [Fact]
         public void SupplementalTableOnAnotherSheetShowsItsSlicersAndFollowsTheSourcesPage()
         {
             using (Session s = new Session())
@@ -122,6 +107,21 @@ namespace PririTor.Tests
             }
         }
 
+        [Fact]
+        public void TablePropertiesScaleTheValues()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                double netIncome = V(s, "C6"), headcount = V(s, "C7");
+                s.Do("dialog TableProperties cbScale.SelectedIndex = 1", "rightclick C6 FMSMenuItemRMBTableProperties");
+                Assert.Equal(netIncome / 1000, V(s, "C6"), 6);
+                Assert.Equal(headcount / 1000, V(s, "C7"), 6);
+            }
+        }
+        [Fact]
+        public void InsertDataEntryTableDrawsAnEntryTable()
+        {
             using (Session s = new Session())
             {
                 s.LogOn();
