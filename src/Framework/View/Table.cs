@@ -621,7 +621,8 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                 return null;
             foreach (Chunk c in chunks)
             {
-                if (c.contains(vcoord))
+                // a cell left only to be cleared belongs to no chunk
+                if (c.contains(vcoord) && c.type != Chunk.ChunkType.CLEARMARKER)
                     return c;
             }
             return null;
