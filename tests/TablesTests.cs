@@ -276,13 +276,16 @@ namespace PririTor.Tests
                 s.LogOn();
                 s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US); setMembers(ACCOUNT,SALES;COGS;SALARIES;RENT); setMembers(TIME,2026_Q1;2026_02)",
                      "select B2", "ribbon FMSMenuItemCreateTable");
-                // February (column D, a child of the quarter in C) has values for sales (1100) and cost of goods sold (440) only
+                // February (column D, a child of the quarter in C) has values for some of the rows only (as the tests before leave the server)
+                var rows = new[] { 6, 7, 8, 9 }.Select(r => new { name = s.Cell("B" + r), feb = s.Cell("D" + r) as double? }).Where(r => r.feb.HasValue).ToArray();
+                System.Func<int, object[]> names = n => Enumerable.Range(6, n).Select(r => s.Cell("B" + r)).ToArray();
                 s.Do("dialog DataFilterWizard dfInfo.rankCount = 3", "select D6", "ribbon FMSMenuItemRankCreate");
-                Assert.Equal(new object[] { "Sales", "Cost of goods sold", null }, new[] { s.Cell("B6"), s.Cell("B7"), s.Cell("B8") });
+                Assert.Equal(rows.OrderByDescending(r => r.feb).Select(r => r.name).Concat(new object[3]).Take(3), names(3));
                 s.Do("select D6", "ribbon FMSMenuItemRemoveRank", "dialog DataFilterDialog cbComparison.SelectedIndex = 0; tbValue.Text = 500", "select D6", "ribbon FMSMenuItemFilter");
-                Assert.Equal(new object[] { "Sales", null }, new[] { s.Cell("B6"), s.Cell("B7") });
+                object[] kept = rows.Where(r => r.feb > 500).Select(r => r.name).Concat(new object[1]).ToArray();
+                Assert.Equal(kept, names(kept.Length));
                 s.Do("dialog DataFilterDialog btnClear", "select D6", "ribbon FMSMenuItemFilter", "rightclick D6 FMSMenuItemRMBTableSortAscending");
-                Assert.Equal(new object[] { "Cost of goods sold", "Sales" }, new[] { s.Cell("B6"), s.Cell("B7") });
+                Assert.Equal(rows.OrderBy(r => r.feb).Select(r => r.name), names(rows.Length));
                 Assert.Contains("SortIndicator_Table1\t$D$5", s.Output("shapes"));
             }
         }
