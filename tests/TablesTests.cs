@@ -50,6 +50,33 @@ namespace PririTor.Tests
         }
 
         [Fact]
+        public void CreateTableOffersTheServersModelsOnceTheBookHasATable()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                s.Do("dialog DemoWizard selectModel(DRIVERS); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(MEASURE)", "select B20", "ribbon FMSMenuItemCreateTable");
+                // the drivers model has no currency; its world headcount is 10 + 6 + 4
+                Assert.Equal(new object[] { "Organization", "Measure", "Headcount", 20.0 }, new[] { s.Cell("B20"), s.Cell("B21"), s.Cell("B24"), s.Cell("C24") });
+            }
+        }
+
+        [Fact]
+        public void PivotClearsWhatNoChunkCoversAndALabelClearedToPivotWritesNothing()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                s.Do("dialog Pivot move(ORGANIZATION,Rows)", "rightclick B6 FMSMenuItemRMBPivot");
+                // the third slicer's line is now the corner above the row labels
+                Assert.Equal(new object[] { "Measure", null, null, "United States" }, new[] { s.Cell("B3"), s.Cell("B4"), s.Cell("C4"), s.Cell("C6") });
+                // clearing an organization label takes the organization off the rows: its cell is now a data cell, not written to
+                Assert.DoesNotContain("not written", s.Output("type C6 "));
+                Assert.Equal(new object[] { "Headcount", 12.0 }, new[] { s.Cell("B6"), s.Cell("C6") });
+            }
+        }
+
+        [Fact]
         public void PivotSwapsRowsAndColumns()
         {
             using (Session s = new Session())
@@ -75,6 +102,22 @@ namespace PririTor.Tests
                 s.Do("dialog SelectSlicerMembers memberChoices.GetValue(0).SelectedIndex = 1", "shape Table1_Slicer_0");
                 Assert.Equal("Germany", s.Cell("C2"));
                 Assert.Equal(520.0, s.Cell("C6"));   // sales 600 less rent 80, in euros
+            }
+        }
+
+        [Fact]
+        public void SupplementalTableOnAnotherSheetShowsItsSlicersAndFollowsTheSourcesPage()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOn();
+                s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US;GERMANY); setMembers(CURRENCY,EUR)",
+                     "select B2", "ribbon FMSMenuItemCreateTable", "addsheet");
+                string detail = s.Sheet.Name;
+                s.Do("dialog SupplementalTableWizard cbDetailHierarchy.SelectedIndex = 0; cbMeasureHierarchy.SelectedIndex = 4", "select B2", "ribbon FMSMenuItemInsertSupplementalTable");
+                Assert.Equal(new object[] { "Organization", "United States", "Net income", "" }, new[] { s.Cell("B2"), s.Cell("C2"), s.Cell("B6"), s.Cell("C6") });
+                s.Do("sheet Sheet1", "dialog SelectSlicerMembers memberChoices.GetValue(0).SelectedIndex = 1", "shape Table1_Slicer_0", "sheet " + detail);
+                Assert.Equal(new object[] { "Germany", 520.0 }, new[] { s.Cell("C2"), s.Cell("C6") });
             }
         }
 
@@ -187,10 +230,12 @@ namespace PririTor.Tests
             using (Session s = new Session())
             {
                 s.LogOnWithTable();
-                // style 5 of the workbook is Percent; member 0 of the list is net income
-                s.Do("dialog FormatMemberDialog styles.SelectedIndex = 5; members.SetItemChecked(0,true)", "rightclick B6 FMSMenuItemRMBTableFormatMembers");
-                Assert.Equal("Percent", ((Microsoft.Office.Interop.Excel.Style)s.Sheet.get_Range("C6").Style).Name);
-                Assert.NotEqual("Percent", ((Microsoft.Office.Interop.Excel.Style)s.Sheet.get_Range("C7").Style).Name);
+                // Show members opened again checks the rows the table shows: OK keeps them
+                s.Do("select B6", "ribbon FMSMenuItemExpand", "dialog ShowMemberDialog", "rightclick B6 FMSMenuItemRMBTableShowMembers");
+                Assert.Equal(new object[] { "Gross margin", "Headcount" }, new[] { s.Cell("B7"), s.Cell("B9") });
+                // style 5 of the workbook is Percent; members 0 and 4 of the list are net income and operating expenses (rows 1 and 3)
+                s.Do("dialog FormatMemberDialog styles.SelectedIndex = 5; members.SetItemChecked(0,true); members.SetItemChecked(4,true)", "rightclick B6 FMSMenuItemRMBTableFormatMembers");
+                Assert.Equal(new[] { true, false, true }, new[] { "C6", "C7", "C8" }.Select(a => ((Microsoft.Office.Interop.Excel.Style)s.Sheet.get_Range(a).Style).Name == "Percent"));
             }
         }
     
@@ -226,6 +271,28 @@ namespace PririTor.Tests
         }
 
         [Fact]
+        public void RankFilterAndSortFromTheSecondColumnJudgeThatColumn()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOn();
+                s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US); setMembers(ACCOUNT,SALES;COGS;SALARIES;RENT); setMembers(TIME,2026_Q1;2026_02)",
+                     "select B2", "ribbon FMSMenuItemCreateTable");
+                // February (column D, a child of the quarter in C) has values for some of the rows only (as the tests before leave the server)
+                var rows = new[] { 6, 7, 8, 9 }.Select(r => new { name = s.Cell("B" + r), feb = s.Cell("D" + r) as double? }).Where(r => r.feb.HasValue).ToArray();
+                System.Func<int, object[]> names = n => Enumerable.Range(6, n).Select(r => s.Cell("B" + r)).ToArray();
+                s.Do("dialog DataFilterWizard dfInfo.rankCount = 3", "select D6", "ribbon FMSMenuItemRankCreate");
+                Assert.Equal(rows.OrderByDescending(r => r.feb).Select(r => r.name).Concat(new object[3]).Take(3), names(3));
+                s.Do("select D6", "ribbon FMSMenuItemRemoveRank", "dialog DataFilterDialog cbComparison.SelectedIndex = 0; tbValue.Text = 500", "select D6", "ribbon FMSMenuItemFilter");
+                object[] kept = rows.Where(r => r.feb > 500).Select(r => r.name).Concat(new object[1]).ToArray();
+                Assert.Equal(kept, names(kept.Length));
+                s.Do("dialog DataFilterDialog btnClear", "select D6", "ribbon FMSMenuItemFilter", "rightclick D6 FMSMenuItemRMBTableSortAscending");
+                Assert.Equal(rows.OrderBy(r => r.feb).Select(r => r.name), names(rows.Length));
+                Assert.Contains("SortIndicator_Table1\t$D$5", s.Output("shapes"));
+            }
+        }
+
+        [Fact]
         public void CalculatedMemberShowsAsARowWithItsComputedValues()
         {
             using (Session s = new Session())
@@ -237,6 +304,10 @@ namespace PririTor.Tests
                 Assert.Equal(new object[] { "Net income", "Headcount", "NI_AGAIN" }, new[] { s.Cell("B6"), s.Cell("B7"), s.Cell("B8") });
                 Assert.StartsWith("=CDAGet(", (string)s.Sheet.get_Range("C8").Formula);
                 Assert.Equal((double)s.Cell("C6") - (double)s.Cell("C7"), s.Cell("C8"));
+                // its formula edited in its properties
+                s.Do("dialog CalculatedMembersDialog editSelected()", "dialog CalculatedMemberProperties tbFormula.Text = =fmValue(\"HEADCOUNT\")",
+                     "rightclick B6 FMSMenuItemRMBTableShowCalculatedMembers");
+                Assert.Equal(s.Cell("C7"), s.Cell("C8"));
             }
         }
 

@@ -318,6 +318,9 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                 cellCommentManager = new CellCommentManager(book.serverProvider, q.cube);
             if (q != null)
                 q.calculatedMembers = getCalculatedMembers();
+            // members made since the controller set the table up keep their templates where the others are kept
+            foreach (CalculatedMember cm in getCalculatedMembers())
+                cm.setCalculatedMemberInterface(_cmi);
             QueryResult r = q == null || q.cube == null ? new QueryResult() : q.execute();
             commentsDirty = true;
             _result = withoutFilteredSlices(r ?? new QueryResult());
@@ -489,6 +492,20 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             chunks = list.ToArray();
             int bottom = chunks.Length == 0 ? 1 : chunks.Max(ch => ch.endRow);
             int right = chunks.Length == 0 ? 1 : chunks.Max(ch => ch.endColumn);
+            // the cells of the table no chunk covers are cleared of what an earlier layout left there
+            bool[,] covered = new bool[bottom + 1, right + 1];
+            foreach (Chunk ch in chunks)
+                for (int r = Math.Max(ch.startRow, 1); r <= ch.endRow; r++)
+                    for (int c = Math.Max(ch.startColumn, 1); c <= ch.endColumn; c++)
+                        covered[r, c] = true;
+            for (int r = 1; r <= bottom; r++)
+                for (int c = 1, e; c <= right; c = e + 1)
+                {
+                    for (e = c; !covered[r, c] && e < right && !covered[r, e + 1]; e++) { }
+                    if (!covered[r, c])
+                        list.Add(new Chunk(Chunk.ChunkType.CLEARMARKER, r, c, new object[1, e - c + 1]));
+                }
+            chunks = list.ToArray();
             _height = Math.Max(bottom, 1);
             _width = Math.Max(right, 1);
         }
@@ -610,7 +627,8 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                 return null;
             foreach (Chunk c in chunks)
             {
-                if (c.contains(vcoord))
+                // a cell left only to be cleared belongs to no chunk
+                if (c.contains(vcoord) && c.type != Chunk.ChunkType.CLEARMARKER)
                     return c;
             }
             return null;
@@ -730,6 +748,9 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                 return q.columnQueryChunk.hierarchies[vcoord.row - ch.startRow];
             if (ch.type == Chunk.ChunkType.SLICERAXIS)
                 return q.slicerQueryChunk.hierarchies[vcoord.row - ch.startRow];
+            // a data cell: the innermost row hierarchy (as getMember gives its member)
+            if (ch.type == Chunk.ChunkType.DATA && q.rowQueryChunk != null && q.rowQueryChunk.hierarchies.Length > 0)
+                return q.rowQueryChunk.hierarchies[q.rowQueryChunk.hierarchies.Length - 1];
             return null;
         }
 
@@ -1384,18 +1405,11 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                 return null;
             bool rowsSorted = s.axis != ModelConstants.Axis.Columns;
             Member[][] others = rowsSorted ? _colTuples : _rowTuples;
-            Hierarchy[] hs = rowsSorted ? _colHierarchies : _rowHierarchies;
             Chunk header = getExistingChunk(rowsSorted ? Chunk.ChunkType.COLUMNAXIS : Chunk.ChunkType.ROWAXIS);
-            ViewCoordinate at = ViewCoordinate.Invalid;
-            for (int i = 0; header != null && i < others.Length; i++)
-            {
-                string codes = string.Join(ModelConstants.Key_Separator, others[i].Select((m, h) => (hs[h] == null ? "" : hs[h].dimensionTypeCode) + "=" + (m == null ? "" : m.Code)).ToArray());
-                if (string.IsNullOrEmpty(s.measure) ? i == 0 : codes == s.measure)
-                {
-                    at = rowsSorted ? new ViewCoordinate(header.endRow, header.startColumn + i) : new ViewCoordinate(header.startRow + i, header.endColumn);
-                    break;
-                }
-            }
+            // the slice the sort sorts by (the measure is the sorting cell's whole crossing)
+            int i = header == null ? -1 : s.measureIndex(_result, Enumerable.Range(0, others.Length).ToList(), rowsSorted);
+            ViewCoordinate at = i < 0 ? ViewCoordinate.Invalid
+                : rowsSorted ? new ViewCoordinate(header.endRow, header.startColumn + i) : new ViewCoordinate(header.startRow + i, header.endColumn);
             return new SortInformation(s.sortOperationEnum, at);
         }
 
@@ -1482,8 +1496,12 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                 if (members[i] != null)
                     q.slicerQueryChunk.setMembers(ordinals[i], 0, new Member[] { members[i] });
             queryChanged();
-            if (refreshNow)
-                refresh(true, false);
+            if (!refreshNow)
+                return;
+            refresh(true, false);
+            // the tables that follow this one's slicers (its supplemental tables among them) show the new page too
+            if (book != null)
+                book.refreshSpecifiedViews((book.views ?? new View[0]).OfType<Table>().Where(t => t != this && t.getSharedSlicers().Any(x => x != null && x.sourceTableName == name)).Select(t => t.name).ToList(), true);
         }
 
         /// <summary>The members a slicer offers, by the dimension type id of its hierarchy (SlicerCombo keys them so).</summary>
@@ -1602,7 +1620,8 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             return qc == q.rowQueryChunk ? _rowTuples.Length : qc == q.columnQueryChunk ? _colTuples.Length : qc.numHierarchies;
         }
 
-        public Member getRenderedCellMember(QueryChunk qc, int tuple, int hierarchy)
+        /// <summary>The member of a hierarchy (position on its axis) in a rendered cell (tuple) of the axis.</summary>
+        public Member getRenderedCellMember(QueryChunk qc, int hierarchy, int cellIndex)
         {
             Query q = getQuery();
             if (q == null || qc == null)
@@ -1610,7 +1629,7 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             Member[][] t = qc == q.rowQueryChunk ? _rowTuples : qc == q.columnQueryChunk ? _colTuples : null;
             if (t == null)
                 return hierarchy < _slicerMembers.Length ? _slicerMembers[hierarchy] : null;
-            return tuple < t.Length && hierarchy < t[tuple].Length ? t[tuple][hierarchy] : null;
+            return cellIndex < t.Length && hierarchy < t[cellIndex].Length ? t[cellIndex][hierarchy] : null;
         }
 
         /// <summary>Expands the header member at (row, column) of the view to its children.</summary>
