@@ -102,12 +102,12 @@ namespace PririTor.Tests
             return ret;
         }
 
-        /// <summary>The texts of the comments the server holds at COGS, US, January 2026, USD, amount (thread order).</summary>
-        private static string[] CogsJanuaryComments()
+        /// <summary>The texts of the comments the server holds at COGS, US, February 2026, USD, amount (thread order).</summary>
+        private static string[] CogsFebruaryComments()
         {
             var session = Session.Viewer();
             var comments = session.getFMExcelService().getComments(new Com.Sas.Ses.OfficeIntegration.Model.FMExcelService.getCommentsRequest
-                { vcubeId = 1, formSetId = 1, dimensionIds = new[] { 1, 2, 3, 4, 5 }, memberIds = new[] { 104, 202, 303, 401, 501 } }).comments;
+                { vcubeId = 1, formSetId = 1, dimensionIds = new[] { 1, 2, 3, 4, 5 }, memberIds = new[] { 104, 202, 304, 401, 501 } }).comments;
             session.logoff();
             return (comments ?? new Com.Sas.Ses.OfficeIntegration.Model.FMExcelService.CommentDTO[0]).OrderBy(c => c.id).Select(c => c.text).ToArray();
         }
@@ -123,7 +123,7 @@ namespace PririTor.Tests
         [Fact]
         public void CommentsAreAddedRepliedEditedAndRemoved()
         {
-            using (Session s = Session.OpenForm("SALES;COGS", "2026_Q1;2026_01"))
+            using (Session s = Session.OpenForm("SALES;COGS", "2026_Q1;2026_01;2026_02"))
             {
                 Assert.True(HasShapeAt(s, "$D$7"));
                 s.Do("select D7");
@@ -133,30 +133,30 @@ namespace PririTor.Tests
                 s.Do("ribbon FMSMenuItemRefresh", "select D7");   // the thread fetched again is listed once
                 Assert.Equal(Threads(pane).IndexOf("January promotion"), Threads(pane).LastIndexOf("January promotion"));
 
-                s.Do("select D8");
+                s.Do("select E8");
                 pane.newComment.Text = "Check freight";
                 pane.addComment();
-                Assert.Equal(new[] { "Check freight" }, CogsJanuaryComments());
+                Assert.Equal(new[] { "Check freight" }, CogsFebruaryComments());
                 s.Do("ribbon FMSMenuItemRefresh");
-                Assert.True(HasShapeAt(s, "$D$8"));
+                Assert.True(HasShapeAt(s, "$E$8"));
 
                 pane.threads.SelectedIndex = 0;
                 pane.newComment.Text = "Freight is in COGS";
                 pane.reply();
-                Assert.Equal(new[] { "Check freight", "Freight is in COGS" }, CogsJanuaryComments());
+                Assert.Equal(new[] { "Check freight", "Freight is in COGS" }, CogsFebruaryComments());
 
                 pane.replies.SelectedIndex = 0;
                 pane.newComment.Text = "Freight and duty are in COGS";
                 pane.editSelected();
-                Assert.Equal(new[] { "Check freight", "Freight and duty are in COGS" }, CogsJanuaryComments());
+                Assert.Equal(new[] { "Check freight", "Freight and duty are in COGS" }, CogsFebruaryComments());
                 pane.replies.SelectedIndex = 0;
                 pane.deleteSelectedReply();
-                Assert.Equal(new[] { "Check freight" }, CogsJanuaryComments());
+                Assert.Equal(new[] { "Check freight" }, CogsFebruaryComments());
 
                 pane.threads.SelectedIndex = 0;
                 pane.deleteSelected();
-                Assert.Empty(CogsJanuaryComments());
-                Assert.False(HasShapeAt(s, "$D$8"));
+                Assert.Empty(CogsFebruaryComments());
+                Assert.False(HasShapeAt(s, "$E$8"));
             }
         }
 

@@ -348,8 +348,9 @@ namespace Microsoft.Office.Interop.Excel
         internal RangeImpl cellAt(double x, double y)
         {
             int r = 1, c = 1;
-            for (double t = rowHeight(1); t <= y && r < MaxRows; t += rowHeight(++r)) { }
-            for (double l = colPoints(1); l <= x && c < MaxCols; l += colPoints(++c)) { }
+            // a shape's position is a float: the edges are compared as floats, or a shape at an edge names the cell before it
+            for (double t = rowHeight(1); (float)t <= (float)y && r < MaxRows; t += rowHeight(++r)) { }
+            for (double l = colPoints(1); (float)l <= (float)x && c < MaxCols; l += colPoints(++c)) { }
             return new RangeImpl(this, new Rect(r, c, r, c));
         }
 
