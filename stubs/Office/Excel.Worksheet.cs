@@ -1,5 +1,5 @@
 // Stand-in for Excel (host program): worksheets and their in-memory cells, row heights, column widths,
-// merges, protection, shapes, names and the formula calculation that calls the add-in's worksheet functions.
+// merges, protection, shapes, names and the formula calculation (+ - * /, references and calls of the add-in's worksheet functions).
 using System;
 using System.Collections;
 using System.Collections.Generic;
