@@ -1,5 +1,5 @@
 // Stand-in for Excel (host program): worksheets and their in-memory cells, row heights, column widths,
-// merges, protection, shapes, names and the formula calculation that calls the add-in's worksheet functions.
+// merges, protection, shapes, names and the formula calculation (+ - * /, references and calls of the add-in's worksheet functions).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -348,8 +348,9 @@ namespace Microsoft.Office.Interop.Excel
         internal RangeImpl cellAt(double x, double y)
         {
             int r = 1, c = 1;
-            for (double t = rowHeight(1); t <= y && r < MaxRows; t += rowHeight(++r)) { }
-            for (double l = colPoints(1); l <= x && c < MaxCols; l += colPoints(++c)) { }
+            // a shape's position is a float: the edges are compared as floats, or a shape at an edge names the cell before it
+            for (double t = rowHeight(1); (float)t <= (float)y && r < MaxRows; t += rowHeight(++r)) { }
+            for (double l = colPoints(1); (float)l <= (float)x && c < MaxCols; l += colPoints(++c)) { }
             return new RangeImpl(this, new Rect(r, c, r, c));
         }
 
