@@ -24,7 +24,7 @@ namespace PririTor.Tests
                 Assert.Contains("The cell can be written to.\nThe data was read.", s.Output("rightclick D7 FMSMenuItemRMBCellInformation"));
                 Assert.Contains("The cell cannot be written to.\nThe data was read.", s.Output("rightclick C6 FMSMenuItemRMBCellInformation"));
                 s.Do("rightclick D7 FMSMenuItemRMBHoldCell", "rightclick D8 FMSMenuItemRMBProtectCell");
-                Assert.Contains("The cell can be written to.\nThe value is held on this form set.", s.Output("rightclick D7 FMSMenuItemRMBCellInformation"));
+                Assert.Contains("The cell can be written to.\nThe value is held on this form.", s.Output("rightclick D7 FMSMenuItemRMBCellInformation"));
                 Assert.Contains("The cell is protected by a rule of the form.\nThe data was read.", s.Output("rightclick D8 FMSMenuItemRMBCellInformation"));
             }
         }

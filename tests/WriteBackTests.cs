@@ -69,7 +69,7 @@ namespace PririTor.Tests
             using (Session s = OpenRollingForm())
             {
                 double total = (double)s.Cell("C7"), february = Rolling("SALES", "2026_02");
-                s.Do("rightclick E7 FMSMenuItemRMBHoldCell", "select C7:F7", "dialog SpreadsDialog cbPattern.SelectedIndex = 0; cbReplaceExisting.Checked = true", "rightclick C7 FMSMenuItemRMBSpread", "ribbon FMSMenuItemRefresh", "rightclick E7 FMSMenuItemRMBUnHoldCell");
+                s.Do("rightclick E7 FMSMenuItemRMBHoldCell", "select C7:F7", "dialog SpreadsDialog cbPattern.SelectedIndex = 0; cbReplaceExisting.Checked = true", "rightclick C7 FMSMenuItemRMBSpread", "ribbon FMSMenuItemRefresh", "select E7", "rightclick E7 FMSMenuItemRMBUnHoldCell");
                 Assert.Equal(february, Rolling("SALES", "2026_02"));
                 Assert.Equal((total - february) / 2, Rolling("SALES", "2026_01"), 6);
                 Assert.Equal((total - february) / 2, Rolling("SALES", "2026_03"), 6);
@@ -245,6 +245,7 @@ namespace PririTor.Tests
         {
             using (Session s = Session.OpenForm("SALARIES;RENT"))
             {
+                Assert.Throws<System.InvalidOperationException>(() => s.Do("rightclick E7 FMSMenuItemRMBUnHoldCell"));   // nothing held: off
                 s.Do("rightclick E7 FMSMenuItemRMBHoldCell");
                 Assert.NotEqual(0, Rules("SALARIES", "2026_02") & (CellRuleBits.HELD_FORM | CellRuleBits.HELD_FORM_SET));
                 // the server refuses a value typed into the held cell, as held
@@ -260,7 +261,7 @@ namespace PririTor.Tests
             using (Session s = new Session())
             {
                 s.LogOnWithTable();
-                Assert.Throws<System.InvalidOperationException>(() => s.Do("rightclick C6 FMSMenuItemRMBHoldCell"));   // disabled
+                Assert.Throws<System.ArgumentException>(() => s.Do("rightclick C6 FMSMenuItemRMBHoldCell"));   // no Hold menu: neither Hold nor Unhold
                 Assert.Throws<System.ArgumentException>(() => s.Do("rightclick C6 FMSMenuItemRMBRepeatSpread"));   // not offered
                 Assert.Throws<System.ArgumentException>(() => s.Do("rightclick C2 FMSMenuItemRMBSpread"));
             }
@@ -272,6 +273,7 @@ namespace PririTor.Tests
             using (Session s = Session.OpenForm("SALARIES;RENT"))
             {
                 double before = Server("RENT", "2026_02");
+                Assert.Throws<System.InvalidOperationException>(() => s.Do("rightclick E8 FMSMenuItemRMBUnprotectCell"));   // not protected: off
                 s.Do("rightclick E8 FMSMenuItemRMBProtectCell");
                 Assert.Equal(CellRuleBits.PROTECTION_FORM, Rules("RENT", "2026_02") & CellRuleBits.PROTECTION_FORM);
                 // Refused by the add-in (the re-queried protection) or, when the table still shows it writable, by the server.
@@ -290,8 +292,9 @@ namespace PririTor.Tests
         {
             using (Session s = Session.OpenForm("SALARIES;RENT", userName: "viewer", password: "view2026"))
             {
-                // the cell menu's Protect takes no cell of the read-only form; the protection map's Protect is refused by the server
-                s.Do("rightclick E8 FMSMenuItemRMBProtectCell", "select E8", "ribbon FMSMenuItemRMBEditProtectionMap");
+                // the cell menu offers no Protect on the read-only form; the protection map's Protect is refused by the server
+                Assert.Throws<System.ArgumentException>(() => s.Do("rightclick E8 FMSMenuItemRMBProtectCell"));
+                s.Do("select E8", "ribbon FMSMenuItemRMBEditProtectionMap");
                 System.IO.StringWriter w = new System.IO.StringWriter();
                 System.Diagnostics.Trace.Listeners.Add(new System.Diagnostics.TextWriterTraceListener(w, "refusal"));
                 ProtectionMapDialog map = System.Windows.Forms.Application.OpenForms.OfType<ProtectionMapDialog>().Single();

@@ -346,6 +346,9 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
             { ClientStateItem.CLIENT_STATE_ITEM_CAN_REPEAT_SPREAD, ClientStateItem.RepeatSpread },
             { ClientStateItem.CLIENT_STATE_ITEM_CAN_CALC_CAS, ClientStateItem.Allocate },
             { ClientStateItem.CLIENT_STATE_ITEM_CAN_HOLD_CELL, ClientStateItem.HoldForm },
+            { ClientStateItem.CLIENT_STATE_ITEM_CAN_UNHOLD_CELL, ClientStateItem.UnholdForm },
+            { ClientStateItem.CLIENT_STATE_ITEM_CAN_PROTECT_CELL, ClientStateItem.ViewProtected },
+            { ClientStateItem.CLIENT_STATE_ITEM_CAN_UNPROTECT_CELL, ClientStateItem.ViewProtectedDelta },
             { ClientStateItem.CLIENT_STATE_ITEM_CAN_SHOW_FILTER, ClientStateItem.OpenForm },
             { ClientStateItem.CLIENT_STATE_ITEM_CAN_SHOW_UNFILTER, ClientStateItem.MoreLess }
         };

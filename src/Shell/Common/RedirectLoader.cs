@@ -55,6 +55,8 @@ namespace SAS.FM.Common
                     targetDimensionId = formSet.targetDimensionId, targetMemberId = form.targetMemberId, publishPath = formSet.code,
                     targetHierarchyId = session.getODCS().getHierarchies(new getHierarchiesRequest { dimensionId = formSet.targetDimensionId }).First(h => h.isDefault).ID,
                     mode = template ? "create" : "modify",
+                    // a form handed over to modify overlays its form set: its holds are the form's own
+                    budgetMode = template ? Com.Sas.Ses.OfficeIntegration.Model.Constants.BudgetMode.FORM : Com.Sas.Ses.OfficeIntegration.Model.Constants.BudgetMode.Overlay,
                 };
                 UserString = user.toXML(false);
                 LoadState = LoadStateEnum.Success;
