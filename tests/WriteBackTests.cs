@@ -262,6 +262,8 @@ namespace PririTor.Tests
             {
                 s.LogOnWithTable();
                 Assert.Throws<System.ArgumentException>(() => s.Do("rightclick C6 FMSMenuItemRMBHoldCell"));   // no Hold menu: neither Hold nor Unhold
+                Assert.Throws<System.InvalidOperationException>(() => s.Do("select C6", "ribbon FMSMenuItemRMBHoldCell"));   // the ribbon's are off too
+                Assert.Throws<System.InvalidOperationException>(() => s.Do("ribbon FMSMenuItemRMBUnHoldCell"));
                 Assert.Throws<System.ArgumentException>(() => s.Do("rightclick C6 FMSMenuItemRMBRepeatSpread"));   // not offered
                 Assert.Throws<System.ArgumentException>(() => s.Do("rightclick C2 FMSMenuItemRMBSpread"));
             }

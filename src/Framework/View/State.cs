@@ -349,6 +349,9 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
             { ClientStateItem.CLIENT_STATE_ITEM_CAN_UNHOLD_CELL, ClientStateItem.UnholdForm },
             { ClientStateItem.CLIENT_STATE_ITEM_CAN_PROTECT_CELL, ClientStateItem.ViewProtected },
             { ClientStateItem.CLIENT_STATE_ITEM_CAN_UNPROTECT_CELL, ClientStateItem.ViewProtectedDelta },
+            // the ribbon asks its Hold and Unhold (ids 7109, 7110) under these names
+            { ClientStateItem.ShowInvalidMetadataIB, ClientStateItem.HoldForm },
+            { ClientStateItem.DoNOTSupportInvalidMetadataIB, ClientStateItem.UnholdForm },
             { ClientStateItem.CLIENT_STATE_ITEM_CAN_SHOW_FILTER, ClientStateItem.OpenForm },
             { ClientStateItem.CLIENT_STATE_ITEM_CAN_SHOW_UNFILTER, ClientStateItem.MoreLess }
         };
