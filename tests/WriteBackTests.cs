@@ -453,25 +453,22 @@ namespace PririTor.Tests
             }
         }
 
-        /// <summary>The macro reallocates in the Europe budget form (BUD_EU), whose template allocates automatically: a data entry table of Europe's plan at B2, opened as Session.OpenForm opens the US form.</summary>
+        /// <summary>The Europe budget form's template (BUD_EU's, which allocates automatically) designed with a data entry table of Europe's plan at B2 and its
+        /// weighting model, and saved: the form handed over opens the table, and the macro reallocates it by the model.</summary>
         [Fact]
         public void MacroReallocatesWhereTheFormsTemplateAllocatesAutomatically()
         {
+            string portal = "portal 127.0.0.1:" + Session.Port + " BUD_EU planner plan2026";
             using (Session s = new Session())
             {
-                HiddenWorksheet hidden = new HiddenWorksheet(s.Excel.ActiveWorkbook);
-                hidden.Create();
-                User user = new User { lockName = "BUD_EU" };
-                user.budget.formId = 14;
-                user.budget.formSetId = 1;
-                user.budget.formTemplateId = 22;
-                user.budget.targetDimensionId = 2;
-                user.budget.targetMemberId = 203;
-                hidden.Save(new Book(Constants.XML_Book_Version, Constants.XML_Book_Version_String, null) { formId = 14, formSetId = 1, formTargetMemberId = 203 }.toXML(false), user.toXML(false), "", null);
-                s.LogOn();
-                s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,EUROPE); setMembers(ACCOUNT,\"GROSS_MARGIN;SALES\"); setMembers(TIME,\"2026_Q1;2026_01\")",
-                     "select B2", "ribbon FMSMenuItemInsertDataEntryTable");
-                Assert.Matches("(?s)^Succeeded\n.*Succeeded$", s.Output("api Table(Table1).Reallocate(6, 4)", "api Table(Table1).ReallocateTable").Replace("\r", "").Trim());
+                s.Do(portal + " template", "dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,EUROPE); setMembers(ACCOUNT,\"GROSS_MARGIN;SALES\"); setMembers(TIME,\"2026_Q1;2026_01\")",
+                     "select B2", "ribbon FMSMenuItemInsertDataEntryTable", "dialog AllocationWeighting cbModel.Text", "rightclick D7 FMSMenuItemRMBTableAllocWeighting",
+                     "dialog MessageBoxForm ok", "ribbon FMSMenuItemSaveTemplate", "save " + System.IO.Path.Combine(System.IO.Path.GetTempPath(), "priritor-europe.xls"), "close", portal);
+                Assert.Equal(new object[] { 1188.0, 1512.0 }, new[] { s.Cell("D6"), s.Cell("D7") });
+                Assert.Matches("(?s)Succeeded\n.*Succeeded$", s.Output("api Table(Table1).Reallocate(6, 4)", "api Table(Table1).ReallocateTable").Replace("\r", "").Trim());
+                // the model's values taken as shares, not below zero: the margin kept, the cost of goods sold given over to the sales
+                Assert.Equal(1188.0, (double)s.Cell("D6"), 6);
+                Assert.Equal(1188.0, Session.ServerCell(1, new[] { 1, 2, 3, 4, 5 }, "SALES", "EUROPE", "2026_01", "USD", "AMOUNT").value, 6);
             }
         }
 

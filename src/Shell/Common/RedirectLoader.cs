@@ -11,7 +11,7 @@ namespace SAS.FM.Common
 {
     /// <summary>
     /// The portal's hand-over of a form: the portal log on as its user, the form asked of the server by its code, the
-    /// form set's template workbook (the one Save template stored in the content store, under the form set's code) or
+    /// form's template workbook (the one Save template stored in the content store, under the form set's code) or
     /// else a new workbook, given the form's book and user in its hidden sheet; then the add-ins log on to it. While it
     /// runs it is Addin.Excel.RedirectLoader: Success while the workbook opens (the user is the hand-over's),
     /// FileFinishedLoading while the add-ins log on to LoadedWorkbook, Failed when the server or an add-in refused.
@@ -47,7 +47,10 @@ namespace SAS.FM.Common
                 FMExcelServiceInterface fm = session.getFMExcelService();
                 FormDTO form = fm.getForm(new getFormRequest { formCode = formCode }).form;
                 FormSetDTO formSet = fm.getFormSet(new getFormSetRequest { formSetId = form.formSetId }).formSet;
-                FormTemplateDTO stored = fm.getFormTemplate(new getFormTemplateRequest { formSetId = form.formSetId }).response;
+                // the form's template: its target member's where that is the form's, else the form set's
+                FormTemplateDTO stored = fm.getFormTemplate(new getFormTemplateRequest { formSetId = form.formSetId, targetMemberId = new MemberID { id = form.targetMemberId } }).response;
+                if (stored == null || stored.id != form.templateId)
+                    stored = fm.getFormTemplate(new getFormTemplateRequest { formSetId = form.formSetId }).response;
                 User user = new User { userId = userName, lockName = form.code };
                 user.budget = new User.Budget
                 {
