@@ -96,18 +96,18 @@ namespace PririTor.Tests
         public object Cell(string address) { return Sheet.get_Range(address).Value2; }
 
         /// <summary>
-        /// The US budget form as the portal hands it over to the user (portal BUD_US; budgetMode "create": its form set's
-        /// template to design), then a data entry table (in the design: a table) at B2: slicers B2:C4, columns C5.. (the
+        /// The US budget form (or the form given) as the portal hands it over to the user (portal BUD_US; budgetMode "create": its form set's
+        /// template to design), then a data entry table (in the design: a table, unless dataEntry) at B2: slicers B2:C4, columns C5.. (the
         /// periods given), rows 6.. (GROSS_MARGIN, then the accounts given); the book's write-back delay set by a macro. The target hierarchy is the one the portal gives (the target dimension's default, 21).
         /// </summary>
         public static Session OpenForm(string accounts = "SALES;COGS", string times = "2026_Q1;2026_01;2026_02;2026_03", int writebackSeconds = 30, string userName = "planner", string password = "plan2026",
-            string model = "PLAN", string organization = "US", int targetHierarchyId = 0, string budgetMode = null)
+            string model = "PLAN", string organization = "US", int targetHierarchyId = 0, string budgetMode = null, string form = "BUD_US", bool dataEntry = false)
         {
             Session s = new Session();
-            s.Do("portal 127.0.0.1:" + Session.Port + " BUD_US " + userName + " " + password + (budgetMode == "create" ? " template" : ""),
+            s.Do("portal 127.0.0.1:" + Session.Port + " " + form + " " + userName + " " + password + (budgetMode == "create" ? " template" : ""),
                  "dialog DemoWizard selectModel(" + model + "); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION," + organization + "); setMembers(ACCOUNT,\"GROSS_MARGIN;" + accounts + "\"); setMembers(TIME,\"" + times + "\")",
                  "select B2",
-                 budgetMode == "create" ? "ribbon FMSMenuItemCreateTable" : "ribbon FMSMenuItemInsertDataEntryTable");
+                 budgetMode == "create" && !dataEntry ? "ribbon FMSMenuItemCreateTable" : "ribbon FMSMenuItemInsertDataEntryTable");
             if (writebackSeconds != 30)
                 s.Do("api BookController.book.intellWritebackTimeInSecs = " + writebackSeconds);
             return s;

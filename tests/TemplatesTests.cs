@@ -72,7 +72,7 @@ namespace PririTor.Tests
         }
 
         /// <summary>The server's service, in a session of the planner's own (to read what the server holds).</summary>
-        private static FMExcelServiceInterface server()
+        internal static FMExcelServiceInterface server()
         {
             FMAuthenticationService auth = FMServer.Instance.getFMAuthenticationService();
             var r = auth.logon(new FMAuthenticationService.logonRequest { userName = "planner", password = "plan2026" });

@@ -15,7 +15,7 @@ namespace PririTor.Tests
 
 
 
-        private static double Server(string account, string time) { return Session.ServerCell(account, time).value; }
+        private static double Server(string account, string time, string organization = "US") { return Session.ServerCell(1, new[] { 1, 2, 3, 4, 5 }, account, organization, time, "USD", "AMOUNT").value; }
 
         private static int Rules(string account, string time) { return Session.ServerCell(account, time).ruleLevel; }
 
@@ -94,7 +94,7 @@ namespace PririTor.Tests
         [Fact]
         public void AllocationWeightingKeepsTheChosenModelWithTheTable()
         {
-            using (Session s = Session.OpenForm("SALES", budgetMode: "create"))
+            using (Session s = Session.OpenForm("SALES", organization: "EUROPE", budgetMode: "create", form: "BUD_EU", dataEntry: true))
             {
                 // opened again, the dialog shows the kept choice, and OK keeps it
                 string output = s.Output("dialog AllocationWeighting cbModel.Text; clbEditable.SetItemChecked(0, true)", "rightclick D7 FMSMenuItemRMBTableAllocWeighting",
@@ -131,6 +131,10 @@ namespace PririTor.Tests
                 double before = Server("RENT", "2026_01");
                 Assert.Contains("Values cannot be adjusted across members of different frequencies.", s.Output("select D8", "rightclick D8 FMSMenuItemRMBAdjustValues", "ribbon FMSMenuItemRefresh"));
                 Assert.Equal(before, Server("RENT", "2026_01"));
+                // the US form's template allocates nothing automatically: a total may be allocated, not weighted nor reallocated
+                string menu = s.Output("rightclick C6");
+                Assert.Contains("FMSMenuItemRMBTableAllocate]", menu);
+                Assert.DoesNotMatch("AllocWeighting|Realloc", menu);
             }
             // Europe holds no amount of its own in February: there is nothing to allocate.
             using (Session s = OpenRollingForm("EUROPE"))
@@ -446,14 +450,14 @@ namespace PririTor.Tests
         [Fact]
         public void ReallocateTableReallocatesItsRollupsOverTheirLeavesInTheirProportions()
         {
-            using (Session s = Session.OpenForm())
+            using (Session s = Session.OpenForm(organization: "EUROPE", form: "BUD_EU"))
             {
                 // The gross margin is sales less cost of goods sold: each keeps its own amount.
-                double sales = Server("SALES", "2026_01"), cogs = Server("COGS", "2026_01"), margin = (double)s.Cell("C6");
+                double sales = Server("SALES", "2026_01", "EUROPE"), cogs = Server("COGS", "2026_01", "EUROPE"), margin = (double)s.Cell("C6");
                 string output = s.Output("rightclick D7 FMSMenuItemRMBTableRealloc", "ribbon FMSMenuItemRefresh");
                 Assert.Matches(@"Reallocate table total cells: [1-9]\d*, number of failures: 0", output);
-                Assert.Equal(sales, Server("SALES", "2026_01"), 6);
-                Assert.Equal(cogs, Server("COGS", "2026_01"), 6);
+                Assert.Equal(sales, Server("SALES", "2026_01", "EUROPE"), 6);
+                Assert.Equal(cogs, Server("COGS", "2026_01", "EUROPE"), 6);
                 Assert.Equal(margin, (double)s.Cell("C6"), 6);
             }
         }
@@ -466,21 +470,28 @@ namespace PririTor.Tests
             string portal = "portal 127.0.0.1:" + Session.Port + " BUD_EU planner plan2026";
             using (Session s = new Session())
             {
-                s.Do(portal + " template", "dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,EUROPE); setMembers(ACCOUNT,\"GROSS_MARGIN;SALES\"); setMembers(TIME,\"2026_Q1;2026_01\")",
-                     "select B2", "ribbon FMSMenuItemInsertDataEntryTable", "dialog AllocationWeighting cbModel.Text", "rightclick D7 FMSMenuItemRMBTableAllocWeighting",
-                     "dialog MessageBoxForm ok", "ribbon FMSMenuItemSaveTemplate", "save " + System.IO.Path.Combine(System.IO.Path.GetTempPath(), "priritor-europe.xls"), "close", portal);
-                Assert.Equal(new object[] { 1188.0, 1512.0 }, new[] { s.Cell("D6"), s.Cell("D7") });
-                Assert.Matches("(?s)Succeeded\n.*Succeeded$", s.Output("api Table(Table1).Reallocate(6, 4)", "api Table(Table1).ReallocateTable").Replace("\r", "").Trim());
-                // the model's values taken as shares, not below zero: the margin kept, the cost of goods sold given over to the sales
-                Assert.Equal(1188.0, (double)s.Cell("D6"), 6);
-                Assert.Equal(1188.0, Session.ServerCell(1, new[] { 1, 2, 3, 4, 5 }, "SALES", "EUROPE", "2026_01", "USD", "AMOUNT").value, 6);
+                try
+                {
+                    s.Do(portal + " template", "dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,EUROPE); setMembers(ACCOUNT,\"GROSS_MARGIN;SALES\"); setMembers(TIME,\"2026_Q1;2026_01\")",
+                         "select B2", "ribbon FMSMenuItemInsertDataEntryTable", "dialog AllocationWeighting cbModel.Text", "rightclick D7 FMSMenuItemRMBTableAllocWeighting",
+                         "dialog MessageBoxForm ok", "ribbon FMSMenuItemSaveTemplate", "save " + System.IO.Path.Combine(System.IO.Path.GetTempPath(), "priritor-europe.xls"), "close", portal);
+                    Assert.Equal(new object[] { 1188.0, 1512.0 }, new[] { s.Cell("D6"), s.Cell("D7") });
+                    Assert.Matches("(?s)Succeeded\n.*Succeeded$", s.Output("api Table(Table1).Reallocate(6, 4)", "api Table(Table1).ReallocateTable").Replace("\r", "").Trim());
+                    // the model's values taken as shares, not below zero: the margin kept, the cost of goods sold given over to the sales
+                    Assert.Equal(1188.0, (double)s.Cell("D6"), 6);
+                    Assert.Equal(1188.0, Session.ServerCell(1, new[] { 1, 2, 3, 4, 5 }, "SALES", "EUROPE", "2026_01", "USD", "AMOUNT").value, 6);
+                }
+                finally
+                {
+                    TemplatesTests.server().deleteContent(new Com.Sas.Ses.OfficeIntegration.Model.FMExcelService.deleteContentRequest { contentPath = "BUDGET2026", fileName = "22", documentType = "xls" });
+                }
             }
         }
 
         [Fact]
         public void ReallocateWritesTheRollupBackOverItsLeavesInTheirProportions()
         {
-            using (Session s = OpenRollingForm("EUROPE"))
+            using (Session s = Session.OpenForm("SALES", model: "ROLLING", organization: "EUROPE", form: "BUD_EU"))
             {
                 double total = (double)s.Cell("D7"), own = Rolling("SALES", "2026_01", "EUROPE_VC"), france = Rolling("SALES", "2026_01", "FRANCE");
                 string output = s.Output("select D7", "rightclick D7 FMSMenuItemRMBCellRealloc", "ribbon FMSMenuItemRefresh");
