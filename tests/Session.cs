@@ -7,10 +7,8 @@ using System.Runtime.CompilerServices;
 using Com.Sas.Ses.OfficeIntegration.Model;
 using Com.Sas.Ses.OfficeIntegration.Server.ODCS;
 using Com.Sas.Ses.OfficeIntegration.Service;
-using Com.Sas.Ses.OfficeIntegration.View;
 using Microsoft.Office.Interop.Excel;
 using PririTor.Start;
-using SAS.FM.Common;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]

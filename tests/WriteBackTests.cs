@@ -5,7 +5,6 @@ using Com.Sas.Ses.OfficeIntegration.Server.ODCS;
 using Com.Sas.Ses.OfficeIntegration.Service;
 using SAS.FM.Common;
 using Xunit;
-using Book = Com.Sas.Ses.OfficeIntegration.View.Book;
 
 namespace PririTor.Tests
 {
