@@ -594,7 +594,7 @@ namespace PririTor
                 try
                 {
                     // In create mode the template id is unlocked, while AttemptLock locks the form
-                    // set id in that mode; the two ids differ unless the server treats them alike.
+                    // set id in that mode; the server finds that lock by the template id it was taken with.
                     if (lb.bc.user.budget.isModeCreate())
                     {
                         lockid = lb.bc.user.budget.formTemplateId;

@@ -183,6 +183,17 @@ namespace PririTor.Tests
             }
         }
 
+        /// <summary>A macro's Expand of a roll-up one of whose children is shown adds the children not shown.</summary>
+        [Fact]
+        public void MacroExpandAddsTheChildrenNotShown()
+        {
+            using (Session s = Session.OpenForm("SALES", "2026_Q1"))
+            {
+                s.Do("api findTable(Sheet1,6,3).Hierarchies.Item(ACCOUNT).Members.Item(GROSS_MARGIN).Expand");
+                Assert.Equal(new object[] { "Gross margin", "Cost of goods sold", "Sales" }, new[] { s.Cell("B6"), s.Cell("B7"), s.Cell("B8") });
+            }
+        }
+
         [Fact]
         public void TableWriteReturnCodes()
         {

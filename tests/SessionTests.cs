@@ -172,5 +172,25 @@ namespace PririTor.Tests
                 Assert.Contains("True", s.Output("api BookController.book.readOnly"));
             }
         }
+
+        /// <summary>The form set's template designed and closed, then the US form handed over and logged off: no lock is
+        /// left, and a new hand-over takes a new one.</summary>
+        [Fact]
+        public void DesignAndFormReleaseTheirLocks()
+        {
+            string portal = "portal 127.0.0.1:" + Session.Port + " BUD_US planner plan2026";
+            using (Session s = Session.OpenForm(budgetMode: "create"))
+            {
+                s.Do("save " + System.IO.Path.Combine(System.IO.Path.GetTempPath(), "priritor-design.xls"), "close", portal);
+                string token = s.Output("api BookController.book.entityToken");
+                s.Do("api Logoff");
+                FMServerSession planner = otherUser();
+                Assert.False(planner.getFMExcelService().userHasTemplateLocked(new userHasTemplateLockedRequest { templateId = 21 }).locked);
+                planner.logoff();
+                Assert.Null(Session.Viewer().getFMExcelService().getForm(new getFormRequest { formId = 11 }).form.lockedBy);
+                s.Do(portal);
+                Assert.NotEqual(token, s.Output("api BookController.book.entityToken"));
+            }
+        }
     }
 }

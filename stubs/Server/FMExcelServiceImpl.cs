@@ -234,17 +234,12 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
             lock (server.sync)
             {
                 server.live(_session);
-                foreach (bool createMode in new[] { false, true })
-                {
-                    EntityLock l;
-                    string key = EntityLock.keyOf(request.lockId, createMode);
-                    if (server.entityLocks.TryGetValue(key, out l) && l.token == request.entityToken && l.user == userName)
-                    {
-                        server.entityLocks.Remove(key);
-                        return new unlockFormResponse { unlocked = true };
-                    }
-                }
-                return new unlockFormResponse { unlocked = false };
+                // a template's lock (create mode) is released by its template id, a form's by the form id
+                EntityLock l = server.entityLocks.Values.FirstOrDefault(x => x.token == request.entityToken && x.user == userName
+                    && (x.createMode ? x.formTemplateId : x.lockId) == request.lockId);
+                if (l != null)
+                    server.entityLocks.Remove(l.key);
+                return new unlockFormResponse { unlocked = l != null };
             }
         }
 

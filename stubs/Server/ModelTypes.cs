@@ -47,7 +47,8 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
             return r.locked;
         }
 
-        /// <summary>Releases the lock taken with entityToken; false when it is not the user's.</summary>
+        /// <summary>Releases the lock taken with entityToken, by the form's id or, in create mode, the form set template's
+        /// id; false when it is not the user's.</summary>
         public bool unlockForm(int entityToken, int lockId)
         {
             return _services.getFMExcelService().unlockForm(new unlockFormRequest { entityToken = entityToken, lockId = lockId }).unlocked;

@@ -1172,8 +1172,8 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             return m != null && h.getParent(m) != null;
         }
 
-        /// <summary>Whether some children of the header member at the cell are shown on its axis.</summary>
-        private bool isExpanded(ViewCoordinate vcoord)
+        /// <summary>Whether some children (all: every child) of the header member at the cell are shown on its axis.</summary>
+        private bool isExpanded(ViewCoordinate vcoord, bool all = false)
         {
             Chunk ch = getChunk(vcoord);
             Hierarchy h = headerHierarchy(vcoord);
@@ -1182,16 +1182,18 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                 return false;
             bool rows = ch.type == Chunk.ChunkType.ROWAXIS;
             int hi = rows ? vcoord.column - ch.startColumn : vcoord.row - ch.startRow;
+            HashSet<int> shown = new HashSet<int>();
             foreach (Member[] tp in rows ? _rowTuples : _colTuples)
             {
                 Member p = tp.Length > hi && tp[hi] != null ? h.getParent(tp[hi]) : null;
                 if (p != null && p.Id == m.Id)
-                    return true;
+                    shown.Add(tp[hi].Id);
             }
-            return false;
+            return all ? (h.getMembers(m, false, false) ?? new Member[0]).All(c => shown.Contains(c.Id)) : shown.Count > 0;
         }
 
-        public bool checkExpandEnabled(ViewCoordinate vcoord) { return checkDrillDownEnabled(vcoord) && !isExpanded(vcoord); }
+        /// <summary>Expand adds the children not shown yet: enabled while one is missing.</summary>
+        public bool checkExpandEnabled(ViewCoordinate vcoord) { return checkDrillDownEnabled(vcoord) && !isExpanded(vcoord, true); }
         public bool checkCollapseEnabled(ViewCoordinate vcoord) { return isExpanded(vcoord); }
         public bool checkCollapseOrExpandEnabled(ViewCoordinate vcoord) { return checkDrillDownEnabled(vcoord); }
         public bool checkHideEnabled(ViewCoordinate vcoord) { return headerHierarchy(vcoord) != null; }

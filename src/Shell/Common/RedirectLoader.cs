@@ -54,7 +54,8 @@ namespace SAS.FM.Common
                 User user = new User { userId = userName, lockName = form.code };
                 user.budget = new User.Budget
                 {
-                    formId = form.id, formSetId = form.formSetId, formTemplateId = form.templateId, formSetName = formSet.name,
+                    // the template's design is of no form (its locks are counted apart from the form's)
+                    formId = template ? -1 : form.id, formSetId = form.formSetId, formTemplateId = form.templateId, formSetName = formSet.name,
                     targetDimensionId = formSet.targetDimensionId, targetMemberId = form.targetMemberId, publishPath = formSet.code,
                     targetHierarchyId = session.getODCS().getHierarchies(new getHierarchiesRequest { dimensionId = formSet.targetDimensionId }).First(h => h.isDefault).ID,
                     mode = template ? "create" : "modify",
