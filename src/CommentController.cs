@@ -1194,8 +1194,8 @@ namespace PririTor
         /// </summary>
         private static int getContributingCommentMemberidHashcode(Table table, Crossing crossing){
             Query query = table.getQuery();
-            int currencyHierarchyID = query.cube.getCurrencyHierarchy().dimensionDTO.ID;
-            int frequencyHierarchyID  = query.cube.getFrequencyHierarchy().dimensionDTO.ID;
+            int currencyHierarchyID = query.cube.getCurrencyHierarchy()?.dimensionDTO.ID ?? -1;
+            int frequencyHierarchyID  = query.cube.getFrequencyHierarchy()?.dimensionDTO.ID ?? -1;
 
             TupleHM[] tupleHMArr = crossing.getTuples(query.cube);
             if(tupleHMArr == null || tupleHMArr.Length == 0)

@@ -161,6 +161,33 @@ namespace PririTor.Tests
         }
 
         [Fact]
+        public void ContributingCommentsAreListedAtTheTotalAboveTheCommentedCells()
+        {
+            using (Session s = Session.OpenForm("OPEX;SALARIES;RENT", "2026_Q1;2026_01"))
+            {
+                s.Do("select D9", "ribbon FMSMenuItemComments");
+                dynamic pane = Pane();
+                pane.newComment.Text = "Rent rises";
+                pane.addComment();
+                s.Do("select D8");
+                pane.newComment.Text = "Two hires";
+                pane.addComment();
+                s.Do("api $comments = BookController._appController._commentController",   // the box ticked: its Click's call
+                     "api $comments.getCommentUserControl().cbContributing.IsChecked = true", "api $comments.setContributingComments(True)", "select C7");
+                Assert.True(HasShapeAt(s, "$C$7"));   // OPEX Q1
+                Assert.Equal("Contributing: [Rent / January 2026] Rent rises||Contributing: [Salaries / January 2026] Two hires||", Threads(pane));
+                pane.threads.SelectedIndex = 0;
+                pane.deleteSelected();
+                s.Do("select C7");
+                Assert.Equal("Contributing: [Salaries / January 2026] Two hires||", Threads(pane));
+                s.Do("select D8");   // PLAN has no frequency dimension
+                Assert.True(pane.btnAdd.IsEnabled);
+                pane.threads.SelectedIndex = 0;
+                pane.deleteSelected();
+            }
+        }
+
+        [Fact]
         public void MemberBrowserWritesMemberLabelsDownFromTheActiveCell()
         {
             using (Session s = new Session())

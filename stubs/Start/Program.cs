@@ -559,6 +559,8 @@ namespace PririTor.Start
                 text = text.Substring(1, text.Length - 2);
             if (type.IsByRef)
                 type = type.GetElementType();
+            // a bool? (a check box's IsChecked) takes its bool
+            type = Nullable.GetUnderlyingType(type) ?? type;
             if (type == typeof(string) || type == typeof(object) && !double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out _))
                 return text;
             // a whole number goes as an int, as a macro passes it

@@ -454,6 +454,9 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             crossingLattice = buildLattice(getQuery());
             // the threads on the server at the table's cells get their indicators
             CommentThread[] commented = showComments && cellCommentManager != null && !book.offline && !hasNoRenderCells ? cellCommentManager.getCommentThreads() : new CommentThread[0];
+            // with the book's contributing comments on, the shown totals above commented cells get theirs, filed by the totals' member-id hash
+            contribCommentAncestorMemids_CommentIDLDict.Clear();
+            showingContributingComments = book != null && book.showContributingComments;
             if (!hasNoRenderCells)
             {
                 object[,] dv = new object[rows, cols];
@@ -477,6 +480,8 @@ namespace Com.Sas.Ses.OfficeIntegration.View
                         if (crossingLattice[r, c] != null && crossingLattice[r, c].crossingCodes != null && cvs.TryGetValue(crossingLattice[r, c].crossingCodes, out found))
                             df[r, c] = found.getFormula();
                         map.setBit(r, c, cellBits(r, c) | (crossingLattice[r, c] != null && commented.Any(t => t.crossing != null && crossingLattice[r, c].equals(t.crossing, getQuery())) ? DataChunkAttributeMap.CELL_COMMENT : 0));
+                        if (showingContributingComments && crossingLattice[r, c] != null && fileContributingComments(crossingLattice[r, c], commented))
+                            map.setBit(r, c, DataChunkAttributeMap.CONTRIBUTING_COMMENT);
                     }
                 // The data chunk comes first: macro crossings (FMCrossing) take chunk 0 as the data area.
                 list.Insert(0, new DataChunk(dataTop, 1 + nRowH, dv, df, map));
@@ -1862,26 +1867,86 @@ namespace Com.Sas.Ses.OfficeIntegration.View
             return thread != null;
         }
 
+        /// <summary>The member-id hash of a cell, as CommentController gives it: its members of server hierarchies but currency and frequency.</summary>
+        private int contribCommentHashcode(Crossing x)
+        {
+            Cube cube = getQuery().cube;
+            int currency = cube.getCurrencyHierarchy()?.dimensionTypeId ?? -1, frequency = cube.getFrequencyHierarchy()?.dimensionTypeId ?? -1;
+            return contribCommentMemberIDHashcode(x.getTuples(cube).Where(t => t.hierarchy.isServer() && t.hierarchy.dimensionTypeId != currency
+                && t.hierarchy.dimensionTypeId != frequency).Select(t => t.member.Id).ToArray());
+        }
+
+        /// <summary>Whether a cell rolls up into a total: in each dimension of the total the total's member or one below it, below in one at least.</summary>
+        private bool contributesTo(Crossing cell, Crossing total)
+        {
+            bool below = false;
+            foreach (TupleHM t in total.getTuples(getQuery().cube))
+            {
+                Member m = t.hierarchy.getMember(cell.getMemberId(t.hierarchy.dimensionTypeId));
+                if (m == null || m.Id != t.member.Id && !t.hierarchy.isDescendant(m, t.member))
+                    return false;
+                below |= m.Id != t.member.Id;
+            }
+            return below;
+        }
+
+        /// <summary>Files the threads on the cells below a total under the total's hash; true when there are any.</summary>
+        private bool fileContributingComments(Crossing total, CommentThread[] threads)
+        {
+            List<int> ids = threads.Where(t => t.crossing != null && contributesTo(t.crossing, total)).Select(t => t.comment.commentID).ToList();
+            if (ids.Count > 0)
+                contribCommentAncestorMemids_CommentIDLDict[contribCommentHashcode(total)] = ids;
+            return ids.Count > 0;
+        }
+
+        /// <summary>Drops a deleted thread from the totals it rolled up into; gives the crossing of a total it leaves without any.</summary>
         public Crossing contributingCommentRemove(CommentThread thread)
         {
             commentsDirty = true;
-            return thread == null ? null : thread.crossing;
+            Crossing emptied = null;
+            foreach (Crossing x in crossingLattice)
+            {
+                List<int> ids;
+                int hash = x == null ? 0 : contribCommentHashcode(x);
+                if (contribCommentAncestorMemids_CommentIDLDict.TryGetValue(hash, out ids) && ids.Remove(thread.comment.commentID) && ids.Count == 0)
+                {
+                    contribCommentAncestorMemids_CommentIDLDict.Remove(hash);
+                    emptied = x;
+                }
+            }
+            return emptied;
         }
 
-        public Crossing getActualCrossingFromMemidsForContributingCommentID(int hashcode)
+        /// <summary>The crossing of the cell a comment is on.</summary>
+        public Crossing getActualCrossingFromMemidsForContributingCommentID(int commentID)
         {
-            return null;
+            CommentThread[] threads = cellCommentManager.getCellComments(new[] { commentID }, false, true);
+            return threads.Length == 0 ? null : threads[0].crossing;
         }
 
+        /// <summary>Whether this table shows the cell of a crossing (another table's).</summary>
         public bool commentCrossingExists(Table table, Crossing crossing)
         {
-            return table != null && table.getQueryCoordinates(crossing, (TupleHM[])null, false).Length > 0;
+            return getQueryCoordinates(crossing, (TupleHM[])null, false).Length > 0;
         }
 
+        /// <summary>Files a thread added in another table under the totals of this table its cell rolls up into; gives the last of them.</summary>
         public bool contributingCommentVerifyandAdd(Table other, CommentThread thread, out Crossing crossing)
         {
-            crossing = thread == null ? null : thread.crossing;
-            return crossing != null && commentCrossingExists(this, crossing);
+            crossing = null;
+            foreach (Crossing x in crossingLattice)
+            {
+                if (x == null || thread.crossing == null || !contributesTo(thread.crossing, x))
+                    continue;
+                List<int> ids;
+                int hash = contribCommentHashcode(x);
+                if (!contribCommentAncestorMemids_CommentIDLDict.TryGetValue(hash, out ids))
+                    contribCommentAncestorMemids_CommentIDLDict[hash] = ids = new List<int>();
+                if (!ids.Contains(thread.comment.commentID))
+                    ids.Add(thread.comment.commentID);
+                crossing = x;
+            }
+            return crossing != null;
         }
 
         /// <summary>Reads the comments of the table's crossings from the book.</summary>
