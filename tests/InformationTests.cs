@@ -172,8 +172,7 @@ namespace PririTor.Tests
                 s.Do("select D8");
                 pane.newComment.Text = "Two hires";
                 pane.addComment();
-                s.Do("api $comments = BookController._appController._commentController",   // the box ticked: its Click's call
-                     "api $comments.getCommentUserControl().cbContributing.IsChecked = true", "api $comments.setContributingComments(True)", "select C7");
+                s.Do("api BookController._appController._commentController.getCommentUserControl().cbContributing.IsChecked = true", "select C7");
                 Assert.True(HasShapeAt(s, "$C$7"));   // OPEX Q1
                 Assert.Equal("Contributing: [Rent / January 2026] Rent rises||Contributing: [Salaries / January 2026] Two hires||", Threads(pane));
                 pane.threads.SelectedIndex = 0;

@@ -500,7 +500,12 @@ namespace PririTor.Start
                         f.SetValue(target, convert(assigned, f.FieldType));
                         return f.GetValue(target);
                     }
-                    p.SetValue(target, convert(assigned, p.PropertyType), null);
+                    object value = convert(assigned, p.PropertyType);
+                    // a check box ticked or cleared as the user does: its click toggles it and raises Click
+                    if (target is System.Windows.Controls.Primitives.ToggleButton && name == "IsChecked" && !Equals(value, p.GetValue(target, null)))
+                        typeof(System.Windows.Controls.Primitives.ButtonBase).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, null);
+                    else
+                        p.SetValue(target, value, null);
                     return p.GetValue(target, null);
                 }
                 target = member(target, name, args);
