@@ -137,7 +137,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
 
         public static string getMoreThanOneFailureString(int count)
         {
-            return string.Format(CultureInfo.CurrentCulture, "{0} more cells failed for the same reason.", count);
+            return string.Format(CultureInfo.CurrentCulture, "{0} cells failed for the same reason.", count);
         }
 
         /// <summary>The message for a non-zero lock flag of a form (bit 1 checked out, 2 submitted, 4 locked by another user).</summary>
