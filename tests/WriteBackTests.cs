@@ -259,6 +259,18 @@ namespace PririTor.Tests
         }
 
         [Fact]
+        public void UnholdAllReleasesEveryHeldCell()
+        {
+            using (Session s = Session.OpenForm("SALARIES;RENT"))
+            {
+                s.Do("rightclick E7 FMSMenuItemRMBHoldCell", "rightclick E8 FMSMenuItemRMBHoldCell");
+                Assert.Contains("held.\n2 cells failed for the same reason.", s.Output("type E7 21", "type E8 22", "ribbon FMSMenuItemRefresh").Replace("\r", ""));
+                s.Do("ribbon FMSMenuItemRMBUnHoldAllCells", "type E7 21", "type E8 22", "ribbon FMSMenuItemRefresh");
+                Assert.Equal(new[] { 21.0, 22.0 }, new[] { Server("SALARIES", "2026_02"), Server("RENT", "2026_02") });
+            }
+        }
+
+        [Fact]
         public void ReportOffersNeitherHoldNorRepeatSpreadNorSpreadOnASlicer()
         {
             using (Session s = new Session())

@@ -92,7 +92,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
             WM_ASSIGNMENT_USER, WM_ASSIGNMENT_POWER_USER,
         }
 
-        public enum BudgetMode { FORM = 0, clientv2, createv3, BM_WITH_FORM, Overlay, NONTIME_ROLLUP_DISAGGREGATION }
+        public enum BudgetMode { FORM = 0, clientv2, createv3, BM_WITH_FORM, Overlay = BM_WITH_FORM, NONTIME_ROLLUP_DISAGGREGATION }
 
         public enum MemberWriteability
         {
