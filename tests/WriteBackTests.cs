@@ -111,13 +111,14 @@ namespace PririTor.Tests
             using (Session s = OpenRollingForm("EUROPE"))
             {
                 double own = Rolling("SALES", "2026_01", "EUROPE_VC"), france = Rolling("SALES", "2026_01", "FRANCE"), germany = Rolling("SALES", "2026_01", "GERMANY");
-                // Targets: EUROPE, FRANCE, GERMANY; evenly, offsetting the source: half to France, then what is left offered and given to both.
-                s.Do("dialog AllocationWizard tbValue.Text = " + own / 2 + "; clbTargets.SetItemChecked(1,true)", "rightclick D7 FMSMenuItemRMBTableAllocate");
+                // Targets: EUROPE, FRANCE, GERMANY; each offsetting the source: 100 to France and Germany in proportion to their values (the table's model),
+                // then what is left offered and given to both evenly.
+                s.Do("dialog AllocationWizard tbValue.Text = 100; clbTargets.SetItemChecked(1,true); clbTargets.SetItemChecked(2,true); rbProportional.Checked = true", "rightclick D7 FMSMenuItemRMBTableAllocate");
                 string output = s.Output("dialog AllocationWizard tbValue.Text; clbTargets.SetItemChecked(1,true); clbTargets.SetItemChecked(2,true)", "rightclick D7 FMSMenuItemRMBTableAllocate", "ribbon FMSMenuItemRefresh");
-                Assert.StartsWith(own / 2 + "\n", output.Replace("\r", ""));
+                Assert.StartsWith(own - 100 + "\n", output.Replace("\r", ""));
                 Assert.Equal(0.0, Rolling("SALES", "2026_01", "EUROPE_VC"));
-                Assert.Equal((double.IsNaN(france) ? 0 : france) + own * 3 / 4, Rolling("SALES", "2026_01", "FRANCE"));
-                Assert.Equal((double.IsNaN(germany) ? 0 : germany) + own / 4, Rolling("SALES", "2026_01", "GERMANY"));
+                Assert.Equal(france + 100 * france / (france + germany) + (own - 100) / 2, Rolling("SALES", "2026_01", "FRANCE"), 6);
+                Assert.Equal(germany + 100 * germany / (france + germany) + (own - 100) / 2, Rolling("SALES", "2026_01", "GERMANY"), 6);
             }
         }
 

@@ -448,9 +448,9 @@ namespace Com.Sas.Ses.OfficeIntegration.Model.FMExcelService
         public int[] localeIdList;
     }
 
-    /// <summary>Sets the destination members to shares of valueToAllocate, in proportion to the weights read in
+    /// <summary>Adds to the destination members shares of valueToAllocate, in proportion to the weights read in
     /// weightVcubeId (same members; dimensions that cube lacks are left out) or, with no weights, to their
-    /// current values, or evenly when all are zero.</summary>
+    /// current values, or evenly when all are zero; the source gives valueToAllocate.</summary>
     public class allocateProportionallyRequest
     {
         public string appId;

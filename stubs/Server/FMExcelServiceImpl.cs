@@ -783,7 +783,10 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
                 CubeRec c = server.cubeById(request.vcubeId);
                 int[] others = server.align(c, request.otherDimensionIdList ?? new int[0], request.otherMemberIdList ?? new int[0], false);
                 int[] dest = request.destinationMemberIdList ?? new int[0];
-                if (others == null || dest.Length == 0)
+                // A rollup source gives its own amount: the one kept on its virtual child.
+                int sourceId = server.member(-request.sourceMemberId) != null ? -request.sourceMemberId : request.sourceMemberId;
+                int[] source = others == null ? null : withMember(c, others, request.allocationDimensionId, sourceId);
+                if (source == null || dest.Length == 0)
                 {
                     return invalid(request.vcubeId);
                 }
@@ -807,7 +810,9 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
                     w = dest.Select(x => 1.0).ToArray();
                 }
                 double total = w.Sum();
-                List<double> values = w.Select(x => request.valueToAllocate * x / total).ToList();
+                List<double> values = cells.Select((x, i) => current(c, x) + request.valueToAllocate * w[i] / total).ToList();
+                cells.Add(source);
+                values.Add(current(c, source) - request.valueToAllocate);
                 return new[] { writeAll(c, cells, values, request.formSetId) };
             }
         }
