@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Com.Sas.Ses.OfficeIntegration.Dialogs;
 using Com.Sas.Ses.OfficeIntegration.Model;
@@ -474,44 +475,64 @@ namespace PririTor.Tests
             }
         }
 
-        /// <summary>The Europe budget form's template (BUD_EU's, which allocates automatically) designed with a data entry table of Europe's plan at B2 and its
-        /// weighting model, and saved: the form handed over opens the table, and the macro reallocates it by the model.</summary>
+        /// <summary>The Europe budget form's template (BUD_EU's, which allocates automatically) designed with a data entry table of Europe's plan at B2 (the gross
+        /// margin and sales in the first quarter and January) and its weighting model, and saved: the form handed over opens the table. DeleteTemplate("22") deletes it.</summary>
+        private static Session OpenEuropeTemplate()
+        {
+            string portal = "portal 127.0.0.1:" + Session.Port + " BUD_EU planner plan2026";
+            Session s = new Session();
+            s.Do(portal + " template", "dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,EUROPE); setMembers(ACCOUNT,\"GROSS_MARGIN;SALES\"); setMembers(TIME,\"2026_Q1;2026_01\")",
+                 "select B2", "ribbon FMSMenuItemInsertDataEntryTable", "dialog AllocationWeighting cbModel.Text", "rightclick D7 FMSMenuItemRMBTableAllocWeighting",
+                 "dialog MessageBoxForm ok", "ribbon FMSMenuItemSaveTemplate", "save " + System.IO.Path.Combine(System.IO.Path.GetTempPath(), "priritor-europe.xls"), "close", portal);
+            return s;
+        }
+
+        /// <summary>Deletes a template a test saved (its workbook and its web template): the form handed over opens a new workbook again.</summary>
+        private static void DeleteTemplate(string id)
+        {
+            foreach (string[] file in new[] { new[] { id, "xls" }, new[] { id + "_web", "xml" } })
+                TemplatesTests.server().deleteContent(new Com.Sas.Ses.OfficeIntegration.Model.FMExcelService.deleteContentRequest { contentPath = "BUDGET2026", fileName = file[0], documentType = file[1] });
+        }
+
         [Fact]
         public void MacroReallocatesWhereTheFormsTemplateAllocatesAutomatically()
         {
-            string portal = "portal 127.0.0.1:" + Session.Port + " BUD_EU planner plan2026";
-            using (Session s = new Session())
+            using (Session s = OpenEuropeTemplate())
             {
                 try
                 {
-                    s.Do(portal + " template", "dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,EUROPE); setMembers(ACCOUNT,\"GROSS_MARGIN;SALES\"); setMembers(TIME,\"2026_Q1;2026_01\")",
-                         "select B2", "ribbon FMSMenuItemInsertDataEntryTable", "dialog AllocationWeighting cbModel.Text", "rightclick D7 FMSMenuItemRMBTableAllocWeighting",
-                         "dialog MessageBoxForm ok", "ribbon FMSMenuItemSaveTemplate", "save " + System.IO.Path.Combine(System.IO.Path.GetTempPath(), "priritor-europe.xls"), "close", portal);
-                    Assert.Equal(new object[] { 1188.0, 1512.0 }, new[] { s.Cell("D6"), s.Cell("D7") });
+                    double margin = (double)s.Cell("D6");
+                    Assert.Equal(Server("SALES", "2026_01", "EUROPE"), s.Cell("D7"));
                     Assert.Matches("(?s)Succeeded\n.*Succeeded$", s.Output("api Table(Table1).Reallocate(6, 4)", "api Table(Table1).ReallocateTable").Replace("\r", "").Trim());
                     // the model's values taken as shares, not below zero: the margin kept, the cost of goods sold given over to the sales
-                    Assert.Equal(1188.0, (double)s.Cell("D6"), 6);
-                    Assert.Equal(1188.0, Session.ServerCell(1, new[] { 1, 2, 3, 4, 5 }, "SALES", "EUROPE", "2026_01", "USD", "AMOUNT").value, 6);
+                    Assert.Equal(margin, (double)s.Cell("D6"), 6);
+                    Assert.Equal(margin, Server("SALES", "2026_01", "EUROPE"), 6);
                 }
                 finally
                 {
-                    TemplatesTests.server().deleteContent(new Com.Sas.Ses.OfficeIntegration.Model.FMExcelService.deleteContentRequest { contentPath = "BUDGET2026", fileName = "22", documentType = "xls" });
+                    DeleteTemplate("22");
                 }
             }
         }
 
+        /// <summary>Reallocate of a cell writes the roll-up back, which the server spreads by the weighting model of the form's template, as Reallocate Table:
+        /// the model's values as shares, not below zero (each leaf of one sign; the margin's cost of goods sold is its sales less the margin).</summary>
         [Fact]
-        public void ReallocateWritesTheRollupBackOverItsLeavesInTheirProportions()
+        public void ReallocateSpreadsTheRollupOverItsLeavesByTheTemplatesModel()
         {
-            using (Session s = Session.OpenForm("SALES", model: "ROLLING", organization: "EUROPE", form: "BUD_EU"))
+            using (Session s = OpenEuropeTemplate())
             {
-                double total = (double)s.Cell("D7"), own = Rolling("SALES", "2026_01", "EUROPE_VC"), france = Rolling("SALES", "2026_01", "FRANCE");
-                string output = s.Output("select D7", "rightclick D7 FMSMenuItemRMBCellRealloc", "ribbon FMSMenuItemRefresh");
-                Assert.Contains("Reallocation request for 1 cells", output);
-                Assert.DoesNotContain("cannot be updated", output);
-                Assert.Equal(own, Rolling("SALES", "2026_01", "EUROPE_VC"), 6);
-                Assert.Equal(france, Rolling("SALES", "2026_01", "FRANCE"), 6);
-                Assert.Equal(total, (double)s.Cell("D7"), 6);
+                try
+                {
+                    double margin = (double)s.Cell("D6"), sales = Math.Max(0, (double)s.Cell("D7")), cogs = Math.Max(0, (double)s.Cell("D7") - margin);
+                    Assert.Contains("Reallocation request for 1 cells", s.Output("select D6", "rightclick D6 FMSMenuItemRMBCellRealloc", "ribbon FMSMenuItemRefresh"));
+                    Assert.Equal(margin, (double)s.Cell("D6"), 6);
+                    Assert.Equal(margin * sales / (sales + cogs), (double)s.Cell("D7"), 6);
+                }
+                finally
+                {
+                    DeleteTemplate("22");
+                }
             }
         }
     }

@@ -886,6 +886,26 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
             return null;
         }
 
+        /// <summary>The id of the weighting model that the form's template, where it allocates automatically, keeps in its
+        /// web template (Save template's book) for a table of the cube; -1 when none.</summary>
+        private int weightingModel(CubeRec c, int formId)
+        {
+            FormRec form = formId > 0 ? formById(formId) : null;
+            TemplateRec t = form == null ? null : templates.FirstOrDefault(x => x.id == form.templateId && x.automaticAllocation);
+            byte[] web;
+            if (t == null || !content.TryGetValue(contentKey(form.formSet.code, t.name + "_web", "xml"), out web))
+            {
+                return -1;
+            }
+            XElement book = XElement.Load(new MemoryStream(web));
+            string code = (from v in book.Descendants("View")
+                           join q in book.Descendants("Query") on (string)v.Element("queryId") equals (string)q.Attribute("name")
+                           where (string)q.Attribute("cubeCode") == c.code
+                           select (string)v.Elements("automaticAllocation").Elements("cubeCode").FirstOrDefault()).FirstOrDefault(x => !string.IsNullOrEmpty(x));
+            CubeRec model = cubes.FirstOrDefault(x => x.code == code);
+            return model == null ? -1 : model.id;
+        }
+
         /// <summary>Writes one leaf crossing after the checks; returns its code.</summary>
         internal int write(FMServerSession s, CubeRec c, int[] members, double value, int formSetId, int formId, int token, bool skipHeld)
         {
@@ -896,9 +916,10 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
             int code = writeCode(s, c, members, formSetId, formId, token);
             if (code == WriteResultCodes.NOT_LEAF)
             {
-                // A written roll-up is allocated over its leaves, in proportion to their values.
+                // A written roll-up is allocated over its leaves: by the weighting model of the form's template where that
+                // allocates automatically (as a table is reallocated), else in proportion to their values.
                 TableReallocationResult r = ((FMExcelServiceImpl)s.getFMExcelService()).reallocate(new TableReallocationRequest
-                    { factSetId = c.factSetId, dimensionIds = c.dims.Select(d => d.id).ToArray(), readMemberIds = members, token = token }, value);
+                    { factSetId = c.factSetId, dimensionIds = c.dims.Select(d => d.id).ToArray(), readMemberIds = members, token = token, weightVCubeId = weightingModel(c, formId) }, value);
                 return r.hasError ? r.results.First(x => x != WriteResultCodes.NO_ERROR) : WriteResultCodes.NO_ERROR;
             }
             if (code == WriteResultCodes.NO_ERROR && skipHeld &&
