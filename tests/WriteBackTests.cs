@@ -409,6 +409,33 @@ namespace PririTor.Tests
                 Assert.Equal(new object[] { 250.0, "2026_01_1", 250.0 }, new[] { s.Cell("C14"), s.Cell("B15"), s.Cell("C15") });
         }
 
+        /// <summary>The US budget form's template designed with OpenSupplemental's tables on April and saved: a detail line saved on the form handed over
+        /// shows with its value when the form is handed over again, to the viewer and the planner, and in the workbook reopened.</summary>
+        [Fact]
+        public void SavedDetailLineShowsWhenTheFormIsHandedOverAgainAndReopened()
+        {
+            string portal = "portal 127.0.0.1:" + Session.Port + " BUD_US ", book = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "priritor-lines.xls");
+            using (Session s = Session.OpenForm("RENT", "2026_04", budgetMode: "create", dataEntry: true))
+            {
+                try
+                {
+                    s.Do("dialog SupplementalTableWizard cbDetailHierarchy.SelectedIndex = 2; cbMeasureHierarchy.SelectedIndex = 4", "select B10", "ribbon FMSMenuItemInsertSupplementalTable", "dialog MessageBoxForm ok",
+                         "ribbon FMSMenuItemSaveTemplate", "save " + book, "close", portal + "planner plan2026", "rightclick B14 FMSMenuItemRMBNew", "type C15 120", "ribbon FMSMenuItemSaveSupplementalTable", "save " + book);
+                    // closed, the planner's form is saved to the server, which says so
+                    foreach (string[] again in new[] { new[] { "close", "api Logoff", portal + "viewer view2026" }, new[] { "close", "api Logoff", portal + "planner plan2026" },
+                        new[] { "dialog MessageBoxForm ok", "close", "api Logoff", "open " + book, "api Login 127.0.0.1:" + Session.Port + " planner plan2026" } })
+                    {
+                        s.Do(again);
+                        Assert.Equal(new object[] { "2026_04_1", 120.0 }, new[] { s.Cell("B15"), s.Cell("C15") });
+                    }
+                }
+                finally
+                {
+                    DeleteTemplate("21");
+                }
+            }
+        }
+
         [Fact]
         public void SaveSupplementalWritesTheLinesTotalToTheSourceCell()
         {

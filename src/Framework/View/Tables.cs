@@ -342,6 +342,8 @@ namespace Com.Sas.Ses.OfficeIntegration.View
         public void setSupplementalDataProviderInterface(SupplementalDataProviderInterface sdpi, bool synch)
         {
             _sdpi = sdpi;
+            // the cube is made again, with the lines the provider keeps
+            resetCube();
             if (synch && sdpi != null && scheduleId > 0)
                 sdpi.synchSupplementalSchedules(getSupplementalDataModelEnvironment(), new[] { scheduleId }, false, getSupplementalDataUserEnvironment());
         }
