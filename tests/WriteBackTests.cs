@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Com.Sas.Ses.OfficeIntegration.Dialogs;
 using Com.Sas.Ses.OfficeIntegration.Model;
@@ -111,13 +112,14 @@ namespace PririTor.Tests
             using (Session s = OpenRollingForm("EUROPE"))
             {
                 double own = Rolling("SALES", "2026_01", "EUROPE_VC"), france = Rolling("SALES", "2026_01", "FRANCE"), germany = Rolling("SALES", "2026_01", "GERMANY");
-                // Targets: EUROPE, FRANCE, GERMANY; evenly, offsetting the source: half to France, then what is left offered and given to both.
-                s.Do("dialog AllocationWizard tbValue.Text = " + own / 2 + "; clbTargets.SetItemChecked(1,true)", "rightclick D7 FMSMenuItemRMBTableAllocate");
+                // Targets: EUROPE, FRANCE, GERMANY; each offsetting the source: 100 to France and Germany in proportion to their values (the table's model),
+                // then what is left offered and given to both evenly.
+                s.Do("dialog AllocationWizard tbValue.Text = 100; clbTargets.SetItemChecked(1,true); clbTargets.SetItemChecked(2,true); rbProportional.Checked = true", "rightclick D7 FMSMenuItemRMBTableAllocate");
                 string output = s.Output("dialog AllocationWizard tbValue.Text; clbTargets.SetItemChecked(1,true); clbTargets.SetItemChecked(2,true)", "rightclick D7 FMSMenuItemRMBTableAllocate", "ribbon FMSMenuItemRefresh");
-                Assert.StartsWith(own / 2 + "\n", output.Replace("\r", ""));
+                Assert.StartsWith(own - 100 + "\n", output.Replace("\r", ""));
                 Assert.Equal(0.0, Rolling("SALES", "2026_01", "EUROPE_VC"));
-                Assert.Equal((double.IsNaN(france) ? 0 : france) + own * 3 / 4, Rolling("SALES", "2026_01", "FRANCE"));
-                Assert.Equal((double.IsNaN(germany) ? 0 : germany) + own / 4, Rolling("SALES", "2026_01", "GERMANY"));
+                Assert.Equal(france + 100 * france / (france + germany) + (own - 100) / 2, Rolling("SALES", "2026_01", "FRANCE"), 6);
+                Assert.Equal(germany + 100 * germany / (france + germany) + (own - 100) / 2, Rolling("SALES", "2026_01", "GERMANY"), 6);
             }
         }
 
@@ -259,6 +261,18 @@ namespace PririTor.Tests
         }
 
         [Fact]
+        public void UnholdAllReleasesEveryHeldCell()
+        {
+            using (Session s = Session.OpenForm("SALARIES;RENT"))
+            {
+                s.Do("rightclick E7 FMSMenuItemRMBHoldCell", "rightclick E8 FMSMenuItemRMBHoldCell");
+                Assert.Contains("held.\n2 cells failed for the same reason.", s.Output("type E7 21", "type E8 22", "ribbon FMSMenuItemRefresh").Replace("\r", ""));
+                s.Do("ribbon FMSMenuItemRMBUnHoldAllCells", "type E7 21", "type E8 22", "ribbon FMSMenuItemRefresh");
+                Assert.Equal(new[] { 21.0, 22.0 }, new[] { Server("SALARIES", "2026_02"), Server("RENT", "2026_02") });
+            }
+        }
+
+        [Fact]
         public void ReportOffersNeitherHoldNorRepeatSpreadNorSpreadOnASlicer()
         {
             using (Session s = new Session())
@@ -395,6 +409,33 @@ namespace PririTor.Tests
                 Assert.Equal(new object[] { 250.0, "2026_01_1", 250.0 }, new[] { s.Cell("C14"), s.Cell("B15"), s.Cell("C15") });
         }
 
+        /// <summary>The US budget form's template designed with OpenSupplemental's tables on April and saved: a detail line saved on the form handed over
+        /// shows with its value when the form is handed over again, to the viewer and the planner, and in the workbook reopened.</summary>
+        [Fact]
+        public void SavedDetailLineShowsWhenTheFormIsHandedOverAgainAndReopened()
+        {
+            string portal = "portal 127.0.0.1:" + Session.Port + " BUD_US ", book = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "priritor-lines.xls");
+            using (Session s = Session.OpenForm("RENT", "2026_04", budgetMode: "create", dataEntry: true))
+            {
+                try
+                {
+                    s.Do("dialog SupplementalTableWizard cbDetailHierarchy.SelectedIndex = 2; cbMeasureHierarchy.SelectedIndex = 4", "select B10", "ribbon FMSMenuItemInsertSupplementalTable", "dialog MessageBoxForm ok",
+                         "ribbon FMSMenuItemSaveTemplate", "save " + book, "close", portal + "planner plan2026", "rightclick B14 FMSMenuItemRMBNew", "type C15 120", "ribbon FMSMenuItemSaveSupplementalTable", "save " + book);
+                    // closed, the planner's form is saved to the server, which says so
+                    foreach (string[] again in new[] { new[] { "close", "api Logoff", portal + "viewer view2026" }, new[] { "close", "api Logoff", portal + "planner plan2026" },
+                        new[] { "dialog MessageBoxForm ok", "close", "api Logoff", "open " + book, "api Login 127.0.0.1:" + Session.Port + " planner plan2026" } })
+                    {
+                        s.Do(again);
+                        Assert.Equal(new object[] { "2026_04_1", 120.0 }, new[] { s.Cell("B15"), s.Cell("C15") });
+                    }
+                }
+                finally
+                {
+                    DeleteTemplate("21");
+                }
+            }
+        }
+
         [Fact]
         public void SaveSupplementalWritesTheLinesTotalToTheSourceCell()
         {
@@ -461,44 +502,64 @@ namespace PririTor.Tests
             }
         }
 
-        /// <summary>The Europe budget form's template (BUD_EU's, which allocates automatically) designed with a data entry table of Europe's plan at B2 and its
-        /// weighting model, and saved: the form handed over opens the table, and the macro reallocates it by the model.</summary>
+        /// <summary>The Europe budget form's template (BUD_EU's, which allocates automatically) designed with a data entry table of Europe's plan at B2 (the gross
+        /// margin and sales in the first quarter and January) and its weighting model, and saved: the form handed over opens the table. DeleteTemplate("22") deletes it.</summary>
+        private static Session OpenEuropeTemplate()
+        {
+            string portal = "portal 127.0.0.1:" + Session.Port + " BUD_EU planner plan2026";
+            Session s = new Session();
+            s.Do(portal + " template", "dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,EUROPE); setMembers(ACCOUNT,\"GROSS_MARGIN;SALES\"); setMembers(TIME,\"2026_Q1;2026_01\")",
+                 "select B2", "ribbon FMSMenuItemInsertDataEntryTable", "dialog AllocationWeighting cbModel.Text", "rightclick D7 FMSMenuItemRMBTableAllocWeighting",
+                 "dialog MessageBoxForm ok", "ribbon FMSMenuItemSaveTemplate", "save " + System.IO.Path.Combine(System.IO.Path.GetTempPath(), "priritor-europe.xls"), "close", portal);
+            return s;
+        }
+
+        /// <summary>Deletes a template a test saved (its workbook and its web template): the form handed over opens a new workbook again.</summary>
+        private static void DeleteTemplate(string id)
+        {
+            foreach (string[] file in new[] { new[] { id, "xls" }, new[] { id + "_web", "xml" } })
+                TemplatesTests.server().deleteContent(new Com.Sas.Ses.OfficeIntegration.Model.FMExcelService.deleteContentRequest { contentPath = "BUDGET2026", fileName = file[0], documentType = file[1] });
+        }
+
         [Fact]
         public void MacroReallocatesWhereTheFormsTemplateAllocatesAutomatically()
         {
-            string portal = "portal 127.0.0.1:" + Session.Port + " BUD_EU planner plan2026";
-            using (Session s = new Session())
+            using (Session s = OpenEuropeTemplate())
             {
                 try
                 {
-                    s.Do(portal + " template", "dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,EUROPE); setMembers(ACCOUNT,\"GROSS_MARGIN;SALES\"); setMembers(TIME,\"2026_Q1;2026_01\")",
-                         "select B2", "ribbon FMSMenuItemInsertDataEntryTable", "dialog AllocationWeighting cbModel.Text", "rightclick D7 FMSMenuItemRMBTableAllocWeighting",
-                         "dialog MessageBoxForm ok", "ribbon FMSMenuItemSaveTemplate", "save " + System.IO.Path.Combine(System.IO.Path.GetTempPath(), "priritor-europe.xls"), "close", portal);
-                    Assert.Equal(new object[] { 1188.0, 1512.0 }, new[] { s.Cell("D6"), s.Cell("D7") });
+                    double margin = (double)s.Cell("D6");
+                    Assert.Equal(Server("SALES", "2026_01", "EUROPE"), s.Cell("D7"));
                     Assert.Matches("(?s)Succeeded\n.*Succeeded$", s.Output("api Table(Table1).Reallocate(6, 4)", "api Table(Table1).ReallocateTable").Replace("\r", "").Trim());
                     // the model's values taken as shares, not below zero: the margin kept, the cost of goods sold given over to the sales
-                    Assert.Equal(1188.0, (double)s.Cell("D6"), 6);
-                    Assert.Equal(1188.0, Session.ServerCell(1, new[] { 1, 2, 3, 4, 5 }, "SALES", "EUROPE", "2026_01", "USD", "AMOUNT").value, 6);
+                    Assert.Equal(margin, (double)s.Cell("D6"), 6);
+                    Assert.Equal(margin, Server("SALES", "2026_01", "EUROPE"), 6);
                 }
                 finally
                 {
-                    TemplatesTests.server().deleteContent(new Com.Sas.Ses.OfficeIntegration.Model.FMExcelService.deleteContentRequest { contentPath = "BUDGET2026", fileName = "22", documentType = "xls" });
+                    DeleteTemplate("22");
                 }
             }
         }
 
+        /// <summary>Reallocate of a cell writes the roll-up back, which the server spreads by the weighting model of the form's template, as Reallocate Table:
+        /// the model's values as shares, not below zero (each leaf of one sign; the margin's cost of goods sold is its sales less the margin).</summary>
         [Fact]
-        public void ReallocateWritesTheRollupBackOverItsLeavesInTheirProportions()
+        public void ReallocateSpreadsTheRollupOverItsLeavesByTheTemplatesModel()
         {
-            using (Session s = Session.OpenForm("SALES", model: "ROLLING", organization: "EUROPE", form: "BUD_EU"))
+            using (Session s = OpenEuropeTemplate())
             {
-                double total = (double)s.Cell("D7"), own = Rolling("SALES", "2026_01", "EUROPE_VC"), france = Rolling("SALES", "2026_01", "FRANCE");
-                string output = s.Output("select D7", "rightclick D7 FMSMenuItemRMBCellRealloc", "ribbon FMSMenuItemRefresh");
-                Assert.Contains("Reallocation request for 1 cells", output);
-                Assert.DoesNotContain("cannot be updated", output);
-                Assert.Equal(own, Rolling("SALES", "2026_01", "EUROPE_VC"), 6);
-                Assert.Equal(france, Rolling("SALES", "2026_01", "FRANCE"), 6);
-                Assert.Equal(total, (double)s.Cell("D7"), 6);
+                try
+                {
+                    double margin = (double)s.Cell("D6"), sales = Math.Max(0, (double)s.Cell("D7")), cogs = Math.Max(0, (double)s.Cell("D7") - margin);
+                    Assert.Contains("Reallocation request for 1 cells", s.Output("select D6", "rightclick D6 FMSMenuItemRMBCellRealloc", "ribbon FMSMenuItemRefresh"));
+                    Assert.Equal(margin, (double)s.Cell("D6"), 6);
+                    Assert.Equal(margin * sales / (sales + cogs), (double)s.Cell("D7"), 6);
+                }
+                finally
+                {
+                    DeleteTemplate("22");
+                }
             }
         }
     }
