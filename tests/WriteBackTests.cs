@@ -521,31 +521,11 @@ namespace PririTor.Tests
                 TemplatesTests.server().deleteContent(new Com.Sas.Ses.OfficeIntegration.Model.FMExcelService.deleteContentRequest { contentPath = "BUDGET2026", fileName = file[0], documentType = file[1] });
         }
 
-        [Fact]
-        public void MacroReallocatesWhereTheFormsTemplateAllocatesAutomatically()
-        {
-            using (Session s = OpenEuropeTemplate())
-            {
-                try
-                {
-                    double margin = (double)s.Cell("D6");
-                    Assert.Equal(Server("SALES", "2026_01", "EUROPE"), s.Cell("D7"));
-                    Assert.Matches("(?s)Succeeded\n.*Succeeded$", s.Output("api Table(Table1).Reallocate(6, 4)", "api Table(Table1).ReallocateTable").Replace("\r", "").Trim());
-                    // the model's values taken as shares, not below zero: the margin kept, the cost of goods sold given over to the sales
-                    Assert.Equal(margin, (double)s.Cell("D6"), 6);
-                    Assert.Equal(margin, Server("SALES", "2026_01", "EUROPE"), 6);
-                }
-                finally
-                {
-                    DeleteTemplate("22");
-                }
-            }
-        }
-
         /// <summary>Reallocate of a cell writes the roll-up back, which the server spreads by the weighting model of the form's template, as Reallocate Table:
-        /// the model's values as shares, not below zero (each leaf of one sign; the margin's cost of goods sold is its sales less the margin).</summary>
+        /// the model's values as shares, not below zero (each leaf of one sign; the margin's cost of goods sold is its sales less the margin). A macro's
+        /// Reallocate and ReallocateTable do the same: the margin kept, the cost of goods sold (now below zero) given over to the sales.</summary>
         [Fact]
-        public void ReallocateSpreadsTheRollupOverItsLeavesByTheTemplatesModel()
+        public void ReallocateByMenuAndMacroSpreadsTheRollupByTheTemplatesModel()
         {
             using (Session s = OpenEuropeTemplate())
             {
@@ -555,6 +535,9 @@ namespace PririTor.Tests
                     Assert.Contains("Reallocation request for 1 cells", s.Output("select D6", "rightclick D6 FMSMenuItemRMBCellRealloc", "ribbon FMSMenuItemRefresh"));
                     Assert.Equal(margin, (double)s.Cell("D6"), 6);
                     Assert.Equal(margin * sales / (sales + cogs), (double)s.Cell("D7"), 6);
+                    Assert.Matches("(?s)Succeeded\n.*Succeeded$", s.Output("api Table(Table1).Reallocate(6, 4)", "api Table(Table1).ReallocateTable").Replace("\r", "").Trim());
+                    Assert.Equal(margin, (double)s.Cell("D6"), 6);
+                    Assert.Equal(margin, Server("SALES", "2026_01", "EUROPE"), 6);
                 }
                 finally
                 {
