@@ -414,8 +414,7 @@ namespace PririTor.Start
                     System.Windows.Forms.IButtonControl button = (cancel ? form.CancelButton : form.AcceptButton) ?? resultButton(form, result);
                     System.Windows.Controls.Button wpf = target != hosted ? null : last as System.Windows.Controls.Button ?? wpfButton(hosted, !cancel);
                     if (wpf != null)
-                        // as the user's click: WPF raises Click from the button's OnClick
-                        typeof(System.Windows.Controls.Primitives.ButtonBase).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(wpf, null);
+                        clickWpf(wpf);
                     else if (button != null)
                         button.PerformClick();
                     else
@@ -427,6 +426,12 @@ namespace PririTor.Start
                     _dialogTimer = outer;
                 }
             }
+        }
+
+        /// <summary>As the user's click: WPF raises Click from the button's OnClick (a toggle button toggles first).</summary>
+        private static void clickWpf(object button)
+        {
+            typeof(System.Windows.Controls.Primitives.ButtonBase).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(button, null);
         }
 
         /// <summary>The button of a form that gives the result (a form whose OK button is not its default one).</summary>
@@ -503,7 +508,7 @@ namespace PririTor.Start
                     object value = convert(assigned, p.PropertyType);
                     // a check box ticked or cleared as the user does: its click toggles it and raises Click
                     if (target is System.Windows.Controls.Primitives.ToggleButton && name == "IsChecked" && !Equals(value, p.GetValue(target, null)))
-                        typeof(System.Windows.Controls.Primitives.ButtonBase).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, null);
+                        clickWpf(target);
                     else
                         p.SetValue(target, value, null);
                     return p.GetValue(target, null);
