@@ -522,8 +522,8 @@ namespace PririTor.Tests
         }
 
         /// <summary>Reallocate of a cell writes the roll-up back, which the server spreads by the weighting model of the form's template, as Reallocate Table:
-        /// the model's values as shares, not below zero (each leaf of one sign; the margin's cost of goods sold is its sales less the margin). A macro's
-        /// Reallocate and ReallocateTable do the same: the margin kept, the cost of goods sold (now below zero) given over to the sales.</summary>
+        /// the model's values as shares with each leaf's sign in the roll-up. The model being the table's own cube, the margin, its sales and its cost of goods
+        /// sold keep their amounts, after the menu's Reallocate and after a macro's Reallocate and ReallocateTable.</summary>
         [Fact]
         public void ReallocateByMenuAndMacroSpreadsTheRollupByTheTemplatesModel()
         {
@@ -531,13 +531,13 @@ namespace PririTor.Tests
             {
                 try
                 {
-                    double margin = (double)s.Cell("D6"), sales = Math.Max(0, (double)s.Cell("D7")), cogs = Math.Max(0, (double)s.Cell("D7") - margin);
+                    double margin = (double)s.Cell("D6"), sales = (double)s.Cell("D7"), cogs = Server("COGS", "2026_01", "EUROPE"), france = Server("SALES", "2026_01", "FRANCE");
+                    Assert.Equal(margin, sales - cogs, 6);
+                    Action<double[], double[]> kept = (was, now) => Assert.Equal(was.Select(v => Math.Round(v, 6)), now.Select(v => Math.Round(v, 6)));
                     Assert.Contains("Reallocation request for 1 cells", s.Output("select D6", "rightclick D6 FMSMenuItemRMBCellRealloc", "ribbon FMSMenuItemRefresh"));
-                    Assert.Equal(margin, (double)s.Cell("D6"), 6);
-                    Assert.Equal(margin * sales / (sales + cogs), (double)s.Cell("D7"), 6);
+                    kept(new[] { margin, sales, cogs }, new[] { (double)s.Cell("D6"), (double)s.Cell("D7"), Server("COGS", "2026_01", "EUROPE") });
                     Assert.Matches("(?s)Succeeded\n.*Succeeded$", s.Output("api Table(Table1).Reallocate(6, 4)", "api Table(Table1).ReallocateTable").Replace("\r", "").Trim());
-                    Assert.Equal(margin, (double)s.Cell("D6"), 6);
-                    Assert.Equal(margin, Server("SALES", "2026_01", "EUROPE"), 6);
+                    kept(new[] { margin, sales, cogs, france }, new[] { (double)s.Cell("D6"), Server("SALES", "2026_01", "EUROPE"), Server("COGS", "2026_01", "EUROPE"), Server("SALES", "2026_01", "FRANCE") });
                 }
                 finally
                 {

@@ -945,7 +945,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
                     free.Add(i);
                 }
                 double remaining = total - fixedSum;
-                double[] w = free.Select(i => weightCube != null ? weightAt(weightCube, c, leaves[i].Key) : leaves[i].Value * storedOrZero(c, leaves[i].Key)).ToArray();
+                double[] w = free.Select(i => leaves[i].Value * (weightCube != null ? weightAt(weightCube, c, leaves[i].Key) : storedOrZero(c, leaves[i].Key))).ToArray();
                 if (w.Sum() == 0.0 && free.Count > 0)
                 {
                     w = free.Select(i => 1.0).ToArray();
