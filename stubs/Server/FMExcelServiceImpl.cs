@@ -1318,7 +1318,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
             lock (server.sync)
             {
                 server.live(_session);
-                DimRec time = server.cubes.First(c => c.id == request.vcubeId).dims.First(d => d.role == "TIME");
+                DimRec time = server.cubeById(request.vcubeId).dims.First(d => d.role == "TIME");
                 HierRec h = time.defaultHierarchy;
                 int last = request.timeMemberIds[request.timeMemberIds.Length - 1];
                 List<MemberRec> level = time.members.Where(m => h.contains(m.id) && h.levelOf(m.id) == h.levelOf(last)).ToList();

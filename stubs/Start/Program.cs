@@ -90,23 +90,21 @@ namespace PririTor.Start
         /// <summary>Takes one line of the user's: false for quit.</summary>
         private static bool command(string line)
         {
+            line = line.Trim();
+            if (line.Length == 0 || line.StartsWith("#"))
+                return true;
+            Console.WriteLine("> " + line);
+            if (line == "quit")
+                return false;
+            try
             {
-                line = line.Trim();
-                if (line.Length == 0 || line.StartsWith("#"))
-                    return true;
-                Console.WriteLine("> " + line);
-                if (line == "quit")
-                    return false;
-                try
-                {
-                    run(line);
-                }
-                catch (Exception ex)
-                {
-                    while (ex is TargetInvocationException && ex.InnerException != null)
-                        ex = ex.InnerException;
-                    Console.WriteLine("error: " + ex.GetType().Name + ": " + ex.Message);
-                }
+                run(line);
+            }
+            catch (Exception ex)
+            {
+                while (ex is TargetInvocationException && ex.InnerException != null)
+                    ex = ex.InnerException;
+                Console.WriteLine("error: " + ex.GetType().Name + ": " + ex.Message);
             }
             return true;
         }

@@ -146,15 +146,16 @@ namespace SAS.FM.Common
                 return;
             string folder = batchPublish.contentPath ?? CommonGlobal.ConfigSettings["PublishFolder"] ?? "";
             string name = batchPublish.fileName ?? batchPublish.reportName ?? Path.GetFileNameWithoutExtension(wb.Name);
+            string documentType = batchPublish.documentType ?? "xls";
             if (batchPublish.slicerSets == null || batchPublish.slicerSets.Length == 0)
-                publish(wb, folder, name, true, batchPublish.documentType ?? "xls");
+                publish(wb, folder, name, true, documentType);
             foreach (string set in batchPublish.slicerSets ?? new string[0])
             {
                 Addin.Events.raiseApplySlicerSet(set);
                 string codes = "";
                 foreach (string pair in set.Split(';'))
                     codes += "_" + pair.Substring(pair.IndexOf('=') + 1).Trim();
-                publish(wb, folder, name + codes, true, batchPublish.documentType ?? "xls");
+                publish(wb, folder, name + codes, true, documentType);
             }
         }
 
