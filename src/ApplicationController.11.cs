@@ -300,6 +300,7 @@ namespace PririTor
                         }
                     }
                     break;
+                case CDACacheType.Name:
                 case CDACacheType.Description:
                     // Name and property calls carry the dimension at index 1. Unlike the other
                     // cases this one does not check the array length; callers always build arrays
