@@ -85,6 +85,7 @@ namespace PririTor
                                 // execute() is never called for it.
                                 if (cellRanges == null || cellRanges.Length == 0)
                                 {
+                                    SAS.Shared.MSOffice.Reflector.SuppressExceptionReporting = false;
                                     continue;
                                 }
 
@@ -253,6 +254,7 @@ namespace PririTor
                                 Global.TraceException(e);
                                 ptExecute.end();
                                 ptExecute.display(Global.DebugMessageLevel.MessageLevel_Low);
+                                applicationExcel.ScreenUpdating = saveScreenUpdatingActive;
                                 return;
                             }
                             ptExecute.end();
