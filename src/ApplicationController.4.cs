@@ -184,7 +184,7 @@ namespace PririTor
                 Global.DebugMessage(string.Format("{0} rules are valid.", rules.Count), Global.DebugMessageLevel.DEV);
                 // Now bring up the dialog to show the Protection Map Rule Entries
 
-                Hierarchy[] dimensions = null;
+                Hierarchy[] dimensions = new Hierarchy[0];
                 if (cube != null)
                     dimensions = cube.getVisibleHierarchies();
                 Dictionary<string, TreeMemberObject> hierData = new Dictionary<string, TreeMemberObject>();
@@ -194,9 +194,9 @@ namespace PririTor
                     crossingTypeToSkip = new int[] { 14, 18, 5 };
                 ArrayList crossingTypeToSkipList = new ArrayList(crossingTypeToSkip);
 
-                // dimensions stays null when no cube was found (a disconnected or new book, or a
-                // cell outside any table), and the loop then throws; the catch below only traces
-                // it, so no dialog opens.
+                // dimensions stays empty when no cube was found (a disconnected or new book, or a
+                // cell outside any table), so the loop adds no hierarchies and the dialog still
+                // opens.
                 foreach (Hierarchy dim in dimensions)
                 {
 
