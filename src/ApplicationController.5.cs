@@ -766,8 +766,9 @@ namespace PririTor
         }
         else
         {
-          // Declining the prompt logs off and returns early, so holdEnableUpdate is never cleared
+          // Declining the prompt logs off and returns early, so holdEnableUpdate is cleared here
           // on this path.
+          holdEnableUpdate = false;
           SASFMCommon.Addin.Menu.LogOff();
           // Must do here because not using done path in login
           if (releaseWb)
@@ -815,12 +816,6 @@ namespace PririTor
         bc2.createTouchThread();
       }
 
-      // The workbook reference is released here, but wb is still passed to the status bar calls
-      // below.
-      if (releaseWb)
-      {
-        Helper.ReleaseComObject("ApplicationController login - Excel.Workbook", wb);
-      }
       // Make sure the statebars get updated.  Login handled some details.
       using (SASFMCommon.ExcelTypeWrapper<Worksheet> activeSheet = bc2.workbook.eoa_ActiveSheet(null))
       {
@@ -840,6 +835,12 @@ namespace PririTor
       {
         // logged off
         setApplicationStatusBar(wb, false);
+      }
+
+      // The workbook reference is released only after the status bar calls have used it.
+      if (releaseWb)
+      {
+        Helper.ReleaseComObject("ApplicationController login - Excel.Workbook", wb);
       }
 
       // Listeners are told about the controller on every path that reaches here, whether login
