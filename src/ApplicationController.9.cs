@@ -270,13 +270,14 @@ namespace PririTor
                             }
 
                             // uploadWorkbook results: 0 or 2 means failure, -1 means the user
-                            // cancelled, and any other value means success. On failure, the form
-                            // template for this form set id is removed on the server.
+                            // cancelled, and any other value means success. On failure, a form
+                            // template created above is removed on the server.
                             if (uploadAnswer == 0 || uploadAnswer == 2)
                             {
                                 // Upload failed, remove newly created database entry and display error message.
                                 Global.DebugMessage("Error saving user form: DAV must be down", Global.DebugMessageLevel.None);
-                                client.removeFormTemplate(new removeFormTemplateRequest { formTemplateId = ufTemplate.formSetId });
+                                if (ufTemplateIsNew)
+                                    client.removeFormTemplate(new removeFormTemplateRequest { formTemplateId = ufTemplate.formSetId });
                                 AppMessageBox.Show(_rmT.GetString("FMSMessageSaveTemplateFailed"), _rmT.GetString("FMSMessageBoxCaptionProduct"));
                                 return;
                             }
