@@ -873,10 +873,10 @@ namespace PririTor
 
 				ExcelCoordinate ecoord = new ExcelCoordinate(cell.Row, cell.Column);
 				ViewController ctlr = this.returnController(ecoord);
-				if (ctlr != null)
+				if (ctlr != null && ctlr is TableController)
 				{
-					// This is a direct cast, unlike the checked cast in the button handler; a
-					// controller here that is not a TableController throws InvalidCastException.
+					// Only a TableController is used here, as in the button handler; other
+					// controllers leave tableController null.
 					tableController = (TableController)ctlr;
 					viewCoord = ecoord.toViewCoordinate(tableController.view);
 				}
