@@ -130,7 +130,7 @@ namespace PririTor
 
             //We need to make sure no one is in the middle of developing definitions. If they are, we will have to launch in a special
             //mode so they can continue developing.
-            if (book != null && book.serverProvider != null)
+            if (book != null && book.serverProvider != null && user != null)
             {
                 // The protection map in create mode means definitions were still being built, so
                 // the server provider is put into the define state.
