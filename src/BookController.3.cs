@@ -324,8 +324,14 @@ namespace PririTor
                                         viewTransactions = new Dictionary<View, bool>();
                                     }
                                 }
-                                catch (System.Runtime.InteropServices.COMException)
+                                catch (System.Runtime.InteropServices.COMException e)
                                 {
+                                    Global.TraceException(e, e.Message);
+                                    foreach (View v in viewTransactions.Keys)
+                                    {
+                                        book.endTransaction((WriteBackConsumerInterface)v, wbrh);
+                                    }
+                                    viewTransactions = new Dictionary<View, bool>();
                                 }
                                 catch (Exception e)
                                 {
@@ -337,9 +343,8 @@ namespace PririTor
                         if (rangesForRelocations.Count > 0)
                         {
                             bool refreshNeeded = false;
-                            // Every table's hold is cleared until the first table that asked for a
-                            // refresh. The loop then stops, which leaves any later tables still
-                            // held.
+                            // Every table's hold is cleared, and a single refresh runs if any
+                            // table asked for one.
                             foreach (ViewController vc in rangesForRelocations)
                             {
                                 Table t = (Table)((TableController)vc).view;
@@ -347,7 +352,6 @@ namespace PririTor
                                 if (t.refreshAfterOnChangeHold)
                                 {
                                     refreshNeeded = true;
-                                    break;
                                 }
                             }
 

@@ -2518,8 +2518,15 @@ namespace PririTor
 
                                     dictTransactionsByView = new Dictionary<View, bool>();
                                 }
-                                catch (COMException)
+                                catch (COMException ex)
                                 {
+                                    Global.TraceException(ex, ex.Message);
+                                    foreach (View view in dictTransactionsByView.Keys)
+                                    {
+                                        book.endTransaction((WriteBackConsumerInterface)view, responseHandler);
+                                    }
+
+                                    dictTransactionsByView = new Dictionary<View, bool>();
                                 }
                                 catch (Exception ex)
                                 {
@@ -2535,12 +2542,11 @@ namespace PririTor
                             {
                                 Table table = (Table)((TableController)heldController).view;
                                 table.holdRefreshOnChange = false;
-                                // Only one refresh is run, so the loop stops at the first held
-                                // table that asks for one.
+                                // Every held table is released; one refresh runs if any asks for
+                                // one.
                                 if (table.refreshAfterOnChangeHold)
                                 {
                                     refreshNeeded = true;
-                                    break;
                                 }
                             }
 
