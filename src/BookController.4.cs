@@ -509,9 +509,15 @@ namespace PririTor
                                     resp.excelSettingsChangeFlag = Constants.ExcelSettingsChange_HoldCDA;
                                     resp.holdCDA = true;
                                     OriginalExcelSettings originalSettings = freeze(resp);
-                                    combinedRange.EntireColumn.AutoFit();
-                                    combinedRange.EntireRow.AutoFit();
-                                    thaw(originalSettings);
+                                    try
+                                    {
+                                        combinedRange.EntireColumn.AutoFit();
+                                        combinedRange.EntireRow.AutoFit();
+                                    }
+                                    finally
+                                    {
+                                        thaw(originalSettings);
+                                    }
                                 }
                                 // Slicer rows are resized after the autofit so the row autofit
                                 // does not undo their heights.

@@ -3597,9 +3597,15 @@ namespace PririTor
                                     res.excelSettingsChangeFlag = Constants.ExcelSettingsChange_HoldCDA;
                                     res.holdCDA = true;
                                     OriginalExcelSettings oes = freeze(res);
-                                    tableRanges.EntireColumn.AutoFit();
-                                    tableRanges.EntireRow.AutoFit();
-                                    thaw(oes);
+                                    try
+                                    {
+                                        tableRanges.EntireColumn.AutoFit();
+                                        tableRanges.EntireRow.AutoFit();
+                                    }
+                                    finally
+                                    {
+                                        thaw(oes);
+                                    }
                                 }
 
                                 foreach (ViewController vc in viewControllers)
