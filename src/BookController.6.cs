@@ -244,8 +244,7 @@ namespace PririTor
                                 int nextSlicer = 1;
                                 int listLastRow = slcount + 1;
                                 // This scans forward over the consecutive status-1 rows that
-                                // follow this slicer. listLastRow ends one row past the last of
-                                // them, so listLast below subtracts 1.
+                                // follow this slicer. listLastRow ends on the last of them.
                                 for (; slcount - slicerFirstRow + nextSlicer < slicerDimDisplayStatus.Length &&
                                        slicerDimDisplayStatus[slcount - slicerFirstRow + nextSlicer] == 1; nextSlicer++)
                                 {
@@ -254,7 +253,7 @@ namespace PririTor
                                 // If no status-1 row follows, listLast falls on the row above
                                 // listFirst. Excel's Range normalises the corners, so the list
                                 // then covers the data cell and the row below it.
-                                Range listLast = (Range)rng_2[listLastRow - 1, slicerCodeCol + 1 + 1];
+                                Range listLast = (Range)rng_2[listLastRow, slicerCodeCol + 1 + 1];
 
                                 // Validation.Add is called through reflection with positional
                                 // arguments: type, alert style, operator, and the list source
@@ -373,11 +372,16 @@ namespace PririTor
                 // This flag stays set during the bulk formula write so that any code checking it
                 // can tell these writes apart from user edits.
                 writingCDATable = true;
-                // If the invariant formula write throws, this reset is skipped. The flag then
-                // stays true until the next caller clears it.
+                // The reset runs even if the invariant formula write throws.
                 Reflector.SuppressExceptionReporting = true;
-                lookupRng.setFormulaInvariantAsObjectArray2D(lookupTableCells);
-                Reflector.SuppressExceptionReporting = false;
+                try
+                {
+                    lookupRng.setFormulaInvariantAsObjectArray2D(lookupTableCells);
+                }
+                finally
+                {
+                    Reflector.SuppressExceptionReporting = false;
+                }
             }
             catch (Exception e)
             {

@@ -4557,8 +4557,14 @@ namespace PririTor
             }
 
             Reflector.SuppressExceptionReporting = true;
-            formulaCell.setFormulaInvariantAsString(formula);
-            Reflector.SuppressExceptionReporting = false;
+            try
+            {
+                formulaCell.setFormulaInvariantAsString(formula);
+            }
+            finally
+            {
+                Reflector.SuppressExceptionReporting = false;
+            }
         }
 
         public object[] getDirectiveActions()
@@ -4870,8 +4876,14 @@ namespace PririTor
                 Range gridRange = ws.get_Range(gridStart, gridEnd);
                 writingCDATable = true;
                 Reflector.SuppressExceptionReporting = true;
-                gridRange.setFormulaInvariantAsObjectArray2D(formulas);
-                Reflector.SuppressExceptionReporting = false;
+                try
+                {
+                    gridRange.setFormulaInvariantAsObjectArray2D(formulas);
+                }
+                finally
+                {
+                    Reflector.SuppressExceptionReporting = false;
+                }
             }
             catch (Exception ex)
             {

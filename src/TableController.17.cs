@@ -737,12 +737,14 @@ namespace PririTor
                             // which is not desirable. The valuesId and measuresId have already been resolved.
                             // suppress the pop up.
                             Reflector.SuppressExceptionReporting = true;
-
-                            ((Range)cdaLocation.Worksheet.Cells[ecoord.row + rowOffset, ecoord.column + colOffset]).setFormulaInvariantAsString(cdaString0);
-
-                            // If setting the formula throws, this reset does not run and
-                            // suppression stays on.
-                            Reflector.SuppressExceptionReporting = false;
+                            try
+                            {
+                                ((Range)cdaLocation.Worksheet.Cells[ecoord.row + rowOffset, ecoord.column + colOffset]).setFormulaInvariantAsString(cdaString0);
+                            }
+                            finally
+                            {
+                                Reflector.SuppressExceptionReporting = false;
+                            }
                         }
                     }
                 }
