@@ -377,8 +377,8 @@ namespace PririTor
                     return retVal;
                 }
 
-                // If either label or rollup actions are off, only value cells can pass.
-                if (dto.onLabels == false || dto.onRollups == false)
+                // If label actions are off, only value cells can pass.
+                if (dto.onLabels == false)
                 {
                     if (_cellType != CellType.ValueCell)
                     {
@@ -564,7 +564,7 @@ namespace PririTor
                         break;
                     }
                     
-                    if (_bc != null && _bc.book != null)
+                    if (_bc != null && _bc.book != null && _bc.user != null && _bc.user.budget != null)
                     {
                         rfe = _bc.book.allowFormEntryForecasting;
                         Com.Sas.Ses.OfficeIntegration.Model.Constants.WorkflowMethod currentWorkflow = _bc.user.budget.getWorkflowMethod();
@@ -609,7 +609,7 @@ namespace PririTor
                     }
 
                     
-                    if (_bc != null && _bc.book != null)
+                    if (_bc != null && _bc.book != null && _bc.user != null && _bc.user.budget != null)
                     {
                         Com.Sas.Ses.OfficeIntegration.Model.Constants.WorkflowMethod currentWorkflow = _bc.user.budget.getWorkflowMethod();
                         if (currentWorkflow == Com.Sas.Ses.OfficeIntegration.Model.Constants.WorkflowMethod.APPROVALS
@@ -656,7 +656,6 @@ namespace PririTor
 
                     if (_bc != null && _bc.book != null)
                     {
-                        Com.Sas.Ses.OfficeIntegration.Model.Constants.WorkflowMethod currentWorkflow = _bc.user.budget.getWorkflowMethod();
                         if (_bc.book.readOnly)
                         {
                             writeableHierarchyExists = false;
@@ -664,10 +663,14 @@ namespace PririTor
                             // false even though the flag started as true.
                             break;
                         }
-                        else if (currentWorkflow == Com.Sas.Ses.OfficeIntegration.Model.Constants.WorkflowMethod.APPROVALS
-                            || currentWorkflow == Com.Sas.Ses.OfficeIntegration.Model.Constants.WorkflowMethod.NONE)
+                        else if (_bc.user != null && _bc.user.budget != null)
                         {
-                            writeableHierarchyExists = false;
+                            Com.Sas.Ses.OfficeIntegration.Model.Constants.WorkflowMethod currentWorkflow = _bc.user.budget.getWorkflowMethod();
+                            if (currentWorkflow == Com.Sas.Ses.OfficeIntegration.Model.Constants.WorkflowMethod.APPROVALS
+                                || currentWorkflow == Com.Sas.Ses.OfficeIntegration.Model.Constants.WorkflowMethod.NONE)
+                            {
+                                writeableHierarchyExists = false;
+                            }
                         }
                     }
 

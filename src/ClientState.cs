@@ -588,7 +588,7 @@ namespace PririTor
 							break;
 						}
 
-						if (_bc != null && _bc.book != null)
+						if (_bc != null && _bc.book != null && _bc.user != null && _bc.user.budget != null)
 						{
 							showAnalysisMenus = _bc.book.allowFormEntryForecasting;
 
@@ -630,7 +630,7 @@ namespace PririTor
 							break;
 						}
 
-						if (_bc != null && _bc.book != null)
+						if (_bc != null && _bc.book != null && _bc.user != null && _bc.user.budget != null)
 						{
 							WorkflowMethod assignmentMethod = _bc.user.budget.getWorkflowMethod(null); // Unspecified Context
 							if (assignmentMethod == WorkflowMethod.WM_ASSIGNMENT_POWER_USER || assignmentMethod == WorkflowMethod.WM_ASSIGNMENT_USER)
@@ -671,7 +671,7 @@ namespace PririTor
 
 						if (_bc != null && _bc.book != null)
 						{
-							WorkflowMethod assignmentMethod = _bc.user.budget.getWorkflowMethod(null); // Unspecified Context
+							WorkflowMethod assignmentMethod = (_bc.user != null && _bc.user.budget != null) ? _bc.user.budget.getWorkflowMethod(null) : WorkflowMethod.NONE; // Unspecified Context
 							// A read-only book blocks this item before the workflow method is
 							// considered.
 							if (_bc.book.readOnly)
