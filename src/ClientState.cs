@@ -428,9 +428,9 @@ namespace PririTor
 					return bRetVal;
 				}
 
-				// Unless the action allows both labels and rollups, it is limited to value cells.
-				// That makes the header branch below reachable only when both flags are set.
-				if (!action.onLabels || !action.onRollups)
+				// Unless the action allows labels, it is limited to value cells; the header branch
+				// below then rejects rollups when onRollups is false.
+				if (!action.onLabels)
 				{
 					if (_cellType != CellType.ValueCell)
 					{
