@@ -327,7 +327,7 @@ namespace PririTor
                     updatedCommentThread.crossing = commentThread.crossing;
                     
                     commentChangedUpdateInfo(updatedCommentThread);
-                    updateCommentInAllOtherTables(commentThread);
+                    updateCommentInAllOtherTables(updatedCommentThread);
 
                     return updatedCommentThread;
                 }
@@ -580,7 +580,7 @@ namespace PririTor
 
         /// <summary>
         /// Returns the next block of contributing comment IDs. For example, with 25 IDs and a page
-        /// size of 10, the index runs 0 → 10 → 20. The third call shortens the page to 4 (24 − 20)
+        /// size of 10, the index runs 0 → 10 → 20. The third call shortens the page to 5 (25 − 20)
         /// and turns nextOn off.
         /// </summary>
         public List<ContributingCommentThread> nextPage(out bool nextOn, out bool prevOn)
@@ -608,9 +608,9 @@ namespace PririTor
             if (_contribCommentPageIndex < 0)
                 _contribCommentPageIndex = 0;
 
-            // Paging works against Count − 1, so when the index reaches that value there is no
+            // Paging works against Count, so when the index reaches that value there is no
             // next page.
-            if (_contribCommentPageIndex >= _pageCommentIDsL.Count - 1)
+            if (_contribCommentPageIndex >= _pageCommentIDsL.Count)
             {
                 nextOn = false;
                 return null;
@@ -618,9 +618,9 @@ namespace PririTor
             else
             {
                 int pageSize = _pageSize;
-                if ((_contribCommentPageIndex + _pageSize) > (_pageCommentIDsL.Count - 1))
+                if ((_contribCommentPageIndex + _pageSize) > _pageCommentIDsL.Count)
                 {
-                    pageSize = (_pageCommentIDsL.Count - 1) - _contribCommentPageIndex;
+                    pageSize = _pageCommentIDsL.Count - _contribCommentPageIndex;
                     nextOn = false;
                 }
 
@@ -689,8 +689,9 @@ namespace PririTor
                 index = _contribCommentPageIndex - pageSize;
             }
 
-            // Always requests a full page size starting at index. GetRange throws if fewer than
-            // that many IDs remain, and the caller only sees that as an exception.
+            // Requests a full page size starting at index, shortened when fewer IDs remain.
+            if (pageSize > _pageCommentIDsL.Count - index)
+                pageSize = _pageCommentIDsL.Count - index;
             List<int> pageCommentIDsL = _pageCommentIDsL.GetRange(index, pageSize);
             CommentThread[] commentThreadArr = t.cellCommentManager.getCellComments(pageCommentIDsL.ToArray(), true, true);
                 
