@@ -280,6 +280,7 @@ namespace PririTor
                         try
                         {
                             pt.ClearTable();
+                            _dictPreviousPivotFieldInformationByPivotFieldCode = new Dictionary<string, PivotFieldInformation>();
                             pivotTableUpdated = updatePivotTable(pt, dti.dictPivotFieldInformationByPivotFieldCode);
                         }
                         catch (Exception e)
