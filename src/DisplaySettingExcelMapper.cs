@@ -242,9 +242,9 @@ namespace PririTor
                         // write path mapLine and mapWeight then fall back to their defaults.
                         bds.line = Enum.GetName(typeof(XlLineStyle), b.LineStyle);
                         bds.weight = Enum.GetName(typeof(XlBorderWeight), b.Weight);
-                        // The direct int cast throws if ColorIndex comes back as DBNull, which can
-                        // happen for mixed-format ranges.
-                        bds.color = (int)b.ColorIndex;
+                        // A DBNull ColorIndex, which can happen for mixed-format ranges, is
+                        // recorded as the automatic colour.
+                        bds.color = b.ColorIndex is DBNull ? (int)XlColorIndex.xlColorIndexAutomatic : (int)b.ColorIndex;
 
                         borderArray.Add(bds);
                     }
