@@ -103,9 +103,9 @@ namespace PririTor
 						try
 						{
 							// Prefixing the sheet name keeps names unique across sheets because
-							// control names span the whole workbook; a second button on one sheet
-							// would get the same name.
-							createdName = host.Name + "FMSUPPDETAIL";
+							// control names span the whole workbook; row and column keep a second
+							// button on one sheet distinct.
+							createdName = host.Name + "FMSUPPDETAIL" + row + "_" + column;
 
 						}
 						catch
