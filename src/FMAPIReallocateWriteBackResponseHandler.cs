@@ -123,10 +123,10 @@ namespace PririTor
             if (wbRC != WriteBackReturn.Success)
                 return wbRC;
 
-            // The keyed-in crossing is passed as both the keyed-in and the write crossing;
+            // The write crossing is built from the gathered write tuples;
             // oldValue and keyedInValue are cast to double here.
             WriteBackConsumerInformationODCSFact ret =
-                new WriteBackConsumerInformationODCSFact(cwb.keyedInCrossing, cwb.keyedInCrossing, cwb.cubeCode, cwb.getTableId(),
+                new WriteBackConsumerInformationODCSFact(cwb.keyedInCrossing, new Crossing(cwb.writeTuples, _book.getCube(cwb.cubeCode)), cwb.cubeCode, cwb.getTableId(),
                         cwb.parentCellImpacted(), true, cwb.dependsOnSuppWriteback, (double)cwb.oldValue, (double)cwb.keyedInValue);
 
             //for server with multiple providers, need to route to the correct one
