@@ -167,7 +167,7 @@ namespace PririTor
            // without a duplicate check.
            if(this.GetType() == item.GetType())
            {
-               foreach (FMCollectionElement e in (FMCollections)item)
+               foreach (FMCollectionElement e in new ArrayList((FMCollections)item))
                {
                    this.List.Add((FMCollectionElement)e);
                }
@@ -224,7 +224,7 @@ namespace PririTor
                 {
                     if(index < this.Count)
                     {
-                        foreach (FMCollectionElement e in (FMCollections)item)
+                        foreach (FMCollectionElement e in new ArrayList((FMCollections)item))
                         {
                             i++;
                             this.List.Insert(index + i, (FMCollectionElement)e);
