@@ -212,6 +212,8 @@ namespace PririTor
                     {
                         Com.Sas.Ses.OfficeIntegration.Model.Global.TraceException(e, "Not able to create new QueryMember: ", Com.Sas.Ses.OfficeIntegration.Model.Global.DebugMessageLevel.INFORMATION);
                     }
+                    if (this.QueryMember == null)
+                        return;
                     switch (value)
                     {
                         // Member
@@ -554,6 +556,8 @@ namespace PririTor
                             break;
                         }
                     }
+                    if (!found) //nothing to remove, keep the existing list
+                        return;
                     if (found) //remove this member
                     {
                         if (oldMembers.Length > 1) //at least 1 old member and more than one becomes none
