@@ -54,7 +54,8 @@ namespace PririTor
 				
 				foreach (ViewController vc in BookController.viewControllers)
 				{
-					index ++;
+					if (vc is TableController)
+						index ++;
 					if (vc is TableController && (vc.view.name.ToUpper().CompareTo(_name.ToUpper()) == 0))
 					{
 						this._index = index;

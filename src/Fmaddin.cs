@@ -527,8 +527,8 @@ namespace PririTor
       FMTable aFMTable = null;
       if (IsLoggedIn)
       {
-        // A string gives a table by name. Int16 or Int32 gives a zero-based position among all
-        // view controllers, not only tables. An FMTable is returned as is. Any other type returns
+        // A string gives a table by name. Int16 or Int32 gives a zero-based position among the
+        // table views only, as in Tables. An FMTable is returned as is. Any other type returns
         // null.
         if (item is string)
           aFMTable = new FMTable(_controller, BookController, item.ToString()); 
@@ -541,6 +541,8 @@ namespace PririTor
           tableI = Convert.ToInt16(item) ;
           foreach (ViewController vc in BookController.viewControllers)
           {
+            if (!(vc is TableController))
+              continue;
             i++; 
             if (i == tableI)
             {
