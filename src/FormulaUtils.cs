@@ -445,10 +445,9 @@ namespace PririTor
 				}
 				outputOwnersList.Add(outputOwner);
 
-				// The search resumes one character past the match start, not past the closing
-				// paren. Method names nested inside this call's arguments are therefore matched
-				// again as separate occurrences.
-				methodIdx = getFirstMethodIndex(formulaString, methods, (methodIdx + 1), out outputOwner);
+				// The search resumes past the closing paren of this call, so method names nested
+				// inside this call's arguments are not matched again as separate occurrences.
+				methodIdx = getFirstMethodIndex(formulaString, methods, destIdx, out outputOwner);
 			}
 
 			if (destIdx < formulaString.Length)
@@ -593,8 +592,8 @@ namespace PririTor
 					for (int i = 0; i < mc.Count; i++)
 					{
 						// Group 1 is the function name from a "function name(" declaration. Names
-						// are stored exactly as written, while the validator compares them against
-						// uppercased token text.
+						// are stored exactly as written, and the validator compares them against
+						// token text case-insensitively.
 						string fun = mc[i].Groups[1].Value;
 						customJavaScriptFunctionNames.Add(fun);
                     }
@@ -655,7 +654,10 @@ namespace PririTor
 					if (tokenText != null)
 						tokenText = tokenText.ToUpper().Remove(tokenText.Length - 1);
 
-					bool customFunc = getCustomJavaScriptFunctions(dr).Contains(tokenText);
+					bool customFunc = false;
+					foreach (object customName in getCustomJavaScriptFunctions(dr))
+						if (string.Equals(tokenText, customName as string, StringComparison.OrdinalIgnoreCase))
+							customFunc = true;
 
 					bool isCalcMemberFunc = false;
 					for (int i = 0; i < calc_member_methods.Length; i++)
