@@ -478,6 +478,7 @@ namespace PririTor
             // This list collects the entries that are no longer mapped, that is the ones to remove
             // below.
             System.Collections.ArrayList alValidHCVs = new System.Collections.ArrayList();
+            System.Collections.ArrayList alValidIdx = new System.Collections.ArrayList();
             for (int i = 1; i <= _numFormulasManaged; i++)
             {
                 o = null;
@@ -537,6 +538,7 @@ namespace PririTor
                                     // but this crossing is no longer in the table cell maps.
                                     removed = true;
                                     alValidHCVs.Add(h);
+                                    alValidIdx.Add(i - 1);
                                 }
                                 catch (System.Exception E)
                                 {
@@ -561,8 +563,10 @@ namespace PririTor
                 // The loop walks a copy, because alC.Remove changes the list that is being
                 // visited.
                 HiddenCalculatedValue[] ahcvC = (HiddenCalculatedValue[])alC.ToArray(typeof(HiddenCalculatedValue));
+                int idx = -1;
                 foreach (HiddenCalculatedValue cv in ahcvC)
                 {
+                    idx++;
                     h = cv;
                     if (h.crossing != null)
                     {
@@ -578,7 +582,7 @@ namespace PririTor
                                     if (hv.tableName != null)
                                     {
                                         // The current HCV is one of those no longer mapped.
-                                        if (h.crossing.CompareTo(hv.crossing) == 0 && h.tableName.CompareTo(hv.tableName) == 0)
+                                        if (alValidIdx.Contains(idx) && h.crossing.CompareTo(hv.crossing) == 0 && h.tableName.CompareTo(hv.tableName) == 0)
                                         {
                                             alC.Remove(h);
                                             break;
