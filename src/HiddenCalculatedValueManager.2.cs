@@ -773,6 +773,7 @@ namespace PririTor
                         // Each row of the old per-table range holds the crossing in column 1 and
                         // the formula in column 2. Rows whose first cell is not a non-empty string
                         // are skipped.
+                        bool allMoved = true;
                         for (int i = 1; i <= rangeCV.Rows.Count; i++)
                         {
                             object o = ExcelRangeHelper.getValue((Microsoft.Office.Interop.Excel.Range)rangeCV[i, 1]);
@@ -783,6 +784,7 @@ namespace PririTor
                                     string s = (string)o;
                                     if (s != null && s.Length > 0)
                                     {
+                                        bool moved = false;
                                         try
                                         {
                                             HiddenCalculatedValue hcv = new HiddenCalculatedValue();
@@ -799,12 +801,13 @@ namespace PririTor
                                             hcv.tableName = sTn;
 
                                             getCache().Add(hcv);
+                                            moved = true;
                                         }
-                                        catch { }
+                                        catch { allMoved = false; }
 
-                                        // The old cells are cleared even when the copy above
-                                        // failed.
-                                        try
+                                        // The old cells are cleared only after the copy above
+                                        // succeeded.
+                                        if (moved) try
                                         {
                                             ((Microsoft.Office.Interop.Excel.Range)rangeCV[i, 3]).Clear();
                                             ((Microsoft.Office.Interop.Excel.Range)rangeCV[i, 1]).Clear();
@@ -816,7 +819,7 @@ namespace PririTor
                             }
                         }
                         // Only the name is removed; the cells were already cleared row by row.
-                        deleteCVRange((Com.Sas.Ses.OfficeIntegration.View.Table)v, wb);
+                        if (allMoved) deleteCVRange((Com.Sas.Ses.OfficeIntegration.View.Table)v, wb);
                     }
                 }
             }

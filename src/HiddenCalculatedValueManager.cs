@@ -394,6 +394,7 @@ namespace PririTor
 			string crossing = "";
 			HiddenCalculatedValue hcv = null;
 			ArrayList remHCVs = new ArrayList();
+			ArrayList remIdx = new ArrayList();
 
 			for (int i = 1; i <= _numFormulasManaged; i++)
 			{
@@ -435,6 +436,7 @@ namespace PririTor
 
 							changed = true;
 							remHCVs.Add(hcv);
+							remIdx.Add(i - 1);
 						}
 						catch (Exception e) { Global.TraceException(e); }
 					}
@@ -445,17 +447,19 @@ namespace PririTor
 			if (changed)
 			{
 				OriginalExcelSettings oes = freeze();
-				// freeze loads a fresh cache. Entries are matched by crossing and table name, not
-				// by reference, because the entries collected above come from the purged copy.
+				// freeze loads a fresh cache. Entries are matched by row position, crossing and table
+				// name, not by reference, because the entries collected above come from the purged copy.
 				ArrayList arrCache = getCache();
+				int k = -1;
 				foreach (HiddenCalculatedValue thisHCV in ((HiddenCalculatedValue[])arrCache.ToArray(typeof(HiddenCalculatedValue))))
 				{
 					hcv = thisHCV;
+					k++;
 					if (hcv.crossing == null || hcv.tableName == null) continue;
 					foreach (HiddenCalculatedValue remHCV in remHCVs)
 					{
 						if (remHCV.crossing == null || remHCV.tableName == null) continue;
-						if (hcv.crossing.CompareTo(remHCV.crossing) == 0 && hcv.tableName.CompareTo(remHCV.tableName) == 0)
+						if (hcv.crossing.CompareTo(remHCV.crossing) == 0 && hcv.tableName.CompareTo(remHCV.tableName) == 0 && remIdx.Contains(k))
 						{
 							arrCache.Remove(hcv);
 							break;
@@ -587,6 +591,7 @@ namespace PririTor
 						// crossing.
 						changed = true;
 						int rowCells = r.Rows.Count;
+						bool allMoved = true;
 						for (int i = 1; i <= rowCells; i++)
 						{
 							object strCell = ExcelRangeHelper.getValue(r[i, 1]);
@@ -595,6 +600,7 @@ namespace PririTor
 								string crossing = (string)strCell;
 								if (crossing != null && crossing.Length > 0)
 								{
+									bool moved = false;
 									try
 									{
 										HiddenCalculatedValue hcv = new HiddenCalculatedValue();
@@ -605,12 +611,13 @@ namespace PririTor
                     }
 										hcv.tableName = tableName;
 										getCache().Add(hcv);
+										moved = true;
 									}
-									catch { }
+									catch { allMoved = false; }
 
 									// The old cells are cleared only after the formula has been
 									// copied to scratch.
-									try
+									if (moved) try
 									{
 										r[i, 3].Clear();
 										r[i, 1].Clear();
@@ -620,7 +627,7 @@ namespace PririTor
 								}
 							}
 						}
-						deleteCVRange((Table)v, wb);
+						if (allMoved) deleteCVRange((Table)v, wb);
 					}
 				}
 			Helper.ReleaseComObject("HiddenCalculatedValueManager convert - Excel.Workbook", wb); wb = null;
