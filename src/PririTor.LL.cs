@@ -292,9 +292,9 @@ namespace PririTor
                     int r;
                     for (r = 0; r < columnValues.Length; r++)
                     {
-                        // This cast throws if a header cell holds a non-string value, such as a
-                        // number.
-                        string val = (string)columnValues[r];
+                        // A header cell holding a non-string value, such as a number, is read as
+                        // its text.
+                        string val = Convert.ToString(columnValues[r]);
                         if (val == null || val.CompareTo("") == 0)
 
                         {
@@ -491,9 +491,9 @@ namespace PririTor
                     int j;
                     for (j = 0; j < rowValues.Length; j++)
                     {
-                        // This cast throws if a header cell holds a non-string value, such as a
-                        // number.
-                        string val = (string)rowValues[j];
+                        // A header cell holding a non-string value, such as a number, is read as
+                        // its text.
+                        string val = Convert.ToString(rowValues[j]);
                         if (val == null || val.CompareTo("") == 0)
                         {
                             syncRequired = true;
