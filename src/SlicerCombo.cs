@@ -314,7 +314,7 @@ namespace PririTor
             int[] indicesChanged = null;
             // Only the member for this slicer's own ordinal is used. The dialog's other outputs
             // are ignored.
-            Member selectedMember = getSelectedMember(out labelMethodChange, out ordinalIndex, out indicesChanged)[0];
+            Member selectedMember = getSelectedMember(out labelMethodChange, out ordinalIndex, out indicesChanged)[_ordinal];
 
             Query q = v.getQuery();
             Member[] navigableMembers = hier.getNavigableMembersFlat(q.cube, q);
