@@ -626,6 +626,7 @@ namespace PririTor
                     else
                     {
                       // Calculate share of difference 
+                      if (performWrite && selectedAreaValue == 0) return SpreadReturnCode.RETURN_ADJUST_ERROR;
                       setValue = currentCellValue + ((currentCellValue * adj.adjustValue)/selectedAreaValue);
                     }
                   }
@@ -663,7 +664,7 @@ namespace PririTor
             catch (Exception ex)
             {
               Global.TraceException(ex, String.Empty, Global.DebugMessageLevel.Minimal);
-              return src;
+              return SpreadReturnCode.RETURN_ADJUST_ERROR;
             }
 
           }
