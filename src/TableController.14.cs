@@ -119,7 +119,7 @@ namespace PririTor
 
               // A virtual member stands in for its parent's own value. The parent is used so that
               // the children check below looks at the real member.
-              if (m.isVirtual() && dimTuple != null && dimTuple.hierarchy != null)
+              if (m != null && m.isVirtual() && dimTuple != null && dimTuple.hierarchy != null)
                   m = dimTuple.hierarchy.getParent(m);
               // Parent members get their amount through a server calculation. Leaf members read
               // the cell value directly in the else branch.
@@ -300,12 +300,11 @@ namespace PririTor
                                   if (wQuery.cube.getCellWriteability(tupletHM, wQuery.parentsAreWritable(h), isEnforceCellWriteability: false) ==
                                       Constants.MemberWriteability.NON_WRITEABLE)
                                   {
-                                      isTargetIdInvalid = true;
                                       curTargetId = Com.Sas.Ses.OfficeIntegration.Model.Member.getVCMemberID(tempTargetMemberForLocale.Id);
                                   }
                               }
                           }
-                          if (isTargetIdInvalid)
+                          if (!isTargetIdInvalid)
                           {
                               targetMemberIdListInt.Add(curTargetId);
                           }
@@ -401,7 +400,7 @@ namespace PririTor
                                   req.otherMemberIdList = (int[])otherDTL.ToArray(typeof(int));
                                   req.otherReadMemberIdList = readCMembers;
                                   req.driverDimensionIdList = (int[])driverDimTypeByRank.ToArray(typeof(int));
-                                  req.driverMemberIdList = (int[])driverDimTypeByRank.ToArray(typeof(int));
+                                  req.driverMemberIdList = (int[])driverMembeByRanker.ToArray(typeof(int));
                                   req.asOfDate = 0;
                                   req.localeIdList = null;
                                   res = fmExcelService.allocateProportionally(req);
