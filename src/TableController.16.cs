@@ -616,15 +616,14 @@ namespace PririTor {
                     // getValidDetailMemberIndex returns -1 for coordinates outside a detail row.
                     // Those cells are skipped, so a selection with no detail cells leaves
                     // numDetails at zero and values empty.
-                    if (rowIndex != -1) {
+                    if (rowIndex != -1 && !validRows.Contains(rowIndex)) {
                         validRows.Add(rowIndex);
                     }
                 }
             }
 
-            // numDetails counts only selected cells that map to a valid detail row. The same row
-            // can be counted more than once if several selected cells fall on it, because no
-            // duplicates are removed.
+            // numDetails counts the distinct valid detail rows that selected cells map to. A row
+            // is counted once even if several selected cells fall on it.
             dd.numDetails = validRows.Count;
 
             // retreive the existing chunk for the data tuple.  this should always be present for a supp table
