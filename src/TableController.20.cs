@@ -300,7 +300,7 @@ namespace PririTor
 						QueryHierarchy.DisplayHierarchy dh = qh.getMainBlockDisplayHierarchy(query.cube, query);
 						// If hashtable does not have a selected member for this shared slicer or even if it has the selected member is not in cache
 						// then need to display the first member of shared slicer
-						if (!(sharedFromSelected && table.isSharedSlicerListener(dh)) && dh != null && dh.getMember(m[0][0].Id) == null)
+						if (dh != null && (m == null || (!(sharedFromSelected && table.isSharedSlicerListener(dh)) && dh.getMember(m[0][0].Id) == null)))
 						{
 							Member[] theTopOneMember = new Member[] { dh.getMembers(false, false)[0] };
 							m = new Member[][] { theTopOneMember };
