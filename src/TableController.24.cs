@@ -551,6 +551,19 @@ namespace PririTor
             }
             return;
         }
+        private void removeShapeFromRange(Excel.Range range, string pngName, string name)
+        {
+            foreach (Excel.Shape shape in range.Worksheet.Shapes.Cast<Excel.Shape>().ToList())
+            {
+                if ((shape.Top == (float)Convert.ToDouble(range.Top)) &&
+                    (shape.Left == (float)Convert.ToDouble(range.Left)) &&
+                    (shape.Name == pngName || shape.Name.StartsWith(name)))
+                {
+                    _shapes.Remove(shape);
+                    shape.Delete();
+                }
+            }
+        }
         /// <summary>
         /// Adds one comment indicator picture at the top-left of every cell the crossing maps to;
         /// nothing happens when no cells are found.
@@ -592,7 +605,7 @@ namespace PririTor
             float top1 = (float)Convert.ToDouble(cellAtBR.Top);
             float left1 = (float)Convert.ToDouble(cellAtBR.Left);
 
-            foreach (Excel.Shape shape in ws.Shapes)
+            foreach (Excel.Shape shape in ws.Shapes.Cast<Excel.Shape>().ToList())
             {
                 float shapeTop = shape.Top;
                 // Both bounds are inclusive.
@@ -631,7 +644,7 @@ namespace PririTor
 
         public void removeAllCommentIndicators()
         {
-            foreach (Excel.Shape shape in getWorksheet().Shapes)
+            foreach (Excel.Shape shape in getWorksheet().Shapes.Cast<Excel.Shape>().ToList())
             {
                 // Shapes are removed from the whole worksheet, not from a rectangle, and only for
                 // this view's prefix or the plain file name.
@@ -660,7 +673,7 @@ namespace PririTor
                 return;
             foreach (Excel.Range cell in cells)
             {
-                removeShapeFromRange(cell);
+                removeShapeFromRange(cell, "CommentIndicator.png", string.Format(COMMENT_INDICATOR_NAME, view.name));
             }
             return;
         }
@@ -668,8 +681,8 @@ namespace PririTor
         public void addContributingCommentIndicator(Crossing crossing)
         {
             Excel.Range[] cells;
-            // When contributing comments are turned off, the call removes every shape at the
-            // crossing's cells instead of adding an indicator.
+            // When contributing comments are turned off, the call removes the contributing comment
+            // indicators at the crossing's cells instead of adding an indicator.
             if (!CommentController.Instance().wantContributingComments())
             {             
                 cells = getRangeFromCrossing(crossing, Com.Sas.Ses.OfficeIntegration.Model.Constants.CrossingQueryMode.PERMIT_PARTIAL_CROSSINGS);
@@ -677,7 +690,7 @@ namespace PririTor
                     return;
                 foreach (Excel.Range cell in cells)
                 {
-                    removeShapeFromRange(cell);
+                    removeShapeFromRange(cell, "ContributingCommentIndicator.png", string.Format(CONTRIBUTING_COMMENT_INDICATOR_NAME, view.name));
                 }
 
                 return;
@@ -703,14 +716,14 @@ namespace PririTor
                 return;
             foreach (Excel.Range cell in cells)
             {
-                removeShapeFromRange(cell);
+                removeShapeFromRange(cell, "ContributingCommentIndicator.png", string.Format(CONTRIBUTING_COMMENT_INDICATOR_NAME, view.name));
             }
             return;
         }
 
         public void removeAllContributingCommentIndicators()
         {
-            foreach (Excel.Shape shape in getWorksheet().Shapes)
+            foreach (Excel.Shape shape in getWorksheet().Shapes.Cast<Excel.Shape>().ToList())
             {
                 if (shape.Name == "ContributingCommentIndicator.png" ||
                     shape.Name.StartsWith(string.Format(CONTRIBUTING_COMMENT_INDICATOR_NAME, view.name)))
