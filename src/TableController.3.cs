@@ -351,7 +351,7 @@ namespace PririTor
                 if (((BaseEntityDTO)ts[h].hierarchy.dimensionDTO).code.ToUpper().CompareTo(parms[0].ToUpper()) == 0)
                 {
                     thc = h;
-                    memberCode = ((MetaDataEntity)ts[h].member).Code;
+                    memberCode = ts[h].member == null ? null : ((MetaDataEntity)ts[h].member).Code;
                     break;
                 }
             }
