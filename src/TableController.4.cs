@@ -156,23 +156,27 @@ namespace PririTor
 			int chunkY = 0;
 			int chunkW = 0;
 			int chunkH = 0;
+			int maxEndRow = 0;
+			int maxEndColumn = 0;
 			// chunkY comes from the last DATA_ONLY chunk and chunkX from the last DATA_HEAD chunk.
-			// Heights and widths are summed over both types.
+			// The range extends to the furthest end row and end column of either type.
 			foreach (Chunk c in ((Table)view).chunks)
 			{
 				if (c.type == Chunk.ChunkType.DATA_ONLY)
 				{
 					chunkY = c.startRow;
-					chunkH += c.endRow - c.startRow + 1;
-					chunkW += c.endColumn - c.startColumn + 1;
+					maxEndRow = Math.Max(maxEndRow, c.endRow);
+					maxEndColumn = Math.Max(maxEndColumn, c.endColumn);
 				}
 				else if (c.type == Chunk.ChunkType.DATA_HEAD)
 				{
 					chunkX = c.startColumn;
-					chunkH += c.endRow - c.startRow + 1;
-					chunkW += c.endColumn - c.startColumn + 1;
+					maxEndRow = Math.Max(maxEndRow, c.endRow);
+					maxEndColumn = Math.Max(maxEndColumn, c.endColumn);
 				}
 			}
+			chunkH = maxEndRow - chunkY + 1;
+			chunkW = maxEndColumn - chunkX + 1;
 			Worksheet ws = getWorksheet();
 			// Table and chunk coordinates are 1-based, so each offset drops 1.
 			var tl = (Range)ws.Cells[row + chunkY - 1, column + chunkX - 1];
