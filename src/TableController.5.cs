@@ -176,6 +176,7 @@ namespace PririTor
 										else
 										{
 										    addShapeToRange(rng, Images.IMAGEID.BALLOON, String.Format(COMMENT_INDICATOR_NAME, view.name));
+										    rng.AddComment(commentText + Constants.Character_LF + Constants.Character_LF);
 										}
 										ptExcel.end();
 									}
@@ -215,6 +216,8 @@ namespace PririTor
                     
 				// Exception reporting is suppressed only around the bulk formula write.
 				Reflector.SuppressExceptionReporting = true;
+				try
+				{
 
 				// If only part of the chunk is rendered, the matching sub-rectangle is copied out
 				// using the row and column offsets.
@@ -237,6 +240,9 @@ namespace PririTor
 					Array.Copy(dataFormulasCopy, dataOLFormulaArray, dataFormulasCopy.Length);
 					bangInAFlangeNaR.setFormulaInvariantAsObjectArray2D(dataOLFormulaArray);
 				}
+				}
+				finally
+				{
 				Reflector.SuppressExceptionReporting = false;
 
 				if (cdaexists)
@@ -253,6 +259,8 @@ namespace PririTor
                         application.ScreenUpdating = oldSU;
                         ApplicationController.ReleaseComObject(application, "renderDataChunk");
 					}
+				}
+
 				}
 
 				Excel.Style[,] styles = new Excel.Style[rowsToRender, colsToRender];
