@@ -420,9 +420,9 @@ namespace PririTor {
                 {
                     int row_idx = sc.getMemberRow(bundle.hidx);
                     int column_idx = sc.getMemberColumn(bundle.hidx);
-                    // Unlike addValidationForSlicer this offset omits ch.startRow and
-                    // ch.startColumn, so it is relative to the table origin.
-                    Microsoft.Office.Interop.Excel.Range memberRange = (Microsoft.Office.Interop.Excel.Range)ws.Cells[startRow + row_idx - 1, startColumn + column_idx - 1];
+                    // As in addValidationForSlicer this offset includes ch.startRow and
+                    // ch.startColumn, so it is relative to the chunk origin.
+                    Microsoft.Office.Interop.Excel.Range memberRange = (Microsoft.Office.Interop.Excel.Range)ws.Cells[startRow + ch.startRow - 1 + row_idx - 1, startColumn + ch.startColumn - 1 + column_idx - 1];
                     
                     // Add message this calc memberrange to store the mapping of the calculated member's original value
                     setInputMessageValidation(formulaUserLocale, args, memberRange);
