@@ -281,8 +281,11 @@ namespace PririTor
 
             // The sheet that was active is remembered and reactivated in the finally block,
             // because the table's worksheet is activated for rendering.
-            Excel.Worksheet savedWorksheet = (Excel.Worksheet)appExcel2.ActiveSheet;
-            ApplicationController.AddRefComObject(savedWorksheet, "BB");
+            Excel.Worksheet savedWorksheet = appExcel2.ActiveSheet as Excel.Worksheet;
+            if (savedWorksheet != null)
+            {
+                ApplicationController.AddRefComObject(savedWorksheet, "BB");
+            }
 
             // A failed Activate is only traced. Rendering still goes on, using the worksheet
             // reference directly.
@@ -592,7 +595,7 @@ namespace PririTor
                                 double multiplier = sliceRowCols[2];
                                 string rangeStartLink = string.Format("R[{0}]C[{1}]", ((int)sliceRowCols[0]).ToString(culture), 0);
                                 string rangeEndLink = string.Format("R[{0}]C[{1}]", ((int)sliceRowCols[1]).ToString(culture), 0);
-                                formulaData[0, i] = Constants.Character_Equals + string.Format("{0}-SUM({1}:{2})", multiplier, rangeStartLink, rangeEndLink);
+                                formulaData[0, i] = Constants.Character_Equals + string.Format("{0}-SUM({1}:{2})", multiplier.ToString(culture), rangeStartLink, rangeEndLink);
                             }
                         }
 
@@ -762,8 +765,11 @@ namespace PririTor
                 // The original sheet is reactivated first, and the screen-updating and event
                 // settings are restored after it. This way the sheet switch itself raises no
                 // events and does not repaint.
-                savedWorksheet.Activate();
-                ApplicationController.ReleaseComObject(savedWorksheet, "BB");
+                if (savedWorksheet != null)
+                {
+                    savedWorksheet.Activate();
+                    ApplicationController.ReleaseComObject(savedWorksheet, "BB");
+                }
 
                 appExcel2.ScreenUpdating = savedScreenUpdating;
                 appExcel2.EnableEvents = savedEnableEvents;
