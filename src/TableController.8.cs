@@ -68,6 +68,7 @@ namespace PririTor
             catch (Exception e)
             {
                 Global.TraceException(e, "", Global.DebugMessageLevel.ERROR);
+                return;
             }
             // The name is built from the view name so removeSortIcon can find this shape later by
             // name, even when it is no longer in _sortShapes.
@@ -360,6 +361,10 @@ namespace PririTor
                 // textRef runs from the "(" before the method name through the first "))" after
                 // it.
                 int closingParenthesis = formula.IndexOf("))", pos);
+                if (closingParenthesis == -1)
+                {
+                    break;
+                }
                 string textRef = formula.Substring(pos, closingParenthesis - pos + 2);
 
                 // Find the start date in the chunks
@@ -579,7 +584,7 @@ namespace PririTor
                         if (lockedHierarchy == null || chgHierarchy.dimensionTypeId != lockedHierarchy.dimensionTypeId)
                         {
                             // Disallow selection of the IA_Hierarchy for the same dimension.
-                            if (!(chgHierarchy is IMemberProperty) || ((IMemberProperty)chgHierarchy).serverHierarchy.dimensionTypeId != lockedHierarchy.dimensionTypeId)
+                            if (!(chgHierarchy is IMemberProperty) || lockedHierarchy == null || ((IMemberProperty)chgHierarchy).serverHierarchy.dimensionTypeId != lockedHierarchy.dimensionTypeId)
                             {
                                 newRowHierarchies.Add(chgHierarchy);
                             }
