@@ -468,7 +468,7 @@ namespace PririTor
             Table.ptResolveParms.start();
             {
                 int[] generalBlocks = null;
-                string[,] resolveFormulas = null;
+                Dictionary<string, string[,]> resolveFormulas = new Dictionary<string, string[,]>();
                 int numF = 0;
 
 
@@ -505,16 +505,18 @@ namespace PririTor
                                         {
                                             string innerFormula = "="
                                                     + parmArray[i].Substring("FormulaUtils.BAD_PARM_PREFIX:".Length);
-                                            // The inner formula is built once for the whole block
-                                            // on the first prefixed parameter and reused for later
-                                            // cells. Every later prefixed parameter in the block
-                                            // therefore resolves against this first inner formula.
-                                            if (resolveFormulas == null)
-                                                resolveFormulas = getCalculatedMemberFormulas(innerFormula, qc, hidx, new int[] { midx },
+                                            // Each distinct inner formula is built once for the
+                                            // whole block and reused for later cells.
+                                            string[,] innerFormulas;
+                                            if (!resolveFormulas.TryGetValue(innerFormula, out innerFormulas))
+                                            {
+                                                innerFormulas = getCalculatedMemberFormulas(innerFormula, qc, hidx, new int[] { midx },
                                                     frowsA, fcolsA, ignoreRowFilter, ignoreColumnFilter);
+                                                resolveFormulas[innerFormula] = innerFormulas;
+                                            }
                                             // numF counts rendered cells, so it picks the inner
                                             // formula for the same cell as the outer one.
-                                            string formula = resolveFormulas[0, numF];
+                                            string formula = innerFormulas[0, numF];
                                             Excel.Worksheet worksheet = getWorksheet();
                                             object test = null;
                                             if (worksheet != null)
