@@ -591,7 +591,7 @@ namespace PririTor
                         // The first table that wholly contains the range is the one chosen. A
                         // range that crosses table edges matches none and returns false with tc
                         // set to null.
-                        if (cvc.getSheet().Equals(range.Worksheet.Name))
+                        if (string.Equals(cvc.getSheet(), range.Worksheet.Name))
                             if ((range.Column >= Startcolumn) &&
                                 (range.Row >= StartRow) &&
                                 ((range.Column + range.Columns.Count - 1) <= Endcolumn) &&

@@ -2780,7 +2780,7 @@ namespace PririTor
                         int lastRow = tableController.row + tableController.height - 1;
                         // The range must lie entirely within one table on the same sheet; the
                         // first matching table is returned.
-                        if (tableController.getSheet().Equals(range.Worksheet.Name) &&
+                        if (string.Equals(tableController.getSheet(), range.Worksheet.Name) &&
                             range.Column >= firstColumn &&
                             range.Row >= firstRow &&
                             range.Column + range.Columns.Count - 1 <= lastColumn &&

@@ -121,6 +121,8 @@ namespace PririTor
                 else
                     ws = getBookController().workbook.ActiveSheet;
             }
+            if (ws == null)
+                return;
             Microsoft.Office.Interop.Excel.Range cRange = null;
             try
             {
@@ -872,8 +874,8 @@ namespace PririTor
 
         public bool isMoving()
         {
-            // getSheet returns null when the range is gone, so Equals would then throw.
-            if (column != _previousColumn || row != _previousRow || !getSheet().Equals(_previousSheet))
+            // getSheet returns null when the range is gone; the static compare accepts that.
+            if (column != _previousColumn || row != _previousRow || !string.Equals(getSheet(), _previousSheet))
                 return true;
             else
                 return false;
