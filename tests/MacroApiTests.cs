@@ -298,5 +298,21 @@ namespace PririTor.Tests
                 Assert.Equal("FailedTemplateOrFormRequired", Api(s, "$cube.Write $x 1"));
             }
         }
+
+        [Fact]
+        public void TableByIndexCountsTablesOnly()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                // the chart's data table is a view of the book, not a table
+                s.Do("rightclick C6 FMSMenuItemRMBCreateChart",
+                     "dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US)",
+                     "select B20", "ribbon FMSMenuItemCreateTable");
+                Assert.Equal("Table2", Api(s, "Tables.Item(1).Name"));
+                Assert.Equal("Table2", Api(s, "Table(1).Name"));
+                Assert.Equal("1", Api(s, "Table(1).Index"));
+            }
+        }
     }
 }
