@@ -314,5 +314,27 @@ namespace PririTor.Tests
                 Assert.Equal("1", Api(s, "Table(1).Index"));
             }
         }
+
+        [Fact]
+        public void RefreshAllFromAChartsDataTableReachesTheMacrosAfterRefreshAll()
+        {
+            using (Session s = new Session())
+            {
+                int after = 0;
+                FMAddInDelegate count = () => after++;
+                s.LogOnWithTable();
+                AddIn().AfterRefreshAll += count;
+                try
+                {
+                    // the active cell on the chart's data table, a view that is not a table
+                    s.Do("rightclick C6 FMSMenuItemRMBCreateChart", "sheet Table1_DataTable_WS", "select C2", "ribbon FMSMenuItemRefreshAll");
+                }
+                finally
+                {
+                    AddIn().AfterRefreshAll -= count;
+                }
+                Assert.Equal(1, after);
+            }
+        }
     }
 }
