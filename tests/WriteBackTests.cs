@@ -545,5 +545,15 @@ namespace PririTor.Tests
                 }
             }
         }
+
+        /// <summary>A template in design (a new book): the protection map opens on a cell outside any table too, with no model's members.</summary>
+        [Fact]
+        public void ProtectionMapOpensOnANewBooksCellOutsideAnyTable()
+        {
+            using (Session s = Session.OpenForm("SALES", "2026_Q1", budgetMode: "create"))
+            {
+                Assert.Contains("Cell protection", s.Output("dialog ProtectionMapDialog Text", "select H20", "ribbon FMSMenuItemRMBEditProtectionMap"));
+            }
+        }
     }
 }
