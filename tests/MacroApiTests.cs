@@ -336,5 +336,18 @@ namespace PririTor.Tests
                 Assert.Equal(1, after);
             }
         }
+
+        /// <summary>Removing the rule of a member that has none leaves the other members' rules.</summary>
+        [Fact]
+        public void RemovingAMissingQueryMemberKeepsTheOthers()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                string account = "findTable(Sheet1,6,3).Hierarchies.Item(ACCOUNT).Members.";
+                s.Do("api " + account + "Item(SALES).SelectionRule = Member", "api " + account + "Item(COGS).removeQueryMember");
+                Assert.Equal("Member", Api(s, account + "Item(SALES).SelectionRule"));
+            }
+        }
     }
 }
