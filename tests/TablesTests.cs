@@ -312,6 +312,23 @@ namespace PririTor.Tests
         }
 
         [Fact]
+        public void CalculatedMemberWithANumericCodeIsMergedInATwoLevelRowHeader()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOn();
+                s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnRows(CURRENCY); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US)",
+                     "select B2", "ribbon FMSMenuItemCreateTable",
+                     "dialog CalculatedMembersDialog newMember()", "dialog CalculatedMemberWizard tbCode.Text = 2027; tbFormula.Text = =fmValue(\"HEADCOUNT\")",
+                     "rightclick B5 FMSMenuItemRMBTableShowCalculatedMembers");
+                // the label Excel reads back as a number spans both currencies of the member, like the accounts above it
+                Assert.Equal(2027.0, s.Cell("B9"));
+                Assert.Equal("Euro", s.Cell("C10"));
+                Assert.True((bool)s.Sheet.get_Range("B9:B10").MergeCells);
+            }
+        }
+
+        [Fact]
         public void CreateChartMakesAPivotChartOfTheTable()
         {
             using (Session s = new Session())
