@@ -109,7 +109,8 @@ namespace PririTor.Tests
         [Fact]
         public void AllocateMovesTheParentsOwnAmountToItsChildren()
         {
-            using (Session s = OpenRollingForm("EUROPE"))
+            // Europe's own form: its children are within the user's target, so they may be written.
+            using (Session s = Session.OpenForm("SALES", model: "ROLLING", organization: "EUROPE", targetHierarchyId: 21, form: "BUD_EU"))
             {
                 double own = Rolling("SALES", "2026_01", "EUROPE_VC"), france = Rolling("SALES", "2026_01", "FRANCE"), germany = Rolling("SALES", "2026_01", "GERMANY");
                 // Targets: EUROPE, FRANCE, GERMANY; each offsetting the source: 100 to France and Germany in proportion to their values (the table's model),
