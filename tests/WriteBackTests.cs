@@ -173,6 +173,22 @@ namespace PririTor.Tests
         }
 
         [Fact]
+        public void ProportionalAdjustOfZerosIsRefused()
+        {
+            using (Session s = OpenRollingForm())
+            {
+                s.Do("type E7 0", "type F7 0", "ribbon FMSMenuItemRefresh");
+                string output = s.Output("select E7:F7", "dialog AdjustDialog rbOffset.Checked = true; tbAdd.Text = 50; cbProportional.Checked = true", "rightclick E7 FMSMenuItemRMBAdjustValues", "ribbon FMSMenuItemRefresh");
+                Assert.Contains("The values could not be adjusted.", output);
+                Assert.Equal(0.0, Rolling("SALES", "2026_02"));
+                Assert.Equal(0.0, Rolling("SALES", "2026_03"));
+                // the proportional setting is remembered: the dialog still opens on the zeros, and adds evenly
+                s.Do("select E7:F7", "dialog AdjustDialog cbProportional.Checked = false; tbAdd.Text = 50", "rightclick E7 FMSMenuItemRMBAdjustValues", "ribbon FMSMenuItemRefresh");
+                Assert.Equal(50.0, Rolling("SALES", "2026_03"), 6);
+            }
+        }
+
+        [Fact]
         public void TypedValuesAreWrittenBackAndParentsSumThem()
         {
             using (Session s = Session.OpenForm())
