@@ -505,6 +505,17 @@ namespace PririTor.Tests
         }
 
         [Fact]
+        public void CopyDetailsTakesALineOnceWhateverCellsOfItAreSelected()
+        {
+            using (Session s = OpenSupplemental("2026_04"))
+            {
+                s.Do("rightclick B14 FMSMenuItemRMBNew", "rightclick B14 FMSMenuItemRMBNew", "rightclick B14 FMSMenuItemRMBNew", "type C15 12", "type C17 5",
+                     "select B15:C15", "rightclick C15 FMSMenuItemRMBSuppCopy", "select C16", "rightclick C16 FMSMenuItemRMBSuppPaste");
+                Assert.Equal(new object[] { 12.0, 5.0 }, new[] { s.Cell("C16"), s.Cell("C17") });
+            }
+        }
+
+        [Fact]
         public void ReallocateTableReallocatesItsRollupsOverTheirLeavesInTheirProportions()
         {
             using (Session s = Session.OpenForm(organization: "EUROPE", form: "BUD_EU"))
