@@ -186,6 +186,43 @@ namespace PririTor.Tests
             }
         }
 
+        private static bool HasIndicatorAt(Session s, string address, string prefix)
+        {
+            return s.Sheet.Shapes.Cast<Microsoft.Office.Interop.Excel.Shape>().Any(x => x.TopLeftCell.get_Address() == address && x.Name.StartsWith(prefix));
+        }
+
+        /// <summary>A cell's own comment indicator and its contributing comment indicator stand at the same place: deleting one leaves the other.</summary>
+        [Fact]
+        public void DeletingACommentKeepsTheCellsOtherIndicator()
+        {
+            using (Session s = Session.OpenForm("OPEX;SALARIES;RENT", "2026_Q1;2026_01"))
+            {
+                s.Do("select D9", "ribbon FMSMenuItemComments");
+                dynamic pane = Pane();
+                pane.newComment.Text = "Rent rises";
+                pane.addComment();
+                foreach (string cell in new[] { "C7", "C9" })
+                {
+                    s.Do("select " + cell);
+                    pane.newComment.Text = "Holds";
+                    pane.addComment();
+                }
+                s.Do("api BookController._appController._commentController.getCommentUserControl().cbContributing.IsChecked = true", "select C7");
+                pane.threads.SelectedIndex = 0;
+                pane.deleteSelected();
+                Assert.False(HasIndicatorAt(s, "$C$7", "Comment_"));
+                Assert.True(HasIndicatorAt(s, "$C$7", "ContributingComment_"));
+                s.Do("select C9");
+                pane.threads.SelectedIndex = 1;   // Rent rises, contributing
+                pane.deleteSelected();
+                Assert.False(HasIndicatorAt(s, "$C$9", "ContributingComment_"));
+                Assert.True(HasIndicatorAt(s, "$C$9", "Comment_"));
+                s.Do("select C9");
+                pane.threads.SelectedIndex = 0;
+                pane.deleteSelected();
+            }
+        }
+
         [Fact]
         public void MemberBrowserWritesMemberLabelsDownFromTheActiveCell()
         {
