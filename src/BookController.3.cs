@@ -324,8 +324,14 @@ namespace PririTor
                                         viewTransactions = new Dictionary<View, bool>();
                                     }
                                 }
-                                catch (System.Runtime.InteropServices.COMException)
+                                catch (System.Runtime.InteropServices.COMException e)
                                 {
+                                    Global.TraceException(e, e.Message);
+                                    foreach (View v in viewTransactions.Keys)
+                                    {
+                                        book.endTransaction((WriteBackConsumerInterface)v, wbrh);
+                                    }
+                                    viewTransactions = new Dictionary<View, bool>();
                                 }
                                 catch (Exception e)
                                 {
@@ -337,9 +343,8 @@ namespace PririTor
                         if (rangesForRelocations.Count > 0)
                         {
                             bool refreshNeeded = false;
-                            // Every table's hold is cleared until the first table that asked for a
-                            // refresh. The loop then stops, which leaves any later tables still
-                            // held.
+                            // Every table's hold is cleared, and a single refresh runs if any
+                            // table asked for one.
                             foreach (ViewController vc in rangesForRelocations)
                             {
                                 Table t = (Table)((TableController)vc).view;
@@ -347,7 +352,6 @@ namespace PririTor
                                 if (t.refreshAfterOnChangeHold)
                                 {
                                     refreshNeeded = true;
-                                    break;
                                 }
                             }
 
@@ -587,7 +591,7 @@ namespace PririTor
                         // The first table that wholly contains the range is the one chosen. A
                         // range that crosses table edges matches none and returns false with tc
                         // set to null.
-                        if (cvc.getSheet().Equals(range.Worksheet.Name))
+                        if (string.Equals(cvc.getSheet(), range.Worksheet.Name))
                             if ((range.Column >= Startcolumn) &&
                                 (range.Row >= StartRow) &&
                                 ((range.Column + range.Columns.Count - 1) <= Endcolumn) &&

@@ -2518,8 +2518,15 @@ namespace PririTor
 
                                     dictTransactionsByView = new Dictionary<View, bool>();
                                 }
-                                catch (COMException)
+                                catch (COMException ex)
                                 {
+                                    Global.TraceException(ex, ex.Message);
+                                    foreach (View view in dictTransactionsByView.Keys)
+                                    {
+                                        book.endTransaction((WriteBackConsumerInterface)view, responseHandler);
+                                    }
+
+                                    dictTransactionsByView = new Dictionary<View, bool>();
                                 }
                                 catch (Exception ex)
                                 {
@@ -2535,12 +2542,11 @@ namespace PririTor
                             {
                                 Table table = (Table)((TableController)heldController).view;
                                 table.holdRefreshOnChange = false;
-                                // Only one refresh is run, so the loop stops at the first held
-                                // table that asks for one.
+                                // Every held table is released; one refresh runs if any asks for
+                                // one.
                                 if (table.refreshAfterOnChangeHold)
                                 {
                                     refreshNeeded = true;
-                                    break;
                                 }
                             }
 
@@ -2774,7 +2780,7 @@ namespace PririTor
                         int lastRow = tableController.row + tableController.height - 1;
                         // The range must lie entirely within one table on the same sheet; the
                         // first matching table is returned.
-                        if (tableController.getSheet().Equals(range.Worksheet.Name) &&
+                        if (string.Equals(tableController.getSheet(), range.Worksheet.Name) &&
                             range.Column >= firstColumn &&
                             range.Row >= firstRow &&
                             range.Column + range.Columns.Count - 1 <= lastColumn &&
@@ -3591,9 +3597,15 @@ namespace PririTor
                                     res.excelSettingsChangeFlag = Constants.ExcelSettingsChange_HoldCDA;
                                     res.holdCDA = true;
                                     OriginalExcelSettings oes = freeze(res);
-                                    tableRanges.EntireColumn.AutoFit();
-                                    tableRanges.EntireRow.AutoFit();
-                                    thaw(oes);
+                                    try
+                                    {
+                                        tableRanges.EntireColumn.AutoFit();
+                                        tableRanges.EntireRow.AutoFit();
+                                    }
+                                    finally
+                                    {
+                                        thaw(oes);
+                                    }
                                 }
 
                                 foreach (ViewController vc in viewControllers)
@@ -4545,8 +4557,14 @@ namespace PririTor
             }
 
             Reflector.SuppressExceptionReporting = true;
-            formulaCell.setFormulaInvariantAsString(formula);
-            Reflector.SuppressExceptionReporting = false;
+            try
+            {
+                formulaCell.setFormulaInvariantAsString(formula);
+            }
+            finally
+            {
+                Reflector.SuppressExceptionReporting = false;
+            }
         }
 
         public object[] getDirectiveActions()
@@ -4858,8 +4876,14 @@ namespace PririTor
                 Range gridRange = ws.get_Range(gridStart, gridEnd);
                 writingCDATable = true;
                 Reflector.SuppressExceptionReporting = true;
-                gridRange.setFormulaInvariantAsObjectArray2D(formulas);
-                Reflector.SuppressExceptionReporting = false;
+                try
+                {
+                    gridRange.setFormulaInvariantAsObjectArray2D(formulas);
+                }
+                finally
+                {
+                    Reflector.SuppressExceptionReporting = false;
+                }
             }
             catch (Exception ex)
             {

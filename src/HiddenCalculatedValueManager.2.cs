@@ -478,6 +478,7 @@ namespace PririTor
             // This list collects the entries that are no longer mapped, that is the ones to remove
             // below.
             System.Collections.ArrayList alValidHCVs = new System.Collections.ArrayList();
+            System.Collections.ArrayList alValidIdx = new System.Collections.ArrayList();
             for (int i = 1; i <= _numFormulasManaged; i++)
             {
                 o = null;
@@ -537,6 +538,7 @@ namespace PririTor
                                     // but this crossing is no longer in the table cell maps.
                                     removed = true;
                                     alValidHCVs.Add(h);
+                                    alValidIdx.Add(i - 1);
                                 }
                                 catch (System.Exception E)
                                 {
@@ -561,8 +563,10 @@ namespace PririTor
                 // The loop walks a copy, because alC.Remove changes the list that is being
                 // visited.
                 HiddenCalculatedValue[] ahcvC = (HiddenCalculatedValue[])alC.ToArray(typeof(HiddenCalculatedValue));
+                int idx = -1;
                 foreach (HiddenCalculatedValue cv in ahcvC)
                 {
+                    idx++;
                     h = cv;
                     if (h.crossing != null)
                     {
@@ -578,7 +582,7 @@ namespace PririTor
                                     if (hv.tableName != null)
                                     {
                                         // The current HCV is one of those no longer mapped.
-                                        if (h.crossing.CompareTo(hv.crossing) == 0 && h.tableName.CompareTo(hv.tableName) == 0)
+                                        if (alValidIdx.Contains(idx) && h.crossing.CompareTo(hv.crossing) == 0 && h.tableName.CompareTo(hv.tableName) == 0)
                                         {
                                             alC.Remove(h);
                                             break;
@@ -769,6 +773,7 @@ namespace PririTor
                         // Each row of the old per-table range holds the crossing in column 1 and
                         // the formula in column 2. Rows whose first cell is not a non-empty string
                         // are skipped.
+                        bool allMoved = true;
                         for (int i = 1; i <= rangeCV.Rows.Count; i++)
                         {
                             object o = ExcelRangeHelper.getValue((Microsoft.Office.Interop.Excel.Range)rangeCV[i, 1]);
@@ -779,6 +784,7 @@ namespace PririTor
                                     string s = (string)o;
                                     if (s != null && s.Length > 0)
                                     {
+                                        bool moved = false;
                                         try
                                         {
                                             HiddenCalculatedValue hcv = new HiddenCalculatedValue();
@@ -795,12 +801,13 @@ namespace PririTor
                                             hcv.tableName = sTn;
 
                                             getCache().Add(hcv);
+                                            moved = true;
                                         }
-                                        catch { }
+                                        catch { allMoved = false; }
 
-                                        // The old cells are cleared even when the copy above
-                                        // failed.
-                                        try
+                                        // The old cells are cleared only after the copy above
+                                        // succeeded.
+                                        if (moved) try
                                         {
                                             ((Microsoft.Office.Interop.Excel.Range)rangeCV[i, 3]).Clear();
                                             ((Microsoft.Office.Interop.Excel.Range)rangeCV[i, 1]).Clear();
@@ -812,7 +819,7 @@ namespace PririTor
                             }
                         }
                         // Only the name is removed; the cells were already cleared row by row.
-                        deleteCVRange((Com.Sas.Ses.OfficeIntegration.View.Table)v, wb);
+                        if (allMoved) deleteCVRange((Com.Sas.Ses.OfficeIntegration.View.Table)v, wb);
                     }
                 }
             }

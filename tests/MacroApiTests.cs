@@ -298,5 +298,56 @@ namespace PririTor.Tests
                 Assert.Equal("FailedTemplateOrFormRequired", Api(s, "$cube.Write $x 1"));
             }
         }
+
+        [Fact]
+        public void TableByIndexCountsTablesOnly()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                // the chart's data table is a view of the book, not a table
+                s.Do("rightclick C6 FMSMenuItemRMBCreateChart",
+                     "dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US)",
+                     "select B20", "ribbon FMSMenuItemCreateTable");
+                Assert.Equal("Table2", Api(s, "Tables.Item(1).Name"));
+                Assert.Equal("Table2", Api(s, "Table(1).Name"));
+                Assert.Equal("1", Api(s, "Table(1).Index"));
+            }
+        }
+
+        [Fact]
+        public void RefreshAllFromAChartsDataTableReachesTheMacrosAfterRefreshAll()
+        {
+            using (Session s = new Session())
+            {
+                int after = 0;
+                FMAddInDelegate count = () => after++;
+                s.LogOnWithTable();
+                AddIn().AfterRefreshAll += count;
+                try
+                {
+                    // the active cell on the chart's data table, a view that is not a table
+                    s.Do("rightclick C6 FMSMenuItemRMBCreateChart", "sheet Table1_DataTable_WS", "select C2", "ribbon FMSMenuItemRefreshAll");
+                }
+                finally
+                {
+                    AddIn().AfterRefreshAll -= count;
+                }
+                Assert.Equal(1, after);
+            }
+        }
+
+        /// <summary>Removing the rule of a member that has none leaves the other members' rules.</summary>
+        [Fact]
+        public void RemovingAMissingQueryMemberKeepsTheOthers()
+        {
+            using (Session s = new Session())
+            {
+                s.LogOnWithTable();
+                string account = "findTable(Sheet1,6,3).Hierarchies.Item(ACCOUNT).Members.";
+                s.Do("api " + account + "Item(SALES).SelectionRule = Member", "api " + account + "Item(COGS).removeQueryMember");
+                Assert.Equal("Member", Api(s, account + "Item(SALES).SelectionRule"));
+            }
+        }
     }
 }

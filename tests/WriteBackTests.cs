@@ -109,7 +109,8 @@ namespace PririTor.Tests
         [Fact]
         public void AllocateMovesTheParentsOwnAmountToItsChildren()
         {
-            using (Session s = OpenRollingForm("EUROPE"))
+            // Europe's own form: its children are within the user's target, so they may be written.
+            using (Session s = Session.OpenForm("SALES", model: "ROLLING", organization: "EUROPE", targetHierarchyId: 21, form: "BUD_EU"))
             {
                 double own = Rolling("SALES", "2026_01", "EUROPE_VC"), france = Rolling("SALES", "2026_01", "FRANCE"), germany = Rolling("SALES", "2026_01", "GERMANY");
                 // Targets: EUROPE, FRANCE, GERMANY; each offsetting the source: 100 to France and Germany in proportion to their values (the table's model),
@@ -168,6 +169,22 @@ namespace PririTor.Tests
                 Assert.Equal(before[0] + 50, Rolling("SALES", "2026_02"), 6);
                 Assert.Equal(before[1] + 50, Rolling("SALES", "2026_03"), 6);
                 Assert.Equal(before[1] + 50, (double)s.Cell("F7"), 6);
+            }
+        }
+
+        [Fact]
+        public void ProportionalAdjustOfZerosIsRefused()
+        {
+            using (Session s = OpenRollingForm())
+            {
+                s.Do("type E7 0", "type F7 0", "ribbon FMSMenuItemRefresh");
+                string output = s.Output("select E7:F7", "dialog AdjustDialog rbOffset.Checked = true; tbAdd.Text = 50; cbProportional.Checked = true", "rightclick E7 FMSMenuItemRMBAdjustValues", "ribbon FMSMenuItemRefresh");
+                Assert.Contains("The values could not be adjusted.", output);
+                Assert.Equal(0.0, Rolling("SALES", "2026_02"));
+                Assert.Equal(0.0, Rolling("SALES", "2026_03"));
+                // the proportional setting is remembered: the dialog still opens on the zeros, and adds evenly
+                s.Do("select E7:F7", "dialog AdjustDialog cbProportional.Checked = false; tbAdd.Text = 50", "rightclick E7 FMSMenuItemRMBAdjustValues", "ribbon FMSMenuItemRefresh");
+                Assert.Equal(50.0, Rolling("SALES", "2026_03"), 6);
             }
         }
 
@@ -488,6 +505,17 @@ namespace PririTor.Tests
         }
 
         [Fact]
+        public void CopyDetailsTakesALineOnceWhateverCellsOfItAreSelected()
+        {
+            using (Session s = OpenSupplemental("2026_04"))
+            {
+                s.Do("rightclick B14 FMSMenuItemRMBNew", "rightclick B14 FMSMenuItemRMBNew", "rightclick B14 FMSMenuItemRMBNew", "type C15 12", "type C17 5",
+                     "select B15:C15", "rightclick C15 FMSMenuItemRMBSuppCopy", "select C16", "rightclick C16 FMSMenuItemRMBSuppPaste");
+                Assert.Equal(new object[] { 12.0, 5.0 }, new[] { s.Cell("C16"), s.Cell("C17") });
+            }
+        }
+
+        [Fact]
         public void ReallocateTableReallocatesItsRollupsOverTheirLeavesInTheirProportions()
         {
             using (Session s = Session.OpenForm(organization: "EUROPE", form: "BUD_EU"))
@@ -543,6 +571,16 @@ namespace PririTor.Tests
                 {
                     DeleteTemplate("22");
                 }
+            }
+        }
+
+        /// <summary>A template in design (a new book): the protection map opens on a cell outside any table too, with no model's members.</summary>
+        [Fact]
+        public void ProtectionMapOpensOnANewBooksCellOutsideAnyTable()
+        {
+            using (Session s = Session.OpenForm("SALES", "2026_Q1", budgetMode: "create"))
+            {
+                Assert.Contains("Cell protection", s.Output("dialog ProtectionMapDialog Text", "select H20", "ribbon FMSMenuItemRMBEditProtectionMap"));
             }
         }
     }
