@@ -1,678 +1,935 @@
 using System;
-using System.Collections;
-using System.Runtime.InteropServices;
-using Com.Sas.Ses.OfficeIntegration.Model;
-using Com.Sas.Ses.OfficeIntegration.View;
-using Excel = Microsoft.Office.Interop.Excel;
-
+using System.Collections.Generic;
+using Microsoft.Office.Interop.Excel;
+using System.Reflection;
 using SAS.FM.Common;
+using Model = Com.Sas.Ses.OfficeIntegration.Model;
 
 namespace PririTor
 {
-	public class HiddenCalculatedValueManager : HiddenWorksheetFormulaManager
-	{
-		/// <summary>
-		/// One cached row. formulaCellRow is the 1-based row of the formula in the scratch column,
-		/// or -1 when the formula was not moved there.
-		/// </summary>
-		private class HiddenCalculatedValue
-		{
-			public string crossing = null;
-			public string tableName = null;
-
-			public int formulaCellRow = -1;
-		}
-
-		/// <summary>
-		/// Holds parts of a crossing.
-		/// </summary>
-		private class CrossingInfo
-		{
-			public AccountMember accountMember = null;
-			public string tuplesStr = null;
-			public string transformStr = null;
-		}
-
-		public enum ConvertType
-		{
-			Frequency,
-			IdToCode
-		}
-
-		/// <summary>
-		/// Created empty in the constructor.
-		/// </summary>
-		private Hashtable _htCrossingInfo;
-
-		public HiddenCalculatedValueManager(BookController bookController)
-			: base(bookController)
-		{
-			// Also used as the tracking name for the reference count taken on _app below.
-			_refCtTrackingName = "HiddenCalculatedValueManager";
-			_scratchColumn = Constants.HiddenWorksheet_HiddenCalculatedValue_Scratch_Column_Start;
-			_htCrossingInfo = new Hashtable();
-			ApplicationController.AddRefComObject(_app, _refCtTrackingName);
-		}
-
-		protected override long getNumFormulasManaged()
-		{
-			// -1 tells callers there is no book and so nothing is managed; add() returns false on
-			// a negative count.
-			if (_book == null) return -1;
-			return _book.numHiddenCalculatedValues;
-		}
-		protected override void setNumFormulasManaged(long numFormulasManaged)
-		{
-			if (_book != null) _book.numHiddenCalculatedValues = numFormulasManaged;
-		}
-		protected override void purgeCache()
-		{
-			base.purgeCache();
-		}
-		/// <summary>
-		/// Reads ct rows of crossings, formulas and table names into the cache. With
-		/// moveFormulasToScratch, the formulas are copied into the scratch column so that row i+1
-		/// of the scratch range belongs to cache entry i.
-		/// </summary>
-		protected override void onLoadCache(int ct, bool moveFormulasToScratch)
-		{
-			ArrayList arr = getCache();
-
-			string[] strCrossings = null;
-			string[] strFormulas = null;
-			string[] strTableNames = null;
-			try
-			{
-				// Column offsets are 1-based enum values added to the block's start column; for
-				// example a start of 10 and a member value of 2 give column 11.
-				strCrossings = getRangeValueStrings(ct, Constants.HiddenWorksheet_HiddenCalculatedValue_Column_Start + (int)Constants.HiddenCalculatedValue_Column.Crossing - 1);
-
-				strFormulas = getRangeFormulaStrings(ct, Constants.HiddenWorksheet_HiddenCalculatedValue_Column_Start + (int)Constants.HiddenCalculatedValue_Column.FormulaUser - 1);
-				if (moveFormulasToScratch)
-				{
-					_formulaCellRow = ct;
-					ApplicationController.setRangeFormulas(getRangeScratch(), strFormulas);
-				}
-				else _formulaCellRow = 0;
-
-				strTableNames = getRangeValueStrings(ct, Constants.HiddenWorksheet_HiddenCalculatedValue_Column_Start + (int)Constants.HiddenCalculatedValue_Column.TableName - 1);
-				// Assumes the three column reads each return at least ct strings. An exception
-				// drops the rest of the load, and entries added before it stay in the cache.
-				for (int i = 0; i < ct; i++)
-				{
-					HiddenCalculatedValue hcv = new HiddenCalculatedValue();
-
-					hcv.crossing = strCrossings[i];
-					if (moveFormulasToScratch) hcv.formulaCellRow = i + 1;
-					else hcv.formulaCellRow = -1;
-					hcv.tableName = strTableNames[i];
-
-					arr.Add(hcv);
-				}
-			}
-			catch {}
-		}
-		/// <summary>
-		/// Writes the cache back in list order, so row n of the sheet takes the n-th cache entry.
-		/// The formula comes from the scratch cell named by formulaCellRow.
-		/// </summary>
-		protected override void onSaveCache(int ct, ArrayList cache, Excel.Range rangeScratch)
-		{
-			string[] strCrossings = new string[ct];
-			string[] strFormulaUsers = new string[ct];
-			string[] strFormulaCDAPuts = new string[ct];
-			string[] strTableNames = new string[ct];
-			string[] strCDAPutCaches = new string[ct];
-
-			int ind = 0;
-			foreach (HiddenCalculatedValue hcv in cache)
-			{
-				strCrossings[ind] = hcv.crossing;
-				// An entry with no scratch row is saved with an empty formula, and its formula
-				// text is not written to the sheet.
-				if (hcv.formulaCellRow != -1) strFormulaUsers[ind] = ((Excel.Range)rangeScratch[hcv.formulaCellRow, 1]).getFormulaInvariantAsString();
-				else
-				{
-					strFormulaUsers[ind] = "";
-					Global.DebugMessage("HCVM's saveCache -- Error -- HCV formula not stored in scratch area!", Global.DebugMessageLevel.Info);
-				}
-				// The CDA put column is always written empty here.
-				strFormulaCDAPuts[ind] = "";
-				strTableNames[ind] = hcv.tableName;
-				ind++;
-			}
-			try
-			{
-				setRangeValueStrings(strCrossings, ct, Constants.HiddenWorksheet_HiddenCalculatedValue_Column_Start + (int)Constants.HiddenCalculatedValue_Column.Crossing - 1);
-				setRangeFormulaStrings(strFormulaUsers, ct, Constants.HiddenWorksheet_HiddenCalculatedValue_Column_Start + (int)Constants.HiddenCalculatedValue_Column.FormulaUser - 1);
-				setRangeFormulaStrings(strFormulaCDAPuts, ct, Constants.HiddenWorksheet_HiddenCalculatedValue_Column_Start + (int)Constants.HiddenCalculatedValue_Column.FormulaCDAPut - 1);
-				setRangeValueStrings(strTableNames, ct, Constants.HiddenWorksheet_HiddenCalculatedValue_Column_Start + (int)Constants.HiddenCalculatedValue_Column.TableName - 1);
-				setRangeFormulaStrings(strCDAPutCaches, ct, Constants.HiddenWorksheet_HiddenCalculatedValue_CDAPutCache_Column_Start);
-			}
-			catch {}
-		}
-		/// <summary>
-		/// Clears the rows after the first ct rows, down to the old count _numFormulasManaged. This
-		/// removes rows left over when the cache has shrunk.
-		/// </summary>
-		protected override void nukeCacheOverflow(int ct)
-		{
-			try
-			{
-				Excel.Range rangeBeg, rangeEnd;
-				rangeBeg = _hiddenWorksheet.Cells[ct + 1, Constants.HiddenCalculatedValue_Column.FormulaCDAPut + Constants.HiddenWorksheet_HiddenCalculatedValue_Column_Start - 1];
-				rangeEnd = _hiddenWorksheet.Cells[_numFormulasManaged, Constants.HiddenCalculatedValue_Column.FormulaCDAPut + Constants.HiddenWorksheet_HiddenCalculatedValue_Column_Start - 1];
-				_hiddenWorksheet.get_Range(rangeBeg, rangeEnd).Clear();
-				
-				rangeBeg = _hiddenWorksheet.Cells[ct + 1, Constants.HiddenWorksheet_HiddenCalculatedValue_Column_Start];
-				rangeEnd = _hiddenWorksheet.Cells[
-					_numFormulasManaged,
-					Constants.HiddenWorksheet_HiddenCalculatedValue_Column_Start + Constants.HiddenWorksheet_HiddenCalculatedValue_Columns - 1];
-				_hiddenWorksheet.get_Range(rangeBeg, rangeEnd).Clear();
-
-				rangeBeg = _hiddenWorksheet.Cells[ct + 1, Constants.HiddenWorksheet_HiddenCalculatedValue_CDAPutCache_Column_Start];
-				rangeEnd = _hiddenWorksheet.Cells[_numFormulasManaged, Constants.HiddenWorksheet_HiddenCalculatedValue_CDAPutCache_Column_Start];
-				_hiddenWorksheet.get_Range(rangeBeg, rangeEnd).Clear();
-			}
-			catch{}
-		}
-
-		/// <summary>
-		/// Freezes Excel once for the whole batch. thaw is told whether anything was added so the
-		/// cache is written only on a change.
-		/// </summary>
-		public void add(CalculatedValue[] cvs, TableController tc)
-		{
-			OriginalExcelSettings oes = freeze();
-			bool changed = false;
-			foreach (CalculatedValue cv in cvs) if (add(cv, tc)) changed = true;
-			thaw(oes, changed);
-		}
-		private bool add(CalculatedValue cv, TableController tc)
-		{
-			// A negative count means no book is attached.
-			if (_numFormulasManaged < 0) return false;
-			if (cv == null) return false;
-
-			string oTableName = tc.view.name;
-			string oCrossing = cv.crossingCodes;
-			// A crossing and table-name pair that is already cached is not added again, and false
-			// is returned. When the crossing or the table name is null, this duplicate check is
-			// skipped.
-			if (oCrossing != null && oTableName != null) foreach (HiddenCalculatedValue v in getCache())
-				{
-					if (v.crossing == null || v.tableName == null) continue;
-					if (v.crossing.CompareTo(oCrossing) == 0 && v.tableName.CompareTo(oTableName) == 0) return false;
-				}
-
-			try
-			{
-				HiddenCalculatedValue hcv = new HiddenCalculatedValue();
-				hcv.crossing = oCrossing;
-				// The formula goes to a new scratch row, and its row number is kept so that
-				// onSaveCache can read it back.
-				hcv.formulaCellRow = moveFormula(tc.getWorksheet(), cv.formula, false);
-				hcv.tableName = oTableName;
-				getCache().Add(hcv);
-			}
-			catch{}
-
-			// Returns true even when building the entry threw. In that case the batch still counts
-			// as changed.
-			return true;
-		}
-		/// <summary>
-		/// Returns one formula per input, in input order. An entry with no match gives "".
-		/// </summary>
-		public string[] remove(
-			CalculatedValue[] cvs, TableController tc
-			)
-		{
-			OriginalExcelSettings oes = freeze();
-			ArrayList formulas = new ArrayList();
-			bool changed = false;
-			foreach (CalculatedValue cv in cvs)
-			{
-				bool removed = false;
-				string formula = remove(cv, tc, out removed);
-				if (removed) changed = true;
-				formulas.Add(formula);
-			}
-			thaw(oes, changed);
-			return (string[])formulas.ToArray(typeof(string));
-		}
-		private string remove(
-			CalculatedValue cv, TableController tc, out bool removed
-			)
-		{
-			removed = false;
-			if (_numFormulasManaged <= 0) return "";
-			if (cv == null) return "";
-
-			Excel.Range range = null;
-			object oCrossing, oTableName;
-			object oFormula = null;
-
-			range = getRangeScratch();
-			string crossing = cv.crossingCodes;
-			// The loop bound is the saved count, not the live cache size. Once RemoveAt runs, the
-			// method returns at once, so the index never goes stale.
-			for (int i = 1; i <= _numFormulasManaged; i++) //For(Row)
-			{
-				try
-				{
-					HiddenCalculatedValue hcv = (HiddenCalculatedValue)getCache()[i - 1];
-					oCrossing = hcv.crossing;
-					oTableName = hcv.tableName;
-					if (oCrossing == null || oTableName == null) continue;
-					if (!(oCrossing is string) || !(oTableName is string)) continue;
-
-					if (((string)oCrossing).CompareTo(crossing) == 0 && ((string)oTableName).CompareTo(tc.view.name) == 0)
-					{
-						// The formula is read before the entry leaves the cache, because
-						// afterwards nothing would point to its scratch row.
-						if (range != null) oFormula = ((Excel.Range)range[hcv.formulaCellRow, 1]).getFormulaInvariantAsObject();
-						else oFormula = null;
-						
-						removed = true;
-						getCache().RemoveAt(i - 1);
-						if (oFormula == null || !(oFormula is string)) return "";
-						return (string)oFormula;
-					}
-				}
-				catch {}
-			}
-			return "";
-		}
-		/// <summary>
-		/// Removes every entry for the given table.
-		/// </summary>
-		public void remove(TableController tc)
-		{
-			if (_numFormulasManaged <= 0) return;
-
-			OriginalExcelSettings oes = freeze();
-			bool changed = false;
-
-			object oTableName;
-			// Iterates over a snapshot, since entries are removed from the live cache during the
-			// loop.
-			HiddenCalculatedValue[] hcvs = (HiddenCalculatedValue[])getCache().ToArray(typeof(HiddenCalculatedValue));
-			for (int i = 1; i <= _numFormulasManaged; i++) //For(Row)
-			{
-				try
-				{
-					HiddenCalculatedValue hcv = hcvs[i - 1];
-					oTableName = hcv.tableName;
-					if (oTableName == null) continue;
-					if (!(oTableName is string)) continue;
-					if (((string)oTableName).CompareTo(tc.view.name) == 0)
-					{
-						changed = true;
-						getCache().Remove(hcv);
-					}
-				}
-				catch {}
-			}
-			thaw(oes, changed);
-		}
-
-		public Excel.Range getFormulaCells()
-		{
-			if (_numFormulasManaged <= 0) return null;
-
-			Excel.Range rngBeg, rngEnd;
-			rngBeg = _hiddenWorksheet.Cells[1, Constants.HiddenCalculatedValue_Column.FormulaUser + Constants.HiddenWorksheet_HiddenCalculatedValue_Column_Start - 1];
-			rngEnd = _hiddenWorksheet.Cells[_numFormulasManaged, Constants.HiddenCalculatedValue_Column.FormulaUser + Constants.HiddenWorksheet_HiddenCalculatedValue_Column_Start - 1];
-			Excel.Range rr0 = _hiddenWorksheet.get_Range(rngBeg, rngEnd);
-			rngBeg = _hiddenWorksheet.Cells[1, Constants.HiddenWorksheet_HiddenCalculatedValue_CDAPutCache_Column_Start];
-			rngEnd = _hiddenWorksheet.Cells[_numFormulasManaged, Constants.HiddenWorksheet_HiddenCalculatedValue_CDAPutCache_Column_Start];
-			Excel.Range rr1 = _hiddenWorksheet.get_Range(rngBeg, rngEnd);
-			Excel.Range r = getRangeScratch();
-			ArrayList arr = new ArrayList();
-			arr.Add(rr1);
-			if (r != null) arr.Add(r);
-			return TableController.addToRange(rr0, arr, _hiddenWorksheet);
-		}
-		/// <summary>
-		/// Freezes only when the cache is not loaded, and thaws with no change on every return
-		/// path.
-		/// </summary>
-		public Excel.Range getFormulaCell(CalculatedValue cv, TableController tc)
-		{
-			if (_numFormulasManaged <= 0) return null;
-			if (cv == null) return null;
-
-			bool needThaw = false;
-			OriginalExcelSettings oes = null;
-			if (getCache() == null)
-			{
-				oes = freeze();
-				needThaw = true;
-			}
-
-			string crossing = cv.crossingCodes;
-			for (int i = 1; i <= _numFormulasManaged; i++) //For(Row)
-			{
-				string thisCrossing, thisName;
-				try
-				{
-					HiddenCalculatedValue hcv = (HiddenCalculatedValue)getCache()[i - 1];
-					thisCrossing = hcv.crossing;
-					thisName = hcv.tableName;
-					if (thisCrossing == null || thisName == null) continue;
-					if (thisCrossing.CompareTo(crossing) == 0 && thisName.CompareTo(tc.view.name) == 0)
-					{
-						if (needThaw) thaw(oes, false);
-						// Cache index i-1 is taken to match sheet row i. That holds only while the
-						// cache order agrees with the saved rows.
-						return _hiddenWorksheet.Cells[i, Constants.HiddenCalculatedValue_Column.FormulaUser + Constants.HiddenWorksheet_HiddenCalculatedValue_Column_Start - 1];
-					}
-				}
-				catch {}
-			}
-			if (needThaw) thaw(oes, false);
-			return null;
-		}
-
-		/// <summary>
-		/// Drops entries whose table exists but no longer has a calculated value with that
-		/// crossing. It also drops second entries that match a calculated value already claimed.
-		/// Entries whose table is missing, or whose crossing is empty, are kept.
-		/// </summary>
-		public void validate()
-		{
-			if (_bookController == null) return;
-			if (_numFormulasManaged <= 0) return;
-
-			// Loaded without moving formulas to scratch. formulaCellRow is therefore -1 here, and
-			// purgeCache below discards this copy before the change is made.
-			loadCache(false);
-			bool changed = false;
-			ArrayList tablesDone = new ArrayList();
-			object oTableName;
-			string crossing = "";
-			HiddenCalculatedValue hcv = null;
-			ArrayList remHCVs = new ArrayList();
-			ArrayList remIdx = new ArrayList();
-
-			for (int i = 1; i <= _numFormulasManaged; i++)
-			{
-				oTableName = null;
-				try
-				{
-					hcv = (HiddenCalculatedValue)getCache()[i - 1];
-					oTableName = hcv.tableName;
-				}
-				catch {}
-
-				if (oTableName != null && oTableName is string)
-				{
-					ViewController v = _bookController.getController((string)oTableName);
-					if (v != null && v is TableController)
-					{
-						Table t = (Table)((TableController)v).view;
-						try
-						{
-							crossing = hcv.crossing;
-
-							if (crossing == null || crossing.Length <= 0) continue;
-							if (t.calculatedValues != null && t.calculatedValues.Length > 0)
-							{
-								bool found = false;
-								foreach (CalculatedValue c in t.calculatedValues) if (crossing.CompareTo(c.crossingCodes) == 0)
-									{
-										// A calculated value already matched by an earlier row
-										// leaves found false. This marks the later row as a
-										// duplicate to remove.
-										if (tablesDone.Contains(c)) break;
-
-										tablesDone.Add(c);
-										found = true;
-										break;
-									}
-								if (found) continue;
-							}
-
-							changed = true;
-							remHCVs.Add(hcv);
-							remIdx.Add(i - 1);
-						}
-						catch (Exception e) { Global.TraceException(e); }
-					}
-				}
-			}
-			purgeCache();
-
-			if (changed)
-			{
-				OriginalExcelSettings oes = freeze();
-				// freeze loads a fresh cache. Entries are matched by row position, crossing and table
-				// name, not by reference, because the entries collected above come from the purged copy.
-				ArrayList arrCache = getCache();
-				int k = -1;
-				foreach (HiddenCalculatedValue thisHCV in ((HiddenCalculatedValue[])arrCache.ToArray(typeof(HiddenCalculatedValue))))
-				{
-					hcv = thisHCV;
-					k++;
-					if (hcv.crossing == null || hcv.tableName == null) continue;
-					foreach (HiddenCalculatedValue remHCV in remHCVs)
-					{
-						if (remHCV.crossing == null || remHCV.tableName == null) continue;
-						if (hcv.crossing.CompareTo(remHCV.crossing) == 0 && hcv.tableName.CompareTo(remHCV.tableName) == 0 && remIdx.Contains(k))
-						{
-							arrCache.Remove(hcv);
-							break;
-						}
-					}
-				}
-				thaw(oes, changed);
-			}
-		}
-
-		private void dump(string originator)
-		{
-			ArrayList arr = getCache();
-
-			Global.DebugMessage("+ + +HWSFM dump: Originator is " + originator, Global.DebugMessageLevel.Info);
-			if (arr == null)
-			{
-				Global.DebugMessage("+ + +HWSFM dump: Cache not available.", Global.DebugMessageLevel.Info);
-				return;
-			}
-			Global.DebugMessage("+ + +HWSFM dump: " + arr.Count + " formulas being managed by " + _refCtTrackingName + ".", Global.DebugMessageLevel.Info);
-			if (arr.Count <= 0) return;
-
-			int ct = arr.Count;
-			Excel.Range range = getRangeScratch();
-			string[] strCrossings = new string[ct];
-			string[] strFormulaUsers = new string[ct];
-			string[] strFormulaCDAPuts = new string[ct];
-			string[] strTableNames = new string[ct];
-			string[] strCDAPutCaches = new string[ct];
-			int ind = 0;
-			foreach (HiddenCalculatedValue hcv in arr)
-			{
-				Global.DebugMessage(
-					"+ + + + +HCVM dump: HCV found at crossing " + hcv.crossing + " at formula cell row of " + hcv.formulaCellRow + " for table name " + hcv.tableName + ".",
-					Global.DebugMessageLevel.Info
-					);
-				strCrossings[ind] = hcv.crossing;
-				if (hcv.formulaCellRow != -1)
-				{
-					strFormulaUsers[ind] = ((Excel.Range)range[hcv.formulaCellRow, 1]).getFormulaInvariantAsString();
-					Global.DebugMessage("+ + + + + + +HCVM dump: formula is " + strFormulaUsers[ind] + ".", Global.DebugMessageLevel.Info);
-				}
-				else
-				{
-					strFormulaUsers[ind] = "";
-					Global.DebugMessage("+ + + + + + +HCVM dump: formula is not in scratch area (must be doing validation).", Global.DebugMessageLevel.Info);
-				}
-				strFormulaCDAPuts[ind] = "";
-				Global.DebugMessage("+ + + + + + +HCVM dump: cdaPut is " + strFormulaCDAPuts[ind] + ".", Global.DebugMessageLevel.Info);
-				Global.DebugMessage("+ + + + + + +HCVM dump: cdaGet is " + strCDAPutCaches[ind] + ".", Global.DebugMessageLevel.Info);
-				strTableNames[ind] = hcv.tableName;
-				ind++;
-			}
-		}
-
-		/// <summary>
-		/// Rewrites cached crossings through each table's query. Entries whose table is not found,
-		/// or whose IdToCode conversion fails, are left unchanged.
-		/// </summary>
-		public void convertCrossings(HiddenCalculatedValueManager.ConvertType convertType)
-		{
-			if (_book == null) return;
-			if (_book.views == null || _book.views.Length <= 0) return;
-
-			OriginalExcelSettings oes = freeze();
-			bool changed = false;
-			ArrayList arr = getCache();
-
-			if (arr != null && arr.Count > 0)
-			{
-				foreach (HiddenCalculatedValue hcv in getCache())
-				{
-					if (hcv.crossing == null || hcv.tableName == null) continue;
-
-					Query q = null;
-					foreach (View v in _book.views) if (v.name.CompareTo(hcv.tableName) == 0 && v is Table)
-						{
-							q = ((Table)v).getQuery();
-							break;
-						}
-					if (q == null) continue;
-
-					string newCrossing;
-					if (convertType == HiddenCalculatedValueManager.ConvertType.IdToCode)
-					{
-						newCrossing = null;
-						if (!CrossingConvert.convertIdToCode(hcv.crossing, q, CrossingStringType.CODE, out newCrossing)) continue;
-					}
-					else newCrossing = CrossingConvert.convertFrequency(hcv.crossing, q, CrossingStringType.CODE);
-					if (hcv.crossing.CompareTo(newCrossing) != 0)
-					{
-						hcv.crossing = newCrossing;
-						changed = true;
-					}
-				}
-			}
-			thaw(oes, changed);
-		}
-
-		/// <summary>
-		/// Moves values from the older layout, which used one named range per table (the table name
-		/// plus CV_Table_Appender, with crossing and formula in columns 1 and 2), into this
-		/// manager's cache. The named ranges are cleared and deleted afterwards.
-		/// </summary>
-		public void convert()
-		{
-			// Starts the count at zero, so the cache holds only the moved values.
-			_numFormulasManaged = 0;
-
-			if (_book == null || _book.views == null || _book.views.Length <= 0) return;
-
-			Excel.Workbook wb = null;
-			try { wb = (Excel.Workbook)_hiddenWorksheet.Parent; }
-			catch { }
-			if (wb == null) return;
-
-			OriginalExcelSettings oes = freeze();
-			bool changed = false;
-
-			Excel.Range r;
-			foreach (View v in _book.views) if (v is Table)
-				{
-					r = getCVRange((Table)v, wb);
-					if (r != null)
-					{
-						string tableName = v.name;
-						// Marked changed once a range exists, even if no row in it holds a
-						// crossing.
-						changed = true;
-						int rowCells = r.Rows.Count;
-						bool allMoved = true;
-						for (int i = 1; i <= rowCells; i++)
-						{
-							object strCell = ExcelRangeHelper.getValue(r[i, 1]);
-							if (strCell != null && strCell is string)
-							{
-								string crossing = (string)strCell;
-								if (crossing != null && crossing.Length > 0)
-								{
-									bool moved = false;
-									try
-									{
-										HiddenCalculatedValue hcv = new HiddenCalculatedValue();
-										hcv.crossing = crossing;
-                    using (ExcelTypeWrapper<Excel.Worksheet> ew = r.eoa_Worksheet())
-                    {
-                      hcv.formulaCellRow = moveFormula(ew.excelObject, ((Excel.Range)r[i, 2]).getFormulaInvariantAsString(), false);
-                    }
-										hcv.tableName = tableName;
-										getCache().Add(hcv);
-										moved = true;
-									}
-									catch { allMoved = false; }
-
-									// The old cells are cleared only after the formula has been
-									// copied to scratch.
-									if (moved) try
-									{
-										r[i, 3].Clear();
-										r[i, 1].Clear();
-										r[i, 2].Clear();
-									}
-									catch { }
-								}
-							}
-						}
-						if (allMoved) deleteCVRange((Table)v, wb);
-					}
-				}
-			Helper.ReleaseComObject("HiddenCalculatedValueManager convert - Excel.Workbook", wb); wb = null;
-			thaw(oes, changed);
-		}
-
-		/// <summary>
-		/// Returns the first worksheet where the name resolves. On sheets that lack the name,
-		/// get_Range throws a COMException, which is skipped.
-		/// </summary>
-		private Excel.Range getCVRange(Table t, Excel.Workbook wb)
-		{
-			if (t == null || wb == null) return null;
-			string name = t.name + Constants.CV_Table_Appender;
-      using (ExcelCollection<Excel.Worksheet> wss = wb.eoa_Worksheets())
-      {
-        foreach (Excel.Worksheet ws in wss)
+    /// <summary>
+    /// Manage a hidden worksheet formula used by 'Analyze Cell Values' -- getting a mapped code
+    /// link on a crossing for which no links have been mapped.
+    /// </summary>
+    /// <remarks>Refactored out of the TableController class.</remarks>
+    public partial class HiddenCalculatedValueManager : HiddenWorksheetFormulaManager
+    {
+        /// <summary>
+        /// Initialize a new instance of the HiddenCalculatedValueManager custom type.
+        /// </summary>
+        /// <param name="bookController">The BookController object managing the workbook.</param>
+        public HiddenCalculatedValueManager(BookController bookController) : base(bookController)
         {
-          try
-          {
-            Excel.Range rng = ((Excel.Worksheet)ws).get_Range(name);
-            if (rng != null) return rng;
-          }
-          catch (COMException) { }
+            // This name labels the COM reference taken below, so the matching release can be
+            // tracked under the same label.
+            _refCtTrackingName = "HiddenCalculatedValueManager";
+            // Formulas are parked in this scratch column while the cache is live; formulaCellRow
+            // values index rows of the scratch range that starts here.
+            _scratchColumn = Constants.HiddenWorksheet_HiddenCalculatedValue_Scratch_Column_Start;
+
+            _htCrossingInfo = new System.Collections.Hashtable();
+
+            ApplicationController.AddRefComObject(_app, _refCtTrackingName);
         }
-      }
-			return null;
-		}
-		private void deleteCVRange(Table t, Excel.Workbook wb)
-		{
-			if (t == null || wb == null) return;
-			try
-			{
-				Excel.Names n = wb.Names;
-				// Excel.Names is 1-based, hence i + 1.
-				if (n != null && n.Count > 0) for (int i = 0; i < n.Count; i++)
-					{
-						Excel.Name name = n.Item(i + 1);
-						if (name.Name.CompareTo(t.name + Constants.CV_Table_Appender) == 0)
-						{
-							name.Delete();
-						}
-					}
-			}
-			catch { }
-		}
-	}
+
+        protected override long getNumFormulasManaged()
+        {
+            // -1 means there is no book, and add() treats a negative count as "do nothing".
+            if (_book == null) return -1;
+            return _book.numHiddenCalculatedValues;
+        }
+
+        protected override void setNumFormulasManaged(long numFormulasManaged)
+        {
+            if (_book != null)
+            {
+                _book.numHiddenCalculatedValues = numFormulasManaged;
+            }
+        }
+
+        protected override void purgeCache()
+        {
+            base.purgeCache();
+        }
+
+        /// <summary>
+        /// The hidden sheet holds one row per entry: crossing at Column_Start, formula at
+        /// Column_Start + 1, a blank column at Column_Start + 2 and the table name at Column_Start
+        /// + 3. Row i of the sheet becomes cache entry i - 1.
+        /// </summary>
+        protected override void onLoadCache(int ct, bool moveFormulasToScratch)
+        {
+            System.Collections.ArrayList al = getCache();
+            string[] SA;
+            string[] SAF;
+            string[] SAT;
+
+            try
+            {
+                // The "+ n - 1" form turns the 1-based field number n into a column offset, so
+                // field 1 is Column_Start itself.
+                SA = getRangeValueStrings(ct, (int)Constants.HiddenWorksheet_HiddenCalculatedValue_Column_Start + 1 - 1);
+                SAF = getRangeFormulaStrings(ct, (int)Constants.HiddenWorksheet_HiddenCalculatedValue_Column_Start + 2 - 1);
+                // The formulas are copied into the scratch range in the same row order, so entry i
+                // can find its formula at scratch row i + 1. Without this copy, formulaCellRow is
+                // -1 and no formula can be read back for the entry.
+                if (moveFormulasToScratch)
+                {
+                    _formulaCellRow = ct;
+                    ApplicationController.setRangeFormulas(getRangeScratch(), SAF);
+                }
+                else
+                    _formulaCellRow = 0;
+
+                SAT = getRangeValueStrings(ct, (int)Constants.HiddenWorksheet_HiddenCalculatedValue_Column_Start + 4 - 1);
+
+                // Any failure while reading ends the load silently and leaves only the entries
+                // added so far.
+                for (int i = 0; i < ct; i++)
+                {
+                    HiddenCalculatedValue hcv = new HiddenCalculatedValue();
+                    hcv.crossing = (string)SA[i];
+                    if (moveFormulasToScratch)
+                        hcv.formulaCellRow = i + 1;
+                    else
+                        hcv.formulaCellRow = -1;
+
+                    hcv.tableName = (string)SAT[i];
+
+                    al.Add(hcv);
+                }
+            }
+            catch { }
+        }
+
+        /// <summary>
+        /// Writes the cache back in list order, so entry k lands on sheet row k + 1. A later load
+        /// then finds its formula at the same position.
+        /// </summary>
+        protected override void onSaveCache(int ct, System.Collections.ArrayList cache, Microsoft.Office.Interop.Excel.Range rangeScratch)
+        {
+            string[] SA = new string[ct];
+            string[] SAF = new string[ct];
+            string[] CD_PAC = new string[ct];
+            string[] CD_GAC = new string[ct];
+            string[] SAT = new string[ct];
+
+            int ctr = 0;
+            foreach (HiddenCalculatedValue hcv in cache)
+            {
+                SA[ctr] = hcv.crossing;
+                // An entry loaded without moving formulas has no scratch row, so its formula is
+                // written as an empty string.
+                if (hcv.formulaCellRow != -1)
+                    SAF[ctr] = ((Microsoft.Office.Interop.Excel.Range)rangeScratch[hcv.formulaCellRow, 1]).getFormulaInvariantAsString();
+                else
+                {
+                    SAF[ctr] = "";
+                    Model.Global.DebugMessage("HCVM's saveCache -- Error -- HCV formula not stored in scratch area!", Model.Global.DebugMessageLevel.High);
+                }
+
+                // The third field and the CDAPutCache column are always written as blanks here.
+                // CD_GAC is never filled, so that column gets null formulas.
+                CD_PAC[ctr] = "";
+                SAT[ctr] = hcv.tableName;
+
+                ctr++;
+            }
+
+            try
+            {
+                setRangeValueStrings(SA, ct, (int)Constants.HiddenWorksheet_HiddenCalculatedValue_Column_Start + 1 - 1);
+                setRangeFormulaStrings(SAF, ct, (int)Constants.HiddenWorksheet_HiddenCalculatedValue_Column_Start + 2 - 1);
+                setRangeFormulaStrings(CD_PAC, ct, (int)Constants.HiddenWorksheet_HiddenCalculatedValue_Column_Start + 3 - 1);
+                setRangeValueStrings(SAT, ct, (int)Constants.HiddenWorksheet_HiddenCalculatedValue_Column_Start + 4 - 1);
+                setRangeFormulaStrings(CD_GAC, ct, Constants.HiddenWorksheet_HiddenCalculatedValue_CDAPutCache_Column_Start);
+            }
+            catch { }
+        }
+
+        /// <summary>
+        /// Clears rows ct + 1 through the old count, so rows left over after the cache shrank do
+        /// not turn up on the next load. Example: if the count drops from 10 to 7, rows 8 to 10 are
+        /// cleared in the data columns and the CDAPutCache column.
+        /// </summary>
+        protected override void nukeCacheOverflow(int ct)
+        {
+            try
+            {
+                Microsoft.Office.Interop.Excel.Range rangeStart = _hiddenWorksheet.Cells[ct + 1, (int)Constants.HiddenWorksheet_HiddenCalculatedValue_Column_Start + 3 - 1];
+                Microsoft.Office.Interop.Excel.Range rangeEnd = _hiddenWorksheet.Cells[_numFormulasManaged, (int)Constants.HiddenWorksheet_HiddenCalculatedValue_Column_Start + 3 - 1];
+                Microsoft.Office.Interop.Excel.Range rangeC = _hiddenWorksheet.get_Range(rangeStart, rangeEnd);
+                rangeC.Clear();
+
+                rangeStart = _hiddenWorksheet.Cells[ct + 1, (int)Constants.HiddenWorksheet_HiddenCalculatedValue_Column_Start];
+                rangeEnd = _hiddenWorksheet.Cells[_numFormulasManaged, (int)Constants.HiddenWorksheet_HiddenCalculatedValue_Column_Start + Constants.HiddenWorksheet_HiddenCalculatedValue_Columns - 1];
+                rangeC = _hiddenWorksheet.get_Range(rangeStart, rangeEnd);
+                rangeC.Clear();
+
+                rangeStart = _hiddenWorksheet.Cells[ct + 1, (int)Constants.HiddenWorksheet_HiddenCalculatedValue_CDAPutCache_Column_Start];
+                rangeEnd = _hiddenWorksheet.Cells[_numFormulasManaged, (int)Constants.HiddenWorksheet_HiddenCalculatedValue_CDAPutCache_Column_Start];
+                rangeC = _hiddenWorksheet.get_Range(rangeStart, rangeEnd);
+                rangeC.Clear();
+            }
+            catch { }
+        }
+
+        /// <summary>
+        /// All single adds run inside one freeze/thaw pair. The sheet is rewritten only if at least
+        /// one entry was actually added.
+        /// </summary>
+        public void add(Com.Sas.Ses.OfficeIntegration.View.CalculatedValue[] cvs, TableController tc)
+        {
+            OriginalExcelSettings oes = freeze();
+
+            bool refresh = false;
+            foreach (Com.Sas.Ses.OfficeIntegration.View.CalculatedValue cv in cvs)
+            {
+                if (this.add(cv, tc))
+                    refresh = true;
+            }
+
+            thaw(oes, refresh);
+        }
+
+        /// <summary>
+        /// Returns false for a crossing and table pair that is already cached, so each pair has at
+        /// most one entry. Returns true otherwise, even if moving the formula throws.
+        /// </summary>
+        private bool add(Com.Sas.Ses.OfficeIntegration.View.CalculatedValue cv, TableController tc)
+        {
+            if (_numFormulasManaged < 0) return false;
+            if (cv == null) return false;
+
+            string tn = tc.view.name;
+            string cr = ((Model.Crossing)cv).crossingCodes;
+
+
+            // A null crossing or table name skips the duplicate check.
+            if (cr != null && tn != null)
+            {
+                foreach (HiddenCalculatedValue h in getCache())
+                {
+                    if (h.crossing != null)
+                    {
+                        if (h.tableName != null)
+                        {
+                            if (h.crossing.CompareTo(cr) == 0 && h.tableName.CompareTo(tn) == 0)
+                            {
+                                // Cell map already exists for this crossing and table... 
+                                // Don't add another one.
+                                return false;
+                            }
+                        }
+                    }
+                }
+            }
+            try
+            {
+                HiddenCalculatedValue hcv = new HiddenCalculatedValue();
+
+                hcv.crossing = cr;
+                // moveFormula returns the scratch row that now holds the formula, and that row is
+                // stored on the entry.
+                hcv.formulaCellRow = this.moveFormula(tc.getWorksheet(), cv.formula, false);
+                hcv.tableName = tn;
+
+                getCache().Add(hcv);
+            }
+            catch { }
+            return true;
+        }
+
+
+        /// <summary>
+        /// Returns one string per input, in input order. Each string is the removed formula text,
+        /// or "" when nothing matched.
+        /// </summary>
+        public string[] remove(Com.Sas.Ses.OfficeIntegration.View.CalculatedValue[] cvs, TableController tc)
+        {
+            OriginalExcelSettings oes = freeze();
+
+            System.Collections.ArrayList returnVal = new System.Collections.ArrayList();
+            bool remove = false;
+            bool removed;
+            string rcv;
+            foreach (Com.Sas.Ses.OfficeIntegration.View.CalculatedValue cv in cvs)
+            {
+                removed = false;
+                // The thaw call rewrites the sheet only when at least one entry was really
+                // removed.
+                rcv = this.remove(cv, tc, out removed);
+                
+                if(removed) remove = true;
+                returnVal.Add(rcv);
+            }
+
+            thaw(oes, remove);
+
+            return ((string[])returnVal.ToArray(typeof(string)));
+        }
+
+        /// <summary>
+        /// Removes only the first entry that matches the crossing and table, and returns its
+        /// scratch formula.
+        /// </summary>
+        private string remove(Com.Sas.Ses.OfficeIntegration.View.CalculatedValue cv, TableController tc, out bool removed)
+        {
+            removed = false;
+            // A count of zero or less means nothing is managed, so there is nothing to search.
+            if (_numFormulasManaged <= 0) return "";
+            if (cv == null) return "";
+
+            object o1, o2;
+            object o = null;
+
+            // The formula has to be read from scratch before RemoveAt, because the entry's row is
+            // looked up while it is still cached.
+            Microsoft.Office.Interop.Excel.Range rangeScratch = this.getRangeScratch();
+
+            string cr = ((Model.Crossing)cv).crossingCodes;
+            for (int i = 1; i <= _numFormulasManaged; i++)
+            {
+                try
+                {
+                    // Array is one-based...
+                    HiddenCalculatedValue h = (HiddenCalculatedValue)getCache()[i - 1];
+
+                    o1 = h.crossing;
+                    o2 = h.tableName;
+
+                    if (o1 == null) 
+                        continue;
+
+                    if (o2 == null) 
+                        continue;
+
+                    if (!(o1 is string)) 
+                        continue;
+
+                    if (!(o2 is string)) 
+                        continue;
+
+                    if ((((string)o1).CompareTo(cr) == 0) && ((string)o2).CompareTo(tc.view.name) == 0)
+                    {
+                        // Found it.
+                        if (rangeScratch != null)
+                            o = ((Microsoft.Office.Interop.Excel.Range)rangeScratch[h.formulaCellRow, 1]).getFormulaInvariantAsObject();
+                        else
+                            o = null;
+
+                        removed = true;
+
+                        // The method returns right after RemoveAt, so the shifted indexes of the
+                        // later entries are never used.
+                        getCache().RemoveAt(i-1);
+
+                        if (o == null) return "";
+                        if (!(o is string)) return "";
+                        return (string)o;
+                    }
+                }
+                catch { }
+            }
+            return ""; 
+        }
+
+        /// <summary>
+        /// Drops every entry for this table, whatever its crossing.
+        /// </summary>
+        public void remove(TableController tc)
+        {
+            if (_numFormulasManaged <= 0) return;
+
+            OriginalExcelSettings oes = freeze();
+
+            bool removed = false;
+
+            object o;
+
+            // The loop walks a copy of the cache, because Remove shrinks the live list and would
+            // shift the positions still to be visited.
+            HiddenCalculatedValue[] ahcv = (HiddenCalculatedValue[])getCache().ToArray(typeof(HiddenCalculatedValue));
+
+            for (int i = 1; i <= _numFormulasManaged; i++)
+            {
+                try
+                {
+                    // Array is one-based...
+                    HiddenCalculatedValue h = ahcv[i - 1];
+
+                    o = h.tableName;
+
+                    if (o == null) continue;
+
+                    if (!(o is string)) continue;
+
+                    if (((string)o).CompareTo(tc.view.name) == 0)
+                    {
+                        removed = true;
+
+                        getCache().Remove(h);
+                    }
+                }
+                catch { }
+            }
+            
+            thaw(oes, removed);
+        }
+
+        /// <summary>
+        /// Builds one range from the formula column, the CDAPutCache column and the scratch range,
+        /// so callers get every cell that holds a managed formula.
+        /// </summary>
+        public Microsoft.Office.Interop.Excel.Range getFormulaCells()
+        {
+            if (_numFormulasManaged <= 0) return null;
+
+            Microsoft.Office.Interop.Excel.Range rangeStart = _hiddenWorksheet.Cells[1, (int)Constants.HiddenWorksheet_HiddenCalculatedValue_Column_Start + 2 - 1];
+            Microsoft.Office.Interop.Excel.Range rangeEnd = _hiddenWorksheet.Cells[_numFormulasManaged, (int)Constants.HiddenWorksheet_HiddenCalculatedValue_Column_Start + 2 - 1];
+            Microsoft.Office.Interop.Excel.Range rangeC = _hiddenWorksheet.get_Range(rangeStart, rangeEnd);
+            rangeStart = _hiddenWorksheet.Cells[1, (int)Constants.HiddenWorksheet_HiddenCalculatedValue_CDAPutCache_Column_Start];
+            rangeEnd = _hiddenWorksheet.Cells[_numFormulasManaged, (int)Constants.HiddenWorksheet_HiddenCalculatedValue_CDAPutCache_Column_Start];
+            Microsoft.Office.Interop.Excel.Range rangeCD_PAC = _hiddenWorksheet.get_Range(rangeStart, rangeEnd);
+            Microsoft.Office.Interop.Excel.Range rangeS = this.getRangeScratch();
+
+            System.Collections.ArrayList al = new System.Collections.ArrayList();
+            al.Add(rangeCD_PAC);
+            if (rangeS != null)
+                al.Add(rangeS);
+            return TableController.addToRange(rangeC, al, _hiddenWorksheet);
+        }
+
+        /// <summary>
+        /// Returns the formula column cell on the sheet row that matches the entry's position in
+        /// the cache, or null if no entry matches.
+        /// </summary>
+        public Microsoft.Office.Interop.Excel.Range getFormulaCell(Com.Sas.Ses.OfficeIntegration.View.CalculatedValue cv, TableController tc)
+        {
+            if (_numFormulasManaged <= 0) return null;
+
+            if (cv == null) return null;
+
+            bool thawOnReturn = false;
+            OriginalExcelSettings oes = null;
+            // When the cache is not loaded yet, freezing loads it. It is thawed without a refresh
+            // on every return path, since nothing here changes the cache.
+            if (getCache() == null)
+            {
+                oes = freeze();
+                thawOnReturn = true;
+            }
+            
+            string cr = ((Model.Crossing)cv).crossingCodes;
+            for (int i = 1; i <= _numFormulasManaged; i++)
+            {
+                try
+                {
+                    // Array is one-based...
+                    HiddenCalculatedValue h = (HiddenCalculatedValue)getCache()[i - 1];
+
+                    string hcr = h.crossing;
+                    string htn = h.tableName;
+
+                    if (hcr == null) 
+                        continue;
+
+                    if (htn == null) 
+                        continue;
+
+                    if (hcr.CompareTo(cr) == 0 && htn.CompareTo(tc.view.name) == 0)
+                    {
+                        if (thawOnReturn)
+                            thaw(oes, false);
+
+                        return (Microsoft.Office.Interop.Excel.Range)_hiddenWorksheet.Cells[i, (int)Constants.HiddenWorksheet_HiddenCalculatedValue_Column_Start + 2 - 1];
+                    }
+                }
+                catch { }
+            }
+
+            if (thawOnReturn)
+                thaw(oes, false);
+
+            return null;
+        }
+
+        /// <summary>
+        /// Reloads the cache without moving formulas, then drops entries whose table still exists
+        /// but whose crossing no longer appears among that table's calculated values.
+        /// </summary>
+        public void validate()
+        {
+            if (_bookController == null) return;
+
+            if (_numFormulasManaged <= 0) return;
+
+            // Loading with false leaves every formulaCellRow at -1, so no scratch formula is read
+            // in this method.
+            this.loadCache(false);
+
+            bool removed = false;
+            System.Collections.ArrayList actl = new System.Collections.ArrayList();
+
+            object o;
+            string cr = "";
+            HiddenCalculatedValue h = null;
+
+            // This list collects the entries that are no longer mapped, that is the ones to remove
+            // below.
+            System.Collections.ArrayList alValidHCVs = new System.Collections.ArrayList();
+            System.Collections.ArrayList alValidIdx = new System.Collections.ArrayList();
+            for (int i = 1; i <= _numFormulasManaged; i++)
+            {
+                o = null;
+
+                try
+                {
+                    // Array is one-based...
+                    h = (HiddenCalculatedValue)getCache()[i - 1];
+
+                    o = h.tableName;
+                }
+                catch { }
+
+                if (o != null)
+                {
+                    if (o is string)
+                    {
+                        // Entries whose table name resolves to nothing, or to something other than
+                        // a TableController, are left alone.
+                        ViewController vc = _bookController.getController((string)o);
+                        if (vc != null)
+                        {
+                            // This HCV exists for a table.
+                            if (vc is TableController)
+                            {
+                                // The HCV exists for a table which is there... 
+                                Com.Sas.Ses.OfficeIntegration.View.Table t = (Com.Sas.Ses.OfficeIntegration.View.Table)((TableController)vc).view;
+                                try
+                                {
+                                    cr = h.crossing;
+                                    // An entry with an empty crossing is kept.
+                                    if (cr == null || cr.Length <= 0)
+                                        continue;
+
+                                    if (t.calculatedValues != null && t.calculatedValues.Length > 0)
+                                    {
+                                        bool exists = false;
+                                        foreach(Com.Sas.Ses.OfficeIntegration.View.CalculatedValue cv in t.calculatedValues)
+                                        {
+                                            if (cr.CompareTo(((Model.Crossing)cv).crossingCodes) == 0)
+                                            {
+                                                // PLEASE NOTE -- There may by dups in the hcv table, and...
+                                                // there may be dups hcv's between the cv table and the hcv table.
+                                                if (actl.Contains(cv))
+                                                    break;
+
+                                                actl.Add(cv);
+                                                exists = true;
+                                                break;
+                                            }
+                                        }
+                                        if (exists)
+                                            continue;
+                                    }
+
+                                    // This HCV exists for a table which is there... 
+                                    // but this crossing is no longer in the table cell maps.
+                                    removed = true;
+                                    alValidHCVs.Add(h);
+                                    alValidIdx.Add(i - 1);
+                                }
+                                catch (System.Exception E)
+                                {
+                                    Model.Global.TraceException(E, string.Empty, Model.Global.DebugMessageLevel.None);
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+
+            // The first loop only collects entries. They are removed from the cache that is
+            // fetched after this purge, and then written back.
+            purgeCache();
+
+            if (removed)
+            {
+                OriginalExcelSettings oes = freeze();
+
+                System.Collections.ArrayList alC = getCache();
+
+                // The loop walks a copy, because alC.Remove changes the list that is being
+                // visited.
+                HiddenCalculatedValue[] ahcvC = (HiddenCalculatedValue[])alC.ToArray(typeof(HiddenCalculatedValue));
+                int idx = -1;
+                foreach (HiddenCalculatedValue cv in ahcvC)
+                {
+                    idx++;
+                    h = cv;
+                    if (h.crossing != null)
+                    {
+                        if (h.tableName != null)
+                        {
+                            // HCV exists for this table...
+                            // but for certain crossings no longer.
+                            // We must remove the HCV of those crossings.
+                            foreach (HiddenCalculatedValue hv in alValidHCVs)
+                            {
+                                if (hv.crossing != null)
+                                {
+                                    if (hv.tableName != null)
+                                    {
+                                        // The current HCV is one of those no longer mapped.
+                                        if (alValidIdx.Contains(idx) && h.crossing.CompareTo(hv.crossing) == 0 && h.tableName.CompareTo(hv.tableName) == 0)
+                                        {
+                                            alC.Remove(h);
+                                            break;
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+                thaw(oes, removed);
+            }
+        }
+
+        /// <summary>
+        /// Debug-only listing of the cache. The arrays are filled but only their values as logged
+        /// are used.
+        /// </summary>
+        private void dump(string originator)
+        {
+            System.Collections.ArrayList al = this.getCache();
+
+            Model.Global.DebugMessage("+ + +HWSFM dump: Originator is " + originator, Model.Global.DebugMessageLevel.High);
+
+            if (al == null)
+            {
+                Model.Global.DebugMessage("+ + +HWSFM dump: Cache not available.", Model.Global.DebugMessageLevel.High);
+                return;
+            }
+            Model.Global.DebugMessage("+ + +HWSFM dump: " + al.Count.ToString() + " formulas being managed by " + _refCtTrackingName + ".", Model.Global.DebugMessageLevel.High);
+            if (al.Count <= 0) return;
+
+            int ctf = al.Count;
+
+            Microsoft.Office.Interop.Excel.Range rangeScratch = this.getRangeScratch();
+
+            string[] SA = new string[ctf];
+            string[] SAF = new string[ctf];
+            string[] CD_PAC = new string[ctf];
+            string[] CD_GAC = new string[ctf];
+            string[] SAT = new string[ctf];
+
+            int ctr = 0;
+
+            foreach (HiddenCalculatedValue hcv in al)
+            {
+                Model.Global.DebugMessage("+ + + + +HCVM dump: HCV found at crossing " + hcv.crossing + " at formula cell row of " + hcv.formulaCellRow + " for table name " + hcv.tableName + ".", Model.Global.DebugMessageLevel.High);
+                SA[ctr] = hcv.crossing;
+
+                if (hcv.formulaCellRow != -1)
+                {
+                    SAF[ctr] = ((Microsoft.Office.Interop.Excel.Range)rangeScratch[hcv.formulaCellRow, 1]).getFormulaInvariantAsString();
+
+                    Model.Global.DebugMessage("+ + + + + + +HCVM dump: formula is " + SAF[ctr] + ".", Model.Global.DebugMessageLevel.High);
+                }
+                else
+                {
+                    SAF[ctr] = "";
+
+                    Model.Global.DebugMessage("+ + + + + + +HCVM dump: formula is not in scratch area (must be doing validation).", Model.Global.DebugMessageLevel.High);
+                }
+
+                CD_PAC[ctr] = "";
+                Model.Global.DebugMessage("+ + + + + + +HCVM dump: cdaPut is " + CD_PAC[ctr] + ".", Model.Global.DebugMessageLevel.High);
+
+                Model.Global.DebugMessage("+ + + + + + +HCVM dump: cdaGet is " + CD_GAC[ctr] + ".", Model.Global.DebugMessageLevel.High);
+
+                SAT[ctr] = hcv.tableName;
+
+                ctr++;
+            }
+        }
+
+        /// <summary>
+        /// Rewrites each cached crossing through the query of the table it belongs to. An entry is
+        /// skipped when its table is not found among the book's views or is not a Table.
+        /// </summary>
+        public void convertCrossings(HiddenCalculatedValueManager.ConvertType convertType)
+        {
+            if (_book == null) return;
+            if (_book.views == null || _book.views.Length <= 0) return;
+
+            OriginalExcelSettings oes = freeze();
+
+            bool converted = false;
+            System.Collections.ArrayList al = getCache();
+
+            if (al != null)
+            {
+                if (al.Count > 0)
+                {
+                    foreach (HiddenCalculatedValue hcv in getCache())
+                    {
+                        if (hcv.crossing != null)
+                        {
+                            if (hcv.tableName != null)
+                            {
+                                Model.Query q = null;
+
+                                foreach (Com.Sas.Ses.OfficeIntegration.View.View v in this._book.views)
+                                {
+                                    if (v.name.CompareTo(hcv.tableName) == 0)
+                                    {
+                                        if (v is Com.Sas.Ses.OfficeIntegration.View.Table)
+                                        {
+                                            q = ((Com.Sas.Ses.OfficeIntegration.View.Table)v).getQuery();
+                                            break;
+                                        }
+                                    }
+                                }
+
+                                if (q != null)
+                                {
+                                    string convCr;
+                                    if (convertType == ConvertType.IdToCode)
+                                    {
+                                        convCr = null;
+                                        // When the conversion from ID to code fails, the entry
+                                        // keeps its old crossing.
+                                        if (!Model.CrossingConvert.convertIdToCode(hcv.crossing, q, Model.CrossingStringType.CodeCrossing, out convCr))
+                                            continue;
+                                    }
+                                    else
+                                        convCr = Model.CrossingConvert.convertFrequency(hcv.crossing, q, Model.CrossingStringType.CodeCrossing);
+
+                                    // Only a real change marks the cache for rewriting on thaw.
+                                    if (hcv.crossing.CompareTo(convCr) != 0)
+                                    {
+                                        hcv.crossing = convCr;
+                                        converted = true;
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+
+            thaw(oes, converted);
+        }
+
+        /// <summary>
+        /// Converts a 1.1 version of the hidden worksheet into 1.3 format.
+        /// </summary>
+        /// <remarks>In 1.1, a column was added at the beginning of the hidden worksheet, which changed the location of column Formula, etc.
+        /// The version in BookController.WORKBOOK_VERSION was assigned to _book.workbookVersionOfSESWordIntegrationAssemblies, which was then
+        /// used to determine if this conversion needed to take place!  Today, we ignore the built in model's attribute and count the number 
+        /// of views instead.</remarks>
+        public void convert()
+        {
+            // Resetting the count makes the migrated entries start at the first row, replacing
+            // whatever the old layout left in the counted rows.
+            this._numFormulasManaged = 0;
+
+            if (this._book == null || this._book.views == null || this._book.views.Length <= 0)
+                return;
+
+            Microsoft.Office.Interop.Excel.Workbook wb = null;
+            try
+            {
+                // The workbook is reached through the hidden sheet because the per-table ranges
+                // are named at workbook level.
+                wb = (Microsoft.Office.Interop.Excel.Workbook)this._hiddenWorksheet.Parent;
+            }
+            catch { }
+            if (wb == null)
+                return;
+
+            OriginalExcelSettings oes = freeze();
+
+            bool refresh = false;
+            Microsoft.Office.Interop.Excel.Range rangeCV;
+            string sTn;
+
+            // We don't know how many tables were there... since we didn't have any clue it
+            // should be conequential.
+            // NOTE: We are not handling tables removed after upgrade to 1.1... That is 
+            // we are not moving thos records to the end cells.
+            foreach (Com.Sas.Ses.OfficeIntegration.View.View v in this._book.views)
+            {
+                if (v is Com.Sas.Ses.OfficeIntegration.View.Table)
+                {
+                    rangeCV = getCVRange((Com.Sas.Ses.OfficeIntegration.View.Table)v, wb);
+                    if (rangeCV != null)
+                    {
+                        sTn = v.name;
+                        refresh = true;
+                        // Each row of the old per-table range holds the crossing in column 1 and
+                        // the formula in column 2. Rows whose first cell is not a non-empty string
+                        // are skipped.
+                        bool allMoved = true;
+                        for (int i = 1; i <= rangeCV.Rows.Count; i++)
+                        {
+                            object o = ExcelRangeHelper.getValue((Microsoft.Office.Interop.Excel.Range)rangeCV[i, 1]);
+                            if (o != null)
+                            {
+                                if (o is string)
+                                {
+                                    string s = (string)o;
+                                    if (s != null && s.Length > 0)
+                                    {
+                                        bool moved = false;
+                                        try
+                                        {
+                                            HiddenCalculatedValue hcv = new HiddenCalculatedValue();
+                                            hcv.crossing = (string)o;
+
+                                            using (var excelObject = rangeCV.eoa_Worksheet())
+                                            {
+                                                // The old formula is copied into scratch, and its
+                                                // row is kept so that the next save writes it into
+                                                // the new layout.
+                                                hcv.formulaCellRow = moveFormula(excelObject.excelObject, ((Microsoft.Office.Interop.Excel.Range)rangeCV[i, 2]).getFormulaInvariantAsString(), false);
+                                            }
+
+                                            hcv.tableName = sTn;
+
+                                            getCache().Add(hcv);
+                                            moved = true;
+                                        }
+                                        catch { allMoved = false; }
+
+                                        // The old cells are cleared only after the copy above
+                                        // succeeded.
+                                        if (moved) try
+                                        {
+                                            ((Microsoft.Office.Interop.Excel.Range)rangeCV[i, 3]).Clear();
+                                            ((Microsoft.Office.Interop.Excel.Range)rangeCV[i, 1]).Clear();
+                                            ((Microsoft.Office.Interop.Excel.Range)rangeCV[i, 2]).Clear();
+                                        }
+                                        catch { }
+                                    }
+                                }
+                            }
+                        }
+                        // Only the name is removed; the cells were already cleared row by row.
+                        if (allMoved) deleteCVRange((Com.Sas.Ses.OfficeIntegration.View.Table)v, wb);
+                    }
+                }
+            }
+
+            // The workbook reference taken from Parent is released here. The hidden sheet itself
+            // is not released.
+            Helper.ReleaseComObject("HiddenCalculatedValueManager convert - Excel.Workbook", wb);
+
+            // refresh is true once any table had an old range, even if that range held no rows.
+            thaw(oes, refresh);
+        }
+
+        /// <summary>
+        /// Gets the CV Range of a table.
+        /// </summary>
+        /// <param name="t">The table for which to retrieve CV Range.</param>
+        /// <param name="wb">The Excel workbook containing this result collection.</param>
+        /// <returns>The Excel Range containing CVs for this table.</returns>
+        private Microsoft.Office.Interop.Excel.Range getCVRange(Com.Sas.Ses.OfficeIntegration.View.Table t, Microsoft.Office.Interop.Excel.Workbook wb)
+        {
+            if (t == null || wb == null)
+                return null;
+
+            // Old layouts named each table's range as the table name plus this suffix.
+            string name = t.name + Constants.CV_Table_Appender;
+
+            using (var worksheets = wb.eoa_Worksheets())
+            {
+                // Returns the range from the first worksheet that resolves the name. A sheet that
+                // does not know the name throws a COMException, and the search moves on to the
+                // next sheet.
+                foreach (Microsoft.Office.Interop.Excel.Worksheet hws in (COMObjectAccessIterator<Microsoft.Office.Interop.Excel.Worksheet>)worksheets)
+                {
+                    try
+                    {
+                        Microsoft.Office.Interop.Excel.Range range = hws.get_Range(name, Missing.Value);
+                        if (range != null)
+                        {
+                            return range;
+                        }
+                    }
+                    catch (System.Runtime.InteropServices.COMException)
+                    { }
+                }
+            }
+            return null; 
+        }
+
+        /// <summary>
+        /// Deletes the view's CV data range and attached range name.
+        /// </summary>
+        /// <param name="t">The table for which to delete the range.</param>
+        /// <param name="wb">The Excel workbook containing that table.</param>
+        private void deleteCVRange(Com.Sas.Ses.OfficeIntegration.View.Table t, Microsoft.Office.Interop.Excel.Workbook wb)
+        {
+            if (t == null || wb == null) return;
+
+            try
+            {
+                Microsoft.Office.Interop.Excel.Names names = wb.Names;
+                if (names != null)
+                {
+                    if (names.Count > 0)
+                    {
+                        // Names.Item is 1-based, hence i + 1.
+                        for (int i = 0; i < names.Count; i++)
+                        {
+                            Microsoft.Office.Interop.Excel.Name name = names.Item(i + 1, Missing.Value, Missing.Value);
+                            if (name.Name.CompareTo(t.name + Constants.CV_Table_Appender) == 0)
+                            {
+                                name.Delete();
+                            }
+                        }
+                    }
+                }
+            }
+            catch { }
+        }
+
+        /// <summary>
+        /// Represents an HCV object.
+        /// </summary>
+        /// <remarks>Each object represents a row in the hidden worksheet.</remarks>
+        private partial class HiddenCalculatedValue
+        {
+            public string crossing = null;
+            public string tableName = null;
+
+            public int formulaCellRow = -1;
+
+            public HiddenCalculatedValue()
+            {
+                // -1 marks an entry whose formula has not been placed in the scratch area.
+                formulaCellRow = -1;
+            }
+        }
+
+        private class CrossingInfo
+        {
+            public Model.AccountMember accountMember = null;
+            public string tuplesStr = null;
+            public string transformStr = null;
+        }
+
+        public enum ConvertType
+        {
+            Frequency,
+            IdToCode
+        }
+
+        private System.Collections.Hashtable _htCrossingInfo;
+    }
 }

@@ -1,4 +1,4 @@
-// Client framework, model part 2: write-back. A write goes through a consumer (the table, or the macro API's
+// Client framework, model: write-back. A write goes through a consumer (the table, or the macro API's
 // cube consumer) that checks the keyed-in value and says which provider the record goes to; the provider
 // makes the record, and at synchronisation sends the committed records to the server. The response handler
 // collects the results. WriteBackManager holds the records of a book between a transaction's end and the sync.

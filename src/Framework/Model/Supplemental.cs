@@ -1,4 +1,4 @@
-// Client framework, model part 2: supplemental data. A supplemental table lists detail lines (the members of a
+// Client framework, model: supplemental data. A supplemental table lists detail lines (the members of a
 // detail dimension) under an account cell of a source table, with measures (columns) per line; a provider keeps
 // the lines. The built-in provider is the server's supplemental schedules.
 using System;

@@ -1,4 +1,4 @@
-// Client framework, model part 2: allocation weighting. For each server dimension of a table's crossing, the
+// Client framework, model: allocation weighting. For each server dimension of a table's crossing, the
 // member the allocation weights are read at, and whether the user may change it.
 using System;
 using System.Linq;

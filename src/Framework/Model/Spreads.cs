@@ -1,4 +1,4 @@
-// Client framework, model part 2: spreads and adjustments. A spread takes a source value per line of the
+// Client framework, model: spreads and adjustments. A spread takes a source value per line of the
 // selection (the first cell of each row, or of each column) and distributes it over the line's other cells by
 // a pattern of weights; SpreadItem computes the new values, the table's controller writes them back.
 using System;

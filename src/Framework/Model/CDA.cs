@@ -1,4 +1,4 @@
-// Client framework, model part 2: CDA (cell data access) worksheet functions. A CDA query collects the
+// Client framework, model: CDA (cell data access) worksheet functions. A CDA query collects the
 // arguments of many CDA formulas of a sheet (addCDAQuery), gets their values from the server in one go
 // (execute) and answers each formula from its results (getCDAQuery). CDA.* answer one formula directly.
 using System;

@@ -1,4 +1,4 @@
-// Client framework, model part 2: cell comments. Comments are kept by the server per cube crossing and form set
+// Client framework, model: cell comments. Comments are kept by the server per cube crossing and form set
 // (or, for a report, per report id); a thread is a first comment with its replies. CellCommentManager is a
 // table's way to the server's comment service.
 using System;
