@@ -794,9 +794,9 @@ namespace PririTor
 							if (oldRezBoldFormula && dcam.isCommittedMember(data_r, data_c))
 							{
 								ptExcel.start("Range.CheckedCreate");
-								Excel.Range bangInAFlangeNaRBoldable = (Excel.Range)ws.Cells[startRow + chunkRowS - 1 + data_r, startColumn + chunkColS - 1 + data_c];
+								Excel.Range boldCell = (Excel.Range)ws.Cells[startRow + chunkRowS - 1 + data_r, startColumn + chunkColS - 1 + data_c];
 								ptExcel.end();
-								bFormula.Add(bangInAFlangeNaRBoldable);
+								bFormula.Add(boldCell);
 							}
 
 							//mix new and old - the two formatting calls intermingled (no bolding otherwise)
@@ -839,8 +839,8 @@ namespace PririTor
 						ptExcel.start("createRanges and Range.Font.Bold");
 						// Neighbouring cells are merged into a limited number of ranges, so that
 						// each property is set once per range and not once per cell.
-						var sebang = this.createRanges(bFormula, defaultLimitRangesToCombine);
-						foreach (Excel.Range r in sebang)
+						var combinedRanges = this.createRanges(bFormula, defaultLimitRangesToCombine);
+						foreach (Excel.Range r in combinedRanges)
 						{ 
 							r.Font.Bold = true;
 						}
@@ -849,31 +849,31 @@ namespace PririTor
 				}
 				if (bangNaRDateList.Count > 0)
 				{
-					var sebang = this.createRanges(bangNaRDateList, defaultLimitRangesToCombine);
-					foreach (Excel.Range r in sebang) {
+					var combinedRanges = this.createRanges(bangNaRDateList, defaultLimitRangesToCombine);
+					foreach (Excel.Range r in combinedRanges) {
                         r.NumberFormat = dateOnlyNumFmt;
                     }
 				}
 				if (bangNaRTimestampList.Count > 0)
 				{
-					var sebang = this.createRanges(bangNaRTimestampList, defaultLimitRangesToCombine);
-					foreach (Excel.Range r in sebang)
+					var combinedRanges = this.createRanges(bangNaRTimestampList, defaultLimitRangesToCombine);
+					foreach (Excel.Range r in combinedRanges)
 					{
                         r.NumberFormat = dateAndTimeNumFmt; 
                     }
 				}
 				if (bangNaRIntList.Count > 0)
 				{
-					var sebang = this.createRanges(bangNaRIntList, defaultLimitRangesToCombine);
-					foreach (Excel.Range r in sebang)
+					var combinedRanges = this.createRanges(bangNaRIntList, defaultLimitRangesToCombine);
+					foreach (Excel.Range r in combinedRanges)
 					{
                         r.NumberFormat = Constants.Excel_CellFormat_General;
                     }
 				} 
 				if (bangNaRStringList.Count > 0)
 				{
-					var sebang = this.createRanges(bangNaRStringList, defaultLimitRangesToCombine);
-					foreach (Excel.Range r in sebang)
+					var combinedRanges = this.createRanges(bangNaRStringList, defaultLimitRangesToCombine);
+					foreach (Excel.Range r in combinedRanges)
 					{
                         r.NumberFormat = Constants.Excel_CellFormat_Text;
 
