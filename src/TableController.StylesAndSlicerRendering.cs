@@ -118,7 +118,7 @@ namespace PririTor {
             int nRows = styleMap.GetLength(0), nCols = styleMap.GetLength(1);
             // Cell count of the whole block, e.g. 10 rows by 4 columns gives 40; compared with
             // largestRenderedVal to decide whether one style covers everything.
-            int drawer = nRows * nCols;
+            int cellCount = nRows * nCols;
             Microsoft.Office.Interop.Excel.Range tl = (Microsoft.Office.Interop.Excel.Range)ws.Cells[ecoordTL.row, ecoordTL.column];
             Microsoft.Office.Interop.Excel.Range br = (Microsoft.Office.Interop.Excel.Range)ws.Cells[ecoordTL.row + nRows - 1, ecoordTL.column + nCols - 1];
             Microsoft.Office.Interop.Excel.Range everything = ws.get_Range(tl, br);
@@ -195,7 +195,7 @@ namespace PririTor {
             // Only treat the most frequent value as a base style when its largest chunk reaches
             // nRows * nCols, i.e. it covers the whole block; otherwise no blanket style is applied
             // and every chunk is styled separately below.
-            if (largestRenderedVal >= drawer && compIntVal >= 0 && compIntVal < styleLookup.Count) {
+            if (largestRenderedVal >= cellCount && compIntVal >= 0 && compIntVal < styleLookup.Count) {
                 mostFrequentStyle = styleLookup[compIntVal];
                 mostFrequentChunks = chunks[compIntVal];
             }
@@ -245,7 +245,7 @@ namespace PririTor {
                 if (key >= 0 && key < styleLookup.Count) {
                     // Get all the variables on which to do the style and fill the list
                     List<CommonUtils.RenderChunkValue<int>> chunkLst = chunks[key];
-                    ArrayList pitchers = new ArrayList();
+                    ArrayList rangesToStyle = new ArrayList();
                     Style style = styleLookup[key];
                     if (chunkLst != null && chunkLst.Count > 0) {
                         foreach (CommonUtils.RenderChunkValue<int> aChunk in chunkLst) {
@@ -257,19 +257,19 @@ namespace PririTor {
                             ptRangeFetch.end();
                             ptExcel.end();
                             rangeFetches++;
-                            pitchers.Add(_er);
+                            rangesToStyle.Add(_er);
                         }
                     }
                     ptSmallRange.start();
                     // Do the style operation on the batch
-                    if (null != pitchers && pitchers.Count > 0) {
+                    if (null != rangesToStyle && rangesToStyle.Count > 0) {
                         ptExcel.start("createRanges and fill with '");
-                        foreach (Range _batter in createRanges(pitchers, defaultLimitRangesToCombine)) {
-                            if (style != null) _batter.Style = style.Name;
+                        foreach (Range combinedRange in createRanges(rangesToStyle, defaultLimitRangesToCombine)) {
+                            if (style != null) combinedRange.Style = style.Name;
                             // Unlike the base pass, data-no-query cells are not filled here; only
                             // error and read-protected cells get the apostrophe.
                             if (style == rsc.dataStyleErrorCell || style == rsc.dataStyleEntryReadProtectedMember) {
-                                ExcelRangeHelper.setValue(_batter, Constants.Character_Apostrophe);
+                                ExcelRangeHelper.setValue(combinedRange, Constants.Character_Apostrophe);
                             }
                         }
                         ptExcel.end();
