@@ -232,11 +232,11 @@ namespace PririTor
                   allocateValueForWriteback = tableView.getValueForWriteback(allocateValueForWriteback, balanceType, isStatistical);
 
                   ArrayList driverDimTypeByRank = new ArrayList();
-                  ArrayList driverMembeByRanker = new ArrayList();
+                  ArrayList driverMemberByRank = new ArrayList();
                   if (dialog.driverDimensions != null && dialog.driverDimensions.Length != 0)
                   {
                       driverDimTypeByRank.AddRange(dialog.driverDimensions);
-                      driverMembeByRanker.AddRange(dialog.driverMembers);
+                      driverMemberByRank.AddRange(dialog.driverMembers);
                   }
 
                   TupleHM[] tupletHM = null;
@@ -400,7 +400,7 @@ namespace PririTor
                                   req.otherMemberIdList = (int[])otherDTL.ToArray(typeof(int));
                                   req.otherReadMemberIdList = readCMembers;
                                   req.driverDimensionIdList = (int[])driverDimTypeByRank.ToArray(typeof(int));
-                                  req.driverMemberIdList = (int[])driverMembeByRanker.ToArray(typeof(int));
+                                  req.driverMemberIdList = (int[])driverMemberByRank.ToArray(typeof(int));
                                   req.asOfDate = 0;
                                   req.localeIdList = null;
                                   res = fmExcelService.allocateProportionally(req);

@@ -612,14 +612,14 @@ namespace PririTor
                 }
                 else
                 {
-                    var policeController = getBookController();
+                    var bc = getBookController();
                     using (var wsw = inputRange.eoa_Worksheet())
                     {
                         var ws = wsw.excelObject;
                         // When the cell the selection starts on belongs to another controller, the
                         // gesture crossed tables. The drag is skipped and the input range is
                         // cleared after the expert pivot.
-                        if ((policeController != null) && ((policeController.getController(new ExcelCoordinate(numRows, numColumns), ws) != this)))
+                        if ((bc != null) && ((bc.getController(new ExcelCoordinate(numRows, numColumns), ws) != this)))
                         {
                             doDragAndDrop = false;
                             canceled = true;

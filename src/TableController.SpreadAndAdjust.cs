@@ -321,8 +321,8 @@ namespace PririTor
               DataChunkCoordinate dcc = vc.toDataChunkCoordinate(dataChunk);
               Crossing cross = new Crossing(zTable.getQueriedCrossing(vc, false), zTable.getQuery());
 
-              QueryWriteBack zQwpb = new QueryWriteBack(zTable.book, handler, zTable, dcc, zTable.getQuery().cubeCode, cross, kvp.Value);
-              zTable.book.write(zTable, handler, zQwpb);
+              QueryWriteBack queryWriteBack = new QueryWriteBack(zTable.book, handler, zTable, dcc, zTable.getQuery().cubeCode, cross, kvp.Value);
+              zTable.book.write(zTable, handler, queryWriteBack);
             }
           }             
         }
@@ -640,10 +640,10 @@ namespace PririTor
                     // Check for overrides at time of write and commit
                     Crossing cross = new Crossing(t.getQueriedCrossing(viewCoordinate, false), t.getQuery());
 
-                    QueryWriteBack zQwpb = 
+                    QueryWriteBack queryWriteBack = 
                         new QueryWriteBack(t.book, wbrh, t, dcc, t.getQuery().cubeCode, cross, setValue);
 
-                    t.book.write(t, wbrh, zQwpb);
+                    t.book.write(t, wbrh, queryWriteBack);
                   }
                   // Add up all the cell values, we'll be recalculating if we need to adjust the other cells.
                   adjustedAreaValue = adjustedAreaValue + setValue;
