@@ -10,7 +10,6 @@ using Com.Sas.Ses.OfficeIntegration.Model;
 using Com.Sas.Ses.OfficeIntegration.View;
 using SAS.FM.Common;
 using SAS.Shared.MSOffice;
-using ExcelInternals = Microsoft.Office.Interop.Excel.Interior;
 
 
 namespace PririTor

@@ -14,7 +14,6 @@ using System.Diagnostics;
 using SAS.Shared.MSOffice;
 using Com.Sas.Ses.OfficeIntegration.Dialogs;
 using SAS.FM.ExcelAddin;
-using Excel2 = Microsoft.Office.Interop.Excel;
 
 namespace PririTor
 {
@@ -250,11 +249,11 @@ namespace PririTor
 
             if (_filterValidationRange != null)
             {
-                clearValidation(new List<Excel2.Range> { this._filterValidationRange });
+                clearValidation(new List<Excel.Range> { this._filterValidationRange });
             }
             if (_rankValidationRange != null)
             {
-                clearValidation(new List<Excel2.Range>() { this._rankValidationRange });
+                clearValidation(new List<Excel.Range>() { this._rankValidationRange });
             }
 
             Excel.Workbook workbook = this.getBookController().workbook;
