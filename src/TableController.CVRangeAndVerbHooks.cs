@@ -172,13 +172,13 @@ namespace PririTor
 	private bool affectsTableState( Verb v ) {
 		// Any verb added here is also bracketed by save-before and restore-after of shown
 		// calculated values.
-		if ( (v.id == 103)
-		     || (v.id == 104)
-			 || (v.id == 120)
-			 || (v.id == 7002)   // formatting
-			 || (v.id == 125)
-			 || (v.id == 106)
-			 || (v.id == 126)
+		if ( (v.id == Constants.TableController_Verb_Pivot_id)
+		     || (v.id == Constants.TableController_Verb_ShowMembers_id)
+			 || (v.id == Constants.TableController_Verb_ChangeResult_id)
+			 || (v.id == Constants.FMS_MainMenu_UpdateMetaData_id)
+			 || (v.id == Constants.TableController_Verb_FilterMembers_id)
+			 || (v.id == Constants.TableController_Verb_TableStyles_id)
+			 || (v.id == Constants.TableController_Verb_UnfilterMembers_id)
 			 || (v.id == Com.Sas.Ses.OfficeIntegration.View.Constants.Table_Verb_DrillDown_id)
 			 || (v.id == Com.Sas.Ses.OfficeIntegration.View.Constants.Table_Verb_DrillUp_id)
 			 || (v.id == Com.Sas.Ses.OfficeIntegration.View.Constants.Table_Verb_Expand_id)

@@ -820,9 +820,9 @@ namespace PririTor
         
         public override Boolean canDoVerb(ViewCoordinate vcoord, Verb v)
         {
-            // Hide member and verb 125 run at once on the whole selection through getVerbUserInfo.
+            // Hide member and filter members run at once on the whole selection through getVerbUserInfo.
             // false is returned so the default verb path does not run again.
-            if (v.id == Com.Sas.Ses.OfficeIntegration.View.Constants.Table_Verb_HideMember_id || v.id == 125)
+            if (v.id == Com.Sas.Ses.OfficeIntegration.View.Constants.Table_Verb_HideMember_id || v.id == Constants.TableController_Verb_FilterMembers_id)
             {
                 v.act(vcoord.row, vcoord.column, this.getVerbUserInfo(v));
                 return false;
