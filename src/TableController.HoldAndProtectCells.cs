@@ -356,7 +356,7 @@ namespace PririTor
             List<ExcelCoordinate> ecoordList = new List<ExcelCoordinate>();
             ExcelRangeHelper erh = new ExcelRangeHelper(range);
             // Flag 1 is passed here, while the note and format paths pass 5.
-            foreach (ExcelRangeWrapper erw in erh.Cells(1, true))
+            foreach (ExcelRangeWrapper erw in erh.Cells(ExcelRangeHelper.Request_ECoord, true))
             {
                 ExcelCoordinate ec = erw.ecoord;
                 ViewCoordinate vc = ec.toViewCoordinate(this);
@@ -393,7 +393,7 @@ namespace PririTor
             Table t = (Table)this.view;
             List<ExcelCoordinate> ecoordList = new List<ExcelCoordinate>();
             ExcelRangeHelper erh = new ExcelRangeHelper(range);
-            foreach (ExcelRangeWrapper erw in erh.Cells(1, true))
+            foreach (ExcelRangeWrapper erw in erh.Cells(ExcelRangeHelper.Request_ECoord, true))
             {
                 ExcelCoordinate ec = erw.ecoord;
                 ViewCoordinate vc = ec.toViewCoordinate(this);
@@ -520,7 +520,7 @@ namespace PririTor
 
             ExcelRangeHelper erh = new ExcelRangeHelper(range);
             List<Crossing> crossingsAL = new List<Crossing>();
-            foreach (ExcelRangeWrapper erw in erh.Cells(1, true))
+            foreach (ExcelRangeWrapper erw in erh.Cells(ExcelRangeHelper.Request_ECoord, true))
             {
                 ExcelCoordinate ec = erw.ecoord;
                 ViewCoordinate vc = ec.toViewCoordinate(this);

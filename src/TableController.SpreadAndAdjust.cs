@@ -423,7 +423,7 @@ namespace PririTor
         int dimIndex = -1;
         
         Member m = null;
-        foreach (ExcelRangeWrapper ecr in erh.Cells(1, true))
+        foreach (ExcelRangeWrapper ecr in erh.Cells(ExcelRangeHelper.Request_ECoord, true))
         {
           ExcelCoordinate ec = ecr.ecoord;
 
@@ -529,7 +529,7 @@ namespace PririTor
         // Now that we know the selection has only one member of each dimension on column and row we'll be
         // looping through every cell in the selection to get the sum total.
         double areaValue = 0;
-        foreach (ExcelRangeWrapper ecr in erh.Cells(1, true))
+        foreach (ExcelRangeWrapper ecr in erh.Cells(ExcelRangeHelper.Request_ECoord, true))
         {
           ExcelCoordinate ec = ecr.ecoord;
           double cellValue = 0;
@@ -594,7 +594,7 @@ namespace PririTor
         {
           // loop through all the cells in the selection.
           //
-          foreach (ExcelRangeWrapper ecr in erh.Cells(1, true))
+          foreach (ExcelRangeWrapper ecr in erh.Cells(ExcelRangeHelper.Request_ECoord, true))
           {
             ExcelCoordinate ec = ecr.ecoord;
             try

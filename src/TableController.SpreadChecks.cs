@@ -526,7 +526,7 @@ namespace PririTor
 				return destinationRangeDictionary;
 
 			ViewCoordinate currentAnchorVCoord = ViewCoordinate.Invalid;
-			foreach (ExcelRangeWrapper erange in erh.Cells(7, true))
+			foreach (ExcelRangeWrapper erange in erh.Cells(ExcelRangeHelper.Request_All, true))
 			{
 				ViewCoordinate currentDestVCoord = erange.ecoord.toViewCoordinate(view);
 				Object valueDisplay = this.getCellValue(currentDestVCoord);
@@ -578,7 +578,7 @@ namespace PririTor
 			List<double> doubleList = new List<double>();
 
 			ExcelRangeHelper erh = new ExcelRangeHelper(curRange);
-			foreach (ExcelRangeWrapper wrappy in erh.Cells(7, true))
+			foreach (ExcelRangeWrapper wrappy in erh.Cells(ExcelRangeHelper.Request_All, true))
 			{
 				if (wrappy.ecoord.isValid())
 				{
@@ -637,7 +637,7 @@ namespace PririTor
 			Table table = (Table)view;
 			DataChunk dataChunk = table.getDataChunk();
 
-			foreach (ExcelRangeWrapper wrappy in erh.Cells(1, true))
+			foreach (ExcelRangeWrapper wrappy in erh.Cells(ExcelRangeHelper.Request_ECoord, true))
 			{
 				ViewCoordinate vcoord = wrappy.ecoord.toViewCoordinate(table);
 				if (table.getChunk(vcoord) != dataChunk)
