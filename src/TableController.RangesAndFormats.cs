@@ -316,7 +316,7 @@ namespace PririTor
 		/// <summary>
 		/// Obtains a collection of ranges representing column ranges for a collection of ranges.
 		/// </summary>
-		internal Range[] createRanges(ArrayList ranges, int limit = 30)
+		internal Range[] createRanges(ArrayList ranges, int limit = defaultLimitRangesToCombine)
 		{
 			System.Collections.Generic.List<Range> rangesArray = null;
 			if(ranges != null && ranges.Count > 0) {
@@ -327,14 +327,14 @@ namespace PririTor
 		/// <summary>
 		/// Obtains a collection of ranges representing column ranges for a collection of ranges.
 		/// </summary>
-		internal Range[] createRanges(System.Collections.Generic.List<Range> ranges, int limit = 30)
+		internal Range[] createRanges(System.Collections.Generic.List<Range> ranges, int limit = defaultLimitRangesToCombine)
 		{
 			return createRanges(ranges, getWorksheet(), limit);
 		}
 		/// <summary>
 		/// Obtains a collection of ranges representing column ranges for a collection of ranges.
 		/// </summary>
-		private static Range[] createRanges(System.Collections.Generic.List<Range> ranges, Worksheet ws, int limit = 30)
+		private static Range[] createRanges(System.Collections.Generic.List<Range> ranges, Worksheet ws, int limit = defaultLimitRangesToCombine)
 		{
 			// A limit of zero or less, or a null list, yields null rather than an empty array.
 			if(limit <= 0)
