@@ -80,7 +80,7 @@ namespace PririTor
 
             // This resets the indent left by the header style, so that only the computed indents
             // below apply.
-            range.IndentLevel = (object)0;
+            range.IndentLevel = 0;
 
             int chunkWidth = ch.width;
             int chunkHeight = ch.height;
@@ -417,7 +417,7 @@ namespace PririTor
         {
             // The indent level is reset to 0 after the style is applied.
             ApplicationController.setExcelStyle(wb, table.styleColumnHeader, range);
-            range.IndentLevel = (object)0;
+            range.IndentLevel = 0;
 
             ptColumnDrillable.start();
             if (table.styleColumnDrillableHeader != null && rsc.columnStyleDrillable != null)
