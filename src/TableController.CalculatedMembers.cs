@@ -88,7 +88,6 @@ namespace PririTor
                     Hierarchy h = qh.getMetaDataHierarchy(query.cube, query);
                     if (alExclusionTypeRoles.Contains(h.dimensionTypeRole))
                         continue;
-                    //Part of FMWIN-1108
                     if (h.dimensionTypeRole == 11 && !qh.hasMainBlock())
                         continue;
                     alHierarchy.Add(h);
@@ -101,7 +100,6 @@ namespace PririTor
                     Hierarchy h = qh.getMetaDataHierarchy(query.cube, query);
                     if (alExclusionTypeRoles.Contains(h.dimensionTypeRole))
                         continue;
-                    //Part of FMWIN-1108
                     if (h.dimensionTypeRole == 11 && !qh.hasMainBlock())
                         continue;
                     alHierarchy.Add(h);
@@ -116,7 +114,6 @@ namespace PririTor
                         Hierarchy h = qh.getMetaDataHierarchy(query.cube, query);
                         if (alExclusionTypeRoles.Contains(h.dimensionTypeRole))
                             continue;
-                        //Part of FMWIN-1108
                         if (h.dimensionTypeRole == 11 && !qh.hasMainBlock())
                             continue;
                         alHierarchy.Add(h);
@@ -136,16 +133,12 @@ namespace PririTor
                 cmd._selectedMember = null;
 
                 /**
-                 * FMWIN - 1131 (If we do not store the row and column on the CM UserInfo, the CMEvaluator 
-                 * will barf while doing CDA substitution)
+                 * If we do not store the row and column on the CM UserInfo, the CMEvaluator
+                 * will barf while doing CDA substitution.
                  */
 
                 cmd._nRow = vcoord.row;
                 cmd._nColumn = vcoord.column;
-
-                /**************************************************
-                 * FMWIN-1131 --> END
-                 **************************************************/
 
                 if (chunk != null)
                 {
@@ -714,8 +707,8 @@ namespace PririTor
 
         // This is the new validateFormula method, which runs on the ExcelFormulaParser rewrite code.
         // As dicussed before, this code will run in parallel with the old validateFormula code, so that
-        // we can flush out any issues which might have remained uncaught while the ExcelFormulaParser
-        // rewrite code went into Phase 3.
+        // we can flush out any issues which might have remained uncaught in the ExcelFormulaParser
+        // rewrite code.
         private bool newValidateFormula(string strFormulaIn, out string strReason, CalculatedMemberData cmd)
         {
             // We need to pass in a formula in the format "=fmValue(...)" to the parser. This is

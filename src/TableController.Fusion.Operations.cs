@@ -386,7 +386,7 @@ namespace PririTor
 
         /// <summary>
         /// This method is called by the reallocate context menu.
-        /// JIGSAW-12012 : This is a copy of UnDoCustomWriteBack with Reallocate logic calling into the ODCS ReallocateTable service
+        /// This is a copy of UnDoCustomWriteBack with Reallocate logic calling into the ODCS ReallocateTable service
         /// REQUIRES CONTEXT OF TABLE -> need to gather search constraints for the query
         /// </summary>
         /// <param name="row_View">Note that this value is always zero if the query is not an Hyperion query.</param>
