@@ -88,7 +88,7 @@ namespace PririTor
                     Hierarchy h = qh.getMetaDataHierarchy(query.cube, query);
                     if (alExclusionTypeRoles.Contains(h.dimensionTypeRole))
                         continue;
-                    if (h.dimensionTypeRole == 11 && !qh.hasMainBlock())
+                    if (h.dimensionTypeRole == DimensionTypeRoles.TimeRoleId && !qh.hasMainBlock())
                         continue;
                     alHierarchy.Add(h);
                 }
@@ -100,7 +100,7 @@ namespace PririTor
                     Hierarchy h = qh.getMetaDataHierarchy(query.cube, query);
                     if (alExclusionTypeRoles.Contains(h.dimensionTypeRole))
                         continue;
-                    if (h.dimensionTypeRole == 11 && !qh.hasMainBlock())
+                    if (h.dimensionTypeRole == DimensionTypeRoles.TimeRoleId && !qh.hasMainBlock())
                         continue;
                     alHierarchy.Add(h);
                 }
@@ -114,7 +114,7 @@ namespace PririTor
                         Hierarchy h = qh.getMetaDataHierarchy(query.cube, query);
                         if (alExclusionTypeRoles.Contains(h.dimensionTypeRole))
                             continue;
-                        if (h.dimensionTypeRole == 11 && !qh.hasMainBlock())
+                        if (h.dimensionTypeRole == DimensionTypeRoles.TimeRoleId && !qh.hasMainBlock())
                             continue;
                         alHierarchy.Add(h);
                     }

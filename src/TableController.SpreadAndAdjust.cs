@@ -469,16 +469,16 @@ namespace PririTor
           int dimTypeId = qh.getDimTypeId(q);
 
           Hierarchy h = qh.getMetaDataHierarchy(table.getQuery().cube, table.getQuery());
-          // A dimension with role 18 or 5 spanning more than one member makes the whole range
-          // fail. Role 11 only records whether several members are present.
-          if (h.dimensionTypeRole == 18 || h.dimensionTypeRole == 5)
+          // A frequency or currency dimension spanning more than one member makes the whole range
+          // fail. A time dimension only records whether several members are present.
+          if (h.dimensionTypeRole == DimensionTypeRoles.FrequencyRoleId || h.dimensionTypeRole == DimensionTypeRoles.CurrencyRoleId)
           {
             if (moreThanOneMemberInRange(table, erh, dimTypeId, false)) return false;
 
           }
-          else if (h.dimensionTypeRole == 11)
+          else if (h.dimensionTypeRole == DimensionTypeRoles.TimeRoleId)
           {
-            // Each role-11 hierarchy overwrites the flag, so the last such hierarchy checked (row
+            // Each time hierarchy overwrites the flag, so the last such hierarchy checked (row
             // before column) decides its value.
             moreThanOneTimeMember = moreThanOneMemberInRange(table, erh, dimTypeId, false);
           }
@@ -489,12 +489,12 @@ namespace PririTor
           int dimTypeId = qh.getDimTypeId(q);
 
           Hierarchy h = qh.getMetaDataHierarchy(table.getQuery().cube, table.getQuery());
-          if (h.dimensionTypeRole == 18 || h.dimensionTypeRole == 5)
+          if (h.dimensionTypeRole == DimensionTypeRoles.FrequencyRoleId || h.dimensionTypeRole == DimensionTypeRoles.CurrencyRoleId)
           {
             if (moreThanOneMemberInRange(table, erh, dimTypeId, true)) return false;
 
           }
-          else if (h.dimensionTypeRole == 11)
+          else if (h.dimensionTypeRole == DimensionTypeRoles.TimeRoleId)
           {
             moreThanOneTimeMember = moreThanOneMemberInRange(table, erh, dimTypeId, true);
           }

@@ -119,13 +119,13 @@ namespace PririTor
 
 			foreach (TupleHM thm in tcrossing)
 			{
-				// Role 18 supplies the frequency member code and role 1 the account member; other
+				// The frequency role supplies the frequency member code and the account role the account member; other
 				// roles are ignored.
-				if (thm.hierarchy.dimensionTypeRole == 18)
+				if (thm.hierarchy.dimensionTypeRole == DimensionTypeRoles.FrequencyRoleId)
 					frequency = thm.member.Code;
-				else if (thm.hierarchy.dimensionTypeRole == 1)
+				else if (thm.hierarchy.dimensionTypeRole == DimensionTypeRoles.AccountRoleId)
 				{
-					// The cast assumes every member of a role 1 hierarchy is an AccountMember; any
+					// The cast assumes every member of an account-role hierarchy is an AccountMember; any
 					// other member type throws here.
 					AccountMember aMember = (AccountMember) thm.member;
 					isStatNFL = aMember.isStatisticalNonFrequency();
