@@ -276,13 +276,13 @@ namespace PririTor
 				// pattern.
 				string dateAndTimeNumFmt = dinfo.ShortDatePattern + " " + timeOnlyNumFmt;
 
-				ArrayList bangNaRDateList = new ArrayList();
-				ArrayList bangNaRTimestampList = new ArrayList();
-				ArrayList bangNaRIntList = new ArrayList();
-				ArrayList bangNaRStringList = new ArrayList();
+				ArrayList dateCells = new ArrayList();
+				ArrayList timestampCells = new ArrayList();
+				ArrayList intCells = new ArrayList();
+				ArrayList stringCells = new ArrayList();
                 // String values that parse as numbers are remembered here. They are written again
                 // after the Text number format is applied, so that Excel keeps them as text.
-                Dictionary<DataChunkCoordinate, string> xxForStrings = new Dictionary<DataChunkCoordinate, string>(colsToRender);
+                Dictionary<DataChunkCoordinate, string> numericLookingStrings = new Dictionary<DataChunkCoordinate, string>(colsToRender);
 
 				bool triggerServer = false;
 				if (table.book != null && table.book.serverProvider != null)
@@ -353,22 +353,22 @@ namespace PririTor
 							if (dcam.isDateMember(bits))
 							{
 								Excel.Range rng = (Excel.Range)ws.Cells[r, c];
-								bangNaRDateList.Add(rng);
+								dateCells.Add(rng);
 							}
 							else if (dcam.isTimestampMember(bits))
 							{
 								Excel.Range rng = (Excel.Range)ws.Cells[r, c];
-								bangNaRTimestampList.Add(rng);
+								timestampCells.Add(rng);
 							}
 							else if (dcam.isIntMember(bits))
 							{
 								Excel.Range rng = (Excel.Range)ws.Cells[r, c];
-								bangNaRIntList.Add(rng);
+								intCells.Add(rng);
 							}
 							else if (dcam.isStringMember(bits))
 							{
 								Excel.Range rng = (Excel.Range)ws.Cells[r, c];
-								bangNaRStringList.Add(rng);
+								stringCells.Add(rng);
 							}
 
 							if (hasCalculatedMembers && dcam.isCalculatedMember(bits))
@@ -430,7 +430,7 @@ namespace PririTor
 								double result;
 								if (double.TryParse(stringFormula, out result))
 								{
-									xxForStrings.Add(new DataChunkCoordinate(data_r, data_c), stringFormula);
+									numericLookingStrings.Add(new DataChunkCoordinate(data_r, data_c), stringFormula);
 								}
 							}
 						}
@@ -847,32 +847,32 @@ namespace PririTor
 						ptExcel.end();
 					}
 				}
-				if (bangNaRDateList.Count > 0)
+				if (dateCells.Count > 0)
 				{
-					var combinedRanges = this.createRanges(bangNaRDateList, defaultLimitRangesToCombine);
+					var combinedRanges = this.createRanges(dateCells, defaultLimitRangesToCombine);
 					foreach (Excel.Range r in combinedRanges) {
                         r.NumberFormat = dateOnlyNumFmt;
                     }
 				}
-				if (bangNaRTimestampList.Count > 0)
+				if (timestampCells.Count > 0)
 				{
-					var combinedRanges = this.createRanges(bangNaRTimestampList, defaultLimitRangesToCombine);
+					var combinedRanges = this.createRanges(timestampCells, defaultLimitRangesToCombine);
 					foreach (Excel.Range r in combinedRanges)
 					{
                         r.NumberFormat = dateAndTimeNumFmt; 
                     }
 				}
-				if (bangNaRIntList.Count > 0)
+				if (intCells.Count > 0)
 				{
-					var combinedRanges = this.createRanges(bangNaRIntList, defaultLimitRangesToCombine);
+					var combinedRanges = this.createRanges(intCells, defaultLimitRangesToCombine);
 					foreach (Excel.Range r in combinedRanges)
 					{
                         r.NumberFormat = Constants.Excel_CellFormat_General;
                     }
 				} 
-				if (bangNaRStringList.Count > 0)
+				if (stringCells.Count > 0)
 				{
-					var combinedRanges = this.createRanges(bangNaRStringList, defaultLimitRangesToCombine);
+					var combinedRanges = this.createRanges(stringCells, defaultLimitRangesToCombine);
 					foreach (Excel.Range r in combinedRanges)
 					{
                         r.NumberFormat = Constants.Excel_CellFormat_Text;
@@ -887,7 +887,7 @@ namespace PririTor
 							// saved string.
 							DataChunkCoordinate r_coords = rw.ecoord.toViewCoordinate(view).toDataChunkCoordinate(view);
                             string valueToSetTo;
-                            if (xxForStrings.TryGetValue(r_coords, out valueToSetTo))
+                            if (numericLookingStrings.TryGetValue(r_coords, out valueToSetTo))
                             {
                                 rw.range.setFormulaInvariantAsString(valueToSetTo);
                             }
