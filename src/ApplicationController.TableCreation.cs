@@ -57,11 +57,11 @@ namespace PririTor
 
             // Each palette index is overwritten with the RGB shown. ToWin32 converts to Excel's
             // BGR integer; for example, RGB(204, 229, 255) becomes 0xFFE5CC.
-            wb.set_Colors( 37, ColorTranslator.ToWin32( Color.FromArgb(204, 229, 255) ) ); 
-            wb.set_Colors( 22, ColorTranslator.ToWin32( Color.FromArgb(255, 224, 224) ) );
-            wb.set_Colors( 15, ColorTranslator.ToWin32( Color.FromArgb(239, 239, 239) ) );
-            wb.set_Colors( 36, ColorTranslator.ToWin32( Color.FromArgb(255, 255, 204) ) );
-            wb.set_Colors( 51, ColorTranslator.ToWin32( Color.FromArgb(204, 204, 255) ) );
+            wb.set_Colors( Constants.Pallete_Header_Index, ColorTranslator.ToWin32( Color.FromArgb(Constants.Header_Color_R, Constants.Header_Color_G, Constants.Header_Color_B) ) ); 
+            wb.set_Colors( Constants.Pallete_Error_Index, ColorTranslator.ToWin32( Color.FromArgb(Constants.Error_Color_R, Constants.Error_Color_G, Constants.Error_Color_B) ) );
+            wb.set_Colors( Constants.Pallete_Data_Entry_Index, ColorTranslator.ToWin32( Color.FromArgb(Constants.Data_Entry_Color_R, Constants.Data_Entry_Color_G, Constants.Data_Entry_Color_B) ) );
+            wb.set_Colors( Constants.Pallete_Data_Writable_Index, ColorTranslator.ToWin32( Color.FromArgb(Constants.Data_Writable_Color_R, Constants.Data_Writable_Color_G, Constants.Data_Writable_Color_B) ) );
+            wb.set_Colors( Constants.Pallete_Data_Held_Index, ColorTranslator.ToWin32( Color.FromArgb(Constants.Data_Held_Color_R, Constants.Data_Held_Color_G, Constants.Data_Held_Color_B) ) );
             
             DisplaySettingExcelMapper.createWorkbookStyleFromLocationDisplaySetting( wb,
                                                                                     Constants.StyleName_EntryDataHeldCell,
