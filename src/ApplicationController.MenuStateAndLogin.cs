@@ -45,237 +45,237 @@ namespace PririTor
       {
         // Each case asks the state provider for one client state item and compares the result with
         // ClientStateEnabled, so any other state, not only a disabled one, turns the item off.
-        case 7006 /*MenuIdRowExpand*/:
+        case Constants.FMS_MainMenu_Login_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.RowExpand, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7005 /*MenuIdRowCollapse*/:
+        case Constants.FMS_MainMenu_Test_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.RowCollapse, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7003 /*MenuIdColExpand*/:
+        case Constants.FMS_MainMenu_SaveTemplate_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.ColExpand, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           // Column expand and collapse are also forced off for a read-only book, even when the
           // state provider reports them enabled. A missing controller or book skips this override.
           if (bc != null && bc.book != null && bc.book.readOnly == true)
             enabled = false;
           break;
-        case 7018 /*MenuIdColCollapse*/:
+        case Constants.FMS_MainMenu_SaveUserForm_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.ColCollapse, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           if (bc != null && bc.book != null && bc.book.readOnly == true)
             enabled = false;
           break;
-        case 7009 /*MenuIdRowSelectorSet*/:
+        case Constants.FMS_MainMenu_InsertDataEntryTable_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.RowSelectorSet, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7004 /*MenuIdColSelectorSet*/:
+        case Constants.FMS_MainMenu_CreateTable_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.ColSelectorSet, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7068 /*MenuIdColumnAggregation*/:
+        case Constants.FMS_MainMenu_InsertSupplementalTable_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.Aggregation, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           // For toggle items buttonstate comes from a separate itemButtonState query, so an item
           // can show as pressed while it is disabled.
           buttonstate = (sp.itemButtonState(SASOfficeIntegrationModel.ClientStateItem.Aggregation) == SASOfficeIntegrationModel.ClientState.ClientStateButtonDown);
           break;
-        case 7069 /*MenuIdRowAggregation*/:
+        case Constants.FMS_MainMenu_SaveSupplementalTable_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.RowAggregation, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           buttonstate = (sp.itemButtonState(SASOfficeIntegrationModel.ClientStateItem.RowAggregation) == SASOfficeIntegrationModel.ClientState.ClientStateButtonDown);
           break;
-        case 7079 /*MenuIdAggregateOwners*/:
+        case Constants.FMS_MainMenu_SuppDataProvider_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.SummedOwners, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           buttonstate = (sp.itemButtonState(SASOfficeIntegrationModel.ClientStateItem.SummedOwners) == SASOfficeIntegrationModel.ClientState.ClientStateButtonDown);
           break;
-        case 7070 /*MenuIdCellBreakback*/:
+        case Constants.FMS_MainMenu_New_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.BreakbackOn, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           buttonstate = (sp.itemButtonState(SASOfficeIntegrationModel.ClientStateItem.BreakbackOn) == SASOfficeIntegrationModel.ClientState.ClientStateButtonDown);
           break;
-        case 7078 /*MenuIdRowHide*/:
+        case Constants.FMS_MainMenu_Delete_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.HideRows, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           buttonstate = (sp.itemButtonState(SASOfficeIntegrationModel.ClientStateItem.HideRows) == SASOfficeIntegrationModel.ClientState.ClientStateButtonDown);
           break;
-        case 7080 /*MenuIdColumnHide*/:
+        case Constants.FMS_MainMenu_Edit_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.HideColumns, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           buttonstate = (sp.itemButtonState(SASOfficeIntegrationModel.ClientStateItem.HideColumns) == SASOfficeIntegrationModel.ClientState.ClientStateButtonDown);
           break;
-        case 7116 /*MenuIdToggleCommentIndicators*/:
+        case Constants.FMS_MainMenu_SuppCopy_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.ShowCommentIndicators, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           buttonstate = (sp.itemButtonState(SASOfficeIntegrationModel.ClientStateItem.ShowCommentIndicators) == SASOfficeIntegrationModel.ClientState.ClientStateButtonDown);
           break;
-        case 7117 /*MenuIdTogglePromptIndicators*/:
+        case Constants.FMS_MainMenu_SuppPaste_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.ShowPromptIndicators, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           buttonstate = (sp.itemButtonState(SASOfficeIntegrationModel.ClientStateItem.ShowPromptIndicators) == SASOfficeIntegrationModel.ClientState.ClientStateButtonDown);
           break;
-        case 7008 /*MenuIdColSelectorGet*/:
+        case Constants.FMS_MainMenu_CreateCDATable_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.ColSelectorGet, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7063 /*MenuIdColSelectorClean*/:
+        case Constants.FMS_MainMenu_GoOffline_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.ColSelectorClean, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7012 /*MenuIdExcelSendWorkflowByMenu*/:
+        case Constants.FMS_MainMenu_MemberBrowser_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.SendWorkflowByMenu, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7071 /*MenuIdRemove*/:
+        case Constants.FMS_MainMenu_ValidateForWeb_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.Remove, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7077 /*MenuIdSelectVariance*/:
+        case Constants.FMS_MainMenu_Publish_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.VarianceSelect, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7001 /*MenuIdRowSetGet*/:
+        case Constants.FMS_MainMenu_Refresh_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.RowSetGet, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7031 /*MenuIdRowSetReview*/:
+        case Constants.FMS_MainMenu_UnfilterMembers_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.RowSetReview, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7030 /*MenuIdRowSetClear*/:
+        case Constants.FMS_MainMenu_FilterMembers_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.RowSetClear, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7020 /*MenuIdColSetGet*/:
+        case Constants.FMS_MainMenu_DrillDown_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.ColSetGet, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7021 /*MenuIdColSetClear*/:
+        case Constants.FMS_MainMenu_DrillUp_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.ColSetClear, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7022 /*MenuIdColSetReview*/:
+        case Constants.FMS_MainMenu_Expand_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.ColSetReview, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7027 /*MenuIdPOVSetGet*/:
+        case Constants.FMS_MainMenu_ExpandAll_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.POVSetGet, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7023 /*MenuIdPOVSetClear*/:
+        case Constants.FMS_MainMenu_Collapse_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.POVSetClear, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7026 /*MenuIdPOVSetReview*/:
+        case Constants.FMS_MainMenu_HideMember_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.POVSetReview, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7072 /*MenuIdObjectInsertRemove*/:
+        case Constants.FMS_MainMenu_AdjustValues_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.ObjectInsertRemove, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7074 /*MenuIdObjectEdit*/:
+        case Constants.FMS_MainMenu_Spread_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.ObjectEdit, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7073 /*MenuIdEditMode*/:
+        case Constants.FMS_MainMenu_RepeatSpread_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.EditMode, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7038 /*MenuIdWSInsertRemove*/:
+        case Constants.FMS_MainMenu_Spreads_id:
           // This item takes its state from ObjectEdit, the same item that 7074 uses, so the two
           // always enable together.
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.ObjectEdit, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7046 /*MenuIdShareWorkbook*/:
+        case Constants.FMS_MainMenu_Unassign_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.ShareWorkbook, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7047 /*MenuIdStopShareWorkbook*/:
+        case Constants.FMS_MainMenu_Allocate_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.StopShareWorkbook, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7089 /*MenuIdShareTempWorkbook*/:
+        case Constants.FMS_MainMenu_AllocationWeighting_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.ShareTempWorkbook, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7090 /*MenuIdStopShareTempWorkbook*/:
+        case Constants.FMS_MainMenu_Realloc_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.StopShareTempWorkbook, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7118 /*MenuIdSendEmailToAllShared*/:
+        case Constants.FMS_MainMenu_ReallocTable_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.SendEmailNotificationToAllShared, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7029 /*MenuIdRowSetBreakback*/:
+        case Constants.FMS_MainMenu_ShowMembers_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.RowSetBreakback, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7082 /*MenuIdRejectionStatusClear*/:
+        case Constants.FMS_MainMenu_FormatMembers_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.RejectionStatusClear, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7054 /*MenuIdExtractLinkedObjects*/:
+        case Constants.FMS_MainMenu_ShowMemberFormula_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.ExtractLinkedObjects, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7056 /*MenuIdCommentNew*/:
+        case Constants.FMS_MainMenu_CopyTable_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.NewComment, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7057 /*MenuIdCommentHide*/:
+        case Constants.FMS_MainMenu_ExportToCDA_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.HideComment, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7048 /*MenuIdWritebackAssignments*/:
+        case Constants.FMS_MainMenu_SaveModifications_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.WriteBackAssignments, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7049 /*MenuIdWritebackOn*/:
+        case Constants.FMS_MainMenu_Edit_Clear_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.WriteBackOn, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7052 /*MenuIdWritebackNow*/:
+        case Constants.FMS_MainMenu_TableProperties_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.WriteBackNow, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7053 /*MenuIdWritebackSubmit*/:
+        case Constants.FMS_MainMenu_CellInformation_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.WriteBackSubmit, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7084 /*MenuIdExportWithWriteback */:
+        case Constants.FMS_MainMenu_Comments_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.ExportWithWriteback, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           buttonstate = (sp.itemButtonState(SASOfficeIntegrationModel.ClientStateItem.ExportWithWriteback) == SASOfficeIntegrationModel.ClientState.ClientStateButtonDown);
           break;
-        case 7060 /*MenuIdReportFormat*/:
+        case Constants.FMS_MainMenu_ShowDetails_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.ReportFormat, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 101 /*MenuIdGetRowSets*/:
+        case Constants.BookController_Verb_ConvertToCDA_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.ShellSelected, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7032:
+        case Constants.FMS_MainMenu_Pivot_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.ColSetBreakback, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7061:
+        case Constants.FMS_MainMenu_ShowCalculatedMembers_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.ReportFormatClear, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7055:
+        case Constants.FMS_MainMenu_ExportTableAsHTML_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.RefreshLinkedObjects, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7113:
+        case Constants.FMS_MainMenu_ProtectMenu_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.ShowMemberCodesToggle, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           buttonstate = (sp.itemButtonState(SASOfficeIntegrationModel.ClientStateItem.ShowMemberCodesToggle) == SASOfficeIntegrationModel.ClientState.ClientStateButtonDown);
           break;
-        case 7087:
+        case Constants.FMS_MainMenu_ProtectCell_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.AutoFitColumnsToggle, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           buttonstate = (sp.itemButtonState(SASOfficeIntegrationModel.ClientStateItem.AutoFitColumnsToggle) == SASOfficeIntegrationModel.ClientState.ClientStateButtonDown);
           break;
-        case 7088:
+        case Constants.FMS_MainMenu_UnprotectCell_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.AutoFitRowsToggle, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           buttonstate = (sp.itemButtonState(SASOfficeIntegrationModel.ClientStateItem.AutoFitRowsToggle) == SASOfficeIntegrationModel.ClientState.ClientStateButtonDown);
           break;
-        case 7085:
+        case Constants.FMS_MainMenu_UnprotectAllCells_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.ExportWithFormatting, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           buttonstate = (sp.itemButtonState(SASOfficeIntegrationModel.ClientStateItem.ExportWithFormatting) == SASOfficeIntegrationModel.ClientState.ClientStateButtonDown);
           break;
-        case 7086:
+        case Constants.FMS_MainMenu_EditProtectionMap_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.ExportWithComments, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           buttonstate = (sp.itemButtonState(SASOfficeIntegrationModel.ClientStateItem.ExportWithComments) == SASOfficeIntegrationModel.ClientState.ClientStateButtonDown);
           break;
-        case 7091:
+        case Constants.FMS_MainMenu_VisibilityRules_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.ShowSharedStatusToggle, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           buttonstate = (sp.itemButtonState(SASOfficeIntegrationModel.ClientStateItem.ShowSharedStatusToggle) == SASOfficeIntegrationModel.ClientState.ClientStateButtonDown);
           break;
         // Login and Exit must stay reachable in every state, including logged off, so they are
         // forced on without asking the state provider.
-        case 7017 /*MenuIdLogin*/:
-        case 7059 /*MenuIdExit*/:
+        case Constants.FMS_MainMenu_Help_id:
+        case Constants.FMS_MainMenu_About_id:
           enabled = true;
           break;
-        case 7002 /*MenuIdShell*/:
-        case 7007 /*MenuIdRowInsertRemove*/:
-        case 7010 /*MenuIdColInsertRemove*/:
-        case 7011 /*MenuIdRowSetInsertRemove*/:
-        case 7013 /*MenuIdColSetInsertRemove*/:
-        case 7014 /*MenuIdColPromptInsertRemove*/:
-        case 7015 /*MenuIdPOVSetInsertRemove*/:
-        case 7016 /*MenuIdPOVInsertRemove*/:
-        case 7019 /*MenuIdRowPromptInsertRemove*/:
-        case 7024 /*MenuIdGoOffline*/:
-        case 7025 /*MenuIdGoOnline*/:
-        case 7028 /*MenuIdLogOff*/:
-        case 7033 /*MenuIdMassCreateDimensions*/:
+        case Constants.FMS_MainMenu_UpdateMetaData_id:
+        case Constants.FMS_MainMenu_Logout_id:
+        case Constants.FMS_MainMenu_PublishFMSReport_id:
+        case Constants.FMS_MainMenu_SubmitForm_id:
+        case Constants.FMS_MainMenu_BuildMeasure_id:
+        case Constants.FMS_MainMenu_CreatePrintableReport_id:
+        case Constants.FMS_MainMenu_ExportToXBRL_id:
+        case Constants.FMS_MainMenu_DisplayServerInfo_id:
+        case Constants.FMS_MainMenu_Finance_id:
+        case Constants.FMS_MainMenu_DrillDetail_id:
+        case Constants.FMS_MainMenu_ReverseNavigationDirection_id:
+        case Constants.FMS_MainMenu_Actions_id:
+        case Constants.FMS_MainMenu_TableStyles_id:
         case 7034 /*MenuIdImportMatrix*/:
         case 7035 /*MenuIdExportMatrix*/:
         case 7036 /*MenuIdImportDimensions*/:
         case 7037 /*MenuIdExportDimensions*/:
-        case 7039 /*MenuIdImportReports*/:
-        case 7040 /*MenuIdExportReports*/:
-        case 7041 /*MenuIdImportObjects*/:
-        case 7042 /*MenuIdExportObjects*/:
-        case 7043 /*MenuIdAssociationsInsertRemove*/:
-        case 7044 /*MenuIdImportAssociations*/:
-        case 7045 /*MenuIdExportAssociations*/:
-        case 7050 /*MenuIdRowSelectorPassthru*/:
-        case 7051 /*MenuIdColSelectorPassthru*/:
+        case Constants.FMS_MainMenu_Spreads_Even_id:
+        case Constants.FMS_MainMenu_Spreads_Uneven_id:
+        case Constants.FMS_MainMenu_Spreads_Uneven_544_id:
+        case Constants.FMS_MainMenu_Spreads_Uneven_454_id:
+        case Constants.FMS_MainMenu_Spreads_Uneven_445_id:
+        case Constants.FMS_MainMenu_Spreads_Weighted_id:
+        case Constants.FMS_MainMenu_Spreads_Pattern_id:
+        case Constants.FMS_MainMenu_RemoveModifications_id:
+        case Constants.FMS_MainMenu_RemoveAllModifications_id:
         case 7058 /*MenuIdCommentGet*/:
         case 7062 /*MenuIdCommentClean*/:
         case 7064 /*MenuIdExportCommentsToCells*/:
@@ -288,11 +288,11 @@ namespace PririTor
         case 7083 /*MenuIdCreateNotesForBogeys*/:
         case 7096 /*MenuIdImportVariable*/:
         case 7097 /*MenuIdExportVariable*/:
-        case 7114 /*MenuIdShowPromptDateTime*/:
+        case Constants.FMS_MainMenu_SuppDataProvider_Details_id:
           // never disabled
           enabled = true;
           break;
-        case 7104 /*MenuIdVariableSetInsertRemove*/:
+        case Constants.FMS_MainMenu_CheckValidation_id:
           {
             // Defaults to false, so with no controller, book, server provider or target provider
             // the state provider gets false as its extra argument.
@@ -311,77 +311,77 @@ namespace PririTor
             buttonstate = (sp.itemButtonState(SASOfficeIntegrationModel.ClientStateItem.VariableSetInsertRemove) == SASOfficeIntegrationModel.ClientState.ClientStateButtonDown);
           }
           break;
-        case 7112 /*MenuIdSharedMemberNavigationToggle*/:
+        case Constants.FMS_MainMenu_HoldMenu_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.SharedMemberNavigationToggle, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           buttonstate = (sp.itemButtonState(SASOfficeIntegrationModel.ClientStateItem.SharedMemberNavigationToggle) == SASOfficeIntegrationModel.ClientState.ClientStateButtonDown);
           break;
-        case 7109 /*MenuIdShowInvalidMetadataIB*/:
+        case Constants.FMS_MainMenu_HoldCell_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.ShowInvalidMetadataIB, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           buttonstate = (sp.itemButtonState(SASOfficeIntegrationModel.ClientStateItem.ShowInvalidMetadataIB) == SASOfficeIntegrationModel.ClientState.ClientStateButtonDown);
           break;
-        case 7110 /*MenuIdDoNOTSupportInvalidMetadataIB*/:
+        case Constants.FMS_MainMenu_UnholdCell_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.DoNOTSupportInvalidMetadataIB, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           buttonstate = (sp.itemButtonState(SASOfficeIntegrationModel.ClientStateItem.DoNOTSupportInvalidMetadataIB) == SASOfficeIntegrationModel.ClientState.ClientStateButtonDown);
           break;
-        case 7111 /*MenuIdPlaceInvalidMetadataOnSeparateTab*/:
+        case Constants.FMS_MainMenu_UnholdAllCells_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.PlaceInvalidMetadataOnSeparateTab, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           buttonstate = (sp.itemButtonState(SASOfficeIntegrationModel.ClientStateItem.PlaceInvalidMetadataOnSeparateTab) == SASOfficeIntegrationModel.ClientState.ClientStateButtonDown);
           break;
-        case 7092 /*MenuIdCreateLocalDims*/:
+        case Constants.FMS_MainMenu_CreateChart_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.NewLocalDimensions, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7098 /*MenuIdImportLocalDims*/:
+        case Constants.FMS_MainMenu_CreateIMap_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.ImportLocalDimensions, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           break;
-        case 7115 /*MenuIdTargetAmountStringOnImportIB*/:
+        case Constants.FMS_MainMenu_Analytics_id:
           // Only the pressed state is read here; enabled keeps its default of true.
           buttonstate = (sp.itemButtonState(SASOfficeIntegrationModel.ClientStateItem.TargetAmountStringOnImportIB) == SASOfficeIntegrationModel.ClientState.ClientStateButtonDown);
           break;
-        case 7093 /*MenuIdNotifyOnRefresh*/:
+        case Constants.FMS_MainMenu_Forecast_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.NotifyOnRefreshToggle, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           buttonstate = (sp.itemButtonState(SASOfficeIntegrationModel.ClientStateItem.NotifyOnRefreshToggle) == SASOfficeIntegrationModel.ClientState.ClientStateButtonDown);
           break;
-        case 7095 /*MenuIdCompareECBbyAccount*/:
+        case Constants.FMS_MainMenu_OpRisk_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.CompareECBbyAccountToggle, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           buttonstate = (sp.itemButtonState(SASOfficeIntegrationModel.ClientStateItem.CompareECBbyAccountToggle) == SASOfficeIntegrationModel.ClientState.ClientStateButtonDown);
           break;
-        case 7094 /*MenuIdOptimizeSpeed*/:
+        case Constants.FMS_MainMenu_CopyData_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.OptimizeSpeedToggle, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           buttonstate = (sp.itemButtonState(SASOfficeIntegrationModel.ClientStateItem.OptimizeSpeedToggle) == SASOfficeIntegrationModel.ClientState.ClientStateButtonDown);
           break;
-        case 7103 /*MenuIdToggleSpecifyRefreshInterval*/:
+        case Constants.FMS_MainMenu_Filter_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.ToggleSpecifyRefreshInterval, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           buttonstate = (sp.itemButtonState(SASOfficeIntegrationModel.ClientStateItem.ToggleSpecifyRefreshInterval) == SASOfficeIntegrationModel.ClientState.ClientStateButtonDown);
           break;
-        case 7099 /*MenuIdToggleFilterCompanyToUserSetting*/:
+        case Constants.FMS_MainMenu_TableSortMenu_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.ToggleFilterCompanyToUserSetting, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           buttonstate = (sp.itemButtonState(SASOfficeIntegrationModel.ClientStateItem.ToggleFilterCompanyToUserSetting) == SASOfficeIntegrationModel.ClientState.ClientStateButtonDown);
           break;
-        case 7100 /*MenuIdToggleFilterCompanyToUserSecurity*/:
+        case Constants.FMS_MainMenu_TableSortAscending_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.ToggleFilterCompanyToUserSecurity, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           buttonstate = (sp.itemButtonState(SASOfficeIntegrationModel.ClientStateItem.ToggleFilterCompanyToUserSecurity) == SASOfficeIntegrationModel.ClientState.ClientStateButtonDown);
           break;
-        case 7101 /*MenuIdToggleAccountSecurityForEntityLists*/:
+        case Constants.FMS_MainMenu_TableSortDescending_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.ToggleAccountSecurityForEntityLists, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           buttonstate = (sp.itemButtonState(SASOfficeIntegrationModel.ClientStateItem.ToggleAccountSecurityForEntityLists) == SASOfficeIntegrationModel.ClientState.ClientStateButtonDown);
           break;
-        case 7102 /*MenuIdToggleEntitySecurityForAccountLists*/:
+        case Constants.FMS_MainMenu_TableSortNone_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.ToggleEntitySecurityForAccountLists, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           buttonstate = (sp.itemButtonState(SASOfficeIntegrationModel.ClientStateItem.ToggleEntitySecurityForAccountLists) == SASOfficeIntegrationModel.ClientState.ClientStateButtonDown);
           break;
-        case 7105 /*MenuIdTogglePromptValidation*/:
+        case Constants.FMS_MainMenu_MenuRank_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.TogglePromptValidation, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           buttonstate = (sp.itemButtonState(SASOfficeIntegrationModel.ClientStateItem.TogglePromptValidation) == SASOfficeIntegrationModel.ClientState.ClientStateButtonDown);
           break;
-        case 7106 /*MenuIdToggleFilteredAccountList*/:
+        case Constants.FMS_MainMenu_Rank_Create_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.ToggleFilteredAccountList, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           buttonstate = (sp.itemButtonState(SASOfficeIntegrationModel.ClientStateItem.ToggleFilteredAccountList) == SASOfficeIntegrationModel.ClientState.ClientStateButtonDown);
           break;
-        case 7107 /*MenuIdToggleFilteredEntityList*/:
+        case Constants.FMS_MainMenu_Rank_Edit_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.ToggleFilteredEntityList, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           buttonstate = (sp.itemButtonState(SASOfficeIntegrationModel.ClientStateItem.ToggleFilteredEntityList) == SASOfficeIntegrationModel.ClientState.ClientStateButtonDown);
           break;
-        case 7108 /*MenuIdToggleFilteredFlowList*/:
+        case Constants.FMS_MainMenu_RemoveRank_id:
           enabled = (sp.itemReturnState(SASOfficeIntegrationModel.ClientStateItem.ToggleFilteredFlowList, null) == SASOfficeIntegrationModel.ClientState.ClientStateEnabled);
           buttonstate = (sp.itemButtonState(SASOfficeIntegrationModel.ClientStateItem.ToggleFilteredFlowList) == SASOfficeIntegrationModel.ClientState.ClientStateButtonDown);
           break;
