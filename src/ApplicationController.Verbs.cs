@@ -63,7 +63,7 @@ namespace PririTor
                                         _rmT.GetString(Constants.FMSMenuItemInsertDataEntryTableTag),
                                         new verbFunction(createDataEntryTable),
                                         Constants.FMSMenuItemInsertDataEntryTableTag,
-                                        7009);
+                                        Constants.FMS_MainMenu_InsertDataEntryTable_id);
             lstControllerVerbs.Add(cVerb);
 
             // Same etlTab parent as the entry above, with the fourth flag false instead of true.
@@ -72,7 +72,7 @@ namespace PririTor
                                         _rmT.GetString(Constants.FMSMenuItemCreateTableTag),
                                         new verbFunction(createTable),
                                         Constants.FMSMenuItemCreateTableTag,
-                                        7004);
+                                        Constants.FMS_MainMenu_CreateTable_id);
             lstControllerVerbs.Add(cVerb);
 
 
@@ -82,7 +82,7 @@ namespace PririTor
                                         _rmT.GetString(Constants.FMSMenuItemInsertSupplementalTableTag),
                                         new verbFunction(insertHCMSupplementalTable),
                                         Constants.FMSMenuItemInsertSupplementalTableTag,
-                                        7068, false, false, true, true);
+                                        Constants.FMS_MainMenu_InsertSupplementalTable_id, false, false, true, true);
             lstControllerVerbs.Add(cVerb);
 
             // Shares 9 in the second argument with the supplemental-table entry above. That value
@@ -91,7 +91,7 @@ namespace PririTor
                                         _rmT.GetString(Constants.FMSMenuItemCreateCDATableTag),
                                         new verbFunction(createCDATable),
                                         Constants.FMSMenuItemCreateCDATableTag,
-                                        7008);
+                                        Constants.FMS_MainMenu_CreateCDATable_id);
             lstControllerVerbs.Add(cVerb);
 
             // One of the few entries whose trailing flags are all true.
@@ -99,7 +99,7 @@ namespace PririTor
                                         _rmT.GetString(Constants.FMSMenuItemMemberBrowserTag),
                                         new verbFunction(memberBrowser),
                                         Constants.FMSMenuItemMemberBrowserTag,
-                                        7012, true, true, true, true);
+                                        Constants.FMS_MainMenu_MemberBrowser_id, true, true, true, true);
             lstControllerVerbs.Add(cVerb);
 
             // ribbonOnly entries pass false and 0 for the first two arguments. Ribbon-only
@@ -108,21 +108,21 @@ namespace PririTor
                                         _rmT.GetString(Constants.FMSMenuItemSaveTemplateTag),
                                         new verbFunction(saveTemplate),
                                         Constants.FMSMenuItemSaveTemplateTag,
-                                        7003, false, false, true, true);
+                                        Constants.FMS_MainMenu_SaveTemplate_id, false, false, true, true);
             lstControllerVerbs.Add(cVerb);
 
             cVerb = new ControllerVerb(false, 0, Verb.parentMenu.ribbonOnly, false,
                                         _rmT.GetString(Constants.FMSMenuItemSaveUserFormTag),
                                         new verbFunction(saveUserForm),
                                         Constants.FMSMenuItemSaveUserFormTag,
-                                        7018, false, false, true, true);
+                                        Constants.FMS_MainMenu_SaveUserForm_id, false, false, true, true);
             lstControllerVerbs.Add(cVerb);
 
             cVerb = new ControllerVerb(false, 0, Verb.parentMenu.ribbonOnly, false,
                                         _rmT.GetString(Constants.FMSMenuItemGoOfflineTag),
                                         new verbFunction(goOffline),
                                         Constants.FMSMenuItemGoOfflineTag,
-                                        7063, false, false, true, true);
+                                        Constants.FMS_MainMenu_GoOffline_id, false, false, true, true);
             lstControllerVerbs.Add(cVerb);
 
             // Uses the short constructor with no trailing flags, unlike its ribbon-only
@@ -131,14 +131,14 @@ namespace PririTor
                                         _rmT.GetString(Constants.FMS_MainMenu_ValidateForWeb_Tag),
                                         new verbFunction(validateForWeb),
                                         Constants.FMS_MainMenu_ValidateForWeb_Tag,
-                                        7071);
+                                        Constants.FMS_MainMenu_ValidateForWeb_id);
             lstControllerVerbs.Add(cVerb);
 
             cVerb = new ControllerVerb(false, 0, Verb.parentMenu.ribbonOnly, true,
                                         _rmT.GetString(Constants.FMSMenuItemPublishTag),
                                         new verbFunction(publish),
                                         Constants.FMSMenuItemPublishTag,
-                                        7077, false, false, true, true);
+                                        Constants.FMS_MainMenu_Publish_id, false, false, true, true);
             lstControllerVerbs.Add(cVerb);
             #endregion -- ToolBar and ribbon tabs --
 
@@ -149,7 +149,7 @@ namespace PririTor
                                         _rmT.GetString(Constants.FMSMenuItemRefreshTag),
                                         new verbFunction(refreshTB),
                                         Constants.FMSMenuItemRefreshTag,
-                                        7001, false, false, false);
+                                        Constants.FMS_MainMenu_Refresh_id, false, false, false);
             lstControllerVerbs.Add(cVerb);
 
             // Help and About sit under the Help parent and share the flag pattern true, false,
@@ -158,7 +158,7 @@ namespace PririTor
                                         _rmT.GetString(Constants.FMSMenuItemHelpTag),
                                         new verbFunction(help),
                                         Constants.FMSMenuItemHelpTag,
-                                        7017,
+                                        Constants.FMS_MainMenu_Help_id,
                                         true, false, true, false);
             lstControllerVerbs.Add(cVerb);
 
@@ -166,7 +166,7 @@ namespace PririTor
                                         _rmT.GetString(Constants.FMSMenuItemAboutTag),
                                         new verbFunction(aboutFM),
                                         Constants.FMSMenuItemAboutTag,
-                                        7059,
+                                        Constants.FMS_MainMenu_About_id,
                                         true, false, true, false);
             lstControllerVerbs.Add(cVerb);
 
@@ -194,7 +194,7 @@ namespace PririTor
                                         _rmT.GetString(Constants.FMSMenuItemRMBCopyTableTag),
                                         null,
                                         Constants.FMSMenuItemRMBCopyTableTag,
-                                        7056);
+                                        Constants.FMS_MainMenu_CopyTable_id);
             cVerb.makeTCVerb("CopyTable");
             lstControllerVerbs.Add(cVerb);
 
@@ -203,14 +203,14 @@ namespace PririTor
                                         _rmT.GetString(Constants.FMSMenuItemRMBExportToCDATag),
                                         new verbFunction(ExportToCDA),
                                         Constants.FMSMenuItemRMBExportToCDATag,
-                                        7057);
+                                        Constants.FMS_MainMenu_ExportToCDA_id);
             lstControllerVerbs.Add(cVerb);
 
             cVerb = new ControllerVerb(false, 0, Verb.parentMenu.cellRMB, false,
                                         _rmT.GetString(Constants.FMSMenuItemRMBConvertToCDATag),
                                         new verbFunction(ConvertToCDA),
                                         Constants.FMSMenuItemRMBConvertToCDATag,
-                                        101,
+                                        Constants.BookController_Verb_ConvertToCDA_id,
                                         true, false, true, true);
             lstControllerVerbs.Add(cVerb);
 
@@ -218,7 +218,7 @@ namespace PririTor
                                         _rmT.GetString(Constants.FMSMenuItemRMBCreateChartTag),
                                         null,
                                         Constants.FMSMenuItemRMBCreateChartTag,
-                                        7092);
+                                        Constants.FMS_MainMenu_CreateChart_id);
             cVerb.makeTCVerb("CreateChart");
             lstControllerVerbs.Add(cVerb);
 
@@ -226,21 +226,21 @@ namespace PririTor
                                         _rmT.GetString(Constants.FMSMenuItemCreateIMapTag),
                                         new verbFunction(CreateIMap),
                                         Constants.FMSMenuItemCreateIMapTag,
-                                        7098,
+                                        Constants.FMS_MainMenu_CreateIMap_id,
                                         true, false, true, true);
             lstControllerVerbs.Add(cVerb);
 
             cVerb = new ControllerVerb(false, 0, Verb.parentMenu.cellRMB, false,
                                         _rmT.GetString(Constants.FMSMenuItemRMBAdjustValuesTag),
                                         null, Constants.FMSMenuItemRMBAdjustValuesTag,
-                                        7072);
+                                        Constants.FMS_MainMenu_AdjustValues_id);
             cVerb.makeTCVerb("AdjustValues");
             lstControllerVerbs.Add(cVerb);
 
             cVerb = new ControllerVerb(false, 0, Verb.parentMenu.cellRMB, false,
                                         _rmT.GetString(Constants.FMSMenuItemRMBSpreadTag),
                                         null, Constants.FMSMenuItemRMBSpreadTag,
-                                        7074);
+                                        Constants.FMS_MainMenu_Spread_id);
             cVerb.makeTCVerb("Spread");
             lstControllerVerbs.Add(cVerb);
 
@@ -248,7 +248,7 @@ namespace PririTor
             cVerb = new ControllerVerb(false, 0, Verb.parentMenu.cellRMB, false,
                                         _rmT.GetString(Constants.FMSMenuItemRMBRepeatSpreadTag),
                                         null, Constants.FMSMenuItemRMBRepeatSpreadTag,
-                                        7073, false, false, true, true);
+                                        Constants.FMS_MainMenu_RepeatSpread_id, false, false, true, true);
             cVerb.makeTCVerb("RepeatSpread");
             lstControllerVerbs.Add(cVerb);
 
@@ -256,7 +256,7 @@ namespace PririTor
                                         _rmT.GetString(Constants.FMSMenuItemRMBUnassignTag),
                                         null,
                                         Constants.FMSMenuItemRMBUnassignTag,
-                                        7046);
+                                        Constants.FMS_MainMenu_Unassign_id);
             cVerb.makeTCVerb("Unassign");
             lstControllerVerbs.Add(cVerb);
 
@@ -264,35 +264,35 @@ namespace PririTor
                                         _rmT.GetString(Constants.FMSMenuItemRMBAllocateTag),
                                         null,
                                         Constants.FMSMenuItemRMBAllocateTag,
-                                        7047);
+                                        Constants.FMS_MainMenu_Allocate_id);
             cVerb.makeTCVerb("Allocate");
             lstControllerVerbs.Add(cVerb);
 
             cVerb = new ControllerVerb(false, 0, Verb.parentMenu.cellRMB, false,
                                         _rmT.GetString(Constants.FMSMenuItemRMBAllocationWeightingTag),
                                         null, Constants.FMSMenuItemRMBAllocationWeightingTag,
-                                        7089);
+                                        Constants.FMS_MainMenu_AllocationWeighting_id);
             cVerb.makeTCVerb("AllocationWeighting");
             lstControllerVerbs.Add(cVerb);
 
             cVerb = new ControllerVerb(false, 0, Verb.parentMenu.cellRMB, false,
                                         _rmT.GetString(Constants.FMSMenuItemRMBCellReallocTag),
                                         null, Constants.FMSMenuItemRMBCellReallocTag,
-                                        7090);
+                                        Constants.FMS_MainMenu_Realloc_id);
             cVerb.makeTCVerb("Reallocate");
             lstControllerVerbs.Add(cVerb);
 
             cVerb = new ControllerVerb(false, 0, Verb.parentMenu.cellRMB, false,
                                         _rmT.GetString(Constants.FMSMenuItemRMBTableReallocTag),
                                         null, Constants.FMSMenuItemRMBTableReallocTag,
-                                        7118);
+                                        Constants.FMS_MainMenu_ReallocTable_id);
             cVerb.makeTCVerb("ReallocateTable");
             lstControllerVerbs.Add(cVerb);
 
             cVerb = new ControllerVerb(false, 0, Verb.parentMenu.cellRMB, false,
                                         _rmT.GetString(Constants.FMSMenuItemRMBSaveModificationsTag),
                                         null, Constants.FMSMenuItemRMBSaveModificationsTag,
-                                        7048);
+                                        Constants.FMS_MainMenu_SaveModifications_id);
             cVerb.makeTCVerb("SaveModifications");
             lstControllerVerbs.Add(cVerb);
 
@@ -305,19 +305,19 @@ namespace PririTor
             VerbCascade cascadeChild = new VerbCascade(_rmT.GetString(Constants.FMS_MainMenu_Edit_Clear_Tag),
                                                       null,
                                                       Constants.FMS_MainMenu_Edit_Clear_Tag,
-                                                      7049, true);
+                                                      Constants.FMS_MainMenu_Edit_Clear_id, true);
 
             verb = new Verb(_rmT.GetString(Constants.FMSMenuItemRMBRemoveModificationsTag),
                                                       null,
                                                       Constants.FMSMenuItemRMBRemoveModificationsTag,
-                                                      7050, true);
+                                                      Constants.FMS_MainMenu_RemoveModifications_id, true);
             verb.makeTCVerb("RemoveModifications");
             children.Add(verb);
 
             verb = new Verb(_rmT.GetString(Constants.FMSMenuItemRMBRemoveAllModificationsTag),
                                                       null,
                                                       Constants.FMSMenuItemRMBRemoveAllModificationsTag,
-                                                      7051, true);
+                                                      Constants.FMS_MainMenu_RemoveAllModifications_id, true);
             verb.makeTCVerb("RemoveAllModifications");
             children.Add(verb);
 
@@ -335,7 +335,7 @@ namespace PririTor
                                         _rmT.GetString(Constants.FMSMenuItemRMBTablePropertiesTag),
                                         null,
                                         Constants.FMSMenuItemRMBTablePropertiesTag,
-                                        7052);
+                                        Constants.FMS_MainMenu_TableProperties_id);
             cVerb.makeTCVerb("tableProperties");
             lstControllerVerbs.Add(cVerb);
 
@@ -344,21 +344,21 @@ namespace PririTor
             cVerb = new ControllerVerb(false, 0, Verb.parentMenu.viewRMB, true,
                                         _rmT.GetString(Constants.FMSMenuItemDrillDowntag),
                                         null, Constants.FMSMenuItemDrillDowntag,
-                                        7020, false, false, true, true);
+                                        Constants.FMS_MainMenu_DrillDown_id, false, false, true, true);
             cVerb.makeTCVerb("DrillDown");
             lstControllerVerbs.Add(cVerb);
 
             cVerb = new ControllerVerb(false, 0, Verb.parentMenu.viewRMB, false,
                                         _rmT.GetString(Constants.FMSMenuItemDrillUptag),
                                         null, Constants.FMSMenuItemDrillUptag,
-                                        7021, false, false, true, true);
+                                        Constants.FMS_MainMenu_DrillUp_id, false, false, true, true);
             cVerb.makeTCVerb("DrillUp");
             lstControllerVerbs.Add(cVerb);
 
             cVerb = new ControllerVerb(false, 0, Verb.parentMenu.viewRMB, false,
                                         _rmT.GetString(Constants.FMSMenuItemExpandtag),
                                         null, Constants.FMSMenuItemExpandtag,
-                                        7022, false, false, true, true);
+                                        Constants.FMS_MainMenu_Expand_id, false, false, true, true);
             cVerb.makeTCVerb("Expand");
             lstControllerVerbs.Add(cVerb);
 
@@ -366,14 +366,14 @@ namespace PririTor
                                         _rmT.GetString(Constants.FMSMenuItemExpandAlltag),
                                         null,
                                         Constants.FMSMenuItemExpandAlltag,
-                                        7027, false, false, true, true);
+                                        Constants.FMS_MainMenu_ExpandAll_id, false, false, true, true);
             cVerb.makeTCVerb("ExpandAll");
             lstControllerVerbs.Add(cVerb);
 
             cVerb = new ControllerVerb(false, 0, Verb.parentMenu.viewRMB, false,
                                         _rmT.GetString(Constants.FMSMenuItemCollapsetag),
                                         null, Constants.FMSMenuItemCollapsetag,
-                                        7023, false, false, true, true);
+                                        Constants.FMS_MainMenu_Collapse_id, false, false, true, true);
             cVerb.makeTCVerb("Collapse");
             lstControllerVerbs.Add(cVerb);
 
@@ -381,7 +381,7 @@ namespace PririTor
                                         _rmT.GetString(Constants.FMSMenuItemRMBCellInformationTag),
                                         null,
                                         Constants.FMSMenuItemRMBCellInformationTag,
-                                        7053);
+                                        Constants.FMS_MainMenu_CellInformation_id);
             cVerb.makeTCVerb("ShowCellInformation");
             lstControllerVerbs.Add(cVerb);
 
@@ -389,7 +389,7 @@ namespace PririTor
                                         _rmT.GetString(Constants.FMSMenuItemRMBShowDetailsTag),
                                         null,
                                         Constants.FMSMenuItemRMBShowDetailsTag,
-                                        7060);
+                                        Constants.FMS_MainMenu_ShowDetails_id);
             cVerb.makeTCVerb("ShowDetails");
             lstControllerVerbs.Add(cVerb);
 
@@ -397,7 +397,7 @@ namespace PririTor
                                         _rmT.GetString(Constants.FMSMenuItemCommentsTag),
                                         new verbFunction(Comments),
                                         Constants.FMSMenuItemCommentsTag,
-                                        7084);
+                                        Constants.FMS_MainMenu_Comments_id);
             lstControllerVerbs.Add(cVerb);
 
             // Uses the parentless overload like the other group headers (7113 protection, 7112
@@ -407,7 +407,7 @@ namespace PririTor
             cVerb = new ControllerVerb(false, 0, false,
                                         _rmT.GetString(Constants.FMSMenuItemAnalytics),
                                         null, Constants.FMSMenuItemAnalytics,
-                                        7115,
+                                        Constants.FMS_MainMenu_Analytics_id,
                                         true, false, true, true);
             lstControllerVerbs.Add(cVerb);
 
@@ -415,14 +415,14 @@ namespace PririTor
                                         _rmT.GetString(Constants.FMSMenuItemForecastTag),
                                         new verbFunction(Forecast),
                                         Constants.FMSMenuItemForecastTag,
-                                        7093, true, false, true, true);
+                                        Constants.FMS_MainMenu_Forecast_id, true, false, true, true);
             lstControllerVerbs.Add(cVerb);
 
             cVerb = new ControllerVerb(false, 0, Verb.parentMenu.analytics, false,
                                         _rmT.GetString(Constants.FMSMenuItemOpRiskTag),
                                         new verbFunction(OpRisk),
                                         Constants.FMSMenuItemOpRiskTag,
-                                        7095,
+                                        Constants.FMS_MainMenu_OpRisk_id,
                                         true, false, true, true);
             lstControllerVerbs.Add(cVerb);
 
@@ -430,7 +430,7 @@ namespace PririTor
                                         _rmT.GetString(Constants.FMSMenuItemHideMembertag),
                                         null,
                                         Constants.FMSMenuItemHideMembertag,
-                                        7026);
+                                        Constants.FMS_MainMenu_HideMember_id);
             cVerb.makeTCVerb("HideMember");
             lstControllerVerbs.Add(cVerb);
 
@@ -438,35 +438,35 @@ namespace PririTor
                                         _rmT.GetString(Constants.FMSMenuItemRMBShowCalculatedMembersTag),
                                         null,
                                         Constants.FMSMenuItemRMBShowCalculatedMembersTag,
-                                        7061);
+                                        Constants.FMS_MainMenu_ShowCalculatedMembers_id);
             cVerb.makeTCVerb("ShowCalculatedMembers");
             lstControllerVerbs.Add(cVerb);
 
             cVerb = new ControllerVerb(false, 0, Verb.parentMenu.dataFilters, false,
                                         _rmT.GetString(Constants.FMSMenuItemRMBShowMembersTag),
                                         null, Constants.FMSMenuItemRMBShowMembersTag,
-                                        7029);
+                                        Constants.FMS_MainMenu_ShowMembers_id);
             cVerb.makeTCVerb("ShowMembers");
             lstControllerVerbs.Add(cVerb);
 
             cVerb = new ControllerVerb(false, 0, Verb.parentMenu.dataFilters, false,
                                         _rmT.GetString(Constants.FMSMenuItemRMBFormatMembersTag),
                                         null, Constants.FMSMenuItemRMBFormatMembersTag,
-                                        7082);
+                                        Constants.FMS_MainMenu_FormatMembers_id);
             cVerb.makeTCVerb("FormatMembers");
             lstControllerVerbs.Add(cVerb);
 
             cVerb = new ControllerVerb(false, 0, Verb.parentMenu.dataFilters, false,
                                         _rmT.GetString(Constants.FMSMenuItemRMBFilterMembersTag),
                                         null, Constants.FMSMenuItemRMBFilterMembersTag,
-                                        7030);
+                                        Constants.FMS_MainMenu_FilterMembers_id);
             cVerb.makeTCVerb("FilterMembers");
             lstControllerVerbs.Add(cVerb);
 
             cVerb = new ControllerVerb(false, 0, Verb.parentMenu.dataFilters, false,
                                         _rmT.GetString(Constants.FMSMenuItemRMBUnfilterMembersTag),
                                         null, Constants.FMSMenuItemRMBUnfilterMembersTag,
-                                        7031);
+                                        Constants.FMS_MainMenu_UnfilterMembers_id);
             cVerb.makeTCVerb("UnfilterMembers");
             lstControllerVerbs.Add(cVerb);
 
@@ -474,28 +474,28 @@ namespace PririTor
                                         _rmT.GetString(Constants.FMSMenuItemRMBPivotTag),
                                         null,
                                         Constants.FMSMenuItemRMBPivotTag,
-                                        7032, false, false, true, true);
+                                        Constants.FMS_MainMenu_Pivot_id, false, false, true, true);
             cVerb.makeTCVerb("Pivot");
             lstControllerVerbs.Add(cVerb);
 
             cVerb = new ControllerVerb(false, 0, false,
                                         _rmT.GetString(Constants.FMSMenuProtectable),
                                         null, Constants.FMSMenuProtectable,
-                                        7113,
+                                        Constants.FMS_MainMenu_ProtectMenu_id,
                                         false, false, true, true);
             lstControllerVerbs.Add(cVerb);
 
             cVerb = new ControllerVerb(false, 0, Verb.parentMenu.protection, false,
                                         _rmT.GetString(Constants.FMSMenuItemRMBProtectCellTag),
                                         null, Constants.FMSMenuItemRMBProtectCellTag,
-                                        7087, false, false, true, true);
+                                        Constants.FMS_MainMenu_ProtectCell_id, false, false, true, true);
             cVerb.makeTCVerb("ProtectCell");
             lstControllerVerbs.Add(cVerb);
 
             cVerb = new ControllerVerb(false, 0, Verb.parentMenu.protection, false,
                                         _rmT.GetString(Constants.FMSMenuItemRMBUnprotectCellTag),
                                         null, Constants.FMSMenuItemRMBUnprotectCellTag,
-                                        7088, false, false, true, true);
+                                        Constants.FMS_MainMenu_UnprotectCell_id, false, false, true, true);
             cVerb.makeTCVerb("UnprotectCell");
             lstControllerVerbs.Add(cVerb);
 
@@ -503,7 +503,7 @@ namespace PririTor
                                         _rmT.GetString(Constants.FMSMenuItemRMBUnprotectAllCellsTag),
                                         new verbFunction(UnprotectAllCells),
                                         Constants.FMSMenuItemRMBUnprotectAllCellsTag,
-                                        7085, false, false, true, true);
+                                        Constants.FMS_MainMenu_UnprotectAllCells_id, false, false, true, true);
             lstControllerVerbs.Add(cVerb);
 
             // Edit protection map, visibility rules and check validation go under dataFilters, not
@@ -512,21 +512,21 @@ namespace PririTor
                                         _rmT.GetString(Constants.FMSMenuItemRMBEditProtectionMapTag),
                                         new verbFunction(EditProtectionMapVerb),
                                         Constants.FMSMenuItemRMBEditProtectionMapTag,
-                                        7086, false, false, true, true);
+                                        Constants.FMS_MainMenu_EditProtectionMap_id, false, false, true, true);
             lstControllerVerbs.Add(cVerb);
 
             cVerb = new ControllerVerb(false, 0, Verb.parentMenu.dataFilters, false,
                                         _rmT.GetString(Constants.FMSMenuItemRMBVisibilityRulesTag),
                                         new verbFunction(VisibilityRules),
                                         Constants.FMSMenuItemRMBVisibilityRulesTag,
-                                        7091, false, false, true, true);
+                                        Constants.FMS_MainMenu_VisibilityRules_id, false, false, true, true);
             lstControllerVerbs.Add(cVerb);
 
             cVerb = new ControllerVerb(false, 0, Verb.parentMenu.dataFilters, false,
                                         _rmT.GetString(Constants.FMSMenuItemRMBCheckValidationTag),
                                         new verbFunction(CheckValidation),
                                         Constants.FMSMenuItemRMBCheckValidationTag,
-                                        7104, false, false, true, true);
+                                        Constants.FMS_MainMenu_CheckValidation_id, false, false, true, true);
             lstControllerVerbs.Add(cVerb);
 
             // This group header also calls makeTCVerb("HoldCell"), the same action as the Hold
@@ -534,7 +534,7 @@ namespace PririTor
             cVerb = new ControllerVerb(false, 0, false,
                                         _rmT.GetString(Constants.FMSMenuHoldable),
                                         null, Constants.FMSMenuHoldable,
-                                        7112,
+                                        Constants.FMS_MainMenu_HoldMenu_id,
                                         true, false, true, true);
             cVerb.makeTCVerb("HoldCell");
             lstControllerVerbs.Add(cVerb);
@@ -542,14 +542,14 @@ namespace PririTor
             cVerb = new ControllerVerb(false, 0, Verb.parentMenu.hold, false,
                                         _rmT.GetString(Constants.FMSMenuItemRMBHoldCellTag),
                                         null, Constants.FMSMenuItemRMBHoldCellTag,
-                                        7109);
+                                        Constants.FMS_MainMenu_HoldCell_id);
             cVerb.makeTCVerb("HoldCell");
             lstControllerVerbs.Add(cVerb);
 
             cVerb = new ControllerVerb(false, 0, Verb.parentMenu.hold, false,
                                         _rmT.GetString(Constants.FMSMenuItemRMBUnholdCellTag),
                                         null, Constants.FMSMenuItemRMBUnholdCellTag,
-                                        7110);
+                                        Constants.FMS_MainMenu_UnholdCell_id);
             cVerb.makeTCVerb("UnholdCell");
             lstControllerVerbs.Add(cVerb);
 
@@ -557,7 +557,7 @@ namespace PririTor
                                         _rmT.GetString(Constants.FMSMenuItemRMBUnholdAllCellsTag),
                                         new verbFunction(UnholdAllCells),
                                         Constants.FMSMenuItemRMBUnholdAllCellsTag,
-                                        7111,
+                                        Constants.FMS_MainMenu_UnholdAllCells_id,
                                         true, false, true, true);
             lstControllerVerbs.Add(cVerb);
 
@@ -567,14 +567,14 @@ namespace PririTor
             cVerb = new ControllerVerb(false, 0, false,
                                         string.Format(_rmT.GetString(Constants.FMSMenuItemRMBSupplementalGrouptag), _rmT.GetString(Constants.FMSMenuItemGenericGroupName)),
                                         null, Constants.FMSMenuItemRMBSupplementalGrouptag,
-                                        7079,
+                                        Constants.FMS_MainMenu_SuppDataProvider_id,
                                         false, false, true, true);
             lstControllerVerbs.Add(cVerb);
 
             cVerb = new ControllerVerb(false, 0, false,
                                         _rmT.GetString(Constants.FMSMenuItemRMBDetailstag),
                                         null, Constants.FMSMenuItemRMBDetailstag,
-                                        7114,
+                                        Constants.FMS_MainMenu_SuppDataProvider_Details_id,
                                         false, false, true, true);
             lstControllerVerbs.Add(cVerb);
 
@@ -583,7 +583,7 @@ namespace PririTor
                                         _rmT.GetString(Constants.FMSMenuItemSaveSupplementalTableTag),
                                         new verbFunction(SaveSupplemental),
                                         Constants.FMSMenuItemSaveSupplementalTableTag,
-                                        7069,
+                                        Constants.FMS_MainMenu_SaveSupplementalTable_id,
                                         false, false, true, true);
             lstControllerVerbs.Add(cVerb);
 
@@ -592,21 +592,21 @@ namespace PririTor
             cVerb = new ControllerVerb(false, 0, Verb.parentMenu.supplementalGroup, true,
                                         string.Format(_rmT.GetString(Constants.FMSMenuItemRMBSuppEdittag), _rmT.GetString(Constants.FMSMenuItemGenericSuppText)),
                                         null, Constants.FMSMenuItemRMBSuppEdittag,
-                                        7080, false, false, true, true);
+                                        Constants.FMS_MainMenu_Edit_id, false, false, true, true);
             cVerb.makeTCVerb("EditSupplementalMember");
             lstControllerVerbs.Add(cVerb);
 
             cVerb = new ControllerVerb(false, 0, Verb.parentMenu.supplementalGroup, false,
                                         string.Format(_rmT.GetString(Constants.FMSMenuItemRMBNewtag), _rmT.GetString(Constants.FMSMenuItemGenericSuppText)),
                                         null, Constants.FMSMenuItemRMBNewtag,
-                                        7070, false, false, true, true);
+                                        Constants.FMS_MainMenu_New_id, false, false, true, true);
             cVerb.makeTCVerb("InsertSupplementalMember");
             lstControllerVerbs.Add(cVerb);
 
             cVerb = new ControllerVerb(false, 0, Verb.parentMenu.supplementalGroup, false,
                                         string.Format(_rmT.GetString(Constants.FMSMenuItemRMBDeletetag), _rmT.GetString(Constants.FMSMenuItemGenericSuppText)),
                                         null, Constants.FMSMenuItemRMBDeletetag,
-                                        7078, false, false, true, true);
+                                        Constants.FMS_MainMenu_Delete_id, false, false, true, true);
             cVerb.makeTCVerb("DeleteSupplementalMember");
             lstControllerVerbs.Add(cVerb);
 
@@ -614,7 +614,7 @@ namespace PririTor
                                         _rmT.GetString(Constants.FMSMenuItemRMBSuppCopytag),
                                         null,
                                         Constants.FMSMenuItemRMBSuppCopytag,
-                                        7116, false, false, true, true);
+                                        Constants.FMS_MainMenu_SuppCopy_id, false, false, true, true);
             cVerb.makeTCVerb("CopyDetailValues");
             lstControllerVerbs.Add(cVerb);
 
@@ -622,7 +622,7 @@ namespace PririTor
                                         _rmT.GetString(Constants.FMSMenuItemRMBSuppPastetag),
                                         null,
                                         Constants.FMSMenuItemRMBSuppPastetag,
-                                        7117, false, false, true, true);
+                                        Constants.FMS_MainMenu_SuppPaste_id, false, false, true, true);
             cVerb.makeTCVerb("PasteDetailValues");
             lstControllerVerbs.Add(cVerb);
 
@@ -630,7 +630,7 @@ namespace PririTor
                                         _rmT.GetString(Constants.FMSMenuItemFilterTag),
                                         null,
                                         Constants.FMSMenuItemFilterTag,
-                                       7103, false, false, true, true);
+                                       Constants.FMS_MainMenu_Filter_id, false, false, true, true);
             cVerb.makeTCVerb("Filter");
             lstControllerVerbs.Add(cVerb);
 
@@ -646,7 +646,7 @@ namespace PririTor
                                         _rmT.GetString(Constants.FMSMenuItemMenuRankTag),
                                         null,
                                         Constants.FMSMenuItemMenuRankTag,
-                                       7105, false, false, true, true);
+                                       Constants.FMS_MainMenu_MenuRank_id, false, false, true, true);
             cVerb.makeTCVerb("Rank");
             lstControllerVerbs.Add(cVerb);
 
@@ -656,7 +656,7 @@ namespace PririTor
                                         _rmT.GetString(Constants.FMSMenuItemRankCreateTag),
                                         null,
                                         Constants.FMSMenuItemRankCreateTag,
-                                       7106, false, false, true, true);
+                                       Constants.FMS_MainMenu_Rank_Create_id, false, false, true, true);
             cVerb.makeTCVerb("Rank");
             lstControllerVerbs.Add(cVerb);
 
@@ -664,7 +664,7 @@ namespace PririTor
                                         _rmT.GetString(Constants.FMSMenuItemRankEditTag),
                                         null,
                                         Constants.FMSMenuItemRankEditTag,
-                                       7107, false, false, true, true);
+                                       Constants.FMS_MainMenu_Rank_Edit_id, false, false, true, true);
             cVerb.makeTCVerb("Rank");
             lstControllerVerbs.Add(cVerb);
 
@@ -672,7 +672,7 @@ namespace PririTor
                                         _rmT.GetString(Constants.FMSMenuItemRemoveRankTag),
                                         null,
                                         Constants.FMSMenuItemRemoveRankTag,
-                                       7108, false, false, true, true);
+                                       Constants.FMS_MainMenu_RemoveRank_id, false, false, true, true);
             cVerb.makeTCVerb("RemoveRank");
             lstControllerVerbs.Add(cVerb);
             #endregion -- context menu verbs and their cascade items --
