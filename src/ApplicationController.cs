@@ -286,7 +286,7 @@ namespace PririTor
                     }
                     else
                     {
-                        id = 7006;
+                        id = Constants.FMS_MainMenu_Login_id;
                     }
 
                     StateProvider sp = createStateProvider();
@@ -311,19 +311,19 @@ namespace PririTor
             // default label.
             switch(menuId)
             {
-                case 7070:
+                case Constants.FMS_MainMenu_New_id:
                     retVal = sp.getLabel(Com.Sas.Ses.OfficeIntegration.Model.ClientStateItem.Models_Refresh_Menu);
                     break;
-                case 7078:
+                case Constants.FMS_MainMenu_Delete_id:
                     retVal = sp.getLabel(Com.Sas.Ses.OfficeIntegration.Model.ClientStateItem.GetFilterMenu);
                     break;
-                case 7080:
+                case Constants.FMS_MainMenu_Edit_id:
                     retVal = sp.getLabel(Com.Sas.Ses.OfficeIntegration.Model.ClientStateItem.Models_MetadataNodeProperties_Menu);
                     break;
-                case 7079:
+                case Constants.FMS_MainMenu_SuppDataProvider_id:
                     retVal = sp.getLabel(Com.Sas.Ses.OfficeIntegration.Model.ClientStateItem.Models_MetadataMembers_Menu);
                     break;
-                case 7006:
+                case Constants.FMS_MainMenu_Login_id:
                     retVal = sp.getLabel(Com.Sas.Ses.OfficeIntegration.Model.ClientStateItem.Connection_Arg);
                     break;
             }
