@@ -158,9 +158,9 @@ namespace PririTor
                 return;
             // The enabled flags are read into locals that go nowhere else. The calls matter only
             // for what setEnabled itself does for ids 7009, 7004 and 7008.
-            this.setEnabled(7009, stateProvider, activeBookController, out firstEnabled, out bool _);
-            this.setEnabled(7004, stateProvider, activeBookController, out secondEnabled, out bool _);
-            this.setEnabled(7008, stateProvider, activeBookController, out thirdEnabled, out bool _);
+            this.setEnabled(Constants.FMS_MainMenu_InsertDataEntryTable_id, stateProvider, activeBookController, out firstEnabled, out bool _);
+            this.setEnabled(Constants.FMS_MainMenu_CreateTable_id, stateProvider, activeBookController, out secondEnabled, out bool _);
+            this.setEnabled(Constants.FMS_MainMenu_CreateCDATable_id, stateProvider, activeBookController, out thirdEnabled, out bool _);
         }
 
         public void saveChangesBeforeClose(bool Template)
@@ -309,7 +309,7 @@ namespace PririTor
             if (Addin.Menu.FileMenu == null || Addin.Menu.FileMenu.Controls == null)
             {
                 Addin.Menu.UpdateMenus();
-                this.setLabel(7006, sp);
+                this.setLabel(Constants.FMS_MainMenu_Login_id, sp);
             }
             else
             {
@@ -514,14 +514,14 @@ namespace PririTor
             convertVerb.name = this._rmT.GetString("FMSMenuItemRMBConvertToCDA");
             convertVerb.act = new verbFunction(this.ConvertToCDA);
             convertVerb.tag = Constants.FMSMenuItemRMBConvertToCDATag;
-            convertVerb.id = 101;
+            convertVerb.id = Constants.BookController_Verb_ConvertToCDA_id;
             convertVerb.enabled = true;
             Verb exportVerb = new Verb();
             ControllerVerb exportControllerVerb = new ControllerVerb(exportVerb);
             exportVerb.name = this._rmT.GetString("FMSMenuItemRMBExportToCDA");
             exportVerb.act = new verbFunction(this.ExportToCDA);
             exportVerb.tag = Constants.FMSMenuItemRMBExportToCDATag;
-            exportVerb.id = 7057;
+            exportVerb.id = Constants.FMS_MainMenu_ExportToCDA_id;
             exportVerb.enabled = true;
             // The separator puts Export in its own group below Convert on the context menu.
             exportControllerVerb.separatorBefore = true;
