@@ -133,7 +133,7 @@ namespace PririTor
             string location = book.toXML(false);
             string user = "";
             string batchPublish = "";
-            string form = (string)null;
+            string form = null;
             hiddenWorksheet.Save(location, user, batchPublish, form);
         }
 
@@ -169,9 +169,9 @@ namespace PririTor
             // from a close.
             this.isClosing = true;
             if (Template)
-                this.saveTemplate(0, 0, (object)null);
+                this.saveTemplate(0, 0, null);
             else
-                this.saveUserForm(0, 0, (object)null);
+                this.saveUserForm(0, 0, null);
             // the next save (of this workbook if the close is cancelled, or of another) asks again
             this.isClosing = false;
         }
@@ -229,7 +229,7 @@ namespace PririTor
                 // false, and comment handling stops here.
                 if (activeBookController == null)
                 {
-                    this.setApplicationStatusBar(wb, (object)false);
+                    this.setApplicationStatusBar(wb, false);
                     return;
                 }
                 Microsoft.Office.Interop.Excel.Range activeCell = ((_Application)this.applicationExcel).ActiveCell;
@@ -289,10 +289,10 @@ namespace PririTor
                         if (bookControllerFromCaller != null && !bookControllerFromCaller.isLoggedOff())
                         {
                             server.ClientState.product = bookControllerFromCaller.getProduct();
-                            this.setApplicationStatusBar(wb, (object)server.ServerInformation.getHostName());
+                            this.setApplicationStatusBar(wb, server.ServerInformation.getHostName());
                         }
                         else
-                            this.setApplicationStatusBar(wb, (object)false);
+                            this.setApplicationStatusBar(wb, false);
                     }
                 }
                 catch (Exception ex)
@@ -642,7 +642,7 @@ namespace PririTor
                         // non-null value.
                         if (!excelStorage.exists())
                             return;
-                        string option = (string)null;
+                        string option = null;
                         if (!excelStorage.retrieve(1, out option) || option == null)
                             return;
                         book.isLoggedOnDetails = true;
@@ -766,7 +766,7 @@ namespace PririTor
             }
             catch (OutOfMemoryException)
             {
-                AppMessageBox.Show(this._rmT.GetString("FMSBookSaveFailure"), (string)null);
+                AppMessageBox.Show(this._rmT.GetString("FMSBookSaveFailure"), null);
                 // Out of memory is reported to the user and then rethrown, so the save is not
                 // treated as having succeeded.
                 throw;

@@ -620,7 +620,7 @@ namespace PririTor
 
         private void logout()
         {
-            this.logout(-1, -1, (object)null);
+            this.logout(-1, -1, null);
             closeCommentWindow();
         }
 
