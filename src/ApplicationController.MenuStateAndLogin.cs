@@ -701,7 +701,7 @@ namespace PririTor
     /// </summary>
     internal BookController getActiveBookController()
     {
-      // FM-76405 memory leak fix.
+      // memory leak fix.
       using (SASFMCommon.ExcelTypeWrapper<Workbook> wb = applicationExcel.eoa_ActiveWorkbook(null))
       {
         Workbook newWb = wb.excelObject;
@@ -740,7 +740,7 @@ namespace PririTor
       holdEnableUpdate = true; // turn this off after login
       // Read before login so the offline state can be checked; it is read again after login
       // because login can replace the controller.
-      BookController bc2 = controllerFromWorkbook(wb);   //Added 11.7.0 - Refreshing considerations #3.
+      BookController bc2 = controllerFromWorkbook(wb);   //Added 11.7.0.
 
       // when here, login again to existing connection
       bool toOnline = false;
@@ -801,7 +801,7 @@ namespace PririTor
       // Fetched again because the controller can change during login; the older reference may no
       // longer be the one that belongs to the workbook.
       bc2 = controllerFromWorkbook(wb);   //Renewed after successful login
-      //Added 11.7.0 - Refreshing considerations #3.
+      //Added 11.7.0.
       if (bc2 == null)
       {
         // This should (will) never happen.  createBookController returns a BookController, so if not created, an exception was thrown.
@@ -854,7 +854,7 @@ namespace PririTor
     /// offline LogonInformation; otherwise the first book controller that is valid, logged in and
     /// online supplies the ticket and service addresses. Returns null when no book is logged in.
     /// </summary>
-    public SASFMAddin.LogonInformation getAuthentication() //FM-47189
+    public SASFMAddin.LogonInformation getAuthentication()
     {
       // Makes this work like login(Workbook) version but, returns null if not
       // previously logged on to any workbooks.
