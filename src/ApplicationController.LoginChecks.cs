@@ -251,7 +251,7 @@ namespace PririTor
                                                 {
                                                     if (currQuery.cubeCode == null)
                                                     {
-                                                        missingCube2Name = _rmT.GetString("CubeInfoNoName");      // JIRA/FMS-129 
+                                                        missingCube2Name = _rmT.GetString("CubeInfoNoName");
                                                     }
                                                     else
                                                     {
@@ -456,7 +456,7 @@ namespace PririTor
             }
             catch (Exception ex)
             {
-                ADDINModel.Global.TraceException(ex, string.Empty, ADDINModel.Global.DebugMessageLevel.Level0);     //JIRA FMS-2221
+                ADDINModel.Global.TraceException(ex, string.Empty, ADDINModel.Global.DebugMessageLevel.Level0);
             }
 
             return true;
