@@ -397,7 +397,6 @@ namespace PririTor
 
             if (bc == null)
                 return "";
-            // FMS-13908
             bc.validateViewControllers();
 
             String name = o as string;
@@ -623,11 +622,11 @@ namespace PririTor
         }
 
         /// <summary>
-        /// FMS-20003:  We moved the refresh here to be a last step before we display a worksheet.
+        /// We moved the refresh here to be a last step before we display a worksheet.
         /// That is sufficient for the obvious case when the worksheet is already visible and then
         /// we refresh, and that refresh's changes are getting overwritten by the time the filter
         /// is also done and results in the worksheet being displayed again (and now refreshed again)
-        /// and the user sees no changes.  We no longer (FMS-20003) have to worry about Chart because
+        /// and the user sees no changes.  We no longer have to worry about Chart because
         /// refresh itself will no longer refresh hidden things (including charts).  The other
         /// use-case was for syncronous filters where we want the final display to not have to
         /// perform a refresh (eg. this is a last minute, quick refresh that we can perform to
