@@ -1319,9 +1319,9 @@ namespace PririTor
             List<List<String>> contribCrossingDimensions = new List<List<String>>();
             List<List<String>> contribCrossingMembers = new List<List<String>>();
             // Wraps the one crossing in a list so the multi-crossing helper can be reused.
-            List<Crossing> fingerBuster = new List<Crossing>();
-            fingerBuster.Add(ctx);
-            getContributingComments(tc, table, fingerBuster, contributingCommentsL, out pageMode, out dimensionsL2, out membersL2, out contribCrossingDimensions, out contribCrossingMembers);
+            List<Crossing> crossings = new List<Crossing>();
+            crossings.Add(ctx);
+            getContributingComments(tc, table, crossings, contributingCommentsL, out pageMode, out dimensionsL2, out membersL2, out contribCrossingDimensions, out contribCrossingMembers);
             if(getCommentUserControl() != null && contributingCommentsL.Count > 0)
                 getCommentUserControl().displayContributingComments(ctL, dimensionsL, membersL, rowMembersL, columnMembersL, contributingCommentsL, dimensionsL2, membersL2, contribCrossingDimensions, contribCrossingMembers, pageMode);
 
