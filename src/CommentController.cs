@@ -41,8 +41,6 @@ using static SAS.FM.Common.ExcelObjectAccessExtensions;
 using SAS.FM.Images;
 using Com.Sas.Ses.OfficeIntegration.Model;
 using Com.Sas.Ses.OfficeIntegration.View;
-using SASWindow = System.Windows.Window;
-using Brash = System.Windows.Media.Brush;
 using SolidColorBrush = System.Windows.Media.SolidColorBrush;
 using Brushes = System.Windows.Media.Brushes;
 using Colors = System.Windows.Media.Colors;
