@@ -1306,8 +1306,8 @@ namespace PririTor
 			if (row > 0 & column > 0)
 			{
 				Com.Sas.Ses.OfficeIntegration.View.ViewCoordinate vc = new Com.Sas.Ses.OfficeIntegration.View.ViewCoordinate(row, column);
-				object machiner = null;
-				this._table.FilterMembers(vc, machiner);
+				object userInfo = null;
+				this._table.FilterMembers(vc, userInfo);
 			}
 		}
 		
