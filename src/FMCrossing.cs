@@ -455,7 +455,7 @@ namespace PririTor
                 return _column;
             }
         }
-        #region current tremor changes
+        #region relative position and current value
         public int RowRelative
         {
             get
