@@ -3690,7 +3690,7 @@ namespace PririTor
                 verb.name = _rmT.GetString("FMSMenuItemRMBConvertToCDA");
                 verb.act = new verbFunction(ConvertToCDA);
                 verb.tag = Constants.FMSMenuItemRMBConvertToCDATag;
-                verb.id = 101;
+                verb.id = Constants.BookController_Verb_ConvertToCDA_id;
                 verb.enabled = convertEnabled;
                 verb.ParentMenu = Verb.parentMenu.Top;
                 controllerVerb.separatorBefore = true;
