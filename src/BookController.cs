@@ -4079,7 +4079,7 @@ namespace PririTor
             List<CommonUtils.RenderPoint> descPoints = new List<CommonUtils.RenderPoint>();
             cdaGetFirstParameters = new List<string[]>();
 
-            foreach (ExcelRangeWrapper cell in helper.Cells(7, true))
+            foreach (ExcelRangeWrapper cell in helper.Cells(ExcelRangeHelper.Request_All, true))
             {
                 string formula = cell.range.getFormulaInvariantAsString();
                 string[] firstParameters;

@@ -2013,7 +2013,7 @@ namespace PririTor
 				DataChunk dataChunk = table.getDataChunk();
 				ExcelRangeHelper rangeHelper = new ExcelRangeHelper(range);
 
-				foreach (ExcelRangeWrapper excelRange in rangeHelper.Cells(1))
+				foreach (ExcelRangeWrapper excelRange in rangeHelper.Cells(ExcelRangeHelper.Request_ECoord))
 				{
 					ExcelCoordinate ecoord = excelRange.ecoord;
 
@@ -2060,7 +2060,7 @@ namespace PririTor
 					return;
 				}
 				ExcelRangeHelper rangeHelper = new ExcelRangeHelper(range);
-				foreach (ExcelRangeWrapper excelRange in rangeHelper.Cells(1))
+				foreach (ExcelRangeWrapper excelRange in rangeHelper.Cells(ExcelRangeHelper.Request_ECoord))
 				{
 					ExcelCoordinate ecoord = excelRange.ecoord;
 
@@ -2094,7 +2094,7 @@ namespace PririTor
 				 */
 				DataChunk dataChunk = table.getDataChunk();
 				ExcelRangeHelper rangeHelper = new ExcelRangeHelper(range);
-				foreach (ExcelRangeWrapper excelRange in rangeHelper.Cells(1))
+				foreach (ExcelRangeWrapper excelRange in rangeHelper.Cells(ExcelRangeHelper.Request_ECoord))
 				{
 					ExcelCoordinate ecoord = excelRange.ecoord;
 
