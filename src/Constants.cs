@@ -315,8 +315,8 @@ namespace PririTor
         
         
         //Original from IDMConstant
-        public const int CheckOutState_CheckedIn = (int)0;
-        public const int CheckOutState_CheckedOut = (int)1;
+        public const int CheckOutState_CheckedIn = 0;
+        public const int CheckOutState_CheckedOut = 1;
 
 
 
@@ -851,10 +851,10 @@ namespace PririTor
         /// </summary>
         public enum CalculatedMember_Column : int
         {
-            Code = (int)1
-          , DimTypeCode = (int)2
-          , Formula = (int)3
-          , CubeCode = (int)4
+            Code = 1
+          , DimTypeCode = 2
+          , Formula = 3
+          , CubeCode = 4
         }
 
         // Member Browser Members Exchange prefix used by sort and filter calls
@@ -1140,11 +1140,11 @@ namespace PririTor
 		/// of the same name below, so changing one without the other makes the palette slot and its
 		/// colour disagree.
 		/// </summary>
-		public const int Pallete_Header_Index              = (int)37;
-		public const int Pallete_Error_Index               = (int)22;
-		public const int Pallete_Data_Entry_Index          = (int)15;
-        public const int Pallete_Data_Writable_Index       = (int)36;
-        public const int Pallete_Data_Held_Index           = (int)51;
+		public const int Pallete_Header_Index              = 37;
+		public const int Pallete_Error_Index               = 22;
+		public const int Pallete_Data_Entry_Index          = 15;
+        public const int Pallete_Data_Writable_Index       = 36;
+        public const int Pallete_Data_Held_Index           = 51;
 
         /// <summary>
         /// Each channel is in the range 0..255. This is written to the palette slot
