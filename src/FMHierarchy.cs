@@ -703,7 +703,7 @@ namespace PririTor
                     // Only tuple 0 of the displayed members is read; a hierarchy not on the grid
                     // throws here and an empty collection is returned.
                     Member[] displayedMembers = this.QueryHierarchy.queryChunk.getDisplayedHierarchyMembers(this.HierarchyIndex, tupleIndex, true)[0];
-                    for (int count = 0; count < (int)displayedMembers.Length; count++)
+                    for (int count = 0; count < displayedMembers.Length; count++)
                     {
                         FMMember fmMember = new FMMember(displayedMembers[count], this);
                         _displayedMembers.Add(fmMember);

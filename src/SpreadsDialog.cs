@@ -853,7 +853,7 @@ namespace PririTor
         {
             bool ret = true;
             localWeights = new Double[1];
-            localWeights[0] = (double)1;
+            localWeights[0] = 1.0;
 
             String[] ss = new String[1];
             ss[0] = _argumentSeparator;
