@@ -256,7 +256,7 @@ namespace PririTor
         {
             Query query = null;
             Cube cube = null;
-            bool isQueryEditable = true;
+            bool isQueryReadOnly = true;
 
             // Without a table, a throwaway query is built around the cube so the dialog still has
             // a query to work against.
@@ -272,8 +272,8 @@ namespace PririTor
                 {
                     query = this._fmTable._table.getQuery();
                     cube = query.cube;
-                    // isQueryEditable takes the table's readOnly value directly.
-                    isQueryEditable = _fmTable._table.readOnly;
+                    // The dialog is read-only when the table is.
+                    isQueryReadOnly = _fmTable._table.readOnly;
                 }
                 else
                 {
@@ -310,7 +310,7 @@ namespace PririTor
                 // numHierarchies is read from the new chunk and sizes the selection array.
                 selectedMembers = new Member[qh.queryChunk.numHierarchies];
 
-                dialog = new Com.Sas.Ses.OfficeIntegration.Dialogs.SelectSlicerMembers(qh, currentMember, _hierarchy, new Com.Sas.Ses.OfficeIntegration.Model.Member[][] { emptyMemberList }, cube, query, isQueryEditable, selectedMembers);
+                dialog = new Com.Sas.Ses.OfficeIntegration.Dialogs.SelectSlicerMembers(qh, currentMember, _hierarchy, new Com.Sas.Ses.OfficeIntegration.Model.Member[][] { emptyMemberList }, cube, query, isQueryReadOnly, selectedMembers);
             }
             else
             {
@@ -320,7 +320,7 @@ namespace PririTor
 
                 // The table's dimDisplayMode string must name a Hierarchy.DimensionDisplayMode
                 // value, or Enum.Parse throws.
-                dialog = new Com.Sas.Ses.OfficeIntegration.Dialogs.SelectSlicerMembers(qh, currentMember, _hierarchy, new Com.Sas.Ses.OfficeIntegration.Model.Member[][] { emptyMemberList }, cube, query, isQueryEditable, selectedMembers, _fmTable._table.sharedSlicers, 0, false, (Hierarchy.DimensionDisplayMode)System.Enum.Parse(typeof(Hierarchy.DimensionDisplayMode), _fmTable._table.dimDisplayMode));
+                dialog = new Com.Sas.Ses.OfficeIntegration.Dialogs.SelectSlicerMembers(qh, currentMember, _hierarchy, new Com.Sas.Ses.OfficeIntegration.Model.Member[][] { emptyMemberList }, cube, query, isQueryReadOnly, selectedMembers, _fmTable._table.sharedSlicers, 0, false, (Hierarchy.DimensionDisplayMode)System.Enum.Parse(typeof(Hierarchy.DimensionDisplayMode), _fmTable._table.dimDisplayMode));
             }
 
             dialog.ShowDialog();
@@ -361,7 +361,7 @@ namespace PririTor
         {
             Query query = null;
             Cube cube = null;
-            bool isQueryEditable = true;
+            bool isQueryReadOnly = true;
             if (_fmTable == null)
             {
                 cube = _cube;
@@ -374,7 +374,7 @@ namespace PririTor
                 {
                     query = this._fmTable._table.getQuery();
                     cube = query.cube;
-                    isQueryEditable = _fmTable._table.readOnly;
+                    isQueryReadOnly = _fmTable._table.readOnly;
                 }
                 else
                 {
@@ -448,7 +448,7 @@ namespace PririTor
                 qh.queryChunk.slicer = true;
                 qh.queryChunk.hierarchies = new Com.Sas.Ses.OfficeIntegration.Model.QueryHierarchy[] { qh };
 
-                dialog = new Com.Sas.Ses.OfficeIntegration.Dialogs.SelectSlicerMembers(qh, currentMember, _hierarchy, new Com.Sas.Ses.OfficeIntegration.Model.Member[][] { excludedMembers }, cube, query, isQueryEditable, selectedMembers);
+                dialog = new Com.Sas.Ses.OfficeIntegration.Dialogs.SelectSlicerMembers(qh, currentMember, _hierarchy, new Com.Sas.Ses.OfficeIntegration.Model.Member[][] { excludedMembers }, cube, query, isQueryReadOnly, selectedMembers);
             }
             else
             {
@@ -458,7 +458,7 @@ namespace PririTor
 
                 // Same display-mode parsing as in SelectSlicerMember; an unknown mode name throws
                 // here.
-                dialog = new Com.Sas.Ses.OfficeIntegration.Dialogs.SelectSlicerMembers(qh, currentMember, _hierarchy, new Com.Sas.Ses.OfficeIntegration.Model.Member[][] { excludedMembers }, cube, query, isQueryEditable, selectedMembers, _fmTable._table.sharedSlicers, 0, false, (Hierarchy.DimensionDisplayMode)System.Enum.Parse(typeof(Hierarchy.DimensionDisplayMode), _fmTable._table.dimDisplayMode));
+                dialog = new Com.Sas.Ses.OfficeIntegration.Dialogs.SelectSlicerMembers(qh, currentMember, _hierarchy, new Com.Sas.Ses.OfficeIntegration.Model.Member[][] { excludedMembers }, cube, query, isQueryReadOnly, selectedMembers, _fmTable._table.sharedSlicers, 0, false, (Hierarchy.DimensionDisplayMode)System.Enum.Parse(typeof(Hierarchy.DimensionDisplayMode), _fmTable._table.dimDisplayMode));
 
             }
 
