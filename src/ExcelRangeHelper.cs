@@ -79,7 +79,7 @@ namespace PririTor
                 //  Check Worksheet Flags
                 if ((flags & Request_Worksheet) == Request_Worksheet)
                 {
-                    // This can be a really expensive property call in terms of performance (EPM-10925)
+                    // This can be a really expensive property call in terms of performance
                     // Pass in the worksheet so we don't have to search through the worksheets to
                     // find out the worksheet
                     ws = theArea.Worksheet;

@@ -197,7 +197,7 @@ namespace PririTor
     /// </summary>
     /// <param name="Sh">the Worksheet object that was changed</param>
     /// <param name="Target">the Range object that was changed</param>
-    /// <concern>SERAE-1103: Intercept data change on OLAP Cubes and action it when needed</concern>
+    /// <concern>Intercept data change on OLAP Cubes and action it when needed</concern>
     public void SheetChange(object Sh, object Target)
     {
       Global.DebugMessage("PririTorExcelWorkbookEvent: SheetChange", Global.DebugMessageLevel.LowDetail);
