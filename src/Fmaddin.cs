@@ -32,7 +32,7 @@ namespace PririTor
   Guid("D6E3DFEC-A842-4ec0-8B97-3E6B7EBF20A4")] 
   public class FMAddIn: _FMAddIn 
   {
-    #region <runqueries concern="RUNQ-266, prefix api to all enum values and remove duplicate enums that are translations of server enums into English words">
+    #region <API enums>
 
     /// <summary>
     /// The numeric values in these enums are public API values for macros. Renumbering them changes
@@ -177,7 +177,7 @@ namespace PririTor
       return true;
     }
 
-    #region <dataplayer_alffmconcern="ALFFM-35260: Overview Tab –dataplayer_alffm asks if you want to cancel notes before closing dataplayer_alffm or any other xlsx file">
+    #region <BeforeLogOff event>
     public event FMAddInDelegateCancel BeforeLogOff;
     private bool beforeLogOff()
     {
