@@ -9,7 +9,7 @@ using Book = Com.Sas.Ses.OfficeIntegration.View.Book;
 
 namespace PririTor.Tests
 {
-    /// <summary>Jobs 26-32: cell information, details, actions, comments, member browser, CDA formulas and tables.</summary>
+    /// <summary>Cell information, details, actions, comments, member browser, CDA formulas and tables.</summary>
     public class InformationTests
     {
         private const string GermanyRent = "\"ACCOUNT\",\"RENT\",\"ORGANIZATION\",\"GERMANY\",\"TIME\",\"2026_01\",\"CURRENCY\",\"EUR\",\"MEASURE\",\"AMOUNT\"";

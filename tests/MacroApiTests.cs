@@ -13,7 +13,7 @@ using Book = Com.Sas.Ses.OfficeIntegration.View.Book;
 
 namespace PririTor.Tests
 {
-    /// <summary>Jobs 40-42: the macro API (Connect.FMAddIn) against the server's replacement.</summary>
+    /// <summary>The macro API (Connect.FMAddIn) against the server's replacement.</summary>
     public class MacroApiTests
     {
         /// <summary>What the start's api command answers (its last printed line).</summary>

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace PririTor.Tests
 {
-    /// <summary>The session jobs (1-6): start, log on, tables, refresh, save and reopen, log off, the ribbon.</summary>
+    /// <summary>The session: start, log on, tables, refresh, save and reopen, log off, the ribbon.</summary>
     public class SessionTests
     {
         private static readonly int[] dimensions = { 1, 2, 3, 4, 5 };

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace PririTor.Tests
 {
-    /// <summary>Building and shaping tables (jobs 7-18), each through the start's commands.</summary>
+    /// <summary>Building and shaping tables, each through the start's commands.</summary>
     public class TablesTests
     {
         private static double V(Session s, string address) { return System.Convert.ToDouble(s.Cell(address)); }

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace PririTor.Tests
 {
-    /// <summary>Jobs 19-25: enter data into a data entry table of the US budget form and write it back.</summary>
+    /// <summary>Enter data into a data entry table of the US budget form and write it back.</summary>
     public class WriteBackTests
     {
 
