@@ -1,4 +1,4 @@
-// Client framework (listed with the dialogs in gaps.md): the array and number helpers the add-in calls as
+// Client framework: the array and number helpers the add-in calls as
 // extension methods. In the Model namespace, which every calling file imports.
 using System.Globalization;
 

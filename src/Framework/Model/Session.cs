@@ -214,7 +214,7 @@ namespace Com.Sas.Ses.OfficeIntegration.Model
 
     /// <summary>
     /// The logged-on session of a book: the user's target provider, the product state, locales, offline state and
-    /// the server's services (C: Server.Replacement) reached through the session of the shell's log-on ticket.
+    /// the server's services reached through the session of the shell's log-on ticket.
     /// </summary>
     public interface ServerProviderInterface : ServerServicesInterface
     {
