@@ -223,6 +223,11 @@ namespace Com.Sas.Ses.OfficeIntegration.Service
                     };
                     server.entityLocks[key] = l;
                 }
+                else
+                {
+                    // the user's lock taken again from a new session is that session's now: an older session ending no longer drops it
+                    l.ticket = _session.ticket;
+                }
                 r.locked = true;
                 r.entityToken = l.token;
                 return r;
