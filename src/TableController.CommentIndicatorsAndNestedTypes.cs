@@ -534,27 +534,14 @@ namespace PririTor
             shape.Name = String.Format("{0}_{1}", namePrefix, Guid.NewGuid().ToString());
             _shapes.Add(shape);
         }
-        private void removeShapeFromRange(Excel.Range range)
+        private void removeShapeFromRange(Excel.Range range, string pngName, string name)
         {
             // find all shapes that intersect this range
             
-            foreach (Excel.Shape shape in range.Worksheet.Shapes)
-            {
-                // Shapes are matched by exact top-left position equal to the cell's, and any shape
-                // there is deleted whatever its name.
-                if ((shape.Top == (float)Convert.ToDouble(range.Top)) &&
-                    (shape.Left == (float)Convert.ToDouble(range.Left)))
-                {
-                    _shapes.Remove(shape);
-                    shape.Delete();
-                }
-            }
-            return;
-        }
-        private void removeShapeFromRange(Excel.Range range, string pngName, string name)
-        {
             foreach (Excel.Shape shape in range.Worksheet.Shapes.Cast<Excel.Shape>().ToList())
             {
+                // Shapes are matched by exact top-left position equal to the cell's, and only the
+                // indicators of the given kind there are deleted.
                 if ((shape.Top == (float)Convert.ToDouble(range.Top)) &&
                     (shape.Left == (float)Convert.ToDouble(range.Left)) &&
                     (shape.Name == pngName || shape.Name.StartsWith(name)))
@@ -563,6 +550,7 @@ namespace PririTor
                     shape.Delete();
                 }
             }
+            return;
         }
         /// <summary>
         /// Adds one comment indicator picture at the top-left of every cell the crossing maps to;
