@@ -112,10 +112,10 @@ namespace PririTor.Tests
             return (comments ?? new Com.Sas.Ses.OfficeIntegration.Model.FMExcelService.CommentDTO[0]).OrderBy(c => c.id).Select(c => c.text).ToArray();
         }
 
-        private static bool HasShapeAt(Session s, string address)
+        private static bool HasShapeAt(Session s, string address, string namePrefix = "")
         {
             foreach (Microsoft.Office.Interop.Excel.Shape shape in s.Sheet.Shapes)
-                if (shape.TopLeftCell.get_Address() == address)
+                if (shape.TopLeftCell.get_Address() == address && shape.Name.StartsWith(namePrefix))
                     return true;
             return false;
         }
@@ -186,11 +186,6 @@ namespace PririTor.Tests
             }
         }
 
-        private static bool HasIndicatorAt(Session s, string address, string prefix)
-        {
-            return s.Sheet.Shapes.Cast<Microsoft.Office.Interop.Excel.Shape>().Any(x => x.TopLeftCell.get_Address() == address && x.Name.StartsWith(prefix));
-        }
-
         /// <summary>A cell's own comment indicator and its contributing comment indicator stand at the same place: deleting one leaves the other.</summary>
         [Fact]
         public void DeletingACommentKeepsTheCellsOtherIndicator()
@@ -210,13 +205,13 @@ namespace PririTor.Tests
                 s.Do("api BookController._appController._commentController.getCommentUserControl().cbContributing.IsChecked = true", "select C7");
                 pane.threads.SelectedIndex = 0;
                 pane.deleteSelected();
-                Assert.False(HasIndicatorAt(s, "$C$7", "Comment_"));
-                Assert.True(HasIndicatorAt(s, "$C$7", "ContributingComment_"));
+                Assert.False(HasShapeAt(s, "$C$7", "Comment_"));
+                Assert.True(HasShapeAt(s, "$C$7", "ContributingComment_"));
                 s.Do("select C9");
                 pane.threads.SelectedIndex = 1;   // Rent rises, contributing
                 pane.deleteSelected();
-                Assert.False(HasIndicatorAt(s, "$C$9", "ContributingComment_"));
-                Assert.True(HasIndicatorAt(s, "$C$9", "Comment_"));
+                Assert.False(HasShapeAt(s, "$C$9", "ContributingComment_"));
+                Assert.True(HasShapeAt(s, "$C$9", "Comment_"));
                 s.Do("select C9");
                 pane.threads.SelectedIndex = 0;
                 pane.deleteSelected();
