@@ -644,11 +644,9 @@ namespace PririTor
                         //Manage cacheMetadata for some values that can change which sets up a problem with cached data
                         if (downCast != null)
                         {
-                            // This dereferences cacheMetadata before the null check below, so a
-                            // null cacheMetadata throws here.
-                            bc.cacheMetadata.entries = null;
                             if (bc.cacheMetadata != null)
                             {
+                                bc.cacheMetadata.entries = null;
                                 bc.cacheMetadata.scrub(downCast);
                             }
                         }

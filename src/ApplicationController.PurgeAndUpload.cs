@@ -125,9 +125,11 @@ namespace PririTor
                                             Excel.Range lowerRight = (Excel.Range)ws.Cells[row + chunk.endRow - 1, column + chunk.endColumn - 1];
                                             Excel.Range a_range = ws.get_Range(upperLeft, lowerRight);
                                             // Only numeric constants are chosen. SpecialCells
-                                            // raises a COM error when nothing matches, and that
-                                            // error leaves the whole loop through the outer catch.
-                                            Excel.Range it = a_range.SpecialCells(Excel.XlCellType.xlCellTypeConstants, Excel.XlSpecialCellsValue.xlNumbers);
+                                            // raises a COM error when nothing matches: such a
+                                            // chunk has nothing to clear, and the next table goes on.
+                                            Excel.Range it = null;
+                                            try { it = a_range.SpecialCells(Excel.XlCellType.xlCellTypeConstants, Excel.XlSpecialCellsValue.xlNumbers); }
+                                            catch (System.Runtime.InteropServices.COMException) { }
                                         
                                             if (it == null)
                                                 break;

@@ -245,8 +245,7 @@ namespace PririTor
             // the currentDataAccessor should be set to true for the time being.
             this.holdCDA = true;
 
-            // init dereferences book.views, so this path needs the form XML to have produced a
-            // book.
+            // Empty form XML leaves book null; init then builds no view controllers.
             this.init();
 
             //Set to false after the initialization is finished.
@@ -507,7 +506,7 @@ namespace PririTor
 
             //We may need to add more objects to the sheets here.
             //Go through all the views, call create wb view for each one if it isn't already defined...
-            if (book.views != null && book.views.Length > 0)
+            if (book != null && book.views != null && book.views.Length > 0)
             {
                 // The array gets one slot per view, but only views without an event interface get
                 // a controller. Slots after the last one filled stay null.

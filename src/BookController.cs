@@ -1853,7 +1853,7 @@ namespace PririTor
             // Formula cells are computed before the view controllers exist.
             refreshFormulaCellsProperty();
 
-            if (book.views != null && book.views.Length != 0)
+            if (book != null && book.views != null && book.views.Length != 0)
             {
                 viewControllers = new ViewController[book.views.Length];
                 int vcleft = 0;
@@ -3496,14 +3496,16 @@ namespace PririTor
 
         public void unfreezeViewControllerRefreshing(ViewController vc)
         {
-            if (viewControllers == null || viewControllers.Length == 0)
+            // Only the outer freeze's own unfreeze undoes it (a nested pair from a view it froze
+            // keeps it), and only the flags it saved are restored.
+            if (viewControllers == null || viewControllers.Length == 0 || htVCRefresh == null || htVCRefresh.ContainsKey(vc))
             {
                 return;
             }
 
             foreach (ViewController other in viewControllers)
             {
-                if (other != vc)
+                if (other != vc && htVCRefresh.ContainsKey(other))
                 {
                     ((FormElement)other.view).isRefreshing = (bool)htVCRefresh[other];
                 }

@@ -15,7 +15,8 @@ namespace PririTor
 {
     /// <summary>
     /// A single cell addressed either through a table view (row and column) or through a cube
-    /// (dimension and member pairs). Exactly one of _table and _cube is set for a usable crossing.
+    /// (dimension and member pairs). A cube crossing has only _cube; a table's crossing has
+    /// _table, and _cube for the table's model.
     /// If both are null, Value returns NaN and Write returns FailedUnknown.
     /// </summary>
     [ComVisible(true)]
@@ -564,8 +565,7 @@ namespace PririTor
             }
             if (memberCode != null)
             {
-                // Member lookup goes through _cube, so for a table crossing, where _cube is null,
-                // a found dimension throws.
+                // Member lookup goes through _cube, the table's model for a table's crossing.
                 return _cube.Hierarchies[dimensionCode].Members[memberCode];  
             }
             return null;  

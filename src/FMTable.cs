@@ -628,6 +628,8 @@ namespace PririTor
 					
 					int tmpRow;
 					int tmpCol;
+					// Each crossing gets the table's model, as Crossing(row, column) gives it, for its members.
+					FMCube cube = new FMCube(this._controller, this._bc, this.Model);
 					
 					for (int rCnt = 0; rCnt < numRow; rCnt ++)
 					{
@@ -638,6 +640,7 @@ namespace PririTor
 							tmpCol = startCol + cCnt;
 							
 							FMCrossing tmpCross = new FMCrossing(this._view, tmpRow, tmpCol);
+							tmpCross.setCube(cube);
 							
 							this._crossings.Add(tmpCross);
 						}

@@ -366,7 +366,11 @@ namespace PririTor
             {
                 int lastRow = wsSource.Cells.Find("*", System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value, Excel.XlSearchOrder.xlByRows, Excel.XlSearchDirection.xlPrevious).Row;
                 int lastCol = wsSource.Cells.Find("*", System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value, Excel.XlSearchOrder.xlByColumns, Excel.XlSearchDirection.xlPrevious).Column;
-                Excel.Range usedRange = (Excel.Range)wsSource.Cells.SpecialCells(Excel.XlCellType.xlCellTypeBlanks);
+                // SpecialCells raises a COM error when the used range has no blank cell; the cell
+                // below the last used row is taken then.
+                Excel.Range usedRange = null;
+                try { usedRange = (Excel.Range)wsSource.Cells.SpecialCells(Excel.XlCellType.xlCellTypeBlanks); }
+                catch (System.Runtime.InteropServices.COMException) { }
                 if (usedRange != null && usedRange.Areas.Count > 0)
                 {
                     for (int i = 0; i < usedRange.Areas.Count; i++)
@@ -404,7 +408,8 @@ namespace PririTor
         /// <summary>
         /// Writes the formula into a free cell of wsSource, then cuts and pastes it into the next
         /// scratch row. Cutting keeps its references pointing at the same cells. Returns that row,
-        /// or -1 when no free cell is found.
+        /// or -1 when no free cell is found; a formula that the sheet refuses, or a failed cut or
+        /// paste, throws.
         /// </summary>
         protected int moveFormula(Excel.Worksheet wsSource, String formula, bool useUserLocale)
         {
@@ -449,6 +454,9 @@ namespace PririTor
                 }
                 catch
                 {
+                    // The scratch row holds no formula: the error goes on to the caller.
+                    Reflector.SuppressExceptionReporting = false;
+                    throw;
                 }
                 finally
                 {

@@ -557,12 +557,11 @@ namespace PririTor
 								int fromRow = entry.Value;
 								try {
 									int refVal = int.Parse(rowData[fromRow, rowData.GetLength(1)-1]);
+									// A crossing yields a row only when its last label parses as a number.
+									supplementalRows.Add(fromRow+2); // Sheet row: one header row and 1-based rows
 								} catch (System.Exception) {
 									Global.DebugMessage("No supplemental facts exist for crossing " + entry.Key, Global.DebugMessageLevel.QUIETRESTRICTED);
 								}
-								// Every crossing in the index yields a row, whether or not its
-								// last label parses as a number.
-								supplementalRows.Add(fromRow+2); // Sheet row: one header row and 1-based rows
 							}
 							if (supplementalRows.Count > 0) {
 								// Store the rows here

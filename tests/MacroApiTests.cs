@@ -137,6 +137,8 @@ namespace PririTor.Tests
 
                 FMTable table = AddIn().findTable("Sheet1", 6, 3);
                 FMMember netIncome = table.Hierarchies["ACCOUNT"].Members["NET_INCOME"];
+                // a table crossing's member, looked up by its dimension
+                Assert.Equal("Net income", table.Crossings[0].GetMember("ACCOUNT").Name);
                 table.Expand(netIncome);
                 Assert.Equal("Gross margin", s.Cell("B7"));
                 table.Collapse(netIncome);

@@ -99,6 +99,19 @@ namespace PririTor.Tests
                 Assert.Contains("6,2\tNet income", file);
                 Assert.DoesNotContain("6,3\t" + s.Cell("C6"), file);
             }
+            // a table without numbers, first in the book, leaves the next table's numbers to be cleared as well
+            using (Session s = new Session())
+            {
+                s.LogOn();
+                s.Do("dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,FRANCE); setMembers(ACCOUNT,HEADCOUNT)",
+                     "select B2", "ribbon FMSMenuItemCreateTable",
+                     "dialog DemoWizard selectModel(PLAN); putOnRows(ACCOUNT); putOnColumns(TIME); putOnSlicers(ORGANIZATION); putOnSlicers(CURRENCY); putOnSlicers(MEASURE); setMembers(ORGANIZATION,US)",
+                     "select B20", "ribbon FMSMenuItemCreateTable",
+                     "dialog PublishDlg tbFolder.Text = Reports14; setFileName(Plan14b)", "ribbon FMSMenuItemPublish");
+                string file = new System.Net.WebClient().DownloadString("http://127.0.0.1:" + Session.Port + "/dav/Reports14/Plan14b.xls");
+                Assert.Contains("24,2\tNet income", file);
+                Assert.DoesNotContain("24,3\t" + s.Cell("C24"), file);
+            }
         }
 
         [Fact]
